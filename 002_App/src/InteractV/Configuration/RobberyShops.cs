@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Xml;
+using GTA;
+using GTA.Math;
+using GTA.UI;
+using InteractV.Helpers;
+using Localization;
+
+namespace InteractV.Configuration
+{
+    /// <summary>
+    /// One shop location loaded from XML, with its radii, defense chance and optional parking
+    /// spots.
+    /// </summary>
+    public sealed class RobberyShop
+    {
+        /// <summary>Multiple candidate parking spots; the robbery picks one of them.</summary>
+        public readonly List<Vector3> ParkingPositions = new List<Vector3>();
+
+        /// <summary>Spots at most this much farther from the shop than the closest spot still qualify.</summary>
+        private const float FarMarginOfError = 8.0f;
+
+        public string Name;
+
+        public float X;
+
+        public float Y;
+
+        public float Z;
+
+        public float SearchRadius = 35f;
+
+        public float EntryRadius = 12f;
+
+        /// <summary>0..100, clamped on load.</summary>
+        public int ShopkeeperDefenseChance = 20;
+
+        public Vector3 Position => new Vector3(X, Y, Z);
+
+        /// <summary>
+        /// Picks the parking spot to use for this call from <see cref="ParkingPositions"/>: among the spots
+        /// that are at most <see cref="FarMarginOfError"/> farther from the shop than the closest spot,
+        /// the one closest to <paramref name="from"/> wins.
+        /// </summary>
+        public Vector3 SelectParkingPosition(Vector3 from)
+        {
+            // With no parking spots, the shop position itself is used.
+            if (ParkingPositions.Count == 0)
+            {
+                return Position;
+            }
+
+            Vector3 position = Position;
+            float num = float.MaxValue;
+            // First pass finds the distance from the shop to its closest parking spot.
+            foreach (Vector3 parkingPosition in ParkingPositions)
+            {
+                float num2 = parkingPosition.DistanceTo(position);
+                if (num2 < num)
+                {
+                    num = num2;
+                }
+            }
+
+            Vector3 result = ParkingPositions[0];
+            float num3 = float.MaxValue;
+            foreach (Vector3 parkingPosition3 in ParkingPositions)
+            {
+                // Spots farther from the shop than closest plus 8 qualify no longer. Example:
+                // closest at 5 keeps spots up to 13; one at 14 is skipped.
+                if (!(parkingPosition3.DistanceTo(position) > num + 8.0f))
+                {
+                    float num4 = parkingPosition3.DistanceTo(from);
+                    // Strict less-than, so on equal distance to from the earlier spot in the list
+                    // stays chosen.
+                    if (!(num4 >= num3))
+                    {
+                        result = parkingPosition3;
+                        num3 = num4;
+                    }
+                }
+            }
+
+            return result;
+        }
+    }
+
+    public static class RobberyShopStore
+    {
+        private static readonly List<RobberyShop> Shops = new List<RobberyShop>();
+
+        public static IReadOnlyList<RobberyShop> All => Shops;
+
+        /// <summary>
+        /// Returns the closest shop strictly inside maxDistance, or null when none is; squared
+        /// distances avoid square roots.
+        /// </summary>
+        public static RobberyShop FindNearest(Vector3 pos, float maxDistance = 45f)
+        {
+            RobberyShop result = null;
+            float num = maxDistance * maxDistance;
+            for (int i = 0; i < Shops.Count; i++)
+            {
+                RobberyShop robberyShop = Shops[i];
+                float num2 = pos.DistanceToSquared(robberyShop.Position);
+                if (num2 < num)
+                {
+                    num = num2;
+                    result = robberyShop;
+                }
+            }
+
+            return result;
+        }
+
+        public static void Load()
+        {
+            // Load replaces the whole list; on an exception partway, the shops read so far remain.
+            Shops.Clear();
+            string robberyShopsPath = PathConfig.GetRobberyShopsPath();
+            string[] paths = (File.Exists(robberyShopsPath) ? new[] { robberyShopsPath } : null);
+            try
+            {
+                foreach (KeyValuePair<string, XmlDocument> mergedXml in ResourceLoader.GetMergedXmls(StringTable.bQa(), paths, (Config)null))
+                {
+                    XmlNodeList xmlNodeList = mergedXml.Value.SelectNodes(StringTable.bQB());
+                    if (xmlNodeList == null)
+                    {
+                        continue;
+                    }
+
+                    foreach (XmlNode item in xmlNodeList)
+                    {
+                        float num = ReadFloat(item, StringTable.aWH());
+                        float num2 = ReadFloat(item, StringTable.BeX());
+                        float num3 = ReadFloat(item, StringTable.Bex());
+                        // A node whose three coordinates all read as 0 (missing or unparsable) is
+                        // skipped as having no position.
+                        if (!(num == 0f) || !(num2 == 0f) || !(num3 == 0f))
+                        {
+                            RobberyShop robberyShop = new RobberyShop
+                            {
+                                Name = ReadString(item, StringTable.agG()) ?? string.Format(StringTable.bQb(), Shops.Count + 1),
+                                X = num,
+                                Y = num2,
+                                Z = num3,
+                                SearchRadius = Math.Max(10f, ReadFloat(item, StringTable.bdc(), 35f)),
+                                EntryRadius = Math.Max(3f, ReadFloat(item, StringTable.BEy(), 12f)),
+                                ShopkeeperDefenseChance = Math.Max(0, Math.Min(100, ReadInt(item, StringTable.bQC(), 20)))
+                            };
+
+                            foreach (XmlNode item2 in item.SelectNodes(StringTable.bBi()))
+                            {
+                                // NaN fallback lets a spot with any missing or invalid coordinate
+                                // be dropped, while a real 0 is kept.
+                                float num4 = ReadFloat(item2, StringTable.aWH(), float.NaN);
+                                float num5 = ReadFloat(item2, StringTable.BeX(), float.NaN);
+                                float num6 = ReadFloat(item2, StringTable.Bex(), float.NaN);
+                                if (!float.IsNaN(num4) && !float.IsNaN(num5) && !float.IsNaN(num6))
+                                {
+                                    robberyShop.ParkingPositions.Add(new Vector3(num4, num5, num6));
+                                }
+                            }
+
+                            Shops.Add(robberyShop);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Notification.PostTicker(StringTable.bQc() + ex.Message, true, true);
+            }
+        }
+
+        /// <summary>
+        /// Parses with the invariant culture so a decimal point reads the same in every locale.
+        /// </summary>
+        private static float ReadFloat(XmlNode node, string name, float fallback = 0f)
+        {
+            string value = node.Attributes?[name]?.Value;
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
+            {
+                return fallback;
+            }
+
+            return result;
+        }
+
+        // Reads a trimmed string attribute (null when missing).
+        private static string ReadString(XmlNode node, string name)
+        {
+            string text = node.Attributes?[name]?.Value;
+            return ((text == null) ? null : text.Trim());
+        }
+
+        private static int ReadInt(XmlNode node, string name, int fallback)
+        {
+            string value = node.Attributes?[name]?.Value;
+            if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result))
+            {
+                return fallback;
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Xml;
+using GTA;
+using GTA.Math;
+using GTA.UI;
+using InteractV.Helpers;
+using Localization;
+
+namespace InteractV.Configuration
+{
+    /// <summary>
+    /// One saved scene spot: position, heading, zone name and an optional gang reference.
+    /// </summary>
+    public sealed class ScenarioPosition
+    {
+        public float X;
+
+        public float Y;
+
+        public float Z;
+
+        public float Heading;
+
+        public string Zone;
+
+        public string GangRefName;
+
+        public Vector3 ToVector3()
+        {
+            return new Vector3(X, Y, Z);
+        }
+    }
+
+    public static class ScenePositionStore
+    {
+        public static readonly List<ScenarioPosition> All = new List<ScenarioPosition>();
+
+        /// <summary>
+        /// Load only appends to All and never clears it, so calling it twice duplicates every
+        /// entry.
+        /// </summary>
+        public static void Load()
+        {
+            string scenePositionsPath = PathConfig.GetScenePositionsPath();
+            if (!File.Exists(scenePositionsPath))
+            {
+                return;
+            }
+
+            try
+            {
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.Load(scenePositionsPath);
+                XmlNodeList xmlNodeList = xmlDocument.SelectNodes(StringTable.bQD());
+                if (xmlNodeList == null)
+                {
+                    return;
+                }
+
+                foreach (XmlNode item in xmlNodeList)
+                {
+                    ScenarioPosition scenarioPosition = new ScenarioPosition
+                    {
+                        X = ScenePositionStore.ReadFloat(item, StringTable.aWH()),
+                        Y = ScenePositionStore.ReadFloat(item, StringTable.BeX()),
+                        Z = ScenePositionStore.ReadFloat(item, StringTable.Bex()),
+                        Heading = ScenePositionStore.ReadFloat(item, StringTable.avK()),
+                        Zone = ScenePositionStore.ReadString(item, StringTable.BsW()),
+                        GangRefName = ScenePositionStore.ReadString(item, StringTable.gr())
+                    };
+                    // Entries without a zone attribute are dropped, since zone lookups could never
+                    // match them.
+                    if (scenarioPosition.Zone != null)
+                    {
+                        All.Add(scenarioPosition);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Notification.PostTicker(StringTable.bQd() + ex.Message, true, true);
+            }
+        }
+
+        /// <summary>
+        /// Every append rewrites the whole file from All.
+        /// </summary>
+        public static void AppendAndSave(ScenarioPosition pos)
+        {
+            All.Add(pos);
+            SavePositions();
+        }
+
+        public static List<ScenarioPosition> GetPositionsInZone(string zone)
+        {
+            List<ScenarioPosition> list = new List<ScenarioPosition>();
+            // A null or empty zone returns an empty list rather than matching entries.
+            if (string.IsNullOrEmpty(zone))
+            {
+                return list;
+            }
+
+            foreach (ScenarioPosition item in All)
+            {
+                if (string.Equals(item.Zone, zone, StringComparison.OrdinalIgnoreCase))
+                {
+                    list.Add(item);
+                }
+            }
+
+            return list;
+        }
+
+        public static List<ScenarioPosition> GetPositionsInZone(string zone, string gangRefName)
+        {
+            List<ScenarioPosition> list = new List<ScenarioPosition>();
+            if (string.IsNullOrEmpty(zone))
+            {
+                return list;
+            }
+
+            foreach (ScenarioPosition item in All)
+            {
+                // Zone and gang compare case-insensitively; a spot with no gang matches any gang,
+                // including a null gangRefName.
+                if (string.Equals(item.Zone, zone, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(item.GangRefName) || string.Equals(item.GangRefName, gangRefName, StringComparison.OrdinalIgnoreCase)))
+                {
+                    list.Add(item);
+                }
+            }
+
+            return list;
+        }
+
+        /// <summary>
+        /// Only X and Y count, so height is ignored. Example: radius 10 gives 100; a spot 6 and 8
+        /// away sums 100 and is included.
+        /// </summary>
+        public static List<ScenarioPosition> GetPositionsNear(Vector3 center, float radius)
+        {
+            List<ScenarioPosition> list = new List<ScenarioPosition>();
+            // Compare squared XY distance against squared radius.
+            float num = radius * radius;
+            foreach (ScenarioPosition item in All)
+            {
+                float num2 = item.X - center.X;
+                float num3 = item.Y - center.Y;
+                if (num2 * num2 + num3 * num3 <= num)
+                {
+                    list.Add(item);
+                }
+            }
+
+            return list;
+        }
+
+        private static void SavePositions()
+        {
+            string scenePositionsPath = PathConfig.GetScenePositionsPath();
+            try
+            {
+                StringBuilder stringBuilder = new StringBuilder();
+                stringBuilder.AppendLine(StringTable.bPD());
+                stringBuilder.AppendLine(StringTable.bQE());
+                foreach (ScenarioPosition item in All)
+                {
+                    // The gang attribute text is written only when a gang is set, otherwise a
+                    // different string table fragment takes its place.
+                    string value = ((!string.IsNullOrEmpty(item.GangRefName)) ? StringTable.bQe() + item.GangRefName + StringTable.agw() : StringTable.IQ());
+                    // Invariant culture keeps decimal points in the written numbers so Load parses
+                    // them back in any locale.
+                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), item.X, item.Y, item.Z, item.Heading, item.Zone, value, Environment.NewLine);
+                }
+
+                stringBuilder.AppendLine(StringTable.bQf());
+                // Writes in place without a side file, so a failure mid-write can leave the file
+                // partly written; errors only show a ticker.
+                File.WriteAllText(scenePositionsPath, stringBuilder.ToString(), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                Notification.PostTicker(StringTable.bQG() + ex.Message, true, true);
+            }
+        }
+        private static float ReadFloat(XmlNode node, string name)
+        {
+            string value = node.Attributes?[name]?.Value;
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
+            {
+                return 0f;
+            }
+
+            return result;
+        }
+
+        // Trimmed string (non-parsed) variant of the attribute read.
+        private static string ReadString(XmlNode node, string name)
+        {
+            string text = node.Attributes?[name]?.Value;
+            return ((text == null) ? null : text.Trim());
+        }
+
+    }
+}
