@@ -235,7 +235,7 @@ namespace Interactions2
             return StringTable.aML();
         }
 
-        private InteractV.Models.ActorAction BuildCombatAction()
+        private InteractAI.Models.ActorAction BuildCombatAction()
         {
             // Values are floored so reg always exceeds single by at least 0.5 and the last value
             // stays at least 0.1.
@@ -244,7 +244,7 @@ namespace Interactions2
             float end = Math.Max(1.0f, StateTuning.Get(StringTable.aYl()));
             // Invariant culture keeps decimal points fixed regardless of the game's locale.
             var culture = System.Globalization.CultureInfo.InvariantCulture;
-            return new InteractV.Models.ActorAction {
+            return new InteractAI.Models.ActorAction {
                 Type = StringTable.kg(),
                 Parameters = {
                     [StringTable.BFu()] = reg.ToString(culture),
@@ -257,9 +257,9 @@ namespace Interactions2
             };
         }
 
-        private static InteractV.Models.ActorAction BuildMeleeAction()
+        private static InteractAI.Models.ActorAction BuildMeleeAction()
         {
-            return new InteractV.Models.ActorAction {
+            return new InteractAI.Models.ActorAction {
                 Type = StringTable.kg(),
                 Parameters = {
                     [StringTable.CcT()] = StringTable.adV()
@@ -940,7 +940,7 @@ namespace Interactions2
                 {
                     kidnapper.BlockPermanentEvents = false;
                     var watcher = new ArmedCombatState(kidnapper, 0, attacker,
-                        new InteractV.Models.ActorAction { Type = StringTable.kh() }, config, null);
+                        new InteractAI.Models.ActorAction { Type = StringTable.kh() }, config, null);
                     watcher.OnEnter();
                     watchers.Add(watcher);
                 }

@@ -18,7 +18,7 @@ namespace Interactions2
         private const int MaxStolenAmount = 180;
         private readonly GTA.Ped target;
         private readonly InteractV.Configuration.Config config;
-        private readonly InteractV.Models.ActorAction action;
+        private readonly InteractAI.Models.ActorAction action;
         private readonly string context;
         private readonly System.Random random = new System.Random();
         private PickpocketPhase phase;
@@ -77,11 +77,11 @@ namespace Interactions2
         /// A null ad is replaced by a default action, so StartFallback always has a non-null action
         /// to pass on.
         /// </summary>
-        public PickpocketState(GTA.Ped aa, int ab, GTA.Ped ac, InteractV.Models.ActorAction ad, string ae, InteractV.Configuration.Config af)
+        public PickpocketState(GTA.Ped aa, int ab, GTA.Ped ac, InteractAI.Models.ActorAction ad, string ae, InteractV.Configuration.Config af)
             : base(aa, ab)
         {
             target = ac;
-            action = ad ?? new InteractV.Models.ActorAction 
+            action = ad ?? new InteractAI.Models.ActorAction 
             {
                 Type = Localization.StringTable.DefaultActionText()
             };
@@ -588,7 +588,7 @@ namespace Interactions2
             phase = PickpocketPhase.Fallback;
 
             // The sub-state receives this state's full duration.
-            var stepDef = new InteractV.Models.StepDefinition()
+            var stepDef = new InteractAI.Models.StepDefinition()
             {
                 Duration = Duration
             };
