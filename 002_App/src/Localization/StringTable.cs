@@ -8,19 +8,20 @@ namespace Localization
 	{
 		/// <summary>
 		/// Holds every entry back to back with no separators, so each entry is found only by its
-		/// byte position and byte length. The last entry starts at 5327 and runs 11 bytes, so this
-		/// array must hold at least 5338 bytes. Any shorter array makes the later accessors throw
-		/// instead of returning text.
+		/// byte position and byte length. The last entry starts at 392650 and runs 18 bytes, so this
+		/// array must hold at least 392668 bytes. Any shorter array makes the later accessors throw
+		/// instead of returning text. The entries' bytes are missing data: a zero-filled
+		/// placeholder of that length stands in for them.
 		/// </summary>
-		internal static byte[] EncodedData;
+		internal static byte[] EncodedData = new byte[392668];
 
 		/// <summary>
-		/// One slot per entry number, so it needs at least 364 elements (0 through 363). A null
+		/// One slot per entry number, so it needs at least 13488 elements (0 through 13487). A null
 		/// slot means the entry has not been decoded yet. Any non-null value is returned as is,
 		/// even an empty string. Both arrays must be assigned before the first accessor runs, or
 		/// the accessor throws.
 		/// </summary>
-		internal static string[] Cache;
+		internal static string[] Cache = new string[13488];
 
 		/// <summary>
 		/// Decodes one entry and stores it under its number, so later calls skip decoding. The
@@ -1881,9 +1882,9 @@ namespace Localization
 		}
 
 		/// <summary>
-		/// This is the highest entry number. It sets both minimum sizes: the cache needs index 363,
-		/// so 364 slots, and the byte array needs 5327 + 11 = 5338 bytes. Adding an entry after it
-		/// means starting at 5338 and growing both arrays to match.
+		/// This is the highest entry number in this file. The highest overall, TextSlot13487, sets
+		/// the cache at 13488 slots, and GetText7 ends the byte array at 392650 + 18 = 392668 bytes.
+		/// Adding an entry after it means starting at 392668 and growing both arrays to match.
 		/// </summary>
 		public static string TextSlot363()
 		{
