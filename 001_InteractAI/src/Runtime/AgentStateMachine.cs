@@ -20,6 +20,8 @@ namespace InteractAI.Runtime
         {
             _current?.OnExit();
             _current = state;
+            // A state's time runs from its activation, so a delayed state gets its whole Duration.
+            if (_current != null) _current.StartTime = _current.Clock.CurrentTime;
             _current?.OnEnter();
             // Direct set discards any pending delayed state.
             _pending = null;

@@ -4,7 +4,8 @@ namespace InteractAI.Runtime
 {
     /// <summary>
     /// Base of every state an <see cref="AgentStateMachine{TActor}"/> runs. The start time is read
-    /// from the clock when the state is built; Duration is measured from it.
+    /// from the clock when the state is built, and again when a machine activates it after a delay;
+    /// Duration is measured from it.
     /// </summary>
     public abstract class StateBase<TActor> where TActor : class
     {
@@ -19,7 +20,7 @@ namespace InteractAI.Runtime
         public TActor Actor { get; }
         public IGameClock Clock { get; }
         public int Duration { get; }
-        public int StartTime { get; }
+        public int StartTime { get; protected internal set; }
 
         public string Status { get; set; } = "";
         public bool IsDone { get; set; }

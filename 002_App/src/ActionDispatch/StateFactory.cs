@@ -6,6 +6,7 @@ using GTA.Math;
 using GTA.Native;
 using InteractAI.Models;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractEngine.GTA.States;
 using InteractV.Configuration;
 using InteractV.Enums;

@@ -6,6 +6,7 @@ using Animations;
 using Interactions;
 using Interactions2;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using GTA;
 using GTA.Native;
 using GTA.Math;

@@ -10,6 +10,7 @@ using GTA.Native;
 using GTA.UI;
 using Support;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Enums;
 using InteractV.Helpers;
 using InteractV.Models;

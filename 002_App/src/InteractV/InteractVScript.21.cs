@@ -10,6 +10,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Helpers;
 using InteractV.Models;
 using InteractV.Runtime;

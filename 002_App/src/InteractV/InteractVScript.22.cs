@@ -3,6 +3,7 @@ using App.MilitaryPatrols;
 using GTA;
 using GTA.Math;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Enums;
 using InteractV.Helpers;
 using InteractV.Models;

@@ -9,6 +9,7 @@ using GTA.Math;
 using GTA.Native;
 using GTA.UI;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using Interactions;
 using Interactions2;
 using InteractV.Enums;

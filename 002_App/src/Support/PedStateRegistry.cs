@@ -4,6 +4,7 @@ using System.Linq;
 using GTA;
 using GTA.Math;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Configuration;
 using InteractV.Helpers;
 using InteractV.Runtime;

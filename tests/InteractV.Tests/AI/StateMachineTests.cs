@@ -46,6 +46,7 @@ namespace InteractV.Tests.AI
             clock.CurrentTime = 500;
             machine.Update(clock);
             Assert.Same(idle, machine.CurrentState);
+            Assert.Equal(500, idle.StartTime);
             Assert.StartsWith("Idle...", idle.Status);
 
             machine.SetStateDelayed(new StateIdle(actor, 10, clock), 600);

@@ -4,6 +4,7 @@ using App.Hostage;
 using GTA;
 using GTA.Math;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV;
 using InteractV.Configuration;
 using InteractV.Enums;

@@ -5,6 +5,7 @@ using App.MilitaryPatrols;
 using GTA;
 using GTA.Native;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Configuration;
 using InteractV.Enums;
 using InteractV.Models;

@@ -19,10 +19,10 @@ namespace InteractV.Runtime
     {
         private IStateReaction reactionHost = WorldReactionHost.Instance;
         private Ped    ped;
-        private StateBase currentState;
+        private InteractEngine.GTA.Fsm.StateBase currentState;
 
         // State change buffering — a pending state is applied once its time is reached
-        private StateBase pendingState;
+        private InteractEngine.GTA.Fsm.StateBase pendingState;
         private int pendingStateTime;
 
         // Scheduled speech: (gameTime, bankName) tuples
@@ -47,7 +47,7 @@ namespace InteractV.Runtime
             get => reactionHost;
             set => reactionHost = value;
         }
-        public StateBase CurrentState => currentState;
+        public InteractEngine.GTA.Fsm.StateBase CurrentState => currentState;
         public bool HasPendingState => pendingState != null;
         public bool HasPendingSpeech => scheduledSpeeches.Count > 0 || scheduledFileSpeeches.Count > 0;
 
@@ -106,7 +106,7 @@ namespace InteractV.Runtime
             scheduledFileSpeeches.Clear();
         }
 
-        public void SetState(StateBase newState)
+        public void SetState(InteractEngine.GTA.Fsm.StateBase newState)
         {
             // A direct SetState overrides any delayed switch, so an earlier SetStateDelayed cannot
             // fire later and undo this call.
@@ -145,7 +145,7 @@ namespace InteractV.Runtime
         /// Emits a trace line describing the state transition. Has no effect on behavior;
         /// no-ops when the outgoing state is already done or when no config is set.
         /// </summary>
-        private void LogStateTransition(StateBase newState)
+        private void LogStateTransition(InteractEngine.GTA.Fsm.StateBase newState)
         {
             // Passing null as newState is allowed and is logged as disposal. Re-setting the same
             // state is not logged.
@@ -161,7 +161,7 @@ namespace InteractV.Runtime
         /// <summary>
         /// Switch to a state after a delay.
         /// </summary>
-        public void SetStateDelayed(StateBase newState, int delayMs)
+        public void SetStateDelayed(InteractEngine.GTA.Fsm.StateBase newState, int delayMs)
         {
             // Zero or negative delays switch at once instead of being queued.
             if (delayMs <= 0)
@@ -245,7 +245,7 @@ namespace InteractV.Runtime
                         }
                         else if (!AudioEngine.IsPlaying(ped))
                         {
-                            VoiceConfig voiceConfig = VoiceConfig.Resolve(ped, info.Voice);
+                            VoiceResult voiceConfig = VoiceConfig.Resolve(ped, info.Voice);
                             string folder = voiceConfig?.FolderName;
                             bool hasFallback = !string.IsNullOrEmpty(info.Fallback);
                             // hasFallback is passed on so the engine knows a text line will cover

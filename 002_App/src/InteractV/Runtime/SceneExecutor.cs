@@ -317,7 +317,7 @@ namespace InteractV.Runtime
         /// <summary>
         /// 根据 StepDefinition 创建并设置 PedState
         /// </summary>
-        private StateBase CreatePedStateFromDefinition(GTA.Ped actorPed, GTA.Ped targetPed, ActorAction action,
+        private InteractEngine.GTA.Fsm.StateBase CreatePedStateFromDefinition(GTA.Ped actorPed, GTA.Ped targetPed, ActorAction action,
             StepDefinition stepDef, string actorId)
         {
             // Any exception from state creation is logged and turned into null. Callers treat null
