@@ -1,0 +1,1123 @@
+// Stand-in of the game host's script API (the natives' answers), written from this tree's callers; not the real
+// library. Each native the tree needs an answer from is answered from the in-memory world (entities, their
+// animations, decorators, weapons, relationship groups, synchronized scenes, blips, controls, the clock); natives
+// that only change state the tree reads back change it; every other native does nothing and returns the default.
+// TASK_* natives are recorded on the ped like the TaskInvoker tasks (see GivenTask). Entering and leaving a
+// vehicle and turning happen at once; there is no movement, no physics and no audio.
+// Numbers the tree passes raw (task indices, ped types, animation flags) are read the way the tree's own
+// constants and comments name them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using GTA.Math;
+using GTA.UI;
+
+namespace GTA
+{
+    /// <summary>State of an entity that only natives read and write.</summary>
+    internal sealed class EntityState
+    {
+        internal readonly Dictionary<string, AnimState> Anims = new Dictionary<string, AnimState>(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, object> Decors = new Dictionary<string, object>(StringComparer.Ordinal);
+        internal readonly HashSet<uint> WeaponComponents = new HashSet<uint>();
+        internal readonly Dictionary<int, float> DoorRatios = new Dictionary<int, float>();
+        internal int RagdollUntil;
+        internal bool CanRagdoll = true;
+        internal bool Cuffed;
+        internal uint RelationshipGroup;
+        internal int CombatMovement;
+        internal bool Searchlight;
+
+        internal void ClearAnims()
+        {
+            Anims.Clear();
+        }
+    }
+
+    /// <summary>An animation an entity plays.</summary>
+    internal sealed class AnimState
+    {
+        internal int Start;
+        internal float BasePhase;
+        internal float Speed = 1f;
+        internal int DurationMs = -1;
+        internal bool Loop;
+        internal bool Hold;
+        internal int SceneId = -1;
+
+        private float RawPhase
+        {
+            get
+            {
+                if (SceneId >= 0)
+                {
+                    return Native.Natives.ScenePhase(SceneId);
+                }
+                return BasePhase + (Game.GameTime - Start) * Speed / System.Math.Max(1, World.AnimationLengthMs);
+            }
+        }
+
+        /// <summary>Phase 0..1 (wraps when looped, stays at 1 when finished).</summary>
+        internal float Phase
+        {
+            get
+            {
+                float raw = RawPhase;
+                if (Loop)
+                {
+                    return raw - (float)System.Math.Floor(raw);
+                }
+                return System.Math.Min(1f, System.Math.Max(0f, raw));
+            }
+        }
+
+        /// <summary>Whether it still plays (looped, not finished, or held on its last frame).</summary>
+        internal bool IsPlaying
+        {
+            get
+            {
+                if (SceneId >= 0)
+                {
+                    return Native.Natives.SceneRunning(SceneId);
+                }
+                if (DurationMs > 0 && Game.GameTime - Start >= DurationMs)
+                {
+                    return false;
+                }
+                return Loop || Hold || RawPhase < 1f;
+            }
+        }
+
+        /// <summary>Restarts the clock at the current phase (before a speed or phase change).</summary>
+        internal void Rebase()
+        {
+            BasePhase = RawPhase;
+            Start = Game.GameTime;
+        }
+    }
+}
+
+namespace GTA.Native
+{
+    /// <summary>Runs natives against the in-memory world.</summary>
+    internal static class Natives
+    {
+        /// <summary>Task indices as this tree's own constants name them (GET_IS_TASK_ACTIVE).</summary>
+        private static readonly Dictionary<int, string[]> TaskIndexNames = new Dictionary<int, string[]>
+        {
+            { 1, new[] { "CombatHatedTargetsAroundPed", "TASK_COMBAT_HATED_TARGETS_AROUND_PED" } },
+            { 4, new[] { "AimGunAtEntity", "TASK_AIM_GUN_AT_ENTITY" } },
+            { 160, new[] { "EnterVehicle", "TASK_ENTER_VEHICLE" } },
+            { 162, new[] { "LeaveVehicle", "TASK_LEAVE_VEHICLE", "TASK_ARREST_PED" } },
+            { 178, new[] { "FollowToOffsetFromEntity", "TASK_GO_TO_ENTITY", "TASK_FOLLOW_TO_OFFSET_OF_ENTITY" } },
+        };
+
+        private const int SynchronizedSceneTaskIndex = 135;
+        private const int MillisecondsPerGameMinute = 2000;
+        private const int ClockStartHour = 12;
+
+        private sealed class Scene
+        {
+            internal Vector3 Origin;
+            internal Vector3 Rotation;
+            internal int Start;
+            internal float BasePhase;
+            internal float Rate = 1f;
+            internal bool Hold;
+
+            internal float Phase => System.Math.Min(1f, BasePhase + (Game.GameTime - Start) * Rate / System.Math.Max(1, World.AnimationLengthMs));
+
+            internal void Rebase()
+            {
+                BasePhase = Phase;
+                Start = Game.GameTime;
+            }
+        }
+
+        private static readonly Dictionary<int, Scene> Scenes = new Dictionary<int, Scene>();
+        private static readonly Dictionary<(uint, uint), int> Relationships = new Dictionary<(uint, uint), int>();
+        private static readonly Dictionary<long, long> Stats = new Dictionary<long, long>();
+        private static readonly Dictionary<int, RaycastResult> ShapeTests = new Dictionary<int, RaycastResult>();
+        private static readonly HashSet<int> Cameras = new HashSet<int>();
+        private static readonly HashSet<int> Headshots = new HashSet<int>();
+        private static readonly StringBuilder PendingText = new StringBuilder();
+        private static int _nextId = 1;
+        private static bool _screenFadedOut;
+        private static int _messageUntil;
+
+        internal static float ScenePhase(int id) => Scenes.TryGetValue(id, out Scene s) ? s.Phase : 0f;
+
+        internal static bool SceneRunning(int id) => Scenes.TryGetValue(id, out Scene s) && (s.Hold || s.Phase < 1f);
+
+        /// <summary>Forgets the state natives keep outside the entities (called by World.Reset).</summary>
+        internal static void Reset()
+        {
+            Scenes.Clear();
+            Relationships.Clear();
+            Stats.Clear();
+            ShapeTests.Clear();
+            Cameras.Clear();
+            Headshots.Clear();
+            PendingText.Clear();
+            _screenFadedOut = false;
+            _messageUntil = 0;
+        }
+
+        internal static object Invoke(Hash hash, InputArgument[] a)
+        {
+            switch (hash)
+            {
+                // ---- assets: a requested asset counts as loaded ----
+                case Hash.REQUEST_ANIM_DICT:
+                    World.Assets.Add("dict:" + Str(a, 0));
+                    return null;
+                case Hash.HAS_ANIM_DICT_LOADED:
+                    return World.Assets.Contains("dict:" + Str(a, 0));
+                case Hash.DOES_ANIM_DICT_EXIST:
+                    return !string.IsNullOrEmpty(Str(a, 0));
+                case Hash.REMOVE_ANIM_DICT:
+                    World.Assets.Remove("dict:" + Str(a, 0));
+                    return null;
+                case Hash.REQUEST_ANIM_SET:
+                    World.Assets.Add("set:" + Str(a, 0));
+                    return null;
+                case Hash.HAS_ANIM_SET_LOADED:
+                    return World.Assets.Contains("set:" + Str(a, 0));
+                case Hash.REMOVE_ANIM_SET:
+                    World.Assets.Remove("set:" + Str(a, 0));
+                    return null;
+                case Hash.REQUEST_MODEL:
+                    new Model(Int(a, 0)).Request();
+                    return null;
+                case Hash.HAS_MODEL_LOADED:
+                    return new Model(Int(a, 0)).IsLoaded;
+                case Hash.SET_MODEL_AS_NO_LONGER_NEEDED:
+                    return null;
+                case Hash.REQUEST_WEAPON_ASSET:
+                    World.Assets.Add("weapon:" + UInt(a, 0));
+                    return null;
+                case Hash.REMOVE_WEAPON_ASSET:
+                    World.Assets.Remove("weapon:" + UInt(a, 0));
+                    return null;
+                case Hash.HAS_COLLISION_LOADED_AROUND_ENTITY:
+                    return Ent(a, 0) != null;
+                case Hash.GET_HASH_KEY:
+                    return unchecked((int)AtHashValue.FromString(Str(a, 0)).Value);
+
+                // ---- entities ----
+                case Hash.DOES_ENTITY_EXIST:
+                    return Ent(a, 0) != null;
+                case Hash.IS_ENTITY_A_PED:
+                    return Ent(a, 0) is Ped;
+                case Hash.IS_ENTITY_A_VEHICLE:
+                    return Ent(a, 0) is Vehicle;
+                case Hash.IS_ENTITY_DEAD:
+                case Hash.IS_PED_DEAD_OR_DYING:
+                case Hash.IS_PED_FATALLY_INJURED:
+                    return Ent(a, 0)?.IsDead ?? true;
+                case Hash.GET_ENTITY_HEALTH:
+                    return Ent(a, 0)?.Health ?? 0;
+                case Hash.GET_ENTITY_MAX_HEALTH:
+                case Hash.GET_PED_MAX_HEALTH:
+                    return Ent(a, 0)?.MaxHealth ?? 0;
+                case Hash.SET_ENTITY_HEALTH:
+                    Do(Ent(a, 0), e => e.Health = Int(a, 1));
+                    return null;
+                case Hash.RESURRECT_PED:
+                    Do(Ent(a, 0), e => e.Health = e.MaxHealth);
+                    return null;
+                case Hash.GET_ENTITY_MODEL:
+                    return Ent(a, 0)?.Model.Hash ?? 0;
+                case Hash.GET_ENTITY_SPEED:
+                    return Ent(a, 0)?.Speed ?? 0f;
+                case Hash.GET_ENTITY_HEIGHT_ABOVE_GROUND:
+                    return Ent(a, 0) is Entity h ? h.Position.Z - World.GroundHeight : 0f;
+                case Hash.SET_ENTITY_COORDS:
+                case Hash.SET_ENTITY_COORDS_NO_OFFSET:
+                    Do(Ent(a, 0), e => e.Position = Vec(a, 1));
+                    return null;
+                case Hash.SET_ENTITY_HEADING:
+                case Hash.SET_PED_DESIRED_HEADING:
+                    Do(Ent(a, 0), e => e.Heading = Float(a, 1));
+                    return null;
+                case Hash.SET_ENTITY_VELOCITY:
+                    Do(Ent(a, 0), e => e.Velocity = Vec(a, 1));
+                    return null;
+                case Hash.FREEZE_ENTITY_POSITION:
+                    Do(Ent(a, 0), e => e.IsPositionFrozen = Bool(a, 1));
+                    return null;
+                case Hash.SET_ENTITY_INVINCIBLE:
+                    Do(Ent(a, 0), e => e.IsInvincible = Bool(a, 1));
+                    return null;
+                case Hash.GET_ENTITY_CAN_BE_DAMAGED:
+                    return Ent(a, 0) is Entity d && !d.IsInvincible;
+                case Hash.SET_ENTITY_VISIBLE:
+                    Do(Ent(a, 0), e => e.IsVisible = Bool(a, 1));
+                    return null;
+                case Hash.SET_ENTITY_AS_MISSION_ENTITY:
+                    Do(Ent(a, 0), e => e.IsPersistent = true);
+                    return null;
+                case Hash.SET_ENTITY_AS_NO_LONGER_NEEDED:
+                    Do(Ent(a, 0), e => e.IsPersistent = false);
+                    return null;
+                case Hash.IS_ENTITY_A_MISSION_ENTITY:
+                case Hash.DOES_ENTITY_BELONG_TO_THIS_SCRIPT:
+                    return Ent(a, 0)?.IsPersistent ?? false;
+                case Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ANY_PED:
+                case Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY:
+                    return Ent(a, 0)?.HasBeenDamagedByAnyWeapon() ?? false;
+                case Hash.IS_ENTITY_TOUCHING_ENTITY:
+                    return Ent(a, 0) is Entity t1 && Ent(a, 1) is Entity t2 && t1.Position.DistanceTo(t2.Position) <= 1.5f;
+                case Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY:
+                    return ClearLineOfSight(Ent(a, 0), Ent(a, 1));
+                case Hash.IS_SPHERE_VISIBLE:
+                    return true;
+                case Hash.GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS:
+                    return Ent(a, 0)?.GetOffsetPosition(Vec(a, 1)) ?? Vector3.Zero;
+                case Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS:
+                    return Ent(a, 0)?.GetPositionOffset(Vec(a, 1)) ?? Vector3.Zero;
+                case Hash.ATTACH_ENTITY_TO_ENTITY:
+                case Hash.ATTACH_ENTITY_TO_ENTITY_PHYSICALLY:
+                    if (Ent(a, 0) is Entity child && Ent(a, 1) is Entity parent)
+                    {
+                        int o = hash == Hash.ATTACH_ENTITY_TO_ENTITY ? 3 : 4;
+                        child.AttachTo(parent, Vec(a, o), Vec(a, o + 3));
+                    }
+                    return null;
+                case Hash.DETACH_ENTITY:
+                    Ent(a, 0)?.Detach();
+                    return null;
+                case Hash.IS_ENTITY_ATTACHED_TO_ENTITY:
+                    return Ent(a, 0) is Entity att && att.AttachedTo != null && att.AttachedTo == Ent(a, 1);
+                case Hash.IS_POSITION_OCCUPIED:
+                    {
+                        Vector3 p = Vec(a, 0);
+                        float r = Float(a, 3);
+                        return World.Entities.Any(e => e.Position.DistanceTo(p) <= r);
+                    }
+
+                // ---- decorators ----
+                case Hash.DECOR_SET_INT:
+                case Hash.DECOR_SET_BOOL:
+                    Do(Ent(a, 0), e => e.State.Decors[Str(a, 1) ?? string.Empty] = Arg(a, 2));
+                    return true;
+                case Hash.DECOR_EXIST_ON:
+                    return Ent(a, 0) is Entity de && de.State.Decors.ContainsKey(Str(a, 1) ?? string.Empty);
+                case Hash.DECOR_GET_INT:
+                    return Ent(a, 0) is Entity di && di.State.Decors.TryGetValue(Str(a, 1) ?? string.Empty, out object iv) ? ToInt(iv) : 0;
+                case Hash.DECOR_GET_BOOL:
+                    return Ent(a, 0) is Entity db && db.State.Decors.TryGetValue(Str(a, 1) ?? string.Empty, out object bv) && ToInt(bv) != 0;
+                case Hash.DECOR_REMOVE:
+                    return Ent(a, 0) is Entity dr && dr.State.Decors.Remove(Str(a, 1) ?? string.Empty);
+
+                // ---- animations and synchronized scenes ----
+                case Hash.TASK_PLAY_ANIM:
+                    if (Ped(a, 0) is Ped animPed)
+                    {
+                        int flags = Int(a, 6);
+                        PlayAnim(animPed, Str(a, 1), Str(a, 2), Int(a, 5), (flags & 1) != 0, (flags & 2) != 0);
+                        animPed.Task.Record(hash.ToString(), Rest(a, 1));
+                    }
+                    return null;
+                case Hash.IS_ENTITY_PLAYING_ANIM:
+                    return Anim(Ent(a, 0), Str(a, 1), Str(a, 2))?.IsPlaying ?? false;
+                case Hash.GET_ENTITY_ANIM_CURRENT_TIME:
+                    return Anim(Ent(a, 0), Str(a, 1), Str(a, 2))?.Phase ?? 0f;
+                case Hash.SET_ENTITY_ANIM_CURRENT_TIME:
+                    if (Anim(Ent(a, 0), Str(a, 1), Str(a, 2)) is AnimState setTime)
+                    {
+                        setTime.BasePhase = Float(a, 3);
+                        setTime.Start = Game.GameTime;
+                    }
+                    return null;
+                case Hash.SET_ENTITY_ANIM_SPEED:
+                    if (Anim(Ent(a, 0), Str(a, 1), Str(a, 2)) is AnimState setSpeed)
+                    {
+                        setSpeed.Rebase();
+                        setSpeed.Speed = Float(a, 3);
+                    }
+                    return null;
+                case Hash.STOP_ANIM_TASK:
+                    Ent(a, 0)?.State.Anims.Remove(AnimKey(Str(a, 1), Str(a, 2)));
+                    return null;
+                case Hash.GET_ANIM_DURATION:
+                    return World.AnimationLengthMs / 1000f;
+                case Hash.GET_ANIM_INITIAL_OFFSET_POSITION:
+                    return Vec(a, 2);
+                case Hash.GET_ANIM_INITIAL_OFFSET_ROTATION:
+                    return Vec(a, 5);
+                case Hash.CREATE_SYNCHRONIZED_SCENE:
+                    {
+                        int id = _nextId++;
+                        Scenes[id] = new Scene { Origin = Vec(a, 0), Rotation = Vec(a, 3), Start = Game.GameTime };
+                        return id;
+                    }
+                case Hash.SET_SYNCHRONIZED_SCENE_ORIGIN:
+                    if (Scenes.TryGetValue(Int(a, 0), out Scene origin))
+                    {
+                        origin.Origin = Vec(a, 1);
+                        origin.Rotation = Vec(a, 4);
+                    }
+                    return null;
+                case Hash.SET_SYNCHRONIZED_SCENE_PHASE:
+                    if (Scenes.TryGetValue(Int(a, 0), out Scene phase))
+                    {
+                        phase.BasePhase = Float(a, 1);
+                        phase.Start = Game.GameTime;
+                    }
+                    return null;
+                case Hash.SET_SYNCHRONIZED_SCENE_RATE:
+                    if (Scenes.TryGetValue(Int(a, 0), out Scene rate))
+                    {
+                        rate.Rebase();
+                        rate.Rate = Float(a, 1);
+                    }
+                    return null;
+                case Hash.SET_SYNCHRONIZED_SCENE_HOLD_LAST_FRAME:
+                    if (Scenes.TryGetValue(Int(a, 0), out Scene hold))
+                    {
+                        hold.Hold = Bool(a, 1);
+                    }
+                    return null;
+                case Hash.GET_SYNCHRONIZED_SCENE_PHASE:
+                    return ScenePhase(Int(a, 0));
+                case Hash.IS_SYNCHRONIZED_SCENE_RUNNING:
+                    return SceneRunning(Int(a, 0));
+                case Hash.DISPOSE_SYNCHRONIZED_SCENE:
+                    Scenes.Remove(Int(a, 0));
+                    return null;
+                case Hash.DETACH_SYNCHRONIZED_SCENE:
+                    return null;
+                case Hash.TASK_SYNCHRONIZED_SCENE:
+                    if (Ped(a, 0) is Ped scenePed && Scenes.TryGetValue(Int(a, 1), out Scene scene))
+                    {
+                        scenePed.Position = scene.Origin;
+                        scenePed.Heading = scene.Rotation.Z;
+                        AnimState s = PlayAnim(scenePed, Str(a, 2), Str(a, 3), -1, false, false);
+                        s.SceneId = Int(a, 1);
+                        scenePed.Task.Record(hash.ToString(), Rest(a, 1));
+                    }
+                    return null;
+
+                // ---- tasks ----
+                case Hash.CLEAR_PED_TASKS:
+                case Hash.CLEAR_PED_TASKS_IMMEDIATELY:
+                    if (Ped(a, 0) is Ped cleared)
+                    {
+                        cleared.Task.Clear();
+                        cleared.State.ClearAnims();
+                    }
+                    return null;
+                case Hash.CLEAR_PED_SECONDARY_TASK:
+                    if (Ped(a, 0) is Ped secondary)
+                    {
+                        foreach (var key in secondary.State.Anims.Where(k => !k.Value.Loop || k.Value.SceneId < 0).Select(k => k.Key).ToList())
+                        {
+                            secondary.State.Anims.Remove(key);
+                        }
+                    }
+                    return null;
+                case Hash.GET_IS_TASK_ACTIVE:
+                    return IsTaskActive(Ped(a, 0), Int(a, 1));
+                case Hash.GET_SCRIPT_TASK_STATUS:
+                    {
+                        string current = Ped(a, 0)?.Task.CurrentName;
+                        bool running = current != null && AtHashValue.FromString(current).Value == UInt(a, 1);
+                        // 1: running; 7: any value the tree does not take as running.
+                        return running ? 1 : 7;
+                    }
+                case Hash.TASK_ENTER_VEHICLE:
+                    if (Ped(a, 0) is Ped enter && Veh(a, 1) is Vehicle enterVeh)
+                    {
+                        enter.Task.Record(hash.ToString(), Rest(a, 1));
+                        VehicleSeat seat = (VehicleSeat)Int(a, 3);
+                        if (seat == VehicleSeat.Any || enterVeh.IsSeatFree(seat))
+                        {
+                            enterVeh.PutInside(enter, seat);
+                        }
+                        enter.Task.Clear();
+                    }
+                    return null;
+                case Hash.TASK_LEAVE_VEHICLE:
+                    if (Ped(a, 0) is Ped leave)
+                    {
+                        leave.Task.Record(hash.ToString(), Rest(a, 1));
+                        (Veh(a, 1) ?? leave.CurrentVehicle)?.RemoveOccupant(leave);
+                        leave.Task.Clear();
+                    }
+                    return null;
+                case Hash.TASK_TURN_PED_TO_FACE_ENTITY:
+                    if (Ped(a, 0) is Ped turner && Ent(a, 1) is Entity faced)
+                    {
+                        turner.Task.Record(hash.ToString(), Rest(a, 1));
+                        turner.Heading = (faced.Position - turner.Position).ToHeading();
+                    }
+                    return null;
+                case Hash.TASK_TURN_PED_TO_FACE_COORD:
+                    if (Ped(a, 0) is Ped coordTurner)
+                    {
+                        coordTurner.Task.Record(hash.ToString(), Rest(a, 1));
+                        coordTurner.Heading = (Vec(a, 1) - coordTurner.Position).ToHeading();
+                    }
+                    return null;
+                case Hash.TASK_ACHIEVE_HEADING:
+                    if (Ped(a, 0) is Ped achiever)
+                    {
+                        achiever.Task.Record(hash.ToString(), Rest(a, 1));
+                        achiever.Heading = Float(a, 1);
+                    }
+                    return null;
+                case Hash.TASK_LOOK_AT_ENTITY:
+                case Hash.TASK_CLEAR_LOOK_AT:
+                    return null;
+                case Hash.TASK_COMBAT_PED:
+                    if (Ped(a, 0) is Ped fighter)
+                    {
+                        fighter.Task.Combat(Ped(a, 1));
+                    }
+                    return null;
+                case Hash.GET_PED_TARGET_FROM_COMBAT_PED:
+                case Hash.GET_MELEE_TARGET_FOR_PED:
+                    return Ped(a, 0)?.Task.CombatTarget?.Handle ?? 0;
+                case Hash.IS_PED_IN_COMBAT:
+                    {
+                        Ped p = Ped(a, 0);
+                        Ped target = Ped(a, 1);
+                        return p != null && (target != null ? p.IsInCombatAgainst(target) : p.IsInCombat);
+                    }
+                case Hash.IS_PED_USING_ANY_SCENARIO:
+                    return (Ped(a, 0)?.Task.CurrentName ?? string.Empty).Contains("SCENARIO");
+                case Hash.IS_PED_IN_WRITHE:
+                    return Ped(a, 0)?.Task.CurrentName == "TASK_WRITHE";
+                case Hash.IS_PED_IN_COVER:
+                    return (Ped(a, 0)?.Task.CurrentName ?? string.Empty).Contains("COVER");
+                case Hash.IS_PED_RELOADING:
+                    return Ped(a, 0)?.Task.CurrentName == "TASK_RELOAD_WEAPON";
+
+                // ---- peds ----
+                case Hash.IS_PED_HUMAN:
+                    return Ped(a, 0)?.IsHuman ?? false;
+                case Hash.IS_PED_MALE:
+                    return Ped(a, 0)?.Gender == Gender.Male;
+                case Hash.GET_PED_TYPE:
+                    return (int)(Ped(a, 0)?.PedType ?? 0);
+                case Hash.IS_PED_RAGDOLL:
+                    return Ped(a, 0)?.IsRagdoll ?? false;
+                case Hash.SET_PED_TO_RAGDOLL:
+                case Hash.SET_PED_TO_RAGDOLL_WITH_FALL:
+                    Do(Ped(a, 0), p =>
+                    {
+                        if (p.State.CanRagdoll)
+                        {
+                            p.State.RagdollUntil = Game.GameTime + System.Math.Max(Int(a, 1), Int(a, 2));
+                        }
+                    });
+                    return true;
+                case Hash.SET_PED_CAN_RAGDOLL:
+                    Do(Ped(a, 0), p => p.State.CanRagdoll = Bool(a, 1));
+                    return null;
+                case Hash.IS_PED_GETTING_UP:
+                    return Ped(a, 0)?.IsGettingUp ?? false;
+                case Hash.IS_PED_FALLING:
+                    return Ped(a, 0)?.IsFalling ?? false;
+                case Hash.IS_PED_FLEEING:
+                    return Ped(a, 0)?.IsFleeing ?? false;
+                case Hash.IS_PED_RUNNING:
+                    return Ped(a, 0)?.IsRunning ?? false;
+                case Hash.IS_PED_WALKING:
+                    return Ped(a, 0)?.IsWalking ?? false;
+                case Hash.IS_PED_SPRINTING:
+                    return Ped(a, 0)?.IsSprinting ?? false;
+                case Hash.IS_PED_STILL:
+                    return Ped(a, 0) is Ped still && still.Speed < 0.1f;
+                case Hash.IS_PED_SHOOTING:
+                    return Ped(a, 0)?.IsShooting ?? false;
+                case Hash.IS_PED_IN_MELEE_COMBAT:
+                    return Ped(a, 0)?.IsInMeleeCombat ?? false;
+                case Hash.IS_ANY_PED_SHOOTING_IN_AREA:
+                    {
+                        Vector3 min = Vec(a, 0);
+                        Vector3 max = Vec(a, 3);
+                        return World.GetAllPeds().Any(p => p.IsShooting && Inside(p.Position, min, max));
+                    }
+                case Hash.IS_PED_IN_VEHICLE:
+                    return Ped(a, 0) is Ped inVeh && inVeh.IsInVehicle(Veh(a, 1));
+                case Hash.SET_PED_INTO_VEHICLE:
+                    Veh(a, 1)?.PutInside(Ped(a, 0), (VehicleSeat)Int(a, 2));
+                    return null;
+                case Hash.CREATE_PED_INSIDE_VEHICLE:
+                    return Veh(a, 0)?.CreatePedOnSeat((VehicleSeat)Int(a, 3), new Model(Int(a, 2)))?.Handle ?? 0;
+                case Hash.IS_PED_CUFFED:
+                    return Ped(a, 0)?.State.Cuffed ?? false;
+                case Hash.SET_ENABLE_HANDCUFFS:
+                    Do(Ped(a, 0), p => p.State.Cuffed = Bool(a, 1));
+                    return null;
+                case Hash.SET_PED_CONFIG_FLAG:
+                    Do(Ped(a, 0), p => p.SetConfigFlag(Int(a, 1), Bool(a, 2)));
+                    return null;
+                case Hash.GET_PED_CONFIG_FLAG:
+                    return Ped(a, 0)?.GetConfigFlag(Int(a, 1)) ?? false;
+                case Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS:
+                    Do(Ped(a, 0), p => p.BlockPermanentEvents = Bool(a, 1));
+                    return null;
+                case Hash.SET_PED_KEEP_TASK:
+                    Do(Ped(a, 0), p => p.KeepTaskWhenMarkedAsNoLongerNeeded = Bool(a, 1));
+                    return null;
+                case Hash.SET_PED_CAN_BE_DRAGGED_OUT:
+                    Do(Ped(a, 0), p => p.CanBeDraggedOutOfVehicle = Bool(a, 1));
+                    return null;
+                case Hash.SET_PED_ACCURACY:
+                    Do(Ped(a, 0), p => p.Accuracy = Int(a, 1));
+                    return null;
+                case Hash.SET_PED_ARMOUR:
+                    Do(Ped(a, 0), p => p.Armor = Int(a, 1));
+                    return null;
+                case Hash.SET_PED_COMBAT_MOVEMENT:
+                    Do(Ped(a, 0), p => p.State.CombatMovement = Int(a, 1));
+                    return null;
+                case Hash.GET_PED_COMBAT_MOVEMENT:
+                    return Ped(a, 0)?.State.CombatMovement ?? 0;
+                case Hash.GET_PED_SOURCE_OF_DEATH:
+                    return 0;
+                case Hash.GET_PED_TIME_OF_DEATH:
+                    return Ped(a, 0) is Ped dead && dead.IsDead ? dead.DeathTime : 0;
+                case Hash.GET_PED_BONE_COORDS:
+                    return Ped(a, 0) is Ped boned ? boned.Bones[(Bone)Int(a, 1)].Position + Vec(a, 2) : Vector3.Zero;
+                case Hash.GET_PED_BONE_INDEX:
+                    return Int(a, 1);
+                case Hash.GET_ENTITY_BONE_INDEX_BY_NAME:
+                    return 0;
+
+                // ---- weapons ----
+                case Hash.GIVE_WEAPON_TO_PED:
+                    Do(Ped(a, 0), p => p.Weapons.Give((WeaponHash)UInt(a, 1), Int(a, 2), Bool(a, 4), true));
+                    return null;
+                case Hash.SET_CURRENT_PED_WEAPON:
+                    Do(Ped(a, 0), p => p.Weapons.Select((WeaponHash)UInt(a, 1)));
+                    return null;
+                case Hash.GET_SELECTED_PED_WEAPON:
+                    return (uint)(Ped(a, 0)?.Weapons.Current.Hash ?? WeaponHash.Unarmed);
+                case Hash.HAS_PED_GOT_WEAPON:
+                case Hash.DOES_PED_HAVE_WEAPON:
+                    return Ped(a, 0)?.Weapons.HasWeapon((WeaponHash)UInt(a, 1)) ?? false;
+                case Hash.REMOVE_WEAPON_FROM_PED:
+                    Do(Ped(a, 0), p => p.Weapons.Remove((WeaponHash)UInt(a, 1)));
+                    return null;
+                case Hash.REMOVE_ALL_PED_WEAPONS:
+                    Do(Ped(a, 0), p => p.Weapons.RemoveAll());
+                    return null;
+                case Hash.IS_PED_ARMED:
+                case Hash.IS_PED_WEAPON_READY_TO_SHOOT:
+                    return Ped(a, 0) is Ped armed && armed.Weapons.Current.Hash != WeaponHash.Unarmed;
+                case Hash.GET_AMMO_IN_PED_WEAPON:
+                    return Ped(a, 0)?.Weapons[(WeaponHash)UInt(a, 1)].Ammo ?? 0;
+                case Hash.SET_PED_AMMO:
+                    Do(Ped(a, 0), p =>
+                    {
+                        Weapon w = p.Weapons[(WeaponHash)UInt(a, 1)];
+                        if (w.IsPresent)
+                        {
+                            w.Ammo = Int(a, 2);
+                        }
+                    });
+                    return null;
+                case Hash.ADD_AMMO_TO_PED:
+                    Do(Ped(a, 0), p =>
+                    {
+                        Weapon w = p.Weapons[(WeaponHash)UInt(a, 1)];
+                        if (w.IsPresent)
+                        {
+                            w.Ammo += Int(a, 2);
+                        }
+                    });
+                    return null;
+                case Hash.IS_WEAPON_VALID:
+                    return Enum.IsDefined(typeof(WeaponHash), UInt(a, 0));
+                case Hash.GET_WEAPONTYPE_GROUP:
+                    return (uint)WeaponGroups.Of((WeaponHash)UInt(a, 0));
+                case Hash.GIVE_WEAPON_COMPONENT_TO_PED:
+                    Do(Ped(a, 0), p => p.State.WeaponComponents.Add(UInt(a, 2)));
+                    return null;
+                case Hash.HAS_PED_GOT_WEAPON_COMPONENT:
+                    return Ped(a, 0) is Ped comp && comp.Weapons.HasWeapon((WeaponHash)UInt(a, 1)) && comp.State.WeaponComponents.Contains(UInt(a, 2));
+                case Hash.DOES_WEAPON_TAKE_WEAPON_COMPONENT:
+                    return Enum.IsDefined(typeof(WeaponHash), UInt(a, 0));
+
+                // ---- relationship groups ----
+                case Hash.ADD_RELATIONSHIP_GROUP:
+                    Out(a, 1, AtHashValue.FromString(Str(a, 0)).Value);
+                    return true;
+                case Hash.SET_PED_RELATIONSHIP_GROUP_HASH:
+                    Do(Ped(a, 0), p => p.State.RelationshipGroup = UInt(a, 1));
+                    return null;
+                case Hash.GET_PED_RELATIONSHIP_GROUP_HASH:
+                    return Ped(a, 0)?.State.RelationshipGroup ?? 0u;
+                case Hash.SET_RELATIONSHIP_BETWEEN_GROUPS:
+                    Relationships[(UInt(a, 1), UInt(a, 2))] = Int(a, 0);
+                    return null;
+                case Hash.GET_RELATIONSHIP_BETWEEN_GROUPS:
+                    return Relationship(UInt(a, 0), UInt(a, 1));
+                case Hash.GET_RELATIONSHIP_BETWEEN_PEDS:
+                    return Relationship(Ped(a, 0)?.State.RelationshipGroup ?? 0u, Ped(a, 1)?.State.RelationshipGroup ?? 0u);
+
+                // ---- vehicles ----
+                case Hash.IS_VEHICLE_SEAT_FREE:
+                    return Veh(a, 0)?.IsSeatFree((VehicleSeat)Int(a, 1)) ?? false;
+                case Hash.GET_LAST_PED_IN_VEHICLE_SEAT:
+                    return Veh(a, 0)?.GetPedOnSeat((VehicleSeat)Int(a, 1))?.Handle ?? 0;
+                case Hash.GET_VEHICLE_MODEL_NUMBER_OF_SEATS:
+                    {
+                        Model m = new Model(Int(a, 0));
+                        return m.IsBike || VehicleClasses.Of(m) == VehicleClass.Cycles ? 2 : 4;
+                    }
+                case Hash.IS_THIS_MODEL_A_BICYCLE:
+                    return VehicleClasses.Of(new Model(Int(a, 0))) == VehicleClass.Cycles;
+                case Hash.SET_VEHICLE_DOOR_OPEN:
+                    Do(Veh(a, 0), v => v.State.DoorRatios[Int(a, 1)] = 1f);
+                    return null;
+                case Hash.SET_VEHICLE_DOOR_SHUT:
+                    Do(Veh(a, 0), v => v.State.DoorRatios[Int(a, 1)] = 0f);
+                    return null;
+                case Hash.GET_VEHICLE_DOOR_ANGLE_RATIO:
+                    return Veh(a, 0) is Vehicle door && door.State.DoorRatios.TryGetValue(Int(a, 1), out float ratio) ? ratio : 0f;
+                case Hash.SET_VEHICLE_SEARCHLIGHT:
+                    Do(Veh(a, 0), v => v.State.Searchlight = Bool(a, 1));
+                    return null;
+                case Hash.IS_VEHICLE_SEARCHLIGHT_ON:
+                    return Veh(a, 0)?.State.Searchlight ?? false;
+                case Hash.IS_VEHICLE_ON_ALL_WHEELS:
+                    return Veh(a, 0) is Vehicle wheels && !wheels.IsUpsideDown;
+                case Hash.SET_VEHICLE_HAS_MUTED_SIRENS:
+                    Do(Veh(a, 0), v => v.IsSirenSilent = Bool(a, 1));
+                    return null;
+                case Hash.SET_VEHICLE_FORWARD_SPEED:
+                    Do(Veh(a, 0), v => v.Speed = Float(a, 1));
+                    return null;
+                case Hash.BRING_VEHICLE_TO_HALT:
+                    Do(Veh(a, 0), v => v.Velocity = Vector3.Zero);
+                    return null;
+
+                // ---- blips ----
+                case Hash.ADD_BLIP_FOR_ENTITY:
+                    return Ent(a, 0)?.AddBlip().Handle ?? 0;
+                case Hash.ADD_BLIP_FOR_AREA:
+                    return World.CreateBlip(Vec(a, 0)).Handle;
+                case Hash.DOES_BLIP_EXIST:
+                    return World.BlipState(Int(a, 0)) != null;
+                case Hash.SET_BLIP_COORDS:
+                    DoBlip(a, b => b.Position = Vec(a, 1));
+                    return null;
+                case Hash.SET_BLIP_ROUTE:
+                    DoBlip(a, b => b.ShowRoute = Bool(a, 1));
+                    return null;
+                case Hash.SET_BLIP_FLASHES:
+                    DoBlip(a, b => b.IsFlashing = Bool(a, 1));
+                    return null;
+                case Hash.SET_BLIP_ALPHA:
+                    DoBlip(a, b => b.Alpha = Int(a, 1));
+                    return null;
+                case Hash.SET_BLIP_AS_SHORT_RANGE:
+                    DoBlip(a, b => b.IsShortRange = Bool(a, 1));
+                    return null;
+                case Hash.GET_BLIP_INFO_ID_COORD:
+                    return World.BlipState(Int(a, 0)) != null ? new Blip(Int(a, 0)).Position : Vector3.Zero;
+                case Hash.GET_FIRST_BLIP_INFO_ID:
+                    return 0;
+
+                // ---- the player ----
+                case Hash.SET_PLAYER_CONTROL:
+                    Game.Player.CanControlCharacter = Bool(a, 1);
+                    return null;
+                case Hash.IS_PLAYER_PLAYING:
+                    return Game.Player.Character.IsAlive;
+                case Hash.IS_PLAYER_FREE_AIMING:
+                    return Game.IsControlPressed(Control.Aim);
+                case Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY:
+                    {
+                        if (!Game.IsControlPressed(Control.Aim) || !(Ent(a, 1) is Entity aimed))
+                        {
+                            return false;
+                        }
+                        Ped c = Game.Player.Character;
+                        RaycastResult hit = World.Raycast(c.Position, c.Position + c.ForwardVector * 100f, IntersectFlags.Peds | IntersectFlags.Vehicles | IntersectFlags.Objects, c);
+                        return hit.DidHit && hit.HitEntity == aimed;
+                    }
+                case Hash.IS_PLAYER_BEING_ARRESTED:
+                    return false;
+                case Hash.CHANGE_PLAYER_PED:
+                    if (Ped(a, 1) is Ped newCharacter)
+                    {
+                        World.PlayerPed = newCharacter;
+                    }
+                    return null;
+                case Hash.SET_PLAYER_MODEL:
+                    Game.Player.ChangeModel(new Model(Int(a, 1)));
+                    return null;
+                case Hash.CLEAR_PLAYER_WANTED_LEVEL:
+                    Game.Player.Wanted.SetWantedLevel(0, false);
+                    Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
+                    return null;
+                case Hash.STAT_SET_INT:
+                    Stats[Long(a, 0)] = Int(a, 1);
+                    return true;
+                case Hash.STAT_GET_INT:
+                    Out(a, 1, Stats.TryGetValue(Long(a, 0), out long stat) ? (int)stat : 0);
+                    return true;
+
+                // ---- controls ----
+                case Hash.DISABLE_CONTROL_ACTION:
+                    Game.DisableControlThisFrame((Control)Int(a, 1));
+                    return null;
+                case Hash.IS_CONTROL_JUST_PRESSED:
+                    return Game.IsControlJustPressed((Control)Int(a, 1));
+                case Hash.IS_CONTROL_PRESSED:
+                    return Game.IsControlPressed((Control)Int(a, 1));
+                case Hash.IS_DISABLED_CONTROL_JUST_PRESSED:
+                    return Game.IsControlJustPressedEvenIfDisabled((Control)Int(a, 1));
+                case Hash.IS_DISABLED_CONTROL_PRESSED:
+                    return Game.IsControlPressedEvenIfDisabled((Control)Int(a, 1));
+                case Hash.GET_CONTROL_NORMAL:
+                    return Game.IsControlPressed((Control)Int(a, 1)) ? 1f : 0f;
+                case Hash.GET_DISABLED_CONTROL_NORMAL:
+                    return Game.IsControlPressedEvenIfDisabled((Control)Int(a, 1)) ? 1f : 0f;
+
+                // ---- screen text: recorded ----
+                case Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP:
+                case Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT:
+                case Hash.BEGIN_TEXT_COMMAND_PRINT:
+                case Hash.BEGIN_TEXT_COMMAND_THEFEED_POST:
+                    PendingText.Clear();
+                    return null;
+                case Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME:
+                    PendingText.Append(Str(a, 0));
+                    return null;
+                case Hash.END_TEXT_COMMAND_DISPLAY_HELP:
+                    Screen.Record(ScreenEntryKind.HelpText, TakeText());
+                    return null;
+                case Hash.END_TEXT_COMMAND_DISPLAY_TEXT:
+                    Screen.Record(ScreenEntryKind.Text, TakeText());
+                    return null;
+                case Hash.END_TEXT_COMMAND_PRINT:
+                    _messageUntil = Game.GameTime + Int(a, 0);
+                    Screen.Record(ScreenEntryKind.Subtitle, TakeText());
+                    return null;
+                case Hash.END_TEXT_COMMAND_THEFEED_POST_TICKER:
+                    Screen.Record(ScreenEntryKind.Notification, TakeText());
+                    return Screen.Entries.Count;
+                case Hash.END_TEXT_COMMAND_THEFEED_POST_MESSAGETEXT:
+                    Screen.Record(ScreenEntryKind.Notification, Str(a, 4) + " / " + Str(a, 5) + ": " + TakeText());
+                    return Screen.Entries.Count;
+                case Hash.CLEAR_PRINTS:
+                    _messageUntil = 0;
+                    return null;
+                case Hash.IS_MESSAGE_BEING_DISPLAYED:
+                    return Game.GameTime < _messageUntil;
+                case Hash.DO_SCREEN_FADE_OUT:
+                    _screenFadedOut = true;
+                    return null;
+                case Hash.DO_SCREEN_FADE_IN:
+                    _screenFadedOut = false;
+                    return null;
+                case Hash.IS_SCREEN_FADED_OUT:
+                    return _screenFadedOut;
+                case Hash.IS_SCREEN_FADED_IN:
+                    return !_screenFadedOut;
+                case Hash.IS_PAUSE_MENU_ACTIVE:
+                    return Game.IsPaused;
+                case Hash.REGISTER_PEDHEADSHOT:
+                    {
+                        int id = _nextId++;
+                        Headshots.Add(id);
+                        return id;
+                    }
+                case Hash.IS_PEDHEADSHOT_VALID:
+                case Hash.IS_PEDHEADSHOT_READY:
+                    return Headshots.Contains(Int(a, 0));
+                case Hash.UNREGISTER_PEDHEADSHOT:
+                    Headshots.Remove(Int(a, 0));
+                    return null;
+                case Hash.CREATE_CAM_WITH_PARAMS:
+                    {
+                        int id = _nextId++;
+                        Cameras.Add(id);
+                        return id;
+                    }
+                case Hash.DOES_CAM_EXIST:
+                    return Cameras.Contains(Int(a, 0));
+                case Hash.DESTROY_CAM:
+                    Cameras.Remove(Int(a, 0));
+                    return null;
+                case Hash.GET_GAMEPLAY_CAM_ROT:
+                    return new Vector3(0f, 0f, GameplayCamera.Direction.ToHeading());
+
+                // ---- map, clock, probes ----
+                case Hash.GET_GROUND_Z_FOR_3D_COORD:
+                    Out(a, 3, World.GroundHeight);
+                    return true;
+                case Hash.GET_WATER_HEIGHT:
+                    return false;
+                case Hash.GET_CLOSEST_VEHICLE_NODE:
+                    Out(a, 3, OnGround(Vec(a, 0)));
+                    return true;
+                case Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING:
+                    Out(a, 3, OnGround(Vec(a, 0)));
+                    Out(a, 4, 0f);
+                    return true;
+                case Hash.GET_NTH_CLOSEST_VEHICLE_NODE_WITH_HEADING:
+                    Out(a, 4, OnGround(Vec(a, 0)));
+                    Out(a, 5, 0f);
+                    return true;
+                case Hash.GET_ROAD_BOUNDARY_USING_HEADING:
+                    Out(a, 4, OnGround(Vec(a, 0)));
+                    return true;
+                case Hash.GET_SAFE_COORD_FOR_PED:
+                    Out(a, 4, OnGround(Vec(a, 0)));
+                    return true;
+                case Hash.IS_POINT_ON_ROAD:
+                    return true;
+                case Hash.GET_HEADING_FROM_VECTOR_2D:
+                    return new Vector3(Float(a, 0), Float(a, 1), 0f).ToHeading();
+                case Hash.GET_NAME_OF_ZONE:
+                case Hash.GET_STREET_NAME_FROM_HASH_KEY:
+                case Hash.GET_FILENAME_FOR_AUDIO_CONVERSATION:
+                case Hash.GET_PEDHEADSHOT_TXD_STRING:
+                    return string.Empty;
+                case Hash.GET_STREET_NAME_AT_COORD:
+                    Out(a, 3, 0);
+                    Out(a, 4, 0);
+                    return null;
+                case Hash.GET_CLOCK_HOURS:
+                    return (ClockStartHour + Game.GameTime / MillisecondsPerGameMinute / 60) % 24;
+                case Hash.GET_MILLISECONDS_PER_GAME_MINUTE:
+                    return MillisecondsPerGameMinute;
+                case Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE:
+                    {
+                        int id = _nextId++;
+                        ShapeTests[id] = World.Raycast(Vec(a, 0), Vec(a, 3), (IntersectFlags)Int(a, 6), Ent(a, 7));
+                        return id;
+                    }
+                case Hash.GET_SHAPE_TEST_RESULT:
+                    {
+                        if (!ShapeTests.TryGetValue(Int(a, 0), out RaycastResult r))
+                        {
+                            return 0;
+                        }
+                        ShapeTests.Remove(Int(a, 0));
+                        Out(a, 1, r.DidHit);
+                        Out(a, 2, r.HitPosition);
+                        Out(a, 3, r.SurfaceNormal);
+                        Out(a, 4, r.HitEntity?.Handle ?? 0);
+                        // 2: the result is ready.
+                        return 2;
+                    }
+                case Hash.IS_ANY_SPEECH_PLAYING:
+                case Hash.IS_HUD_COMPONENT_ACTIVE:
+                case Hash.DOES_CONTEXT_EXIST_FOR_THIS_PED:
+                    return false;
+            }
+
+            if (hash.ToString().StartsWith("TASK_", StringComparison.Ordinal) && Ped(a, 0) is Ped tasked)
+            {
+                tasked.Task.Record(hash.ToString(), Rest(a, 1));
+            }
+            return null;
+        }
+
+        private static bool IsTaskActive(Ped ped, int index)
+        {
+            if (ped == null)
+            {
+                return false;
+            }
+            if (index == SynchronizedSceneTaskIndex)
+            {
+                return ped.State.Anims.Values.Any(s => s.SceneId >= 0 && s.IsPlaying);
+            }
+            string current = ped.Task.CurrentName;
+            return current != null && TaskIndexNames.TryGetValue(index, out string[] names) && names.Contains(current);
+        }
+
+        private static int Relationship(uint first, uint second)
+        {
+            // 3 when nothing was set between the two groups.
+            return Relationships.TryGetValue((first, second), out int value) ? value : 3;
+        }
+
+        private static bool ClearLineOfSight(Entity from, Entity to)
+        {
+            if (from == null || to == null)
+            {
+                return false;
+            }
+            RaycastResult hit = World.Raycast(from.Position, to.Position, IntersectFlags.Vehicles | IntersectFlags.Objects, from);
+            return !hit.DidHit || hit.HitEntity == to;
+        }
+
+        internal static AnimState PlayAnim(Entity entity, string dict, string name, int duration, bool loop, bool hold)
+        {
+            var state = new AnimState { Start = Game.GameTime, DurationMs = duration, Loop = loop, Hold = hold };
+            entity.State.Anims[AnimKey(dict, name)] = state;
+            return state;
+        }
+
+        private static AnimState Anim(Entity entity, string dict, string name)
+        {
+            return entity != null && entity.State.Anims.TryGetValue(AnimKey(dict, name), out AnimState s) ? s : null;
+        }
+
+        private static string AnimKey(string dict, string name) => (dict ?? string.Empty) + "/" + (name ?? string.Empty);
+
+        private static string TakeText()
+        {
+            string text = PendingText.ToString();
+            PendingText.Clear();
+            return text;
+        }
+
+        private static Vector3 OnGround(Vector3 p) => new Vector3(p.X, p.Y, World.GroundHeight);
+
+        private static bool Inside(Vector3 p, Vector3 min, Vector3 max)
+        {
+            return p.X >= System.Math.Min(min.X, max.X) && p.X <= System.Math.Max(min.X, max.X)
+                && p.Y >= System.Math.Min(min.Y, max.Y) && p.Y <= System.Math.Max(min.Y, max.Y)
+                && p.Z >= System.Math.Min(min.Z, max.Z) && p.Z <= System.Math.Max(min.Z, max.Z);
+        }
+
+        private static void Do<T>(T target, Action<T> action) where T : class
+        {
+            if (target != null)
+            {
+                action(target);
+            }
+        }
+
+        private static void DoBlip(InputArgument[] a, Action<BlipData> action)
+        {
+            BlipData data = World.BlipState(Int(a, 0));
+            if (data != null)
+            {
+                action(data);
+            }
+        }
+
+        // ---- arguments ----
+
+        private static object Arg(InputArgument[] a, int i) => i < a.Length ? a[i]?.Value : null;
+
+        private static object[] Rest(InputArgument[] a, int from) => a.Skip(from).Select(x => x?.Value).ToArray();
+
+        private static string Str(InputArgument[] a, int i) => Arg(a, i) as string;
+
+        private static int Int(InputArgument[] a, int i) => ToInt(Arg(a, i));
+
+        private static uint UInt(InputArgument[] a, int i) => unchecked((uint)ToLong(Arg(a, i)));
+
+        private static long Long(InputArgument[] a, int i) => ToLong(Arg(a, i));
+
+        private static int ToInt(object v) => unchecked((int)ToLong(v));
+
+        private static long ToLong(object v)
+        {
+            switch (v)
+            {
+                case null: return 0;
+                case int i: return i;
+                case uint u: return u;
+                case long l: return l;
+                case ulong ul: return unchecked((long)ul);
+                case float f: return (long)f;
+                case double d: return (long)d;
+                case bool b: return b ? 1 : 0;
+                case Entity e: return e.Handle;
+                default: return 0;
+            }
+        }
+
+        private static float Float(InputArgument[] a, int i)
+        {
+            switch (Arg(a, i))
+            {
+                case float f: return f;
+                case double d: return (float)d;
+                case int n: return n;
+                case uint u: return u;
+                case long l: return l;
+                default: return 0f;
+            }
+        }
+
+        private static bool Bool(InputArgument[] a, int i) => ToLong(Arg(a, i)) != 0;
+
+        private static Vector3 Vec(InputArgument[] a, int i) => new Vector3(Float(a, i), Float(a, i + 1), Float(a, i + 2));
+
+        private static Entity Ent(InputArgument[] a, int i)
+        {
+            object v = Arg(a, i);
+            if (v is Entity e)
+            {
+                return e.Exists() ? e : null;
+            }
+            return v is int || v is uint || v is long ? World.Find(ToInt(v)) : null;
+        }
+
+        private static Ped Ped(InputArgument[] a, int i) => Ent(a, i) as Ped;
+
+        private static Vehicle Veh(InputArgument[] a, int i) => Ent(a, i) as Vehicle;
+
+        private static void Out(InputArgument[] a, int i, object value)
+        {
+            if (i < a.Length && a[i] is OutputArgument o)
+            {
+                o.SetResult(value);
+            }
+        }
+
+        /// <summary>Converts a native's answer to the asked type (entity handles to entities).</summary>
+        internal static T Convert<T>(object value)
+        {
+            if (value == null)
+            {
+                return default(T);
+            }
+            if (value is T t)
+            {
+                return t;
+            }
+            Type type = typeof(T);
+            if (typeof(Entity).IsAssignableFrom(type))
+            {
+                return World.Find(ToInt(value)) is T found ? found : default(T);
+            }
+            if (type == typeof(bool))
+            {
+                return (T)(object)(ToLong(value) != 0);
+            }
+            if (type == typeof(int))
+            {
+                return (T)(object)ToInt(value);
+            }
+            if (type == typeof(uint))
+            {
+                return (T)(object)unchecked((uint)ToLong(value));
+            }
+            if (type == typeof(long))
+            {
+                return (T)(object)ToLong(value);
+            }
+            if (type == typeof(ulong))
+            {
+                return (T)(object)unchecked((ulong)ToLong(value));
+            }
+            if (type == typeof(float))
+            {
+                return (T)(object)(value is double d ? (float)d : (float)ToLong(value));
+            }
+            if (type == typeof(string))
+            {
+                return (T)(object)value.ToString();
+            }
+            return default(T);
+        }
+    }
+}
