@@ -19,6 +19,17 @@ namespace InteractAI.Models
         public List<ScheduledSpeech> SpeechSchedule { get; set; } = new List<ScheduledSpeech>();
         public List<ScheduledFileSpeech> FileSpeechSchedule { get; set; } = new List<ScheduledFileSpeech>();
 
+        /// <summary>
+        /// Milliseconds after the step starts before the action begins (delay="..."); 0 when unset.
+        /// </summary>
+        public int Delay => GetInt("delay", 0);
+
+        /// <summary>
+        /// With blocking="true" the step ends when its blocking actions are done, whatever the
+        /// other actors do.
+        /// </summary>
+        public bool IsBlocking => GetBool("blocking", false);
+
         public static ActorAction FromXml(XElement elem)
         {
             var action = new ActorAction

@@ -232,6 +232,31 @@ namespace InteractAI.Models
         public string LinkedScenarioFile { get; set; }
         public string LinkedScenarioStartStep { get; set; }
 
+        /// <summary>
+        /// The actor named by the step's actor="" attribute, or null.
+        /// </summary>
+        public string Actor { get; set; }
+
+        /// <summary>
+        /// What the step's own actor does: its entry in ActorActions, or null without one.
+        /// </summary>
+        public ActorAction Action => Actor != null && ActorActions.TryGetValue(Actor, out var action) ? action : null;
+
+        /// <summary>
+        /// Set by triggerCarJack="true"; one such step makes the whole scene a carjack scene.
+        /// </summary>
+        public bool TriggerCarJack { get; set; }
+
+        /// <summary>
+        /// rivalryDelta="...": the rivalry change the interaction applies when it ends; null when unset.
+        /// </summary>
+        public int? RivalryDelta { get; set; }
+
+        /// <summary>
+        /// supplyUnits="...": the supply units the interaction delivers; null when unset.
+        /// </summary>
+        public int? SupplyUnits { get; set; }
+
         public static StepDefinition FromXml(System.Xml.Linq.XElement elem)
         {
             var step = new StepDefinition
@@ -239,7 +264,11 @@ namespace InteractAI.Models
                 Name = elem.Attribute("name")?.Value,
                 Type = elem.Attribute("type")?.Value?.ToUpper() ?? "IDLE",
                 Duration = ParseInt(elem.Attribute("duration")?.Value, 5000),
-                NextStep = elem.Attribute("next")?.Value
+                NextStep = elem.Attribute("next")?.Value,
+                Actor = elem.Attribute("actor")?.Value,
+                TriggerCarJack = string.Equals(elem.Attribute("triggerCarJack")?.Value, "true", StringComparison.OrdinalIgnoreCase),
+                RivalryDelta = ParseNullableInt(elem.Attribute("rivalryDelta")?.Value),
+                SupplyUnits = ParseNullableInt(elem.Attribute("supplyUnits")?.Value)
             };
 
             // These defaults are written before the attribute loop, so a max or range attribute
@@ -310,6 +339,12 @@ namespace InteractAI.Models
                 System.Globalization.CultureInfo.InvariantCulture, out int result))
                 return result;
             return defaultValue;
+        }
+
+        private static int? ParseNullableInt(string value)
+        {
+            return int.TryParse(value, System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out int result) ? result : (int?)null;
         }
 
         public RecruitConfig RecruitSettings { get; set; }

@@ -75,9 +75,15 @@ namespace Animations
             menu.QueueWarmup(theme);
         }
 
-        public bool IsMenuOpen => menu.IsOpen;
+        public bool IsMenuOpen() => menu.IsOpen;
 
         public bool IsToggled => toggled;
+
+        /// <summary>Subscribes to <see cref="SelectionChanged"/>.</summary>
+        public void AddMenuChangedHandler(Action<RadialMenuResult?> handler) { SelectionChanged += handler; }
+
+        /// <summary>Subscribes to <see cref="MenuChanged"/>.</summary>
+        public void AddMenuChangedHandler(Action<RadialMenuDef> handler) { MenuChanged += handler; }
 
         /// <summary>
         /// Per-frame processing: the trigger key toggles the feature, the hold key opens the wheel while toggled on.
@@ -274,6 +280,8 @@ namespace Animations
             // Ignored while the wheel is closed or a handoff is already running.
             if (!menu.IsOpen || handoffActive) return;
             handoffRequested = true;
+            // Called from a confirmed entry's handler, the wheel must outlive that confirm.
+            menu.StayOpenAfterConfirm();
         }
 
         public bool CloseWithMessage(string reason)
