@@ -51,7 +51,14 @@ namespace Animations {
 
 		Gamma,
 
-		GammaAlt
+		GammaAlt,
+
+		/// <summary>Letter names the token catalogue uses; the placeholders run A, a, B, b, C, c.</summary>
+		B = Beta,
+
+		C = Gamma,
+
+		c = GammaAlt
 	}
 
 	internal enum LayerKind {
@@ -61,7 +68,14 @@ namespace Animations {
 
 		On,
 
-		OnAlt
+		OnAlt,
+
+		/// <summary>Letter names the token catalogue uses; the placeholders run A, a, B, b.</summary>
+		a = OffAlt,
+
+		B = On,
+
+		b = OnAlt
 	}
 
 	internal enum FrameKind {
@@ -77,7 +91,22 @@ namespace Animations {
 
 		DrawAlt,
 
-		Release
+		Release,
+
+		/// <summary>Letter names the vehicle store uses; the placeholders run A, a, B, b, C, c, D.</summary>
+		A = Idle,
+
+		a = IdleAlt,
+
+		B = Load,
+
+		b = LoadAlt,
+
+		C = Draw,
+
+		c = DrawAlt,
+
+		D = Release
 	}
 }
 
@@ -85,7 +114,16 @@ namespace Support {
 	internal enum Options {
 		Base,
 
-		BaseAlt
+		BaseAlt,
+
+		/// <summary>Shadow scenarios: following is the default one, the ambush the other.</summary>
+		A = Base,
+
+		Follow = Base,
+
+		Default = Base,
+
+		Ambusher = BaseAlt
 	}
 
 	internal enum Preset {
@@ -97,7 +135,18 @@ namespace Support {
 
 		Tone1Alt,
 
-		Tone2
+		Tone2,
+
+		/// <summary>Stances of a ped in an interaction; None is the default.</summary>
+		None = Tone0,
+
+		LeaderA = Tone0Alt,
+
+		LeaderB = Tone1,
+
+		Confront = Tone1Alt,
+
+		Approach = Tone2
 	}
 
 	internal enum Strategy {
@@ -105,7 +154,12 @@ namespace Support {
 
 		SmallAlt,
 
-		Medium
+		Medium,
+
+		/// <summary>The two strategies besides the default conquest (Small).</summary>
+		Raid = SmallAlt,
+
+		Siege = Medium
 	}
 
 	internal enum Priority {
@@ -117,7 +171,12 @@ namespace Support {
 
 		Shade1Alt,
 
-		Shade2
+		Shade2,
+
+		/// <summary>Failures of an assignment: no usable target (Shade1Alt), or a target whose start failed (Shade2).</summary>
+		Blocked = Shade1Alt,
+
+		Busy = Shade2
 	}
 }
 
@@ -163,7 +222,14 @@ namespace App.PhoneSettings {
 
 		Lane0Alt,
 
-		Lane1
+		Lane1,
+
+		/// <summary>Drive-by phases after the default: Primary, Secondary, then Idle for good.</summary>
+		Primary = Lane0Alt,
+
+		Secondary = Lane1,
+
+		Idle
 	}
 
 	internal enum Seat {
@@ -171,7 +237,14 @@ namespace App.PhoneSettings {
 
 		Slot0Alt,
 
-		Slot1
+		Slot1,
+
+		/// <summary>Activation modes; Disabled is the default.</summary>
+		Disabled = Slot0,
+
+		Standard = Slot0Alt,
+
+		Strict = Slot1
 	}
 
 	internal enum Pose {
@@ -181,7 +254,16 @@ namespace App.PhoneSettings {
 
 		Zone1,
 
-		Zone1Alt
+		Zone1Alt,
+
+		/// <summary>Weapon slots in their listing order.</summary>
+		Recent = Zone0,
+
+		Ranged = Zone0Alt,
+
+		Melee = Zone1,
+
+		Fallback = Zone1Alt
 	}
 }
 
@@ -199,7 +281,23 @@ namespace App.Reporting {
 
 		PrimaryAlt,
 
-		Secondary
+		Secondary,
+
+		/// <summary>Letter names of the loadout kinds; the placeholders run A, a, B.</summary>
+		A = Primary,
+
+		a = PrimaryAlt,
+
+		B = Secondary,
+
+		/// <summary>Reinforcement intensities in the phone menu's order; Aggressive is the default kind.</summary>
+		Relaxed = Primary,
+
+		Alert = PrimaryAlt,
+
+		Neutral = PrimaryAlt,
+
+		Aggressive = Secondary
 	}
 
 	internal enum Stance {
@@ -242,7 +340,27 @@ namespace App.MilitaryPatrols {
 
 		LowAlt,
 
-		High
+		High,
+
+		/// <summary>Letter name of the default mode; the placeholders run A, a, B.</summary>
+		A = Low,
+
+		/// <summary>Drag style ranks, read from action parameters or tuning (0, 1, 2).</summary>
+		Primary = Low,
+
+		Secondary = LowAlt,
+
+		Tertiary = High,
+
+		/// <summary>How the body is moved, in rank order: ground drag by the feet, drag by the torso, two-ped carry by the legs.</summary>
+		Feet = Primary,
+
+		Torso = Secondary,
+
+		Legs = Tertiary,
+
+		/// <summary>The drag controller's pick-up mode; its other mode (LowAlt) is the torso drag.</summary>
+		Carry = Low
 	}
 
 	internal enum Slot {
@@ -280,7 +398,30 @@ namespace App.MilitaryPatrols {
 
 		Step8,
 
-		Step8Alt
+		Step8Alt,
+
+		/// <summary>Letter names of two steps; the placeholders run A, a, B, b, ..., I, i.</summary>
+		D = Step3,
+
+		i = Step8Alt,
+
+		/// <summary>
+		/// Names the operation controllers use: a new mission starts at Step1, drives in Step2Alt,
+		/// runs its machines in Step3, and ends in Step8Alt.
+		/// </summary>
+		Pending = Step1,
+
+		Driving = Step2Alt,
+
+		Running = Step3,
+
+		Engaged = Step3,
+
+		Finished = Step8Alt,
+
+		Failed = Step8Alt,
+
+		Aborted = Step8Alt
 	}
 }
 
@@ -352,7 +493,9 @@ namespace InteractV.DevTools {
 	public enum AnimTestMode {
 		Sync,
 
-		Normal
+		Normal,
+
+		SyncScene = Sync
 	}
 }
 
@@ -512,7 +655,14 @@ namespace InteractV.Enums {
 
 		Combat,
 
-		Flee
+		Flee,
+
+		/// <summary>Names for the combat-like phases.</summary>
+		InCombat = Combat,
+
+		Escalate = Menace,
+
+		Retreat = Flee
 	}
 
 	public enum PlayerDownTargetFilter {
@@ -536,7 +686,12 @@ namespace InteractV.Enums {
 
 		MPMale,
 
-		MPFemale
+		MPFemale,
+
+		/// <summary>Names for a model that is none of the protagonists.</summary>
+		None = Unknown,
+
+		Other = Unknown
 	}
 }
 
@@ -578,7 +733,9 @@ namespace InteractV.Helpers {
 
 		COMPACT,
 
-		FULL
+		FULL,
+
+		Off = OFF
 	}
 }
 
@@ -588,7 +745,7 @@ namespace InteractV.Plugin {
 			get;
 		}
 
-		Runtime.StateBase Create(Ped actor, Ped target, Models.ActorAction action, Models.StepDefinition step, Runtime.SceneContext context, Configuration.Config config);
+		Runtime.StateBase Create(Ped actor, Ped target, ActorAction action, StepDefinition step, Runtime.SceneContext context, Configuration.Config config);
 	}
 }
 

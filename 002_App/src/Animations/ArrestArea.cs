@@ -248,7 +248,7 @@ namespace Animations
 
         private static void DrawDebug()
         {
-            if (DebugUtils.Level == LogLevel.Off) return;
+            if (DebugUtils.Level == DebugLevel.Off) return;
             // Drawing errors are swallowed so debug output can never stop the update.
             try
             {

@@ -3,6 +3,7 @@ using GTA.Math;
 using GTA.Native;
 using InteractAI;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Configuration;
 using InteractV.Helpers;
 using InteractV.Models;
@@ -71,10 +72,10 @@ namespace Animations
             if (state is ArrestState2) return false;
             if (state is ConfrontPedState) return false;
             if (state is ArrestState3) return false;
-            if (state is FollowState) return false;
+            if (state is AmbulanceStates.FollowState) return false;
             if (state is CopCuffSimple) return false;
             if (state is StateSearchBody) return false;
-            if (state is AllyFollowState follow && follow.IsFallbackPed()) return false;
+            if (state is AllyFollowState follow && follow.IsFallbackPed) return false;
             return true;
         }
 

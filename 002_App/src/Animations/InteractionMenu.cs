@@ -47,6 +47,7 @@ namespace Animations
         private readonly Action _devActionB;
         private readonly Action _devActionC;
         private readonly Action _devActionD;
+        private readonly Action _extraAction;
         private readonly Action _toolsAction;
         private readonly Func<List<(int, string)>> _getActiveEvents;
         private readonly Action<int> _stopEvent;
@@ -208,13 +209,13 @@ namespace Animations
 
             // A pending report is submitted before the cooldown is checked, so the cooldown never
             // holds back a report that is already waiting.
-            if (DiscordReporter.HasPendingReport())
+            if (DiscordReporter.HasPendingReport)
             {
                 DiscordReporter.Submit(comment);
                 return;
             }
 
-            if (DiscordReporter.IsCoolingDown())
+            if (DiscordReporter.IsCoolingDown)
             {
                 Notification.PostTicker(LocalizationUtils.Pick(StringTable.aAl(), StringTable.aAM(), _config.Language), false, true);
                 return;
@@ -256,6 +257,7 @@ namespace Animations
             _devActionB = devActionB;
             _devActionC = devActionC;
             _devActionD = devActionD;
+            _extraAction = extraAction;
             _testAnimation = testAnimation;
             _gotoSpotAction = gotoSpotAction;
             _debugSpawnPedsAction = debugSpawnPedsAction;
@@ -380,7 +382,7 @@ namespace Animations
                 _developerMenu = new F(_config, _devCommandA, _devCommandB, _devRequestAction, _devAction, _devToggleA, _devToggleB,
                     _devActionA, _devActionB, _devActionC, _devActionD, _runCleanup, GetCloseHandler(), _onStopAllInteractions,
                     TeleportToOwnedSpot, _toolsAction, GetReturnHandler(), _profiler, _testAnimation, _gotoSpotAction,
-                    _debugSpawnPedsAction, _debugGiveItemAction);
+                    _debugSpawnPedsAction, _debugGiveItemAction, _extraAction);
                 _developerMenu.a(_pool);
                 I.A(_root, _developerMenu.B(), Pick(StringTable.TO(), StringTable.To()));
             }

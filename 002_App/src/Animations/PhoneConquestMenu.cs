@@ -1012,7 +1012,7 @@ namespace Animations
         /// </summary>
         private LieutenantPayer GetPayer(NativeListItem<string> payerItem)
         {
-            if (!controller.IsFactionEconomyEnabled())
+            if (!controller.IsFactionEconomyEnabled)
             {
                 return LieutenantPayer.Faction;
             }
@@ -1136,7 +1136,7 @@ namespace Animations
             // Reads the kind from the list's current index, so this must run after operationList
             // has been replaced for the new kind.
             OperationKind kind = section.operations[section.operationList.SelectedIndex];
-            bool economyEnabled = controller.IsFactionEconomyEnabled();
+            bool economyEnabled = controller.IsFactionEconomyEnabled;
             GangLoadout loadout;
             // The value returned by LoadoutId is what is shown as the cost, and 0 when there is no
             // loadout.
