@@ -210,7 +210,7 @@ if (this.aligner==null) {
 this.aligner=new PedAligner(this.Ped,this.suspect,-AlignOffset.Y,false,-AlignOffset.X,0f,true,0f,0f,0f,false,false);
 }
 PedAligner.Status alignStatus=this.aligner.Update();
-if (alignStatus==PedAligner.Status.InProgress) {
+if (alignStatus==PedAligner.Status.Moving) {
 this.LookAtSuspect();
 this.EnsureCuffedAnim();
 this.Status=string.Format(StringTable.btK(),this.aligner.DistanceToSpot);
@@ -264,7 +264,7 @@ if (this.aligner==null) {
 this.aligner=new PedAligner(this.Ped,this.suspect,-AlignOffset.Y,false,-AlignOffset.X,0f,true,0f,0f,0f,false,false);
 }
 PedAligner.Status alignStatus=this.aligner.Update();
-if (alignStatus==PedAligner.Status.InProgress) {
+if (alignStatus==PedAligner.Status.Moving) {
 this.LookAtSuspect();
 this.Status=string.Format(StringTable.btM(),this.aligner.DistanceToSpot);
 return;

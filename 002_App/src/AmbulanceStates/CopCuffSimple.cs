@@ -691,7 +691,7 @@ namespace AmbulanceStates
             // there is no config. Game speech is the fallback whenever MP3 speech does not play.
             if (speechEngine != null && (settings == null || settings.Mp3SpeechEnabled))
             {
-                string voice = VoiceConfig.Resolve(Ped)?.FolderName;
+                string voice = VoiceConfig.Resolve(Ped, null)?.FolderName;
                 spoken = speechEngine.Play(Ped, StringTable.Bmy(), StringTable.aGw(), voice, null, null, true);
             }
 

@@ -304,7 +304,7 @@ namespace AmbulanceStates
                 // anyone within 4 m, so the cop who triggered it normally still qualifies. For
                 // example, a cop at 3.4 m triggers the phase and, after a small drift to 3.8 m,
                 // still gets a tackle.
-                if ((chase != null && chase.ArrestTriggered()) || cops[i].Position.DistanceTo(criminal.Position) <= 3.5f)
+                if ((chase != null && chase.ArrestTriggered) || cops[i].Position.DistanceTo(criminal.Position) <= 3.5f)
                 {
                     tackleReady = true;
                     break;
@@ -494,7 +494,7 @@ namespace AmbulanceStates
             {
                 // Completion needs the arrest to report the criminal as restrained and the active
                 // cop to still be alive. Anything else is a failure.
-                if (activeSub is ArrestState2 arrestState && arrestState.IsRestrained() && activeCopIndex < cops.Count && IsAlive(cops[activeCopIndex]))
+                if (activeSub is ArrestState2 arrestState && arrestState.IsRestrained && activeCopIndex < cops.Count && IsAlive(cops[activeCopIndex]))
                 {
                     DebugUtils.Log(playerSettings, string.Format(StringTable.Action03_LogCuffCompleted(), cops[activeCopIndex].Handle));
                     HandlePedCuffed(cops[activeCopIndex]);
@@ -991,7 +991,7 @@ namespace AmbulanceStates
             {
                 foreach (var kvp in sceneContext.Actors)
                 {
-                    if (kvp.Value != null && kvp.Value.Exists() && kvp.Value != cops[0] && kvp.Value != criminal && !kvp.Value.IsDead && WitnessDetector.IsOfficer(kvp.Value))
+                    if (kvp.Value != null && kvp.Value.Exists() && kvp.Value != cops[0] && kvp.Value != criminal && !kvp.Value.IsDead && WitnessDetector.IsLawEnforcementPed(kvp.Value))
                     {
                         backup = kvp.Value;
                         break;
@@ -1003,7 +1003,7 @@ namespace AmbulanceStates
             {
                 foreach (var ally in interaction.AlliesA)
                 {
-                    if (ally.Ped != null && ally.Ped.Exists() && ally.Ped != cops[0] && ally.Ped != criminal && !ally.Ped.IsDead && WitnessDetector.IsOfficer(ally.Ped))
+                    if (ally.Ped != null && ally.Ped.Exists() && ally.Ped != cops[0] && ally.Ped != criminal && !ally.Ped.IsDead && WitnessDetector.IsLawEnforcementPed(ally.Ped))
                     {
                         backup = ally.Ped;
                         break;
@@ -1016,7 +1016,7 @@ namespace AmbulanceStates
                 var peds = PedQuery.GetNearbyPeds(cops[0].Position, 25f);
                 foreach (var p in peds)
                 {
-                    if (p != null && p.Exists() && p != cops[0] && p != criminal && !p.IsDead && WitnessDetector.IsOfficer(p))
+                    if (p != null && p.Exists() && p != cops[0] && p != criminal && !p.IsDead && WitnessDetector.IsLawEnforcementPed(p))
                     {
                         backup = p;
                         break;

@@ -140,7 +140,7 @@ namespace AmbulanceStates
                     // spooked. Otherwise the chase drops back to Follow, so Follow and Wait can
                     // alternate for as long as the tackle keeps failing.
                     if (_warningState != null &&
-                        _warningState.SuspectSpooked())
+                        _warningState.HasCaptive())
                     {
                         // This puts the officer back to the normal rate before the arrest
                         // sub-state starts, because rates are only reapplied each tick during

@@ -220,7 +220,7 @@ namespace AmbulanceStates
 
             // The route is issued only once the shadow controller holds both peds; until then this
             // stage repeats each tick without touching the embark point.
-            if (!shadowController.ShouldStayActive())
+            if (!shadowController.ShouldStayActive)
             {
                 return;
             }

@@ -818,7 +818,7 @@ namespace AmbulanceStates
             }
 
             FollowState transport = finished as FollowState;
-            bool boarded = transport != null && transport.IsSucceeded();
+            bool boarded = transport != null && transport.IsSuspectSeated();
             if (!boarded)
             {
                 MedicCprState.ReleasePed(agent.Target);

@@ -354,7 +354,7 @@ namespace AmbulanceStates
             }
 
             PedAligner.Status alignStatus = _aligner.Update();
-            if (alignStatus == PedAligner.Status.InProgress)
+            if (alignStatus == PedAligner.Status.Moving)
             {
                 Status = string.Format(StringTable.AlignDistanceStatus(), _aligner.DistanceToSpot);
                 LogProgress(string.Format(StringTable.AlignDistanceProgress(), _aligner.DistanceToSpot));

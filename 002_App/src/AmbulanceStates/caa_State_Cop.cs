@@ -209,7 +209,7 @@ namespace AmbulanceStates
             // Alignment is retried each frame until it succeeds, a failed attempt is accepted, or
             // the retry limit aborts the search.
             PedAligner.Status alignment = aligner.Update();
-            if (alignment == PedAligner.Status.Running)
+            if (alignment == PedAligner.Status.Moving)
             {
                 Status = string.Format(StringTable.bTc(), aligner.DistanceToSpot);
                 return;
@@ -661,7 +661,7 @@ namespace AmbulanceStates
         private void UpdateApproach()
         {
             PedAligner.Status alignment = aligner.Update();
-            if (alignment == PedAligner.Status.Running)
+            if (alignment == PedAligner.Status.Moving)
             {
                 Status = string.Format(StringTable.bRO(), aligner.DistanceToSpot);
                 return;

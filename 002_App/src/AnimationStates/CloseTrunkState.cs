@@ -249,7 +249,7 @@ namespace AnimationStates
                 return;
             }
 
-            if (status == PedAligner.Status.Walking)
+            if (status == PedAligner.Status.Moving)
             {
                 this.Status = string.Format(Localization.StringTable.bRO(), this.aligner.DistanceToSpot);
                 return;

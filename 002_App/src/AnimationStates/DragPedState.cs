@@ -215,7 +215,7 @@ namespace AnimationStates
                     DebugUtils.Log(_config, string.Format(StringTable.DragPedAlignFailedLog(), Ped.Handle, _pedDrag.Handle));
                     base.IsDone = true;
                     return;
-                case PedAligner.Status.Running:
+                case PedAligner.Status.Moving:
                     Status = string.Format(StringTable.DragPedAligning(), _pedAligner.DistanceToSpot);
                     return;
             }

@@ -123,7 +123,7 @@ namespace AnimationStates
             if (_aligner == null) { IsDone = true; return; }
 
             var aligned = _aligner.Update();
-            if (aligned == PedAligner.Status.InProgress)
+            if (aligned == PedAligner.Status.Moving)
             {
                 Status = string.Format(StringTable.TrunkAligningStatus(), _aligner.DistanceToSpot);
                 return;

@@ -241,7 +241,7 @@ namespace DiveTackle
             DiveProfile manual = profileId > 0 ? SpawnTable.GetEntryById(profileId) : null;
             float manualMin = manual == null ? 0f : runningTarget ? manual.LowLimit : manual.LowTarget;
             float manualMax = manual == null ? 0f : runningTarget ? manual.HighLimit : manual.HighTarget;
-            string modeText = manual == null ? StringTable.AutoModePrefix() + poseName + StringTable.AutoModeSuffix() : string.Format(StringTable.ManualModeFormat(), manual.BuildKey(), poseName, manualMin, manualMax);
+            string modeText = manual == null ? StringTable.AutoModePrefix() + poseName + StringTable.AutoModeSuffix() : string.Format(StringTable.ManualModeFormat(), manual.BuildKey, poseName, manualMin, manualMax);
             Status = string.Format(StringTable.ApproachStatusFormat(), profile == null ? StringTable.WaitingLabel() : StringTable.ReadyLabel(), distance, modeText, speed, GetMoveRate(), targetSpeed, targetMoveRate);
             // While no profile is chosen, the reason is logged at most once per second.
             if (profile == null && Game.GameTime - lastDebugTime >= 1000)
@@ -282,7 +282,7 @@ namespace DiveTackle
                 LoadDict(profile.ThirdPart);
                 float rangeMin = runningTarget ? profile.LowLimit : profile.LowTarget;
                 float rangeMax = runningTarget ? profile.HighLimit : profile.HighTarget;
-                Log(string.Format(StringTable.ProfileSelectedFormat(), profile.BuildKey(), poseName, distance, rangeMin, rangeMax, AnimUtils.IsDictReady(profile.ThirdPart)));
+                Log(string.Format(StringTable.ProfileSelectedFormat(), profile.BuildKey, poseName, distance, rangeMin, rangeMax, AnimUtils.IsDictReady(profile.ThirdPart)));
             }
             if (!AnimUtils.IsDictReady(profile.ThirdPart)) return;
             // The aim leads the target by leadTime seconds of its current velocity. For example,
@@ -381,7 +381,7 @@ namespace DiveTackle
             justLaunched = true;
             Status = StringTable.LungeStatus();
             float launchDistance = IsAlive(target) ? FlatDistance(Ped.Position, target.Position) : 0f;
-            Log(string.Format(StringTable.LungeStartFormat(), profile.BuildKey(), target?.Handle ?? 0, launchDistance));
+            Log(string.Format(StringTable.LungeStartFormat(), profile.BuildKey, target?.Handle ?? 0, launchDistance));
         }
 
         private void UpdateLunge()
@@ -398,7 +398,7 @@ namespace DiveTackle
                 justLaunched = false;
                 bool playing = GTA.Native.Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, Ped.Handle, profile.ThirdPart, profile.FourthPart, 3);
                 float startPhase = GTA.Native.Function.Call<float>(Hash.GET_ENTITY_ANIM_CURRENT_TIME, Ped.Handle, profile.ThirdPart, profile.FourthPart);
-                Log(string.Format(StringTable.LungeCheckFormat(), profile.BuildKey(), playing) + string.Format(StringTable.LungePhaseFormat(), startPhase, FlatSpeed(Ped)) + string.Format(StringTable.LungeEventsFormat(), Ped.BlockPermanentEvents));
+                Log(string.Format(StringTable.LungeCheckFormat(), profile.BuildKey, playing) + string.Format(StringTable.LungePhaseFormat(), startPhase, FlatSpeed(Ped)) + string.Format(StringTable.LungeEventsFormat(), Ped.BlockPermanentEvents));
             }
 
             SteerTowardTarget();
@@ -613,7 +613,7 @@ namespace DiveTackle
             if (impulse.Length() < 0.01f) return;
             GTA.Math.Vector3 force = impulse * profile.MaxAcceleration;
             GTA.Native.Function.Call(Hash.APPLY_FORCE_TO_ENTITY, Ped.Handle, 1, force.X, force.Y, force.Z, 0f, 0f, 0f, 0, false, true, true, false, true);
-            Log(string.Format(StringTable.RecoilForceFormat(), profile.BuildKey(), profile.MaxAcceleration, impulse.X, impulse.Y));
+            Log(string.Format(StringTable.RecoilForceFormat(), profile.BuildKey, profile.MaxAcceleration, impulse.X, impulse.Y));
         }
 
         private void DisarmPed(GTA.Ped ped)

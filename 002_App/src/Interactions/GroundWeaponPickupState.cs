@@ -122,7 +122,7 @@ namespace Interactions
 
             // Once set, this flag stays true. A search that was active at any point counts as a
             // pickup, even if it ends without WeaponPickupSucceeded.
-            if (searchBody.IsGroundSearchActive() || searchBody.WeaponPickupSucceeded)
+            if (searchBody.IsGroundSearchActive || searchBody.WeaponPickupSucceeded)
             {
                 pickupSucceeded = true;
             }

@@ -26,6 +26,32 @@ namespace Interactions2
     internal class DismountAssaultState : StateBase
     {
         public enum DismountMode { Assault, Sniper }
+
+        /// <summary>
+        /// Modes by the scene's crew kind: a neutral crew snipes with the step's weapon, a gang
+        /// crew dismounts and fights the target gang.
+        /// </summary>
+        public static class AssaultMode
+        {
+            public const DismountMode Neutral = DismountMode.Sniper;
+            public const DismountMode Gang = DismountMode.Assault;
+        }
+
+        /// <summary>Mode of an ambush crew: the default assault.</summary>
+        public static class AmbushStance
+        {
+            public const DismountMode Default = DismountMode.Assault;
+        }
+
+        /// <summary>
+        /// Modes of a gang response crew: a snipes with the strategy's weapon (no target gang), A
+        /// assaults the rival gang.
+        /// </summary>
+        public static class cnj
+        {
+            public const DismountMode a = DismountMode.Sniper;
+            public const DismountMode A = DismountMode.Assault;
+        }
         private enum Phase { Driving, Dismounting, Combat, Remounting, Departing }
 
         private const uint FullAutoPattern = 3337513804u;

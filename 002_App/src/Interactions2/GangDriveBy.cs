@@ -259,6 +259,48 @@ namespace Interactions2
             return true;
         }
 
+        /// <summary>
+        /// Picks the rival gang member to attack: the nearest live one on foot between MinRange
+        /// and MaxRange of the car. A live target in range is kept unless another stands more than
+        /// RetargetDistance closer. Without a rival gang the current target stays.
+        /// </summary>
+        private void RefreshTarget()
+        {
+            if (gangId == GangId.None || vehicle == null || !vehicle.Exists())
+            {
+                return;
+            }
+
+            Vector3 center = vehicle.Position;
+            Ped best = null;
+            float bestDistance = float.MaxValue;
+            foreach (Ped candidate in World.GetNearbyPeds(center, MaxRange))
+            {
+                if (candidate == null || !candidate.Exists() || candidate.IsDead || candidate.IsPlayer || candidate.IsInVehicle()
+                    || gangMembers.Exists(m => m != null && m.Handle == candidate.Handle)
+                    || PedQuery.GetGangId(config, candidate) != gangId)
+                {
+                    continue;
+                }
+                float distance = center.DistanceTo(candidate.Position);
+                if (distance >= MinRange && distance < bestDistance)
+                {
+                    best = candidate;
+                    bestDistance = distance;
+                }
+            }
+
+            if (target != null && target.Exists() && !target.IsDead)
+            {
+                float current = center.DistanceTo(target.Position);
+                if (current <= MaxRange && (best == null || bestDistance > current - RetargetDistance))
+                {
+                    return;
+                }
+            }
+            target = best;
+        }
+
         private void UpdateTarget(int now)
         {
             // A dead or missing target skips the one-second throttle and is replaced at once.

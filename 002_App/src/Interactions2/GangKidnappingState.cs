@@ -570,7 +570,7 @@ namespace Interactions2
             hostageState = new HostageState(
                 k2, -1, victim, vehicle, config, null,
                 HostageState.ResolutionKind.Release, StringTable.BfJ(), 25,
-                null, null, null, null, null, null, null, null, null, null,
+                null, null, null, null, null, null, null, null, null, null, null,
                 2.5f,
                 null, null, null, null, null, null,
                 false, null, false);

@@ -13,6 +13,7 @@ using InteractV.Runtime;
 using Interactions;
 using Localization;
 using Support;
+using PursuitTarget = Support.VehicleOccupancy;
 
 namespace Interactions2
 {
