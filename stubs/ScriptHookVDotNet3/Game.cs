@@ -3,12 +3,15 @@
 //
 // Hooks for a host program (the tree itself never calls these):
 //   script.RaiseTick()               runs one frame: Game.AdvanceFrame(script.Interval or the frame time), then Tick.
+//   script.RaiseTickInFrame()        raises Tick in a frame the host began with Game.AdvanceFrame (several scripts
+//                                    share one frame).
 //   script.RaiseKeyDown(KeyEventArgs) / script.RaiseKeyUp(KeyEventArgs)   raise KeyDown / KeyUp.
 //   script.RaiseAborted()            raises Aborted (the host unloads the script).
 //   Game.AdvanceFrame(int ms)        moves Game.GameTime on by ms, sets Game.LastFrameTime, and ends the frame's
-//                                    control state (just-pressed controls and disabled controls are cleared).
+//                                    control state (just-pressed, just-released and disabled controls are cleared).
 //   Game.PressControl(Control)       the control counts as just pressed (until the next frame) and pressed (until released).
-//   Game.ReleaseControl(Control)     the control is no longer pressed.
+//   Game.ReleaseControl(Control)     the control is no longer pressed; a held one counts as just released until the
+//                                    next frame.
 //   Game.UserInput                   the text the next Game.GetUserInput returns (null: the player cancels).
 //   Game.FrameTimeMs                 length of a frame in milliseconds (default 33).
 // Script.Wait and Script.Yield do not yield (there is no script thread here): they let the time of a frame (or
@@ -28,6 +31,7 @@ namespace GTA
     {
         private static readonly HashSet<Control> Pressed = new HashSet<Control>();
         private static readonly HashSet<Control> JustPressed = new HashSet<Control>();
+        private static readonly HashSet<Control> JustReleased = new HashSet<Control>();
         private static readonly HashSet<Control> Disabled = new HashSet<Control>();
         private static Player _player;
 
@@ -59,6 +63,7 @@ namespace GTA
             GameTime += ms;
             LastFrameTime = ms / 1000f;
             JustPressed.Clear();
+            JustReleased.Clear();
             Disabled.Clear();
         }
 
@@ -67,6 +72,7 @@ namespace GTA
             GameTime = 0;
             Pressed.Clear();
             JustPressed.Clear();
+            JustReleased.Clear();
             Disabled.Clear();
         }
 
@@ -77,10 +83,13 @@ namespace GTA
             JustPressed.Add(control);
         }
 
-        /// <summary>Releases a control.</summary>
+        /// <summary>Releases a control: a held one counts as just released until the next frame.</summary>
         public static void ReleaseControl(Control control)
         {
-            Pressed.Remove(control);
+            if (Pressed.Remove(control))
+            {
+                JustReleased.Add(control);
+            }
         }
 
         /// <summary>Whether a control was pressed this frame (false when disabled this frame).</summary>
@@ -94,6 +103,9 @@ namespace GTA
 
         /// <summary>Whether a control is held, disabled or not.</summary>
         internal static bool IsControlPressedEvenIfDisabled(Control control) => Pressed.Contains(control);
+
+        /// <summary>Whether a control was released this frame, disabled or not.</summary>
+        internal static bool IsControlJustReleasedEvenIfDisabled(Control control) => JustReleased.Contains(control);
 
         /// <summary>Disables a control for this frame.</summary>
         public static void DisableControlThisFrame(Control control)
@@ -156,6 +168,12 @@ namespace GTA
         public void RaiseTick()
         {
             Game.AdvanceFrame(Interval > 0 ? Interval : Game.FrameTimeMs);
+            RaiseTickInFrame();
+        }
+
+        /// <summary>Raises <see cref="Tick"/> in a frame the host already began with <see cref="Game.AdvanceFrame"/>.</summary>
+        public void RaiseTickInFrame()
+        {
             Tick?.Invoke(this, EventArgs.Empty);
         }
 

@@ -114,6 +114,24 @@ namespace GTA.Native
         };
 
         private const int SynchronizedSceneTaskIndex = 135;
+
+        // Raw native numbers the tree casts to Hash for control and pause-menu queries, answered like the named
+        // entries they stand for. Each is read from the tree's own use: DisableControl and DisabledControlJustPressed
+        // are the raw calls of ConvoyController.15's TryEnterPlayerVehicle where ConvoyController.14's twin
+        // TryStealVehicle names DISABLE_CONTROL_ACTION and IS_DISABLED_CONTROL_JUST_PRESSED; ControlJustPressed
+        // pairs with it as Game.IsControlJustPressed does with IS_DISABLED_CONTROL_JUST_PRESSED (InteractVScript.Tick2);
+        // RadialMenuManager reads a control it disabled itself (its hold key) through DisabledControlPressed and
+        // DisabledControlJustReleased, pairs ControlPressed with DisabledControlPressed, reads the stick axes
+        // through ControlNormal, and checks PauseMenuActive beside Game.IsPaused to block the wheel behind the
+        // frontend.
+        private const Hash RawDisableControl = (Hash)0xFE99B66D079CF6BCUL;
+        private const Hash RawControlPressed = (Hash)0xF3A21BCD95725A4AUL;
+        private const Hash RawDisabledControlPressed = (Hash)0xE2587F8CBBD87B1DUL;
+        private const Hash RawControlJustPressed = (Hash)0x580417101DDB492FUL;
+        private const Hash RawDisabledControlJustPressed = (Hash)0x91AEF906BCA88877UL;
+        private const Hash RawDisabledControlJustReleased = (Hash)0x305C8DCD79DA8B0FUL;
+        private const Hash RawControlNormal = (Hash)0xEC3C9B8D5327B563UL;
+        private const Hash RawPauseMenuActive = (Hash)0xB0034A223497FFCBUL;
         private const int MillisecondsPerGameMinute = 2000;
         private const int ClockStartHour = 12;
 
@@ -767,17 +785,25 @@ namespace GTA.Native
 
                 // ---- controls ----
                 case Hash.DISABLE_CONTROL_ACTION:
+                case RawDisableControl:
                     Game.DisableControlThisFrame((Control)Int(a, 1));
                     return null;
                 case Hash.IS_CONTROL_JUST_PRESSED:
+                case RawControlJustPressed:
                     return Game.IsControlJustPressed((Control)Int(a, 1));
                 case Hash.IS_CONTROL_PRESSED:
+                case RawControlPressed:
                     return Game.IsControlPressed((Control)Int(a, 1));
                 case Hash.IS_DISABLED_CONTROL_JUST_PRESSED:
+                case RawDisabledControlJustPressed:
                     return Game.IsControlJustPressedEvenIfDisabled((Control)Int(a, 1));
                 case Hash.IS_DISABLED_CONTROL_PRESSED:
+                case RawDisabledControlPressed:
                     return Game.IsControlPressedEvenIfDisabled((Control)Int(a, 1));
+                case RawDisabledControlJustReleased:
+                    return Game.IsControlJustReleasedEvenIfDisabled((Control)Int(a, 1));
                 case Hash.GET_CONTROL_NORMAL:
+                case RawControlNormal:
                     return Game.IsControlPressed((Control)Int(a, 1)) ? 1f : 0f;
                 case Hash.GET_DISABLED_CONTROL_NORMAL:
                     return Game.IsControlPressedEvenIfDisabled((Control)Int(a, 1)) ? 1f : 0f;
@@ -824,6 +850,7 @@ namespace GTA.Native
                 case Hash.IS_SCREEN_FADED_IN:
                     return !_screenFadedOut;
                 case Hash.IS_PAUSE_MENU_ACTIVE:
+                case RawPauseMenuActive:
                     return Game.IsPaused;
                 case Hash.REGISTER_PEDHEADSHOT:
                     {
