@@ -1140,7 +1140,7 @@ namespace Animations
             GangLoadout loadout;
             // The value returned by LoadoutId is what is shown as the cost, and 0 when there is no
             // loadout.
-            int cost = loadouts.TryGetValue(kind, out loadout) && loadout != null ? loadout.LoadoutId() : 0;
+            int cost = loadouts.TryGetValue(kind, out loadout) && loadout != null ? loadout.LoadoutId : 0;
             string costText = FormatCost(cost, economyEnabled);
             if (section.titleItem != null)
             {

@@ -175,7 +175,7 @@ namespace App.Reporting
     {
         private readonly Config _config;
         private readonly PedPool _pedPool;
-        private readonly o _targetLock;
+        private readonly ArrestTargetLock _targetLock;
         private InteractionController _interaction;
         private bool _holding;
         private Vehicle _releasedVehicle;
@@ -197,21 +197,36 @@ namespace App.Reporting
             _gangRoster = new App.PhoneSettings.c(config);
             _threatScanner = new ThreatScanner(
                 (position, dist) => PedQuery.A(position, dist),
-                handle => _pedPool.A(handle),
+                handle => _pedPool.Contains(handle),
                 msg => DebugUtils.Log(config, msg));
 
-            _targetLock = new o(config, _pedPool);
+            _targetLock = new ArrestTargetLock(config, _pedPool);
         }
 
-        public bool HasActiveSession
+        /// <summary>True while the current interaction is releasing; false when there is none.</summary>
+        public bool HasActiveSession()
         {
-            // True while the current interaction is releasing; false when there is none.
-            get { return _interaction?.IsReleasing ?? false; }
+            return _interaction?.IsReleasing ?? false;
         }
 
-        public bool IsActive
+        /// <summary>True while an arrest interaction runs.</summary>
+        public bool IsActive()
         {
-            get { return _interaction?.IsActive ?? false; }
+            return _interaction?.IsActive ?? false;
+        }
+
+        /// <summary>
+        /// True when the ped takes part in the arrest: a member of the officer pool or the
+        /// officer locked to walk to the player.
+        /// </summary>
+        public bool IsPedEngaged(Ped ped)
+        {
+            if (ped == null || !ped.Exists())
+            {
+                return false;
+            }
+
+            return _pedPool.Contains(ped.Handle) || _targetLock.IsTarget(ped.Handle);
         }
 
         /// <summary>Called once per script tick.</summary>
@@ -277,20 +292,20 @@ namespace App.Reporting
                 return playerTargetable && Resume(player);
             }
 
-            bool armed = _targetLock.C();
+            bool armed = _targetLock.IsArmed;
             // When armed, the pool filter keeps the locked target and excludes other handles
             // through the two callbacks.
-            _pedPool.A(player, null, armed ? new Func<int, bool>(IsOtherHandle) : null, true, armed ? new Func<int, bool>(IsTargetHandle) : null);
-            if (_pedPool.A() == 0)
+            _pedPool.Update(player, null, armed ? new Func<int, bool>(IsOtherHandle) : null, true, armed ? new Func<int, bool>(IsTargetHandle) : null);
+            if (_pedPool.ActiveCount() == 0)
             {
-                SetArmed(StringTable.BXV(), true);
+                Disarm(StringTable.BXV(), true);
                 return false;
             }
 
             // Each check from here on blocks starting an arrest; the later ones switch into
             // holding mode instead.
-            if (PedQuery.gxn) { SetArmed(StringTable.BXv(), true); return false; }
-            if (_pedPool.A(player, 40f))
+            if (PedQuery.gxn) { Disarm(StringTable.BXv(), true); return false; }
+            if (_pedPool.IsNearHostile(player, 40f))
             {
                 return Hold(player, StringTable.BXW());
             }
@@ -300,7 +315,7 @@ namespace App.Reporting
                 return Hold(player, StringTable.BXw());
             }
 
-            if (_pedPool.D(player))
+            if (_pedPool.IsAnyFighting(player))
             {
                 return Hold(player, StringTable.BXX());
             }
@@ -320,20 +335,20 @@ namespace App.Reporting
             if (armed)
             {
                 SetPlayerState(true);
-                switch (_targetLock.c())
+                switch (_targetLock.GetStatus())
                 {
-                    case o.cyd.a:
+                    case ArrestTargetLock.LockStatus.Ready:
                         return StartArrest(player);
-                    case o.cyd.B:
-                        SetArmed(_targetLock.B(), true);
+                    case ArrestTargetLock.LockStatus.Failed:
+                        Disarm(_targetLock.FailureReason, true);
                         return false;
                     default:
-                        _targetLock.D();
+                        _targetLock.Update();
                         return false;
                 }
             }
 
-            if (_targetLock.A(player))
+            if (_targetLock.TryArm(player))
             {
                 SetPlayerState(true);
                 DebugUtils.Log(_config, StringTable.BXY());
@@ -345,9 +360,9 @@ namespace App.Reporting
 
         private bool StartArrest(Ped player)
         {
-            Ped target = _targetLock.a();
+            Ped target = _targetLock.Target;
             string reason = StringTable.BXy();
-            SetArmed(reason, false);
+            Disarm(reason, false);
             SetPlayerState(false);
 
             // A crew rescue is tried first; a plain arrest only starts if the roll fails or the
@@ -365,7 +380,7 @@ namespace App.Reporting
             Function.Call(unchecked((Hash)(-2370308794004192518L)), player.Handle, false);
             if (player.Exists()) player.Task.ClearAll();
 
-            _pedPool.A(player, null, null, true, null);
+            _pedPool.Update(player, null, null, true, null);
 
             bool started = StartInteraction(GangId.None, null, true);
             if (started)
@@ -395,19 +410,23 @@ namespace App.Reporting
 
         private bool Hold(Ped player, string reason)
         {
-            SetArmed(reason, true);
+            Disarm(reason, true);
             // Entering hold mode takes the player's current state into the pool before flagging
             // the hold.
-            _pedPool.d(player);
+            _pedPool.Suspend();
             _holding = true;
             DebugUtils.Log(_config, StringTable.BxB() + reason);
             return false;
         }
 
-        private void SetArmed(string reason, bool armed)
+        /// <summary>
+        /// Stops the officer's walk to the player; with forget set the locked officer is dropped
+        /// too. The player gets control back either way.
+        /// </summary>
+        private void Disarm(string reason, bool forget)
         {
-            bool wasArmed = _targetLock.C();
-            _targetLock.A(armed);
+            bool wasArmed = _targetLock.IsArmed;
+            _targetLock.Disarm(forget);
             SetPlayerState(false);
             // Logs only when the lock was armed before, so repeated calls on an already disarmed
             // lock stay quiet.
@@ -476,8 +495,8 @@ namespace App.Reporting
 
         internal bool TryArrestPed(Ped ped)
         {
-            if ((_interaction?.IsActive ?? false) || !PedPool.E(ped)) return false;
-            if (!_pedPool.A(ped, StringTable.BxG())) return false;
+            if ((_interaction?.IsActive ?? false) || !PedPool.IsUsable(ped)) return false;
+            if (!_pedPool.TryClaim(ped, StringTable.BxG())) return false;
             return StartInteraction(GangId.None, ped, false);
         }
 
@@ -485,13 +504,13 @@ namespace App.Reporting
         {
             Ped player = Game.Player?.Character;
             // Without an explicit target the pool picks one for the player.
-            Ped ped = target ?? _pedPool.c(player);
+            Ped ped = target ?? _pedPool.FindNearest(player);
             if (player == null || ped == null) return false;
 
             // The pool is reset only after both player and target are known, so a failed lookup
             // leaves it untouched.
             if (resetPool)
-                _pedPool.A(player);
+                _pedPool.Reset(player);
 
             var controller = new InteractionController(_config, _pedPool);
             // A controller that fails to start is disposed here and never stored.
@@ -527,13 +546,13 @@ namespace App.Reporting
 
         private bool CanTargetPlayer()
         {
-            return ThreatScanner.IsPlayerTargetable;
+            return ThreatScanner.IsPlayerTargetable();
         }
 
         private void StandDown(string reason)
         {
-            SetArmed(reason, true);
-            _pedPool.A(true, 0);
+            Disarm(reason, true);
+            _pedPool.ReleaseAll(true, 0);
             SetPlayerState(false);
         }
 
@@ -546,8 +565,8 @@ namespace App.Reporting
             }
             _holding = false;
             _releasedVehicle = null;
-            SetArmed(StringTable.Bxg(), true);
-            _pedPool.A(true, 0);
+            Disarm(StringTable.Bxg(), true);
+            _pedPool.ReleaseAll(true, 0);
             SetPlayerState(false);
 
             Function.Call(unchecked((Hash)(-2370308794004192518L)), Game.Player.Handle, false);
@@ -591,8 +610,8 @@ namespace App.Reporting
             _interaction = null;
             _releasedVehicle = null;
 
-            SetArmed(StringTable.Bxh(), true);
-            _pedPool.A(true, 0);
+            Disarm(StringTable.Bxh(), true);
+            _pedPool.ReleaseAll(true, 0);
             SetPlayerState(false);
             _playerControl.ResetState();
             Function.Call((Hash)3658658653323582058L, Game.Player.Handle, false);
@@ -601,12 +620,12 @@ namespace App.Reporting
 
         private bool IsOtherHandle(int handle)
         {
-            return handle != _targetLock.A();
+            return handle != _targetLock.TargetHandle;
         }
 
         private bool IsTargetHandle(int handle)
         {
-            return _targetLock.A(handle);
+            return _targetLock.IsTarget(handle);
         }
     }
 }

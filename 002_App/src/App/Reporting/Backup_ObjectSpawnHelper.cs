@@ -412,6 +412,15 @@ namespace App.Reporting
             return val;
         }
 
+        /// <summary>
+        /// The step's text parameter, or the fallback when it is missing or blank; never null, so
+        /// callers can lower-case or compare it directly.
+        /// </summary>
+        internal static string ResolveText(StepDefinition step, string paraName, string fallback)
+        {
+            return GetStringParameter(step, paraName, fallback) ?? string.Empty;
+        }
+
         internal static int GetIntParameter(StepDefinition step, string paraName, int fallback)
         {
             int val;

@@ -17,12 +17,12 @@ namespace App.Reporting
     {
         private void SendGreeting(GTA.Ped ped, string gangRef)
         {
-            if (menu == null || GetRelation(ped) != PedRelation.Allied)
+            if (menu == null || GetRelation(ped) != PedRelation.UnsetAlt)
                 return;
             bool repeated = !TryRegisterRecent(ped);
             // Repeated greetings use a separate set of line key and texts from first greetings.
             SpeakDialogue(ped, gangRef, repeated ? StringTable.BIY() : StringTable.BIx(), repeated ? StringTable.BIZ() : StringTable.BIy(), repeated ? StringTable.BiA() : StringTable.BIz());
-            SetPendingAction(() => bj(ped, gangRef));
+            SetPendingAction(() => ShowGangTalkMenu(ped, gangRef));
         }
 
         /// <summary>
@@ -45,23 +45,23 @@ namespace App.Reporting
 
         private void OfferNegotiation(GTA.Ped ped, string title)
         {
-            if (menu == null || GetRelation(ped) != PedRelation.Allied)
+            if (menu == null || GetRelation(ped) != PedRelation.UnsetAlt)
                 return;
 
             var options = new List<(string, string, GTA.Ped, Action)>
             {
-                (LocalizationUtils.Pick(StringTable.Bia(), StringTable.BiB(), config?.Language), StringTable.IQ(), ped, () => aK(ped, false)),
-                (LocalizationUtils.Pick(StringTable.Bib(), StringTable.BiC(), config?.Language), LocalizationUtils.Pick(StringTable.Bic(), StringTable.BiD(), config?.Language), ped, () => aK(ped, true))
+                (LocalizationUtils.Pick(StringTable.Bia(), StringTable.BiB(), config?.Language), StringTable.IQ(), ped, () => ResolveNegotiation(ped, false)),
+                (LocalizationUtils.Pick(StringTable.Bib(), StringTable.BiC(), config?.Language), LocalizationUtils.Pick(StringTable.Bic(), StringTable.BiD(), config?.Language), ped, () => ResolveNegotiation(ped, true))
             };
             menu.SetPendingTitle(title);
-            menu.ShowOptions(options, () => bj(ped, StringTable.BfL()), null);
+            menu.ShowOptions(options, () => ShowGangTalkMenu(ped, StringTable.BfL()), null);
         }
 
         private void ProcessApproach(GTA.Ped ped, string source)
         {
             var player = GTA.Game.Player.Character;
             if (ped == null || !ped.Exists() || player == null || !player.Exists()) return;
-            if (GetRelation(ped) != PedRelation.Allied) return;
+            if (GetRelation(ped) != PedRelation.UnsetAlt) return;
 
             menu?.Hide();
             // Both checks must pass. A null PairFilter counts as a rejection, which still produces
@@ -103,17 +103,17 @@ namespace App.Reporting
 
             var options = new List<(string, string, GTA.Ped, Action)>
             {
-                (LocalizationUtils.Pick(StringTable.BiI(), StringTable.Bii(), config?.Language), StringTable.IQ(), ped, () => aL(ped, false)),
-                (LocalizationUtils.Pick(StringTable.BiJ(), StringTable.Bij(), config?.Language), StringTable.IQ(), ped, () => aL(ped, true))
+                (LocalizationUtils.Pick(StringTable.BiI(), StringTable.Bii(), config?.Language), StringTable.IQ(), ped, () => ResolveFactionDeal(ped, false)),
+                (LocalizationUtils.Pick(StringTable.BiJ(), StringTable.Bij(), config?.Language), StringTable.IQ(), ped, () => ResolveFactionDeal(ped, true))
             };
             menu.SetPendingTitle(title);
-            menu.ShowOptions(options, () => bj(ped, StringTable.BfM()), null);
+            menu.ShowOptions(options, () => ShowGangTalkMenu(ped, StringTable.BfM()), null);
         }
 
         private void ShowWeaponInventory(GTA.Ped ped, string gangRef)
         {
-            var weapons = z(ped);
-            var names = string.Join(StringTable.TextSlot137(), weapons.ConvertAll(hash => b(hash)).ToArray());
+            var weapons = GetPedWeapons(ped);
+            var names = string.Join(StringTable.TextSlot137(), weapons.ConvertAll(hash => GetWeaponName(ped, hash)).ToArray());
             string lineKey;
             string text;
             string altText;
@@ -139,7 +139,7 @@ namespace App.Reporting
             }
             var suffix = TryBlockPed(ped) ? LocalizationUtils.Pick(StringTable.Biq(), StringTable.BiR(), config?.Language) : null;
             SpeakDialogueWithTokens(ped, gangRef, lineKey, text, altText, suffix, suffix, StringTable.Bir(), names);
-            SetPendingAction(() => bj(ped));
+            SetPendingAction(() => ShowGangTalkMenu(ped));
         }
 
         private string GetGangRef(GTA.Ped ped)
@@ -235,7 +235,7 @@ namespace App.Reporting
         {
             if (string.IsNullOrWhiteSpace(gangRef) || config?.GangLoadouts == null)
                 return null;
-            var profile = config.GangLoadouts.Values.FirstOrDefault(candidate => candidate?.GangRef == gangRef);
+            var profile = config.GangLoadouts.Values.FirstOrDefault(candidate => candidate?.RefName == gangRef);
             if (profile?.DialogueLines == null || profile.DialogueLines.Count == 0)
                 return null;
             // The language-qualified key is tried first, then the key with the fixed prefix. No
@@ -299,7 +299,7 @@ namespace App.Reporting
                     // The hash is copied into a local, so each option's callback keeps its own
                     // weapon value.
                     var hash = weapon.Hash;
-                    options.Add((lte(owner, weapon.Hash), label, seller, () => QueueWeaponShare(owner, seller, hash)));
+                    options.Add((GetWeaponName(owner, weapon.Hash), label, seller, () => QueueWeaponShare(owner, seller, hash)));
                 }
             }
 
@@ -335,7 +335,7 @@ namespace App.Reporting
                 return;
             if (!owner.Weapons.HasWeapon(weapon))
                 return;
-            if (!ApproachPlayer(seller))
+            if (!IsWithinReach(seller))
                 return;
             // Ammo is read at queue time. The seller later receives this count, not whatever the
             // owner holds when the animation starts.
@@ -371,7 +371,7 @@ namespace App.Reporting
                 GTA.UI.Notification.PostTicker(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BiZ(), StringTable.Biz(), config?.Language), false, true);
                 return;
             }
-            if (!ApproachPlayer(seller))
+            if (!IsWithinReach(seller))
             {
                 InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.BJA(), seller.Handle));
                 return;
@@ -462,7 +462,7 @@ namespace App.Reporting
         /// <summary>
         /// Created on first use and then reused for every interaction.
         /// </summary>
-        private InteractionController Negotiator => Reaction ?? (Reaction = new InteractionController(config, LogDebug));
+        private App.MilitaryPatrols.InteractionController Negotiator => Reaction ?? (Reaction = new App.MilitaryPatrols.InteractionController(config, LogDebug));
 
         private bool CanAccessPed(GTA.Ped player, GTA.Ped ped)
         {
@@ -560,7 +560,7 @@ namespace App.Reporting
             }
             if (hash == 0u || hash == (uint)GTA.WeaponHash.Unarmed)
                 return FindFallbackWeaponLabel(ped);
-            return lte(ped, (GTA.WeaponHash)hash);
+            return GetWeaponName(ped, (GTA.WeaponHash)hash);
         }
 
         private string FindFallbackWeaponLabel(GTA.Ped ped)
@@ -573,12 +573,12 @@ namespace App.Reporting
                 // The first non-melee weapon wins. A melee weapon is used only when nothing else
                 // is present, and the generic label only when the ped has no weapon.
                 if (weapon.Group != GTA.WeaponGroup.Melee && weapon.Group != GTA.WeaponGroup.Unarmed)
-                    return lte(ped, weapon.Hash);
+                    return GetWeaponName(ped, weapon.Hash);
                 if (fallback == null)
                     fallback = weapon;
             }
             if (fallback != null)
-                return lte(ped, fallback.Hash);
+                return GetWeaponName(ped, fallback.Hash);
             return LocalizationUtils.Pick(StringTable.Ws(), StringTable.BJH(), config?.Language);
         }
 
@@ -600,7 +600,7 @@ namespace App.Reporting
                 } 
                 catch { }
                 TrackedCount = 0;
-                GTA.Ped current = menu?.GetCurrentPed();
+                GTA.Ped current = menu?.GetCurrentPed;
                 // Matching formationIndex to the current ped keeps the next frame from treating it
                 // as a new ped, so MissCount survives the error.
                 formationIndex = current?.Handle ?? -1;
@@ -621,19 +621,19 @@ namespace App.Reporting
         {
             if (menu == null)
                 return;
-            var ped = menu.GetCurrentPed();
+            var ped = menu.GetCurrentPed;
             int now = GTA.Game.GameTime;
             // ScoreValue is a keep-alive deadline. Each frame with a visible menu and a live ped
             // extends it by 4000 ms, so the session survives brief menu hides but is torn down
             // after 4 s without one.
-            if (menu.IsMenuVisible() && ped != null && ped.Exists())
+            if (menu.IsMenuVisible && ped != null && ped.Exists())
                 ScoreValue = now + 4000;
             if (ped == null || !ped.Exists() || now >= ScoreValue)
             {
                 ResetSession();
                 return;
             }
-            if (!menu.IsMenuVisible())
+            if (!menu.IsMenuVisible)
                 return;
             // When a different ped is selected, the old headshot and backoff are released, so the
             // preview never shows the previous ped's portrait.

@@ -35,7 +35,7 @@ namespace App.Reporting
                     return;
                 }
 
-                if (this.menu != null && this.menu.IsMenuVisible())
+                if (this.menu != null && this.menu.IsMenuVisible)
                 {
                     return;
                 }
@@ -132,7 +132,7 @@ namespace App.Reporting
         /// </summary>
         private void UpdateSquadCommand(Ped player)
         {
-            if (!this.RecruitsJoinInteractions())
+            if (!this.RecruitsJoinInteractions)
             {
                 return;
             }
@@ -158,11 +158,11 @@ namespace App.Reporting
             }
 
             this.ShotCount = Game.GameTime + 2000;
-            // Drops null entries and entries whose C() is true, so finished interactions stop
+            // Drops null entries and entries no longer listed as active, so finished interactions stop
             // excluding candidates in FindNearestInteraction.
             this.activeInteractions.RemoveWhere(delegate (Interaction candidate)
             {
-                return candidate == null || candidate.C();
+                return candidate == null || PredicateCache.Instance.IsInteractionUnlisted(candidate);
             });
 
             Interaction interaction = null;
@@ -323,7 +323,7 @@ namespace App.Reporting
 
             bool playerVirtualBridge = this.IsPlayerLed(interaction);
             // Only for a player-led fight with an active threat: the convoy driver's state machine
-            // is cleared and d(false) is called before anyone is dispatched.
+            // is cleared and the convoy is ended before anyone is dispatched.
             if (playerVirtualBridge && this.IsThreatActive())
             {
                 Ped driver = this.convoyDriver;
@@ -333,7 +333,7 @@ namespace App.Reporting
                 }
 
                 DebugUtils.Log(this.config, string.Format(StringTable.BJl(), this.PendingCommand));
-                this.d(false);
+                this.EndConvoy(false);
             }
 
             // Side lookup order: a player leader on A, then on B, then the virtual-ally flags.
@@ -634,13 +634,13 @@ namespace App.Reporting
             Ped player = Game.Player.Character;
             if (player != null && player.Exists())
             {
-                GroupFormationUtils.TryAddMember(this.o(player), ped, true);
+                GroupFormationUtils.TryAddMember(this.EnsureGroup(player), ped, true);
                 GroupFormationUtils.SetNeverLeavesGroup(ped, true);
-                // A ped already in the convoy vehicle is handled by HandleVehicleSeatChange, and D
+                // A ped already in the convoy vehicle is handled by HandleVehicleSeatChange, and StartFollowing
                 // is skipped for it.
                 if (!this.HandleVehicleSeatChange(ped))
                 {
-                    this.D(ped, player);
+                    this.StartFollowing(ped, player);
                 }
             }
 
@@ -649,7 +649,7 @@ namespace App.Reporting
 
         /// <summary>
         /// Returns false only when the ped is not in the convoy vehicle. Passengers return true
-        /// with no change. For the driver, c is called either under ThreeAlt with DefaultAlt or
+        /// with no change. For the driver, ApplyDrivingTask is called either under ThreeAlt with DefaultAlt or
         /// when the driver is not in an ambush state.
         /// </summary>
         private bool HandleVehicleSeatChange(Ped ped)
@@ -668,11 +668,11 @@ namespace App.Reporting
 
             if (this.PendingCommand == ApproachMode.ThreeAlt && this.ConfigState == PedRole.DefaultAlt)
             {
-                this.c(driver, vehicle);
+                this.ApplyDrivingTask(driver, vehicle);
             }
             else if (!this.IsInAmbushState(driver))
             {
-                this.c(driver, vehicle);
+                this.ApplyDrivingTask(driver, vehicle);
             }
 
             DebugUtils.Log(this.config, string.Format(StringTable.BJR(), ped.Handle, this.PendingCommand, this.convoyRole));
@@ -740,7 +740,7 @@ namespace App.Reporting
                 return;
             }
 
-            VehicleSeat vehicleSeat = this.FindFreeSeat(currentVehicle);
+            VehicleSeat vehicleSeat = FindFreeSeat(currentVehicle);
             if (vehicleSeat == VehicleSeat.None)
             {
                 return;

@@ -7,6 +7,7 @@ using GTA.Math;
 using GTA.Native;
 using GTA.UI;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Enums;
 using InteractV.Helpers;
 using InteractV.Models;
@@ -149,7 +150,7 @@ namespace App.Reporting
                     // ReattachFollower, so the reattach starts from a not-following state.
                     TrackedHandles.Remove(bf.Handle);
                     FollowerActive[bf.Handle] = false;
-                    this.ReattachFollower(bf, ba);
+                    this.StartFollowing(bf, ba);
                 }
                 distantSince.Remove(bf.Handle);
                 // Counts every follower handled, including passengers whose car had already been
@@ -202,7 +203,7 @@ namespace App.Reporting
             distantSince.Remove(be.Handle);
 
             RemovePlayerBlip(be.Handle);
-            this.ForgetHandle(be.Handle);
+            this.ClearHandleState(be.Handle);
 
             // A ped held by an active interaction is left to that interaction and is not released
             // to the game here.
@@ -274,14 +275,14 @@ namespace App.Reporting
             {
                 return;
             }
-            Ped bb = menu.GetCurrentPed();
+            Ped bb = menu.GetCurrentPed;
             if (ba != null && bb != null && bb.Exists() && bb.Handle != ba.Handle)
             {
                 return;
             }
             PendingAction = null;
             IsDisposed = false;
-            if (!menu.IsMenuVisible())
+            if (!menu.IsMenuVisible)
             {
                 return;
             }
@@ -775,7 +776,7 @@ namespace App.Reporting
             {
                 IsDriving = false;
             }
-            this.AssignConvoyTask(bd, bc);
+            this.ApplyDrivingTask(bd, bc);
             Notification.PostTicker(LocalizationUtils.Pick("Initiating Action : " + GetModeTitle(ba, true), "Initiation de l'Action : " + GetModeTitle(ba, false), config?.Language), false, true);
         }
 
@@ -805,28 +806,28 @@ namespace App.Reporting
             ShopRobbery bi = bg as ShopRobbery;
             // After a successful robbery, its target and radii go to Start, and the convoy returns
             // to Zero with IsDriving set.
-            if (bi != null && bi.IsDone && bi.IsSucceeded())
+            if (bi != null && bi.IsDone && bi.IsSucceeded)
             {
                 this.GetOrCreateStateMachine(bc).SetState(null);
-                this.Start(bi.GetTargetPed(), bi.GetSearchRadius(), bi.GetEntryRadius(), bi.GetDefenseChance());
+                this.Start(bi.GetShopPosition, bi.GetSearchRadius, bi.GetEntryRadius, bi.GetDefenseChance);
                 PendingCommand = ApproachMode.Zero;
                 IsDriving = true;
-                this.AssignConvoyTask(bc, bb);
+                this.ApplyDrivingTask(bc, bb);
                 GTA.UI.Screen.ShowSubtitle(LocalizationUtils.Pick("Action success. Resuming standard menu...", "Succès de l'action. Reprise du menu standard...", config?.Language), 3500);
-                DebugUtils.Log(config, $"[GangBribe] Sprint successfully completed and state queued for Now={bi.GetTargetPed()}. Resuming main bribe loop.");
+                DebugUtils.Log(config, $"[GangBribe] Sprint successfully completed and state queued for Now={bi.GetTargetPed}. Resuming main bribe loop.");
             }
-            else if (bi != null && bi.IsReadyToFinish())
+            else if (bi != null && bi.IsReadyToFinish)
             {
                 if (!this.TryExecuteRobbery(bi, bc))
                 {
                     bi.AbandonWithReason("Sync failed in completion loop.");
                     // The crew is captured before EndConvoy so they can be reattached to the
                     // player afterwards.
-                    List<Ped> bz = bi.GetCrewPeds().Where(PredicateCache.Instance.IsAliveNonPlayerPlain).ToList();
+                    List<Ped> bz = bi.GetCrewPeds.Where(PredicateCache.Instance.IsAliveNonPlayerPlain).ToList();
                     this.EndConvoy(false);
                     foreach (Ped bj in bz)
                     {
-                        this.ReattachFollower(bj, ba);
+                        this.StartFollowing(bj, ba);
                     }
                     GTA.UI.Notification.PostTicker(LocalizationUtils.Pick("Co-driver sync failed during completion phase. Bribe aborted.", "Échec de la synchronisation du copilote lors de la phase de finition. Pot-de-vin abandonné.", config?.Language), false, true);
                 }
@@ -840,25 +841,25 @@ namespace App.Reporting
                 }
                 this.GetOrCreateStateMachine(bc).SetState(null);
                 ShopRobbery bk = bg as ShopRobbery;
-                if (bk != null && !bk.IsCancelled())
+                if (bk != null && !bk.IsCancelled)
                 {
                     // An escape during Three keeps the mode, and the next attempt waits 2.5 s.
-                    if (bk.IsEscaped() && PendingCommand == ApproachMode.Three)
+                    if (bk.IsEscaped && PendingCommand == ApproachMode.Three)
                     {
-                        this.AssignConvoyTask(bc, bb);
+                        this.ApplyDrivingTask(bc, bb);
                         CommandIndex = Game.GameTime + 2500;
                     }
                     else
                     {
                         PendingCommand = ApproachMode.Zero;
-                        this.AssignConvoyTask(bc, bb);
+                        this.ApplyDrivingTask(bc, bb);
                         GTA.UI.Notification.PostTicker(LocalizationUtils.Pick("Return Trip finished. Resuming standard menu...", "Trajet de Retour terminé. Reprise du menu standard...", config?.Language), false, true);
                     }
                 }
                 else if (PendingCommand != ApproachMode.OneAlt || PendingCommand != ApproachMode.OneAlt)
                 {
                     PendingCommand = ApproachMode.Zero;
-                    this.AssignConvoyTask(bc, bb);
+                    this.ApplyDrivingTask(bc, bb);
                     GTA.UI.Notification.PostTicker(LocalizationUtils.Pick("Stealth Car Hit finished. Resuming standard menu...", "Collision de l’Ombre terminée. Reprise du menu standard...", config?.Language), false, true);
                 }
                 else

@@ -205,12 +205,12 @@ namespace App.Reporting
 
         private bool TryExecuteRobbery(ShopRobbery robbery, Ped leader)
         {
-            if (robbery == null || !robbery.IsReadyToFinish() || Tracker == null)
+            if (robbery == null || !robbery.IsReadyToFinish || Tracker == null)
             {
                 return false;
             }
 
-            List<Ped> crew = robbery.GetCrewPeds()
+            List<Ped> crew = robbery.GetCrewPeds
                 .Where(p => p != null && p.Exists() && !p.IsDead && !p.IsPlayer)
                 .ToList();
             if (crew.Count == 0 || leader == null || !leader.Exists() || leader.IsDead)
@@ -224,7 +224,7 @@ namespace App.Reporting
             GetOrCreateStateMachine(leader).SetState(null);
 
             List<Ped> followers = crew.Where(p => p.Handle != leader.Handle).ToList();
-            if (!Tracker(leader, followers, robbery.GetTargetPed(), gang, robbery.GetGetawayVehicle(), robbery.GetSeatsByHandle()))
+            if (!Tracker(leader, followers, robbery.GetTargetPed, gang, robbery.GetGetawayVehicle, robbery.GetSeatsByHandle))
             {
                 return false;
             }
@@ -245,7 +245,7 @@ namespace App.Reporting
             FinishAmbush(false);
 
             // Uses a fallback text when the robbery has no target ped.
-            string victimHandle = robbery.GetTargetPed()?.Handle.ToString() ?? StringTable.TextSlot104();
+            string victimHandle = robbery.GetTargetPed?.Handle.ToString() ?? StringTable.TextSlot104();
             DebugUtils.Log(config, string.Format(StringTable.RobberyHandoffLog(), victimHandle, crew.Count));
             return true;
         }
@@ -261,7 +261,7 @@ namespace App.Reporting
                 // Returning true with PendingCommand set to Zero keeps the hijack from being
                 // retried on every tick while the vehicle is full.
                 PendingCommand = ApproachMode.Zero;
-                ResumeCruise(driver, vehicle);
+                ApplyDrivingTask(driver, vehicle);
                 return true;
             }
 
@@ -286,7 +286,7 @@ namespace App.Reporting
                         recruit.Task.EnterVehicle(vehicle, seat);
                     }
                 },
-                () => ResumeCruise(driver, vehicle),
+                () => ApplyDrivingTask(driver, vehicle),
                 () => IsRunningState()));
 
             DebugUtils.Log(config, string.Format(StringTable.HijackAssignedLog(), recruit.Handle));
@@ -570,8 +570,8 @@ namespace App.Reporting
                 StringTable.TextSlot2(),
                 GangSpotStore.GetAllSpots()
                     .Where(spot => !string.Equals(spot.OwnerRefName, gang.Ref, StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(spot => spot.Id, StringComparer.OrdinalIgnoreCase)
-                    .Select(spot => spot.Name));
+                    .OrderBy(spot => spot.SpotId, StringComparer.OrdinalIgnoreCase)
+                    .Select(spot => spot.SpotId));
         }
 
         private void UpdateAmbush(Ped leader, Vehicle vehicle, Ped driver)
@@ -592,7 +592,7 @@ namespace App.Reporting
                     {
                         PendingCommand = ApproachMode.Zero;
                         ResetAmbush();
-                        ResumeCruise(driver, vehicle);
+                        ApplyDrivingTask(driver, vehicle);
                         return;
                     }
 
@@ -714,7 +714,7 @@ namespace App.Reporting
                     ApplyAmbushRelations(ambushCrew);
                     HideSellerMenu();
                     IsDriving = true;
-                    ResumeCruise(driver, vehicle);
+                    ApplyDrivingTask(driver, vehicle);
                     PedSpeech.PlaySpeech(driver, StringTable.DismountSpeech(), StringTable.SpeechParams());
                     convoyPhase = ConvoyPhase.Busy;
                     EjectPedsFromVehicles();

@@ -265,13 +265,13 @@ namespace App.Reporting
                 return false;
             }
 
-            if (menu == null || !menu.IsMenuVisible())
+            if (menu == null || !menu.IsMenuVisible)
             {
                 Carrier = null;
                 return false;
             }
 
-            if (menu.GetCurrentPed() == null || menu.GetCurrentPed().Handle != selectedBuyer.Handle)
+            if (menu.GetCurrentPed == null || menu.GetCurrentPed.Handle != selectedBuyer.Handle)
             {
                 Carrier = null;
                 return false;
@@ -454,7 +454,7 @@ namespace App.Reporting
                 if (isOwnGang)
                 {
                     string groupRef = gangId.Ref;
-                    int referralStanding = economy.Tuning.ReferralStanding;
+                    float referralStanding = economy.Tuning.ReferralStanding;
                     economy.AdjustCurrentPlayerStanding(groupRef, referralStanding, StringTable.Bll());
                 }
                 MarkHandled(buyer);
@@ -485,7 +485,7 @@ namespace App.Reporting
             bool inVehicle = ped.IsInVehicle();
             bool isBackingOut = PendingCommand == ApproachMode.Two && convoyPhase == ConvoyPhase.Busy;
             bool isRobbing = PendingCommand == ApproachMode.Three && (convoyDriver != null && convoyDriver.Exists())
-                && (GetOrCreateStateMachine(convoyDriver).CurrentState as ShopRobbery)?.IsEngaged() == true;
+                && (GetOrCreateStateMachine(convoyDriver).CurrentState as ShopRobbery)?.IsEngaged == true;
             bool isHolding = PendingCommand == ApproachMode.ThreeAlt && ConfigState != default(PedRole) && ConfigState != PedRole.DefaultAlt;
             if (!inVehicle && (isBackingOut || isRobbing || isHolding))
             {
@@ -493,10 +493,10 @@ namespace App.Reporting
                 {
                     DebugUtils.Log(config, string.Format(StringTable.BlN(), PendingCommand));
                 }
-                // If UpdateApproach changes PendingCommand, the tick ends here with IsCarrying
+                // If UpdateModeProgress changes PendingCommand, the tick ends here with IsCarrying
                 // cleared, so the vehicle branches below wait for the next tick.
                 ApproachMode previousMode = PendingCommand;
-                UpdateApproach(ped, convoyVehicle, convoyDriver);
+                UpdateModeProgress(ped, convoyVehicle, convoyDriver);
                 if (PendingCommand != previousMode)
                 {
                     IsCarrying = false;
@@ -521,7 +521,7 @@ namespace App.Reporting
                 {
                     if (IsParking && ped.SeatIndex == VehicleSeat.Driver)
                     {
-                        ReleaseConvoy(false);
+                        ReleaseConvoySlots(false);
                         AssignNearbyPedsToSeats(ped);
                     }
                     else
@@ -536,7 +536,7 @@ namespace App.Reporting
                 {
                     if (IsParking)
                     {
-                        ReleaseConvoy(false);
+                        ReleaseConvoySlots(false);
                     }
                     IsDropped = false;
                     AssignNearbyPedsToSeats(ped);
@@ -566,7 +566,7 @@ namespace App.Reporting
                 }
                 else
                 {
-                    ReleaseConvoy(false);
+                    ReleaseConvoySlots(false);
                     NotifyAllPeds(ped);
                 }
                 DropCount = 0;
@@ -585,7 +585,7 @@ namespace App.Reporting
         private bool TryAbortPursuit(Ped ped)
         {
             // Non-convoy modes and ApproachMode.Two are left to the normal release path.
-            if (!IsConvoyMode(PendingCommand) || PendingCommand == ApproachMode.Two)
+            if (!IsExtendedMode(PendingCommand) || PendingCommand == ApproachMode.Two)
             {
                 return false;
             }

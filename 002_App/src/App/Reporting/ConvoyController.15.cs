@@ -21,7 +21,7 @@ namespace App.Reporting
         {
             Vehicle vehicle = convoyVehicle;
             // Boarding is refused while the pending command is Follow.
-            if (vehicle == null || !vehicle.Exists() || PendingCommand == ApproachMode.Follow)
+            if (vehicle == null || !vehicle.Exists() || PendingCommand == ApproachMode.ZeroAlt)
             {
                 return false;
             }
@@ -222,10 +222,10 @@ namespace App.Reporting
             else
             {
                 JoinPlayerGroup(driver);
-                PrepareFollower(driver);
+                RefreshFollowerLoadout(driver);
             }
             // Vacant seats are filled, and the machine is cleared with SetState(null), before
-            // StartDriverTask so no earlier state overrides the driving task.
+            // ApplyDrivingTask so no earlier state overrides the driving task.
             FollowerActive[driver.Handle] = false;
             FillVacantSeats(vehicle, player, driver);
             GetOrCreateStateMachine(driver).SetState(null);
@@ -239,7 +239,7 @@ namespace App.Reporting
             IsDriving = false;
             IsWaitingDriver = false;
             convoyRole = DrivingStyle2.StandardAlt;
-            StartDriverTask(driver, vehicle);
+            ApplyDrivingTask(driver, vehicle);
             OrderConvoyPedsToVehicle(vehicle, driver);
             DropCount = Game.GameTime + 2000;
             DebugUtils.Log(config, $"Vehicle: driver selected (handle={driver.Handle})");
@@ -248,7 +248,7 @@ namespace App.Reporting
             if (BoardCount > 0 && Game.GameTime < BoardCount)
             {
                 BoardCount = 0;
-                ExecuteApproach(ApproachMode.Two, player, vehicle, driver);
+                StartMode(ApproachMode.Two, player, vehicle, driver);
             }
         }
 
@@ -274,7 +274,7 @@ namespace App.Reporting
             else
             {
                 JoinPlayerGroup(driver);
-                PrepareFollower(driver);
+                RefreshFollowerLoadout(driver);
             }
             FollowerActive[driver.Handle] = false;
             // Whatever budget the driver leaves goes to the occupants, clamped at 0. With
@@ -291,14 +291,14 @@ namespace App.Reporting
             IsDriving = false;
             IsWaitingDriver = false;
             convoyRole = DrivingStyle2.StandardAlt;
-            StartDriverTask(driver, vehicle);
+            ApplyDrivingTask(driver, vehicle);
             OrderConvoyPedsToVehicle(vehicle, driver);
             DropCount = Game.GameTime + 2000;
             DebugUtils.Log(config, $"Vehicle: player-slot driver selected (handle={driver.Handle})");
             if (BoardCount > 0 && Game.GameTime < BoardCount)
             {
                 BoardCount = 0;
-                ExecuteApproach(ApproachMode.Two, player, vehicle, driver);
+                StartMode(ApproachMode.Two, player, vehicle, driver);
             }
             return true;
         }
@@ -384,7 +384,7 @@ namespace App.Reporting
                 else
                 {
                     JoinPlayerGroup(slotDriver);
-                    PrepareFollower(slotDriver);
+                    RefreshFollowerLoadout(slotDriver);
                 }
                 // Drivers over the cap still join the player group but get their own
                 // "ConvoyFollower" machine instead of the shared one; IsOccupied records which
@@ -637,7 +637,7 @@ namespace App.Reporting
         {
             // Runs only under Follow with no active drive, and at most once per 1000 ms of game
             // time held in PassengerCount.
-            if (PendingCommand != ApproachMode.Follow || IsDriving || Game.GameTime < PassengerCount || player == null || !player.Exists() || player.IsDead)
+            if (PendingCommand != ApproachMode.ZeroAlt || IsDriving || Game.GameTime < PassengerCount || player == null || !player.Exists() || player.IsDead)
             {
                 return;
             }

@@ -111,17 +111,17 @@ namespace App.Reporting
         /// <summary>
         /// Only the first two elements of the tuple are kept, and the other two are discarded.
         /// </summary>
-        private (float, GTA.VehicleDrivingFlags) GetDrivingSpeed() { var (speed, flags, _, _) = A(convoyRole); return (speed, flags); }
+        private (float, GTA.VehicleDrivingFlags) GetDrivingSpeed() { var (speed, flags, _, _) = GetDrivingStyle(convoyRole); return (speed, flags); }
         private bool IsRunningFlag() => IsDriving;
         /// <summary>
         /// This returns the same pair as GetDrivingSpeed.
         /// </summary>
-        private (float, GTA.VehicleDrivingFlags) GetDrivingFlags() { var (speed, flags, _, _) = A(convoyRole); return (speed, flags); }
+        private (float, GTA.VehicleDrivingFlags) GetDrivingFlags() { var (speed, flags, _, _) = GetDrivingStyle(convoyRole); return (speed, flags); }
         private bool IsRunningState() => IsDriving;
         /// <summary>
         /// This returns the same pair as GetDrivingSpeed.
         /// </summary>
-        private (float, GTA.VehicleDrivingFlags) GetDrivingSnapshot() { var (speed, flags, _, _) = A(convoyRole); return (speed, flags); }
+        private (float, GTA.VehicleDrivingFlags) GetDrivingSnapshot() { var (speed, flags, _, _) = GetDrivingStyle(convoyRole); return (speed, flags); }
 
         /// <summary>
         /// IsConvoyComplete treats a WaypointIndex of Waypoints.Count - 1 or more as the end of the
@@ -534,7 +534,7 @@ namespace App.Reporting
             /// the caller is never replaced.
             /// </summary>
             internal void Run() {
-                Controller.b(Key);
+                Controller.GivePlayerWeapon(Key);
                 if (IsWeaponMode) {
                     Controller.OfferWeaponTrade(Game.Player.Character, Target, (GTA.WeaponHash)WeaponHash,
                         OnComplete ?? (OnComplete = new Action(RunFallback)), true);
@@ -585,7 +585,7 @@ namespace App.Reporting
                     string.Format(StringTable.Cwo(), count * 10, count * Multiplier, BaseCost),
                     string.Format(StringTable.CwP(), count * 10, count * Multiplier, BaseCost),
                     Controller.config?.Language);
-            internal void ApplyCost(int count) => Controller.A(Target, Key, Name, count, count * Multiplier);
+            internal void ApplyCost(int count) => Controller.BuyAmmo(Target, Key, Name, count, count * Multiplier);
             internal void Announce() => Controller.ShowAmmoShopMenu(Target, Key);
         }
 
@@ -624,7 +624,7 @@ namespace App.Reporting
             internal bool IsHandleMatch(GTA.Ped ped) => ped != null && ped.Exists() && ped.Handle == Handle;
         }
 
-        private sealed class DistanceComparer
+        internal sealed class DistanceComparer
         {
             public GTA.Ped Origin;
 

@@ -129,21 +129,21 @@ namespace App.Reporting
             
             internal void TryInvokeAndPrompt()
             {
-                // The menu advances only when CanFlee allows it. Otherwise the callback does
+                // The menu closes only when CanFlee allows it. Otherwise the callback does
                 // nothing at all.
                 if (!Manager.CanFlee(Ped))
                     return;
-                Manager.menu?.A();
+                Manager.menu?.Hide();
             }
             
             internal void ChargeAndSpawnGroup()
             {
                 // The player's distance to the ped is measured when the callback runs, not when
                 // the menu was built.
-                bool accepted = Manager.A(Ped, Localization.StringTable.Cwp(), Game.Player.Character.Position.DistanceTo(Ped.Position), false);
-                // The menu advances whether or not the request was accepted, and before the ticker
+                bool accepted = Manager.TryIssueOrder(Ped, Localization.StringTable.Cwp(), Game.Player.Character.Position.DistanceTo(Ped.Position), false);
+                // The menu closes whether or not the request was accepted, and before the ticker
                 // is shown. Only the ticker depends on the result.
-                Manager.menu?.A();
+                Manager.menu?.Hide();
                 Manager.ShowTicker(accepted, Localization.StringTable.CwQ(), Localization.StringTable.Cwq(), Localization.StringTable.CwR(), Localization.StringTable.Cwr());
             }
             
@@ -205,13 +205,13 @@ namespace App.Reporting
             
             internal void AttachWhenEligible()
             {
-                // Nothing happens unless Partner may command Ped. The menu advances only after the
-                // call to A.
+                // Nothing happens unless Partner may command Ped. The menu closes only after the
+                // call to AddFollower.
                 if (!Actions.Manager.CanCommandPed(Actions.Partner, Actions.Ped))
                     return;
-                // When Silent is true, the last two flags passed to A are false.
-                Actions.Manager.A(Actions.Ped, Game.Player.Character, true, !Silent, !Silent);
-                Actions.Manager.menu?.A();
+                // When Silent is true, the last two flags passed to AddFollower are false.
+                Actions.Manager.AddFollower(Actions.Ped, Game.Player.Character, true, !Silent, !Silent);
+                Actions.Manager.menu?.Hide();
             }
         }
         
@@ -269,10 +269,10 @@ namespace App.Reporting
                     ConvoyController.ShowNotification(reason);
                     return;
                 }
-                // The menu advances only when TargetCheck succeeds. A failed check leaves the menu
-                // where it is.
+                // The menu closes only when TargetCheck succeeds. A failed check leaves the menu
+                // open.
                 if (Manager.TargetCheck(player, Ped, App.MilitaryPatrols.Step.A))
-                    Manager.menu?.A();
+                    Manager.menu?.Hide();
             }
             
             internal void ConfirmThenPromptAlternate()
@@ -285,7 +285,7 @@ namespace App.Reporting
                     return;
                 }
                 if (Manager.TargetCheck(player, Ped, App.MilitaryPatrols.Step.LowAlt))
-                    Manager.menu?.A();
+                    Manager.menu?.Hide();
             }
             
             internal void ReleaseOrderedPed()
@@ -321,7 +321,7 @@ namespace App.Reporting
                     return;
                 }
                 if (Manager.TargetCheck(player, Ped, App.MilitaryPatrols.Step.A))
-                    Manager.menu?.A();
+                    Manager.menu?.Hide();
             }
             
             internal void ConfirmAndPromptAlternate()
@@ -334,7 +334,7 @@ namespace App.Reporting
                     return;
                 }
                 if (Manager.TargetCheck(player, Ped, App.MilitaryPatrols.Step.LowAlt))
-                    Manager.menu?.A();
+                    Manager.menu?.Hide();
             }
             
             internal void ResetPed()
@@ -520,7 +520,7 @@ namespace App.Reporting
             
             internal string LookupWeaponLabel(WeaponHash weapon)
             {
-                return Manager.lte(Ped, weapon);
+                return Manager.GetWeaponName(Ped, weapon);
             }
             
             internal void ApplyWeaponSelection()
@@ -612,7 +612,7 @@ namespace App.Reporting
                     Manager.lastSeenTimes[Recipient.Handle] = (uint)Weapon;
                 // Both language variants are built before Pick chooses one, so lte runs twice. A
                 // null config passes a null language.
-                Notification.PostTicker(LocalizationUtils.Pick(Localization.StringTable.CwU() + Manager.lte(Recipient, Weapon) + Localization.StringTable.hS(), Localization.StringTable.BiV() + Manager.lte(Recipient, Weapon) + Localization.StringTable.Cwu(), Manager.config?.Language), false, true);
+                Notification.PostTicker(LocalizationUtils.Pick(Localization.StringTable.CwU() + Manager.GetWeaponName(Recipient, Weapon) + Localization.StringTable.hS(), Localization.StringTable.BiV() + Manager.GetWeaponName(Recipient, Weapon) + Localization.StringTable.Cwu(), Manager.config?.Language), false, true);
             }
         }
         
@@ -693,11 +693,11 @@ namespace App.Reporting
                     PedQuery.b(Vehicle, Seat);
                     return;
                 }
-                // A recruitable ped gets false for the last two flags of A. A non-recruitable ped
+                // A recruitable ped gets false for the last two flags of AddFollower. A non-recruitable ped
                 // gets true.
                 bool recruitable = Manager.IsFeatureEnabled() && Manager.HasRecruitableGroupType(Ped);
-                Manager.A(Ped, Driver, true, !recruitable, !recruitable);
-                // A runs before the state machine switches to EnterVehicleState.
+                Manager.AddFollower(Ped, Driver, true, !recruitable, !recruitable);
+                // AddFollower runs before the state machine switches to EnterVehicleState.
                 // GetOrCreateStateMachine supplies the machine if the ped has none yet.
                 Manager.GetOrCreateStateMachine(Ped).SetState(new EnterVehicleState(Ped, Vehicle, Seat));
             }
@@ -724,16 +724,16 @@ namespace App.Reporting
             
             internal void LogDisplayOne()
             {
-                // The message is logged before the menu advances. A null menu skips only the
-                // advance.
+                // The message is logged before the menu closes. A null menu skips only the
+                // closing.
                 Manager.log(Ped, Localization.StringTable.TextSlot330());
-                Manager.menu?.A();
+                Manager.menu?.Hide();
             }
             
             internal void LogDisplayTwo()
             {
                 Manager.log(Ped, Localization.StringTable.TextSlot334());
-                Manager.menu?.A();
+                Manager.menu?.Hide();
             }
         }
         
@@ -768,7 +768,7 @@ namespace App.Reporting
             
             internal void RunChoiceMenu()
             {
-                Manager.a(Ped, Partner, Count, OnCount, OnFirst, OnSecond);
+                Manager.ShowBribeAmountMenu(Ped, Partner, Count, OnCount, OnFirst, OnSecond);
             }
             
             internal void ShowFirstChoice()
@@ -788,7 +788,7 @@ namespace App.Reporting
             {
                 // The choices are passed as built, each entry holding two strings, a ped and an
                 // action.
-                Manager.menu.A(Choices, null, null);
+                Manager.menu.ShowOptions(Choices, null, null);
             }
         }
         
@@ -809,21 +809,21 @@ namespace App.Reporting
             
             internal string FormatCount(int value)
             {
-                // The number shown is A(value, Count), and ShowCountMessage hands the same
-                // A(value, Count) to OnValue, so the shown and applied numbers match.
-                return string.Format(Localization.StringTable.CwY(), ConvoyController.A(value, Count));
+                // The number shown is ComputeBribeAmount(value, Count), and ShowCountMessage hands
+                // the same amount to OnValue, so the shown and applied numbers match.
+                return string.Format(Localization.StringTable.CwY(), ConvoyController.ComputeBribeAmount(value, Count));
             }
             
             internal void ShowCountMessage(int value)
             {
                 Manager.SayLine(Ped, Localization.StringTable.Cwy(), Localization.StringTable.CwZ(), Localization.StringTable.Cwz(), Localization.StringTable.aSv());
-                OnValue?.Invoke(ConvoyController.A(value, Count));
+                OnValue?.Invoke(ConvoyController.ComputeBribeAmount(value, Count));
             }
             
             internal void RunCountPrompt()
             {
                 // This uses Amount, not Count, as the number for the prompt.
-                Manager.A(Ped, Partner, Amount, OnValue, OnA, OnB);
+                Manager.OfferServiceChoice(Ped, Partner, Amount, OnValue, OnA, OnB);
             }
         }
         
@@ -952,13 +952,13 @@ namespace App.Reporting
                 }
                 // Unlike VehicleSeatAction, the partner is always the player character and the
                 // flags are fixed at true, true, false.
-                Manager.A(Ped, Game.Player.Character, true, true, false);
+                Manager.AddFollower(Ped, Game.Player.Character, true, true, false);
                 Manager.GetOrCreateStateMachine(Ped).SetState(new EnterVehicleState(Ped, Vehicle, Seat));
             }
             
             internal void SwapDriver()
             {
-                Manager.c(Driver, Vehicle);
+                Manager.ApplyDrivingTask(Driver, Vehicle);
             }
             
             internal bool IsManagerReady()
@@ -1359,11 +1359,11 @@ namespace App.Reporting
             internal void ResetNearbyPeds()
             {
                 // Peds must be non-null as a list. Null, missing and dead entries are skipped, and
-                // Q runs only for the rest.
+                // HoldFollower runs only for the rest.
                 foreach (Ped ped in Peds)
                 {
                     if (ped != null && ped.Exists() && !ped.IsDead)
-                        Manager.Q(ped);
+                        Manager.HoldFollower(ped);
                 }
                 // IsDropped is set after the loop, even when the list was empty or every ped was
                 // skipped.

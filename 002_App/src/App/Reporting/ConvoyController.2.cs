@@ -80,7 +80,7 @@ namespace App.Reporting
 		{
 			// Earlier bookkeeping and group membership are cleared first; the tracked handle then
 			// makes UpdateEngagement skip this ped.
-			this.ForgetHandle(ped.Handle);
+			this.ClearHandleState(ped.Handle);
 			this.ReleaseFromGroup(ped);
 			TrackedHandles.Add(ped.Handle);
 			ExcludedHandles.Add(ped.Handle);
@@ -254,7 +254,7 @@ namespace App.Reporting
 				}
 				if (regroup && leader != null && leader.Exists() && !ped.IsInVehicle())
 				{
-					this.ReturnToLeader(ped, leader);
+					this.StartFollowing(ped, leader);
 				}
 			}
 			alertedPedHandles.Clear();
@@ -272,7 +272,7 @@ namespace App.Reporting
 				}
 				if (regroup && leader != null && leader.Exists() && !ped.IsInVehicle())
 				{
-					this.ReturnToLeader(ped, leader);
+					this.StartFollowing(ped, leader);
 				}
 			}
 			followingHandles.Clear();
@@ -406,7 +406,7 @@ namespace App.Reporting
 				if (alertedPedHandles.Contains(follower.Handle))
 				{
 					CombatTask combat = machine.CurrentState as CombatTask;
-					if (combat != null && combat.FocusPed() != null && combat.FocusPed().Exists() && combat.FocusPed().Handle == target.Handle)
+					if (combat != null && combat.FocusPed != null && combat.FocusPed.Exists() && combat.FocusPed.Handle == target.Handle)
 					{
 						continue;
 					}
@@ -741,7 +741,7 @@ namespace App.Reporting
 			}
 			if (taker != null && taker.Exists() && !taker.IsDead && leader != null && leader.Exists() && !taker.IsInVehicle())
 			{
-				this.ReturnToLeader(taker, leader);
+				this.StartFollowing(taker, leader);
 				DebugUtils.Log(config, string.Format(StringTable.BfM(), MaxRetries) + StringTable.Bfm());
 			}
 			// These are cleared even when the taker is gone, so a new hold can start.

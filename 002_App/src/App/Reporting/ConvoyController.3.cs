@@ -309,7 +309,7 @@ namespace App.Reporting
 
                 if (!ped.IsInVehicle() && !ped.IsInCombat && !ped.IsInMeleeCombat && !ped.IsShooting)
                 {
-                    ResumeFollowing(ped, leader);
+                    StartFollowing(ped, leader);
                 }
             }
 
@@ -451,7 +451,7 @@ namespace App.Reporting
 
                     IsWaitingDriver = false;
                     IsDriving = true;
-                    ApplyDriverTask(driver, vehicle);
+                    ApplyDrivingTask(driver, vehicle);
                     HideSellerMenu();
                     // Occupants are merged by handle, so a ped who is already tracked is not added
                     // twice.
@@ -503,7 +503,7 @@ namespace App.Reporting
 
                     foreach (Ped ped in GetActiveEncounterPeds())
                     {
-                        ResumeFollowing(ped, player);
+                        StartFollowing(ped, player);
                     }
 
                     // If a gang wave already exists, checkpoint rolls are skipped and the state
@@ -562,7 +562,7 @@ namespace App.Reporting
             PedCount = now;
             DriveDestination = Coordinator.PickupPoint.Position;
             IsWaitingDriver = true;
-            ApplyDriverTask(driver, vehicle);
+            ApplyDrivingTask(driver, vehicle);
             DebugUtils.Log(config, string.Format(StringTable.BGb(), distance) + string.Format(StringTable.BGC(), vehicle.Speed, 6f) + string.Format(StringTable.BGc(), 4) + string.Format(StringTable.BGD(), Coordinator.PickupPoint.Radius) + string.Format(StringTable.BGd(), Coordinator.SpeedLimit));
         }
 

@@ -175,7 +175,7 @@ namespace App.Reporting
 				ReleaseAllPeds(true);
 				foreach (GTA.Ped item2 in list)
 				{
-					RestoreFollower(item2, player);
+					StartFollowing(item2, player);
 				}
 				ConfigState = PedRole.PrimaryAlt;
 				return false;
@@ -190,9 +190,9 @@ namespace App.Reporting
 			{
 				PedQuery.ReleaseVehicle(vehicle, config, null, false);
 			}
-			// Gang is read before EndSession so the log reports the value the session had.
+			// Gang is read before ResetState so the log reports the value the session had.
 			GangId gangId2 = Gang;
-			EndSession(false);
+			ResetState(false);
 			DebugUtils.Log(config, $"B: æ´¾é£ {gangId} æˆå‘˜æ‰§è¡Œ {gangId2} ä»ªå¼ - ç›®æ ‡: {context.Exclude.Handle} (isPlayer: {context.Exclude.IsPlayer})");
 			return true;
 		}
@@ -204,7 +204,7 @@ namespace App.Reporting
 			{
 				PedQuery.ReleaseVehicle(vehicle, config, null, false);
 			}
-			EndSession(false);
+			ResetState(false);
 		}
 
 		private bool IsBeyondLeashRange(GTA.Ped player)
@@ -438,7 +438,7 @@ namespace App.Reporting
 			}
 			foreach (GTA.Ped item in GetActiveEncounterPeds())
 			{
-				RestoreFollower(item, player);
+				StartFollowing(item, player);
 			}
 		}
 
@@ -459,7 +459,7 @@ namespace App.Reporting
 			// FailedCount is the absolute game time at which the hold ends. Update2 re-shows a
 			// silently hidden menu at that time.
 			FailedCount = Game.GameTime + num;
-			if (menu != null && menu.IsMenuVisible())
+			if (menu != null && menu.IsMenuVisible)
 			{
 				menu.HideSilently();
 				IsDisposed = true;
@@ -582,7 +582,7 @@ namespace App.Reporting
 		public void Update2()
 		{
 			int gameTime = Game.GameTime;
-			UpdatePending();
+			UpdateHandoffs();
 			if (PendingAction != null && gameTime >= PendingActionTime)
 			{
 				// The field is cleared before the call so that an action which queues a new one
@@ -602,13 +602,13 @@ namespace App.Reporting
 					menu?.Show();
 				}
 			}
-			if (menu != null && menu.IsMenuVisible())
+			if (menu != null && menu.IsMenuVisible)
 			{
 				if (TryCompleteDeal(gameTime))
 				{
 					return;
 				}
-				GTA.Ped ped = menu.GetCurrentPed();
+				GTA.Ped ped = menu.GetCurrentPed;
 				GTA.Ped ped2 = Game.Player?.Character;
 				bool flag = ped2 != null && ped2.Exists() && (ped2.IsInCombat || ped2.IsShooting || ped2.IsInMeleeCombat);
 				bool flag2 = ped != null && (!ped.Exists() || ped.IsDead);
@@ -676,7 +676,7 @@ namespace App.Reporting
 				return;
 			}
 			GTA.Ped ped3 = Game.Player?.Character;
-			bool flag4 = menu != null && menu.IsMenuVisible();
+			bool flag4 = menu != null && menu.IsMenuVisible;
 			bool flag5 = Requests.Count > 0 || Boss != null;
 			// A FailedCount of zero or less means no hold was ever started, which counts the same
 			// as an expired one.
@@ -691,7 +691,7 @@ namespace App.Reporting
 				StopWatching();
 				return;
 			}
-			if (menu != null && menu.IsMenuVisible())
+			if (menu != null && menu.IsMenuVisible)
 			{
 				// While the menu is open the 8 s timer is refreshed every tick, so only closing
 				// the menu can start the timeout.

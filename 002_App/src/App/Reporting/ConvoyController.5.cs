@@ -6,6 +6,7 @@ using GTA.Math;
 using GTA.Native;
 using GTA.UI;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV;
 using InteractV.Configuration;
 using InteractV.Enums;
@@ -94,7 +95,7 @@ namespace App.Reporting
             PedQuery.gxr = new Func<Ped, bool>(ShouldSkipPed);
             PedQuery.gxs = new Action<Ped, string>(HandleExternalOrder);
             PedQuery.gxt = new Action<Ped>(RemovePedFromSquad);
-            PedQuery.gxv = new Action<Ped, Ped, int, Action<int>, Action, Action>(OfferPaidService);
+            PedQuery.gxv = new Action<Ped, Ped, int, Action<int>, Action, Action>(OfferServiceChoice);
             PedQuery.gxw = new Action<Ped>(ResetInteraction);
         }
 
@@ -271,11 +272,11 @@ namespace App.Reporting
             combatPedHandles.Clear();
             followerTimestamps.Clear();
             lastAttackerHandle = -1;
-            ReleaseCombatPeds(false);
+            Stop(null, false);
             GroupFormationUtils.SafeDelete(Group);
             Group = null;
             ClearPlayerBlips();
-            ResetConvoy();
+            EndConvoy();
             ResetSession();
             // The hooks are cleared only on shutdown. A player change or dismissal keeps them so
             // the next squad can use them.
@@ -304,7 +305,7 @@ namespace App.Reporting
             TrackPedestrians(player);
             PruneDeadFollowers();
             UpdatePlayerBlips();
-            UpdateQueuedTasks();
+            DrawCommandHud();
             UpdateFrame();
             UpdateInteractionPrompt();
             ProcessPendingShot();
@@ -435,7 +436,7 @@ namespace App.Reporting
                         followerTimestamps.Remove(ped.Handle);
                         GroupFormationUtils.RemoveMember(Group, ped);
                         RemovePlayerBlip(ped.Handle);
-                        ClearPedRecords(ped.Handle);
+                        ClearHandleState(ped.Handle);
                         PedQuery.D(ped);
                     }
                     nearbyPeds.RemoveAt(i);

@@ -47,7 +47,7 @@ namespace App.Reporting
             {
                 foreach (int handle in staleHandles)
                 {
-                    UntrackHandle(handle);
+                    ReleaseHeldFollower(handle);
                 }
             }
         }
@@ -177,7 +177,7 @@ namespace App.Reporting
             {
                 // Passive followers get Open. Otherwise ClosedAlt applies while a live attack
                 // command exists, and Closed applies without one.
-                SetCombatMode(ped, passive ? CombatMode.Open : (HasCommand(ped) ? CombatMode.ClosedAlt : CombatMode.Closed));
+                ApplyCombatMode(ped, passive ? CombatMode.Open : (HasCommand(ped) ? CombatMode.ClosedAlt : CombatMode.Closed));
             }
         }
 
@@ -598,26 +598,26 @@ namespace App.Reporting
             Ped player = Game.Player.Character;
             List<(string, string, Ped?, Action)> items = new List<(string, string, Ped, Action)>();
             List<string> WM = new List<string>();
-            foreach (WeaponHash weapon in GetWeapons(_.Target))
+            foreach (WeaponHash weapon in GetPedWeapons(_.Target))
             {
                 uint weaponHash = (uint)weapon;
                 // AddUnique leaves one row per weapon key even when several weapons map to the
                 // same key.
-                AddUnique(WM, GetWeaponKey(weaponHash));
+                AddUnique(WM, ResolveWeaponName(weaponHash));
             }
             foreach (string key in WM)
             {
                 // Each row gets its own DelayedNotify, so its action keeps that row's key and
                 // price.
                 DelayedNotify _2 = new DelayedNotify { Inner = _, Label = key };
-                uint hash = GetWeaponHash(_2.Label);
-                string weaponName = GetWeaponDisplayName(_.Target, (WeaponHash)hash);
+                uint hash = ResolveWeaponHash(_2.Label);
+                string weaponName = GetWeaponName(_.Target, (WeaponHash)hash);
                 // Weapons the seller has no stock of are left out of the list.
-                if (GetWeaponStock(_.Target, _2.Label) <= 0)
+                if (CountWeapon(_.Target, _2.Label) <= 0)
                 {
                     continue;
                 }
-                int playerStock = GetWeaponStock(player, _2.Label);
+                int playerStock = CountWeapon(player, _2.Label);
                 // The price depends on the player's position, so it is read again each time the
                 // menu opens.
                 _2.Count = economy.GetTradePrice(player.Position, _2.Label, true);
@@ -667,9 +667,9 @@ namespace App.Reporting
             }
             // Clamped to at least 1 so the division by price below cannot divide by zero.
             _.Multiplier = Math.Max(1, _.Multiplier);
-            _.Prefix = GetWeaponDisplayName(_.Target, (WeaponHash)GetWeaponHash(_.Suffix));
+            _.Prefix = GetWeaponName(_.Target, (WeaponHash)ResolveWeaponHash(_.Suffix));
             _.BaseCost = PlayerWalletUtils.GetMoney();
-            int stock = GetWeaponStock(_.Target, _.Suffix);
+            int stock = CountWeapon(_.Target, _.Suffix);
             InteractV.Helpers.DebugUtils.Log(
                 config,
                 string.Format(
@@ -736,13 +736,13 @@ namespace App.Reporting
         private void OfferWeaponPurchase(Ped ped, string key, string weaponKey, int count, int cost, string name)
         {
             CostActionRunner _ = new CostActionRunner { Controller = this, Target = ped, Key = key, Name = weaponKey, Count = count, Cost = cost };
-            uint hash = GetWeaponHash(_.Name);
+            uint hash = ResolveWeaponHash(_.Name);
             // An unknown weapon key resolves to hash 0 and ends the offer without any notice.
             if (hash == 0)
             {
                 return;
             }
-            if (GetWeaponStock(_.Target, _.Name) <= 0)
+            if (CountWeapon(_.Target, _.Name) <= 0)
             {
                 Notification.PostTicker(
                     LocalizationUtils.Pick(
@@ -752,7 +752,7 @@ namespace App.Reporting
                     true);
                 return;
             }
-            List<WeaponHash> source = GetOwnedWeapons(_.Target);
+            List<WeaponHash> source = GetFirearms(_.Target);
             // Treats the sale as leaving the seller unarmed when the requested weapon is the only
             // one they own, or when they own something else and have exactly one weapon. In that
             // case they speak first and the purchase waits as a pending action instead of running
@@ -777,12 +777,12 @@ namespace App.Reporting
         private void PurchaseWeapon(Ped ped, string key, string weaponKey, int count, int cost, bool weaponMode)
         {
             PurchaseActions _ = new PurchaseActions { Controller = this, Key = weaponKey, IsWeaponMode = weaponMode, Target = ped, Text = key };
-            if (!CanTradeWith(_.Target))
+            if (!IsWithinReach(_.Target))
             {
                 return;
             }
-            _.WeaponHash = GetWeaponHash(_.Key);
-            if (_.WeaponHash == 0 || GetWeaponStock(_.Target, _.Key) <= 0)
+            _.WeaponHash = ResolveWeaponHash(_.Key);
+            if (_.WeaponHash == 0 || CountWeapon(_.Target, _.Key) <= 0)
             {
                 Notification.PostTicker(
                     LocalizationUtils.Pick(
@@ -792,7 +792,7 @@ namespace App.Reporting
                     true);
                 return;
             }
-            int stock = GetWeaponStock(_.Target, _.Key);
+            int stock = CountWeapon(_.Target, _.Key);
             // The request is capped at the current stock. The stock check above already guarantees
             // at least 1.
             int quantity = Math.Min(count, stock);
@@ -816,9 +816,9 @@ namespace App.Reporting
                     true);
                 return;
             }
-            StartHandover(_.Target, Game.Player.Character, StringTable.TextSlot864(), StringTable.TextSlot6136());
-            TransferWeapon(_.Target, _.Key, _.Run);
-            string weaponName2 = GetWeaponDisplayName(_.Target, (WeaponHash)_.WeaponHash);
+            PlayHandoff(_.Target, Game.Player.Character, StringTable.TextSlot864(), StringTable.TextSlot6136());
+            EquipTemporaryWeapon(_.Target, _.Key, _.Run);
+            string weaponName2 = GetWeaponName(_.Target, (WeaponHash)_.WeaponHash);
             Notification.PostTicker(
                 LocalizationUtils.Pick(
                     string.Format(
@@ -842,8 +842,8 @@ namespace App.Reporting
                 return;
             }
             Ped player = Game.Player.Character;
-            List<WeaponHash> source = GetWeapons(_.Target);
-            List<WeaponHash> source2 = GetWeapons(player);
+            List<WeaponHash> source = GetPedWeapons(_.Target);
+            List<WeaponHash> source2 = GetPedWeapons(player);
             List<(string, string, Ped?, Action)> list = new List<(string, string, Ped, Action)>();
             foreach (WeaponHash weapon in source)
             {
@@ -851,13 +851,13 @@ namespace App.Reporting
                 uint hash = (uint)weapon;
                 // Ammo is offered only for weapons that use ammo, that the seller has, and that
                 // the player also carries.
-                if (WeaponCatalog.UsesAmmo(weapon) && HasWeapon(_.Target, weapon) && source2.Contains(weapon))
+                if (WeaponCatalog.UsesAmmo(weapon) && IsFirearm(_.Target, weapon) && source2.Contains(weapon))
                 {
-                    _2.Prefix = GetWeaponKey(hash);
-                    _2.Suffix = GetWeaponDisplayName(_.Target, weapon);
+                    _2.Prefix = ResolveWeaponName(hash);
+                    _2.Suffix = GetWeaponName(_.Target, weapon);
                     // Each row's closure object keeps its own key, display name and box price.
                     _2.Cost = economy.GetAmmoBoxPrice(_2.Prefix);
-                    int playerAmmo = GetAmmo(player, weapon);
+                    int playerAmmo = GetAmmoCount(player, weapon);
                     list.Add((
                         LocalizationUtils.Pick(
                             StringTable.TextSlot6139() + _2.Suffix,

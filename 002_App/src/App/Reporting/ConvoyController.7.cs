@@ -6,6 +6,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Helpers;
 using InteractV.Models;
 using InteractV.Runtime;
@@ -818,17 +819,17 @@ namespace App.Reporting
 
         private static string GetStateLabel(StateBase state, string language)
         {
-            return LabelFormatter.GetLabel(state, language);
+            return StateLabels.LocalizedStateName(state, language);
         }
 
         private static string GetStateLabel(string stateName, string language)
         {
-            return LabelFormatter.GetLabel(stateName, language);
+            return StateLabels.TitleCaseName(stateName, language);
         }
 
         private static string GetCustomStateLabel(StateBase state, string language)
         {
-            return LabelFormatter.GetCustomLabel(state, language);
+            return StateLabels.LocalizedStatus(state, language);
         }
 
         private static string Truncate(string text)

@@ -717,7 +717,7 @@ namespace App.Reporting
             return false;
         }
 
-        public bool IsMenuOpen => menu != null && menu.IsMenuVisible();
+        public bool IsMenuOpen => menu != null && menu.IsMenuVisible;
 
         public void CloseMenu()
         {

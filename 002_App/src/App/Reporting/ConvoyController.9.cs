@@ -109,7 +109,7 @@ namespace App.Reporting
 					command.Silent = this.IsFeatureEnabled() && this.HasRecruitableGroupType(target);
 					// In silent mode the capacity text is skipped. A positive capacity such as 2
 					// is formatted into the description, while zero or less shows NotAvailable.
-					int commandCapacity = command.Silent ? 0 : this.q();
+					int commandCapacity = command.Silent ? 0 : this.GetRecruitCost();
 					string value = commandCapacity > 0 ? g.Pick(string.Format(NativeMenuText.AnswerCommanderFullDesc, commandCapacity), string.Format(NativeMenuText.AnswerCommanderFullDescChinese, commandCapacity), this.config?.Language) : NativeMenuText.NotAvailable;
 					if (command.Silent)
 					{
@@ -507,7 +507,7 @@ namespace App.Reporting
 		{
 			if (gangId != GangId.None)
 			{
-				GangProfile gangProfile;
+				GangProfile gangProfile = null;
 				bool found = this.config?.GangLoadouts != null && this.config.GangLoadouts.TryGetValue(gangId, out gangProfile) && gangProfile != null;
 				if (found)
 				{
@@ -612,7 +612,7 @@ namespace App.Reporting
 			{
 				// Silent talks start without a greeting.
 				string greeting = silent ? null : global::Support.PedSpeech.PickGreeting(this.config, ped);
-				this.AssignState2(ped, new global::Interactions2.PedTurnTakingState(ped, partner, silent, greeting, !this.HasGang(ped)));
+				this.AssignState2(ped, new global::Interactions2.PedTurnTakingState(ped, partner, silent, greeting, !HasGang(ped)));
 			}
 		}
 

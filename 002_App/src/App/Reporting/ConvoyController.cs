@@ -180,7 +180,7 @@ namespace App.Reporting
         private PedPairMatcher PlanState;
         private Func<Ped, Ped, Step, bool> TargetCheck;
         private PedPairValidator ReactionState;
-        private InteractionController Reaction;
+        private App.MilitaryPatrols.InteractionController Reaction;
         private const float ShotRange = 40f;
         private const int ShotCooldownMs = 2000;
         private int ShotCount;
@@ -411,7 +411,7 @@ namespace App.Reporting
                 return;
             }
 
-            this.SetApproachMode((int)mode);
+            this.OnModeSelected((int)mode);
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace App.Reporting
                 this.ClearHandleState(follower.Handle);
                 if (!follower.IsInVehicle())
                 {
-                    this.RejoinPlayer(follower, player);
+                    this.StartFollowing(follower, player);
                 }
 
                 dismissed++;
@@ -456,7 +456,7 @@ namespace App.Reporting
         }
 
         /// <summary>
-        /// Counts only followers for which TryIssueCommand reports success. The ticker either
+        /// Counts only followers for which TryIssueOrder reports success. The ticker either
         /// reports none or gives that count.
         /// </summary>
         public void AttemptCommandOnFollowers()
@@ -469,7 +469,7 @@ namespace App.Reporting
                     continue;
                 }
 
-                if (this.TryIssueCommand(follower, StringTable.TextSlot5928(), 0f, false))
+                if (this.TryIssueOrder(follower, StringTable.TextSlot5928(), 0f, false))
                 {
                     count++;
                 }
@@ -501,7 +501,7 @@ namespace App.Reporting
                 int row = index / 3;
                 int column = index % 3;
                 Vector3 slot = center + new Vector3((column - 1) * 2f, row * -2f, 0f);
-                this.AssignState(follower, new WalkToPositionState(follower, slot, 1.5f, 2f));
+                this.AssignState(follower, new ApproachState(follower, slot, 1.5f, 2f));
                 index++;
             }
 
@@ -762,7 +762,7 @@ namespace App.Reporting
                 // A walk that already ends within 8 m of the contact's current position is left
                 // running. All other recruits get a fresh walk to where the contact stands now,
                 // because the contact may have moved.
-                if (current is WalkToPositionState walk && walk.Destination.DistanceTo(leaderPosition) < 8f)
+                if (current is ApproachState walk && walk.Destination.DistanceTo(leaderPosition) < 8f)
                 {
                     continue;
                 }
@@ -854,7 +854,7 @@ namespace App.Reporting
                 }
 
                 this.ClearHandleState(handle);
-                this.RejoinPlayer(recruit, Game.Player?.Character);
+                this.StartFollowing(recruit, Game.Player?.Character);
             }
 
             this.RecruitedHandles.Clear();
@@ -908,12 +908,12 @@ namespace App.Reporting
             return candidates;
         }
 
-        private WalkToPositionState CreateFollowState(Ped ped)
+        private ApproachState CreateFollowState(Ped ped)
         {
             // Without a contact the destination is the ped's own position, so the walk ends almost
             // at once.
             Vector3 destination = this.LeaderPed?.Position ?? ped.Position;
-            return new WalkToPositionState(ped, destination, 1.5f, 2f);
+            return new ApproachState(ped, destination, 1.5f, 2f);
         }
 
         /// <summary>

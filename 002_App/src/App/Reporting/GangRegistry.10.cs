@@ -23,7 +23,7 @@ namespace App.Reporting
             bool allDone = true;
             // At most one reaction fires per tick. IsReinforcing blocks any further reaction until
             // it is cleared.
-            bool canReact = !mission.IsReinforcing && this.IsCallReady(mission);
+            bool canReact = !mission.IsReinforcing && IsCallReady(mission);
             foreach (PedStateMachine machine in mission.Machines)
             {
                 machine.Update(InteractV.Helpers.DebugUtils.IsActive);
@@ -32,7 +32,7 @@ namespace App.Reporting
                     allDone = false;
                 }
 
-                if (canReact && this.IsFsmStateActive(machine.CurrentState))
+                if (canReact && IsFsmStateActive(machine.CurrentState))
                 {
                     mission.IsReinforcing = true;
                     canReact = false;
@@ -73,7 +73,7 @@ namespace App.Reporting
                         finished++;
                     }
                 }
-                InteractV.Helpers.DebugUtils.LogState(this.config, this.DebugTag(mission.Event.Name), string.Format(StringTable.BSN(), new object[] { mission.Event.Name, finished, total, mission.EnumerateVehicles().Count() }));
+                InteractV.Helpers.DebugUtils.LogState(this.config, DebugTag(mission.Event.Name), string.Format(StringTable.BSN(), new object[] { mission.Event.Name, finished, total, mission.EnumerateVehicles().Count() }));
             }
             // The pursuit state is picked before CleanUpMission runs, and it is told to park only
             // afterwards. Only the first pursuit with a valid task and an existing vehicle is
@@ -104,7 +104,7 @@ namespace App.Reporting
             // behaviour and the mission ends. Arrived squads were already recruited.
             if (interaction == null || !PedQuery.ActiveInteractions.Contains(interaction))
             {
-                foreach (ConvoySquad squad in mission.Squads)
+                foreach (P squad in mission.Squads)
                 {
                     if (!squad.IsArrived)
                     {
@@ -124,7 +124,7 @@ namespace App.Reporting
             }
             Vector3 target = mission.RallyPoint;
             // When a road node is found near the rally point, vehicles aim for it instead.
-            if (this.TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
+            if (TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
             {
                 target = roadNode;
             }
@@ -134,7 +134,7 @@ namespace App.Reporting
             // 6999 skips and a tick at 7000 re-drives.
             bool refresh = gameTime - mission.GroupSize >= 2000;
             bool allArrived = true;
-            foreach (ConvoySquad squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 if (squad.IsArrived)
                 {
@@ -144,7 +144,7 @@ namespace App.Reporting
                 // foot. It is marked arrived so it never holds back allArrived.
                 if (squad.Vehicle == null || !squad.Vehicle.Exists() || squad.Vehicle.IsDead || squad.Driver == null || !squad.Driver.Exists() || squad.Driver.IsDead)
                 {
-                    this.RemoveBlip(mission, ref squad.Blip);
+                    RemoveBlip(mission, ref squad.Blip);
                     this.RecruitPedsIntoInteraction(interaction, squad.EnumeratePeds().ToList(), gang, true, true);
                     squad.IsArrived = true;
                     continue;
@@ -153,7 +153,7 @@ namespace App.Reporting
                 float stopDistance = mission.Event.StopDistance;
                 if (this.IsVehicleNearTarget(squad.Vehicle, target, stopDistance, false, null))
                 {
-                    this.RemoveBlip(mission, ref squad.Blip);
+                    RemoveBlip(mission, ref squad.Blip);
                     this.RecruitPedsIntoInteraction(interaction, squad.EnumeratePeds().ToList(), gang, true, true);
                     squad.IsArrived = true;
                 }
@@ -191,11 +191,11 @@ namespace App.Reporting
                 return true;
             }
             Vector3 target = mission.RallyPoint;
-            if (this.TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
+            if (TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
             {
                 target = roadNode;
             }
-            foreach (ConvoySquad squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 if (squad.Vehicle == null || !squad.Vehicle.Exists() || squad.Vehicle.IsDead || squad.Driver == null || !squad.Driver.Exists() || squad.Driver.IsDead)
                 {
@@ -212,13 +212,13 @@ namespace App.Reporting
         private void HandleVehicleArrival(ConquestMission mission, int gameTime)
         {
             Vector3 target = mission.RallyPoint;
-            if (this.TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
+            if (TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
             {
                 target = roadNode;
             }
             bool refresh = gameTime - mission.GroupSize >= 2000;
             bool allArrived = true;
-            foreach (ConvoySquad squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 // Lost squads are skipped without blocking arrival. If every squad is lost,
                 // allArrived stays true and everyone is released.
@@ -229,7 +229,7 @@ namespace App.Reporting
                 float stopDistance = this.GetMemberStopDistance(mission, squad.Index);
                 if (this.IsVehicleNearTarget(squad.Vehicle, target, stopDistance, false, null))
                 {
-                    this.RemoveBlip(mission, ref squad.Blip);
+                    RemoveBlip(mission, ref squad.Blip);
                     continue;
                 }
                 allArrived = false;
@@ -265,13 +265,13 @@ namespace App.Reporting
         private void HandleMountedGroup(ConquestMission mission, int gameTime)
         {
             Vector3 target = mission.RallyPoint;
-            if (this.TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
+            if (TryFindRoadNode(mission.RallyPoint, out Vector3 roadNode))
             {
                 target = roadNode;
             }
             bool refresh = gameTime - mission.GroupSize >= 2000;
             bool allArrived = true;
-            foreach (ConvoySquad squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 if (squad.Vehicle == null || !squad.Vehicle.Exists() || squad.Vehicle.IsDead || squad.Driver == null || !squad.Driver.Exists() || squad.Driver.IsDead)
                 {
@@ -280,7 +280,7 @@ namespace App.Reporting
                 float stopDistance = this.GetMemberStopDistance(mission, squad.Index);
                 if (this.IsVehicleNearTarget(squad.Vehicle, target, stopDistance, false, null))
                 {
-                    this.RemoveBlip(mission, ref squad.Blip);
+                    RemoveBlip(mission, ref squad.Blip);
                     continue;
                 }
                 allArrived = false;
@@ -313,7 +313,7 @@ namespace App.Reporting
                 Ped player = Game.Player.Character;
                 if (player != null && player.Exists() && !player.IsDead)
                 {
-                    float radius = this.GetDetectRadius(mission);
+                    float radius = GetDetectRadius(mission);
                     interaction = this.FindNearestInteraction(mission.Profile.GangId, player.Position, radius, out bool isSideB);
                     mission.PendingInteraction = interaction;
                     mission.IsPaused = isSideB;
@@ -347,7 +347,7 @@ namespace App.Reporting
                 return;
             }
             // With zero recruits nothing happens here and CombatTask is left as it was.
-            if (recruits.Count > 0 && !this.PlaceResponders(mission, untracked.Handles))
+            if (recruits.Count > 0 && !this.SetupPursuers(mission, untracked.Handles))
             {
                 foreach (Ped ped in recruits)
                 {
@@ -428,7 +428,7 @@ namespace App.Reporting
             {
                 mission.RallyPoint = distance.Point;
                 InteractV.Helpers.DebugUtils.Log(this.config, StringTable.BSQ() + (playerGone ? StringTable.BSR() : string.Format(StringTable.BSq(), farthest)) + StringTable.BSr());
-                if (!this.PlaceResponders(mission, null))
+                if (!this.SetupPursuers(mission, null))
                 {
                     foreach (Ped ped in members)
                     {
@@ -446,7 +446,7 @@ namespace App.Reporting
             {
                 return GangId.None;
             }
-            Interaction interaction = this.FindNearestInteraction(ownGang, position, this.GetDetectRadius(mission), out bool isSideB);
+            Interaction interaction = this.FindNearestInteraction(ownGang, position, GetDetectRadius(mission), out bool isSideB);
             if (interaction != null && PedQuery.ActiveInteractions.Contains(interaction))
             {
                 // The side is picked by the isSideB flag: false gives GangA, true gives GangB. The
@@ -766,7 +766,7 @@ namespace App.Reporting
             }
             this.RecruitPedsIntoInteraction(interaction, mission.Members, leaderGang, true, true);
             bool hasDriver = false;
-            foreach (ConvoySquad squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 // Arrival flags are reset so DriveGroupToTarget re-checks every squad for this
                 // interaction.

@@ -221,7 +221,7 @@ namespace App.Reporting
             // when SpawnCount is positive and already past; a stale deadline from an earlier run
             // would clear the blip at once.
             ArmArrivalBlip(mission);
-            SendFactionMessage(GetDriveByText(), DialogueQueue.MessagePriority.Urgent);
+            SayPhoneMessage(GetDriveByText(), DialogueQueue.MessagePriority.Urgent);
             DebugUtils.Log(config, string.Format(TraceTokens.PhoneSailStart, mission.SpawnCount));
         }
 
@@ -324,7 +324,7 @@ namespace App.Reporting
                 {
                     if (!mission.IsAmbushing)
                     {
-                        SendFactionMessage(DeclinedSmsText(), DialogueQueue.MessagePriority.Normal);
+                        SayPhoneMessage(DeclinedSmsText(), DialogueQueue.MessagePriority.Normal);
                         mission.IsAmbushing = true;
                     }
 
@@ -332,7 +332,7 @@ namespace App.Reporting
                     return;
                 }
 
-                SendFactionMessage(GetArrivalText(), DialogueQueue.MessagePriority.Normal);
+                SayPhoneMessage(GetArrivalText(), DialogueQueue.MessagePriority.Normal);
                 EndEvent(mission, TraceTokens.SailFallbackPickupTimeout);
                 return;
             }
@@ -437,47 +437,47 @@ namespace App.Reporting
 
         private float GetTargetDistance(ConquestMission mission)
         {
-            return PickupTargeting.GetTargetDistance(config, mission);
+            return PedTargeting.GetPickupStopDistance(config, mission);
         }
 
         private static bool IsCallReady(ConquestMission mission)
         {
-            return PickupTargeting.IsCallReady(mission);
+            return PedTargeting.IsTargetReactive(mission);
         }
 
         private static bool CanJoinPickup(ConquestMission mission, Ped ped)
         {
-            return PickupTargeting.CanJoinPickup(mission, ped);
+            return PedTargeting.ContainsPed(mission, ped);
         }
 
         private bool IsPedWithinRange(Ped ped, float range)
         {
-            return PickupTargeting.IsPedWithinRange(config, ped, range);
+            return PedTargeting.IsAloneInGang(config, ped, range);
         }
 
         private static Vector3 GetPickupPosition(ConquestMission mission)
         {
-            return PickupTargeting.GetPickupPosition(mission);
+            return PedTargeting.GetFocusPosition(mission);
         }
 
         private bool IsPickupDue(ConquestMission mission)
         {
-            return PickupTargeting.IsPickupDue(config, mission);
+            return PedTargeting.AreBothInSameGroupType(config, mission);
         }
 
         private static bool IsFsmStateActive(StateBase state)
         {
-            return PickupTargeting.IsFsmStateActive(state);
+            return PedTargeting.RunStateCheck(state);
         }
 
         private Ped GetPickupPed(ConquestMission mission)
         {
-            return PickupTargeting.GetPickupPed(config, mission);
+            return PedTargeting.FindNearestRivalPed(config, mission);
         }
 
         private bool IsTargetEligible(Ped ped, TargetSpec target, GangId gang)
         {
-            return PickupTargeting.IsTargetEligible(config, ped, target, gang);
+            return PedTargeting.MatchesTargetSpec(config, ped, target, gang);
         }
 
         private void SpeakPickupLine(Ped driver, Ped passenger)
@@ -528,7 +528,7 @@ namespace App.Reporting
                             return;
                         }
 
-                        SendFactionMessage(FindNoTargetSms(GetIntelGangProfile(), TraceTokens.MissionObjectiveNoSailbyTargetShort), DialogueQueue.MessagePriority.Normal);
+                        SayPhoneMessage(FindNoTargetSms(GetIntelGangProfile(), TraceTokens.MissionObjectiveNoSailbyTargetShort), DialogueQueue.MessagePriority.Normal);
                         AbortDriveBy(mission);
                         return;
                     }
@@ -569,7 +569,7 @@ namespace App.Reporting
             // The speed never drops below 45: a DriveSpeed of 30 gives 45, and 60 stays 60.
             float speed = Math.Max(mission.Event.DriveSpeed, 45f);
             DriveTo(mission.Leader, mission.GroupVehicle, mission.RallyPoint, mission.Event.StopDistance, speed, 786484, 0f, false);
-            foreach (GroupMember member in mission.Squads)
+            foreach (P member in mission.Squads)
             {
                 // The last value passed to DriveTo grows by 8 for each squad: index 0 gets 8,
                 // index 2 gets 24.

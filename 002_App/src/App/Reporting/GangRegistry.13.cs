@@ -79,14 +79,14 @@ namespace App.Reporting
 						else
 						{
 							PedUtils.ApplyCombatStats(ped, gang);
-							dispatchedEvent.Formation?.Loadout().ApplyBoosts(ped, gang);
+							dispatchedEvent.Formation?.Loadout.ApplyBoosts(ped, gang);
 							InteractVScript.ApplyGangCombatAttributes(ped);
 						}
 						PedStateMachine pedStateMachine = new PedStateMachine(ped, null, StringTable.TextSlot7039());
 						// A FootSpeed of zero or less falls back to 1 for the matching responder
 						// source, else 1.5.
 						float num4 = ((definition.FootSpeed > 0f) ? definition.FootSpeed : (string.Equals(definition.ResponderSource, StringTable.TextSlot7460(), StringComparison.OrdinalIgnoreCase) ? 1f : 1.5f));
-						pedStateMachine.SetState(new FootApproachState(ped, dispatchedEvent.RallyPoint, definition.StopDistance, num4));
+						pedStateMachine.SetState(new ApproachState(ped, dispatchedEvent.RallyPoint, definition.StopDistance, num4));
 						dispatchedEvent.Machines.Add(pedStateMachine);
 						// Only slot 0 becomes leader. If that slot fails to spawn, Leader stays
 						// null and the method returns null below.
@@ -167,7 +167,7 @@ namespace App.Reporting
 				// A candidate for which IsPointClear(…, 6) returns false is taken at once if it is
 				// at least EventMinDistFromPlayer from the player. Otherwise the farthest such
 				// candidate is kept as a fallback.
-				if (!this.IsPointClear(nextPositionOnStreet, 6f))
+				if (!IsPointClear(nextPositionOnStreet, 6f))
 				{
 					if (num3 >= eventMinDistFromPlayer)
 					{
@@ -415,7 +415,7 @@ namespace App.Reporting
 
 		private bool ConflictsWithActiveEvent(EventDefinition definition, Vector3 position, Ped driver = null)
 		{
-			float num = this.GetSearchRadius(definition);
+			float num = GetSearchRadius(definition);
 			foreach (ConquestMission dispatchedEvent in this.activeEvents)
 			{
 				if (dispatchedEvent != null && dispatchedEvent.CombatTask != Slot.Step8Alt && dispatchedEvent.Event != null)
@@ -431,7 +431,7 @@ namespace App.Reporting
 						// Two different events still conflict when both carry named cancel
 						// conditions and their distance is within the smaller of the two search
 						// radii.
-						bool flag3 = HasCancelConditions(definition) && HasCancelConditions(dispatchedEvent.Event) && num2 <= Math.Min(this.GetSearchRadius(definition), this.GetSearchRadius(dispatchedEvent.Event));
+						bool flag3 = HasCancelConditions(definition) && HasCancelConditions(dispatchedEvent.Event) && num2 <= Math.Min(GetSearchRadius(definition), GetSearchRadius(dispatchedEvent.Event));
 						if (flag || flag2 || flag3)
 						{
 							DebugUtils.Log(this.config, string.Concat(new string[]
@@ -776,7 +776,7 @@ namespace App.Reporting
 					return false;
 				}
 			}
-			GangProfile gangProfile = PedQuery.GetPedGang(this.config, ped);
+			GangProfile gangProfile = PedQuery.GetGangProfile(this.config, ped);
 			// A ped with no gang profile matches only this group type, with no GroupRef set and a
 			// gang id of None.
 			if (gangProfile == null && string.Equals(definition.DetectGroupType, StringTable.TextSlot745(), StringComparison.OrdinalIgnoreCase))

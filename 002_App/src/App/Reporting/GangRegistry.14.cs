@@ -476,7 +476,7 @@ namespace App.Reporting
             }
             else if (spawnSpecs.Count > 0)
             {
-                mission = this.A(definition, gang, target, now, spawnSpecs, IsFootArrival(strategy?.Arrival ?? definition.ArrivalMode), (GangLoadout)null, parkingPoint);
+                mission = this.CreateEventSpawnAt(definition, gang, target, now, spawnSpecs, IsFootArrival(strategy?.Arrival ?? definition.ArrivalMode), (GangLoadout)null, parkingPoint);
             }
             else
             {
@@ -606,7 +606,7 @@ namespace App.Reporting
                 return;
             }
 
-            cooldowns.A(definition, gangId, strategy, now, economy.GetFactionMoney(gangId.Ref), economy.Tuning.SlowCooldownMs);
+            cooldowns.ApplyCooldown(definition, gangId, strategy, now, economy.GetFactionMoney(gangId.Ref), economy.Tuning.SlowCooldownMs);
         }
 
         private StrategySpec PickStrategy(
@@ -668,7 +668,7 @@ namespace App.Reporting
             int total = strategies.Count;
             strategies = Enumerable.ToList<StrategySpec>(
                 Enumerable.Where(strategies, delegate(StrategySpec spec) {
-                    return spec.IsTimeAvailable(hour);
+                    return spec.IsActiveAtHour(hour);
                 })
             );
             // When every strategy is outside its hour window, timeGated is set so callers can tell
@@ -934,7 +934,7 @@ namespace App.Reporting
                                     CountMax = -1,
                                     SpawnDistance = spawnDistance,
                                     UseSiren = useSiren,
-                                    SpawnDelay = 0f
+                                    SpawnDelay = 0
                                 };
                             }
                         )

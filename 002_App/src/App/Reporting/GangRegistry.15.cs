@@ -220,12 +220,12 @@ namespace App.Reporting
             mission.IsPaused = flag;
             mission.IsAborted = true;
             // Without a loadout the mood is Secondary, and IsSpawned stays false.
-            mission.one = new Mood?((loadout != null) ? loadout.Kind() : Mood.Secondary);
-            mission.IsSpawned = (loadout != null && loadout.IsPrimaryKind());
+            mission.one = new Mood?((loadout != null) ? loadout.Kind : Mood.Secondary);
+            mission.IsSpawned = (loadout != null && loadout.IsPrimaryKind);
             this.activeEvents.Add(mission);
             if (this.config.FactionSmsEnabled && gangProfile != null)
             {
-                this.SendSms(this.GetFactionPhone(gangProfile), StringTable.BRg(), this.BuildStreetLabel(InteractV.Helpers.LocalizationUtils.Pick(StringTable.Bui(), StringTable.BuJ(), this.config.EffectiveFactionSmsLanguage), position, ResponseMode.Aggressive), gangProfile.NotifyIcon, DialogueQueue.MessagePriority.Normal);
+                this.SendSms(GetFactionPhone(gangProfile), StringTable.BRg(), this.BuildStreetLabel(InteractV.Helpers.LocalizationUtils.Pick(StringTable.Bui(), StringTable.BuJ(), this.config.EffectiveFactionSmsLanguage), position, ResponseMode.Aggressive), gangProfile.NotifyIcon, DialogueQueue.MessagePriority.Normal);
             }
             InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Buj(), gang, mission.Machines.Count, (interaction != null) ? StringTable.BuK() : StringTable.TextSlot104()));
             return true;
@@ -262,7 +262,7 @@ namespace App.Reporting
             // the capability notice and the dispatch confirmation.
             if (!this.IsCrewGang(gang))
             {
-                this.SendFactionMessage(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BQI(), StringTable.BQi(), this.config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BQI(), StringTable.BQi(), this.config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
                 InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.BuM(), gang, gangProfile.GroupType));
                 return false;
             }
@@ -297,7 +297,7 @@ namespace App.Reporting
             GangTargetState target = state;
             if (!target.IsActive)
             {
-                this.SendFactionMessage(this.FindNoTargetSms(gangProfile, text), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(this.FindNoTargetSms(gangProfile, text), DialogueQueue.MessagePriority.Normal);
                 InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.BuN(), gang));
                 return false;
             }
@@ -308,14 +308,14 @@ namespace App.Reporting
             InteractV.Models.EventDefinition eventDefinition = this.FindEventByArrival(arrivalMode, eventName, fallbackEventName);
             if (eventDefinition == null)
             {
-                this.SendFactionMessage(this.FindNoTargetSms(gangProfile, text), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(this.FindNoTargetSms(gangProfile, text), DialogueQueue.MessagePriority.Normal);
                 InteractV.Helpers.DebugUtils.Log(this.config, StringTable.BuO() + arrivalMode + StringTable.BQK());
                 return false;
             }
             bool flag = string.Equals(arrivalMode, StringTable.TG(), StringComparison.OrdinalIgnoreCase);
             string model = null;
             bool flag3;
-            bool flag2 = loadout != null && ReinforcementPlanner.TryParseVehicleSpec(loadout.Label(), out model, out flag3);
+            bool flag2 = loadout != null && ReinforcementPlanner.TryParseVehicleSpec(loadout.Label, out model, out flag3);
             // A drive-by keeps the loadout's vehicle only if it parsed and has at least 4 seats.
             // Otherwise a profile vehicle is picked, and the rejected model is kept in text2 for
             // the log.
@@ -326,17 +326,17 @@ namespace App.Reporting
                 flag2 = !string.IsNullOrWhiteSpace(model);
                 if (flag2)
                 {
-                    InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Buo(), model, GangRegistry.GetVehicleSeats(model)) + string.Format(StringTable.BuP(), (loadout != null) ? loadout.ItemCount() : 4, text2 ?? StringTable.aLk()));
+                    InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Buo(), model, GangRegistry.GetVehicleSeats(model)) + string.Format(StringTable.BuP(), (loadout != null) ? loadout.ItemCount : 4, text2 ?? StringTable.aLk()));
                 }
             }
             // Vehicle specs come from one of three sources. A parsed or picked model gets
             // CreateVehicleSpecs with the loadout's item count, or 4. Otherwise the event's own
             // vehicles are copied, except for drive-by, which gets an empty list and is rejected
             // below. With no event vehicles at all, the list comes from the gang profile.
-            List<InteractV.Models.SpawnVehicleSpec> list = flag2 ? GangRegistry.CreateVehicleSpecs(model, ReinforcementPlanner.GetModelSeats(model), (loadout != null) ? loadout.ItemCount() : 4, false, 180f) : ((eventDefinition.Vehicles.Count > 0) ? (flag ? new List<InteractV.Models.SpawnVehicleSpec>() : GangRegistry.CopyVehicleSpecs(eventDefinition.Vehicles)) : this.BuildVehicleSpawns(gangProfile, flag));
+            List<InteractV.Models.SpawnVehicleSpec> list = flag2 ? GangRegistry.CreateVehicleSpecs(model, ReinforcementPlanner.GetModelSeats(model), (loadout != null) ? loadout.ItemCount : 4, false, 180f) : ((eventDefinition.Vehicles.Count > 0) ? (flag ? new List<InteractV.Models.SpawnVehicleSpec>() : GangRegistry.CopyVehicleSpecs(eventDefinition.Vehicles)) : this.BuildVehicleSpawns(gangProfile, flag));
             if (loadout != null && !flag2)
             {
-                list = this.ExpandFirstVehicleSpec(list, loadout.ItemCount());
+                list = this.ExpandFirstVehicleSpec(list, loadout.ItemCount);
             }
             // Here flag already means drive-by, so FilterVehicleSpecs always returns copies with
             // PedCount set to 0.
@@ -346,7 +346,7 @@ namespace App.Reporting
             }
             if (list.Count == 0)
             {
-                this.SendFactionMessage(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BQL(), StringTable.BQl(), this.config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BQL(), StringTable.BQl(), this.config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
                 InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Bup(), gang));
                 return false;
             }
@@ -354,12 +354,12 @@ namespace App.Reporting
             // the 4 used for other dispatches.
             if (pickup)
             {
-                this.FillVehicleSpecs(list, eventDefinition, gangProfile, (loadout != null) ? loadout.ItemCount() : 3, flag2 ? model : null);
+                this.FillVehicleSpecs(list, eventDefinition, gangProfile, (loadout != null) ? loadout.ItemCount : 3, flag2 ? model : null);
             }
             // FillVehicleSpecs clears the list when no pickup vehicle qualifies.
             if (pickup && list.Count == 0)
             {
-                this.SendFactionMessage(this.GetNoSpawnSms(), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(this.GetNoSpawnSms(), DialogueQueue.MessagePriority.Normal);
                 InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.BuQ(), gang, 2));
                 return false;
             }
@@ -370,15 +370,15 @@ namespace App.Reporting
             if (pickup && list.Count > 0)
             {
                 InteractV.Models.SpawnVehicleSpec spawnVehicleSpec = list[0];
-                InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Buq(), spawnVehicleSpec.Model, GangRegistry.GetVehicleSeats(spawnVehicleSpec.Model)) + string.Format(StringTable.BuR(), (loadout != null) ? loadout.ItemCount() : 3, spawnVehicleSpec.PedCount) + string.Format(StringTable.Bur(), list.Sum((InteractV.Models.SpawnVehicleSpec v) => v.PedCount)));
+                InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Buq(), spawnVehicleSpec.Model, GangRegistry.GetVehicleSeats(spawnVehicleSpec.Model)) + string.Format(StringTable.BuR(), (loadout != null) ? loadout.ItemCount : 3, spawnVehicleSpec.PedCount) + string.Format(StringTable.Bur(), list.Sum((InteractV.Models.SpawnVehicleSpec v) => v.PedCount)));
             }
             // A pickup is anchored on the player. Otherwise it is anchored on the target ped, and
             // a spot-only target has no ped, so the crew is spawned at the spot position instead.
             GTA.Ped character = pickup ? GTA.Game.Player.Character : target.Target;
-            ConquestMission mission = ((character != null) ? this.A(eventDefinition, gangProfile, character, GTA.Game.GameTime, list, false, loadout, default(GTA.Math.Vector3)) : this.CreateEventSpawnAt(eventDefinition, gangProfile, target.Position, target.Gang, GTA.Game.GameTime, list, null, false, loadout));
+            ConquestMission mission = ((character != null) ? this.CreateEventSpawnAt(eventDefinition, gangProfile, character, GTA.Game.GameTime, list, false, loadout, default(GTA.Math.Vector3)) : this.CreateEventSpawnAt(eventDefinition, gangProfile, target.Position, target.Gang, GTA.Game.GameTime, list, null, false, loadout));
             if (mission == null)
             {
-                this.SendFactionMessage(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BQm(), StringTable.BQN(), this.config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(InteractV.Helpers.LocalizationUtils.Pick(StringTable.BQm(), StringTable.BQN(), this.config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
                 InteractV.Helpers.DebugUtils.Log(this.config, StringTable.BuS());
                 return false;
             }
@@ -410,7 +410,7 @@ namespace App.Reporting
                 mission.RivalGang = gang;
                 // Existing blips are cleared first so that only the pickup blip remains on this
                 // mission.
-                this.ClearBlips(mission);
+                ClearBlips(mission);
                 this.ShowPickupBlip(mission);
             }
             this.activeEvents.Add(mission);
@@ -418,7 +418,7 @@ namespace App.Reporting
             // it names the target's position.
             if (!quiet)
             {
-                this.SendFactionMessage(this.BuildStreetLabel(this.FindDispatchSms(gangProfile, text), pickup ? position : target.Position, pickup ? ResponseMode.PassiveLocked : ResponseMode.Passive), DialogueQueue.MessagePriority.Normal);
+                this.SayPhoneMessage(this.BuildStreetLabel(this.FindDispatchSms(gangProfile, text), pickup ? position : target.Position, pickup ? ResponseMode.PassiveLocked : ResponseMode.Passive), DialogueQueue.MessagePriority.Normal);
             }
             InteractV.Helpers.DebugUtils.Log(this.config, string.Format(StringTable.Bus(), new object[] { gang, arrivalMode, mission.IsEngaged, mission.IsAlerted, target.Gang, target.Position }));
             return true;

@@ -29,7 +29,7 @@ namespace App.Reporting
             StringTable.ScenarioName5(), StringTable.ScenarioName6(), StringTable.ScenarioName7(), StringTable.ScenarioName8()
         };
 
-        private VehicleCrew SpawnGangVehicle(SpawnVehicleSpec spec, GangProfile profile, List<int> pedModels, Vector3 position,
+        private P SpawnGangVehicle(SpawnVehicleSpec spec, GangProfile profile, List<int> pedModels, Vector3 position,
             int crewSize, bool keepExactPosition = false, bool forDriveBy = false, LoadoutCursor loadout = null)
         {
             // A zero vector counts as "no position", so nothing is spawned for it.
@@ -194,7 +194,7 @@ namespace App.Reporting
                     Function.Call(Hash.SET_VEHICLE_COLOURS, vehicle.Handle, color, color);
             }
 
-            VehicleCrew crew = new VehicleCrew { Vehicle = vehicle };
+            P crew = new P { Vehicle = vehicle };
             int seatCount = Function.Call<int>(Hash.GET_VEHICLE_MODEL_NUMBER_OF_SEATS, vehicle.Model.Hash);
             // A seat count of zero or less is treated as four seats.
             if (seatCount <= 0)
@@ -343,7 +343,7 @@ namespace App.Reporting
                 else
                 {
                     PedUtils.ApplyCombatStats(occupant, profile);
-                    loadout?.Loadout().Apply(occupant, profile);
+                    loadout?.Loadout.ApplyBoosts(occupant, profile);
                     InteractV.InteractVScript.ApplyGangCombatAttributes(occupant);
                 }
             }
@@ -457,7 +457,7 @@ namespace App.Reporting
         /// only once. A failed delete is logged and the loop carries on, so the remaining peds and
         /// the vehicle are still removed.
         /// </summary>
-        private void DeleteCrew(VehicleCrew crew, Vehicle vehicle)
+        private void DeleteCrew(P crew, Vehicle vehicle)
         {
             List<Ped> peds = new List<Ped>();
             if (crew?.Driver != null)
@@ -542,7 +542,7 @@ namespace App.Reporting
                 PedStateMachine machine = new PedStateMachine(ped, null, StringTable.ResponderMachineName());
                 // Responders from the foot source move at speed 1, all others at 1.5.
                 float moveSpeed = string.Equals(definition.ResponderSource, StringTable.FootResponderSource(), StringComparison.OrdinalIgnoreCase) ? 1f : 1.5f;
-                machine.SetState(new WalkToPointState(ped, mission.RallyPoint, definition.StopDistance, moveSpeed));
+                machine.SetState(new ApproachState(ped, mission.RallyPoint, definition.StopDistance, moveSpeed));
                 mission.Machines.Add(machine);
 
                 if (index == 0)
@@ -582,7 +582,7 @@ namespace App.Reporting
             if (pursuers.Count == 0)
                 return false;
 
-            filter.PursuerHandles = new HashSet<int>(pursuers.Select(PredicateCache2.Instance.GetPedHandleQ));
+            filter.TrackedHandles = new HashSet<int>(pursuers.Select(PredicateCache2.Instance.GetPedHandleQ));
             filter.Center = Game.Player.Character.Position;
 
             // Spots belonging to the mission's own gang are preferred. If there are none, spots of
@@ -619,7 +619,7 @@ namespace App.Reporting
                     AssignChaseState(mission, pursuer, zonePoint, zone.ZonePosition.Heading, null, true, 1f, null, true);
                 }
                 else if (spots.Count > 0 && TryFindPavementSpot(spots[Math.Min(spots.Count - 1, spotIndex)].GetCenter(),
-                    filter.PursuerHandles, filter.Points, out Vector3 pavementPoint, out float pavementHeading))
+                    filter.TrackedHandles, filter.Points, out Vector3 pavementPoint, out float pavementHeading))
                 {
                     spotIndex++;
                     // Every chosen point is added to filter.Points, so later pavement searches

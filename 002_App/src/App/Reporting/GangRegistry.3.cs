@@ -52,7 +52,7 @@ namespace App.Reporting
             if (requireMoney)
             {
                 // Any live or ended encounter blocks a new proposal.
-                if (LiveEncounterCount() > 0 || EndedEncounterCount() > 0)
+                if (LiveEncounterCount > 0 || EndedEncounterCount > 0)
                 {
                     DebugUtils.Log(config, StringTable.ProposalBusyLog());
                     result = ConquestProposalDetails.Approach;
@@ -134,8 +134,8 @@ namespace App.Reporting
             // arguments were given.
             if (purchase != null)
             {
-                actualBudget = purchase.ItemCount();
-                vehicleModel = purchase.Label();
+                actualBudget = purchase.ItemCount;
+                vehicleModel = purchase.Label;
             }
 
             // Conquest and assault map to their own label texts, and every other mode maps to the
@@ -164,7 +164,7 @@ namespace App.Reporting
 
             if (!IsCrewGang(attackerGang))
             {
-                SendFactionMessage(LocalizationUtils.Pick(
+                SayPhoneMessage(LocalizationUtils.Pick(
                     StringTable.NoTerritorySms(),
                     StringTable.NoTerritorySmsAlt(),
                     config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
@@ -183,7 +183,7 @@ namespace App.Reporting
             EventDefinition conquestEvent = FindEventDefinition(eventNameOverride, fallbackEventNameOverride, dispatchProductName, useArrivalScenario);
             if (conquestEvent == null)
             {
-                SendFactionMessage(PickNoTargetSms(profile, purchaseLabel), DialogueQueue.MessagePriority.Normal);
+                SayPhoneMessage(PickNoTargetSms(profile, purchaseLabel), DialogueQueue.MessagePriority.Normal);
                 DebugUtils.Log(config, StringTable.DispatchNoEventLog() + dispatchProductName + StringTable.DispatchNoEventLogSuffix());
                 return false;
             }
@@ -234,7 +234,7 @@ namespace App.Reporting
                 }
                 if (convoyVehicles.Count == 0)
                 {
-                    SendFactionMessage(LocalizationUtils.Pick(
+                    SayPhoneMessage(LocalizationUtils.Pick(
                         StringTable.NoVehiclesSms(),
                         StringTable.NoVehiclesSmsAlt(),
                         config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
@@ -252,7 +252,7 @@ namespace App.Reporting
 
             if (evt == null)
             {
-                SendFactionMessage(LocalizationUtils.Pick(
+                SayPhoneMessage(LocalizationUtils.Pick(
                     StringTable.NotStartedSms(),
                     StringTable.NotStartedSmsAlt(),
                     config.EffectiveFactionSmsLanguage), DialogueQueue.MessagePriority.Normal);
@@ -282,7 +282,7 @@ namespace App.Reporting
             }
 
             ackMessage = BuildStreetLabel(PickDispatchSms(profile, purchaseLabel), attackerPosition, ResponseMode.Passive);
-            SendFactionMessage(ackMessage, DialogueQueue.MessagePriority.Urgent);
+            SayPhoneMessage(ackMessage, DialogueQueue.MessagePriority.Urgent);
             evt.IsAssembling = true;
             DebugUtils.Log(config, string.Format(StringTable.DispatchStartedLog(), evt.InstanceId, purchaseLabel) +
                 string.Format(StringTable.DispatchDrivingStyleLog(), originalSrcDrivingStyle, conquestEvent.DrivingStyle) +
@@ -292,7 +292,7 @@ namespace App.Reporting
             // passengers.
             enemiesInEvent = evt.Leader != null ? 1 : 0;
             enemiesInEvent += evt.Members.Count;
-            foreach (MissionSquad squad in evt.Squads)
+            foreach (P squad in evt.Squads)
             {
                 if (squad.Driver != null)
                 {

@@ -146,7 +146,7 @@ namespace App.Reporting
             {
                 return false;
             }
-            if (interaction.ArrestState != InteractionArrestState.None)
+            if (interaction.ArrestState != InteractV.Enums.ArrestState.None)
             {
                 return true;
             }
@@ -388,7 +388,7 @@ namespace App.Reporting
                     mission.MapBlip = blip;
                 }
             }
-            foreach (PooledVehicle candidate in mission.Squads)
+            foreach (P candidate in mission.Squads)
             {
                 if (candidate.Vehicle != null && candidate.Vehicle.Exists())
                 {
@@ -416,7 +416,7 @@ namespace App.Reporting
             }
             mission.Blips.Clear();
             mission.MapBlip = null;
-            foreach (PooledVehicle candidate in mission.Squads)
+            foreach (P candidate in mission.Squads)
             {
                 candidate.Blip = null;
             }
@@ -470,7 +470,7 @@ namespace App.Reporting
             RemoveBlip(mission, ref mission.MapBlip);
             for (int index = 0; index < mission.Squads.Count; index++)
             {
-                PooledVehicle candidate = mission.Squads[index];
+                P candidate = mission.Squads[index];
                 if (candidate.Vehicle != null && candidate.Vehicle.Exists() && !candidate.Vehicle.IsDead && candidate.Driver != null && candidate.Driver.Exists() && !candidate.Driver.IsDead)
                 {
                     // The loop returns right after RemoveAt, so the index shift never skips an
@@ -496,9 +496,9 @@ namespace App.Reporting
         /// next becomes current. The snapshot is taken before the mission fields are overwritten.
         /// Next is removed from Squads before the old set is added back.
         /// </summary>
-        private void SwitchToSpawn(ConquestMission mission, PooledVehicle next)
+        private void SwitchToSpawn(ConquestMission mission, P next)
         {
-            var candidate = new PooledVehicle
+            var candidate = new P
             {
                 Vehicle = mission.GroupVehicle,
                 Driver = mission.Leader,
@@ -874,7 +874,7 @@ namespace App.Reporting
             // when the event ends because an interaction started.
             if (mission.IsEngaged && !mission.IsHelperActive && !string.Equals(reason, "interaction_start", StringComparison.OrdinalIgnoreCase))
             {
-                SendFactionMessage(GetWaitingText(), DialogueQueue.MessagePriority.Normal);
+                SayPhoneMessage(GetWaitingText(), DialogueQueue.MessagePriority.Normal);
                 mission.IsHelperActive = true;
             }
             NotifyMissionAbort(mission, reason);

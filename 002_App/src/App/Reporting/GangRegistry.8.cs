@@ -215,7 +215,7 @@ namespace App.Reporting
 
         private static string GetFactionPhone(GangProfile profile)
         {
-            return StringJoiner.GetFactionPhone(profile);
+            return StringJoiner.GetSenderName(profile);
         }
 
         /// <summary>
@@ -272,7 +272,7 @@ namespace App.Reporting
 
         private bool CanNotifyFaction(GangProfile profile)
         {
-            return cooldownStore.CanNotifyFaction(profile);
+            return cooldownStore.IsAffiliated(profile);
         }
 
         /// <summary>
@@ -326,12 +326,12 @@ namespace App.Reporting
 
         private GangProfile GetIntelGangProfile()
         {
-            return cooldownStore.GetIntelGangProfile();
+            return cooldownStore.GetPlayerGang();
         }
 
         public void SayPhoneMessage(string text, MessagePriority priority = MessagePriority.Normal)
         {
-            cooldownStore.SayPhoneMessage(text, priority);
+            cooldownStore.SendFactionSms(text, priority);
         }
 
         /// <summary>
@@ -359,22 +359,22 @@ namespace App.Reporting
 
         private static string LocalizeText(string text, string language)
         {
-            return StringJoiner.LocalizeText(text, language);
+            return StringJoiner.FormatLocalizedText(text, language);
         }
 
         private string ResolveEventMessage(Dictionary<string, List<string>> messages, EventDefinition evt, string language = null)
         {
-            return cooldownStore.ResolveEventMessage(messages, evt, language);
+            return cooldownStore.PickEventLine(messages, evt, language);
         }
 
         private string ResolveLocalizedMessage(Dictionary<string, List<string>> messages, string language)
         {
-            return cooldownStore.ResolveLocalizedMessage(messages, language);
+            return cooldownStore.PickLineForKey(messages, language);
         }
 
         private static string LocalizeKey(string key, string language)
         {
-            return StringJoiner.LocalizeKey(key, language);
+            return StringJoiner.BuildEventKey(language, key);
         }
 
         /// <summary>
@@ -394,32 +394,32 @@ namespace App.Reporting
 
         private string DescribeLocation2(Vector3 position)
         {
-            return cooldownStore.DescribeLocation(position);
+            return cooldownStore.DescribePlace(position);
         }
 
         private static string GetEventTitle(EventDefinition evt)
         {
-            return StringJoiner.GetEventTitle(evt);
+            return StringJoiner.GetOperationName(evt);
         }
 
         private static string GetEventDescription(EventDefinition evt)
         {
-            return StringJoiner.GetEventDescription(evt);
+            return StringJoiner.GetEventLabel(evt);
         }
 
         private static string ResolveSmsText(string text)
         {
-            return StringJoiner.ResolveSmsText(text);
+            return StringJoiner.MapStrategyName(text);
         }
 
         private static bool IsUnsetText(string text)
         {
-            return StringJoiner.IsUnsetText(text);
+            return StringJoiner.IsNeutralStrategy(text);
         }
 
         private void SendSms(string phone, string sender, string text, string icon = null, MessagePriority priority = MessagePriority.Normal)
         {
-            cooldownStore.SendSms(phone, sender, text, icon, priority);
+            cooldownStore.SendNotification(phone, sender, text, icon, priority);
         }
 
         /// <summary>
@@ -619,7 +619,7 @@ namespace App.Reporting
                 ConquestPlan plan = mission.PendingActions.Dequeue();
                 if (plan.Profile == null || plan.SpotIds == null || plan.SpotIds.Count == 0) continue;
 
-                SquadVehicle squad = SpawnGangVehicle(plan.Spec, plan.Profile, plan.SpotIds, plan.Origin, plan.Priority, false, false, mission.Formation);
+                P squad = SpawnGangVehicle(plan.Spec, plan.Profile, plan.SpotIds, plan.Origin, plan.Priority, false, false, mission.Formation);
                 if (squad == null) continue;
 
                 AddGroupMember(mission, squad);
@@ -712,7 +712,7 @@ namespace App.Reporting
             // below uses the new lead.
             if (!IsVehicleNearTarget(mission.GroupVehicle, target, stopDistance, mobile, requiredZ))
             {
-                foreach (SquadVehicle squad in mission.Squads)
+                foreach (P squad in mission.Squads)
                 {
                     if (squad.Vehicle == null || !squad.Vehicle.Exists()) continue;
                     Vector3 squadTarget = GetCachedTarget(squad.Vehicle, destination);
@@ -827,7 +827,7 @@ namespace App.Reporting
                 PedVehicleActions.SeatPedInVehicle(mission.Leader, mission.GroupVehicle, VehicleSeat.Driver, 10000, 1f);
 
             // Squads without a usable vehicle or driver are skipped for this tick.
-            foreach (SquadVehicle squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 if (squad.Vehicle == null || !squad.Vehicle.Exists()) continue;
                 if (!AssignVehicleDriver(mission, squad.Vehicle, ref squad.Driver, squad.Passengers)) continue;

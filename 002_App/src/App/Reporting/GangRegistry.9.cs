@@ -151,9 +151,9 @@ namespace App.Reporting
             bool aq = false;
             foreach (PedStateMachine ct in ao.Machines)
             {
-                // Only a MoveState receives the refreshed rally point. Other states keep their own
+                // Only an ApproachState receives the refreshed rally point. Other states keep their own
                 // destinations.
-                if (ct.CurrentState is MoveState moveState)
+                if (ct.CurrentState is ApproachState moveState)
                 {
                     moveState.Destination = ao.RallyPoint;
                 }
@@ -513,7 +513,7 @@ namespace App.Reporting
                         {
                             ManagePedBehaviour(ovs, false, false, false);
                         }
-                        foreach (Squad ovr in ao.Squads)
+                        foreach (P ovr in ao.Squads)
                         {
                             foreach (Ped ovs in ovr.EnumeratePeds())
                             {

@@ -213,7 +213,7 @@ namespace App.Reporting
 			// exists, otherwise the rally point.
 			float radius = (mission.Event.DetectRadius > 0f) ? mission.Event.DetectRadius : 80f;
 			Vector3 center = (mission.Driver != null && mission.Driver.Exists()) ? mission.Driver.Position : mission.RallyPoint;
-			foreach (Squad squad in mission.Squads)
+			foreach (P squad in mission.Squads)
 			{
 				// A squad still counts as travelling while its vehicle is beyond the radius or
 				// moving at 2.5 or faster. Squads with a missing or dead vehicle or driver are
@@ -242,7 +242,7 @@ namespace App.Reporting
 			{
 				target = roadNode;
 			}
-			foreach (Squad squad in mission.Squads)
+			foreach (P squad in mission.Squads)
 			{
 				if (!(squad?.Vehicle == null) && squad.Vehicle.Exists() && !squad.Vehicle.IsDead && !(squad.Driver == null) && squad.Driver.Exists() && !squad.Driver.IsDead && squad.Driver.IsInVehicle())
 				{
@@ -418,7 +418,7 @@ namespace App.Reporting
 					}
 					// While the player is near an interaction, only BTI-mode events and events
 					// that match by name are evaluated.
-					if (!busy || string.Equals(definition.TriggerMode, StringTable.BTI(), StringComparison.OrdinalIgnoreCase) || this.MatchesEventName(definition))
+					if (!busy || string.Equals(definition.TriggerMode, StringTable.BTI(), StringComparison.OrdinalIgnoreCase) || MatchesEventName(definition))
 					{
 						int nextRun;
 						if (!this.lastRunTimes.TryGetValue(definition.Name, out nextRun) || now >= nextRun)
@@ -474,7 +474,7 @@ namespace App.Reporting
 									}
 									// Dispatch is tried only for events that are not eligible.
 									// Entities are spawned in both cases.
-									if (!this.IsEventEligible(definition))
+									if (!IsEventEligible(definition))
 									{
 										this.TryDispatch(definition, target, now);
 									}
@@ -492,7 +492,7 @@ namespace App.Reporting
 								{
 									continue;
 								}
-								if (!this.IsEventEligible(definition))
+								if (!IsEventEligible(definition))
 								{
 									this.TryDispatch(definition, responder, now);
 								}
@@ -501,11 +501,11 @@ namespace App.Reporting
 							else if (string.Equals(definition.TriggerMode, StringTable.BrW(), StringComparison.OrdinalIgnoreCase))
 							{
 								Ped corpse = this.FindCorpse(definition, playerPed);
-								if (corpse != null && (this.MatchesEventName(definition) || !this.ConflictsWithActiveEvent(definition, corpse.Position, corpse)) && this.AreStartConditionsMet(definition, corpse.Position, corpse))
+								if (corpse != null && (MatchesEventName(definition) || !this.ConflictsWithActiveEvent(definition, corpse.Position, corpse)) && this.AreStartConditionsMet(definition, corpse.Position, corpse))
 								{
 									// The corpse handle is recorded here only for the name-matched
 									// event. Other corpses are already recorded inside FindCorpse.
-									if (!this.IsEventEligible(definition) && this.TrySpawnEventGroup(definition, corpse.Position, now, corpse) && this.MatchesEventName(definition))
+									if (!IsEventEligible(definition) && this.TrySpawnEventGroup(definition, corpse.Position, now, corpse) && MatchesEventName(definition))
 									{
 										this.handledCorpses.Add(corpse.Handle);
 									}
@@ -564,7 +564,7 @@ namespace App.Reporting
 		{
 			// This is refused when the interaction already has this event recorded as dispatched,
 			// or when it is currently active.
-			if (this.config?.Events == null || this.config.AllEventsDisabled || this.config.DisabledEventNames.Contains(StringTable.BTQ()) || interaction == null || interaction.LeaderB == null || !interaction.LeaderB.Exists() || interaction.LeaderB.IsDead || interaction.DispatchedActiveInteractionEvents.Contains(StringTable.BTQ()) || this.IsInteractionActive(interaction))
+			if (this.config?.Events == null || this.config.AllEventsDisabled || this.config.DisabledEventNames.Contains(StringTable.BTQ()) || interaction == null || interaction.LeaderB == null || !interaction.LeaderB.Exists() || interaction.LeaderB.IsDead || interaction.DispatchedActiveInteractionEvents.Contains(StringTable.BTQ()) || IsInteractionActive(interaction))
 			{
 				return false;
 			}
@@ -661,7 +661,7 @@ namespace App.Reporting
 		{
 			// The name-matched event uses its own corpse search. This path handles every other
 			// corpse event.
-			if (this.MatchesEventName(definition))
+			if (MatchesEventName(definition))
 			{
 				return this.FindCorpseForEvent(definition, origin);
 			}

@@ -533,7 +533,7 @@ namespace App.Reporting
             return mission;
         }
 
-        private void AddGroupMember(ConquestMission mission, GroupMember spawned)
+        private void AddGroupMember(ConquestMission mission, P spawned)
         {
             // Takes the current Strength and then increments it, so members get consecutive queue
             // indices.
@@ -794,7 +794,7 @@ namespace App.Reporting
         /// </summary>
         private static void RecordSpawnPoint(List<Vector3> used, Vector3 spawnPos)
         {
-            SpawnGeometry.AddUsedPoint(used, spawnPos);
+            SpawnGeometry.AddIfSet(used, spawnPos);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ internal sealed partial class GangRegistry
 		private readonly EventTaskPlanner combatTasks;
 		private readonly AttackCoordinator driveTasks;
 		private readonly PursuitSearch encounterRunner;
-		private readonly EventCooldowns cooldowns;
+		private readonly EventCooldownTracker cooldowns;
 		private readonly GangResponseController hugService;
 		private readonly ConquestSpawner eventDirector;
 		private readonly GangSpawner gangCrowdBuilder;
@@ -54,7 +54,7 @@ internal sealed partial class GangRegistry
 			if (this.activeEvents.Count <= 0 && this.conquestRecords.Count <= 0)
 			{
 				FlyoverSpawner flyovers = this.ambientDirector;
-				return flyovers != null && flyovers.HasActiveFlyovers();
+				return flyovers != null && flyovers.HasActiveFlyovers;
 			}
 			return true;
 		}
@@ -250,7 +250,7 @@ internal sealed partial class GangRegistry
 			// the fight-end roll can fire again until the ride-along cooldown has passed.
 			this.nextRideAlongMs = now + Math.Max(0, this.config.AutoRideAlongCooldownMs);
 			this.nextConquestTick = this.nextRideAlongMs;
-			this.SendFactionMessage(this.InviteSmsText(), DialogueQueue.MessagePriority.Urgent);
+			this.SayPhoneMessage(this.InviteSmsText(), DialogueQueue.MessagePriority.Urgent);
 			DebugUtils.Log(this.config, string.Format(StringTable.Bph(), reason, gangProfile.RefName, target.Gang));
 			return true;
 		}
@@ -331,7 +331,7 @@ internal sealed partial class GangRegistry
 		}
 		private ConquestMission StartAssembly(EventDefinition definition, GangProfile profile, Ped anchor, List<Ped> members, int now)
 		{
-			OriginDistanceComparer comparer = new OriginDistanceComparer();
+			ConvoyController.DistanceComparer comparer = new ConvoyController.DistanceComparer();
 			if (members == null)
 			{
 				return null;
@@ -347,7 +347,7 @@ internal sealed partial class GangRegistry
 			{
 				return null;
 			}
-			comparer.Origin = ped2.Position;
+			comparer.Origin = ped2;
 			List<Ped> list = new List<Ped>();
 			for (int i = 1; i < members.Count; i++)
 			{
@@ -359,7 +359,7 @@ internal sealed partial class GangRegistry
 			}
 			// Followers are re-sorted by distance from the leader, not from the anchor, so the
 			// lower slot indexes go to the peds closest to the leader.
-			list.Sort(new Comparison<Ped>(comparer.CompareDistanceFromOrigin));
+			list.Sort(new Comparison<Ped>(comparer.CompareDistance));
 			List<Ped> list2 = new List<Ped>();
 			list2.Add(ped2);
 			list2.AddRange(list);

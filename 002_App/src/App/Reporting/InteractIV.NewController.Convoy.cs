@@ -6,6 +6,7 @@ using GTA.Math;
 using GTA.Native;
 using GTA.UI;
 using InteractEngine.GTA.Fsm;
+using StateBase = InteractEngine.GTA.Fsm.StateBase;
 using InteractV.Helpers;
 using InteractV.Models;
 using InteractV.Runtime;
@@ -32,21 +33,21 @@ namespace App.Reporting
                 return;
             }
 
-            A(player, vehicle);
+            UpdateVehicleChatter(player, vehicle);
 
-            // While command Two is in the Busy phase, the tick hands off to lte and skips all key
+            // While command Two is in the Busy phase, the tick hands off to UpdateModeProgress and skips all key
             // handling and status text.
             if (PendingCommand == ApproachMode.Two && convoyPhase == ConvoyPhase.Busy)
             {
-                lte(player, vehicle, driver);
+                UpdateModeProgress(player, vehicle, driver);
                 return;
             }
 
             // The same hand-off applies under command Three while the driver's current state is an
             // engaged ShopRobbery.
-            if (PendingCommand == ApproachMode.Three && GetOrCreateStateMachine(driver).CurrentState is global::Interactions2.ShopRobbery conquestMissionState && conquestMissionState.IsEngaged())
+            if (PendingCommand == ApproachMode.Three && GetOrCreateStateMachine(driver).CurrentState is global::Interactions2.ShopRobbery conquestMissionState && conquestMissionState.IsEngaged)
             {
-                lte(player, vehicle, driver);
+                UpdateModeProgress(player, vehicle, driver);
                 return;
             }
 
@@ -61,7 +62,7 @@ namespace App.Reporting
             bool inAmbush = IsInAmbushState(driver);
             // This is evaluated before the key handling. Keys never change PendingCommand, so the
             // later hand-off uses the same value.
-            bool handOver = A(PendingCommand);
+            bool handOver = IsExtendedMode(PendingCommand);
 
             // The first key toggles IsDriving. ApplyDrivingTask cruises at speed 0 while IsDriving
             // is set, and uses the style's own speed only when it is cleared.
@@ -150,10 +151,10 @@ namespace App.Reporting
                     config?.Language));
             }
 
-            // The status text is still shown on the tick that hands off to lte.
+            // The status text is still shown on the tick that hands off to UpdateModeProgress.
             if (handOver)
             {
-                lte(player, vehicle, driver);
+                UpdateModeProgress(player, vehicle, driver);
                 return;
             }
 
@@ -387,7 +388,7 @@ namespace App.Reporting
             {
                 foreach (Ped ped in peds)
                 {
-                    Q(ped);
+                    HoldFollower(ped);
                 }
 
                 IsDropped = true;
@@ -398,7 +399,7 @@ namespace App.Reporting
             {
                 foreach (Ped ped in peds)
                 {
-                    Q(ped);
+                    HoldFollower(ped);
                 }
             }, () =>
             {
@@ -420,7 +421,7 @@ namespace App.Reporting
                 StringTable.BMI(),
                 5000);
 
-            Q(ped);
+            HoldFollower(ped);
             IsDropped = true;
         }
 
@@ -472,7 +473,7 @@ namespace App.Reporting
             if (state is global::Interactions2.EnterVehicleState)
             {
                 FollowerActive[ped.Handle] = false;
-                D(ped, player);
+                StartFollowing(ped, player);
             }
         }
 
@@ -709,10 +710,10 @@ namespace App.Reporting
 
             // Under a hand-off command, a missing or dead driver goes to lte instead of ending the
             // convoy.
-            if (A(PendingCommand)
+            if (IsExtendedMode(PendingCommand)
                 && (convoyDriver == null || !convoyDriver.Exists() || convoyDriver.IsDead))
             {
-                lte(player, convoyVehicle, convoyDriver);
+                UpdateModeProgress(player, convoyVehicle, convoyDriver);
                 return;
             }
 
@@ -724,7 +725,7 @@ namespace App.Reporting
                 return;
             }
 
-            if (A(PendingCommand) || HasEncounterState())
+            if (IsExtendedMode(PendingCommand) || HasEncounterState)
             {
                 return;
             }
@@ -779,7 +780,7 @@ namespace App.Reporting
                 // Only peds with no state, or a finished one, are given a new task here.
                 if (state == null || state.IsDone)
                 {
-                    D(ped, player);
+                    StartFollowing(ped, player);
                 }
             }
         }

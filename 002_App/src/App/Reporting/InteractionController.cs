@@ -680,7 +680,7 @@ namespace App.Reporting
                 interaction.TransportVehicle = FindTransportVehicle(player.Position);
             }
 
-            pedPool.AssignState(targetPed, new FollowState(targetPed, 120000, player, interaction, config, false, null));
+            pedPool.AssignState(targetPed, new AmbulanceStates.FollowState(targetPed, 120000, player, interaction, config, false, null));
             // Binding the interaction with IsEscortHandle lets the pool tell the target and
             // escorts apart from other pool members.
             pedPool.BindInteraction(interaction, IsEscortHandle);
@@ -899,10 +899,10 @@ namespace App.Reporting
             }
 
             hostileGangPeds.Clear();
-            if (GangRegistry.Instance() != null)
+            if (GangRegistry.GetInstance() != null)
             {
                 hostileGangPeds.AddRange(
-                    GangRegistry.Instance().FindConvoyMembers(gangId, driver, vehicle, pedPool.GetPeds().ToList()));
+                    GangRegistry.GetInstance().CollectGangPeds(gangId, driver, vehicle, pedPool.GetPeds().ToList()));
             }
 
             bool found = hostileGangPeds.Count > 0;
@@ -1118,7 +1118,7 @@ namespace App.Reporting
             if (gangId.IsNone || !gangEngaged)
                 return;
 
-            int dismissed = GangRegistry.Instance()?.Disband(
+            int dismissed = GangRegistry.GetInstance()?.EndMissionsNearPeds(
                           StringTable.TextSlot7958() +
                           reason,
                           hostileGangPeds.Where(gangPed => gangPed != null && gangPed.Exists()).ToArray()) ??
@@ -1545,7 +1545,7 @@ namespace App.Reporting
         {
             Screen.ShowSubtitle(LocalizationUtils.Pick(primaryText, secondaryText, config?.Language), 3000);
             DebugUtils.Log(config, StringTable.TextSlot7985() + reason);
-            // Reset runs before the player is pulled from a vehicle, and EndSession comes last.
+            // Reset runs before the player is pulled from a vehicle, and the combat monitor starts last.
             Reset();
             Ped player = Game.Player?.Character;
             if (player != null && player.Exists() && !player.IsDead && player.IsInVehicle())
@@ -1554,7 +1554,7 @@ namespace App.Reporting
                 DebugUtils.Log(config, StringTable.TextSlot7986());
             }
 
-            ArrestController.EndSession(config);
+            ArrestController.StartCombatMonitor(config);
         }
 
         void ClearPlayerStateMachine()

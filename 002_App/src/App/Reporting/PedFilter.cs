@@ -7,6 +7,12 @@ namespace App.Reporting
     {
         public static Func<Ped, bool> Filter { get; set; }
 
+        /// <summary>Sets the filter; null clears it, so every ped then fails.</summary>
+        public static void SetPredicate(Func<Ped, bool> predicate)
+        {
+            Filter = predicate;
+        }
+
         /// <summary>
         /// Returns false for a null or deleted ped, and when no Filter is set.
         /// </summary>

@@ -36,7 +36,7 @@ namespace App.Reporting
                 SeatIndex = now;
             }
 
-            var profile = GetDrivingProfile(convoyRole);
+            var profile = GetDrivingStyle(convoyRole);
             bool targetMoved = !SeatTarget.HasValue || SeatTarget.Value.DistanceTo(roadTarget) >= 5f;
             bool profileChanged = !DriveSettings.HasValue || DriveSettings.Value.Item1 != profile.Item1 || DriveSettings.Value.Item2 != profile.Item2;
             // Stalled means still farther than arrivalRadius + 2 from the road point, and the
@@ -517,7 +517,7 @@ namespace App.Reporting
                     break;
 
                 case AlertLevel.High:
-                    StartDriveBehind(driver, gunman);
+                    BeginHostageHold(driver, gunman);
                     CurrentState = PathDirector;
                     IsBoarded = true;
                     DebugUtils.Log(config,
@@ -564,7 +564,7 @@ namespace App.Reporting
             // The driver follows the player only when on foot and out of combat.
             if (followPlayer && player != null && player.Exists() && !driver.IsInVehicle() && !driver.IsInCombat && !driver.IsInMeleeCombat)
             {
-                FollowTarget(driver, player);
+                StartFollowing(driver, player);
             }
 
             DebugUtils.Log(config,
@@ -750,7 +750,7 @@ namespace App.Reporting
             int shown = Math.Min(3, ammo.Count);
             for (int i = 0; i < shown; i++)
             {
-                parts.Add(string.Format("{0}发 {1}", ammo[i].Item2, GetWeaponLabel(receiver, ammo[i].Item1)));
+                parts.Add(string.Format("{0}发 {1}", ammo[i].Item2, GetWeaponName(receiver, ammo[i].Item1)));
             }
 
             string summary = ammo.Count == 0
@@ -789,7 +789,7 @@ namespace App.Reporting
                 return;
             }
 
-            ReleaseHandle(speaker.Handle);
+            ReleaseHeldFollower(speaker.Handle);
             FollowerActive[speaker.Handle] = false;
             bool explainIdentity = random.Next(2) == 0;
             GetOrCreateStateMachine(speaker).SetState(new ApproachPedState(speaker, player, line, explainIdentity));
@@ -819,7 +819,7 @@ namespace App.Reporting
                 machine.SetState(null);
                 if (!ped.IsDead && !ped.IsInVehicle() && player != null && player.Exists())
                 {
-                    FollowTarget(ped, player);
+                    StartFollowing(ped, player);
                 }
             }
         }
@@ -886,7 +886,7 @@ namespace App.Reporting
                 }
 
                 PedUtils.ApplyGangRelationship(recruit, profile);
-                AddRecruit(recruit, player, true, false, false);
+                AddFollower(recruit, player, true, false, false);
                 GiveWeapon(recruit, spec.Weapon);
                 spawned++;
             }

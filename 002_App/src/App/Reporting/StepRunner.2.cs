@@ -68,7 +68,7 @@ namespace App.Reporting
                     {
                         currentBrawl = nextTask;
                         nextTask.handler = AllyRank.LowAlt;
-                        if (nextTask.condition.a(StringTable.TextSlot1098()))
+                        if (nextTask.condition.TryShout(StringTable.TextSlot1098()))
                         {
                             bool prop = Function.Call<bool>(Hash.IS_ANY_SPEECH_PLAYING, nextTask.targetPed.Handle);
                             InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.TextSlot6771(), nextTask.targetPed.Handle) + string.Format(StringTable.TextSlot6772(), nextTask.GetActivePed().Handle, prop));
@@ -129,7 +129,7 @@ namespace App.Reporting
                     if (!Function.Call<bool>(Hash.IS_ANY_SPEECH_PLAYING, entry.GetActivePed().Handle))
                     {
                         MeleeApproachState.InteractionKind kind = enabledTaskTypes[random.Next(enabledTaskTypes.Length)];
-                        entry.condition.A(StringTable.TextSlot6783());
+                        entry.condition.SetStatusOverride(StringTable.TextSlot6783());
                         entry.pedGroup = new MeleeApproachState(entry.GetActivePed(), 0, entry.targetPed, config, kind);
                         entry.handler = AllyRank.MediumAlt;
                         InteractV.Runtime.PedStateMachine pedStateMachine = GetStateMachine(entry.GetActivePed());
@@ -152,16 +152,16 @@ namespace App.Reporting
                         {
                             break;
                         }
-                        entry.condition.I();
+                        entry.condition.ClearStatusOverride();
                         entry.handler = AllyRank.High;
                         StartEngagement(entry.GetActivePed(), entry.targetPed);
-                        InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.TextSlot6787(), entry.targetPed.Handle) + string.Format(StringTable.TextSlot6788(), entry.pedGroup?.IsDone ?? false) + string.Format(StringTable.TextSlot6789(), entry.pedGroup?.IsCompleted() ?? false) + StringTable.TextSlot6790());
+                        InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.TextSlot6787(), entry.targetPed.Handle) + string.Format(StringTable.TextSlot6788(), entry.pedGroup?.IsDone ?? false) + string.Format(StringTable.TextSlot6789(), entry.pedGroup?.IsCompleted ?? false) + StringTable.TextSlot6790());
                         break;
                     }
                 case AllyRank.High:
                     // The entry is released only once the target is up again: not ragdolled and
                     // not getting up.
-                    if (!(entry.targetPed.IsRagdoll || Function.Call<bool>(Hash.IS_PED_GETTING_UP, entry.targetPed.Handle)) && entry.condition?.e() == true)
+                    if (!(entry.targetPed.IsRagdoll || Function.Call<bool>(Hash.IS_PED_GETTING_UP, entry.targetPed.Handle)) && entry.condition?.IsArrived == true)
                     {
                         ReleaseEntry(entry, StringTable.TextSlot6791());
                     }
@@ -175,7 +175,7 @@ namespace App.Reporting
         /// </summary>
         private void ReleaseEntry(PedTask act, string reason)
         {
-            act?.condition?.I();
+            act?.condition?.ClearStatusOverride();
             if (act != null)
             {
                 act.handler = AllyRank.Low;
@@ -239,7 +239,7 @@ namespace App.Reporting
                     attemptCounts.TryGetValue(handle, out var value);
                     attemptCounts[handle] = value + 1;
                 }
-                FindEntryForPed(assistantPed)?.condition?.I();
+                FindEntryForPed(assistantPed)?.condition?.ClearStatusOverride();
                 if (pedStateMachine != null && leaderAgent != null)
                 {
                     // This restores the follow state that was cloned before the reaction took
@@ -274,7 +274,7 @@ namespace App.Reporting
             // ally.
             foreach (GTA.Ped item in GetNearbyPeds())
             {
-                if (!(item == null) && item.Exists() && !item.IsDead && this.GetStateMachine(item)?.CurrentState is AllyFollowState candidateState && candidateState.CanBeRemoved())
+                if (!(item == null) && item.Exists() && !item.IsDead && this.GetStateMachine(item)?.CurrentState is AllyFollowState candidateState && candidateState.CanBeRemoved)
                 {
                     allyPed = item;
                     followState = candidateState;
@@ -287,7 +287,7 @@ namespace App.Reporting
                 InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.TextSlot6798(), ped.Handle) + StringTable.TextSlot6799());
                 return;
             }
-            FindEntryForPed(ped)?.condition?.A(StringTable.TextSlot6800());
+            FindEntryForPed(ped)?.condition?.SetStatusOverride(StringTable.TextSlot6800());
             targetPed = allyPed;
             assistantPed = ped;
             // The clone is taken before the original is marked done, so an unfinished copy can be
@@ -355,10 +355,10 @@ namespace App.Reporting
         private bool AreAllEntriesDone()
         {
             // An entry counts as done when it is completed, not idle, has no living target, has an
-            // assigned target, or its condition reports e(). An empty suspect list counts as done.
+            // assigned target, or its condition has arrived. An empty suspect list counts as done.
             foreach (PedTask entryRow in this.suspects)
             {
-                if (entryRow.isCompleted || entryRow.state != AllyStance.Idle || entryRow.targetPed == null || !entryRow.targetPed.Exists() || entryRow.targetPed.IsDead || this.assignedHandles.Contains(entryRow.targetPed.Handle) || entryRow.condition?.e() == true)
+                if (entryRow.isCompleted || entryRow.state != AllyStance.Idle || entryRow.targetPed == null || !entryRow.targetPed.Exists() || entryRow.targetPed.IsDead || this.assignedHandles.Contains(entryRow.targetPed.Handle) || entryRow.condition?.IsArrived == true)
                 {
                     continue;
                 }

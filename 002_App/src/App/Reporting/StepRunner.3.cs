@@ -198,9 +198,9 @@ namespace App.Reporting
             AllyStance state = task.state;
             if (state == AllyStance.Following)
             {
-                // A following target stays eligible unless its directive reports true. A null
-                // directive counts as false.
-                return !(task.directive?.d() ?? false);
+                // A following target stays eligible unless its directive has it restrained. A
+                // null directive counts as not restrained.
+                return !(task.directive?.IsRestrained ?? false);
             }
 
             int stateValue = (int)state;
@@ -293,7 +293,7 @@ namespace App.Reporting
 
                     // A successful confrontation with a living target chains into a 120000 ms
                     // follow state on that target. Any other outcome releases the anchor.
-                    if (this.activeBehavior.IsSucceeded() && this.currentTarget != null && this.currentTarget.Exists() && !this.currentTarget.IsDead)
+                    if (this.activeBehavior.IsSucceeded && this.currentTarget != null && this.currentTarget.Exists() && !this.currentTarget.IsDead)
                     {
                         this.pursuitState = new AllyFollowState(this.anchorPed, 120000, this.interaction, this.config, this.currentTarget, new Action<Ped, int>(this.LogPedState), true);
                         anchorMachine?.SetState(this.pursuitState);
@@ -302,7 +302,7 @@ namespace App.Reporting
                     }
                     else
                     {
-                        this.EndApproach((this.activeBehavior.IsAbandoned() ? "\u8fde Sweep-3" : "\u5384\u6218\u8d85\u65f6(target\u4e22\u5931)"));
+                        this.EndApproach((this.activeBehavior.IsAbandoned ? "\u8fde Sweep-3" : "\u5384\u6218\u8d85\u65f6(target\u4e22\u5931)"));
                         return;
                     }
                 }
@@ -333,8 +333,10 @@ namespace App.Reporting
 
                     this.anchorPed = attacker;
                     this.currentTarget = bystander;
-                    // Dart defaults to max(2, reach * 0.5): reach 8 gives 4, reach 3 gives 2.
-                    this.activeBehavior = new CopMoveBystanderState(attacker, 0, bystander, this.focusPoint, this.config, StepDefinitionLookup.GetFloatParameter(this.stepDefinition, "arms-spir", 2f), reach, StepDefinitionLookup.GetFloatParameter(this.stepDefinition, "arms-dart", Math.Max(2f, reach * 0.5f)));
+                    // No speech line is given; the state watches within the reach and counts the
+                    // approach done at the dart distance, max(2, reach * 0.5) by default: reach 8
+                    // gives 4, reach 3 gives 2.
+                    this.activeBehavior = new CopMoveBystanderState(attacker, 0, bystander, this.focusPoint, this.config, null, reach, StepDefinitionLookup.GetFloatParameter(this.stepDefinition, "arms-dart", Math.Max(2f, reach * 0.5f)));
                     PedStateMachine attackerMachine = this.GetStateMachine(attacker);
                     // The attacker's current state is flagged done before the new behavior
                     // replaces it.
@@ -387,7 +389,7 @@ namespace App.Reporting
             Ped result = null;
             float bestDistance = float.MaxValue;
             float step = Math.Max(0.01f, StepDefinitionLookup.GetFloatParameter(this.stepDefinition, "cone-step", 0.15f));
-            List<Ped> list = PedQuery.A(this.focusPoint, radius);
+            Ped[] list = PedQuery.A(this.focusPoint, radius);
             foreach (Ped ped in list)
             {
                 if (!(ped == null) && ped.Exists() && !ped.IsDead && !ped.IsInVehicle() && !hashSet.Contains(ped.Handle))
@@ -487,7 +489,7 @@ namespace App.Reporting
 
             AllyFollowState followState = pedStateMachine.CurrentState as AllyFollowState;
             // A follow state already using its fallback leader is kept.
-            if (followState != null && followState.IsUsingFallbackLeader())
+            if (followState != null && followState.IsUsingFallbackLeader)
             {
                 return;
             }
@@ -630,9 +632,9 @@ namespace App.Reporting
                 }
                 else
                 {
-                    // Captor fallback order: living owner, then FindCaptorPed, then the task's
+                    // Captor fallback order: living owner, then FindCandidateForTask, then the task's
                     // primary ped.
-                    task.secondaryPed = ((task.owner != null && task.owner.Exists() && !task.owner.IsDead) ? task.owner : this.FindCaptorPed(task));
+                    task.secondaryPed = ((task.owner != null && task.owner.Exists() && !task.owner.IsDead) ? task.owner : this.FindCandidateForTask(task));
                     if (task.secondaryPed == null)
                     {
                         task.secondaryPed = task.primaryPed;
@@ -714,7 +716,7 @@ namespace App.Reporting
                 }
                 else
                 {
-                    Ped helper = this.FindHelperPed(task);
+                    Ped helper = this.FindFreeCandidate(task);
                     chosen = helper ?? (this.hasBackup ? null : task.primaryPed);
                 }
             }

@@ -30,8 +30,8 @@ namespace App.Reporting
 
             task.companionPed = null;
             task.stepBehavior = null;
-            // Pending makes the task eligible for a new companion.
-            task.state = AllyStance.Pending;
+            // FollowingAlt makes the task eligible for a new companion.
+            task.state = AllyStance.FollowingAlt;
             DebugUtils.Log(config, string.Format(Localization.StringTable.BOh(), (object)(((PoolObject)task.targetPed)?.Handle ?? 0)) + string.Format(Localization.StringTable.BOI(), (object)(((PoolObject)companion)?.Handle ?? 0), (object)reason));
         }
 
@@ -130,9 +130,9 @@ namespace App.Reporting
             // Reuses the running state when kind, hands-up flag and anchor (within 0.1 m) all
             // match. This keeps a ped that is asked again each update from restarting its
             // animation.
-            if (current != null && !current.IsDone && current.IsCop() == isCop && current.HasHandsUpAnim() == handsUp)
+            if (current != null && !current.IsDone && current.IsCop == isCop && current.HasHandsUpAnim == handsUp)
             {
-                if (current.GetAnchorPosition().DistanceTo(anchor) < 0.1f)
+                if (current.GetAnchorPosition.DistanceTo(anchor) < 0.1f)
                 {
                     return current;
                 }
@@ -424,8 +424,8 @@ namespace App.Reporting
                     }
 
                     RestorePlayerControl();
-                    // Paid is set after control is restored.
-                    task.state = AllyStance.Paid;
+                    // Waiting (an end state) is set after control is restored.
+                    task.state = AllyStance.Waiting;
                     DebugUtils.Log(config, string.Format(Localization.StringTable.BOS(), (object)1000));
                     return;
                 }
@@ -714,7 +714,7 @@ namespace App.Reporting
                     // seat in a transport it did not join.
                     if (TransportSeatRegistry.Reserve(candidate.vehicle, task.targetPed, config) != VehicleSeat.None)
                     {
-                        if (candidate.controller.A(task.targetPed))
+                        if (candidate.controller.TryAddCrewPed(task.targetPed))
                         {
                             transport = candidate;
                             break;
@@ -749,7 +749,7 @@ namespace App.Reporting
             {
                 Members = new List<PedTask>(),
                 interaction = transportInteraction,
-                route = new EncounterTracker(),
+                route = new App.PhoneSettings.EncounterTracker(),
                 formation = GangProfileResolver.ResolveGangProfile(interaction, stepDefinition),
                 capacity = jobs.Count,
                 radius = StepDefinitionLookup.GetFloatParameter(stepDefinition, Localization.StringTable.BoF(), 15f),
@@ -786,25 +786,6 @@ namespace App.Reporting
             DebugUtils.Log(config, string.Format(Localization.StringTable.BoI(), (object)transport.capacity, (object)(((PoolObject)task.targetPed)?.Handle ?? 0)) + string.Format(Localization.StringTable.Boi(), (object)transport.Members.Count, (object)(((PoolObject)transport.vehicle)?.Handle ?? 0)));
         }
 
-        private void UpdateTransports()
-        {
-            foreach (VehicleGroup transport in jobs)
-            {
-                if (transport.controller != null && transport.controller.C())
-                {
-                    EndTransport(transport);
-                }
-                else if (transport.isHolding)
-                {
-                    CompleteTransport(transport);
-                }
-                else if (transport.controller == null && Game.GameTime >= transport.seats)
-                {
-                    ProcessJob(transport);
-                }
-            }
-        }
-
         private void BeginArrestPhase()
         {
             // With no engaged, live suspect left, the whole operation is reset instead of
@@ -816,10 +797,10 @@ namespace App.Reporting
             }
 
             arrestPending = true;
-            // Investigation must finish before transports. Until then the phase stays Prepare.
+            // Investigation must finish before transports. Until then the phase stays PendingAlt.
             if (!isSpawned)
             {
-                phase = TaskPhase.Prepare;
+                phase = TaskPhase.PendingAlt;
                 AdvanceInvestigation();
                 return;
             }
@@ -830,20 +811,20 @@ namespace App.Reporting
         private void AdvanceInvestigation()
         {
             UpdateInvestigation();
-            // The phase moves to Active2 only once investigation has set isSpawned.
+            // The phase moves to Complete only once investigation has set isSpawned.
             if (!isSpawned)
             {
                 return;
             }
 
             AssignTransports();
-            phase = TaskPhase.Active2;
+            phase = TaskPhase.Complete;
             DebugUtils.Log(config, Localization.StringTable.BoJ());
         }
 
         private void BeginTransportPhase()
         {
-            phase = TaskPhase.Active2;
+            phase = TaskPhase.Complete;
             AssignTransports();
         }
     }

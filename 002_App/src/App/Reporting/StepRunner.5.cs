@@ -152,7 +152,7 @@ namespace App.Reporting
             activeStates.Add(state);
             // If the state is not a StateBase, the cast yields null and the driver's machine is
             // given no state.
-            this.G(driver)?.SetState(state as InteractV.Runtime.StateBase);
+            this.GetOrCreateStateMachine(driver)?.SetState(state as InteractV.Runtime.StateBase);
             DebugUtils.Log(config, string.Format(StringTable.Bon(), job.capacity, job.route.A()) + string.Format(StringTable.BoO(), job.route.a() + 1, 2) + string.Format(StringTable.Boo(), job.route.B(), job.formation.A, vehicle.Handle) + string.Format(StringTable.BoP(), (VehicleHash)vehicle.Model.Hash, driver.Handle));
         }
 
@@ -312,10 +312,10 @@ namespace App.Reporting
                         if (task.GetActivePed() == null || !task.GetActivePed().Exists() || task.GetActivePed().IsDead) { continue; }
                         if (task.targetPed == null || !task.targetPed.Exists() || task.targetPed.IsDead) { continue; }
 
-                        InteractEngine.GTA.Fsm.StateBase current = this.G(task.GetActivePed())?.CurrentState;
+                        InteractEngine.GTA.Fsm.StateBase current = this.GetOrCreateStateMachine(task.GetActivePed())?.CurrentState;
                         AllyFollowState follower = current as AllyFollowState;
-                        bool usesFallbackLeader = follower != null && follower.IsUsingFallbackLeader();
-                        bool busy = current is FollowState || current is ArrestState2 || current is CopSearchSuspectState || current is PursueTargetState || current is ArrestState3;
+                        bool usesFallbackLeader = follower != null && follower.IsUsingFallbackLeader;
+                        bool busy = current is AmbulanceStates.FollowState || current is ArrestState2 || current is CopSearchSuspectState || current is PursueTargetState || current is ArrestState3;
 
                         if (usesFallbackLeader || busy) { continue; }
                         this.AssignPursuitTarget(task.GetActivePed(), task.targetPed);
@@ -334,8 +334,8 @@ namespace App.Reporting
                     if (task.secondaryPed == null || !task.secondaryPed.Exists() || task.secondaryPed.IsDead)
                     {
                         // A dead or missing escort is replaced by the task's owner if it is alive,
-                        // otherwise by this.f. Without either, the suspect is skipped this tick.
-                        Ped replacement = task.owner != null && task.owner.Exists() && !task.owner.IsDead ? task.owner : this.f(task);
+                        // otherwise by FindCandidateForTask. Without either, the suspect is skipped this tick.
+                        Ped replacement = task.owner != null && task.owner.Exists() && !task.owner.IsDead ? task.owner : this.FindCandidateForTask(task);
                         if (replacement != null)
                         {
                             DebugUtils.Log(config, string.Format(StringTable.Bov(), task.targetPed.Handle) + string.Format(StringTable.BoW(), replacement.Handle));
@@ -348,17 +348,17 @@ namespace App.Reporting
 
                     if (this.IsPedLinkedToSuspect(task.GetActivePed(), task))
                     {
-                        Vector3 position = task.condition != null ? task.condition.F() : task.targetPed.Position;
-                        task.condition = this.A(task.targetPed, position, true, true, false);
+                        Vector3 position = task.condition != null ? task.condition.GetAnchorPosition : task.targetPed.Position;
+                        task.condition = this.ApplySurrenderState(task.targetPed, position, true, true, false);
                         continue;
                     }
 
-                    this.A(task.targetPed, (InteractV.Runtime.StateBase)null);
+                    this.SetPedState(task.targetPed, (InteractV.Runtime.StateBase)null);
                     // The escort follows its suspect for 180000 ms (3 minutes), with transport
                     // turned off.
-                    FollowState follow = new FollowState(task.GetActivePed(), 180000, task.targetPed, job.interaction, config, false, null);
+                    AmbulanceStates.FollowState follow = new AmbulanceStates.FollowState(task.GetActivePed(), 180000, task.targetPed, job.interaction, config, false, null);
                     task.sequence = follow;
-                    this.G(task.GetActivePed())?.SetState(follow);
+                    this.GetOrCreateStateMachine(task.GetActivePed())?.SetState(follow);
                     task.state = AllyStance.Fleeing;
                     follow.SetTransportEnabled(false);
                     this.LogPassengerAssignment(job, task, job.Members.Count(other => other != task && !other.isCompleted));
@@ -400,7 +400,7 @@ namespace App.Reporting
             bool allSettled = suspects.All(t => !t.isActive && t.state != AllyStance.WanderingAlt && t.state != AllyStance.Fleeing);
             if (allSettled && !isInVehicle)
             {
-                foreach (Ped ped in this.o())
+                foreach (Ped ped in this.GetSquadPeds())
                 {
                     if (ped == null || !ped.Exists() || ped.IsDead || ped.IsInVehicle() || orderedHandles.Contains(ped.Handle)) { continue; }
                     this.AssignRallyPoint(ped);
@@ -426,7 +426,7 @@ namespace App.Reporting
             job.isHolding = true;
 
             Ped driver = job.interaction?.TransportDriver;
-            PedStateMachine driverMachine = this.G(driver);
+            PedStateMachine driverMachine = this.GetOrCreateStateMachine(driver);
             // The driver's state is cleared only if it is still this controller, so a state set
             // elsewhere since then is kept.
             if (driverMachine?.CurrentState == controller as InteractV.Runtime.StateBase) { driverMachine.SetState(null); }
@@ -436,14 +436,14 @@ namespace App.Reporting
                 task.isRequested = false;
                 if (task.GetActivePed() != null && task.GetActivePed().Exists())
                 {
-                    PedStateMachine machine = this.G(task.GetActivePed());
+                    PedStateMachine machine = this.GetOrCreateStateMachine(task.GetActivePed());
                     if (machine?.CurrentState == task.sequence) { machine.SetState(null); }
                 }
 
                 // Suspects still inside are told to leave; the rest are reset at once.
                 if (task.targetPed != null && task.targetPed.Exists() && !task.targetPed.IsDead && job.vehicle != null && job.vehicle.Exists() && task.targetPed.IsInVehicle(job.vehicle))
                 {
-                    this.A(task.targetPed, new LeaveVehicleState(task.targetPed, job.vehicle, config));
+                    this.SetPedState(task.targetPed, new LeaveVehicleState(task.targetPed, job.vehicle, config));
                     continue;
                 }
 
@@ -509,16 +509,16 @@ namespace App.Reporting
             task.state = AllyStance.Engaged;
             if (task.targetPed == null || !task.targetPed.Exists() || task.targetPed.IsDead) { return; }
             Vector3 position = task.targetPed.Position;
-            task.condition = this.A(task.targetPed, position, true, true, false);
+            task.condition = this.ApplySurrenderState(task.targetPed, position, true, true, false);
         }
 
         private void AssignRallyPoint(Ped ped)
         {
             if (ped == null || !ped.Exists() || ped.IsDead || ped.IsInVehicle()) { return; }
             if (isInVehicle) { return; }
-            InteractEngine.GTA.Fsm.StateBase current = this.G(ped)?.CurrentState;
+            InteractEngine.GTA.Fsm.StateBase current = this.GetOrCreateStateMachine(ped)?.CurrentState;
             if (current is BackupVehicleState) { return; }
-            if (current is FollowState follow && !follow.IsDone) { return; }
+            if (current is AmbulanceStates.FollowState follow && !follow.IsDone) { return; }
             if (this.IsPedLinkedToSuspect(ped, null)) { return; }
 
             // Handles are only ever appended, so a ped keeps the slot it was first given and
@@ -539,9 +539,9 @@ namespace App.Reporting
             if (IsPositionBlocked(spot)) { spot = center + new Vector3((float)Math.Cos(angle) * (radius * 0.5f), (float)Math.Sin(angle) * (radius * 0.5f), 0f); }
             float heading = VectorMath.BearingBetween(spot, center);
             // One CrowdSpawner is created on first use and shared by every rally follower.
-            if (mid == null) { mid = new CrowdSpawner(config); }
-            AllyFollowState followState = new AllyFollowState(ped, 120000, interaction, config, spot, heading, mid, slot);
-            this.G(ped)?.SetState(followState);
+            if (crowdSpawner == null) { crowdSpawner = new CrowdSpawner(config); }
+            AllyFollowState followState = new AllyFollowState(ped, 120000, interaction, config, spot, heading, crowdSpawner, slot);
+            this.GetOrCreateStateMachine(ped)?.SetState(followState);
             DebugUtils.Log(config, string.Format(StringTable.BPD(), ped.Handle, slot, slotCount) + string.Format(StringTable.BPd(), spot, heading, center));
         }
     }

@@ -143,7 +143,7 @@ namespace App.Reporting
             PedTask primary = tasks.FirstOrDefault(PredicateCache.Shared.IsSequenceDone) ?? tasks[0];
             foreach (PedTask task in tasks)
             {
-                task.sequence.a((object)task == (object)primary);
+                task.sequence.SetTransportEnabled((object)task == (object)primary);
             }
 
             // group.count caches the primary's target handle, so the log below is written only
@@ -234,8 +234,8 @@ namespace App.Reporting
             // clean state.
             driverPed = null;
             spawnedVehicle = null;
-            mid?.A();
-            mid = null;
+            crowdSpawner?.A();
+            crowdSpawner = null;
             orderedHandles.Clear();
             hasVehicle = false;
             isInVehicle = false;
@@ -566,7 +566,7 @@ namespace App.Reporting
             for (int i = 0; i < candidatePeds.Count; i++)
             {
                 Ped ped = candidatePeds[i];
-                IssueMoveTask(ped, GetLineSlot(i), false, false, false);
+                ApplySurrenderState(ped, GetLineSlot(i), false, false, false);
             }
         }
 
@@ -706,7 +706,7 @@ namespace App.Reporting
 
             isPlayerTarget = true;
             DebugUtils.Log(config, StringTable.BPu());
-            RequestReinforcements(1);
+            SpawnBackupGroups(1);
         }
 
         private void OnSurrenderAccepted()
@@ -732,7 +732,7 @@ namespace App.Reporting
                 startPosition = player.Position,
                 destination = GetOffsetSlot(suspects.Count)
             };
-            task.condition = IssueMoveTask(player, player.Position, false, true, false);
+            task.condition = ApplySurrenderState(player, player.Position, false, true, false);
             suspects.Add(task);
 
             pedAssignments.A(leadPed, Mode2.Rank0, player.Handle);

@@ -17,13 +17,13 @@ namespace App.Reporting
             public int attempts, retries;
             public CopSearchSuspectState searchState;
             public int priority;
-            public SurrenderState condition;
+            public AmbulanceStates.SurrenderState condition;
             public HandsUpState4 behavior;
             public ArrestState2 directive;
             public int group;
             public GTA.Ped companionPed;
             public ConfrontPedState stepBehavior;
-            public FollowState sequence;
+            public AmbulanceStates.FollowState sequence;
             public Interaction taskInteraction;
             public bool isRequested, isFlagged, isSettled;
             public AllyRank handler;
@@ -41,7 +41,7 @@ namespace App.Reporting
             public Interaction interaction;
             public GTA.Vehicle vehicle;
             public IVehicleState controller;
-            public EncounterTracker route;
+            public App.PhoneSettings.EncounterTracker route;
             public GangProfile2 formation;
             public GTA.Math.Vector3 destination;
             public bool isHolding;

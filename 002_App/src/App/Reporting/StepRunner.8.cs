@@ -63,7 +63,7 @@ namespace App.Reporting
 				// The reference group is skipped by reference, and only groups with strictly more
 				// members count, so an equal-sized group never matches. Groups without a
 				// controller, or whose controller is finished, are also skipped.
-				return group != ReferenceGroup && group.Members.Count > ReferenceGroup.Members.Count && group.controller != null && !group.controller.IsFinished();
+				return group != ReferenceGroup && group.Members.Count > ReferenceGroup.Members.Count && group.controller != null && !group.controller.HasFinished();
 			}
 		}
 		private sealed class AllyPedFilter
@@ -160,12 +160,12 @@ namespace App.Reporting
 
 			internal void Attach()
 			{
-				Owner.SetTaskAttachment(Candidate, true);
+				Owner.HandlePaymentChoice(Candidate, true);
 			}
 
 			internal void Detach()
 			{
-				Owner.SetTaskAttachment(Candidate, false);
+				Owner.HandlePaymentChoice(Candidate, false);
 			}
 
 			internal bool IsCandidate(PedTask task)

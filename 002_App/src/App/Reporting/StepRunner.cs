@@ -152,10 +152,10 @@ namespace App.Reporting
                 phase = TaskPhase.CompleteAlt;
                 return;
             }
-            AddCandidate(candidatePeds, interaction.LeaderB);
+            AddPedIfMissing(candidatePeds, interaction.LeaderB);
             foreach (Ally ag in interaction.AlliesB)
             {
-                AddCandidate(candidatePeds, ag != null ? ag.Ped : null);
+                AddPedIfMissing(candidatePeds, ag != null ? ag.Ped : null);
             }
             // Dead or vanished candidates are pruned before any pairing, so the slot indices taken
             // with IndexOf later refer to this pruned list.
@@ -168,7 +168,7 @@ namespace App.Reporting
             UpdatePlayerAllyState();
             RepositionFollowers();
             DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh64_ch, Encoding.en64_ch, config.Language), candidatePeds.Count, hasReservedPed) + string.Format(LocalizationUtils.Pick(Encoding.zh68_ch, Encoding.en68_ch, config.Language), GetActivePeds().Count, sceneContext.Definition?.Name ?? LocalizationUtils.Pick(Encoding.zh70_ch, Encoding.en70_ch, config.Language)));
-            FinishSetup();
+            BeginArrestArea();
         }
         public void Tick()
         {
@@ -178,7 +178,7 @@ namespace App.Reporting
             }
             if (debugEnabled)
             {
-                ArrestArea.DrawDebugMarkers(config);
+                ArrestArea.UpdateArrestArea(config);
             }
             // Both menus are ticked before any phase logic, so their input is handled in every
             // phase, including recruiting.
@@ -186,7 +186,7 @@ namespace App.Reporting
             completionHandle.Tick();
             UpdatePlayerAllyState();
             ProcessDeadOrFleeingPeds();
-            RefreshCandidates();
+            UpdateGroups();
             // The default TaskPhase value is the recruiting phase. While in it, nothing after
             // recruiting runs in this tick.
             if (phase == default(TaskPhase))
@@ -206,7 +206,7 @@ namespace App.Reporting
             RunStateMachine();
             if (phase == TaskPhase.UnassignedAlt || phase == TaskPhase.Pending)
             {
-                UpdateEngagements();
+                UpdateArrest();
             }
             UpdateInteractions();
             ProcessApproach();
@@ -219,11 +219,11 @@ namespace App.Reporting
             }
             if (phase == TaskPhase.Pending && AllPairsFinished())
             {
-                StartFinalPhase();
+                BeginArrestPhase();
             }
             if (phase == TaskPhase.PendingAlt)
             {
-                UpdatePreparation();
+                AdvanceInvestigation();
             }
             if (phase == TaskPhase.Complete)
             {
@@ -258,7 +258,7 @@ namespace App.Reporting
             }
             AssignFormation(af);
             // While a spawn is still pending, no retry is used up.
-            if (HasPendingSpawn())
+            if (HasActiveGroup())
             {
                 return;
             }
@@ -270,7 +270,7 @@ namespace App.Reporting
                 // Requests only the shortfall. For example, 5 wanted and 2 present requests 3.
                 int al = ai - af.Count;
                 DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh78_ch, Encoding.en78_ch, config.Language), retryCount, ak) + string.Format(LocalizationUtils.Pick(Encoding.zh80_ch, Encoding.en80_ch, config.Language), al, af.Count, ai));
-                RequestReinforcements(al);
+                SpawnBackupGroups(al);
                 return;
             }
             // The shortage warning is shown once per runner. After that, recruiting ends with
@@ -327,7 +327,7 @@ namespace App.Reporting
                     // engagement starts. The rank is raised at Patrol and again for the companion
                     // at search.
                     pedAssignments.Assign(am.owner, Mode2.Rank0, am.targetPed.Handle);
-                    am.condition = CreateFollowerGroup(am.targetPed, am.startPosition, false, false, false);
+                    am.condition = ApplySurrenderState(am.targetPed, am.startPosition, false, false, false);
                     suspects.Add(am);
                     StartEngagement(am.GetActivePed(), am.targetPed);
                     ai = true;
@@ -363,7 +363,7 @@ namespace App.Reporting
         }
         private void RunStateMachine()
         {
-            // Iterates over a copy because ReleaseTask, AbortTask and CompleteTask can remove
+            // Iterates over a copy because ReleaseTask, ReleaseCompanion and ReassignCompanion can remove
             // pairs from suspects during the loop.
             foreach (PedTask ag in suspects.ToList())
             {
@@ -488,7 +488,7 @@ namespace App.Reporting
                             }
                             // An arrest that ends without the target restrained frees both the
                             // target and the pair.
-                            if (ag.directive?.IsRestrained() != true)
+                            if (ag.directive?.IsRestrained != true)
                             {
                                 DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh118_ch, Encoding.zh19_ch, config.Language), ag.targetPed.Handle, ag.isActive) + string.Format(LocalizationUtils.Pick(Encoding.zh120_ch, Encoding.en120_ch, config.Language), ag.GetActivePed().Handle));
                                 ReleaseTarget(ag);
@@ -496,11 +496,11 @@ namespace App.Reporting
                                 continue;
                             }
                             // The follower group is rebuilt at the target's current position with
-                            // the new flags, and the active peds are registered as allies, so the
-                            // restrained target is handled as part of the group.
-                            ag.condition = CreateFollowerGroup(ag.targetPed, ag.targetPed.Position, true, true, false);
-                            ag.condition?.RecruitsJoinInteractions(true);
-                            ag.condition?.RegisterPedAllies(GetActivePeds());
+                            // the new flags, and the active peds are given to it as the officers
+                            // it watches, so the restrained target is handled as part of the
+                            // group.
+                            ag.condition = ApplySurrenderState(ag.targetPed, ag.targetPed.Position, true, true, false);
+                            ag.condition?.SetNearbyPeds(GetActivePeds());
                             ag.searchState = new CopSearchSuspectState(ag.GetActivePed(), 120000, ag.targetPed, config, interaction, false, true, false);
                             ai.SetState(ag.searchState);
                             ag.state = AllyStance.PatrolAlt;
@@ -511,7 +511,7 @@ namespace App.Reporting
                             {
                                 continue;
                             }
-                            if (ag.searchState?.IsSearchRequested() != true)
+                            if (ag.searchState?.IsSearchRequested != true)
                             {
                                 // Counts search rounds that ended without a search being
                                 // requested. With MaxRepeatAttempts at 3, the first and second
@@ -565,10 +565,10 @@ namespace App.Reporting
                             }
                             // searchState is never null here, because the IsSearchRequested check
                             // above returned true on it.
-                            ag.isActive = ag.searchState.IsWeaponFound();
+                            ag.isActive = ag.searchState.IsWeaponFound;
                             if (ag.isActive)
                             {
-                                HandleWeaponFound(ag);
+                                RequestArrest(ag);
                             }
                             if (ag.isCompleted)
                             {
@@ -614,7 +614,7 @@ namespace App.Reporting
                             // A missing or dead companion aborts the pair.
                             if (ag.companionPed == null || !ag.companionPed.Exists() || ag.companionPed.IsDead)
                             {
-                                AbortTask(ag, LocalizationUtils.Pick(Encoding.zh41_ch, Encoding.en149_ch, config.Language));
+                                ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh41_ch, Encoding.en149_ch, config.Language));
                                 continue;
                             }
                             else
@@ -622,12 +622,12 @@ namespace App.Reporting
                                 PedStateMachine al = GetStateMachine(ag.companionPed);
                                 if (al == null)
                                 {
-                                    AbortTask(ag, LocalizationUtils.Pick(Encoding.zh43_ch, Encoding.en151_ch, config.Language));
+                                    ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh43_ch, Encoding.en151_ch, config.Language));
                                     continue;
                                 }
                                 else if (ag.stepBehavior != null && !ag.stepBehavior.IsDone && al.CurrentState != ag.stepBehavior)
                                 {
-                                    AbortTask(ag, LocalizationUtils.Pick(Encoding.zh45_ch, Encoding.en153_ch, config.Language) + (al.CurrentState?.DisplayName ?? LocalizationUtils.Pick(Encoding.zh47_ch, Encoding.en155_ch, config.Language)));
+                                    ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh45_ch, Encoding.en153_ch, config.Language) + (al.CurrentState?.DisplayName ?? LocalizationUtils.Pick(Encoding.zh47_ch, Encoding.en155_ch, config.Language)));
                                     continue;
                                 }
                                 else if (ag.stepBehavior == null || !ag.stepBehavior.IsDone)
@@ -636,7 +636,7 @@ namespace App.Reporting
                                 }
                                 else if (ag.stepBehavior.GetSuppressed())
                                 {
-                                    AbortTask(ag, LocalizationUtils.Pick(Encoding.zh49_ch, Encoding.en157_ch, config.Language) + (ag.stepBehavior.GetFailureReason() ?? LocalizationUtils.Pick(Encoding.zh51_ch, Encoding.en159_ch, config.Language)));
+                                    ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh49_ch, Encoding.en157_ch, config.Language) + (ag.stepBehavior.GetFailureReason() ?? LocalizationUtils.Pick(Encoding.zh51_ch, Encoding.en159_ch, config.Language)));
                                     continue;
                                 }
                                 else
@@ -706,7 +706,7 @@ namespace App.Reporting
                                                 StartPursuit(ag.companionPed);
                                             }
                                         }
-                                        CompleteTask(ag);
+                                        ReassignCompanion(ag);
                                         DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh121, Encoding.en0, config.Language), ag.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh26, Encoding.zhA27_ch, config.Language), ag.companionPed?.Handle ?? 0));
                                     }
                                 }
@@ -718,7 +718,7 @@ namespace App.Reporting
                             // attachment. The other is when there is no bystander, backup is
                             // present and no partner ped is found. In every other case the officer
                             // steps aside.
-                            if (bystanderPed != null && bystanderPed.Exists() && suspects.Any(attachment.IsCandidate) || bystanderPed == null && hasBackup && FindPartnerPed(ag) == null)
+                            if (bystanderPed != null && bystanderPed.Exists() && suspects.Any(attachment.IsCandidate) || bystanderPed == null && hasBackup && FindFreeCandidate(ag) == null)
                             {
                                 continue;
                             }
@@ -747,7 +747,7 @@ namespace App.Reporting
                                 VehicleSeat ap = ag.targetPed.IsInVehicle(cc) ? ag.targetPed.SeatIndex : VehicleSeat.None;
                                 if (ap == VehicleSeat.None && ag.sequence != null)
                                 {
-                                    ap = ag.sequence.GetSeat();
+                                    ap = ag.sequence.GetAssignedSeat();
                                 }
                                 SetPedState(ag.targetPed, new PlaceInVehicleState(ag.targetPed, 600000, cc, ap, config));
                                 DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh167, Encoding.zh2, config.Language), ag.targetPed.Handle, cc.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh58, Encoding.en9, config.Language), ag.GetActivePed().Handle, ap) + LocalizationUtils.Pick(Encoding.zh170, Encoding.zh3, config.Language));

@@ -1,0 +1,387 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ActionDispatch;
+using App.Reporting;
+using GTA;
+using GTA.Math;
+using InteractV.Configuration;
+using InteractV.Enums;
+using InteractV.Models;
+using InteractV.Runtime;
+using Xunit;
+
+namespace InteractV.Tests.Script
+{
+    /// <summary>
+    /// App.Reporting on the host stand-in: the officer pool and target lock of an arrest, the
+    /// step walk (ApproachState), the rally ring, the role table of a scene step, the crew's
+    /// weapon reads, the conquest target's failure reasons and the small helpers the gang events
+    /// rest on.
+    /// </summary>
+    [Collection("Host stand-in")]
+    public class ReportingTests
+    {
+        private readonly Config config = new Config();
+
+        public ReportingTests()
+        {
+            World.Reset();
+        }
+
+        private static Ped NewPed(float x, float y = 0f)
+        {
+            return World.CreatePed(new Model("a_m_y_skater_01"), new Vector3(x, y, 0f));
+        }
+
+        private static bool WasTasked(Ped ped, string taskName)
+        {
+            return ped.Task.History.Any(t => t.Name == taskName);
+        }
+
+        private static int CountTasks(Ped ped, string taskName)
+        {
+            return ped.Task.History.Count(t => t.Name == taskName);
+        }
+
+        // ---- the step walk ----
+
+        [Fact]
+        public void ApproachState_WalksThePed_AndEndsOnArrival()
+        {
+            Ped ped = NewPed(0f);
+            var machine = new PedStateMachine(ped);
+            var walk = new ApproachState(ped, new Vector3(10f, 0f, 0f), 1.5f, 2f);
+            machine.SetState(walk);
+
+            Assert.True(WasTasked(ped, "TASK_FOLLOW_NAV_MESH_TO_COORD"));
+            Game.AdvanceFrame(100);
+            machine.Update(false);
+            Assert.False(walk.IsDone);
+
+            ped.Position = new Vector3(9f, 0f, 0f);
+            Game.AdvanceFrame(100);
+            machine.Update(false);
+            Assert.True(walk.IsDone);
+            Assert.True(machine.IsStateDone());
+        }
+
+        [Fact]
+        public void ApproachState_ANewDestinationSendsTheWalkAgain()
+        {
+            Ped ped = NewPed(0f);
+            var machine = new PedStateMachine(ped);
+            var walk = new ApproachState(ped, new Vector3(20f, 0f, 0f), 1.5f, 2f);
+            machine.SetState(walk);
+            int before = CountTasks(ped, "TASK_FOLLOW_NAV_MESH_TO_COORD");
+
+            // A point moved by less than a metre keeps the walk as given.
+            walk.Destination = new Vector3(20.5f, 0f, 0f);
+            ped.Position = new Vector3(1f, 0f, 0f);
+            Game.AdvanceFrame(100);
+            machine.Update(false);
+            Assert.Equal(before, CountTasks(ped, "TASK_FOLLOW_NAV_MESH_TO_COORD"));
+
+            walk.Destination = new Vector3(0f, 20f, 0f);
+            Game.AdvanceFrame(100);
+            machine.Update(false);
+            Assert.Equal(before + 1, CountTasks(ped, "TASK_FOLLOW_NAV_MESH_TO_COORD"));
+            Assert.Equal(new Vector3(0f, 20f, 0f), walk.Destination);
+        }
+
+        // ---- the officer pool of an arrest ----
+
+        [Fact]
+        public void PedPool_RunsAssignedStates_AndDropsMembersLeftBehind()
+        {
+            Ped player = Game.Player.Character;
+            Ped near = NewPed(5f);
+            Ped far = NewPed(8f);
+            var pool = new PedPool(config);
+
+            Assert.True(pool.TryClaim(near, "test"));
+            Assert.True(pool.TryClaim(far, "test"));
+            Assert.False(pool.TryClaim(player, "the player is never a member"));
+            Assert.Equal(2, pool.ActiveCount());
+
+            var walk = new ApproachState(near, new Vector3(30f, 0f, 0f), 1f, 1f);
+            pool.AssignState(near, walk);
+            Assert.False(pool.IsStateDone(near));
+            Assert.True(pool.IsStateDone(far));
+            Assert.Contains("member", pool.GetTag(near));
+
+            near.Position = new Vector3(29.5f, 0f, 0f);
+            far.Position = new Vector3(500f, 0f, 0f);
+            Game.AdvanceFrame(100);
+            pool.Update(player, null, null, false, null);
+
+            Assert.True(walk.IsDone);
+            Assert.True(pool.IsStateDone(near));
+            Assert.True(pool.Contains(near.Handle));
+            Assert.False(pool.Contains(far.Handle));
+        }
+
+        [Fact]
+        public void PedPool_KeepsTrackedAndPinnedPeds_AndReleaseAllSparesTheKeptHandle()
+        {
+            Ped player = Game.Player.Character;
+            Ped target = NewPed(400f);
+            Ped pinned = NewPed(-400f);
+            Ped other = NewPed(3f);
+            var pool = new PedPool(config);
+            pool.TryClaim(target, "test");
+            pool.Track(pinned);
+            pool.TryClaim(other, "test");
+            pool.SetTrackedHandle(target.Handle);
+
+            pool.Update(player, null, null, false, null);
+            Assert.Equal(3, pool.ActiveCount());
+            Assert.Contains("target", pool.GetTag(target));
+
+            pool.ReleaseAll(true, other.Handle);
+            Assert.True(pool.Contains(other.Handle));
+            Assert.False(pool.Contains(target.Handle));
+            Assert.False(pool.Contains(pinned.Handle));
+
+            other.Kill();
+            pool.Update(player, null, null, false, null);
+            Assert.Equal(0, pool.ActiveCount());
+        }
+
+        [Fact]
+        public void PedPool_HoldsBackMembersWithoutAState_AndLetsThemGo()
+        {
+            Ped player = Game.Player.Character;
+            Ped officer = NewPed(6f);
+            var pool = new PedPool(config);
+            pool.TryClaim(officer, "test");
+
+            pool.Update(player, null, handle => true, false, null);
+            Assert.True(officer.BlockPermanentEvents);
+            Assert.Contains("held", pool.GetTag(officer));
+
+            pool.Update(player, null, null, false, null);
+            Assert.False(officer.BlockPermanentEvents);
+        }
+
+        // ---- the officer walking up to arrest the player ----
+
+        [Fact]
+        public void ArrestTargetLock_SendsTheNearestMember_AndIsReadyOnceItStandsClose()
+        {
+            Ped player = Game.Player.Character;
+            Ped near = NewPed(10f);
+            Ped farther = NewPed(20f);
+            var pool = new PedPool(config);
+            pool.TryClaim(farther, "test");
+            pool.TryClaim(near, "test");
+            var targetLock = new ArrestTargetLock(config, pool);
+
+            Assert.True(targetLock.TryArm(player));
+            Assert.True(targetLock.IsArmed);
+            Assert.True(targetLock.IsTarget(near.Handle));
+            Assert.True(WasTasked(near, "TASK_GO_TO_ENTITY"));
+            Assert.Equal(ArrestTargetLock.LockStatus.Pending, targetLock.GetStatus());
+
+            near.Position = new Vector3(2f, 0f, 0f);
+            Assert.Equal(ArrestTargetLock.LockStatus.Ready, targetLock.GetStatus());
+
+            targetLock.Disarm(false);
+            Assert.False(targetLock.IsArmed);
+            Assert.Same(near, targetLock.Target);
+            targetLock.Disarm(true);
+            Assert.Null(targetLock.Target);
+        }
+
+        [Fact]
+        public void ArrestTargetLock_FailsWhenTheOfficerIsLostOrTooSlow()
+        {
+            Ped player = Game.Player.Character;
+            Ped officer = NewPed(10f);
+            var pool = new PedPool(config);
+            pool.TryClaim(officer, "test");
+            var targetLock = new ArrestTargetLock(config, pool);
+
+            Assert.True(targetLock.TryArm(player));
+            Game.AdvanceFrame(31000);
+            Assert.Equal(ArrestTargetLock.LockStatus.Failed, targetLock.GetStatus());
+            Assert.NotNull(targetLock.FailureReason);
+
+            targetLock.Disarm(true);
+            Assert.True(targetLock.TryArm(player));
+            officer.Kill();
+            Assert.Equal(ArrestTargetLock.LockStatus.Failed, targetLock.GetStatus());
+
+            // No member within 40 m: nothing is armed.
+            targetLock.Disarm(true);
+            Ped distant = NewPed(70f);
+            var lonePool = new PedPool(config);
+            lonePool.TryClaim(distant, "test");
+            Assert.False(new ArrestTargetLock(config, lonePool).TryArm(player));
+        }
+
+        // ---- the rally ring and the role table of a scene step ----
+
+        [Fact]
+        public void CrowdSpawner_CountsWhoHoldsTheirSlot_AndDropsGonePeds()
+        {
+            Ped first = NewPed(1f);
+            Ped second = NewPed(2f);
+            var ring = new CrowdSpawner(config);
+            ring.A(first, 0);
+            ring.A(second, 1);
+            ring.A(first, true);
+
+            Assert.Equal("Rally 1 (1/2 in place, 0s)", ring.B(first));
+            Game.AdvanceFrame(3000);
+            Assert.Equal("Rally 1 (1/2 in place, 3s)", ring.B(first));
+
+            second.Delete();
+            ring.a(first);
+            Assert.Equal("Rally 1 (1/1 in place, 3s)", ring.B(first));
+            Assert.Equal(string.Empty, ring.B(second));
+
+            ring.A();
+            Assert.Equal(string.Empty, ring.B(first));
+        }
+
+        [Fact]
+        public void PedAssignmentTable_HoldsOneTargetPerRank_AndDropsHolds()
+        {
+            Ped officer = NewPed(0f);
+            var table = new PedAssignmentTable(config);
+            Assert.False(table.IsAssigned(officer));
+
+            table.Assign(officer, Mode2.Rank0, 11);
+            table.Assign(officer, Mode2.Rank1, 12);
+            Assert.True(table.IsAssigned(officer));
+
+            table.Release(officer, Mode2.Rank0);
+            Assert.True(table.IsAssigned(officer));
+            table.SetMode(officer, null);
+            Assert.False(table.IsAssigned(officer));
+
+            table.Assign(officer, Mode2.Rank0, 0);
+            table.A();
+            Assert.False(table.A(officer));
+        }
+
+        // ---- the crew's weapons and names ----
+
+        [Fact]
+        public void WeaponCatalog_ListsWeaponsAndAmmo_AndTellsFirearms()
+        {
+            Ped ped = NewPed(0f);
+            ped.Weapons.Give(WeaponHash.Pistol, 40, true, true);
+            ped.Weapons.Give(WeaponHash.Knife, 1, false, true);
+
+            List<WeaponHash> weapons = WeaponCatalog.GetWeapons(ped);
+            Assert.Contains(WeaponHash.Pistol, weapons);
+            Assert.Contains(WeaponHash.Knife, weapons);
+            Assert.DoesNotContain(WeaponHash.Unarmed, weapons);
+            Assert.Equal(40, WeaponCatalog.GetAmmo(ped, WeaponHash.Pistol));
+            Assert.Equal(0, WeaponCatalog.GetAmmo(ped, WeaponHash.SMG));
+
+            Assert.True(WeaponCatalog.UsesAmmo(WeaponHash.Pistol));
+            Assert.False(WeaponCatalog.UsesAmmo(WeaponHash.Knife));
+            Assert.False(WeaponCatalog.UsesAmmo(WeaponHash.Unarmed));
+            Assert.True(WeaponCatalog.IsFirearm(ped, WeaponHash.Pistol));
+            Assert.False(WeaponCatalog.IsFirearm(ped, WeaponHash.Knife));
+            Assert.False(WeaponCatalog.IsFirearm(ped, WeaponHash.SMG));
+            Assert.Empty(WeaponCatalog.GetWeapons(null));
+        }
+
+        [Fact]
+        public void GangDisplay_ShowsTheLoadoutRefName_OrTheGangName()
+        {
+            config.GangLoadouts[GangId.Ballas] = new GangProfile { RefName = "Purple" };
+            config.GangLoadouts[GangId.Vagos] = new GangProfile { RefName = " " };
+
+            Assert.Equal("Purple", GangDisplay.GetName(config, GangId.Ballas));
+            Assert.Equal(GangId.Vagos.ToString(), GangDisplay.GetName(config, GangId.Vagos));
+            Assert.Equal(GangId.Family.ToString(), GangDisplay.GetName(null, GangId.Family));
+        }
+
+        [Fact]
+        public void WeaponPickups_FindTheNearestPickup()
+        {
+            Ped ped = NewPed(0f);
+            Assert.False(k.a(ped, out string none, out int noHandle));
+            Assert.Null(none);
+            Assert.Equal(0, noHandle);
+
+            Prop pickup = World.CreatePickup(new Model("w_pi_pistol"), new Vector3(4f, 0f, 0f));
+            Assert.True(k.a(ped, out string modelName, out int handle));
+            Assert.Equal(pickup.Handle, handle);
+            Assert.False(string.IsNullOrEmpty(modelName));
+        }
+
+        // ---- step parameters, profiler and mission flag ----
+
+        [Fact]
+        public void StepDefinitionLookup_ResolveText_FallsBackOnMissingOrBlankValues()
+        {
+            var step = new InteractAI.Models.StepDefinition();
+            step.Parameters["Crew"] = "Sheriff";
+            step.Parameters["Blank"] = "  ";
+
+            Assert.Equal("Sheriff", StepDefinitionLookup.ResolveText(step, "Crew", "cop"));
+            Assert.Equal("cop", StepDefinitionLookup.ResolveText(step, "Blank", "cop"));
+            Assert.Equal("cop", StepDefinitionLookup.ResolveText(null, "Crew", "cop"));
+            Assert.Equal(string.Empty, StepDefinitionLookup.ResolveText(step, "Missing", null));
+        }
+
+        [Fact]
+        public void DevProfiler_AveragesFrames_AndMissionTrackerRaisesEachChange()
+        {
+            var profiler = new DevProfiler();
+            profiler.Sample(10.0);
+            profiler.Sample(30.0);
+            Assert.Equal(2, profiler.FrameCount);
+            Assert.Equal(20.0, profiler.AverageFrameMs, 3);
+            Assert.Equal(30.0, profiler.WorstFrameMs, 3);
+
+            var tracker = new MissionTracker(config);
+            var changes = new List<bool>();
+            tracker.MissionChanged += changes.Add;
+            Game.AdvanceFrame(500);
+            tracker.SetMissionActive(true);
+            tracker.SetMissionActive(true);
+            Assert.True(tracker.IsMissionActive);
+            Assert.Equal(500, tracker.MissionStartTime);
+            tracker.SetMissionActive(false);
+            Assert.Equal(new[] { true, false }, changes);
+            Assert.Equal(0, tracker.MissionStartTime);
+        }
+
+        // ---- the conquest target ----
+
+        [Fact]
+        public void GangRegistry_ConquestTarget_ReportsBusyCooldownAndNoTerritory()
+        {
+            config.PlayerGroupType = Localization.StringTable.GangGroupType();
+            config.PlayerGangAffiliations = new List<GangId> { GangId.Ballas };
+            config.PhoneConquestProposalCooldownMs = 30000;
+            Game.Player.Character.Position = Vector3.Zero;
+            var registry = new GangRegistry(config, new Random(7), new TerritoryEngine(config), null, null, null, null);
+
+            // An open phone proposal blocks a second one.
+            registry.ClaimProposal();
+            Assert.False(registry.TryFindConquestTarget(out GangRegistry.ConquestTarget target, out GangRegistry.ConquestFailure failure, false));
+            Assert.Null(target);
+            Assert.Equal(GangRegistry.ConquestFailure.Busy, failure);
+
+            // Closing it starts the cooldown.
+            registry.ReleaseProposal("test");
+            Assert.False(registry.TryFindConquestTarget(out target, out failure, false));
+            Assert.Equal(GangRegistry.ConquestFailure.OnCooldown, failure);
+
+            // After the cooldown, with no rival gang ped around the player, there is no territory
+            // to take.
+            Game.AdvanceFrame(30001);
+            Assert.False(registry.TryFindConquestTarget(out target, out failure, false));
+            Assert.Equal(GangRegistry.ConquestFailure.NoTerritory, failure);
+            Assert.False(registry.TryGetConquestTarget(out target));
+        }
+    }
+}
