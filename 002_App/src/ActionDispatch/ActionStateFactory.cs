@@ -73,7 +73,7 @@ namespace ActionDispatch
                 return new VehiclePursuitState(ped, stepDefinition.Duration, target, config, action.GetFloat(StringTable.TextSlot5872(), 12f));
 
             if (actionType == StringTable.TextSlot3172())
-                return new SurrenderState(ped, stepDefinition.Duration, target, config, context?.Interaction);
+                return new Interactions.SurrenderState(ped, stepDefinition.Duration, target, config, context?.Interaction);
 
             if (actionType == StringTable.TextSlot3112())
                 return new ApproachAndSpeakState(ped, stepDefinition.Duration, target, config);

@@ -334,7 +334,7 @@ namespace ActionDispatch
             else if (actionType == StringTable.PullOverAction())
             {
                 bool pullOverFlag = string.Equals(action.GetParam(StringTable.PullOverFlagKey(), StringTable.FlagDefault()), StringTable.FlagEnabled(), StringComparison.OrdinalIgnoreCase);
-                result = new PullOverState(actor, step.Duration, cfg, partner, pullOverFlag);
+                result = new Interactions2.PullOverState(actor, step.Duration, cfg, partner, pullOverFlag);
             }
             else if (actionType == StringTable.PoliceFollowVehicleAction())
             {

@@ -48,7 +48,7 @@ namespace ActionDispatch
             this.suppressCheck = suppressCheck;
         }
 
-        public bool IsBusy() => this.controller != null && this.controller.IsBusy();
+        public bool IsBusy() => this.controller != null && this.controller.IsBusy;
 
         public void Tick()
         {
@@ -66,7 +66,7 @@ namespace ActionDispatch
             // The controller ticks before any input checks so a running interaction keeps
             // advancing even when the player is airborne or suppressed.
             this.controller.Tick();
-            if (this.controller.IsBusy())
+            if (this.controller.IsBusy)
             {
                 return;
             }

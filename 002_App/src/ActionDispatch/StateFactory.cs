@@ -331,7 +331,7 @@ namespace ActionDispatch
 				{
 					threat = target;
 				}
-				stateBase = new FleeState(fleer, durationMs, threat, config, (scene != null) ? scene.Interaction : null);
+				stateBase = new Interactions2.FleeState(fleer, durationMs, threat, config, (scene != null) ? scene.Interaction : null);
 			}
 			else if (action.Type.ToUpper() == StringTable.Kw())
 			{
@@ -417,7 +417,7 @@ namespace ActionDispatch
 			}
 			else if (action.Type.ToUpper() == StringTable.aDv())
 			{
-				stateBase = new FollowTargetState(capture.Actor, step.Duration, null, null, config);
+				stateBase = new Interactions2.FollowTargetState(capture.Actor, step.Duration, null, null, config);
 			}
 			else if (action.Type.ToUpper() == StringTable.Kv())
 			{
@@ -476,7 +476,7 @@ namespace ActionDispatch
 			{
 				return null;
 			}
-			Ped sceneActor;
+			Ped sceneActor = null;
 			bool hasSceneActor = ((scene != null) ? scene.Actors : null) != null && scene.Actors.TryGetValue(actorKey, out sceneActor) && sceneActor != null && sceneActor.Exists() && sceneActor != hostage;
 			Ped aimTarget;
 			if (hasSceneActor)

@@ -31,7 +31,7 @@ namespace ActionDispatch
                 return LocalizationUtils.Pick(StringTable.bBd(), StringTable.bBE(), selectedLanguage);
             if (originalState is CopSearchSuspectState or CopSearchVehicleState)
                 return LocalizationUtils.Pick(StringTable.bBe(), StringTable.bBF(), selectedLanguage);
-            if (originalState is FollowState)
+            if (originalState is AmbulanceStates.FollowState)
                 return LocalizationUtils.Pick(StringTable.bBf(), StringTable.bBG(), selectedLanguage);
             if (originalState is VehicleTransportState or FollowVehicleState)
                 return LocalizationUtils.Pick(StringTable.bBg(), StringTable.BHY(), selectedLanguage);
@@ -39,7 +39,7 @@ namespace ActionDispatch
                 return LocalizationUtils.Pick(StringTable.bBH(), StringTable.bBh(), selectedLanguage);
             if (originalState is ArrestState3)
                 return LocalizationUtils.Pick(StringTable.bBI(), StringTable.bBI(), selectedLanguage);
-            if (originalState is PullOverState)
+            if (originalState is AmbulanceStates.PullOverState)
                 return LocalizationUtils.Pick(StringTable.bBi(), StringTable.bBJ(), selectedLanguage);
             if (originalState is PursueTargetState)
                 return LocalizationUtils.Pick(StringTable.bBj(), StringTable.bBK(), selectedLanguage);
@@ -61,7 +61,7 @@ namespace ActionDispatch
                 return LocalizationUtils.Pick(StringTable.bBo(), StringTable.bBP(), selectedLanguage);
             if (originalState is CombatState)
                 return LocalizationUtils.Pick(StringTable.bBp(), StringTable.bBQ(), selectedLanguage);
-            if (originalState is SurrenderState)
+            if (originalState is AmbulanceStates.SurrenderState)
                 return LocalizationUtils.Pick(StringTable.bBq(), StringTable.bBR(), selectedLanguage);
             // Any state without an entry falls back to its DisplayName, or to the runtime type
             // name when that is null. An empty DisplayName is not null, so it reaches

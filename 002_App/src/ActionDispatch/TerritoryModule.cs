@@ -378,11 +378,11 @@ namespace ActionDispatch
 
         /// <summary>
         /// The key combines the group id with the normalised pair, so gang order does not change
-        /// it.
+        /// it. The '|' separator lets a reader take the group id back from the part before it.
         /// </summary>
         private string BuildSourceKey(string attackerGroupId, GangId gangA, GangId gangB)
         {
-            return attackerGroupId + ":" + new GangPair(gangA, gangB).ToString();
+            return attackerGroupId + "|" + new GangPair(gangA, gangB).ToString();
         }
 
         public void TrackSource(string attackerGroupId, GangId gangA, GangId gangB)
@@ -479,5 +479,62 @@ namespace ActionDispatch
             }
             return result;
         }
+
+        /// <summary>Same as PruneSources.</summary>
+        public void A(Func<string, GangPair, bool> keep, Action<string, GangPair> onRemove) => PruneSources(keep, onRemove);
+
+        /// <summary>Same as AddScore.</summary>
+        public int A(GangId killer, GangId victim) => AddScore(killer, victim);
+
+        /// <summary>Same as SetScore.</summary>
+        public void A(GangId killer, GangId victim, int pressure) => SetScore(killer, victim, pressure);
+
+        /// <summary>Same as CountScores.</summary>
+        public int B() => CountScores();
+
+        /// <summary>Same as ClearAllHostilities.</summary>
+        public void A(string source) => ClearAllHostilities(source);
+
+        /// <summary>Same as ScoreBetween.</summary>
+        public int a(GangId gangA, GangId gangB) => ScoreBetween(gangA, gangB);
+
+        /// <summary>Same as StrongestRivalOf.</summary>
+        public GangId a(GangId victim) => StrongestRivalOf(victim);
+
+        /// <summary>Same as StrongestRivalForLabel.</summary>
+        public GangId A(string region, GangId victim) => StrongestRivalForLabel(region, victim);
+
+        /// <summary>Same as ApplyScoreDelta.</summary>
+        public void B(GangId killer, GangId victim, int delta) => ApplyScoreDelta(killer, victim, delta);
+
+        /// <summary>Same as BeginHostility.</summary>
+        public void A(GangId gangA, GangId gangB, string source) => BeginHostility(gangA, gangB, source);
+
+        /// <summary>Same as EndHostility.</summary>
+        public void a(GangId gangA, GangId gangB, string source) => EndHostility(gangA, gangB, source);
+
+        /// <summary>Same as UntrackInteraction.</summary>
+        public void A(Interaction interaction, string source) => UntrackInteraction(interaction, source);
+
+        /// <summary>Same as TrackLabel: a spot's hostility, keyed by the spot id.</summary>
+        public void A(string groupId, GangId gangA, GangId gangB) => TrackLabel(groupId, gangA, gangB);
+
+        /// <summary>Same as UntrackLabel.</summary>
+        public void A(string groupId, string source) => UntrackLabel(groupId, source);
+
+        /// <summary>Same as TrackSource: a conquest of the spot, keyed by spot id and pair.</summary>
+        public void B(string attackerGroupId, GangId gangA, GangId gangB) => TrackSource(attackerGroupId, gangA, gangB);
+
+        /// <summary>Same as UntrackSource.</summary>
+        public void a(string sourceKey, string source) => UntrackSource(sourceKey, source);
+
+        /// <summary>Same as EndSourceFeud.</summary>
+        public void A(string region, GangId victim, GangId killer, string source) => EndSourceFeud(region, victim, killer, source);
+
+        /// <summary>Same as ApplyLabelScore.</summary>
+        public void A(string region, GangId victim, GangId killer, int delta) => ApplyLabelScore(region, victim, killer, delta);
+
+        /// <summary>Same as ClearScores.</summary>
+        public void b() => ClearScores();
     }
 }

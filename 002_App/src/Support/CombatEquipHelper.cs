@@ -30,7 +30,7 @@ namespace Support
         [System.Runtime.CompilerServices.SpecialName]
         public bool IsAligned()
         {
-            return shadow.ShouldStayActive();
+            return shadow.ShouldStayActive;
         }
 
         public void Reset()

@@ -556,7 +556,7 @@ namespace Support
 
             GangId gang = GetPlayerGang();
             // The loadout's LoadoutId value is used as the price of the operation.
-            int operationCost = loadout.LoadoutId();
+            int operationCost = loadout.LoadoutId;
             bool launched = false;
             // The funds are charged before launching and credited back when the launch fails, so a
             // failed launch leaves the wallet unchanged.
@@ -586,7 +586,7 @@ namespace Support
                 _offer.EndCallSession();
             }
 
-            DebugUtils.Log(_config, string.Format(StringTable.TextSlot4649(), method, loadout.ItemCount(), loadout.Label() ?? StringTable.TextSlot4650())
+            DebugUtils.Log(_config, string.Format(StringTable.TextSlot4649(), method, loadout.ItemCount, loadout.Label ?? StringTable.TextSlot4650())
                 + string.Format(StringTable.TextSlot4651(), operationCost, launched));
         }
 
@@ -606,7 +606,7 @@ namespace Support
                 default:
                     // Any method other than Assault or DriveBy, Conquest included, goes through
                     // the conquest launch.
-                    return _registry.LaunchConquest(gang, _current.SpotId, _current.Location, loadout.ItemCount(), loadout.Label(), loadout);
+                    return _registry.LaunchConquest(gang, _current.SpotId, _current.Location, loadout.ItemCount, loadout.Label, loadout);
             }
         }
 

@@ -91,20 +91,20 @@ namespace Support
             DebugUtils.Log(_cfg, "PhoneReinforceRuntime initialised with phone contact " + handle);
         }
 
-        public bool IsProposalActive => _menu != null && _menu.IsAnyMenuVisible;
+        public bool IsProposalActive() => _menu != null && _menu.IsAnyMenuVisible();
 
         public void RefreshProposal()
         {
             _menu?.Close();
         }
 
-        public bool IsCallActive => _callActive;
+        public bool IsCallActive() => _callActive;
 
         public bool RequestOperationCall(LieutenantOperation op, bool isConquest, GangLoadout operation)
         {
             // Only one request may be in flight. A pending operation or assignment, an open call,
             // or a visible menu makes every new request fail without side effects.
-            if (_disposed || operation == null || _contact == null || _pendingOperation != null || _pendingAssignment != null || _callActive || IsProposalActive)
+            if (_disposed || operation == null || _contact == null || _pendingOperation != null || _pendingAssignment != null || _callActive || IsProposalActive())
             {return false;}
             var player = Game.Player?.Character;
             if (player == null || !player.Exists() || player.IsDead)
@@ -202,7 +202,7 @@ namespace Support
             return ReinforcementPlanner.CalculateOpCost(_cfg, GetNativeGang(), count, null, null, vehicles, false, false);
         }
 
-        public GangId GetPlayerGang => GetNativeGang();
+        public GangId GetPlayerGang() => GetNativeGang();
 
         /// <summary>
         /// viaSms routes failure and success lines through SendSms. Otherwise failures appear as a
@@ -298,21 +298,18 @@ namespace Support
             _menu?.OpenConquest(onSelected, onCancelled);
         }
 
-        public bool IsProposalReady => _menu != null && _menu.IsConquestActive;
+        public bool IsProposalReady() => _menu != null && _menu.IsConquestActive();
 
         public void CancelProposal()
         {
             _menu?.CloseConquest();
         }
 
-        public bool ShouldDispatchAutomatically
+        public bool ShouldDispatchAutomatically()
         {
-            get
-            {
-                if (_menu == null)
-                {return !_cfg.PhoneConquestProposalAutoDispatch;}
-                return _menu.GetAutoDispatch();
-            }
+            if (_menu == null)
+            {return !_cfg.PhoneConquestProposalAutoDispatch;}
+            return _menu.GetAutoDispatch();
         }
 
         public void SetConquestHandler(ConquestProposalController controller)
@@ -480,7 +477,7 @@ namespace Support
             }
             // While a menu is open, these control actions are disabled each frame so that menu
             // navigation input is not also handled by the game.
-            if (_menu != null && _menu.IsAnyMenuVisible)
+            if (_menu != null && _menu.IsAnyMenuVisible())
             {
                 Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, 172);
                 Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, 173);
@@ -580,7 +577,7 @@ namespace Support
                 _callActive = true;
                 // A waiting conquest proposal takes priority over the normal menu. The menu opens
                 // only if the proposal does not start.
-                if (_proposalController != null && _proposalController.IsPending && _proposalController.TryStartProposal())
+                if (_proposalController != null && _proposalController.IsPending() && _proposalController.TryStartProposal())
                 {return;}
                 _menu?.OpenMenu();
             }
@@ -654,12 +651,12 @@ namespace Support
         {
             if (!_callActive)
             {return;}
-            bool menuVisible = _menu != null && _menu.IsAnyMenuVisible;
-            bool proposalEngaged = _proposalController != null && _proposalController.IsEngaged;
+            bool menuVisible = _menu != null && _menu.IsAnyMenuVisible();
+            bool proposalEngaged = _proposalController != null && _proposalController.IsEngaged();
             bool visible = menuVisible | proposalEngaged;
             if (_menuWasVisible && !visible)
             {
-                if (_proposalController != null && _proposalController.IsBusy)
+                if (_proposalController != null && _proposalController.IsBusy())
                 {
                     _proposalController.FinishEngagement();
                     return;
@@ -1001,7 +998,7 @@ namespace Support
         /// </summary>
         public bool TryStartPendingConquest(GangAssignment assignment)
         {
-            if (_disposed || assignment == null || _contact == null || assignment.Gang != GetNativeGang() || _pendingOperation != null || _pendingAssignment != null || _callActive || IsProposalActive)
+            if (_disposed || assignment == null || _contact == null || assignment.Gang != GetNativeGang() || _pendingOperation != null || _pendingAssignment != null || _callActive || IsProposalActive())
             {return false;}
             var player = Game.Player?.Character;
             if (player == null || !player.Exists() || player.IsDead)

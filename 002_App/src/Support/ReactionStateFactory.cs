@@ -283,7 +283,7 @@ namespace Support
                             // Speeds above 1.4 (faster than a walk) also set the "ha" flag, as
                             // well as either of the two same-cell or same-interior options.
                             bool ha = reactionDef != null && (reactionDef.GetBool("ApproachImmediateIfSameCell", false) || reactionDef.GetBool("ApproachImmediateIfSameInterior", false) || approachSpeed > 1.4f);
-                            _st = new FollowState(ped, duration, approachTarget, distance, approachSpeed, myDelay, dReq, ha, config);
+                            _st = new Interactions.FollowState(ped, duration, approachTarget, distance, approachSpeed, myDelay, dReq, ha, config);
                         }
                         break;
 
@@ -314,7 +314,7 @@ namespace Support
                                 // Pursuit staggers half as much as APPROACH: 400 ms per rank plus
                                 // 0 to 399 ms of jitter. For example, rank 1 gives 400 to 799 ms.
                                 int pursueDelay = (pursueRank * 400) + new System.Random(ped.Handle).Next(0, 400);
-                                _st = new FollowState(ped, duration, enemy, distancePursue, speedPursue, pursueDelay, false, true, config);
+                                _st = new Interactions.FollowState(ped, duration, enemy, distancePursue, speedPursue, pursueDelay, false, true, config);
                             }
                             else
                             {
@@ -567,7 +567,7 @@ namespace Support
                         break;
 
                     case AllyReactionType.COP_NATIVE_ARREST:
-                        _st = new SurrenderState(ped, duration, enemy, config, context?.Interaction);
+                        _st = new Interactions.SurrenderState(ped, duration, enemy, config, context?.Interaction);
                         break;
 
                     case AllyReactionType.STAGGER:
@@ -747,7 +747,7 @@ namespace Support
             {
                 // Only a CombatTask exposes FocusPed. Any other registered state type skips
                 // straight to the ally lookup.
-                if (cached is CombatTask so && so.FocusPed() != null && so.FocusPed().Exists() && !so.FocusPed().IsDead) return so.FocusPed();
+                if (cached is CombatTask so && so.FocusPed != null && so.FocusPed.Exists() && !so.FocusPed.IsDead) return so.FocusPed;
             }
             // 2. 味方エントリの現在状態から確認
             var alliesA = ctx.Interaction?.AlliesA;
@@ -756,7 +756,7 @@ namespace Support
             var target = alliesA?.FirstOrDefault(m => m.Ped?.Handle == cop.Handle);
             if (target == null) target = ctx.Interaction?.AlliesB?.FirstOrDefault(m => m.Ped?.Handle == cop.Handle);
             
-            if (target?.CurrentState is CombatTask aso && aso.FocusPed() != null && aso.FocusPed().Exists() && !aso.FocusPed().IsDead) return aso.FocusPed();
+            if (target?.CurrentState is CombatTask aso && aso.FocusPed != null && aso.FocusPed.Exists() && !aso.FocusPed.IsDead) return aso.FocusPed;
             
             return null;
         }

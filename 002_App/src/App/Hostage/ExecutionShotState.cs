@@ -404,7 +404,7 @@ internal sealed partial class ExecutionShotState : StateBase
 			Abort(StringTable.CFd() + aligner.FailureReason);
 			return;
 		}
-		if (status == PedAligner.Status.InProgress)
+		if (status == PedAligner.Status.Moving)
 		{
 			base.Status = string.Format(StringTable.CFE(), aligner.DistanceToSpot);
 			return;

@@ -720,7 +720,7 @@ namespace App.Hostage
                 Abort(StringTable.AbortAlignerFailed() + aligner_.FailureReason);
                 return;
             }
-            if (status == PedAligner.Status.Running)
+            if (status == PedAligner.Status.Moving)
             {
                 Status = string.Format(StringTable.StatusAligningDistance(), aligner_.DistanceToSpot);
                 return;

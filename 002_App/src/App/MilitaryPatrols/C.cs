@@ -594,6 +594,66 @@ namespace App.MilitaryPatrols
         public int Slot;
 
         /// <summary>
+        /// Set once the mission has been announced to the player.
+        /// </summary>
+        public bool IsAnnounced;
+
+        public bool IntelNotified;
+
+        /// <summary>
+        /// Set once the mission's start-up (bystander alert) has run.
+        /// </summary>
+        public bool IsStarted;
+
+        /// <summary>
+        /// Game time until which the mission is held; null while it is not held.
+        /// </summary>
+        public int? HoldUntil;
+
+        /// <summary>
+        /// Position the rally point follows; null while there is none.
+        /// </summary>
+        public Vector3? FollowTarget;
+
+        /// <summary>Same as InstanceId: the number the mission is listed and ended by.</summary>
+        public int EventCounter => InstanceId;
+
+        /// <summary>Same as PedFinder.</summary>
+        public NearestPedFinder TargetFinder
+        {
+            get { return PedFinder; }
+            set { PedFinder = value; }
+        }
+
+        /// <summary>Same as CurrentMood.</summary>
+        public Mood? SquadMood
+        {
+            get { return CurrentMood; }
+            set { CurrentMood = value; }
+        }
+
+        /// <summary>Same as CurrentMood.</summary>
+        public Mood? ResponseMood
+        {
+            get { return CurrentMood; }
+            set { CurrentMood = value; }
+        }
+
+        /// <summary>Same as CurrentMood.</summary>
+        public Mood? one
+        {
+            get { return CurrentMood; }
+            set { CurrentMood = value; }
+        }
+
+        /// <summary>Same as HasArrived: set on the mission's first arrival.</summary>
+        public bool C
+        {
+            get { return HasArrived; }
+            set { HasArrived = value; }
+        }
+
+        /// <summary>
         /// Yields the leader, then members, then every squad's peds. Nothing is removed as a
         /// duplicate, and peds that no longer exist are not filtered out.
         /// </summary>
@@ -717,6 +777,13 @@ namespace App.MilitaryPatrols
         public bool IsFlanking;
 
         public List<Ped> Survivors = new List<Ped>();
+
+        /// <summary>Same as Range: a flyover's hover height above its target.</summary>
+        public float Altitude
+        {
+            get { return Range; }
+            set { Range = value; }
+        }
 
         public int Lifetime;
 

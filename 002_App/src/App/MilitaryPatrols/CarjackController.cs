@@ -12,6 +12,7 @@ using InteractV.Helpers;
 using InteractV.Models;
 using InteractV.Runtime;
 using Support;
+using VehicleCrew = Support.VehicleOccupancy;
 
 namespace App.MilitaryPatrols
 {

@@ -54,7 +54,7 @@ namespace App.MilitaryPatrols
 
         private void Send(string message, DialogueQueue.MessagePriority priority = DialogueQueue.MessagePriority.Normal)
         {
-            smsGateway.A(message, priority);
+            smsGateway.SendFactionSms(message, priority);
         }
 
         private static string Join(string text, string prefix)

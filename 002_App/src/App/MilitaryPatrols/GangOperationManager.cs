@@ -12,6 +12,7 @@ using InteractV.Models;
 using InteractV.Runtime;
 using Localization;
 using Support;
+using GangSpawnResult = App.MilitaryPatrols.P;
 
 namespace App.MilitaryPatrols
 {
@@ -310,7 +311,7 @@ namespace App.MilitaryPatrols
 
         private static void RememberSpawnPoint(List<Vector3> usedPositions, Vector3 position)
         {
-            SpawnGeometry.AddPoint(usedPositions, position);
+            SpawnGeometry.AddIfSet(usedPositions, position);
         }
 
         private GangSpawnResult SpawnSquad(SpawnVehicleSpec vehicleSpec, GangProfile profile, List<int> modelHashes, Vector3 position, int pedCount, bool isPartner = false, bool isEnemy = false, LoadoutCursor loadout = null)

@@ -306,7 +306,7 @@ namespace App.MilitaryPatrols
             {
                 return;
             }
-            foreach (Squad squad in mission.Squads)
+            foreach (P squad in mission.Squads)
             {
                 if (squad != null)
                 {

@@ -352,9 +352,9 @@ namespace App.MilitaryPatrols
                 this.Reset();
                 return;
             }
-            // Any status other than Failed or Aligning ends this tick without a hint. Only Aligned
+            // Any status other than Failed or Moving ends this tick without a hint. Only Aligned
             // starts the scene.
-            if (status != PedAligner.Status.Aligning)
+            if (status != PedAligner.Status.Moving)
             {
                 if (status == PedAligner.Status.Aligned)
                 {

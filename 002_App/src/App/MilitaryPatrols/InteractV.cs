@@ -100,12 +100,12 @@ namespace App.MilitaryPatrols
             global::Interactions2.DismountAssaultState dismount = state as global::Interactions2.DismountAssaultState;
             if (dismount != null)
             {
-                return dismount.IsExiting();
+                return dismount.IsExiting;
             }
             global::Interactions2.DriveByState driveBy = state as global::Interactions2.DriveByState;
             if (driveBy != null)
             {
-                return driveBy.IsSuppressed();
+                return driveBy.IsSuppressed;
             }
             global::Interactions2.GangDriveBy gangDriveBy = state as global::Interactions2.GangDriveBy;
             if (gangDriveBy != null)
@@ -223,7 +223,7 @@ namespace App.MilitaryPatrols
             }
         }
     }
-    internal sealed class EventCooldownTracker
+    internal sealed class EventCooldownTracker : p
     {
         private readonly System.Action<string> log;
         private readonly Dictionary<string, int> cooldownUntil = new Dictionary<string, int>();
@@ -260,6 +260,8 @@ namespace App.MilitaryPatrols
             remaining = until - now;
             return true;
         }
+        /// <summary>Same as TryGetRemainingCooldown.</summary>
+        public bool A(InteractV.Models.EventDefinition definition, InteractV.Enums.GangId gang, int now, out int remaining) => TryGetRemainingCooldown(definition, gang, now, out remaining);
         public void ApplyCooldown(InteractV.Models.EventDefinition definition, InteractV.Enums.GangId gang, InteractV.Models.StrategySpec strategy, int now, int paid, int maxExtra)
         {
             if (definition == null || gang == InteractV.Enums.GangId.None)
@@ -468,6 +470,19 @@ namespace App.MilitaryPatrols
         public string DescribePlace(GTA.Math.Vector3 position)
         {
             return InteractV.Helpers.PlaceNameUtils.Describe(position, InteractV.Helpers.LocalizationUtils.Pick(Localization.StringTable.lG(), Localization.StringTable.bhr(), config?.Language));
+        }
+        /// <summary>
+        /// Puts the prefix in front of the trimmed text, unless the text already starts with it
+        /// (ignoring case); a blank text gives the text unchanged.
+        /// </summary>
+        public static string A(string text, string prefix)
+        {
+            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrEmpty(prefix))
+            {
+                return text;
+            }
+            string trimmed = text.Trim();
+            return trimmed.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase) ? trimmed : prefix + trimmed;
         }
         public static string GetOperationName(InteractV.Models.EventDefinition definition)
         {

@@ -121,7 +121,7 @@ namespace App.MilitaryPatrols
                 {
                     footPatrol.StateMachine.Update(DebugUtils.IsActive);
                     global::Interactions.FormationEscortState footState = footPatrol.StateMachine.CurrentState as global::Interactions.FormationEscortState;
-                    bool footDone = footState != null && footState.Finished();
+                    bool footDone = footState != null && footState.Finished;
                     if (!footDone && this.IsFarFromPlayer(footPatrol.StateMachine.Ped.Position))
                     {
                         footDone = true;
@@ -197,10 +197,10 @@ namespace App.MilitaryPatrols
                 this.nextConvoyTime = Game.GameTime + this.tuning.MaxDistance;
                 this.SpawnConvoy();
             }
-            // Vehicle patrols take priority up to tuning.old. A foot patrol is tried in the same
+            // Vehicle patrols take priority up to tuning.MinGroupSize. A foot patrol is tried in the same
             // tick only when the vehicle spawn failed and the foot limit MaxGroupSize still has
             // room. Once vehicle patrols are at their limit, only foot patrols are tried.
-            if (this.vehiclePatrols.Count < this.tuning.old)
+            if (this.vehiclePatrols.Count < this.tuning.MinGroupSize)
             {
                 if (this.SpawnVehiclePatrol() || this.footPatrols.Count >= this.tuning.MaxGroupSize)
                 {

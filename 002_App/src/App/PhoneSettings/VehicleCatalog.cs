@@ -14,6 +14,21 @@ namespace App.PhoneSettings
         public VehicleHash[] BackupVehicles;
         public PedHash PrimaryPedModel;
         public PedHash SecondaryPedModel;
+
+        /// <summary>Same as GroupName.</summary>
+        public string A => GroupName;
+
+        /// <summary>Same as PreferredVehicles, the street-spawned transport's models.</summary>
+        public VehicleHash[] pga => PreferredVehicles;
+
+        /// <summary>Same as PrimaryPedModel, the driver of a preferred vehicle.</summary>
+        public PedHash pgb => PrimaryPedModel;
+
+        /// <summary>Same as BackupVehicles, the models cycled for a transport spawned at a free spot.</summary>
+        public VehicleHash[] a => BackupVehicles;
+
+        /// <summary>Same as SecondaryPedModel, the driver of a backup vehicle.</summary>
+        public PedHash pgc => SecondaryPedModel;
     }
 
     /// <summary>
