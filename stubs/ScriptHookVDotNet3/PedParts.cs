@@ -310,6 +310,9 @@ namespace GTA
             return weapon;
         }
 
+        /// <summary>Puts a held weapon in hand; the weapon swap is instant here, so equipNow changes nothing.</summary>
+        public bool Select(WeaponHash hash, bool equipNow) => Select(hash);
+
         /// <summary>Puts a held weapon in hand.</summary>
         public bool Select(WeaponHash hash)
         {
