@@ -299,7 +299,7 @@ namespace InteractV
 
         private static bool IsPickupAllowed(Ped ped)
         {
-            return WitnessDetector.Matches(ped);
+            return WitnessDetector.IsLawEnforcementPed(ped);
         }
 
         /// <summary>
@@ -414,7 +414,7 @@ namespace InteractV
                 return;
             }
 
-            Prop pickup = PickupLocator.FindNearest(ped.Position, 12f);
+            Prop pickup = StateSearchBody.FindNearestPickup(ped.Position, 12f);
             if (pickup == null)
             {
                 return;
@@ -712,6 +712,18 @@ namespace InteractV
             return WeaponDropRegistry.PeekNearest(ped, IsDroppableWeapon, out Vector3 _, out WeaponHash _, out Prop _);
         }
 
+        /// <summary>Same as IsDroppableWeapon.</summary>
+        internal static bool HasUsableWeapon(WeaponHash weapon)
+        {
+            return IsDroppableWeapon(weapon);
+        }
+
+        /// <summary>Same as GetWeaponFilter.</summary>
+        internal static Predicate<WeaponHash> GetPickupFilter(Ped ped)
+        {
+            return GetWeaponFilter(ped);
+        }
+
         internal static Predicate<WeaponHash> GetWeaponFilter(Ped ped)
         {
             if (!HasNearbyWeaponDrop(ped))
@@ -806,7 +818,7 @@ namespace InteractV
             {
                 if (target != null && target.Exists())
                 {
-                    return new FleeState(ped, 12000, target, config);
+                    return new Support.FleeState(ped, 12000, target, config);
                 }
                 return new WanderState(ped, 12000);
             }
@@ -1070,6 +1082,30 @@ namespace InteractV
                     return true;
                 default:
                     return false;
+            }
+        }
+
+        /// <summary>The weapon a ped held when the pickup scan reached it.</summary>
+        private sealed class PickupSearchState
+        {
+            public WeaponHash Weapon;
+
+            /// <summary>Accepts only drops of the held weapon.</summary>
+            internal bool IsSameWeapon(WeaponHash weapon)
+            {
+                return weapon == Weapon;
+            }
+        }
+
+        /// <summary>The ped handle whose reaction UpdateReactionStates is expiring.</summary>
+        private sealed class ExpiryContext
+        {
+            public int Handle;
+
+            /// <summary>True when the interaction lists the handle as a leader or ally.</summary>
+            internal bool HasLeaderOrAllyHandle(Interaction interaction)
+            {
+                return CombatantList.Contains(interaction, Handle);
             }
         }
     }

@@ -556,5 +556,99 @@ namespace InteractV
             // path.
             return ped.IsDead || Function.Call<bool>(Hash.IS_PED_RAGDOLL, ped.Handle);
         }
+
+        /// <summary>
+        /// Finds the running scene nearest to an ending interaction's leaders and hands that
+        /// interaction's side-A peds to it, each on the side of its own gang.
+        /// </summary>
+        private sealed class CandidateSelector
+        {
+            public InteractVScript Owner;
+
+            /// <summary>The interaction being ended; it is never its own partner.</summary>
+            public Interaction Exclude;
+
+            /// <summary>Where the ended interaction's leaders stood.</summary>
+            public Vector3 Center;
+
+            /// <summary>The chosen partner scene.</summary>
+            public Interaction Target;
+
+            /// <summary>Handles of the peds handed to Target.</summary>
+            public HashSet<int> Handles;
+
+            public int Count;
+
+            /// <summary>Another interaction whose scene is running.</summary>
+            internal bool IsRunningScenePartner(Interaction interaction)
+            {
+                return interaction != null && interaction != Exclude && interaction.UseXmlScenario
+                    && interaction.SceneExecutor != null && interaction.SceneExecutor.IsRunning;
+            }
+
+            /// <summary>Distance from Center to the nearer living leader; MaxValue with neither.</summary>
+            internal float GetLeaderDistance(Interaction interaction)
+            {
+                float distanceA = IsLive(interaction.LeaderA) ? interaction.LeaderA.Position.DistanceTo(Center) : float.MaxValue;
+                float distanceB = IsLive(interaction.LeaderB) ? interaction.LeaderB.Position.DistanceTo(Center) : float.MaxValue;
+                return Math.Min(distanceA, distanceB);
+            }
+
+            /// <summary>Within the ped scan radius, and never under 30 m.</summary>
+            internal bool IsWithinRange(Interaction interaction)
+            {
+                return GetLeaderDistance(interaction) <= Math.Max(Owner.config?.PedScanRadius ?? 0f, 30f);
+            }
+
+            /// <summary>
+            /// Enlists the ped with Target's scene on the side of the ped's gang. A ped already
+            /// handed on, or one the scene refuses, is not counted.
+            /// </summary>
+            internal bool TryAddAlly(Ped ped)
+            {
+                if (!IsLive(ped) || Handles.Contains(ped.Handle) || Target?.SceneExecutor == null)
+                {
+                    return false;
+                }
+                GangId gang = PedQuery.GetPedGangId(Owner.config, ped);
+                if (!Target.SceneExecutor.EnrollFormerPlayerAsAlly(ped, gang))
+                {
+                    return false;
+                }
+                Handles.Add(ped.Handle);
+                Count++;
+                return true;
+            }
+
+            private static bool IsLive(Ped ped)
+            {
+                return ped != null && ped.Exists() && !ped.IsDead;
+            }
+        }
+
+        /// <summary>Keeps living peds other than Ped that no active interaction holds.</summary>
+        private sealed class NearbyPedFilter
+        {
+            public Ped Ped;
+
+            internal bool IsOtherFreePed(Ped ped)
+            {
+                return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && ped.Handle != Ped.Handle
+                    && !PedQuery.IsInInteraction(ped, PedQuery.ActiveInteractions);
+            }
+        }
+
+        /// <summary>Keeps the living law peds other than Ped.</summary>
+        private sealed class LivePedDistance
+        {
+            public InteractVScript Owner;
+
+            public Ped Ped;
+
+            internal bool IsLiveNearbyPed(Ped ped)
+            {
+                return ped != null && ped.Exists() && !ped.IsDead && ped.Handle != Ped.Handle && Owner.IsFriendlyPed(ped);
+            }
+        }
     }
 }

@@ -406,6 +406,12 @@ namespace InteractV
             return WeaponHashUtil.A(ped);
         }
 
+        /// <summary>Same as GetPedWeapon.</summary>
+        internal static WeaponHash GetWeaponState(Ped ped)
+        {
+            return GetPedWeapon(ped);
+        }
+
         private static string GetWeaponName(WeaponHash h)
         {
             return WeaponHashUtil.a(h);

@@ -136,7 +136,7 @@ namespace InteractV
 
         private static string JoinStrings(string zoneCode, string selfZoneCode)
         {
-            return App.MilitaryPatrols.StringJoiner.Join(zoneCode, selfZoneCode);
+            return App.MilitaryPatrols.StringJoiner.FormatLocalizedText(zoneCode, selfZoneCode);
         }
 
         private static string DescribeSpot(string gangSpotId)

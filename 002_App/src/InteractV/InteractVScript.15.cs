@@ -264,12 +264,12 @@ namespace InteractV
 
         private static bool IsHostileGang(GangProfile profile)
         {
-            return WitnessDetector.IsGangProfile(profile);
+            return WitnessDetector.HasPrimaryGroupType(profile);
         }
 
         private bool IsHostilePed(Ped ped)
         {
-            return WitnessDetector.IsActiveInWorld(ped, config);
+            return WitnessDetector.IsGangMember(ped, config);
         }
 
         private static bool IsInFight(Ped ped)
@@ -300,12 +300,12 @@ namespace InteractV
 
         private static bool IsFriendlyGang(GangProfile profile)
         {
-            return WitnessDetector.IsActiveGang(profile);
+            return WitnessDetector.MatchesGangGroup(profile);
         }
 
         private static bool IsGangPed(Ped candidate)
         {
-            return WitnessDetector.IsPlayerOrPlayerAlly(candidate);
+            return WitnessDetector.IsLawEnforcementPed(candidate);
         }
 
         private static bool IsValidTarget(Ped aggressorPed, Ped candidateTarget)

@@ -761,5 +761,75 @@ namespace InteractV
             PruneLabelledPeds(labelledHandles);
             PrunePedTrackers(trackedHandles);
         }
+
+        /// <summary>
+        /// The two sides SelectPedsToHandOff pairs up around an arrest: fighting suspects, and
+        /// law peds free to keep them busy. Ped is the arresting officer, Leader the suspect.
+        /// </summary>
+        private sealed class HandOffFilterContext
+        {
+            public InteractVScript Owner;
+
+            public Ped Leader;
+
+            public Ped Ped;
+
+            /// <summary>A fighting ped, other than the pair, that law may arrest.</summary>
+            internal bool IsNearbyThreat(Ped ped)
+            {
+                return IsOther(ped) && IsInFight(ped) && Owner.CanArrestPed(ped) && !Owner.IsAlreadyArresting(ped);
+            }
+
+            /// <summary>A law ped, other than the pair, that is not arresting anyone yet.</summary>
+            internal bool IsNearbyThreatAlt(Ped ped)
+            {
+                return IsOther(ped) && Owner.CanBeArrested(ped) && !Owner.IsAlreadyArresting(ped);
+            }
+
+            private bool IsOther(Ped ped)
+            {
+                return ped != null && ped.Exists() && !ped.IsDead
+                    && (Ped == null || ped.Handle != Ped.Handle) && (Leader == null || ped.Handle != Leader.Handle);
+            }
+        }
+
+        /// <summary>Counts the free law peds within 30 m of Ped.</summary>
+        private sealed class AssistantCounter
+        {
+            public Ped Ped;
+
+            public InteractVScript Owner;
+
+            internal bool IsNearbyThreatB(Ped ped)
+            {
+                return ped != null && ped.Exists() && ped.Handle != Ped.Handle && ped.Position.DistanceTo(Ped.Position) <= 30f
+                    && Owner.CanBeArrested(ped) && !Owner.IsAlreadyArresting(ped);
+            }
+        }
+
+        /// <summary>Counts the fighting suspects within 30 m of Ped that no arrest holds yet.</summary>
+        private sealed class MatchingPedCounter
+        {
+            public Ped Ped;
+
+            public InteractVScript Owner;
+
+            internal bool IsNearbyFreePed(Ped ped)
+            {
+                return ped != null && ped.Exists() && !ped.IsDead && ped.Handle != Ped.Handle && ped.Position.DistanceTo(Ped.Position) <= 30f
+                    && IsInFight(ped) && Owner.CanArrestPed(ped) && !Owner.IsAlreadyArresting(ped);
+            }
+        }
+
+        /// <summary>Finds the interactions that hold either ped of a pair.</summary>
+        private sealed class ActorPairContext
+        {
+            public HashSet<int> Handles;
+
+            internal bool HasHandleInSet(Interaction interaction)
+            {
+                return interaction != null && Handles.Any(handle => CombatantList.Contains(interaction, handle));
+            }
+        }
     }
 }

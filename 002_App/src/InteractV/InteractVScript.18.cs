@@ -123,7 +123,7 @@ namespace InteractV
             // and pedB exists and is dead.
             if (rule.AllowDead)
             {
-                if (!WitnessDetector.IsAbleToWitness(pedA, config))
+                if (!WitnessDetector.IsGangMember(pedA, config))
                 {
                     return false;
                 }

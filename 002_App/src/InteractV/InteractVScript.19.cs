@@ -422,7 +422,7 @@ private bool TryBeginInteraction(Ped leaderA, Ped leaderB, GangId gangA, GangId 
 /// <summary>
 /// Besides the managed checks, the native check with true also rejects peds in the dying state.
 /// </summary>
-private static bool IsPedUsable(Ped ped)
+internal static bool IsPedUsable(Ped ped)
         {
             if (ped == null || !ped.Exists() || ped.IsDead || ped.Health <= 0)
             {
@@ -491,7 +491,7 @@ private void CheckCopWeaponOffence() {
         if (suspectProfile != null && string.Equals(suspectProfile.GroupType, StringTable.TextSlot851(), StringComparison.OrdinalIgnoreCase)) {
             continue;
         }
-        if (PedQuery.IsPlayerSquadMember(suspect) || PedQuery.IsInAnyInteraction(suspect, PedQuery.ActiveInteractions) || cleanupService.IsPedInEncounter(suspect) || IsAlreadyArresting(suspect) || dom.ContainsKey(suspect.Handle)) {
+        if (PedQuery.IsPlayerSquadMember(suspect) || PedQuery.IsInAnyInteraction(suspect, PedQuery.ActiveInteractions) || cleanupService.IsPedInEncounter(suspect) || IsAlreadyArresting(suspect) || pedBehaviors.ContainsKey(suspect.Handle)) {
             continue;
         }
         int lastCheck;
@@ -537,7 +537,7 @@ private bool RunPedScan() {
     PedFilter.SetPredicate(combatState.IsPedEngaged);
     bool handled = combatState.Tick();
     PedQuery.IsArrestSessionActive = combatState.IsActive();
-    ArrestController.ApplyConfig(config);
+    ArrestController.TickCombatMonitor(config);
     return handled;
 }
 

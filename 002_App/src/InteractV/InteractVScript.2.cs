@@ -109,7 +109,7 @@ namespace InteractV
             if (value.EntryId == StringTable.TextSlot158())
                 OnCrowdPedHovered(value.VariantId);
             else if (value.MenuId == StringTable.TextSlot156())
-                currentPed = menuTargetPed;
+                currentPed = lastTargetPed;
 
             // A null table counts as not containing the id. An entry in any of the three tables,
             // or the one extra id, runs an operation.
@@ -149,6 +149,43 @@ namespace InteractV
 
             currentFactionKey = message;
             A(message, -1, false);
+        }
+
+        /// <summary>
+        /// Shows text as help at the top left. A duration of -1 keeps it up until it is replaced
+        /// or cleared; any other duration is in milliseconds. beep plays the help sound.
+        /// </summary>
+        private void A(string text, int duration, bool beep)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+                return;
+
+            Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP, StringTable.TextSlot117());
+            Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, text);
+            Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_HELP, 0, false, beep, duration);
+        }
+
+        /// <summary>
+        /// A one-off notice as help text: it stays 4000 ms and beeps.
+        /// </summary>
+        private void ShowHelpText(string text)
+        {
+            A(text, 4000, true);
+        }
+
+        /// <summary>Same as ShowHelpText.</summary>
+        private void P(string text)
+        {
+            ShowHelpText(text);
+        }
+
+        /// <summary>
+        /// Records when the greeting was shown. The starting recruits are offered 3500 ms after
+        /// this time.
+        /// </summary>
+        private void D(int now)
+        {
+            lastGreetingTime = now;
         }
 
         private string BuildHelpText()
@@ -250,7 +287,7 @@ namespace InteractV
                 return Localize(StringTable.eq(), StringTable.eR());
             if (entryId == StringTable.er())
             {
-                if (!DiscordReporter.IsEnabled())
+                if (!DiscordReporter.IsEnabled)
                     return Localize(StringTable.eS(), StringTable.es());
                 return Localize(StringTable.eT(), StringTable.et());
             }
@@ -531,7 +568,7 @@ namespace InteractV
         {
             // With the faction economy off or a non-positive cost, the fixed label is shown
             // instead of a price.
-            if (!(bodyguards?.IsFactionEconomyEnabled() ?? false) || cost <= 0)
+            if (!(bodyguards?.IsFactionEconomyEnabled ?? false) || cost <= 0)
                 return Localize(StringTable.GD(), StringTable.Gd());
 
             return FormatCountdown(cost);

@@ -31,7 +31,7 @@ namespace InteractV
         {
             DebugUtils.Log(config, StringTable.on());
 
-            combatState?.e();
+            combatState?.Reset();
             StopCombatTask();
             downSequencer?.Hide();
             StopTrackingPed();
@@ -233,7 +233,7 @@ namespace InteractV
             var allies = observedLeaderIsB ? def.AlliesB : def.AlliesA;
 
             // Candidates are ordered nearest first, so Take(2) below keeps the closest ones.
-            List<Ped> candidates = CanJoinDisarm(speaker, allies)
+            List<Ped> candidates = CollectCombatants(speaker, allies)
                 .Where(ped => ped != null &&
                     ped.Exists() &&
                     !ped.IsDead &&
@@ -326,7 +326,7 @@ namespace InteractV
                 }
                 if (player.IsDead)
                 {
-                    Bd();
+                    ResetDownState();
                     SwapToProtagonist(player);
                     return;
                 }
@@ -346,7 +346,7 @@ namespace InteractV
 
                 Function.Call(Hash.SET_EVERYONE_IGNORE_PLAYER, Game.Player.Handle, true);
                 Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, true);
-                if (Game.Player.Wanted.WantedLevel > 0) ArrestController.d();
+                if (Game.Player.Wanted.WantedLevel > 0) ArrestController.ClearWanted();
                 // The ragdoll is reapplied every tick so the player stays on the ground for the
                 // whole down state.
                 Function.Call(Hash.SET_PED_TO_RAGDOLL, player.Handle, 1500, 1500, 0, false, false, false);
@@ -598,6 +598,129 @@ namespace InteractV
             DebugUtils.Log(config,
                 StringTable.Pf() + reason + StringTable.PG() + (spawn?.Alias ?? StringTable.hr()) +
                 StringTable.Pg() + (target != null ? target.Handle.ToString() : StringTable.TextSlot104()));
+        }
+
+        /// <summary>
+        /// The ped that downed the player: the source of death when it is a living ped other than
+        /// the player, otherwise the nearest living ped within 50 m that is in combat with the
+        /// player. Null when there is none.
+        /// </summary>
+        private Ped Y(Ped player)
+        {
+            if (player == null || !player.Exists())
+                return null;
+
+            int sourceHandle = Function.Call<int>(Hash.GET_PED_SOURCE_OF_DEATH, player.Handle);
+            Ped source = (sourceHandle > 0 ? Entity.FromHandle(sourceHandle) : null) as Ped;
+            if (source != null && source.Exists() && !source.IsDead && source.Handle != player.Handle)
+                return source;
+
+            Ped nearest = null;
+            float nearestDistance = 50f;
+            foreach (Ped ped in World.GetNearbyPeds(player, 50f))
+            {
+                if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer)
+                    continue;
+                if (!Function.Call<bool>(Hash.IS_PED_IN_COMBAT, ped.Handle, player.Handle))
+                    continue;
+
+                float distance = ped.Position.DistanceTo(player.Position);
+                if (distance < nearestDistance)
+                {
+                    nearestDistance = distance;
+                    nearest = ped;
+                }
+            }
+            return nearest;
+        }
+
+        /// <summary>
+        /// The player's side in an interaction: 1 for side A, 2 for side B, 0 when the player is
+        /// neither leader, ally nor virtual ally there, or has already left it.
+        /// </summary>
+        private static int D(Interaction interaction, Ped player)
+        {
+            if (interaction == null || player == null || !player.Exists())
+                return 0;
+
+            int handle = player.Handle;
+            if (interaction.ExitedActors.Contains(handle))
+                return 0;
+            if (interaction.IsHandleTeamA(handle) || interaction.PlayerVirtualAllyA)
+                return 1;
+            bool isSideB = (interaction.LeaderB != null && interaction.LeaderB.Handle == handle)
+                || interaction.AlliesB.Exists(ally => ally != null && ally.Ped != null && ally.Ped.Handle == handle);
+            if (isSideB || interaction.PlayerVirtualAllyB)
+                return 2;
+            return 0;
+        }
+
+        /// <summary>
+        /// Which side watches the player's apology: 1 for LeaderB's side when the player is on
+        /// side A, 2 for LeaderA's side when the player is on side B. 0 when the player is on
+        /// neither side or no member of the other side is still alive and in the interaction.
+        /// </summary>
+        private static int d(Interaction interaction, Ped player)
+        {
+            int team = D(interaction, player);
+            if (team == 0)
+                return 0;
+
+            bool watchersAreB = team == 1;
+            Ped leader = watchersAreB ? interaction.LeaderB : interaction.LeaderA;
+            List<Ally> allies = watchersAreB ? interaction.AlliesB : interaction.AlliesA;
+            bool anyWatcher = IsWatchingMember(interaction, leader)
+                || (allies != null && allies.Exists(ally => ally != null && IsWatchingMember(interaction, ally.Ped)));
+            if (!anyWatcher)
+                return 0;
+            return watchersAreB ? 1 : 2;
+        }
+
+        private static bool IsWatchingMember(Interaction interaction, Ped ped)
+        {
+            return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !interaction.ExitedActors.Contains(ped.Handle);
+        }
+
+        /// <summary>
+        /// Takes the downed player out of the fights recorded in pendingInteractions: each lists
+        /// the player as exited and drops the virtual-ally flag of the player's side.
+        /// </summary>
+        private void X(Ped player)
+        {
+            if (player == null || !player.Exists())
+                return;
+
+            foreach ((Interaction interaction, int team) in pendingInteractions)
+            {
+                interaction.ExitedActors.Add(player.Handle);
+                if (team == 1)
+                    interaction.PlayerVirtualAllyA = false;
+                else
+                    interaction.PlayerVirtualAllyB = false;
+            }
+        }
+
+        /// <summary>
+        /// Every ped within 50 m that is fighting the downed player stops: its tasks are cleared
+        /// and its handle goes into handledActorHandles, so it is handled once per down sequence.
+        /// </summary>
+        private void x(Ped player)
+        {
+            if (player == null || !player.Exists())
+                return;
+
+            foreach (Ped ped in World.GetNearbyPeds(player, 50f))
+            {
+                if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer)
+                    continue;
+                if (handledActorHandles.Contains(ped.Handle))
+                    continue;
+                if (!Function.Call<bool>(Hash.IS_PED_IN_COMBAT, ped.Handle, player.Handle))
+                    continue;
+
+                ped.Task.ClearAll();
+                handledActorHandles.Add(ped.Handle);
+            }
         }
     }
 }

@@ -225,13 +225,13 @@ namespace InteractV
 
             if (context?.StateMachines == null) return false;
 
-            return context.StateMachines.Values.Any(m => IsTaskStateType(m.Root?.CurrentState));
+            return context.StateMachines.Values.Any(m => IsTaskStateType(m?.CurrentState));
         }
         private static bool IsTaskStateType(StateBase state)
         {
             return state is HandsUpState || state is PassiveAnimationState || state is ArrestTransportState2
                 || state is HandsUpState2 || state is CopCuffState || state is CopCuffSimple
-                || state is ArrestState2 || state is FollowState || state is VehicleTransportState || state is ArrestTransportState;
+                || state is ArrestState2 || state is AmbulanceStates.FollowState || state is VehicleTransportState || state is ArrestTransportState;
         }
         private bool CanJoinDisarm(Ped ped, List<Interaction> activeInteractions)
         {
@@ -472,7 +472,7 @@ namespace InteractV
                     corpses.Add(leader);
                 }
                 else if (!leader.IsDead && !leader.IsPlayer && !PedQuery.IsGangMember(leader)
-                         && !WitnessDetector.IsWitness(leader, config) && !WitnessDetector.IsWitness(leader))
+                         && !WitnessDetector.IsGangMember(leader, config) && !WitnessDetector.IsLawEnforcementPed(leader))
                 {
                     survivors.Add((leader, pos, isScen, veh, seat));
                 }
@@ -487,7 +487,7 @@ namespace InteractV
                     corpses.Add(ally.Ped);
                 }
                 else if (!ally.Ped.IsDead && !ally.Ped.IsPlayer && !ally.IsSquadOrigin
-                         && !WitnessDetector.IsWitness(ally.Ped, config) && !WitnessDetector.IsWitness(ally.Ped))
+                         && !WitnessDetector.IsGangMember(ally.Ped, config) && !WitnessDetector.IsLawEnforcementPed(ally.Ped))
                 {
                     // Allies return to their own original position, vehicle and seat, while
                     // leaders use the interaction's stored ones.
@@ -577,7 +577,7 @@ namespace InteractV
                     // 0.5 give 0.5.
                     float policeScale = 1.0f - (config.BeefTrafficReductionPercent / 100.0f);
                     ambientScale = Math.Min(ambientScale, policeScale);
-                    ambientScale = Math.Min(ambientScale, ArrestArea.MovementMultiplier());
+                    ambientScale = Math.Min(ambientScale, ArrestArea.MovementMultiplier);
                 }
             }
 

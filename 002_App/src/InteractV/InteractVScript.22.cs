@@ -259,7 +259,7 @@ public partial class InteractVScript : Script
 	{
 		if (interactionGate != null)
 		{
-			return interactionGate.IsActive();
+			return interactionGate.IsActive;
 		}
 		return false;
 	}
@@ -284,7 +284,7 @@ public partial class InteractVScript : Script
 	/// </summary>
 	private bool IsAnyGateBlocking()
 	{
-		if (interactionGate == null || !interactionGate.IsActive())
+		if (interactionGate == null || !interactionGate.IsActive)
 		{
 			if (bribeRegistry != null)
 			{
@@ -511,9 +511,9 @@ public partial class InteractVScript : Script
 		{
 			return;
 		}
-		// Falls back to the default profile in dot when the ped has no gang profile or its profile
-		// has no PoliceReaction.
-		PoliceReactionProfile bd = PedQuery.A(config, ba)?.PoliceReaction ?? dot;
+		// Falls back to defaultPoliceReaction when the ped has no gang profile or its profile has no
+		// PoliceReaction.
+		PoliceReactionProfile bd = PedQuery.A(config, ba)?.PoliceReaction ?? defaultPoliceReaction;
 		StartPoliceReaction(ba, bc.Ped, bd, bb);
 	}
 
@@ -1121,6 +1121,131 @@ public partial class InteractVScript : Script
 				return ba.Group != WeaponGroup.Thrown;
 			}
 			return false;
+		}
+
+		/// <summary>True for a handle whose entity no longer exists.</summary>
+		internal bool IsPedHandleGone(int ba)
+		{
+			return !GTA.Native.Function.Call<bool>(GTA.Native.Hash.DOES_ENTITY_EXIST, ba);
+		}
+
+		internal bool IsReactiveAIState(StateBase ba)
+		{
+			return ba is StateReactiveAI;
+		}
+
+		/// <summary>None and Civil are not gangs a player can belong to.</summary>
+		internal bool IsRealGang(GangId ba)
+		{
+			if (ba != GangId.None)
+			{
+				return ba != GangId.Civil;
+			}
+			return false;
+		}
+
+		internal bool IsLivePedE(Ped ba)
+		{
+			if (ba != null && ba.Exists())
+			{
+				return !ba.IsDead;
+			}
+			return false;
+		}
+
+		internal bool IsArrestActive(Interaction ba)
+		{
+			return ba?.IsGangArrestActive ?? false;
+		}
+	}
+
+	/// <summary>
+	/// The help entry of the faction menu: shows the open menu's title again with the control
+	/// hints, even when the same prompt is already up.
+	/// </summary>
+	private void BH()
+	{
+		currentFactionKey = null;
+		ShowPrompt(string.Concat(GetMenuLabel(currentLocation), StringTable.TextSlot63(), BuildHelpText()));
+	}
+
+	/// <summary>
+	/// Ends the down state from the down menu. With standUp the player gets up where he lies;
+	/// otherwise the player takes over target and the downed body stays behind. Nothing happens
+	/// outside the down state, during the hospital transport, or for a target that is gone or
+	/// dead.
+	/// </summary>
+	private void A(bool standUp, Ped target)
+	{
+		if (!isDownActive || dst != null)
+		{
+			return;
+		}
+		if (!standUp && (target == null || !target.Exists() || target.IsDead))
+		{
+			return;
+		}
+		ResetDownState();
+		if (!standUp)
+		{
+			TryTakeOverPed(target, true);
+		}
+	}
+
+	/// <summary>The speaker TryStartAmbientInteraction checks, for its rejection log.</summary>
+	private struct OwnerPed
+	{
+		public InteractVScript Owner;
+
+		public Ped Ped;
+	}
+
+	/// <summary>The interaction index ApplyInteractionTags hands to each of its peds.</summary>
+	private struct IndexHolder
+	{
+		public int Index;
+	}
+
+	/// <summary>The target every staggered police reaction of one interaction is aimed at.</summary>
+	private struct AllyScheduleContext
+	{
+		public InteractVScript Owner;
+
+		public Ped Ped;
+	}
+
+	/// <summary>The running nearest-ped search of TrackNearestPed: the ped closest to Target so far.</summary>
+	private struct InteractionCandidate
+	{
+		public Interaction Interaction;
+
+		public Ped Target;
+
+		public float Distance;
+
+		public Ped Candidate;
+	}
+
+	/// <summary>The running count of CountOccupant.</summary>
+	private struct CountHolder
+	{
+		public int Count;
+	}
+
+	/// <summary>Three values carried together, such as a ped with its rank and weight.</summary>
+	private readonly struct Triple<TFirst, TSecond, TThird>
+	{
+		public readonly TFirst First;
+
+		public readonly TSecond Second;
+
+		public readonly TThird Third;
+
+		public Triple(TFirst first, TSecond second, TThird third)
+		{
+			First = first;
+			Second = second;
+			Third = third;
 		}
 	}
 }

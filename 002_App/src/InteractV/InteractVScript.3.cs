@@ -652,7 +652,7 @@ namespace InteractV
                 return false;
 
             sceneFilter.Scene = interaction.SceneExecutor != null && interaction.SceneExecutor.IsRunning ? interaction.SceneExecutor : null;
-            List<Ped> confronters = CanJoinDisarm(otherLeader, otherAllies)
+            List<Ped> confronters = CollectCombatants(otherLeader, otherAllies)
                 .Where(PredicateCache.Instance.PedIsNonPlayerExisting)
                 .Where(sceneFilter.IsNotDrivingScene)
                 .ToList();
@@ -684,6 +684,18 @@ namespace InteractV
                 DebugUtils.Log(config, StringTable.TextSlot710());
 
             return anyActive;
+        }
+
+        /// <summary>Keeps the peds that the running scene does not drive itself.</summary>
+        private sealed class SceneDrivenFilter
+        {
+            /// <summary>The running scene, or null when there is none.</summary>
+            public SceneExecutor Scene;
+
+            internal bool IsNotDrivingScene(Ped ped)
+            {
+                return Scene == null || !Scene.DrivesPed(ped);
+            }
         }
     }
 }

@@ -54,7 +54,7 @@ namespace InteractV
         private readonly List<Ped> alliesA = new List<Ped>();
         private readonly List<Ped> alliesB = new List<Ped>();
         private readonly List<Ped> bystanderPeds = new List<Ped>();
-        private readonly Dictionary<int, PedStateMachine> pedStateMachines = new Dictionary<int, PedStateMachine>();
+        private readonly Dictionary<int, PedStateMachine> _weaponPickupMachines = new Dictionary<int, PedStateMachine>();
         private int lastFailLogTime = -1500;
         private readonly HashSet<int> blipPedIds = new HashSet<int>();
         private readonly HashSet<int> dismissedPedIds = new HashSet<int>();
@@ -65,7 +65,7 @@ namespace InteractV
         private readonly Dictionary<int, int> disarmCooldowns = new Dictionary<int, int>();
         private readonly Dictionary<int, int> claimCooldowns = new Dictionary<int, int>();
         private readonly HashSet<int> flaggedPeds = new HashSet<int>();
-        private readonly Dictionary<int, WeaponHash> pedWeapons = new Dictionary<int, WeaponHash>();
+        private readonly Dictionary<int, WeaponHash> dpi = new Dictionary<int, WeaponHash>();
         private int activeSceneHandle = -1;
         private readonly Dictionary<int, DebugTextEntry> debugTexts = new Dictionary<int, DebugTextEntry>();
         private readonly Dictionary<int, int> cooldownUntil = new Dictionary<int, int>();
@@ -113,7 +113,7 @@ namespace InteractV
             PedQuery.A();
             Tick += OnTick2;
             Aborted += OnAborted;
-            KeyDown += A;
+            KeyDown += InternalOnKeyDown;
             config = ConfigPersistence.LoadConfig();
             factionEventLog = new PedVehicleScanner(LogDebugMessage);
             // When no config loads, isInitialized stays false and only this block is skipped. The
@@ -134,7 +134,7 @@ namespace InteractV
                     devProfiler = new DevProfiler();
                 }
                 PedUtils.ActiveConfig = config;
-                PedStateRegistry.ActiveConfig(config);
+                PedStateRegistry.ActiveConfig = config;
                 playerGroupType = config.PlayerGroupType;
                 // Copied so later writes to config.PlayerGangAffiliations, for example by
                 // OnProtagonistChanged, do not alter this fallback. A null list becomes empty.
@@ -170,8 +170,8 @@ namespace InteractV
                 territory.FactionBrain = factionBrain;
                 // The explicit delegate types select which overload of each setter is bound.
                 // Dropping them can make a call ambiguous or bind a different overload. The same
-                // applies to SetOnBattleFought below and to the three SetAllyPedCollector calls.
-                territory.SetOnBattleFought(new Action<GangId, GangId, string>(NotifySpotFlipped));
+                // applies to the three SetAllyPedCollector calls.
+                territory.SetOnSpotFlipped(new Action<GangId, GangId, string>(NotifySpotFlipped));
                 territory.SetOnSpotChanged(new Action<GangId, GangId, string>(NotifySpotDefended));
                 territory.SetPedContestHandler(new Func<Ped, Ped, GangId, GangId, bool>(TryBeginInteraction));
             }
@@ -179,7 +179,7 @@ namespace InteractV
             cleanupService = new GangRegistry(config, random, territory, factionBrain, economyService, streetCrowd, TryStartInteraction, GetActiveConquestCount);
             if (territory != null)
             {
-                territory.SetOnBattleFought(new Action<IReadOnlyCollection<int>>(PredicateCache.Instance.HoldBattleGetaway));
+                territory.SetOnPedsContested(new Action<IReadOnlyCollection<int>>(PredicateCache.Instance.HoldBattleGetaway));
                 territory.SetOnBattleFought(new Action<GangId, GangId, GTA.Math.Vector3, IReadOnlyCollection<int>, IReadOnlyCollection<int>>(RegisterGangEncounter));
             }
             // This must come after cleanupService is constructed, since its method is bound here.
@@ -265,7 +265,7 @@ namespace InteractV
             // Unlike the call at startup, this resolves without the default fallback. An unmatched
             // model keeps whatever affiliation config already had.
             EnsureAffiliationSet();
-            combatTracker2 = new InteractionMenu(config, RefreshMenusAndState, RebuildPhoneReinforcement, RefreshTerritoryBlips, ApplyGangStatus, C, c, ab,
+            combatTracker2 = new InteractionMenu(config, RefreshMenusAndState, RebuildPhoneReinforcement, RefreshTerritoryBlips, ApplyGangStatus, TriggerEvent, TriggerWeather, RefreshTerritoriesAndRivalries,
                                                  GetGangRosterEntries, RemoveGangMember, ClearGangRoster, GetNearbyPeds, GetGangMemberCount, GetPedsWithinRange,
                                                  ApplyCombatTask, StopCombatTask, IsPedEligibleForGang, RunAction, CancelScene, SpawnIfNeeded, SpawnVehicle,
                                                  ReportTuningSaved, StopScene, RemoveVehicle, ClearWeaponDrops, ClearNearbyPeds, devProfiler, TestSpec,
@@ -288,10 +288,10 @@ namespace InteractV
             {
                 ambientDirector2.A(new GangSearchCallback(cleanupService.A));
             }
-            ambientDirector2.A(new VehicleSeatCallback(A));
-            ambientDirector2.A(new PedGangCallback(A));
+            ambientDirector2.A(new VehicleSeatCallback(StartVehicleInteraction));
+            ambientDirector2.A(new PedGangCallback(StartPairInteraction));
             ambientDirector2.A(new PedCheckCallback(cleanupService.TryTriggerPedEvent));
-            ambientDirector2.A(new PedGroupCallback(A));
+            ambientDirector2.A(new PedGroupCallback(StartGroupInteraction));
             if (territory != null)
             {
                 // Without cleanupService, the second callback is passed as null.
@@ -305,12 +305,12 @@ namespace InteractV
             cleanupService?.SetCompletionCallback(ClearConquestState);
             cleanupService?.SetAllyPedCollector(new Func<ConquestVehicleConvoyContext, bool>(TryStartConvoy));
             actorCoordinator = new PedActionMenu(config);
-            ambientDirector2.Initialize(actorCoordinator, TryStartAmbientInteraction, y, IsPedEligibleForInteraction, economyService, streetCrowd,
-                                        TryAssignCopInteraction, aA, b);
-            interactionGate = new HostageController(config);
-            ambientDirector2.SetConversationCheck(CanInteractWith, new ConvoyController.PedPairMatcher(A));
+            ambientDirector2.Initialize(actorCoordinator, TryStartAmbientInteraction, IsHostileGangPed, IsPedEligibleForInteraction, economyService, streetCrowd,
+                                        TryAssignCopInteraction, IsRivalGangPed, b);
+            interactionGate = new App.MilitaryPatrols.HostageController(config);
+            ambientDirector2.SetConversationCheck(CanInteractWith, new ConvoyController.PedPairMatcher(TryConquestInteract));
             bribeRegistry = new PedDragController(config, IsInteractionGateOpen);
-            ambientDirector2.SetConversationFilter(TryCombatInteract, new ConvoyController.PedPairValidator(a));
+            ambientDirector2.SetConversationFilter(TryCombatInteract, new ConvoyController.PedPairValidator(TryCombatInteractWithReason));
             missionTracker = new MissionTracker(config);
             dispatcher = new PedDiveAssist(config, null, IsAnyGateBlocking, null);
             PedQuery.gxx = Z;
@@ -351,7 +351,7 @@ namespace InteractV
             {
                 return true;
             }
-            if (ambientDirector2 != null && ambientDirector2.IsMenuOpen())
+            if (ambientDirector2 != null && ambientDirector2.IsMenuOpen)
             {
                 return true;
             }
@@ -374,7 +374,7 @@ namespace InteractV
             // exemption only bypasses the CanControlCharacter test.
             if (Function.Call<bool>((Hash)0xA33CDCCDA663159E))
                 return true;
-            if (StepRunner.TakedownActive())
+            if (StepRunner.TakedownActive)
                 return false;
             if (!Game.Player.CanControlCharacter)
                 return true;
@@ -651,6 +651,40 @@ namespace InteractV
             OutputArgument outArg = new OutputArgument();
             Function.Call((Hash)0xF372BC22FCB88606, modelName, outArg);
             DebugUtils.Log(config, "\u23F3 ambient preload: requested \"" + modelName + "\"");
+        }
+
+        /// <summary>
+        /// Calls the responders of the group reference in on the ped, reported like a call made
+        /// with a suspect. A ped that is gone or dead is ignored.
+        /// </summary>
+        private void b(Ped ped, string groupRef)
+        {
+            if (ped == null || !ped.Exists() || ped.IsDead)
+            {
+                return;
+            }
+            TryStartPedTask(StringTable.TextSlot338(), ped.Position, groupRef, ped);
+        }
+
+        /// <summary>
+        /// True while the script holds the player in something of its own: the down state, a
+        /// hostage hold or a drag.
+        /// </summary>
+        private bool Z()
+        {
+            return isDownActive || IsAnyGateBlocking();
+        }
+
+        /// <summary>Matches model names against the player model ResolveGangFromModel checks.</summary>
+        private sealed class ModelFilter
+        {
+            public Model Model;
+
+            /// <summary>True for a non-blank name that resolves to the same model hash.</summary>
+            internal bool IsValidModelName(string name)
+            {
+                return !string.IsNullOrWhiteSpace(name) && PedLookup.ParseHash(name.Trim()) == Model.Hash;
+            }
         }
     }
 }

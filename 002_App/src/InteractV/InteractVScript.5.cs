@@ -323,6 +323,25 @@ namespace InteractV
                 .ToList();
         }
 
+        /// <summary>
+        /// The places a configured path may live: a rooted path as given, a relative one under
+        /// each search directory in GetSearchDirectories order.
+        /// </summary>
+        private IEnumerable<string> EnumerateCandidateDirectories(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                yield break;
+
+            if (Path.IsPathRooted(path))
+            {
+                yield return path;
+                yield break;
+            }
+
+            foreach (string root in GetSearchDirectories())
+                yield return Path.Combine(root, path);
+        }
+
         private void LoadScenes()
         {
             loadedScenes.Clear();
@@ -516,11 +535,11 @@ namespace InteractV
 
             if (config != null && config.DisableDuringMissions)
             {
-                // The mission pause applies only while controls are blocked, hospitalSpawn is null
+                // The mission pause applies only while controls are blocked, dst is null
                 // and there is no active combat session. isConquestRunning records that
                 // ShutdownWorld has already run, so shutdown and its ticker fire once per pause
                 // and every later blocked tick just returns.
-                if (hospitalSpawn == null && !(combatState?.HasActiveSession() ?? false) && IsControlBlocked())
+                if (dst == null && !(combatState?.HasActiveSession() ?? false) && IsControlBlocked())
                 {
                     missionPauseStart = 0;
                     if (!isConquestRunning)
@@ -816,6 +835,69 @@ namespace InteractV
             }
         }
 
+        /// <summary>
+        /// Keeps the player's affiliation in step with the player model, at most every 5000 ms:
+        /// a model that names a gang's loadout sets the affiliation unless it was chosen
+        /// explicitly, and the relationship groups are refreshed.
+        /// </summary>
+        private void UpdateGangSystems()
+        {
+            if (config == null || Game.GameTime < nextGangRefreshTime)
+                return;
+
+            EnsureAffiliationSet();
+        }
+
+        /// <summary>
+        /// Hands the tick on to the player's crew: recruit control, crew boarding, chauffeur
+        /// controls and the orders given to the followers.
+        /// </summary>
+        private void UpdateOrders()
+        {
+            ambientDirector2?.UpdateSquad();
+        }
+
+        /// <summary>
+        /// The involvement pass over the gang peds around the player: each ped within the widest
+        /// start range is checked once, and at most one interaction with the player starts. While
+        /// the player is wanted only law peds come up to the player.
+        /// </summary>
+        private void RefreshNearbyGangs()
+        {
+            Ped player = Game.Player?.Character;
+            if (config == null || player == null || !player.Exists())
+                return;
+
+            SetLastPlayerGroup(config.PlayerGroupType);
+            Ped[] nearbyPeds = PedQuery.GetNearbyPeds(player.Position, GetMaxScanRange());
+            if (nearbyPeds == null || nearbyPeds.Length == 0)
+                return;
+
+            bool lawOnly = Game.Player.Wanted.WantedLevel > 0;
+            ProcessNearbyPeds(nearbyPeds, player, lawOnly, BuildPedSnapshots(nearbyPeds, false), false);
+        }
+
+        /// <summary>
+        /// The last phase of the tick: the scene started from the menus runs its step, or settles
+        /// and is cleared once nobody fights any more.
+        /// </summary>
+        private void FinishTick()
+        {
+            UpdateActiveScene();
+        }
+
+        /// <summary>
+        /// Saves the player's faction for the current player model when it was chosen in game,
+        /// so the next start applies it again.
+        /// </summary>
+        private void PersistSessionState()
+        {
+            if (config == null || !config.PlayerAffiliationChosenInGame)
+                return;
+
+            new PlayerAffiliationManager(config).RecordCurrentPlayerFaction();
+        }
+
         private void OnAborted(object sender, EventArgs e)
         {
             // A phase that is still open at abort shows which profiler phase was running when the
@@ -829,7 +911,7 @@ namespace InteractV
 
             // Counts are logged before ShutdownWorld clears the active interactions and releases
             // the encounters.
-            DebugUtils.Log(config, string.Format(StringTable.TextSlot825(), PedQuery.ActiveInteractions.Count, cleanupService.LiveEncounterCount()));
+            DebugUtils.Log(config, string.Format(StringTable.TextSlot825(), PedQuery.ActiveInteractions.Count, cleanupService.LiveEncounterCount));
             // PersistSessionState runs before ShutdownWorld ends interactions and releases peds.
             PersistSessionState();
             ShutdownWorld();
@@ -845,7 +927,7 @@ namespace InteractV
 
         private void ShutdownWorld()
         {
-            if (StepRunner.TakedownActive())
+            if (StepRunner.TakedownActive)
                 StepRunner.ResetPlayerState();
 
             SpawnController?.CloseMenu();

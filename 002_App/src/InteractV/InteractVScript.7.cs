@@ -13,6 +13,7 @@ using InteractV.Enums;
 using InteractV.Helpers;
 using Animations;
 using Support;
+using SceneParams = InteractEngine.GTA.MainMenuSelection;
 
 namespace InteractV
 {
@@ -341,11 +342,11 @@ namespace InteractV
             }
             else if (requiresTransport)
             {
-                spawnSuccess = TrySpawnActorScene(scene, out gangIdA, out gangIdB, sceneParams);
+                spawnSuccess = TrySpawnScene(scene, out gangIdA, out gangIdB, sceneParams);
             }
             else
             {
-                spawnSuccess = TrySpawnGangAttack(scene, out gangIdA, out gangIdB, sceneParams);
+                spawnSuccess = TrySpawnPointScene(scene, out gangIdA, out gangIdB, sceneParams);
             }
 
             if (!spawnSuccess) return;
@@ -377,7 +378,7 @@ namespace InteractV
                 TransportVehicle = transportVehicle
             };
 
-            AttachSceneAllies(scene, dns, gangIdA, gangIdB, sceneParams);
+            SpawnSceneAllies(scene, dns, gangIdA, gangIdB, sceneParams);
 
             var actorById = new Dictionary<string, Ped>
             {
@@ -403,8 +404,8 @@ namespace InteractV
             if (config == null || scene == null) return;
 
             // Counts are clamped to at least 1, since each side always has its leader.
-            int countA = Math.Max(1, sceneParams != null ? sceneParams.ActorCountA : 1);
-            int countB = Math.Max(1, sceneParams != null ? sceneParams.ActorCountB : 1);
+            int countA = Math.Max(1, sceneParams != null ? sceneParams.GroupCountA : 1);
+            int countB = Math.Max(1, sceneParams != null ? sceneParams.GroupCountB : 1);
 
             ResetScene(true);
 
@@ -437,7 +438,7 @@ namespace InteractV
                 TransportVehicle = transportVehicle
             };
 
-            // Allies from the crowd spawn are added here; StartScene uses AttachSceneAllies
+            // Allies from the crowd spawn are added here; StartScene uses SpawnSceneAllies
             // instead.
             foreach (Ped alliedPed in alliesA) dns.AlliesA.Add(new Ally(alliedPed));
             foreach (Ped alliedPed in alliesB) dns.AlliesB.Add(new Ally(alliedPed));
@@ -508,7 +509,7 @@ namespace InteractV
             PedUtils.ApplyLoadout(leaderA, leaderGang, false, null);
             PedUtils.ApplyLoadout(leaderB, playerGang, false, null);
 
-            if (!IsArmedForScene(leaderB))
+            if (!IsShooterPed(leaderB))
             {
                 leaderB.Weapons.Give(WeaponHash.Pistol, 60, false, true);
                 DebugUtils.Log(config, string.Format(StringRes.Log_EnemyArmedWithBat, leaderB.Handle));
@@ -550,7 +551,7 @@ namespace InteractV
                     PedQuery.AssignPedToGang(alliedPed, gangIdB);
                     PedUtils.ApplyLoadout(alliedPed, playerGang, false, null);
                     // Every team B member who lacks a scene weapon gets a pistol with 60 rounds.
-                    if (!IsArmedForScene(alliedPed))
+                    if (!IsShooterPed(alliedPed))
                     {
                         alliedPed.Weapons.Give(WeaponHash.Pistol, 60, false, true);
                         DebugUtils.Log(config, string.Format(StringRes.Log_EnemyArmedWithBat, alliedPed.Handle));
@@ -559,7 +560,7 @@ namespace InteractV
                 }
             }
 
-            SpawnPlayerMixedVehicle(player, forward, leaderGang, true);
+            TrySpawnVehicle(player, forward, leaderGang, true);
             // Tasks are cleared only after every ped and the vehicle exist, so nobody starts
             // acting before the scene is fully placed.
             ClearTasksOfAll();
@@ -572,6 +573,15 @@ namespace InteractV
                 DebugUtils.Log(config, StringRes.Log_SceneTeamSpawn_Undersized);
             }
             return true;
+        }
+
+        /// <summary>
+        /// True when a profile's RefName names the given reference, ignoring case and surrounding
+        /// blanks. A blank RefName never matches.
+        /// </summary>
+        private static bool HasRef(string refName, string reference)
+        {
+            return !string.IsNullOrWhiteSpace(refName) && string.Equals(refName.Trim(), reference, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

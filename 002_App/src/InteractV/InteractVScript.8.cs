@@ -50,7 +50,7 @@ namespace InteractV
             // side A's profile, its primary model key and the vehicle.
             bool isHijackScene = scene.Steps.Any(step => step.TriggerCarJack);
             var viableScenePresets = this.config.GangLoadouts.Values.Where(profile => this.IsGangWithModels(profile)).ToList();
-            var lawProfile = this.config.GangLoadouts.Values.FirstOrDefault(profile => this.IsFriendlyGang(profile) && this.IsGangWithModels(profile));
+            var lawProfile = this.config.GangLoadouts.Values.FirstOrDefault(profile => IsFriendlyGang(profile) && this.IsGangWithModels(profile));
             // Side A is chosen in this order: the menu gang if it has models; for hijack scenes
             // the first friendly profile with models; otherwise the first profile with models. Any
             // fallback may be null.
@@ -685,7 +685,7 @@ namespace InteractV
                 return;
             }
 
-            if (combatTracker2 != null && config != null && e.KeyCode == config.BugReportKey && DiscordReporter.IsEnabled())
+            if (combatTracker2 != null && config != null && e.KeyCode == config.BugReportKey && DiscordReporter.IsEnabled)
             {
                 combatTracker2.ShowBugReportMenu();
                 return;
@@ -863,6 +863,24 @@ namespace InteractV
             ped.BlockPermanentEvents = true;
             Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, ped.Handle, true);
             return ped;
+        }
+
+        /// <summary>Same as CreatePointLoadoutPed(int, Vector3, float).</summary>
+        private Ped SpawnPed(int modelHash, Vector3 position, float heading)
+        {
+            return this.CreatePointLoadoutPed(modelHash, position, heading);
+        }
+
+        /// <summary>Same as CreatePointLoadoutPed(int, Vector3, float).</summary>
+        private Ped FindOrCreatePed(int modelHash, Vector3 position, float heading)
+        {
+            return this.CreatePointLoadoutPed(modelHash, position, heading);
+        }
+
+        /// <summary>Same as GroundPosition.</summary>
+        private Vector3 GroundPos(Vector3 position)
+        {
+            return this.GroundPosition(position);
         }
 
         private Vector3 GroundPosition(Vector3 position)

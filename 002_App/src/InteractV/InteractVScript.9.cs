@@ -42,7 +42,7 @@ namespace InteractV
                     PerformLlmAction(rule, request.TargetPed);
                     return;
                 case SlotKind.Gamma:
-                    StartSceneSequence(rule);
+                    StartScene(rule);
                     return;
                 case SlotKind.GammaAlt:
                     StartPedStateScene(rule);
@@ -360,7 +360,7 @@ namespace InteractV
                 return false;
             }
 
-            Vector3 spawnPosition = GetClearSpawnPosition(playerPed.Position + playerPed.ForwardVector * 6f);
+            Vector3 spawnPosition = GroundPosition(playerPed.Position + playerPed.ForwardVector * 6f);
             float spawnHeading = playerPed.Heading;
 
             // The default gang is the first loadout key that is neither None nor Civil, in the
@@ -388,10 +388,10 @@ namespace InteractV
                 ? modelHashes[1]
                 : (modelHashes.Count == 1 ? modelHashes[0] : PedLookup.ParseHash(StringTable.TextSlot831()));
 
-            leaderA = SpawnPedAtPosition(leaderModelHash, spawnPosition, GetClearSpawnHeading(spawnHeading));
+            leaderA = CreatePointLoadoutPed(leaderModelHash, spawnPosition, NormalizeHeading(spawnHeading));
             // Both peds are created at the same point facing opposite ways, and their headings are
             // then corrected below.
-            leaderB = SpawnPedAtPosition(secondModelHash, spawnPosition, GetClearSpawnHeading(spawnHeading + 180f));
+            leaderB = CreatePointLoadoutPed(secondModelHash, spawnPosition, NormalizeHeading(spawnHeading + 180f));
 
             // If only one ped spawned, it stays assigned. The next SpawnPair call then deletes it,
             // because that call requires both leaders to be alive.
@@ -402,8 +402,8 @@ namespace InteractV
             }
 
             // After the correction, leader A faces the player and leader B faces leader A.
-            leaderA.Heading = GetClearSpawnHeading((playerPed.Position - leaderA.Position).ToHeading());
-            leaderB.Heading = GetClearSpawnHeading((leaderA.Position - leaderB.Position).ToHeading());
+            leaderA.Heading = NormalizeHeading((playerPed.Position - leaderA.Position).ToHeading());
+            leaderB.Heading = NormalizeHeading((leaderA.Position - leaderB.Position).ToHeading());
 
             PedQuery.PrepareMissionPed(leaderA, defaultGang);
             PedQuery.PrepareMissionPed(leaderB, defaultGang);
@@ -459,7 +459,7 @@ namespace InteractV
                 return false;
             }
 
-            Vector3 spawnPos = GetClearSpawnPosition(playerPed.Position + playerPed.ForwardVector * 10f);
+            Vector3 spawnPos = GroundPosition(playerPed.Position + playerPed.ForwardVector * 10f);
             transportVehicle = World.CreateVehicle(vehicleModel, spawnPos, playerPed.Heading);
             vehicleModel.MarkAsNoLongerNeeded();
 
@@ -559,7 +559,7 @@ namespace InteractV
 
             if (sceneExecutor != null || isGangSpawned)
             {
-                StopSceneExecutor(StringTable.TextSlot1020());
+                ClearCurrentScene(StringTable.TextSlot1020());
             }
 
             // The current state gets ExitState before the machine is unregistered, so its own
@@ -717,7 +717,7 @@ namespace InteractV
             {
                 bool selfSirenDespawn =
                     stateMachine.CurrentState is MeleeApproachState &&
-                    ((MeleeApproachState)stateMachine.CurrentState).GetOutcome() == MeleeApproachState.CompletionMode.Mode4;
+                    ((MeleeApproachState)stateMachine.CurrentState).GetOutcome == MeleeApproachState.CompletionMode.Mode4;
                 bool emergencyCallEnded =
                     stateMachine.CurrentState is CopCuffState &&
                     ((CopCuffState)stateMachine.CurrentState).IsSuspectCuffed();
@@ -864,7 +864,7 @@ namespace InteractV
                     continue;
                 }
 
-                GangProfile profile = PedQuery.GetPedGang(config, ped);
+                GangProfile profile = PedQuery.GetPedGangProfile(config, ped);
                 bool matches = profile != null &&
                                string.Equals(
                                    profile.GroupType,
@@ -1099,6 +1099,31 @@ namespace InteractV
                 alliesA != null ? alliesA.Count + 1 : 1,
                 leaderB.Handle));
             return true;
+        }
+
+        /// <summary>Distance of a ped from a fixed point, for ordering candidates.</summary>
+        private sealed class OriginDistance
+        {
+            public Vector3 Origin;
+
+            internal float DistanceFromOrigin(Ped ped)
+            {
+                return ped.Position.DistanceTo(Origin);
+            }
+        }
+
+        /// <summary>
+        /// True while the player is a leader or ally of an active interaction other than the scene
+        /// started from the menus.
+        /// </summary>
+        private bool IsPlayerInAnotherInteraction()
+        {
+            Ped player = Game.Player?.Character;
+            if (player == null || !player.Exists())
+            {
+                return false;
+            }
+            return PedQuery.ActiveInteractions.Any(interaction => interaction != null && interaction != dns && CombatantList.Contains(interaction, player.Handle));
         }
     }
 }

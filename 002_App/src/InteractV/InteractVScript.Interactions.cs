@@ -244,7 +244,7 @@ namespace InteractV
             {
                 return false;
             }
-            if ((ambientDirector2?.IsSessionActive() ?? false) || (ambientDirector2?.IsMenuOpen() ?? false))
+            if ((ambientDirector2?.IsSessionActive() ?? false) || (ambientDirector2?.IsMenuOpen ?? false))
             {
                 return false;
             }
@@ -355,7 +355,7 @@ namespace InteractV
             {
                 return false;
             }
-            if (WitnessDetector.IsStoryOrMissionCalmPed(candidate))
+            if (WitnessDetector.IsLawEnforcementPed(candidate))
             {
                 return false;
             }
@@ -415,7 +415,7 @@ namespace InteractV
                 return false;
             }
             GangProfile profile = PedQuery.GetActorProfile(config, candidate);
-            if (WitnessDetector.IsStoryOrMissionCalmPed(candidate) || WitnessDetector.IsLawProfile(profile))
+            if (WitnessDetector.IsLawEnforcementPed(candidate) || WitnessDetector.MatchesGangGroup(profile))
             {
                 return false;
             }
@@ -439,7 +439,7 @@ namespace InteractV
                 return false;
             }
             GangProfile profile = PedQuery.GetActorProfile(config, candidate);
-            if (WitnessDetector.IsStoryOrMissionCalmPed(candidate) || WitnessDetector.IsLawProfile(profile))
+            if (WitnessDetector.IsLawEnforcementPed(candidate) || WitnessDetector.MatchesGangGroup(profile))
             {
                 return false;
             }

@@ -526,24 +526,24 @@ namespace InteractV
                     : optionName == StringTable.TextSlot346()
                         ? Localize(StringTable.TextSlot412(), StringTable.TextSlot413())
                         : GetEntryLabel(optionName, label);
-                int vehicleCount = ReinforcementPlanner.CountVehicles(config, loadout.Gang(), loadout.ItemCount(), loadout.Label(), loadout.Tier());
+                int vehicleCount = ReinforcementPlanner.CountVehicles(config, loadout.Gang, loadout.ItemCount, loadout.Label, loadout.Tier);
                 string vehicleText;
-                if (ReinforcementPlanner.TryParseVehicleSpec(loadout.Label(), out string model, out bool _))
+                if (ReinforcementPlanner.TryParseVehicleSpec(loadout.Label, out string model, out bool _))
                 {
                     vehicleText = model.ToUpperInvariant();
                 }
-                else if (string.IsNullOrWhiteSpace(loadout.Label()))
+                else if (string.IsNullOrWhiteSpace(loadout.Label))
                 {
                     vehicleText = Localize(StringTable.TextSlot416(), StringTable.TextSlot417());
                 }
                 else
                 {
-                    vehicleText = loadout.Label();
+                    vehicleText = loadout.Label;
                 }
-                string kindText = loadout.IsPrimaryKind() ? Localize(StringTable.TextSlot420(), StringTable.TextSlot421()) : Localize(StringTable.TextSlot418(), StringTable.TextSlot419());
+                string kindText = loadout.IsPrimaryKind ? Localize(StringTable.TextSlot420(), StringTable.TextSlot421()) : Localize(StringTable.TextSlot418(), StringTable.TextSlot419());
                 return Localize(
-                    string.Format(StringTable.TextSlot422(), title, loadout.ItemCount(), vehicleCount, vehicleText, GetReinforcementText(loadout.LoadoutId()), kindText),
-                    string.Format(StringTable.TextSlot423(), title, loadout.ItemCount(), vehicleCount, vehicleText, GetReinforcementText(loadout.LoadoutId()), kindText));
+                    string.Format(StringTable.TextSlot422(), title, loadout.ItemCount, vehicleCount, vehicleText, GetReinforcementText(loadout.LoadoutId), kindText),
+                    string.Format(StringTable.TextSlot423(), title, loadout.ItemCount, vehicleCount, vehicleText, GetReinforcementText(loadout.LoadoutId), kindText));
             }
             if (entryHandlers != null && entryHandlers.TryGetValue(optionName, out var assignment))
             {
@@ -579,6 +579,18 @@ namespace InteractV
         private RadialEntryDef BuildExitEntry()
         {
             return new RadialEntryDef(StringTable.TextSlot428(), 0) { Label = Localize(StringTable.TextSlot429(), StringTable.TextSlot430()) }.WithIcon(StringTable.TextSlot213()).OnConfirmed(HandleDismissRadialOption);
+        }
+
+        /// <summary>The filter RegisterStrategy applies to each spec.</summary>
+        private sealed class FilterHolder
+        {
+            public Func<StrategySpec, bool> Filter;
+
+            /// <summary>Null specs never match; without a filter every other spec does.</summary>
+            internal bool Matches(StrategySpec spec)
+            {
+                return spec != null && (Filter == null || Filter(spec));
+            }
         }
     }
 }

@@ -148,7 +148,7 @@ namespace InteractV
         private const float FleeAngle = 45f;
         private InteractV.Runtime.SceneExecutor sceneExecutor;
         private InteractV.Runtime.SceneContext sceneContext;
-        private InteractV.Models.Interaction activeInteraction;
+        private InteractV.Models.Interaction dns;
         private const int GangSpawnTimeoutMs = 5000;
         private bool isGangSpawned;
         private int gangMemberCount;
@@ -240,7 +240,7 @@ namespace InteractV
         private const int HospitalRecoveryMs = 2000;
         private Animations.PlayerDownMenu downSequencer;
         private bool isDownActive;
-        private InteractV.Models.HospitalSpawnDefinition hospitalSpawn;
+        private InteractV.Models.HospitalSpawnDefinition dst;
         private int hospitalPatientCount;
         private int hospitalBedIndex;
         private bool downHandled;
@@ -353,7 +353,7 @@ namespace InteractV
 
         bool HasVehicleLink()
         {
-            return vehicleSync?.IsActive() ?? false;
+            return vehicleSync?.IsActive ?? false;
         }
 
         void SyncVehicleLink()
@@ -571,7 +571,7 @@ namespace InteractV
 
         bool ShouldUseFactionMenu()
         {
-            return global::ActionDispatch.WitnessDetector.IsEnabled(config);
+            return global::ActionDispatch.WitnessDetector.IsPlayerInGang(config);
         }
 
         /// <summary>

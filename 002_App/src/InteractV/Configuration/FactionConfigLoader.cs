@@ -60,7 +60,7 @@ namespace InteractV.Configuration
             }
             catch (Exception ex)
             {
-                UI.Notification.PostTicker(StringTable.boY() + ex.Message, true, true);
+                GTA.UI.Notification.PostTicker(StringTable.boY() + ex.Message, true, true);
             }
             return profile;
         }

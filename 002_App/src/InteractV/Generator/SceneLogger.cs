@@ -137,7 +137,7 @@ namespace InteractV.Generator
             DebugUtils.FileLog(config, Localization.StringTable.TextSlot9447() + output);
             // The on-screen notice gives only the name and step count; the full breakdown goes to
             // the file log alone.
-            UI.Notification.PostTicker(Localization.StringTable.TextSlot9448() + scenario.Name + Localization.StringTable.TextSlot9449() + scenario.Steps.Count.ToString() + Localization.StringTable.TextSlot9450(), false, true);
+            GTA.UI.Notification.PostTicker(Localization.StringTable.TextSlot9448() + scenario.Name + Localization.StringTable.TextSlot9449() + scenario.Steps.Count.ToString() + Localization.StringTable.TextSlot9450(), false, true);
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace InteractV.Generator
             // Errors go to the general log with no config and are also posted on screen, so they
             // show even where file logging depends on a config.
             DebugUtils.Log(null, Localization.StringTable.TextSlot9452() + message);
-            UI.Notification.PostTicker(Localization.StringTable.TextSlot9453() + message, false, true);
+            GTA.UI.Notification.PostTicker(Localization.StringTable.TextSlot9453() + message, false, true);
         }
     }
 }

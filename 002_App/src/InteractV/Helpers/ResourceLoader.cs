@@ -30,7 +30,7 @@ namespace InteractV.Helpers
 
         private static bool UseLocalFiles => false;
 
-        internal static bool CanUseLocalFiles => UseLocalFiles;
+        internal static bool CanUseLocalFiles() => UseLocalFiles;
 
         /// <summary>
         /// Matches substrings in order and the first hit wins, so a keyword containing several

@@ -363,6 +363,18 @@ namespace InteractV.Models
             get { return this.isSquadOrigin; }
             set { this.isSquadOrigin = value; }
         }
+
+        /// <summary>True while the ally's ped exists and is not dead.</summary>
+        public bool IsAlive
+        {
+            get { return this.Ped != null && this.Ped.Exists() && !this.Ped.IsDead; }
+        }
+
+        /// <summary>True for an ally that only watches the fight (the Observer role).</summary>
+        public bool IsObserved
+        {
+            get { return this.Role == AllyRole.Observer; }
+        }
         private InteractV.Runtime.StateBase currentState;
         private bool isInVehicle;
         private bool stayInVehicle;

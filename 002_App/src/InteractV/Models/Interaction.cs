@@ -197,6 +197,18 @@ namespace InteractV.Models
 
         public HashSet<int> ReleasedBackedDownActors = new HashSet<int>();
         public HashSet<int> FleeingActors = new HashSet<int>();
+
+        /// <summary>
+        /// True while the interaction's fleeing actors are out of the player's sight: some actor flees
+        /// and no living fleeing leader is visible.
+        /// </summary>
+        public bool IsOffScreenFleeing => FleeingActors.Count > 0 && !IsVisibleFleeing(LeaderA) && !IsVisibleFleeing(LeaderB);
+
+        private bool IsVisibleFleeing(Ped ped)
+        {
+            return ped != null && ped.Exists() && !ped.IsDead && FleeingActors.Contains(ped.Handle)
+                && Function.Call<bool>(Hash.IS_SPHERE_VISIBLE, ped.Position.X, ped.Position.Y, ped.Position.Z, 1f);
+        }
         public HashSet<int> VoluntaryRetreatActors = new HashSet<int>();
         public HashSet<int> HandedOffActors = new HashSet<int>();
         public readonly List<int> HostageEncirclers = new List<int>();
@@ -326,6 +338,18 @@ namespace InteractV.Models
         public int SupplyDeliveryUnits;
 
         public ArrestState ArrestState;
+
+        /// <summary>
+        /// True while an arrest is under way: from tasing until the suspect is loaded. None,
+        /// Complete and Departing do not count.
+        /// </summary>
+        public bool IsGangArrestActive => ArrestState != ArrestState.None && ArrestState != ArrestState.Complete && ArrestState != ArrestState.Departing;
+
+        /// <summary>
+        /// True when this interaction counts toward the event cap: one without a definition, or
+        /// one whose definition counts toward the cap.
+        /// </summary>
+        public bool CountsTowardEventCap => RuleDef == null || RuleDef.CountsTowardCap;
 
         public int NextAmbientCopRecruitTime;
 

@@ -12,6 +12,9 @@ namespace InteractV.Models
     public class InteractionDefinition
     {
         public string Name { get; set; }
+
+        /// <summary>Definitions are identified by their name.</summary>
+        public string Id => Name;
         public string Description { get; set; }
         public string DescriptionFr { get; set; }
         public int Priority { get; set; }
@@ -30,6 +33,12 @@ namespace InteractV.Models
         // Nested AND/OR tree of start conditions.
         public List<ConditionGroup> StartConditionGroups { get; set; } = new List<ConditionGroup>();
         public List<ConditionDef> CancelConditions { get; set; } = new List<ConditionDef>();
+
+        /// <summary>
+        /// The actions this definition offers by type, such as a patrol or a pursuit; RunInteraction
+        /// and TryStartInteraction pick a definition by one of these types.
+        /// </summary>
+        public List<ActorAction> ActionDefs { get; set; } = new List<ActorAction>();
         public PedModelFilter Filter { get; set; }
 
         public float EarlyCancelDistance { get; set; } = 10.0f;
@@ -152,6 +161,7 @@ namespace InteractV.Models
             copy.Matches = new List<MatchRule>(Matches);
             copy.StartConditions = new List<ConditionDef>(StartConditions);
             copy.CancelConditions = new List<ConditionDef>(CancelConditions);
+            copy.ActionDefs = new List<ActorAction>(ActionDefs);
             // Groups are rebuilt recursively because a shallow list copy would still share the
             // nested Conditions and Groups lists. The ConditionDef objects themselves stay shared.
             copy.StartConditionGroups = CloneGroups(StartConditionGroups);

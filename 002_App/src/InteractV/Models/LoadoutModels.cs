@@ -28,6 +28,9 @@ namespace InteractV.Models
 
         public string Arrival { get; set; } = string.Empty;
 
+        /// <summary>Operation and arrival, for the log.</summary>
+        public string Label => string.IsNullOrEmpty(Arrival) ? Operation : Operation + "/" + Arrival;
+
         public List<string> Vehicles { get; set; } = new List<string>();
 
         public string VehicleClass { get; set; } = string.Empty;

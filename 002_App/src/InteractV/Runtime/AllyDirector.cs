@@ -160,6 +160,12 @@ namespace InteractV.Runtime
             }
         }
 
+        /// <summary>Same as ApplyDirectiveToAlly(Ally, AllyDirective, SceneContext, Config).</summary>
+        internal static bool TryReact(Ally ally, AllyDirective directive, SceneContext context, Config config)
+        {
+            return ApplyDirectiveToAlly(ally, directive, context, config);
+        }
+
         /// <summary>
         /// Public entry for a single ally; uses spacing index 0, so only the random jitter delays
         /// it.

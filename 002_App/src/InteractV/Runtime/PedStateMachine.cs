@@ -17,6 +17,9 @@ namespace InteractV.Runtime
 {
     public class PedStateMachine
     {
+        /// <summary>Role tag of a ped that joined a side's allies by itself.</summary>
+        public const string AUTO_ROLE_JOINED = "AUTO_ROLE_JOINED";
+
         private IStateReaction reactionHost = WorldReactionHost.Instance;
         private Ped    ped;
         private InteractEngine.GTA.Fsm.StateBase currentState;

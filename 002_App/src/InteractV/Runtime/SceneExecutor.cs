@@ -244,7 +244,7 @@ namespace InteractV.Runtime
                 return;
             }
 
-            _stepRunner?.B();
+            _stepRunner?.Tick();
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace InteractV.Runtime
         /// </summary>
         private bool IsStepRunnerComplete(StepDefinition stepDef)
         {
-            return IsStepRunnerStep(stepDef) && (_stepRunner == null || _stepRunner.A());
+            return IsStepRunnerStep(stepDef) && (_stepRunner == null || _stepRunner.IsIdle());
         }
 
         private void DisposeStepRunner()
@@ -711,6 +711,12 @@ namespace InteractV.Runtime
             }
 
             return false;
+        }
+
+        /// <summary>Same as DrivesAnyLivePed: the scene is busy with live peds of its own.</summary>
+        public bool A()
+        {
+            return DrivesAnyLivePed();
         }
 
         public bool IsRunning => _context != null && _context.IsRunning;

@@ -251,10 +251,10 @@ namespace InteractV.Runtime
             PedAligner.Status alignStatus = _aligner.Update();
             switch (alignStatus)
             {
-                case PedAligner.Status.InProgress:
+                case PedAligner.Status.Moving:
                     Status = string.Format(StringTable.CachedText12529(), _aligner.DistanceToSpot);
                     return;
-                case PedAligner.Status.Ready:
+                case PedAligner.Status.Aligned:
                     break;
                 case PedAligner.Status.Failed:
                     IsDone = true;

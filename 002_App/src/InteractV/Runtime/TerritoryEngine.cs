@@ -252,42 +252,42 @@ namespace InteractV.Runtime
 
         private static void RecordHealth(Ped leader, List<Ally> allies, Dictionary<int, int> lastKnownHealth)
         {
-            CountingHelpers.A(leader, allies, lastKnownHealth);
+            CountingHelpers.SnapshotHealth(leader, allies, lastKnownHealth);
         }
 
         private static int GetCombatScore(Interaction inter, GangId gang)
         {
-            return CountingHelpers.A(inter, gang);
+            return CountingHelpers.TotalHealth(inter, gang);
         }
 
         private static int CountCasualties(Interaction inter, GangId gang)
         {
-            return CountingHelpers.a(inter, gang);
+            return CountingHelpers.CountEngagedAllies(inter, gang);
         }
 
         private static int CountAliveHandles(HashSet<int> handles)
         {
-            return CountingHelpers.A(handles);
+            return CountingHelpers.CountUnstableHandles(handles);
         }
 
         private static bool HasCombatStarted(Interaction inter)
         {
-            return CountingHelpers.A(inter);
+            return CountingHelpers.IsInCombatPhase(inter);
         }
 
         private static int CountAlive(Ped leader, List<Ally> allies)
         {
-            return CountingHelpers.A(leader, allies);
+            return CountingHelpers.CountAliveMembers(leader, allies);
         }
 
         private static int CountTeamSize(Interaction inter, GangId gang)
         {
-            return CountingHelpers.B(inter, gang);
+            return CountingHelpers.CountLivingMembers(inter, gang);
         }
 
         private static GangId PickTopGang(Dictionary<GangId, int> counts)
         {
-            return CountingHelpers.A(counts);
+            return CountingHelpers.StrongestGang(counts);
         }
 
         // -------------------------------------------------------
@@ -2393,7 +2393,7 @@ namespace InteractV.Runtime
                 }
 
                 XmlElement rivalries = doc.CreateElement(StringTable.Bdh());
-                foreach (KeyValuePair<(GangId, GangId), int> rivalry in GetRivalryTable().A)
+                foreach (KeyValuePair<(GangId, GangId), int> rivalry in GetRivalryTable().Scores)
                 {
                     if (rivalry.Value == 0)
                     {

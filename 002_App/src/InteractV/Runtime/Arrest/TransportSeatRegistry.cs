@@ -252,7 +252,7 @@ public static class TransportSeatRegistry
         return Enumerable.Any(claims, (SeatClaim h) => h.VehicleHandle == vehicleHandle && h.Seat == seat && h.SuspectHandle != exceptSuspectHandle);
     }
 
-    private static void PruneStale()
+    internal static void PruneStale()
     {
         int now = Game.GameTime;
         claims.RemoveAll(delegate(SeatClaim h)
