@@ -19,9 +19,10 @@ namespace Localization
 		/// One slot per entry number, so it needs at least 13488 elements (0 through 13487). A null
 		/// slot means the entry has not been decoded yet. Any non-null value is returned as is,
 		/// even an empty string. Both arrays must be assigned before the first accessor runs, or
-		/// the accessor throws.
+		/// the accessor throws. The entries' text is missing data, so every slot starts as a blank
+		/// placeholder (an empty string) and no entry is ever decoded from the placeholder bytes.
 		/// </summary>
-		internal static string[] Cache = new string[13488];
+		internal static string[] Cache = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(string.Empty, 13488));
 
 		/// <summary>
 		/// Decodes one entry and stores it under its number, so later calls skip decoding. The
