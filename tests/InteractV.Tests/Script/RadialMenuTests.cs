@@ -236,7 +236,7 @@ namespace InteractV.Tests.Script
         {
             Ped player = Game.Player.Character;
             Ped stranger = World.CreatePed(new Model("a_m_y_skater_01"), player.Position + new Vector3(4f, 0f, 0f));
-            var script = new InteractVScript();
+            var script = ScriptStart.New();
 
             // The fallback menu is the wheel the script opens when no crowd partner is at hand;
             // its nearby-peds entry sits at slot 3.
@@ -259,6 +259,7 @@ namespace InteractV.Tests.Script
 
             Assert.False(wheel.IsOpen);
             Assert.Equal(stranger.Handle, Game.Player.Character.Handle);
+            script.RaiseAborted();
         }
     }
 }
