@@ -131,43 +131,13 @@ namespace ActionDispatch
         /// <summary>Same as IsLawEnforcementPed.</summary>
         public static bool IsWitness(Ped ped) => IsLawEnforcementPed(ped);
 
-        /// <summary>Same as IsLawEnforcementPed.</summary>
-        public static bool Matches(Ped ped) => IsLawEnforcementPed(ped);
-
-        /// <summary>Same as IsLawEnforcementPed.</summary>
-        public static bool IsPlayerOrPlayerAlly(Ped ped) => IsLawEnforcementPed(ped);
-
-        /// <summary>Same as IsLawEnforcementPed.</summary>
-        public static bool IsStoryOrMissionCalmPed(Ped ped) => IsLawEnforcementPed(ped);
-
-        /// <summary>Same as MatchesGangGroup.</summary>
-        public static bool IsLawProfile(GangProfile profile) => MatchesGangGroup(profile);
-
-        /// <summary>Same as MatchesGangGroup.</summary>
-        public static bool IsActiveGang(GangProfile profile) => MatchesGangGroup(profile);
-
-        /// <summary>Same as HasPrimaryGroupType.</summary>
-        public static bool IsGangProfile(GangProfile profile) => HasPrimaryGroupType(profile);
-
-        /// <summary>Same as IsGangMember.</summary>
-        public static bool IsWitness(Ped ped, Config config) => IsGangMember(ped, config);
-
         /// <summary>Same as IsGangMember.</summary>
         public static bool A(Ped ped, Config config) => IsGangMember(ped, config);
 
         /// <summary>Same as IsGangMember.</summary>
         public static bool IsAvailable(Ped ped, Config config) => IsGangMember(ped, config);
 
-        /// <summary>Same as IsGangMember.</summary>
-        public static bool IsActiveInWorld(Ped ped, Config config) => IsGangMember(ped, config);
-
-        /// <summary>Same as IsGangMember.</summary>
-        public static bool IsAbleToWitness(Ped ped, Config config) => IsGangMember(ped, config);
-
         /// <summary>Same as IsPlayerInGang.</summary>
         public static bool A(Config config) => IsPlayerInGang(config);
-
-        /// <summary>Same as IsPlayerInGang.</summary>
-        public static bool IsEnabled(Config config) => IsPlayerInGang(config);
     }
 }

@@ -270,31 +270,8 @@ namespace App.Reporting
             }
         }
 
-        /// <summary>
-        /// The first of the vehicles with a free passenger seat, in list order.
-        /// </summary>
-        private static bool TryFindFreeSeat(List<Vehicle> vehicles, out Vehicle vehicle, out VehicleSeat seat)
-        {
-            foreach (Vehicle candidate in vehicles)
-            {
-                if (candidate == null || !candidate.Exists())
-                {
-                    continue;
-                }
-
-                VehicleSeat free = FindFreeSeat(candidate);
-                if (free != VehicleSeat.None)
-                {
-                    vehicle = candidate;
-                    seat = free;
-                    return true;
-                }
-            }
-
-            vehicle = null;
-            seat = VehicleSeat.None;
-            return false;
-        }
+        /// <summary>Same as TryFindSeatInVehicles: the first of the vehicles with a free passenger seat, in list order.</summary>
+        private static bool TryFindFreeSeat(List<Vehicle> vehicles, out Vehicle vehicle, out VehicleSeat seat) => TryFindSeatInVehicles(vehicles, out vehicle, out seat);
 
         /// <summary>Same as RecruitGroup; the script's cleanup service collects allies through it.</summary>
         public HashSet<int> A(List<Ped> peds, Interaction interaction) => RecruitGroup(peds, interaction);

@@ -190,7 +190,7 @@ namespace App.Reporting
                 return 0;
             }
 
-            return PedQuery.GetNearbyPeds(position, DefenderCountRadius).Count(p => p != null && p.Exists() && !p.IsDead && !p.IsPlayer && PedQuery.GetPedGangId(config, p) == gang);
+            return PedQuery.GetNearbyPeds(position, DefenderCountRadius).Count(p => IsValidPed(p) && PedQuery.GetPedGangId(config, p) == gang);
         }
 
         private GangId GetSpotOwner(string spotId)
@@ -224,13 +224,13 @@ namespace App.Reporting
             public static Func<Ped, bool> CachedValidTargetFilter;
 
             internal bool IsPedAlive(Ped ped) => GangRegistry.IsPedAlive(ped);
-            internal bool IsLivingHostilePed(Ped ped) => ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer;
-            internal bool IsAliveUnstated(Ped ped) => ped != null && ped.Exists() && !ped.IsDead;
-            internal bool IsAliveNotFlagged(Ped ped) => ped != null && ped.Exists() && !ped.IsDead;
-            internal bool IsWanderingPed(Ped ped) => ped != null && ped.Exists() && !ped.IsDead;
-            internal bool IsLivingNonPlayerQ(Ped ped) => ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer;
+            internal bool IsLivingHostilePed(Ped ped) => IsValidPed(ped);
+            internal bool IsAliveUnstated(Ped ped) => GangRegistry.IsPedAlive(ped);
+            internal bool IsAliveNotFlagged(Ped ped) => GangRegistry.IsPedAlive(ped);
+            internal bool IsWanderingPed(Ped ped) => GangRegistry.IsPedAlive(ped);
+            internal bool IsLivingNonPlayerQ(Ped ped) => IsValidPed(ped);
             internal bool IsNonPlayerPed(Ped ped) => ped != null && !ped.IsPlayer;
-            internal bool IsValidTarget(Ped ped) => ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer;
+            internal bool IsValidTarget(Ped ped) => IsValidPed(ped);
             internal bool IsInCombat(Ped ped) => ped.IsInCombat || ped.IsInMeleeCombat || ped.IsShooting;
             internal bool IsFreeOnFoot(Ped ped) => !ped.IsInVehicle() && !ped.IsInCombat && !ped.IsInMeleeCombat;
             internal Ped GetMachinePed(PedStateMachine machine) => machine?.Ped;

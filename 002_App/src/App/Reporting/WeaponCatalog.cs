@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using GTA;
 using GTA.Native;
+using Support;
 
 namespace App.Reporting
 {
@@ -16,21 +18,7 @@ namespace App.Reporting
         /// </summary>
         public static List<WeaponHash> GetWeapons(Ped ped)
         {
-            List<WeaponHash> weapons = new List<WeaponHash>();
-            if (ped == null || !ped.Exists())
-            {
-                return weapons;
-            }
-
-            foreach (Weapon weapon in ped.Weapons)
-            {
-                if (weapon != null && weapon.IsPresent && weapon.Hash != WeaponHash.Unarmed && !weapons.Contains(weapon.Hash))
-                {
-                    weapons.Add(weapon.Hash);
-                }
-            }
-
-            return weapons;
+            return PedWeaponUtils.GetWeaponInventory(ped).Select(entry => entry.Weapon).Distinct().ToList();
         }
 
         /// <summary>Rounds the ped holds for the weapon; 0 when it does not carry it.</summary>
