@@ -54,12 +54,21 @@ namespace InteractV.Tests.AI
         [Fact]
         public void StepActorAttributePromotesTheStepTypeToThatActor()
         {
-            var step = StepDefinition.FromXml(XElement.Parse("<Step name='S' type='stare' actor='B' target='A' duration='x'/>"));
+            var step = StepDefinition.FromXml(XElement.Parse(
+                "<Step name='S' type='stare' actor='B' target='A' duration='x' triggerCarJack='TRUE' rivalryDelta='-3' supplyUnits='4'/>"));
             Assert.Equal(5000, step.Duration);
-            Assert.Equal("IDLE", StepDefinition.FromXml(XElement.Parse("<Step/>")).Type);
             var promoted = step.ActorActions["B"];
             Assert.Equal(("STARE", "A"), (promoted.Type, promoted.Target));
             Assert.Equal("B", promoted.GetParam("actor", null));
+            Assert.Same(promoted, step.Action);
+            Assert.Equal((true, (int?)-3, (int?)4), (step.TriggerCarJack, step.RivalryDelta, step.SupplyUnits));
+
+            var plain = StepDefinition.FromXml(XElement.Parse("<Step rivalryDelta='lots'><Actor id='B'/></Step>"));
+            Assert.Equal("IDLE", plain.Type);
+            Assert.Null(plain.Action);
+            Assert.False(plain.TriggerCarJack);
+            Assert.Null(plain.RivalryDelta);
+            Assert.Null(plain.SupplyUnits);
         }
 
         [Fact]

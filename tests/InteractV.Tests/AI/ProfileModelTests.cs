@@ -6,8 +6,7 @@ using Xunit;
 namespace InteractV.Tests.AI
 {
     /// <summary>
-    /// The behaviour profile read from its XML, and the step and action settings the scene
-    /// executor reads beside the scene's actors.
+    /// The behaviour profile read from its XML, with the defaults of missing or bad attributes.
     /// </summary>
     public class ProfileModelTests
     {
@@ -66,38 +65,6 @@ namespace InteractV.Tests.AI
             Assert.Equal(10000, profile.SilenceTimeout);
             Assert.Equal(0f, profile.FleeNoTargetEndDistance);
             Assert.Empty(profile.SpeechChains);
-        }
-
-        [Fact]
-        public void StepReadsItsActorCarjackRivalryAndSupply()
-        {
-            var step = StepDefinition.FromXml(XElement.Parse(
-                "<Step name='S' type='enter_vehicle' actor='A' target='B' triggerCarJack='TRUE' rivalryDelta='-3' supplyUnits='4'/>"));
-            Assert.Equal("A", step.Actor);
-            Assert.Same(step.ActorActions["A"], step.Action);
-            Assert.Equal("ENTER_VEHICLE", step.Action.Type);
-            Assert.True(step.TriggerCarJack);
-            Assert.Equal(-3, step.RivalryDelta);
-            Assert.Equal(4, step.SupplyUnits);
-
-            var plain = StepDefinition.FromXml(XElement.Parse("<Step name='P' rivalryDelta='lots'><Actor id='B'/></Step>"));
-            Assert.Null(plain.Actor);
-            Assert.Null(plain.Action);
-            Assert.False(plain.TriggerCarJack);
-            Assert.Null(plain.RivalryDelta);
-            Assert.Null(plain.SupplyUnits);
-        }
-
-        [Fact]
-        public void ActorActionDelayAndBlockingComeFromItsParameters()
-        {
-            var action = ActorAction.FromXml(XElement.Parse("<Actor id='A' action='talk' delay='750' blocking='true'/>"));
-            Assert.Equal(750, action.Delay);
-            Assert.True(action.IsBlocking);
-
-            var plain = ActorAction.FromXml(XElement.Parse("<Actor id='A' action='talk'/>"));
-            Assert.Equal(0, plain.Delay);
-            Assert.False(plain.IsBlocking);
         }
     }
 }

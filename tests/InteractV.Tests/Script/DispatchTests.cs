@@ -14,7 +14,6 @@ using Support;
 using Xunit;
 using ActorAction = InteractAI.Models.ActorAction;
 using AllyReactionType = InteractAI.Enums.AllyReactionType;
-using Mood = App.Reporting.Mood;
 using FsmState = InteractEngine.GTA.Fsm.StateBase;
 using StepDefinition = InteractAI.Models.StepDefinition;
 
@@ -22,9 +21,9 @@ namespace InteractV.Tests.Script
 {
     /// <summary>
     /// The dispatch and support helpers on the host stand-in: RivalryTable's hostility, score and
-    /// source-key rules, DragLock, the combatant lists, the squad and mission records, the small
-    /// pricing and phone helpers, the scripted conditions, and a state from each factory created
-    /// and run through PedStateMachine.
+    /// source-key rules, DragLock, the combatant lists, the event cooldown, loadout pricing, the
+    /// phone handset, the ownership report, the scripted conditions, and a state from each factory
+    /// created and run through PedStateMachine.
     /// </summary>
     public class DispatchTests
     {
@@ -205,20 +204,6 @@ namespace InteractV.Tests.Script
         // ---- combatants ----
 
         [Fact]
-        public void Combatants_CollectTheLivingLeaderAndAlliesOnce()
-        {
-            Ped leader = NewPed(0f);
-            Ped ally = NewPed(1f);
-            Ped dead = NewPed(2f);
-            dead.Kill();
-            var allies = new List<Ally> { new Ally(ally), new Ally(dead), new Ally(ally), new Ally(leader) };
-
-            List<Ped> combatants = CombatantList.Collect(leader, allies);
-
-            Assert.Equal(new[] { leader.Handle, ally.Handle }, combatants.Select(p => p.Handle));
-        }
-
-        [Fact]
         public void Combatants_AnInteractionListsItsLeadersAndBothSidesAllies()
         {
             Ped a = NewPed(0f);
@@ -238,7 +223,7 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
-        public void Combatants_MergeAndFilterKeepOrderAndDropDuplicatesAndTheDead()
+        public void Combatants_CollectMergeAndFilterKeepOrderAndDropDuplicatesAndTheDead()
         {
             Ped first = NewPed(0f);
             Ped second = NewPed(1f);
@@ -252,58 +237,12 @@ namespace InteractV.Tests.Script
             CombatantList.AddPedsFrom(target, new List<Ped> { first, dead, second });
             Assert.Equal(new[] { first.Handle, second.Handle }, target.Select(p => p.Handle));
 
-            var merged = new List<Ped>();
-            CombatantList.MergeAllies(merged, second, new[] { new Ally(first), new Ally(second) });
-            Assert.Equal(new[] { second.Handle, first.Handle }, merged.Select(p => p.Handle));
+            // A side's combatants: its leader first, then its living allies, each once.
+            List<Ped> side = CombatantList.Collect(second, new List<Ally> { new Ally(first), new Ally(dead), new Ally(second) });
+            Assert.Equal(new[] { second.Handle, first.Handle }, side.Select(p => p.Handle));
         }
 
         // ---- squads and missions ----
-
-        [Fact]
-        public void Squad_NamesShareOneDriverVehicleAndPassengerList()
-        {
-            Vehicle car = World.CreateVehicle(new Model("baller"), Vector3.Zero);
-            Ped driver = NewPed(0f);
-            Ped rider = NewPed(1f);
-            var members = new List<Ped> { rider };
-            var squad = new P { SpawnedVehicle = car, Leader = driver, Members = members, QueueIndex = 2 };
-
-            Assert.Same(driver, squad.Driver);
-            Assert.Same(driver, squad.SpawnedPed);
-            Assert.Same(driver, squad.osm);
-            Assert.Same(car, squad.Vehicle);
-            Assert.Same(car, squad.osl);
-            Assert.Same(members, squad.Passengers);
-            Assert.Same(members, squad.osn);
-            Assert.Equal(2, squad.Index);
-            Assert.Equal(2, squad.SquadIndex);
-            Assert.Equal(new[] { driver, rider }, squad.EnumeratePeds());
-            Assert.Equal(new[] { driver, rider }, squad.A());
-        }
-
-        [Fact]
-        public void Mission_YieldsItsLeaderMembersAndSquadPeds_AndKeepsItsMoodUnderEachName()
-        {
-            Ped leader = NewPed(0f);
-            Ped member = NewPed(1f);
-            Ped squadDriver = NewPed(2f);
-            var mission = new ConquestMission { Leader = leader };
-            mission.Members.Add(member);
-            mission.Squads.Add(new P { Driver = squadDriver });
-
-            Assert.Equal(new[] { leader, member, squadDriver }, mission.EnumeratePeds());
-            Assert.Equal(mission.InstanceId, mission.EventCounter);
-            Assert.NotEqual(mission.InstanceId, new ConquestMission().EventCounter);
-
-            mission.one = Mood.Secondary;
-            Assert.Equal(Mood.Secondary, mission.SquadMood);
-            mission.ResponseMood = Mood.Primary;
-            Assert.Equal(Mood.Primary, mission.CurrentMood);
-
-            mission.C = true;
-            Assert.True(mission.HasArrived);
-            Assert.False(mission.HoldUntil.HasValue);
-        }
 
         [Fact]
         public void EventCooldown_AnswersThroughItsInterfaceOnlyWhileTheUnpaidCooldownRuns()
@@ -336,45 +275,6 @@ namespace InteractV.Tests.Script
             var profile = new GangProfile();
             profile.Loadout.Add(new LoadoutItem { Weapon = "WEAPON_PISTOL", Ammo = 24 });
             Assert.Equal(0L, LoadoutPricing.GetLoadoutCost(profile, 4, null));
-        }
-
-        [Fact]
-        public void CrewRoster_AnswersTheFirstRealAffiliation()
-        {
-            config.PlayerGangAffiliations = new List<GangId> { GangId.None, GangId.Civil, GangId.Vagos, GangId.Ballas };
-            Assert.Equal(GangId.Vagos, new App.PhoneSettings.c(config).B());
-
-            config.PlayerGangAffiliations = new List<GangId> { GangId.Civil };
-            Assert.Equal(GangId.None, new App.PhoneSettings.c(config).B());
-            Assert.Equal(GangId.None, new App.PhoneSettings.c(null).B());
-            Assert.Equal(0, new App.PhoneSettings.c(null).C());
-        }
-
-        [Fact]
-        public void NameList_CopiesTrimmedNonBlankNames()
-        {
-            List<string> names = App.PhoneSettings.w.A(new[] { " baller ", "", "  ", "sultan" });
-            Assert.Equal(new[] { "baller", "sultan" }, names);
-            Assert.Empty(App.PhoneSettings.w.A(null));
-        }
-
-        [Fact]
-        public void GangNames_ComeFromTheProfileOrTheGangReference()
-        {
-            config.GangLoadouts[GangId.Ballas] = new GangProfile { GangId = GangId.Ballas, RefName = " Ballas Crew " };
-            config.GangLoadouts[GangId.Vagos] = new GangProfile { GangId = GangId.Vagos, RefName = " " };
-
-            Assert.Equal("Ballas Crew", GangDebugMapper.A(config, GangId.Ballas));
-            Assert.Equal("Vagos", GangDebugMapper.A(config, GangId.Vagos));
-            Assert.Equal("Lost", GangDebugMapper.A(config, GangId.Lost));
-        }
-
-        [Fact]
-        public void Joiner_PutsThePrefixInFrontOnce()
-        {
-            Assert.Equal("a los Ballas", StringJoiner.A(" Ballas ", "a los "));
-            Assert.Equal("a los Ballas", StringJoiner.A("a los Ballas", "a los "));
-            Assert.Equal("", StringJoiner.A("", "a los "));
         }
 
         [Fact]

@@ -21,7 +21,6 @@ namespace InteractV.Tests.Script
     /// host stand-in's menu controls: a Settings toggle written to the ini, the affiliation choice
     /// recorded, and the ped picker and developer submenus running the delegates they were given.
     /// </summary>
-    [Collection("Host stand-in")]
     public class InteractionMenuTests : IDisposable
     {
         private readonly List<string> calls = new List<string>();

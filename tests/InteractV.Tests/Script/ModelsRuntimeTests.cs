@@ -22,19 +22,22 @@ namespace InteractV.Tests.Script
     /// vehicle counts, behaviour profiles from files, the scene context, street buyers claimed and
     /// settled on arrival, the background state file, prices and the lieutenant's call timing.
     /// </summary>
-    [Collection("Host stand-in")]
     public class ModelsRuntimeTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "interactv-models-" + Guid.NewGuid().ToString("N"));
+        private readonly string keptTuningPath = StateTuning.FilePath;
 
         public ModelsRuntimeTests()
         {
             Directory.CreateDirectory(folder);
         }
 
+        /// <summary>StateTuning and ProfileCache are static: the tuning file is put back and the cache emptied.</summary>
         public void Dispose()
         {
             StateTuning.Enabled = false;
+            StateTuning.FilePath = keptTuningPath;
+            ProfileCache.Clear();
             Directory.Delete(folder, true);
         }
 

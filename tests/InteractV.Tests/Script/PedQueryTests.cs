@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using GTA;
@@ -16,13 +17,15 @@ namespace InteractV.Tests.Script
     /// in-memory world: a ped's gang, registering and releasing an interaction's peds, and the
     /// nearby scans.
     /// </summary>
-    public class PedQueryTests
+    public class PedQueryTests : IDisposable
     {
         private const string BallasGroup = "TEST_GROUP_BALLAS";
         private const string VagosModel = "test_vagos_member";
         private const string CivilianModel = "test_civilian";
 
         private readonly Config config;
+        private readonly Dictionary<int, GangId> keptPopGroupCache = PedUtils.PopGroupCache;
+        private readonly Config keptActiveConfig = PedUtils.ActiveConfig;
 
         public PedQueryTests()
         {
@@ -34,6 +37,15 @@ namespace InteractV.Tests.Script
             config.GangLoadouts[GangId.Ballas] = new GangProfile { GangId = GangId.Ballas, RelationshipGroup = BallasGroup };
             config.GangLoadouts[GangId.Vagos] = new GangProfile { GangId = GangId.Vagos, RelationshipGroup = "" };
             PedUtils.ActiveConfig = config;
+        }
+
+        /// <summary>PedQuery and PedUtils are static: what a test registered or set is put back.</summary>
+        public void Dispose()
+        {
+            PedQuery.Shutdown();
+            PedQuery.ActiveInteractions.Clear();
+            PedUtils.PopGroupCache = keptPopGroupCache;
+            PedUtils.ActiveConfig = keptActiveConfig;
         }
 
         private static Ped Spawn(string model, float x, float y = 0f) => World.CreatePed(new Model(model), new Vector3(x, y, 0f));

@@ -56,7 +56,6 @@ namespace InteractV.Tests.Script
         }
     }
 
-    [Collection("Game host stand-in")]
     public class RadialMenuTests
     {
         private readonly ScriptedRadialInput input = new ScriptedRadialInput();
@@ -237,29 +236,35 @@ namespace InteractV.Tests.Script
             Ped player = Game.Player.Character;
             Ped stranger = World.CreatePed(new Model("a_m_y_skater_01"), player.Position + new Vector3(4f, 0f, 0f));
             var script = ScriptStart.New();
+            try
+            {
+                // The fallback menu is the wheel the script opens when no crowd partner is at hand;
+                // its nearby-peds entry sits at slot 3.
+                MethodInfo build = typeof(InteractVScript).GetMethod("BuildFallbackMenu", BindingFlags.Instance | BindingFlags.NonPublic);
+                var menu = (RadialMenuDef)build.Invoke(script, new object[] { player });
+                RadialEntryDef nearby = menu.GetEntryAtSlot(3);
+                Assert.NotNull(nearby?.Submenu);
+                string handle = stranger.Handle.ToString(CultureInfo.InvariantCulture);
+                RadialEntryDef strangerEntry = Assert.Single(nearby.Submenu.Entries, e => e.Submenu == null && e.Id.EndsWith(handle));
 
-            // The fallback menu is the wheel the script opens when no crowd partner is at hand;
-            // its nearby-peds entry sits at slot 3.
-            MethodInfo build = typeof(InteractVScript).GetMethod("BuildFallbackMenu", BindingFlags.Instance | BindingFlags.NonPublic);
-            var menu = (RadialMenuDef)build.Invoke(script, new object[] { player });
-            RadialEntryDef nearby = menu.GetEntryAtSlot(3);
-            Assert.NotNull(nearby?.Submenu);
-            string handle = stranger.Handle.ToString(CultureInfo.InvariantCulture);
-            RadialEntryDef strangerEntry = Assert.Single(nearby.Submenu.Entries, e => e.Submenu == null && e.Id.EndsWith(handle));
+                wheel.Open(menu);
+                input.PointAt(3, menu.SlotCount);
+                input.OpenSubmenu = true;
+                wheel.Update();
+                Assert.Same(nearby.Submenu, wheel.Current);
 
-            wheel.Open(menu);
-            input.PointAt(3, menu.SlotCount);
-            input.OpenSubmenu = true;
-            wheel.Update();
-            Assert.Same(nearby.Submenu, wheel.Current);
+                input.PointAt(strangerEntry.SlotIndex, nearby.Submenu.SlotCount);
+                wheel.Update();
+                Assert.True(wheel.ConfirmAndClose(true));
 
-            input.PointAt(strangerEntry.SlotIndex, nearby.Submenu.SlotCount);
-            wheel.Update();
-            Assert.True(wheel.ConfirmAndClose(true));
-
-            Assert.False(wheel.IsOpen);
-            Assert.Equal(stranger.Handle, Game.Player.Character.Handle);
-            script.RaiseAborted();
+                Assert.False(wheel.IsOpen);
+                Assert.Equal(stranger.Handle, Game.Player.Character.Handle);
+            }
+            finally
+            {
+                // The script's services are static while it runs (the faction economy among them).
+                script.RaiseAborted();
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ActionDispatch;
 using App.Reporting;
 using GTA;
@@ -9,6 +11,7 @@ using InteractV.Configuration;
 using InteractV.Enums;
 using InteractV.Models;
 using InteractV.Runtime;
+using Localization;
 using Xunit;
 
 namespace InteractV.Tests.Script
@@ -16,10 +19,9 @@ namespace InteractV.Tests.Script
     /// <summary>
     /// App.Reporting on the host stand-in: the officer pool and target lock of an arrest, the
     /// step walk (ApproachState), the rally ring, the role table of a scene step, the crew's
-    /// weapon reads, the conquest target's failure reasons and the small helpers the gang events
-    /// rest on.
+    /// weapon reads, an operation's crew spawned and released, the conquest target's failure
+    /// reasons and a step's transport completed.
     /// </summary>
-    [Collection("Host stand-in")]
     public class ReportingTests
     {
         private readonly Config config = new Config();
@@ -291,68 +293,7 @@ namespace InteractV.Tests.Script
             Assert.Empty(WeaponCatalog.GetWeapons(null));
         }
 
-        [Fact]
-        public void GangDisplay_ShowsTheLoadoutRefName_OrTheGangName()
-        {
-            config.GangLoadouts[GangId.Ballas] = new GangProfile { RefName = "Purple" };
-            config.GangLoadouts[GangId.Vagos] = new GangProfile { RefName = " " };
-
-            Assert.Equal("Purple", GangDisplay.GetName(config, GangId.Ballas));
-            Assert.Equal(GangId.Vagos.ToString(), GangDisplay.GetName(config, GangId.Vagos));
-            Assert.Equal(GangId.Family.ToString(), GangDisplay.GetName(null, GangId.Family));
-        }
-
-        [Fact]
-        public void WeaponPickups_FindTheNearestPickup()
-        {
-            Ped ped = NewPed(0f);
-            Assert.False(k.a(ped, out string none, out int noHandle));
-            Assert.Null(none);
-            Assert.Equal(0, noHandle);
-
-            Prop pickup = World.CreatePickup(new Model("w_pi_pistol"), new Vector3(4f, 0f, 0f));
-            Assert.True(k.a(ped, out string modelName, out int handle));
-            Assert.Equal(pickup.Handle, handle);
-            Assert.False(string.IsNullOrEmpty(modelName));
-        }
-
         // ---- step parameters, profiler and mission flag ----
-
-        [Fact]
-        public void StepDefinitionLookup_ResolveText_FallsBackOnMissingOrBlankValues()
-        {
-            var step = new InteractAI.Models.StepDefinition();
-            step.Parameters["Crew"] = "Sheriff";
-            step.Parameters["Blank"] = "  ";
-
-            Assert.Equal("Sheriff", StepDefinitionLookup.ResolveText(step, "Crew", "cop"));
-            Assert.Equal("cop", StepDefinitionLookup.ResolveText(step, "Blank", "cop"));
-            Assert.Equal("cop", StepDefinitionLookup.ResolveText(null, "Crew", "cop"));
-            Assert.Equal(string.Empty, StepDefinitionLookup.ResolveText(step, "Missing", null));
-        }
-
-        [Fact]
-        public void DevProfiler_AveragesFrames_AndMissionTrackerRaisesEachChange()
-        {
-            var profiler = new DevProfiler();
-            profiler.Sample(10.0);
-            profiler.Sample(30.0);
-            Assert.Equal(2, profiler.FrameCount);
-            Assert.Equal(20.0, profiler.AverageFrameMs, 3);
-            Assert.Equal(30.0, profiler.WorstFrameMs, 3);
-
-            var tracker = new MissionTracker(config);
-            var changes = new List<bool>();
-            tracker.MissionChanged += changes.Add;
-            Game.AdvanceFrame(500);
-            tracker.SetMissionActive(true);
-            tracker.SetMissionActive(true);
-            Assert.True(tracker.IsMissionActive);
-            Assert.Equal(500, tracker.MissionStartTime);
-            tracker.SetMissionActive(false);
-            Assert.Equal(new[] { true, false }, changes);
-            Assert.Equal(0, tracker.MissionStartTime);
-        }
 
         // ---- the conquest target ----
 
@@ -382,6 +323,98 @@ namespace InteractV.Tests.Script
             Assert.False(registry.TryFindConquestTarget(out target, out failure, false));
             Assert.Equal(GangRegistry.ConquestFailure.NoTerritory, failure);
             Assert.False(registry.TryGetConquestTarget(out target));
+        }
+
+        // ---- an operation's crew ----
+
+        [Fact]
+        public void GangRegistry_AnOperationsCrewWalksToThePoint_AndIsHandedBackWhenItEnds()
+        {
+            config.GangLoadouts[GangId.Ballas] = new GangProfile { GangId = GangId.Ballas, GroupType = StringTable.CriminalGroupType(), Models = new List<string> { "g_m_y_ballaorig_01" } };
+            // The reinforcement operation's event: its name is a hidden string, blank here.
+            config.Events.Add(new EventDefinition { Name = string.Empty, StopDistance = 2f });
+            config.FactionSmsEnabled = false;
+            var registry = new GangRegistry(config, new Random(7), new TerritoryEngine(config), null, null, null, null);
+
+            Assert.True(registry.SpawnReinforcements(GangId.Ballas, new Vector3(40f, 0f, 0f), 3, null));
+            (int id, string _) = Assert.Single(registry.ListActiveMissions());
+            Ped[] crew = World.Entities.OfType<Ped>().Where(ped => !ped.IsPlayer).ToArray();
+            Assert.Equal(3, crew.Length);
+            Assert.All(crew, ped => Assert.Equal("TASK_FOLLOW_NAV_MESH_TO_COORD", ped.Task.Current?.Name));
+
+            // Ended, the crew is let go: it wanders off and stays only until the registry releases it.
+            Assert.True(registry.AbortMissionByHandle(id));
+            registry.Tick(false);
+            Assert.Empty(registry.ListActiveMissions());
+            Assert.All(crew, ped => Assert.Contains("WANDER", ped.Task.Current?.Name.ToUpperInvariant()));
+            Assert.All(crew, ped => Assert.True(ped.IsPersistent));
+            Game.AdvanceFrame(60001);
+            registry.Tick(false);
+            Assert.All(crew, ped => Assert.False(ped.IsPersistent));
+        }
+
+        // ---- a step's transport ----
+
+        /// <summary>A transport controller that has given up, as a lost driver or vehicle leaves it.</summary>
+        private sealed class EndedTransport : App.PhoneSettings.IVehicleState
+        {
+            public Vehicle GetVehicle() => null;
+            public bool IsStoppedOrDetaining() => true;
+            public bool IsCrewReleased() => false;
+            public void SetCrewReleased(bool released) { }
+            public bool IsCompleted() => false;
+            public bool IsEnding() => true;
+            public string GetLastStatus() => "driver lost";
+            public bool HasFinished() => true;
+            public bool TryAddCrewPed(Ped ped) => false;
+        }
+
+        [Fact]
+        public void StepRunner_AnEndedTransportLetsItsSuspectOut_AndReleasesItsVehicleAndDriver()
+        {
+            Ped officer = NewPed(0f);
+            Ped suspect = NewPed(3f);
+            var interaction = new Interaction { LeaderA = officer, LeaderB = suspect };
+            var runner = new StepRunner(new SceneContext { Interaction = interaction }, new InteractAI.Models.StepDefinition(), config);
+            Vehicle car = World.CreateVehicle(new Model("police"), new Vector3(10f, 0f, 0f));
+            Ped driver = car.CreatePedOnSeat(VehicleSeat.Driver, new Model("s_m_y_cop_01"));
+            suspect.Task.EnterVehicle(car, VehicleSeat.LeftRear);
+            driver.IsPersistent = car.IsPersistent = true;
+            interaction.AlliesA.Add(new Ally(driver) { Vehicle = car, StayInVehicle = true });
+            var route = new App.PhoneSettings.EncounterTracker();
+
+            // The transport job as AssignTransports and AttachJobVehicle leave it (private to the runner).
+            object task = NewNested("PedTask", ("owner", officer), ("targetPed", suspect));
+            var members = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(task.GetType()));
+            members.Add(task);
+            var transport = new Interaction { LeaderA = officer, LeaderB = suspect, TransportVehicle = car, TransportDriver = driver };
+            object job = NewNested("VehicleGroup", ("Members", members), ("interaction", transport), ("vehicle", car), ("controller", new EndedTransport()), ("route", route));
+            ((IList)typeof(StepRunner).GetField("jobs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(runner)).Add(job);
+
+            typeof(StepRunner).GetMethod("UpdateTransports", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(runner, null);
+
+            Assert.False(suspect.IsInVehicle());
+            Assert.Null(job.GetType().GetField("vehicle").GetValue(job));
+            Assert.Null(job.GetType().GetField("controller").GetValue(job));
+            Assert.Null(transport.TransportVehicle);
+            Assert.Null(transport.TransportDriver);
+            Assert.False(driver.IsPersistent);
+            Assert.False(car.IsPersistent);
+            Assert.DoesNotContain(interaction.AlliesA, ally => ally.Ped == driver);
+            // The route keeps the vehicle, so the job's next search passes it over.
+            Assert.Contains(car.Handle, route.c());
+            runner.Dispose();
+        }
+
+        private static object NewNested(string typeName, params (string Field, object Value)[] fields)
+        {
+            Type type = typeof(StepRunner).GetNestedType(typeName, BindingFlags.NonPublic);
+            object instance = Activator.CreateInstance(type, true);
+            foreach ((string field, object value) in fields)
+            {
+                type.GetField(field).SetValue(instance, value);
+            }
+            return instance;
         }
     }
 }

@@ -13,7 +13,6 @@ namespace InteractV.Tests.Script
     /// The script's state machine core on the host stand-in: PedStateMachine running the
     /// project's own states from entry to exit, with the reaction events it reports.
     /// </summary>
-    [Collection("Host stand-in")]
     public class StateMachineCoreTests
     {
         private sealed class ReactionRecorder : IStateReaction

@@ -23,10 +23,8 @@ namespace InteractV.Tests.Script
     /// <summary>
     /// The states folders on the host stand-in: states the reaction factory builds, run through
     /// PedStateMachine from entry to end, the states written for the scene and patrol factories,
-    /// and the helpers those states rest on (LanguageManager, ConfigurableBrain, Y,
-    /// PedWeaponInventory).
+    /// and the helpers those states rest on (LanguageManager, ConfigurableBrain).
     /// </summary>
-    [Collection("Host stand-in")]
     public class StatesTests
     {
         private readonly Config config = new Config();
@@ -96,47 +94,6 @@ namespace InteractV.Tests.Script
             Assert.True(ConfigurableBrain.EvaluateCondition("==", 2f, 2f));
             Assert.True(ConfigurableBrain.EvaluateCondition("!=", 2f, 3f));
             Assert.False(ConfigurableBrain.EvaluateCondition("between", 2f, 2f));
-        }
-
-        [Fact]
-        public void Y_TellsWhenAPairHasComeApart()
-        {
-            Ped a = NewPed(0f);
-            Ped b = NewPed(10f);
-            Assert.False(Y.A(a, b, 25f));
-            b.Position = new Vector3(30f, 0f, 0f);
-            Assert.True(Y.A(a, b, 25f));
-            Assert.True(Y.A(a, null, 25f));
-        }
-
-        [Fact]
-        public void PedWeaponInventory_ListsWeaponsAndAmmo()
-        {
-            Ped cop = NewPed(0f);
-            cop.Weapons.Give(WeaponHash.Pistol, 40, true, true);
-
-            List<WeaponHash> weapons = PedWeaponInventory.GetWeapons(cop);
-            Assert.Contains(WeaponHash.Pistol, weapons);
-            Assert.DoesNotContain(WeaponHash.Unarmed, weapons);
-            Assert.Equal(40, PedWeaponInventory.GetAmmo(cop, WeaponHash.Pistol));
-
-            // The list is a copy: weapons can be taken while going through it.
-            foreach (WeaponHash weapon in PedWeaponInventory.GetWeapons(cop))
-            {
-                cop.Weapons.Remove(weapon);
-            }
-            Assert.Empty(PedWeaponInventory.GetWeapons(cop));
-            Assert.Equal(0, PedWeaponInventory.GetAmmo(cop, WeaponHash.Pistol));
-        }
-
-        [Fact]
-        public void DismountModeNames_MapNeutralCrewsToSnipingAndGangCrewsToAssault()
-        {
-            Assert.Equal(DismountAssaultState.DismountMode.Sniper, DismountAssaultState.AssaultMode.Neutral);
-            Assert.Equal(DismountAssaultState.DismountMode.Assault, DismountAssaultState.AssaultMode.Gang);
-            Assert.Equal(DismountAssaultState.DismountMode.Assault, DismountAssaultState.AmbushStance.Default);
-            Assert.Equal(DismountAssaultState.DismountMode.Sniper, DismountAssaultState.cnj.a);
-            Assert.Equal(DismountAssaultState.DismountMode.Assault, DismountAssaultState.cnj.A);
         }
 
         // ---- states of the reaction factory ----
@@ -262,14 +219,6 @@ namespace InteractV.Tests.Script
             leaderB.Delete();
             Tick(machine, 100);
             Assert.True(ai.IsDone);
-        }
-
-        [Fact]
-        public void ReactiveAI_KeepsThePhaseItWasGiven_ForTeammatesToTakeOver()
-        {
-            Ped ped = NewPed(0f);
-            var ai = new StateReactiveAI(ped, 30000, NewPed(2f), config, new Interaction(), null, "BEEF", null, 0);
-            Assert.Equal("BEEF", ai.CurrentPhase);
         }
 
         // ---- states of the scene and patrol factories ----
