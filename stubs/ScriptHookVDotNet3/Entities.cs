@@ -389,6 +389,9 @@ namespace GTA
         /// <summary>The weapon that killed the ped.</summary>
         public WeaponHash CauseOfDeath { get; set; }
 
+        /// <summary>The entity that killed the ped, or null (set by a host program that kills it).</summary>
+        public Entity Killer { get; set; }
+
         /// <summary>Kills the ped.</summary>
         public void Kill()
         {

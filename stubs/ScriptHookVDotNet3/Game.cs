@@ -12,6 +12,7 @@
 //   Game.PressControl(Control)       the control counts as just pressed (until the next frame) and pressed (until released).
 //   Game.ReleaseControl(Control)     the control is no longer pressed; a held one counts as just released until the
 //                                    next frame.
+//   Game.SetControlValue(Control, v) the value (-1..1) an axis control reads until set again (0: centred).
 //   Game.UserInput                   the text the next Game.GetUserInput returns (null: the player cancels).
 //   Game.FrameTimeMs                 length of a frame in milliseconds (default 33).
 // Script.Wait and Script.Yield do not yield (there is no script thread here): they let the time of a frame (or
@@ -33,6 +34,7 @@ namespace GTA
         private static readonly HashSet<Control> JustPressed = new HashSet<Control>();
         private static readonly HashSet<Control> JustReleased = new HashSet<Control>();
         private static readonly HashSet<Control> Disabled = new HashSet<Control>();
+        private static readonly Dictionary<Control, float> AxisValues = new Dictionary<Control, float>();
         private static Player _player;
 
         /// <summary>Milliseconds since the game started; moved on by the host's frames.</summary>
@@ -74,6 +76,7 @@ namespace GTA
             JustPressed.Clear();
             JustReleased.Clear();
             Disabled.Clear();
+            AxisValues.Clear();
         }
 
         /// <summary>Presses a control: just pressed this frame, pressed until released.</summary>
@@ -106,6 +109,26 @@ namespace GTA
 
         /// <summary>Whether a control was released this frame, disabled or not.</summary>
         internal static bool IsControlJustReleasedEvenIfDisabled(Control control) => JustReleased.Contains(control);
+
+        /// <summary>Sets the value (-1..1) an axis control reads until set again (host hook; 0: centred).</summary>
+        public static void SetControlValue(Control control, float value)
+        {
+            AxisValues[control] = System.Math.Max(-1f, System.Math.Min(1f, value));
+        }
+
+        /// <summary>The value of a control: its axis value when one is set, else 1 when pressed and 0 when not (0 when disabled, unless asked even if disabled).</summary>
+        internal static float ControlNormal(Control control, bool evenIfDisabled)
+        {
+            if (!evenIfDisabled && Disabled.Contains(control))
+            {
+                return 0f;
+            }
+            if (AxisValues.TryGetValue(control, out float value) && value != 0f)
+            {
+                return value;
+            }
+            return Pressed.Contains(control) ? 1f : 0f;
+        }
 
         /// <summary>Disables a control for this frame.</summary>
         public static void DisableControlThisFrame(Control control)

@@ -597,7 +597,7 @@ namespace GTA.Native
                 case Hash.GET_PED_COMBAT_MOVEMENT:
                     return Ped(a, 0)?.State.CombatMovement ?? 0;
                 case Hash.GET_PED_SOURCE_OF_DEATH:
-                    return 0;
+                    return Ped(a, 0)?.Killer?.Handle ?? 0;
                 case Hash.GET_PED_TIME_OF_DEATH:
                     return Ped(a, 0) is Ped dead && dead.IsDead ? dead.DeathTime : 0;
                 case Hash.GET_PED_BONE_COORDS:
@@ -804,9 +804,9 @@ namespace GTA.Native
                     return Game.IsControlJustReleasedEvenIfDisabled((Control)Int(a, 1));
                 case Hash.GET_CONTROL_NORMAL:
                 case RawControlNormal:
-                    return Game.IsControlPressed((Control)Int(a, 1)) ? 1f : 0f;
+                    return Game.ControlNormal((Control)Int(a, 1), false);
                 case Hash.GET_DISABLED_CONTROL_NORMAL:
-                    return Game.IsControlPressedEvenIfDisabled((Control)Int(a, 1)) ? 1f : 0f;
+                    return Game.ControlNormal((Control)Int(a, 1), true);
 
                 // ---- screen text: recorded ----
                 case Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP:
