@@ -320,8 +320,10 @@ namespace GTA
         /// <summary>Gender of the ped.</summary>
         public Gender Gender { get; set; }
 
-        /// <summary>Kind of ped.</summary>
-        public PedType PedType { get; set; }
+        /// <summary>Kind of ped: the game's type of its model and gender (PedTypes.Of), so a created ped has its model's
+        /// type and a new model (Player.ChangeModel) brings its own; a type set here stays instead.</summary>
+        public PedType PedType { get => _pedType ?? PedTypes.Of(Model, Gender); set => _pedType = value; }
+        private PedType? _pedType;
 
         /// <summary>The group the ped belongs to, or null.</summary>
         public PedGroup PedGroup { get; internal set; }

@@ -1,6 +1,8 @@
 // Stand-in of the game host's script API (GTA enums), written from this tree's callers; not the real library.
 // Each enum holds the names this tree uses; values are this stand-in's own and need not match the game's
-// (model and weapon kinds are the one-at-a-time hash of their own names, as AtHashValue.FromString gives).
+// (model and weapon kinds are the one-at-a-time hash of their own names, as AtHashValue.FromString gives),
+// except Control and PedType: the tree also passes these as the game's raw numbers (IS_CONTROL_*(0, 175),
+// GET_PED_TYPE == 6), so their members carry the game's control ids and ped types.
 using System;
 
 namespace GTA
@@ -144,54 +146,54 @@ namespace GTA
         Trevor = 657970604U,
     }
 
-    /// <summary>An input control the game reads.</summary>
+    /// <summary>An input control the game reads; each value is the game's control id (INPUT_* in the comment).</summary>
     public enum Control
     {
-        Aim,
-        Attack,
-        Attack2,
-        CharacterWheel,
-        Duck,
-        Enter,
-        FrontendAccept,
-        FrontendCancel,
-        FrontendDown,
-        FrontendLeft,
-        FrontendRight,
-        FrontendUp,
-        Jump,
-        LookLeftRight,
-        LookUpDown,
-        MeleeAttack1,
-        MeleeAttack2,
-        MeleeAttackAlternate,
-        MeleeAttackHeavy,
-        MeleeAttackLight,
-        MoveDownOnly,
-        MoveLeftRight,
-        MoveUpDown,
-        MultiplayerInfo,
-        PhoneDown,
-        PhoneLeft,
-        PhoneRight,
-        ScriptRightAxisX,
-        ScriptRightAxisY,
-        SelectCharacterMultiplayer,
-        SelectNextWeapon,
-        SelectPrevWeapon,
-        SelectWeapon,
-        Sprint,
-        VehicleAim,
-        VehicleAttack,
-        VehicleAttack2,
-        VehicleExit,
-        VehicleGunLeftRight,
-        VehicleGunUpDown,
-        VehicleHorn,
-        VehiclePassengerAim,
-        VehiclePassengerAttack,
-        WeaponWheelLeftRight,
-        WeaponWheelUpDown,
+        LookLeftRight = 1,                  // INPUT_LOOK_LR
+        LookUpDown = 2,                     // INPUT_LOOK_UD
+        WeaponWheelUpDown = 12,             // INPUT_WEAPON_WHEEL_UD
+        WeaponWheelLeftRight = 13,          // INPUT_WEAPON_WHEEL_LR
+        SelectNextWeapon = 16,              // INPUT_SELECT_NEXT_WEAPON
+        SelectPrevWeapon = 17,              // INPUT_SELECT_PREV_WEAPON
+        CharacterWheel = 19,                // INPUT_CHARACTER_WHEEL
+        MultiplayerInfo = 20,               // INPUT_MULTIPLAYER_INFO
+        Sprint = 21,                        // INPUT_SPRINT
+        Jump = 22,                          // INPUT_JUMP
+        Enter = 23,                         // INPUT_ENTER
+        Attack = 24,                        // INPUT_ATTACK
+        Aim = 25,                           // INPUT_AIM
+        MoveLeftRight = 30,                 // INPUT_MOVE_LR
+        MoveUpDown = 31,                    // INPUT_MOVE_UD
+        MoveDownOnly = 33,                  // INPUT_MOVE_DOWN_ONLY
+        Duck = 36,                          // INPUT_DUCK
+        SelectWeapon = 37,                  // INPUT_SELECT_WEAPON
+        VehicleGunLeftRight = 66,           // INPUT_VEH_GUN_LR
+        VehicleGunUpDown = 67,              // INPUT_VEH_GUN_UD
+        VehicleAim = 68,                    // INPUT_VEH_AIM
+        VehicleAttack = 69,                 // INPUT_VEH_ATTACK
+        VehicleAttack2 = 70,                // INPUT_VEH_ATTACK2
+        VehicleExit = 75,                   // INPUT_VEH_EXIT
+        VehicleHorn = 86,                   // INPUT_VEH_HORN
+        VehiclePassengerAim = 91,           // INPUT_VEH_PASSENGER_AIM
+        VehiclePassengerAttack = 92,        // INPUT_VEH_PASSENGER_ATTACK
+        MeleeAttackLight = 140,             // INPUT_MELEE_ATTACK_LIGHT
+        MeleeAttackHeavy = 141,             // INPUT_MELEE_ATTACK_HEAVY
+        MeleeAttackAlternate = 142,         // INPUT_MELEE_ATTACK_ALTERNATE
+        SelectCharacterMultiplayer = 169,   // INPUT_SELECT_CHARACTER_MULTIPLAYER
+        PhoneDown = 173,                    // INPUT_CELLPHONE_DOWN
+        PhoneLeft = 174,                    // INPUT_CELLPHONE_LEFT
+        PhoneRight = 175,                   // INPUT_CELLPHONE_RIGHT
+        FrontendDown = 187,                 // INPUT_FRONTEND_DOWN
+        FrontendUp = 188,                   // INPUT_FRONTEND_UP
+        FrontendLeft = 189,                 // INPUT_FRONTEND_LEFT
+        FrontendRight = 190,                // INPUT_FRONTEND_RIGHT
+        FrontendAccept = 201,               // INPUT_FRONTEND_ACCEPT
+        FrontendCancel = 202,               // INPUT_FRONTEND_CANCEL
+        ScriptRightAxisX = 220,             // INPUT_SCRIPT_RIGHT_AXIS_X
+        ScriptRightAxisY = 221,             // INPUT_SCRIPT_RIGHT_AXIS_Y
+        Attack2 = 257,                      // INPUT_ATTACK2
+        MeleeAttack1 = 263,                 // INPUT_MELEE_ATTACK1
+        MeleeAttack2 = 264,                 // INPUT_MELEE_ATTACK2
     }
 
     /// <summary>Class of a vehicle model (Sedans: every model this stand-in does not class otherwise).</summary>
@@ -362,11 +364,17 @@ namespace GTA
         Secondary = 32,
     }
 
-    /// <summary>Kind of ped.</summary>
+    /// <summary>Kind of ped; each value is the game's ped type (PED_TYPE_* in the comment), as GET_PED_TYPE returns it.</summary>
     public enum PedType
     {
-        Cop,
-        Swat,
+        Player0 = 0,                        // PED_TYPE_PLAYER_0: Michael
+        Player1 = 1,                        // PED_TYPE_PLAYER_1: Franklin
+        Player2 = 3,                        // PED_TYPE_PLAYER_2: Trevor
+        CivMale = 4,                        // PED_TYPE_CIVMALE
+        CivFemale = 5,                      // PED_TYPE_CIVFEMALE
+        Cop = 6,                            // PED_TYPE_COP
+        Swat = 27,                          // PED_TYPE_SWAT
+        Army = 29,                          // PED_TYPE_ARMY
     }
 }
 

@@ -652,6 +652,33 @@ namespace GTA
         }
     }
 
+    /// <summary>The game's ped type of a ped model: the player characters', cops' and sheriffs', swat's and army's;
+    /// any other model is a civilian of the ped's gender.</summary>
+    internal static class PedTypes
+    {
+        internal static PedType Of(Model model, Gender gender)
+        {
+            switch ((PedHash)(uint)model.Hash)
+            {
+                case PedHash.Michael:
+                    return PedType.Player0;
+                case PedHash.Franklin:
+                    return PedType.Player1;
+                case PedHash.Trevor:
+                    return PedType.Player2;
+                case PedHash.Cop01SMY:
+                case PedHash.Sheriff01SMY:
+                    return PedType.Cop;
+                case PedHash.Swat01SMY:
+                    return PedType.Swat;
+                case PedHash.Armymech01SMY:
+                    return PedType.Army;
+                default:
+                    return gender == Gender.Female ? PedType.CivFemale : PedType.CivMale;
+            }
+        }
+    }
+
     /// <summary>A hashed name, as the game hashes its names.</summary>
     public struct AtHashValue
     {
