@@ -4,6 +4,21 @@
 //   tick [N]        N frames (1 by default): the game clock moves on a frame, then each script's Tick is raised
 //   key NAME        KeyDown with System.Windows.Forms.Keys.NAME (e.g. "key F5", "key F5, Shift")
 //   control NAME    the control GTA.Control.NAME is pressed for the next frame
+//   hold NAME / release NAME   the control goes down from the next frame and stays down until released (from the
+//                   frame after "release"), so a script sees it just pressed, then just released
+//   axis NAME VALUE the value (-1..1) the axis control GTA.Control.NAME reads until set again
+// The player's part; N is an entity handle as "world" prints it (#1 is the player), and each prints the changed
+// entity's "world" line:
+//   face N          the player turns to face entity N (the camera and the aim ray follow the heading)
+//   place N X Y [HEADING]   entity N stands at (X, Y) on the ground
+//   speed N V       entity N moves at V m/s along its heading (until set again)
+//   health N VALUE  entity N's health
+//   kill N [BY]     ped N dies, killed by entity BY when given
+//   weapon N NAME   ped N gets the weapon GTA.WeaponHash.NAME with ammo, in hand
+//   seat N VEHICLE SEAT   ped N sits on the free seat GTA.VehicleSeat.SEAT of vehicle VEHICLE
+//   wanted N        the player's wanted level (0..5)
+//   model NAME      the player's model GTA.PedHash.NAME
+//   input TEXT      the text the next on-screen keyboard returns (empty when no text is given)
 //   call CONTACT    the player calls a phone contact (by name, or by its number in the list "call" prints)
 //   screen          what the screen received since the last "screen": notifications, subtitles and help text,
 //                   then the text and menus drawn in the last frame
@@ -21,6 +36,7 @@ using System.Windows.Forms;
 using Control = GTA.Control;
 using GTA;
 using GTA.Math;
+using GTA.Native;
 using GTA.UI;
 using Screen = GTA.UI.Screen;
 using iFruitAddon2;
@@ -30,11 +46,25 @@ namespace Host
     /// <summary>Runs the scripts of a script assembly against the stand-in world, from commands.</summary>
     public sealed class ScriptHost
     {
+        private static readonly Dictionary<string, string> Usages = new Dictionary<string, string>
+        {
+            ["face"] = "face N (an entity other than the player)",
+            ["place"] = "place N X Y [HEADING]",
+            ["speed"] = "speed N V",
+            ["health"] = "health N VALUE",
+            ["kill"] = "kill N [BY] (N a ped, BY an entity)",
+            ["weapon"] = "weapon N NAME (N a ped, NAME a WeaponHash)",
+            ["seat"] = "seat N VEHICLE SEAT (N a ped, SEAT a free VehicleSeat of the vehicle)",
+            ["wanted"] = "wanted N (0..5)",
+            ["model"] = "model NAME (a PedHash)",
+        };
+
         private readonly TextWriter _out;
         private readonly List<Script> _scripts = new List<Script>();
         private readonly Dictionary<Script, int> _nextTick = new Dictionary<Script, int>();
         private readonly List<Control> _queuedControls = new List<Control>();
         private readonly List<Control> _heldControls = new List<Control>();
+        private readonly Dictionary<Control, bool> _queuedHolds = new Dictionary<Control, bool>();
         private readonly List<ShownEntry> _shown = new List<ShownEntry>();
         private List<ScreenEntry> _drawn = new List<ScreenEntry>();
         private string _scriptDirectory;
@@ -160,6 +190,27 @@ namespace Host
                 case "control":
                     PressControl(argument);
                     return true;
+                case "hold":
+                case "release":
+                    HoldControl(argument, command == "hold");
+                    return true;
+                case "axis":
+                    Axis(argument);
+                    return true;
+                case "face":
+                case "place":
+                case "speed":
+                case "health":
+                case "kill":
+                case "weapon":
+                case "seat":
+                case "wanted":
+                case "model":
+                    PlayerPart(command, argument);
+                    return true;
+                case "input":
+                    Game.UserInput = argument;
+                    return true;
                 case "call":
                     Call(argument);
                     return true;
@@ -173,12 +224,12 @@ namespace Host
                     Quit();
                     return false;
                 default:
-                    _out.WriteLine("unknown command: " + command + " (tick [N], key NAME, control NAME, call CONTACT, screen, world, quit)");
+                    _out.WriteLine("unknown command: " + command + " (tick [N], key NAME, control NAME, hold NAME, release NAME, axis NAME VALUE, face N, place N X Y [HEADING], speed N V, health N VALUE, kill N [BY], weapon N NAME, seat N VEHICLE SEAT, wanted N, model NAME, input TEXT, call CONTACT, screen, world, quit)");
                     return true;
             }
         }
 
-        /// <summary>Runs one frame: the clock moves on, controls pressed for this frame go down, each script due ticks.</summary>
+        /// <summary>Runs one frame: the clock moves on, controls held or released from this frame and those pressed for it change, each script due ticks.</summary>
         public void Frame()
         {
             Game.AdvanceFrame(Game.FrameTimeMs);
@@ -187,6 +238,18 @@ namespace Host
                 Game.ReleaseControl(control);
             }
             _heldControls.Clear();
+            foreach (KeyValuePair<Control, bool> hold in _queuedHolds)
+            {
+                if (hold.Value)
+                {
+                    Game.PressControl(hold.Key);
+                }
+                else
+                {
+                    Game.ReleaseControl(hold.Key);
+                }
+            }
+            _queuedHolds.Clear();
             foreach (Control control in _queuedControls)
             {
                 Game.PressControl(control);
@@ -259,14 +322,144 @@ namespace Host
 
         private void PressControl(string argument)
         {
-            Control control;
-            if (!Enum.TryParse(argument, true, out control) || !Enum.IsDefined(typeof(Control), control))
+            if (TryControl(argument, out Control control))
             {
-                _out.WriteLine("unknown control: " + argument);
+                _queuedControls.Add(control);
+            }
+        }
+
+        private void HoldControl(string argument, bool hold)
+        {
+            if (TryControl(argument, out Control control))
+            {
+                _queuedHolds[control] = hold;
+            }
+        }
+
+        private void Axis(string argument)
+        {
+            string[] words = Words(argument);
+            if (words.Length != 2 || !Number(words[1], out float value) || value < -1f || value > 1f)
+            {
+                _out.WriteLine("usage: axis NAME VALUE (VALUE -1..1)");
                 return;
             }
-            _queuedControls.Add(control);
+            if (TryControl(words[0], out Control control))
+            {
+                Game.SetControlValue(control, value);
+            }
         }
+
+        private bool TryControl(string name, out Control control)
+        {
+            if (!Enum.TryParse(name, true, out control) || !Enum.IsDefined(typeof(Control), control))
+            {
+                _out.WriteLine("unknown control: " + name);
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>Does the player's part a command names (see the header) and prints the changed entity's world line.</summary>
+        private void PlayerPart(string command, string argument)
+        {
+            Entity changed = ChangeEntity(command, Words(argument));
+            _out.WriteLine(changed != null ? WorldLine(changed) : "usage: " + Usages[command]);
+        }
+
+        /// <summary>Changes the world as a command asks; the entity changed, or null when the arguments are bad.</summary>
+        private static Entity ChangeEntity(string command, string[] words)
+        {
+            Ped player = Game.Player.Character;
+            Entity entity = words.Length > 0 ? FindEntity(words[0]) : null;
+            Ped ped = entity as Ped;
+            float x = 0f, y = 0f, heading = entity?.Heading ?? 0f;
+            switch (command)
+            {
+                case "face":
+                    if (words.Length != 1 || entity == null || entity == player)
+                    {
+                        return null;
+                    }
+                    player.Heading = (entity.Position - player.Position).ToHeading();
+                    return player;
+                case "place":
+                    if (entity == null || words.Length < 3 || words.Length > 4 || !Number(words[1], out x) || !Number(words[2], out y)
+                        || (words.Length == 4 && !Number(words[3], out heading)))
+                    {
+                        return null;
+                    }
+                    entity.Position = new Vector3(x, y, World.GroundHeight);
+                    entity.Heading = heading;
+                    return entity;
+                case "speed":
+                    if (entity == null || words.Length != 2 || !Number(words[1], out x))
+                    {
+                        return null;
+                    }
+                    entity.Speed = x;
+                    return entity;
+                case "health":
+                    if (entity == null || words.Length != 2 || !int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int health))
+                    {
+                        return null;
+                    }
+                    entity.Health = health;
+                    return entity;
+                case "kill":
+                    Entity killer = words.Length == 2 ? FindEntity(words[1]) : null;
+                    if (ped == null || words.Length > 2 || (words.Length == 2 && killer == null))
+                    {
+                        return null;
+                    }
+                    ped.Killer = killer;
+                    ped.Kill();
+                    return ped;
+                case "weapon":
+                    if (ped == null || words.Length != 2 || !Enum.TryParse(words[1], true, out WeaponHash weapon) || !Enum.IsDefined(typeof(WeaponHash), weapon))
+                    {
+                        return null;
+                    }
+                    ped.Weapons.Give(weapon, 250, true, true);
+                    return ped;
+                case "seat":
+                    Vehicle vehicle = words.Length == 3 ? FindEntity(words[1]) as Vehicle : null;
+                    if (ped == null || vehicle == null || !Enum.TryParse(words[2], true, out VehicleSeat seat) || seat < VehicleSeat.Driver
+                        || (int)seat >= vehicle.PassengerCapacity || !vehicle.IsSeatFree(seat))
+                    {
+                        return null;
+                    }
+                    Function.Call(Hash.SET_PED_INTO_VEHICLE, ped, vehicle, seat);
+                    return ped;
+                case "wanted":
+                    if (words.Length != 1 || !int.TryParse(words[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int level) || level < 0 || level > 5)
+                    {
+                        return null;
+                    }
+                    Game.Player.Wanted.SetWantedLevel(level, false);
+                    Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
+                    return player;
+                case "model":
+                    if (words.Length != 1 || !Enum.TryParse(words[0], true, out PedHash model) || !Enum.IsDefined(typeof(PedHash), model))
+                    {
+                        return null;
+                    }
+                    Game.Player.ChangeModel(new Model(model));
+                    return player;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>The entity of a handle as "world" prints it ("#2" or "2"), or null.</summary>
+        private static Entity FindEntity(string word)
+        {
+            return int.TryParse(word.TrimStart('#'), NumberStyles.Integer, CultureInfo.InvariantCulture, out int handle) ? Entity.FromHandle(handle) : null;
+        }
+
+        private static bool Number(string word, out float value) => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+
+        private static string[] Words(string argument) => argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
         private void Call(string argument)
         {
@@ -380,27 +573,9 @@ namespace Host
         private void PrintWorld()
         {
             _out.WriteLine("-- world at game time " + Game.GameTime + " ms --");
-            Ped player = Game.Player.Character;
             foreach (Entity entity in World.Entities.OrderBy(e => e.Handle))
             {
-                if (entity is Ped ped)
-                {
-                    string line = (ped == player ? "player ped #" : "ped #") + ped.Handle + " " + ModelName(ped.Model) + Place(ped)
-                        + (ped.IsInVehicle() ? " in vehicle #" + ped.CurrentVehicle.Handle + " (" + ped.SeatIndex + ")" : string.Empty)
-                        + " task " + (ped.Task.Current?.ToString() ?? "none");
-                    _out.WriteLine(line);
-                }
-                else if (entity is Vehicle vehicle)
-                {
-                    _out.WriteLine("vehicle #" + vehicle.Handle + " " + ModelName(vehicle.Model) + Place(vehicle)
-                        + " engine " + (vehicle.IsEngineRunning ? "on" : "off")
-                        + (vehicle.IsSirenActive ? " siren" : string.Empty)
-                        + " occupants [" + string.Join(", ", vehicle.Occupants.Select(p => "#" + p.Handle)) + "]");
-                }
-                else
-                {
-                    _out.WriteLine("prop #" + entity.Handle + " " + ModelName(entity.Model) + Place(entity));
-                }
+                _out.WriteLine(WorldLine(entity));
             }
             foreach (Blip blip in World.GetAllBlips().OrderBy(b => b.Handle))
             {
@@ -411,9 +586,32 @@ namespace Host
             }
         }
 
+        /// <summary>The line "world" prints for an entity.</summary>
+        private static string WorldLine(Entity entity)
+        {
+            if (entity is Ped ped)
+            {
+                WeaponHash weapon = ped.Weapons.Current?.Hash ?? WeaponHash.Unarmed;
+                return (ped.IsPlayer ? "player ped #" : "ped #") + ped.Handle + " " + ModelName(ped.Model) + " type " + ped.PedType + Place(ped)
+                    + (weapon != WeaponHash.Unarmed ? " armed " + weapon : string.Empty)
+                    + (ped.IsPlayer ? " wanted " + Game.Player.Wanted.WantedLevel : string.Empty)
+                    + (ped.IsInVehicle() ? " in vehicle #" + ped.CurrentVehicle.Handle + " (" + ped.SeatIndex + ")" : string.Empty)
+                    + " task " + (ped.Task.Current?.ToString() ?? "none");
+            }
+            if (entity is Vehicle vehicle)
+            {
+                return "vehicle #" + vehicle.Handle + " " + ModelName(vehicle.Model) + Place(vehicle)
+                    + " engine " + (vehicle.IsEngineRunning ? "on" : "off")
+                    + (vehicle.IsSirenActive ? " siren" : string.Empty)
+                    + " occupants [" + string.Join(", ", vehicle.Occupants.Select(p => "#" + p.Handle)) + "]";
+            }
+            return "prop #" + entity.Handle + " " + ModelName(entity.Model) + Place(entity);
+        }
+
         private static string Place(Entity entity)
         {
             return " at " + Format(entity.Position) + " heading " + Format(entity.Heading)
+                + (entity.Speed > 0f ? " speed " + Format(entity.Speed) : string.Empty)
                 + " health " + entity.Health + "/" + entity.MaxHealth + (entity.IsDead ? " dead" : " alive")
                 + (entity.IsPersistent ? " mission" : string.Empty)
                 + (entity.IsVisible ? string.Empty : " invisible")

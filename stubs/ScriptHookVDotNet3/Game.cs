@@ -13,7 +13,7 @@
 //   Game.ReleaseControl(Control)     the control is no longer pressed; a held one counts as just released until the
 //                                    next frame.
 //   Game.SetControlValue(Control, v) the value (-1..1) an axis control reads until set again (0: centred).
-//   Game.UserInput                   the text the next Game.GetUserInput returns (null: the player cancels).
+//   Game.UserInput                   the text the next Game.GetUserInput returns (null: none given, it returns "").
 //   Game.FrameTimeMs                 length of a frame in milliseconds (default 33).
 // Script.Wait and Script.Yield do not yield (there is no script thread here): they let the time of a frame (or
 // the time asked) pass on the game clock and return.
@@ -52,7 +52,7 @@ namespace GTA
         /// <summary>Whether the game is paused.</summary>
         public static bool IsPaused { get; set; }
 
-        /// <summary>The text the next on-screen keyboard returns (null: the player cancels it).</summary>
+        /// <summary>The text the next on-screen keyboard returns (null: none given, the keyboard returns "").</summary>
         public static string UserInput { get; set; }
 
         /// <summary>The player.</summary>
@@ -143,7 +143,7 @@ namespace GTA
             UserInput = null;
             if (text == null)
             {
-                return null;
+                return string.Empty;
             }
             return text.Length > maxLength ? text.Substring(0, maxLength) : text;
         }
