@@ -366,6 +366,7 @@ namespace Animations
             I.A(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
             I.A(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
             I.A(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
+            I.A(_root, _recruitsMenu, Pick(StringTable.aAR(), StringTable.aAr()));
             BuildBugReportMenu();
             BuildAffiliationMenu();
             BuildLoadoutMenu();

@@ -76,6 +76,20 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void TheRecruitsSubmenuTogglesRecruitsJoiningInteractions()
+        {
+            Config config = NewConfig();
+            Assert.True(config.RecruitsJoinInteractions);
+            menu = Build(config);
+
+            OpenRoot();
+            // The recruits row follows settings, the last of the six rows above; its only row is the toggle.
+            Press(Control.FrontendDown, 6);
+            Press(Control.FrontendAccept, 2);
+            Assert.False(config.RecruitsJoinInteractions);
+        }
+
+        [Fact]
         public void PickingAGangRecordsTheAffiliation()
         {
             Config config = NewConfig();
