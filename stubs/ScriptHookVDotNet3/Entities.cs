@@ -1,7 +1,7 @@
 // Stand-in of the game host's script API (entities), written from this tree's callers; not the real library.
 // Entities are plain objects held by the in-memory world (see World.cs): each has a handle, and the state the
 // tree reads and writes (position, heading, health, model, tasks given, ...). There is no physics: a value set
-// stays as set until the code or the host program changes it.
+// stays as set until the code or the host program changes it, or a ped walks a go-to task (see Movement.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;

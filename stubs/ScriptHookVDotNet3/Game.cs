@@ -64,6 +64,7 @@ namespace GTA
             int ms = System.Math.Max(0, milliseconds);
             GameTime += ms;
             LastFrameTime = ms / 1000f;
+            Movement.Step();
             JustPressed.Clear();
             JustReleased.Clear();
             Disabled.Clear();

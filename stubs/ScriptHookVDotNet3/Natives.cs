@@ -3,7 +3,8 @@
 // animations, decorators, weapons, relationship groups, synchronized scenes, blips, controls, the clock); natives
 // that only change state the tree reads back change it; every other native does nothing and returns the default.
 // TASK_* natives are recorded on the ped like the TaskInvoker tasks (see GivenTask). Entering and leaving a
-// vehicle and turning happen at once; there is no movement, no physics and no audio.
+// vehicle and turning happen at once; go-to and follow tasks are walked (see Movement.cs); there is no other
+// movement, no physics and no audio.
 // Numbers the tree passes raw (task indices, ped types, animation flags) are read the way the tree's own
 // constants and comments name them.
 using System;

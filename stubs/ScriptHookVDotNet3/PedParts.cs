@@ -1,6 +1,7 @@
 // Stand-in of the game host's script API (tasks, weapons, bones, groups, models, the player), written from this
 // tree's callers; not the real library. Tasks given to a ped are recorded on it (see TaskInvoker.History) so a host
-// program or a test can see what the code asked for; nothing is simulated.
+// program or a test can see what the code asked for; the go-to and follow tasks the tree gives are walked (see
+// Movement.cs), nothing else is simulated.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +53,9 @@ namespace GTA
         internal string CurrentName => Current?.Name;
 
         internal Ped CombatTarget { get; private set; }
+
+        /// <summary>Whether the ped walked a go-to or follow task last frame (see Movement).</summary>
+        internal bool Walking { get; set; }
 
         internal void Record(string name, params object[] arguments)
         {

@@ -200,6 +200,8 @@ namespace InteractV.Tests.Script
         {
             Ped player = Game.Player.Character;
             Ped officer = NewPed(10f);
+            // Held in place, the officer can't walk up in time.
+            officer.IsPositionFrozen = true;
             var pool = new PedPool(config);
             pool.TryClaim(officer, "test");
             var targetLock = new ArrestTargetLock(config, pool);
