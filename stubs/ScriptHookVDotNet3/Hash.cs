@@ -1,7 +1,7 @@
 // Stand-in of the game host's script API (GTA.Native.Hash), written from this tree's callers; not the real library.
 // The names are the native functions this tree calls by name. Values are this stand-in's own numbering and do not
 // match the game's; the tree's raw "(Hash)0x..." casts stay outside the named range and are treated as unknown natives,
-// except the control and pause-menu queries Natives.cs reads from the tree's own use of them.
+// except those Natives.cs answers by their game number (its Raw* constants).
 
 namespace GTA.Native
 {
