@@ -134,6 +134,13 @@ namespace GTA.Native
         private const Hash RawDisabledControlJustReleased = (Hash)0x305C8DCD79DA8B0FUL;
         private const Hash RawControlNormal = (Hash)0xEC3C9B8D5327B563UL;
         private const Hash RawPauseMenuActive = (Hash)0xB0034A223497FFCBUL;
+        // BEGIN_TEXT_COMMAND_DISPLAY_HELP / ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME / END_TEXT_COMMAND_DISPLAY_HELP.
+        private const Hash RawBeginHelp = (Hash)0x8509B634FBE7DA11UL;
+        private const Hash RawAddTextComponent = (Hash)0x6C188BE134E074AAUL;
+        private const Hash RawEndHelp = (Hash)0x238FFE5C7B0498A6UL;
+        // TASK_GO_STRAIGHT_TO_COORD / TASK_FOLLOW_NAV_MESH_TO_COORD: recorded under their names, as the named ones are.
+        private const Hash RawGoStraightToCoord = (Hash)0xD76B57B44F1E6F8BUL;
+        private const Hash RawFollowNavMeshToCoord = (Hash)0x15D3A79D4E44B913UL;
 
         // Raw native numbers of the world queries the tree reads, and of the setters whose state those queries read,
         // each the game's native of that number (its arguments checked against the callers); each shares the case
@@ -526,7 +533,11 @@ namespace GTA.Native
                     {
                         int flags = Int(a, 6);
                         PlayAnim(animPed, Str(a, 1), Str(a, 2), Int(a, 5), (flags & 1) != 0, (flags & 2) != 0);
-                        animPed.Task.Record(nameof(Hash.TASK_PLAY_ANIM), Rest(a, 1));
+                        // An upper-body (16) or secondary (32) animation plays beside a running task, not in its place.
+                        if ((flags & 48) == 0 || animPed.Task.Current == null)
+                        {
+                            animPed.Task.Record(nameof(Hash.TASK_PLAY_ANIM), Rest(a, 1));
+                        }
                     }
                     return null;
                 case Hash.IS_ENTITY_PLAYING_ANIM:
@@ -1060,15 +1071,18 @@ namespace GTA.Native
 
                 // ---- screen text: recorded ----
                 case Hash.BEGIN_TEXT_COMMAND_DISPLAY_HELP:
+                case RawBeginHelp:
                 case Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT:
                 case Hash.BEGIN_TEXT_COMMAND_PRINT:
                 case Hash.BEGIN_TEXT_COMMAND_THEFEED_POST:
                     PendingText.Clear();
                     return null;
                 case Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME:
+                case RawAddTextComponent:
                     PendingText.Append(Str(a, 0));
                     return null;
                 case Hash.END_TEXT_COMMAND_DISPLAY_HELP:
+                case RawEndHelp:
                     Screen.Record(ScreenEntryKind.HelpText, TakeText());
                     return null;
                 case Hash.END_TEXT_COMMAND_DISPLAY_TEXT:
@@ -1222,6 +1236,12 @@ namespace GTA.Native
                 case Hash.IS_HUD_COMPONENT_ACTIVE:
                 case Hash.DOES_CONTEXT_EXIST_FOR_THIS_PED:
                     return false;
+                case RawGoStraightToCoord:
+                    hash = Hash.TASK_GO_STRAIGHT_TO_COORD;
+                    break;
+                case RawFollowNavMeshToCoord:
+                    hash = Hash.TASK_FOLLOW_NAV_MESH_TO_COORD;
+                    break;
             }
 
             if (hash.ToString().StartsWith("TASK_", StringComparison.Ordinal) && Ped(a, 0) is Ped tasked)

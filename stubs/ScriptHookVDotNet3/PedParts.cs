@@ -200,7 +200,11 @@ namespace GTA
         public void PlayAnimation(string animDict, string animName, float blendInSpeed, float blendOutSpeed, int duration, AnimationFlags flags, float playbackRate)
         {
             Native.Natives.PlayAnim(_ped, animDict, animName, duration, (flags & AnimationFlags.Loop) != 0, false);
-            Record("PlayAnimation", animDict, animName, blendInSpeed, blendOutSpeed, duration, flags, playbackRate);
+            // An upper-body or secondary animation plays beside a running task, not in its place.
+            if ((flags & (AnimationFlags.UpperBodyOnly | AnimationFlags.Secondary)) == 0 || Current == null)
+            {
+                Record("PlayAnimation", animDict, animName, blendInSpeed, blendOutSpeed, duration, flags, playbackRate);
+            }
         }
 
         /// <summary>Raises the hands.</summary>

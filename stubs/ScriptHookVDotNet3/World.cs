@@ -4,7 +4,8 @@
 // every position is on a street and on a sidewalk, and rays hit the first entity on their way.
 //
 // Hooks for a host program or a test (besides the API the tree itself calls):
-//   World.Reset()       empties the world (entities, blips, assets, player character) and sets Game.GameTime to 0.
+//   World.Reset()       empties the world (entities, blips, assets, player character; the old entities no longer
+//                       exist) and sets Game.GameTime to 0.
 //   World.Entities      every entity in the world.
 //   World.GroundHeight  the height of the flat ground (0 by default).
 //   World.CreatePickup(model, position)  lays a pickup the code can find with GetNearbyPickupObjects.
@@ -40,6 +41,10 @@ namespace GTA
         /// <summary>Empties the world and restarts the game clock.</summary>
         public static void Reset()
         {
+            foreach (Entity entity in EntitiesByHandle.Values)
+            {
+                entity.Deleted = true;
+            }
             EntitiesByHandle.Clear();
             BlipsByHandle.Clear();
             Assets.Clear();
