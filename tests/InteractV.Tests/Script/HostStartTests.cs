@@ -14,15 +14,11 @@ namespace InteractV.Tests.Script
         [Fact]
         public void TheHostStartsTheScriptRunsItsFramesOpensTheMenuAndShutsItDown()
         {
-            World.Reset();
-            ScriptStart.ClearStartFolders();
             string storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Documents", "Config All My Life", "InteractV", "Config", "Base", "Storage", "FactionState.xml");
             File.Delete(storage);
             var output = new StringWriter();
-            var host = new Host.ScriptHost(output);
-            host.SetUpWorld();
-            host.Load(typeof(InteractVScript).Assembly.Location);
+            Host.ScriptHost host = ScriptStart.Host(output);
             Assert.Contains(host.Scripts, s => s is InteractVScript);
 
             host.Execute("tick 600");

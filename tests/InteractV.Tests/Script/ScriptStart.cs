@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using GTA;
+using InteractV.Configuration;
 
 namespace InteractV.Tests.Script
 {
@@ -18,6 +20,30 @@ namespace InteractV.Tests.Script
         {
             ClearStartFolders();
             return new InteractVScript();
+        }
+
+        /// <summary>
+        /// The start through the host stand-in on a new world: the ini holds the given lines (none: no ini), the
+        /// host sets up its world and creates the script; what the host prints goes to output.
+        /// </summary>
+        public static Host.ScriptHost Host(StringWriter output, params string[] iniLines)
+        {
+            World.Reset();
+            ClearStartFolders();
+            string ini = PathConfig.GetIniPath();
+            if (iniLines.Length > 0)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ini));
+                File.WriteAllLines(ini, iniLines);
+            }
+            else
+            {
+                File.Delete(ini);
+            }
+            var host = new Host.ScriptHost(output);
+            host.SetUpWorld();
+            host.Load(typeof(InteractVScript).Assembly.Location);
+            return host;
         }
 
         public static void ClearStartFolders()
