@@ -51,6 +51,9 @@ namespace GTA
             VehicleModels.Clear();
             PedModels.Clear();
             PlayerPed = null;
+            // A new world's player is not wanted.
+            Game.Player.Wanted.SetWantedLevel(0, false);
+            Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
             GroundHeight = 0f;
             Native.Natives.Reset();
             Game.ResetClock();
