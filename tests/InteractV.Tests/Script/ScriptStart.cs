@@ -46,6 +46,13 @@ namespace InteractV.Tests.Script
             return host;
         }
 
+        /// <summary>The ped nearest the player in the host's world (the player excluded).</summary>
+        public static Ped NearestPed()
+        {
+            Ped player = Game.Player.Character;
+            return World.GetAllPeds().Where(p => !p.IsPlayer).OrderBy(p => p.Position.DistanceTo(player.Position)).First();
+        }
+
         public static void ClearStartFolders()
         {
             foreach (string folder in StartFolders)

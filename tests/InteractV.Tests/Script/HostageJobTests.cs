@@ -1,0 +1,40 @@
+using System.IO;
+using GTA;
+using Xunit;
+
+namespace InteractV.Tests.Script
+{
+    /// <summary>
+    /// The hostage hold from the ped action menu: the armed player picks the hostage item on a ped beside
+    /// them, walks into place and holds the ped; the aim control lets the ped go.
+    /// </summary>
+    public class HostageJobTests
+    {
+        [Fact]
+        public void TheHostageItemStartsTheHoldAndTheAimControlReleasesIt()
+        {
+            var output = new StringWriter();
+            Host.ScriptHost host = ScriptStart.Host(output, "[PLAYER_COMMAND]", "Enabled=true");
+            Ped player = Game.Player.Character;
+            Ped victim = ScriptStart.NearestPed();
+            host.Execute("weapon " + player.Handle + " Pistol");
+            host.Execute("tick 600");
+            host.Execute("place " + player.Handle + " 248.5 -999.5");
+            host.Execute("face " + victim.Handle);
+            host.Execute("control PhoneRight");
+            host.Execute("tick 2");
+            host.Execute("control FrontendDown");
+            host.Execute("tick");
+            host.Execute("control FrontendDown");
+            host.Execute("tick");
+            host.Execute("control FrontendAccept");
+            host.Execute("tick 100");
+            Assert.True(victim.IsAttached());
+
+            host.Execute("control Aim");
+            host.Execute("tick 100");
+            Assert.False(victim.IsAttached());
+            Assert.DoesNotContain("!! exception", output.ToString());
+        }
+    }
+}
