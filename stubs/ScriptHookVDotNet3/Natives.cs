@@ -204,6 +204,8 @@ namespace GTA.Native
         private const Hash RawDetach = (Hash)0x961AC54BF0613F5DUL;
         private const Hash RawAttachedToEntity = (Hash)0xEFBE71898A993728UL;
         private const Hash RawEntityAttachedTo = (Hash)0x48C2BED9180FE123UL;
+        // ATTACH_ENTITY_TO_ENTITY_PHYSICALLY (two bone indices, then the offset).
+        private const Hash RawAttachPhysically = (Hash)0xC3675780C92F90F9UL;
         // TASK_PLAY_ANIM / STOP_ANIM_TASK / IS_ENTITY_PLAYING_ANIM / animation time, speed and duration.
         private const Hash RawPlayAnim = (Hash)0xEA47FE3719165B94UL;
         private const Hash RawStopAnim = (Hash)0x97FF36A1D40EA00AUL;
@@ -490,9 +492,10 @@ namespace GTA.Native
                 case Hash.ATTACH_ENTITY_TO_ENTITY:
                 case Hash.ATTACH_ENTITY_TO_ENTITY_PHYSICALLY:
                 case RawAttach:
+                case RawAttachPhysically:
                     if (Ent(a, 0) is Entity child && Ent(a, 1) is Entity parent)
                     {
-                        int o = hash == Hash.ATTACH_ENTITY_TO_ENTITY_PHYSICALLY ? 4 : 3;
+                        int o = hash == Hash.ATTACH_ENTITY_TO_ENTITY_PHYSICALLY || hash == RawAttachPhysically ? 4 : 3;
                         child.AttachTo(parent, Vec(a, o), Vec(a, o + 3));
                     }
                     return null;
