@@ -34,6 +34,7 @@ namespace InteractV.Tests.Script
             host.Execute("control Aim");
             host.Execute("tick 100");
             Assert.False(victim.IsAttached());
+            host.Execute("quit");
             Assert.DoesNotContain("!! exception", output.ToString());
         }
     }

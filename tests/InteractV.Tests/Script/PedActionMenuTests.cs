@@ -29,6 +29,7 @@ namespace InteractV.Tests.Script
             host.Execute("control FrontendAccept");
             host.Execute("tick 5");
             Assert.Equal("TASK_TURN_PED_TO_FACE_ENTITY", ped.Task.Current?.Name);
+            host.Execute("quit");
             Assert.DoesNotContain("!! exception", output.ToString());
         }
     }
