@@ -11,7 +11,8 @@
 // entity's "world" line:
 //   face N          the player turns to face entity N (the camera and the aim ray follow the heading)
 //   place N X Y [HEADING]   entity N stands at (X, Y) on the ground
-//   speed N V       entity N moves at V m/s along its heading (until set again)
+//   speed N V       entity N's velocity is V m/s along its heading, so its speed reads V (until set again; only
+//                   walking peds move)
 //   health N VALUE  entity N's health
 //   kill N [BY]     ped N dies, killed by entity BY when given
 //   weapon N NAME   ped N gets the weapon GTA.WeaponHash.NAME with ammo, in hand
