@@ -829,7 +829,7 @@ namespace App.Reporting
 
         private static string GetCustomStateLabel(StateBase state, string language)
         {
-            return StateLabels.LocalizedStatus(state, language);
+            return state == null ? null : StateLabels.LocalizedStatus(state, language);
         }
 
         private static string Truncate(string text)
