@@ -1170,7 +1170,8 @@ public partial class InteractVScript : Script
 	}
 
 	/// <summary>
-	/// Ends the down state from the down menu. With standUp the player gets up where he lies;
+	/// Ends the down state from the down menu. With standUp the player gets up where he lies,
+	/// his health set just above the down window so the next tick does not put him down again;
 	/// otherwise the player takes over target and the downed body stays behind. Nothing happens
 	/// outside the down state, during the hospital transport, or for a target that is gone or
 	/// dead.
@@ -1184,6 +1185,10 @@ public partial class InteractVScript : Script
 		if (!standUp && (target == null || !target.Exists() || target.IsDead))
 		{
 			return;
+		}
+		if (standUp)
+		{
+			Game.Player.Character.Health = ComputeDownHealth(Game.Player.Character) + 1;
 		}
 		ResetDownState();
 		if (!standUp)

@@ -28,5 +28,26 @@ namespace InteractV.Tests.Script
             host.Execute("quit");
             Assert.DoesNotContain("!! exception", output.ToString());
         }
+
+        [Fact]
+        public void TheFirstRowStandsThePlayerUpAboveTheDownWindowAndTheMenuStaysClosed()
+        {
+            var output = new StringWriter();
+            Host.ScriptHost host = ScriptStart.Host(output);
+            Ped player = Game.Player.Character;
+            host.Execute("tick 100");
+            host.Execute("health " + player.Handle + " 140");
+            host.Execute("tick 5");
+            host.Execute("control FrontendAccept");
+            host.Execute("tick 300");
+            int screenStart = output.ToString().Length;
+            host.Execute("screen");
+
+            Assert.DoesNotContain("[Menu]", output.ToString().Substring(screenStart));
+            // Max health 200 puts the down window at 101..150.
+            Assert.True(!player.IsDead && player.Health > 150, "health " + player.Health);
+            host.Execute("quit");
+            Assert.DoesNotContain("!! exception", output.ToString());
+        }
     }
 }
