@@ -10,7 +10,7 @@
 // The player's part; N is an entity handle as "world" prints it (#1 is the player), and each prints the changed
 // entity's "world" line:
 //   face N          the player turns to face entity N (the camera and the aim ray follow the heading)
-//   place N X Y [HEADING]   entity N stands at (X, Y) on the ground
+//   place N X Y [HEADING]   entity N stands at (X, Y) on the ground (a seated ped is taken out of its seat first)
 //   speed N V       entity N's velocity is V m/s along its heading, so its speed reads V (until set again; only
 //                   walking peds move)
 //   health N VALUE  entity N's health
@@ -389,6 +389,10 @@ namespace Host
                         || (words.Length == 4 && !Number(words[3], out heading)))
                     {
                         return null;
+                    }
+                    if (ped?.CurrentVehicle != null)
+                    {
+                        Function.Call(Hash.TASK_LEAVE_VEHICLE, ped, ped.CurrentVehicle, (int)LeaveVehicleFlags.WarpOut);
                     }
                     entity.Position = new Vector3(x, y, World.GroundHeight);
                     entity.Heading = heading;

@@ -1,8 +1,8 @@
 // Stand-in of the game host's script API (GTA enums), written from this tree's callers; not the real library.
 // Each enum holds the names this tree uses; values are this stand-in's own and need not match the game's
 // (model and weapon kinds are the one-at-a-time hash of their own names, as AtHashValue.FromString gives),
-// except Control and PedType: the tree also passes these as the game's raw numbers (IS_CONTROL_*(0, 175),
-// GET_PED_TYPE == 6), so their members carry the game's control ids and ped types.
+// except Control, PedType and WeaponHash.Unarmed: the tree also passes these as the game's raw numbers
+// (IS_CONTROL_*(0, 175), GET_PED_TYPE == 6, SET_CURRENT_PED_WEAPON(ped, 0xA2719263)), so they carry the game's values.
 using System;
 
 namespace GTA
@@ -30,7 +30,7 @@ namespace GTA
     /// <summary>A weapon kind.</summary>
     public enum WeaponHash : uint
     {
-        Unarmed = 3806765581U,
+        Unarmed = 2725352035U,
         APPistol = 3513313458U,
         AdvancedRifle = 1135223461U,
         AssaultRifle = 1178632497U,
