@@ -263,6 +263,8 @@ namespace GTA.Native
         private const Hash RawAmmo = (Hash)0x015A522136D7F951UL;
         private const Hash RawSetAmmo = (Hash)0x14E56BC5B5DB6A19UL;
         private const Hash RawAddAmmo = (Hash)0x78F0424C34306220UL;
+        // SHOOT_SINGLE_BULLET_BETWEEN_COORDS: the execution shot.
+        private const Hash RawShootBullet = (Hash)0x867654CBC7606F2CUL;
         // Ped headshots: REGISTER_PEDHEADSHOT / IS_PEDHEADSHOT_VALID / IS_PEDHEADSHOT_READY / UNREGISTER_PEDHEADSHOT.
         private const Hash RawRegisterHeadshot = (Hash)0x4462658788425076UL;
         private const Hash RawHeadshotValid = (Hash)0xA0A9668F158129A2UL;
@@ -902,6 +904,11 @@ namespace GTA.Native
                             w.Ammo += Int(a, 2);
                         }
                     });
+                    return null;
+                case Hash.SHOOT_SINGLE_BULLET_BETWEEN_COORDS:
+                case RawShootBullet:
+                    // The damage goes to the ped nearest the end point within 1 m, the shooter excepted.
+                    Do(World.GetNearbyPeds(Vec(a, 3), 1f).FirstOrDefault(p => p != Ent(a, 9)), p => p.Health = System.Math.Max(0, p.Health - Int(a, 6)));
                     return null;
                 case Hash.IS_WEAPON_VALID:
                     return Enum.IsDefined(typeof(WeaponHash), UInt(a, 0));
