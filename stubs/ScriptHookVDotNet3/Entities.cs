@@ -94,6 +94,13 @@ namespace GTA
                     if (value <= 0 && _health > 0)
                     {
                         DeathTime = Game.GameTime;
+                        // A ped that dies holding a weapon drops it: a pickup beside the body (its model the weapon's hash, as
+                        // there are no weapon models here). The dead ped still reports the weapon, which the script reads to
+                        // register the drop (RegisterDeathDrops) and a corpse search takes.
+                        if (this is Ped ped && ped.Weapons.Current.Hash != WeaponHash.Unarmed)
+                        {
+                            World.CreatePickup(new Model((int)ped.Weapons.Current.Hash), GetOffsetPosition(new Vector3(0.5f, 0f, 0f)));
+                        }
                     }
                 }
                 _health = value;
