@@ -36,6 +36,7 @@ namespace InteractV.Tests.Script
                 host.Execute(line);
             Assert.Equal("TASK_START_SCENARIO_IN_PLACE", player.Task.Current?.Name);
             Assert.Equal(1f, Game.TimeScale);
+            host.Execute("quit");
             Assert.DoesNotContain("!! exception", output.ToString());
         }
     }
