@@ -599,7 +599,7 @@ namespace Host
                 WeaponHash weapon = ped.Weapons.Current?.Hash ?? WeaponHash.Unarmed;
                 return (ped.IsPlayer ? "player ped #" : "ped #") + ped.Handle + " " + ModelName(ped.Model) + " type " + ped.PedType + Place(ped)
                     + (weapon != WeaponHash.Unarmed ? " armed " + weapon : string.Empty)
-                    + (ped.IsPlayer ? " wanted " + Game.Player.Wanted.WantedLevel : string.Empty)
+                    + (ped.IsPlayer ? " wanted " + Game.Player.Wanted.WantedLevel + (Game.Player.IsInvincible ? " invincible" : string.Empty) : string.Empty)
                     + (ped.IsRagdoll ? " ragdoll" : string.Empty)
                     + (ped.IsInVehicle() ? " in vehicle #" + ped.CurrentVehicle.Handle + " (" + ped.SeatIndex + ")" : string.Empty)
                     + " task " + (ped.Task.Current?.ToString() ?? "none");

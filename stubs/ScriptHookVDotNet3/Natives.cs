@@ -1018,6 +1018,9 @@ namespace GTA.Native
                 case Hash.SET_PLAYER_CONTROL:
                     Game.Player.CanControlCharacter = Bool(a, 1);
                     return null;
+                case Hash.SET_PLAYER_INVINCIBLE:
+                    Game.Player.IsInvincible = Bool(a, 1);
+                    return null;
                 case Hash.IS_PLAYER_PLAYING:
                     return Game.Player.Character.IsAlive;
                 case Hash.IS_PLAYER_FREE_AIMING:

@@ -759,6 +759,9 @@ namespace GTA
         /// <summary>Whether the player may move the character.</summary>
         public bool CanControlCharacter { get; set; }
 
+        /// <summary>Whether the player is invincible (SET_PLAYER_INVINCIBLE).</summary>
+        public bool IsInvincible { get; set; }
+
         /// <summary>Gives the character another model (the character keeps its place and state).</summary>
         public bool ChangeModel(Model model)
         {

@@ -53,7 +53,7 @@ namespace InteractV
                 Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, playerPed.Handle);
                 Function.Call(Hash.FREEZE_ENTITY_POSITION, playerPed.Handle, false);
                 Function.Call((Hash)0xDF1AF8B5D56542FA, playerPed.Handle, false);
-                Function.Call(Hash.SET_ENTITY_INVINCIBLE, playerPed.Handle, false, false);
+                SetDownProtection(playerPed, false);
                 Function.Call(Hash.SET_PED_CAN_BE_TARGETTED, playerPed.Handle, true);
                 Function.Call(Hash.SET_PED_CAN_BE_DRAGGED_OUT, playerPed.Handle, true);
                 Function.Call(Hash.SET_PED_CAN_RAGDOLL, playerPed.Handle, true);

@@ -46,6 +46,7 @@ namespace InteractV.Tests.Script
             Assert.DoesNotContain("[Menu]", output.ToString().Substring(screenStart));
             // Max health 200 puts the down window at 101..150.
             Assert.True(!player.IsDead && player.Health > 150, "health " + player.Health);
+            Assert.False(Game.Player.IsInvincible);
             host.Execute("quit");
             Assert.DoesNotContain("!! exception", output.ToString());
         }
