@@ -35,9 +35,9 @@ namespace ActionDispatch
         /// </summary>
         public static StateBase CreateState(Ped ped, Ped target, ActorAction action, StepDefinition stepDefinition, SceneContext context, Config config, string stepId, int durationMs)
         {
-            // Upper-cased with the current culture, while ActionRouter uses ToUpperInvariant, so
-            // the same type string can normalize differently between the two dispatchers.
-            var actionType = action.Type.ToUpper();
+            // Upper-cased with the invariant culture, as ActionRouter does, so the same type
+            // string normalizes alike in the two dispatchers.
+            var actionType = action.Type.ToUpperInvariant();
 
             if (actionType == StringTable.TextSlot3117())
             {
