@@ -193,7 +193,7 @@ namespace ActionDispatch
             GangProfile found;
             // The loadout is looked up by the ally's own gang; no loadout means no attribute or
             // stat changes.
-            if (config?.GangLoadouts != null &&
+            if (interaction != null && config?.GangLoadouts != null &&
                 config.GangLoadouts.TryGetValue(isTeamA ? interaction.GangA : interaction.GangB, out found))
             {
                 loadout = found;
@@ -228,7 +228,7 @@ namespace ActionDispatch
 
                 Context.PendingAutoReactJoins.Add(new PendingAutoReactJoin { Ally = ally, IsTeamA = isTeamA });
 
-                Ped leader = isTeamA ? interaction.LeaderA : interaction.LeaderB;
+                Ped leader = isTeamA ? interaction?.LeaderA : interaction?.LeaderB;
                 if (leader != null && leader.Exists())
                 {
                     Function.Call(Hash.TASK_LOOK_AT_ENTITY, ally.Ped.Handle, leader.Handle, 4000, 2048, 3);
@@ -263,7 +263,7 @@ namespace ActionDispatch
                 StateBase state = null;
 
                 GangProfile teamAProfile;
-                GangProfile teamALoadout = config.GangLoadouts.TryGetValue(interaction.GangA, out teamAProfile) ? teamAProfile : null;
+                GangProfile teamALoadout = config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(interaction.GangA, out teamAProfile) ? teamAProfile : null;
                 string teamAGroupType = teamALoadout?.GroupType;
 
                 // The follow choice depends on team A's group type alone. When it is law, team B
