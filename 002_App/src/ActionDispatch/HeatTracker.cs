@@ -44,6 +44,9 @@ namespace ActionDispatch
             if (string.IsNullOrEmpty(zone) || amount <= 0f)
                 return;
 
+            if (_zoneHeat.Count == 0)
+                _lastDecayAt = -1;
+
             float current = GetHeat(zone);
             float heat = Math.Min(maxHeat, current + amount);
             _zoneHeat[zone] = heat;
@@ -52,8 +55,8 @@ namespace ActionDispatch
 
         public void Decay(float perMinute)
         {
-            // With no heat stored, the baseline is not advanced either. The time spent empty is
-            // then counted on the next decay after heat is added.
+            // With no heat stored, the baseline is not advanced either. Adding heat to an empty
+            // tracker resets the baseline, so the time spent empty is not counted.
             if (_zoneHeat.Count == 0)
                 return;
 
