@@ -244,7 +244,7 @@ namespace ActionDispatch
                         pick -= Math.Max(1, spec.Weight);
                         if (pick < 0)
                         {
-                            selectedStrategy = spec.Betrayal.Trim();
+                            selectedStrategy = supportedStrategies.First(s => string.Equals(s, spec.Betrayal.Trim(), StringComparison.OrdinalIgnoreCase));
                             break;
                         }
                     }
