@@ -1016,6 +1016,9 @@ this.Fail(StringTable.buG());
 return;
 }
 InteractV.Helpers.DebugUtils.Log(this.config,string.Format(StringTable.bug(),this.Ped.Handle,this.doorIndex,this.doorRetries));
+this.doorRetries=0;
+this.doorStepStarted=false;
+this.doorOpenRequested=false;
 this.SendSuspectToVehicle();
 return;
 }
