@@ -28,9 +28,9 @@ namespace AmbulanceStates
         }
 
         /// <summary>
-        /// Matches the 1.6 literal in MoveToTarget, both as the arrival radius and as the offset of
-        /// the stand point in front of the target; the literals, not this constant, are what the
-        /// code reads.
+        /// Matches the 1.6 literal in MoveToTarget as the offset of the stand point in front of the
+        /// target; the arrival radius adds the move task's 0.4 stop radius to it. The literals, not
+        /// this constant, are what the code reads.
         /// </summary>
         private const float ApproachDistance = 1.6f;
 
@@ -170,7 +170,7 @@ namespace AmbulanceStates
                 Fail(string.Format(StringTable.bvO(), distance));
                 return;
             }
-            if (distance > 1.6f)
+            if (distance > 1.6f + 0.4f)
             {
                 // Reissues the move task at most every 700 ms so the walk follows a moving target
                 // without restarting the task each tick.
