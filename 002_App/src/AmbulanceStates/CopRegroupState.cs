@@ -39,6 +39,7 @@ namespace AmbulanceStates
         private bool hasRegroupPoint;
         private int nextTaskTime;
         private int boardingStartTime;
+        private readonly HashSet<string> failedSeats = new HashSet<string>();
 
         public bool PromptShown { get; private set; }
 
@@ -196,6 +197,7 @@ namespace AmbulanceStates
             if (Game.GameTime - this.boardingStartTime > 20000)
             {
                 DebugUtils.Log(this.config, string.Format(StringTable.bWL(), base.Ped.Handle, this.vehicle.Handle));
+                this.failedSeats.Add(CopRegroupState.ReservationKey(this.vehicle.Handle, this.seat));
                 this.ReleaseReservation();
                 this.phase = RegroupPhase.Idle;
                 return;
@@ -240,7 +242,7 @@ namespace AmbulanceStates
                         string key = CopRegroupState.ReservationKey(candidate.Handle, candidateSeat);
                         // Rear seats are taken only while the transport registry still reports
                         // free rear seats for the vehicle.
-                        if (!CopRegroupState.Reservations.ContainsKey(key) && (candidateSeat != VehicleSeat.LeftRear && candidateSeat != VehicleSeat.RightRear || InteractV.Runtime.Arrest.TransportSeatRegistry.FreeRearSeats(candidate) != 0))
+                        if (!CopRegroupState.Reservations.ContainsKey(key) && !this.failedSeats.Contains(key) && (candidateSeat != VehicleSeat.LeftRear && candidateSeat != VehicleSeat.RightRear || InteractV.Runtime.Arrest.TransportSeatRegistry.FreeRearSeats(candidate) != 0))
                         {
                             CopRegroupState.Reservations[key] = new CopRegroupState.SeatReservation
                             {
