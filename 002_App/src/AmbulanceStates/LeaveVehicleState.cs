@@ -12,7 +12,7 @@ namespace AmbulanceStates
     /// </summary>
     internal sealed class LeaveVehicleState : StateBase
     {
-        private const int LeaveVehicleTaskIndex = 162;
+        private const int LeaveVehicleTaskIndex = 2;
         private readonly Vehicle _vehicle;
         private readonly Config _config;
         private bool _leaveTaskActive;
