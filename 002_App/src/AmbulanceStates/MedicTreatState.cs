@@ -1200,6 +1200,12 @@ namespace AmbulanceStates
                 return false;
             }
 
+            // A living crew member working a handed-off corpse also holds the scene.
+            if (_agents.Exists(candidate => candidate.IsReassigned && candidate.Ped != null && candidate.Ped.Exists() && !candidate.Ped.IsDead))
+            {
+                return false;
+            }
+
             // The leader must be idle or in cover before departure. A leader still approaching,
             // treating, boarding or declaring blocks it.
             if (primary.Phase != TreatmentPhase.Idle && primary.Phase != TreatmentPhase.Cover)
@@ -1356,6 +1362,7 @@ namespace AmbulanceStates
                     agent.Ped.Task.ClearAll();
                 }
             }
+            ReleaseQueuedPatients();
             BeginDeparture();
         }
 
@@ -1479,8 +1486,8 @@ namespace AmbulanceStates
                     continue;
                 }
 
-                // The leader drives and crew take a passenger seat.
-                VehicleSeat seat = agent.IsPrimary ? VehicleSeat.Driver : VehicleSeat.Passenger;
+                // The leader drives and crew take any free seat.
+                VehicleSeat seat = agent.IsPrimary ? VehicleSeat.Driver : VehicleSeat.Any;
                 float distance = agent.Ped.Position.DistanceTo(_arrivalVehicle.Position);
                 bool seated = PedVehicleActions.IsPedSeated(agent.Ped);
                 // The enter order counts as progressing while the ped gets EnterProgressDelta
@@ -1510,7 +1517,7 @@ namespace AmbulanceStates
             {
                 _driveStage = DriveStage.Driving;
                 _driveIssued = false;
-                _arrivalVehicleLastPosition = _arrivalVehicle.Position;
+                _arrivalVehicleLastPosition = Vector3.Zero;
                 _nextDriveCheckAt = Game.GameTime;
                 return;
             }
@@ -1638,6 +1645,26 @@ namespace AmbulanceStates
             return position;
         }
 
+        private void ReleaseQueuedPatients()
+        {
+            foreach (Ped patient in _pendingTransports)
+            {
+                if (patient != null && patient.Exists())
+                {
+                    MedicCprState.ReleasePed(patient);
+                }
+            }
+            _pendingTransports.Clear();
+            foreach (Ped corpse in _corpsesAwaitingDeclaration)
+            {
+                if (corpse != null)
+                {
+                    SceneTargetResolver.SetCorpseEmsReserved(corpse.Handle, false);
+                }
+            }
+            _corpsesAwaitingDeclaration.Clear();
+        }
+
         public override void OnExit()
         {
             // The flag keeps the area block from being stopped twice.
@@ -1646,6 +1673,7 @@ namespace AmbulanceStates
                 _areaBlockEnabled = false;
                 ArrestArea.StopArrestArea(_config, StringTable.MedicSceneBlockReason());
             }
+            ReleaseQueuedPatients();
 
             if (_arrivalVehicle != null && _arrivalVehicle.Exists())
             {
