@@ -28,7 +28,7 @@ namespace AmbulanceStates
             Board
         }
 
-        private const int LeftRearDoor = 1;
+        private const int LeftRearDoor = 2;
 
         private const int RightRearDoor = 3;
 
@@ -85,10 +85,10 @@ namespace AmbulanceStates
         private Vehicle _vehicle;
 
         /// <summary>
-        /// Door index 1 pairs with seat LeftRear and 3 with RightRear; PickSeat keeps these in step
+        /// Door index 2 pairs with seat LeftRear and 3 with RightRear; PickSeat keeps these in step
         /// and GetBoardPosition relies on the pairing.
         /// </summary>
-        private int _doorIndex = 1;
+        private int _doorIndex = 2;
 
         private VehicleSeat _seat = VehicleSeat.LeftRear;
 
@@ -152,6 +152,7 @@ namespace AmbulanceStates
             }
             else if (_step != TransportStep.Await)
             {
+                _vehicle = null;
                 _step = TransportStep.Await;
                 _stepStartTime = Game.GameTime;
             }
@@ -415,14 +416,14 @@ namespace AmbulanceStates
                 _boardPosition = Vector3.Zero;
                 return;
             }
-            // Seat usability is checked with 1 and 2 while door access uses door indices 1 and 3;
+            // Seat usability is checked with 1 and 2 while door access uses door indices 2 and 3;
             // left rear is preferred when both pass.
             bool leftRearUsable = Function.Call<bool>((Hash)2498470473267324521L, new InputArgument[2] { _vehicle.Handle, 1 });
             bool rightRearUsable = Function.Call<bool>((Hash)2498470473267324521L, new InputArgument[2] { _vehicle.Handle, 2 });
-            if (leftRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, 1 }))
+            if (leftRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, 2 }))
             {
                 _seat = VehicleSeat.LeftRear;
-                _doorIndex = 1;
+                _doorIndex = 2;
             }
             else if (rightRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, 3 }))
             {
