@@ -205,6 +205,7 @@ namespace AmbulanceStates
                 _arrivalLogged = true;
                 if (_isPlayer && Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, L.ArrestIdleDict()))
                 {
+                    Function.Call(Hash.TASK_PLAY_ANIM, Ped.Handle, L.ArrestIdleDict(), L.ArrestIdleClip(), 8f, -8f, -1, 49, 0f, false, false, false);
                     Function.Call(Hash.SET_PED_KEEP_TASK, Ped.Handle, true);
                     _baseAnimPlaying = true;
                 }
@@ -397,7 +398,7 @@ namespace AmbulanceStates
 
             // Non-player peds start the walk clip once per turn and return. The heading task is
             // issued on a later tick.
-            if (!_isPlayer && !_turnAnimPlaying && AnimUtils.IsDictReady(L.HandsUpDict()))
+            if (!_isPlayer && _useHandsUpAnim && !_turnAnimPlaying && AnimUtils.IsDictReady(L.HandsUpDict()))
             {
                 AnimUtils.PlayHandsUpWalk(Ped);
                 _turnAnimPlaying = true;
