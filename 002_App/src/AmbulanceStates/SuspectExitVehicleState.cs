@@ -30,6 +30,7 @@ namespace AmbulanceStates
         private bool _exitIssued;
         private int _nextIssueTime;
         private int _lostVehicleSinceTime;
+        private bool _copEventsBlocked;
 
         public override string DisplayName => L.ObeyingPoliceExitVehicle();
         public override Color DebugColor => Color.OrangeRed;
@@ -63,6 +64,7 @@ namespace AmbulanceStates
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, Ped.Handle, true);
                 _cop.BlockPermanentEvents = true;
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, _cop.Handle, true);
+                _copEventsBlocked = true;
             }
 
             _nextIssueTime = Game.GameTime;
@@ -151,9 +153,8 @@ namespace AmbulanceStates
         {
             if (_cop == null || !_cop.Exists()) return;
 
-            // Events are released only when the cop is still seated, meaning the state ended by
-            // timeout or early.
-            if (_cop.IsInVehicle())
+            // Events are released whenever this state blocked them, however the state ended.
+            if (_copEventsBlocked)
             {
                 _cop.BlockPermanentEvents = false;
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, _cop.Handle, false);
