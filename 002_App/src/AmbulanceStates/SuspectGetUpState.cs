@@ -23,6 +23,7 @@ namespace AmbulanceStates
         private int _timeoutCheckTime;
         private bool _animStarted;
         private bool _readyVerified;
+        private bool _verifyGraceUsed;
         private const string DictName = "mp_arrest_paired";
         private const float BlendIn = 8f;
         private const float BlendOut = -8.0f;
@@ -95,18 +96,22 @@ namespace AmbulanceStates
                 return;
             }
 
-            // The finish check waits until playback is confirmed, so a task that has not taken
-            // hold yet is not read as a finished clip.
+            // The finish check waits one tick for playback to be confirmed, so a task that has not
+            // taken hold yet is not read as a finished clip; after that the timeout still applies.
             if (!_readyVerified)
             {
                 _readyVerified = VerifyPlaybackStarted();
                 Status = StringTable.TextSlot13468() + _clipName + StringTable.TextSlot7();
 
-                return;
+                if (!_readyVerified && !_verifyGraceUsed)
+                {
+                    _verifyGraceUsed = true;
+                    return;
+                }
             }
 
             // The timeout is measured from the moment StartAnimation ran, not from OnEnter.
-            if (AnimUtils.IsAnimFinished(Ped, StringTable.TextSlot5911(), _clipName, _timeoutCheckTime, _exitRatio))
+            if (AnimUtils.IsAnimFinished(Ped, StringTable.TextSlot5911(), _clipName, Game.GameTime - _timeoutCheckTime, _exitRatio))
             {
                 IsDone = true;
                 Status = StringTable.TextSlot13469();
