@@ -305,7 +305,7 @@ namespace AmbulanceStates
 
         private void RequestTargetExit()
         {
-            if (!_target.IsInVehicle())
+            if (!HasVehicle() || !_target.IsInVehicle(_vehicle))
             {
                 BeginAlignment();
                 return;
@@ -344,7 +344,7 @@ namespace AmbulanceStates
         {
             // Target got back in: alignment is released and the state returns to requesting the
             // exit.
-            if (_target.IsInVehicle())
+            if (HasVehicle() && _target.IsInVehicle(_vehicle))
             {
                 _alignment?.Advance();
                 _alignment = null;
