@@ -199,6 +199,7 @@ namespace AnimationStates
                 true);
 
             _createdAt = Game.GameTime;
+            _lastAddedAt = _createdAt;
             bool startedNow = false;
 
             // A ped is added at creation only when its delay is zero or less and its dict is
