@@ -29,6 +29,7 @@ namespace Animations
         /// while it is still being sent to staging.
         /// </summary>
         private static readonly Dictionary<int, bool> trackedVehicles = new Dictionary<int, bool>();
+        private static readonly Dictionary<int, Ped> trackedDrivers = new Dictionary<int, Ped>();
         private static readonly AreaSettings settings = new AreaSettings();
         private const float ReleaseMargin = 15f;
         private const float MinOuterRadius = 70f;
@@ -78,6 +79,7 @@ namespace Animations
         private static void ForgetVehicleState(int handle)
         {
             DebugUtils.ForgetState(GetStateKey(handle));
+            trackedDrivers.Remove(handle);
         }
 
         /// <summary>
@@ -158,6 +160,8 @@ namespace Animations
                 Vehicle tracked = Entity.FromHandle(handle) as Vehicle;
                 if (tracked == null || !tracked.Exists() || tracked.Driver == null || !tracked.Driver.Exists() || tracked.Driver.IsDead)
                 {
+                    Ped lostDriver;
+                    if (trackedDrivers.TryGetValue(handle, out lostDriver) && lostDriver != null && lostDriver.Exists()) lostDriver.MarkAsNoLongerNeeded();
                     trackedVehicles.Remove(handle);
                     ForgetVehicleState(handle);
                     continue;
@@ -241,9 +245,9 @@ namespace Animations
             // A vehicle on the center counts as facing it.
             if (toCenter.LengthSquared() < 0.01f) return true;
             float headingRad = vehicle.Heading * (float)Math.PI / 180.0f;
-            // Heading is converted to a forward vector (sin, cos); a dot above 0.2 means roughly
+            // Heading is converted to a forward vector (-sin, cos); a dot above 0.2 means roughly
             // within 78 degrees of the center direction.
-            return Vector3.Dot(new Vector3((float)Math.Sin(headingRad), (float)Math.Cos(headingRad), 0f), Vector3.Normalize(toCenter)) > 0.2f;
+            return Vector3.Dot(new Vector3(-(float)Math.Sin(headingRad), (float)Math.Cos(headingRad), 0f), Vector3.Normalize(toCenter)) > 0.2f;
         }
 
         private static void DrawDebug()
@@ -342,6 +346,7 @@ namespace Animations
             driver.IsPersistent = true;
             bool inside = vehicle.Position.DistanceTo(center) <= InnerRadius;
             trackedVehicles[vehicle.Handle] = inside;
+            trackedDrivers[vehicle.Handle] = driver;
             if (inside) HoldInProtection(vehicle);
             else SendToStaging(vehicle);
             DebugUtils.LogState(config, GetStateKey(vehicle.Handle), "Enemy_Driving " + vehicle.Handle + " controlled at " + vehicle.Position.DistanceTo(center).ToString("F1") + (inside ? " inside protection" : " approaching staging"));
