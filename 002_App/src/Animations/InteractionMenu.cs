@@ -129,8 +129,8 @@ namespace Animations
 
         private void BuildBugReportMenu()
         {
-            // The menu is built at most once, and only while the feature is enabled. The flag is
-            // set before building.
+            // The menu is built at most once per ApplyConfig, and only while the feature is
+            // enabled. The flag is set before building.
             if (_bugReportMenuBuilt || !BugReportFeatureEnabled()) return;
             _bugReportMenuBuilt = true;
 
@@ -367,6 +367,7 @@ namespace Animations
             I.A(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
             I.A(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
             I.A(_root, _recruitsMenu, Pick(StringTable.aAR(), StringTable.aAr()));
+            _bugReportMenuBuilt = false;
             BuildBugReportMenu();
             BuildAffiliationMenu();
             BuildLoadoutMenu();
