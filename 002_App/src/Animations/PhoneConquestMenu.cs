@@ -354,7 +354,9 @@ namespace Animations
                 {
                     return;
                 }
-                loadout = GangLoadout.Create(settings, controller.GetPlayerGang(), crewSize, vehicle, vehicleCount, accuracy, armor, movement, Mood.Aggressive);
+                Mood storedIntensity;
+                Mood intensity = intensitySelections.TryGetValue(kind, out storedIntensity) ? storedIntensity : Mood.Aggressive;
+                loadout = GangLoadout.Create(settings, controller.GetPlayerGang(), crewSize, vehicle, vehicleCount, accuracy, armor, movement, intensity);
             }
             else
             {
