@@ -29,6 +29,7 @@ namespace Animations
                 }
                 catch (Exception e)
                 {
+                    document = null;
                     Notification.PostTicker("Interact-V: speechbanks.xml invalid — trying embedded copy. Details: " + e.Message, true, true);
                 }
             }
