@@ -192,9 +192,13 @@ namespace AmbulanceStates
             // lost".
             if (target == null || !target.Exists() || target.IsDead) { Finish("Target lost"); return; }
             if (Ped == null || !Ped.Exists() || Ped.IsDead) { Finish("I am incapacitated"); return; }
-            // Checked on every tick before the phase step, so leaving the area ends the state as
-            // abandoned in any phase, including Monitor.
-            if (target.Position.DistanceTo(controlPoint) > watchRange) { IsAbandoned = true; Finish("Target moved away from the control area -> Stop"); return; }
+            // Checked on every tick before the phase step. Leaving the area after the flee order
+            // ends the state as succeeded; otherwise it ends as abandoned in any phase.
+            if (target.Position.DistanceTo(controlPoint) > watchRange)
+            {
+                if (fleeIssued) { IsSucceeded = true; Finish("Target left the control area after the order"); return; }
+                IsAbandoned = true; Finish("Target moved away from the control area -> Stop"); return;
+            }
             switch (phase)
             {
                 case PursuitPhase.Approach: ProcessApproach(); break;
@@ -255,7 +259,8 @@ namespace AmbulanceStates
             {
                 fleeIssued = true;
                 // The flee radius scales with the watch area, e.g. watchRange 12 gives 30, so a
-                // fleeing ped ends up well beyond the point where Process gives up at watchRange.
+                // fleeing ped ends up well beyond watchRange, where Process ends the state as
+                // succeeded.
                 Function.Call(Hash.TASK_SMART_FLEE_COORD, target.Handle, controlPoint.X, controlPoint.Y, controlPoint.Z, watchRange * 2.5f, -1, 0, 0);
             }
             phase = PursuitPhase.Monitor;
