@@ -134,7 +134,7 @@ namespace App.Hostage
 
             // Re-issues the movement task at most every 1200 ms, so a moving target is followed
             // without a new task every tick.
-            if (now >= _nextApproachUpdate)
+            if (now >= _nextApproachUpdate && !Ped.IsInVehicle())
             {
                 _nextApproachUpdate = now + 1200;
                 if (目标实体 != null && 目标实体.Exists())
@@ -208,9 +208,9 @@ namespace App.Hostage
                 {
                     Function.Call(Hash.TASK_SMART_FLEE_COORD,
                         member.Handle,
-                        逃跑方向.X,
-                        逃跑方向.Y,
-                        逃跑方向.Z,
+                        Ped.Position.X,
+                        Ped.Position.Y,
+                        Ped.Position.Z,
                         100f,
                         12000,
                         false,
