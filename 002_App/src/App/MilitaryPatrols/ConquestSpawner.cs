@@ -272,6 +272,7 @@ internal sealed class ConquestSpawner
 			Ped dog = mission.Escorts[num];
 			if (dog == null || !dog.Exists() || dog.IsDead)
 			{
+				ReleaseEscort(dog);
 				mission.Automata.RemoveAt(num);
 				mission.Escorts.RemoveAt(num);
 				continue;
