@@ -735,7 +735,7 @@ namespace App.MilitaryPatrols
         {
             // Once the timeout passes, every living member is released wherever they are, even one
             // still seated.
-            bool timedOut = now - flyover.Lifetime > CrewReleaseMs;
+            bool timedOut = flyover.IsFlanking && now - flyover.Lifetime > CrewReleaseMs;
 
             for (int i = flyover.Crew.Count - 1; i >= 0; i--)
             {
@@ -743,6 +743,8 @@ namespace App.MilitaryPatrols
                 if (member == null || !member.Exists() || member.IsDead)
                 {
                     flyover.Crew.RemoveAt(i);
+                    if (i < flyover.Level)
+                        flyover.Level--;
                     continue;
                 }
 
@@ -765,6 +767,8 @@ namespace App.MilitaryPatrols
                     member.KeepTaskWhenMarkedAsNoLongerNeeded = true;
                     member.MarkAsNoLongerNeeded();
                     flyover.Crew.RemoveAt(i);
+                    if (i < flyover.Level)
+                        flyover.Level--;
                 }
             }
 
