@@ -172,9 +172,11 @@ namespace App.MilitaryPatrols
             // Last-resort fallback: the event's groupRef when every weighted source failed.
             if (!string.IsNullOrEmpty(eventLogic.FallbackGroupRef))
             {
-                // This lookup is keyed by the player's gang id, not by the FallbackGroupRef
-                // string. The string is only checked for being non-empty.
-                GangProfile fallback = this.ResolveResponder(eventLogic, attackerId, false);
+                // This lookup is keyed by the FallbackGroupRef string and skips the player's own
+                // gang.
+                GangProfile fallback = _config.GangLoadouts.Values.FirstOrDefault(p =>
+                    string.Equals(p.RefName, eventLogic.FallbackGroupRef, StringComparison.OrdinalIgnoreCase)
+                    && p.GangId != attackerId);
                 if (fallback != null)
                 {
                     // remaining is non-empty on this path, because the empty case returned
@@ -466,8 +468,8 @@ namespace App.MilitaryPatrols
         public static string DefaultSms(Config config)
         {
             return LocalizationUtils.Pick(
-                "Attention, nous allons vous faire la guerre totale, simplem",
                 "Warning: we are going to go to war with you, hard and fast!",
+                "Attention, nous allons vous faire la guerre totale, simplem",
                 config?.EffectiveFactionSmsLanguage);
         }
 
