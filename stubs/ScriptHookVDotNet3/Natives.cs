@@ -189,7 +189,8 @@ namespace GTA.Native
         private const Hash RawSetVisible = (Hash)0xEA1C610A04DB6BBBUL;
         private const Hash RawMissionEntity = (Hash)0xAD738C3085FE7E11UL;
         private const Hash RawNoLongerNeeded = (Hash)0xB736A491E64A32CFUL;
-        // HAS_ENTITY_BEEN_DAMAGED_BY_ANY_PED / HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY / CLEAR_ENTITY_LAST_DAMAGE_ENTITY.
+        // HAS_ENTITY_BEEN_DAMAGED_BY_ANY_PED / HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY / CLEAR_ENTITY_LAST_DAMAGE_ENTITY
+        // (the latter and CLEAR_PED_LAST_WEAPON_DAMAGE, by name too, clear the one damage flag the stand-in keeps).
         private const Hash RawDamagedByAnyPed = (Hash)0x605F5A140F202491UL;
         private const Hash RawDamagedByEntity = (Hash)0xC86D67D52A707CF8UL;
         private const Hash RawClearLastDamage = (Hash)0xA72CD9CA74A5ECBAUL;
@@ -475,6 +476,8 @@ namespace GTA.Native
                 case RawDamagedByAnyPed:
                 case RawDamagedByEntity:
                     return Ent(a, 0)?.HasBeenDamagedByAnyWeapon() ?? false;
+                case Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY:
+                case Hash.CLEAR_PED_LAST_WEAPON_DAMAGE:
                 case RawClearLastDamage:
                     Do(Ent(a, 0), e => e.Damaged = false);
                     return null;

@@ -179,6 +179,8 @@ namespace App.MilitaryPatrols
             // attempt's claims are released first.
             this.Reset();
             this.victim = target;
+            Function.Call(Hash.CLEAR_PED_LAST_WEAPON_DAMAGE, target.Handle);
+            Function.Call(Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY, target.Handle);
             this.weaponHash = (uint)attacker.Weapons.Current.Hash;
             this.interaction = PedQuery.b(target);
             // This marks the target as taken by this attacker. Reset clears the mark only while it
