@@ -493,7 +493,7 @@ namespace App.MilitaryPatrols
             // The node heading is in degrees and is converted to radians for the Sin/Cos forward
             // vector.
             float headingRadians = heading * 3.1415927f / 180f;
-            Vector3 forward = new Vector3((float)Math.Sin((double)headingRadians), (float)Math.Cos((double)headingRadians), 0f);
+            Vector3 forward = new Vector3(-(float)Math.Sin((double)headingRadians), (float)Math.Cos((double)headingRadians), 0f);
             for (int i = 0; i < vehicleCount; i++)
             {
                 // This caps the vehicles actually created at MaxPatrolCount even if vehicleCount
