@@ -188,8 +188,8 @@ namespace App.MilitaryPatrols
         /// </summary>
         private void SpawnPatrolVehicle(Patrol patrol, Vector3 spawnPos, Vector3 flightDir, ref int remaining)
         {
-            // One vehicle model is picked at random per squad, and the same model is used for the
-            // seat peds.
+            // One vehicle model is picked at random per squad. Seat peds use the defender gang's
+            // ped models.
             string model = _gangConfig.FallbackScenarios[_random.Next(_gangConfig.FallbackScenarios.Count)];
             Model vehicleModel = new Model(model);
             // The model request waits up to 2000 ms. On failure this squad is skipped and the
@@ -234,7 +234,10 @@ namespace App.MilitaryPatrols
                 Ped pedSpawn;
                 try
                 {
-                    pedSpawn = car.CreatePedOnSeat(seatPassed, vehicleModel);
+                    Model pedModel = new Model(_defenderModelHashes[_random.Next(_defenderModelHashes.Count)]);
+                    pedModel.Request(2000);
+                    pedSpawn = car.CreatePedOnSeat(seatPassed, pedModel);
+                    pedModel.MarkAsNoLongerNeeded();
                 }
                 catch
                 {
@@ -260,7 +263,7 @@ namespace App.MilitaryPatrols
 
             squad.Passengers.Add(squad.Driver);
 
-            for (int seat = 1; seat < baseCapacity && squad.Passengers.Count < capacity; seat++)
+            for (int seat = 0; seat < baseCapacity - 1 && squad.Passengers.Count < capacity; seat++)
             {
                 Ped ped = makeOnSeatPed((VehicleSeat)seat);
                 if (ped != null)
@@ -539,10 +542,11 @@ namespace App.MilitaryPatrols
             }
 
             // This ends a patrol in which every vehicle is done or gone but no ped was ever
-            // tasked, for example when no rivals were found. The message tells "no targets" apart
-            // from other causes.
+            // tasked, once targets were collected and none found, or no passenger is left alive.
+            // The message tells "no targets" apart from other causes.
             if (patrol.Vehicles.All(squad => squad.Vehicle == null || !squad.Vehicle.Exists() || squad.ReachedTarget || squad.Abandoned) &&
-                patrol.StateMachines.Count == 0)
+                patrol.StateMachines.Count == 0 &&
+                (patrol.TargetsCollected || NoPassengersAlive(patrol)))
             {
                 string reason = patrol.TargetsCollected && patrol.TargetPeds.Count == 0
                     ? NAK.bgG()
