@@ -574,6 +574,11 @@ namespace App.MilitaryPatrols
 
         private bool TrySpawnEscort(RaidUnit unit)
         {
+            if (m_triad == null)
+            {
+                return false;
+            }
+
             string modelName = m_m.SecondaryScenarios[m_rng.Next(m_m.SecondaryScenarios.Count)];
             Model escortModel = new Model(modelName);
             if (!escortModel.Request(2000))
@@ -778,7 +783,7 @@ namespace App.MilitaryPatrols
             {
                 DebugUtils.Log(m_config, InteractV.Resources.Class1.ResMgr.GetString("S_MILITARY_TRIAD_GANG_PROFILE_MISS"));
             }
-            // The rival profile may still be null here, and the escort spawn relies on it.
+            // The rival profile may still be null here; the escort spawn then fails and is logged.
             return true;
         }
 
