@@ -441,9 +441,9 @@ namespace App.PhoneSettings
             if (Function.Call<int>((Hash)0x2107BA504071A6BB, vehicle.Handle) == 0)
                 return false;
 
-            // LeaderB is checked before LeaderA here, which is the reverse of GetTransportVehicle,
-            // where LeaderA is the captor.
-            Ped captor = (interaction != null ? interaction.LeaderB : null) ?? (interaction != null ? interaction.LeaderA : null);
+            // LeaderA is checked before LeaderB here, matching GetTransportVehicle, where LeaderA
+            // is the captor.
+            Ped captor = (interaction != null ? interaction.LeaderA : null) ?? (interaction != null ? interaction.LeaderB : null);
             if (captor == null || !captor.Exists())
                 return true;
 
