@@ -322,7 +322,7 @@ namespace App.Reporting
 
             // The extra menu entry exists only when there is a continuation to return to.
             if (onDone != null)
-                options.Add((inDialogue ? InteractV.Helpers.LocalizationUtils.Pick(StringTable.BiY(), StringTable.Biy(), config?.Language) : InteractV.Helpers.LocalizationUtils.Pick(StringTable.Rf(), StringTable.RG(), config?.Language), StringTable.IQ(), seller, () => TickRecruitment(seller)));
+                options.Add((inDialogue ? InteractV.Helpers.LocalizationUtils.Pick(StringTable.BiY(), StringTable.Biy(), config?.Language) : InteractV.Helpers.LocalizationUtils.Pick(StringTable.Rf(), StringTable.RG(), config?.Language), StringTable.IQ(), seller, onDone));
             menu.SetPendingTitle(InteractV.Helpers.LocalizationUtils.Pick(StringTable.Bhz(), StringTable.BIA(), config?.Language));
             menu.ShowOptions(options, onDone, null);
         }
