@@ -35,6 +35,7 @@ namespace App.Reporting
         private static bool _autoReportShown;
         private static bool _uploading;
         private static int _lastManualReportTime;
+        private static int _uploadStartTime;
         /// <summary>
         /// At most one report waits for the player at a time; a new automatic report is dropped
         /// while this is set.
@@ -255,6 +256,7 @@ namespace App.Reporting
                 // dropped, along with its payload.
                 if (_uploading) return;
                 _uploading = true;
+                _uploadStartTime = Game.GameTime;
             }
 
             string json = BuildPayload(payload, note);
@@ -275,11 +277,13 @@ namespace App.Reporting
         /// </summary>
         private static void OnUploaded(bool ok, string status, string url)
         {
+            int gameTime;
             lock (Sync)
             {
                 _uploading = false;
+                gameTime = _uploadStartTime;
             }
-            FileLogger.Write(string.Format(StringTable.CXD(), ok, status, MaskUrl(url)), Game.GameTime);
+            FileLogger.Write(string.Format(StringTable.CXD(), ok, status, MaskUrl(url)), gameTime);
             string lang = _language?.Invoke() ?? StringTable.lH();
             EnqueueTicker(ok
                 ? StringTable.CXF() + InteractV.Helpers.LocalizationUtils.Pick(StringTable.CXf(), StringTable.CXG(), lang)
