@@ -401,8 +401,8 @@ namespace App.Reporting
         private string GetPickupSmsText()
         {
             return LocalizationUtils.Normalize(config?.EffectiveFactionSmsLanguage) == TraceTokens.LanguageSpanish
-                ? TraceTokens.SmsMissionStartEnglish
-                : TraceTokens.SmsMissionStartSpanish;
+                ? TraceTokens.SmsMissionStartSpanish
+                : TraceTokens.SmsMissionStartEnglish;
         }
 
         private string GetDriverSmsText()
