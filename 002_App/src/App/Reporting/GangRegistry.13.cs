@@ -103,6 +103,13 @@ namespace App.Reporting
 			}
 			if (dispatchedEvent.Leader == null)
 			{
+				foreach (Ped member in dispatchedEvent.Members)
+				{
+					if (member != null && member.Exists())
+					{
+						member.Delete();
+					}
+				}
 				return null;
 			}
 			if (definition.BlipEnabled && dispatchedEvent.Leader.Exists())
