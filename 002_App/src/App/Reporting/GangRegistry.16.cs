@@ -243,6 +243,8 @@ namespace App.Reporting
                     continue;
                 }
                 pedModel.MarkAsNoLongerNeeded();
+                if (ped == null)
+                    continue;
 
                 Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, ped.Handle, true, true);
                 bool isLawPed = profile.GroupType != null && profile.GroupType.Equals(StringTable.LawGroupType(), StringComparison.OrdinalIgnoreCase);
@@ -545,13 +547,13 @@ namespace App.Reporting
                 machine.SetState(new ApproachState(ped, mission.RallyPoint, definition.StopDistance, moveSpeed));
                 mission.Machines.Add(machine);
 
-                if (index == 0)
+                if (mission.Leader == null)
                     mission.Leader = ped;
                 else
                     mission.Members.Add(ped);
             }
 
-            // Without a leader no mission is returned, even if member peds were created.
+            // Without a leader no ped was created, so no mission is returned.
             if (mission.Leader == null)
                 return null;
 
