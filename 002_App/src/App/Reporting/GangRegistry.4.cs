@@ -501,6 +501,9 @@ namespace App.Reporting
                 if (slot.ReservesPlayerSeat && seat == slot.PlayerSeat)
                     continue;
 
+                if (slot.OccupantSeats.Contains(seat))
+                    continue;
+
                 if (PedQuery.IsSeatFree(slot.Vehicle, seat))
                     return seat;
             }
