@@ -648,8 +648,8 @@ namespace App.Reporting
                 return false;
 
             // The same control is checked on input groups 0 and 2.
-            bool leftPhoneDown = Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 0, 23)
-                || Function.Call<bool>(Hash.IS_CONTROL_JUST_PRESSED, 2, 23);
+            bool leftPhoneDown = Function.Call<bool>(Hash.IS_CONTROL_PRESSED, 0, 19)
+                || Function.Call<bool>(Hash.IS_CONTROL_PRESSED, 2, 19);
             if (leftPhoneDown)
             {
                 if (IsPlayerSeatFree(targetSlot))
