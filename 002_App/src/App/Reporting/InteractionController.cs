@@ -1301,9 +1301,11 @@ namespace App.Reporting
 
             if (pedPool.IsStateDone(targetPed))
             {
-                // With a gang configured but not yet engaged, the handover waits and keeps
-                // surveying, so a late convoy can still trigger an ambush.
-                if (gangId.IsNone || gangEngaged)
+                // With a gang configured but not yet engaged, the handover waits until a survey
+                // finds no convoy (or no transport is left to survey), so a late convoy can still
+                // trigger an ambush.
+                Vehicle surveyed = interaction?.TransportVehicle;
+                if (gangId.IsNone || gangEngaged || gangNoticeSent || surveyed == null || !surveyed.Exists())
                 {
                     BeginRelease(player);
                 }
