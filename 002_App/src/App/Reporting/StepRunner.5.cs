@@ -277,7 +277,7 @@ namespace App.Reporting
         {
             foreach (VehicleGroup job in jobs)
             {
-                if (job.controller != null && job.controller.IsEnding())
+                if (job.controller != null && !job.isHolding && job.controller.IsEnding())
                 {
                     this.EndTransport(job);
                     continue;
