@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using GTA;
@@ -47,9 +48,9 @@ namespace InteractV.Configuration
                         {
                             StrategyEffect effect = new StrategyEffect();
                             effect.Need = effectNode.Attributes[StringTable.box()]?.Value ?? StringTable.IQ();
-                            // This parse uses the current culture, unlike the event loader, so
-                            // "0,5" and "0.5" can read differently depending on the locale.
-                            if (effectNode.Attributes[StringTable.bLE()] != null && float.TryParse(effectNode.Attributes[StringTable.bLE()].Value, out var add))
+                            // This parse uses the invariant culture, so "0.5" reads the same
+                            // whatever the locale.
+                            if (effectNode.Attributes[StringTable.bLE()] != null && float.TryParse(effectNode.Attributes[StringTable.bLE()].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var add))
                                 effect.Add = add;
                             modifier.Effects.Add(effect);
                         }
