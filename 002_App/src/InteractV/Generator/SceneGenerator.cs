@@ -114,12 +114,15 @@ Conditions: Tension above/below N, TARGET_IN_VEHICLE, TARGET_ON_FOOT, NO_COP_NEA
             byte[] bodyBytes = Encoding.UTF8.GetBytes(jsonBody);
             request.ContentLength = bodyBytes.Length;
             
-            using (Stream stream = request.GetRequestStream())
+            await Task.Run(() =>
             {
-                stream.Write(bodyBytes, 0, bodyBytes.Length);
-            }
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(bodyBytes, 0, bodyBytes.Length);
+                }
+            });
             
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (HttpWebResponse response = (HttpWebResponse)await Task.Run(() => request.GetResponse()))
             using (StreamReader reader = new StreamReader(response.GetResponseStream()))
             {
                 string result = await reader.ReadToEndAsync();
