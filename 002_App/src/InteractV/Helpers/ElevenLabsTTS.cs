@@ -111,9 +111,19 @@ namespace InteractV.Helpers
 
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (Stream inStream = resp.GetResponseStream())
-                using (FileStream fs = File.Create(outputPath))
                 {
-                    inStream.CopyTo(fs);
+                    try
+                    {
+                        using (FileStream fs = File.Create(outputPath))
+                        {
+                            inStream.CopyTo(fs);
+                        }
+                    }
+                    catch
+                    {
+                        try { File.Delete(outputPath); } catch { }
+                        throw;
+                    }
                 }
 
                 return outputPath;
