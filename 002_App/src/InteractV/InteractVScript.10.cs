@@ -512,6 +512,7 @@ namespace InteractV
                     DebugUtils.Log(config, string.Format(StringTable.TextSlot1074(), handle, reason));
                     dismissedPedIds.Remove(handle);
                     machine.SetState(null);
+                    PedStateRegistry.UnregisterState(ped, machine);
                     _weaponPickupMachines.Remove(handle);
                     continue;
                 }
