@@ -628,7 +628,7 @@ namespace InteractV
             
             if (!config.GangLoadouts.TryGetValue(primary, out var profile)) return;
 
-            var list = this.ResolveLocalizedList(wonSide ? profile.SmsFriendlyLostMessagesByLanguage : profile.SmsFriendlyWonMessagesByLanguage, wonSide ? profile.SmsFriendlyLostMessages : profile.SmsFriendlyWonMessages);
+            var list = this.ResolveLocalizedList(wonSide ? profile.SmsFriendlyWonMessagesByLanguage : profile.SmsFriendlyLostMessagesByLanguage, wonSide ? profile.SmsFriendlyWonMessages : profile.SmsFriendlyLostMessages);
             if (list == null || list.Count == 0) return;
 
             string message = DialogueQueue.PickVariant(list, random, StringTable.LC() + (wonSide ? StringTable.LD() : StringTable.Lc()) + StringTable.FA() + primary.ToString());
