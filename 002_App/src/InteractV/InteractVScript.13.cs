@@ -300,7 +300,7 @@ namespace InteractV
         }
 
         /// <summary>
-        /// Hand the pursuit over to the law side: its living members attack the fleeing leader or his vehicle.
+        /// Hand the pursuit over to the law side: its living members attack the fleeing leader.
         /// </summary>
         private void SetupLawPursuit(InteractV.Models.Interaction interaction)
         {
@@ -331,12 +331,9 @@ namespace InteractV
             // With no living LeaderB there is nobody to chase, so the law side is only released.
             if (gangLeader == null) return;
 
-            var gangVehicle = gangLeader.IsInVehicle() ? gangLeader.CurrentVehicle : null;
-            // A leader who is in a vehicle is chased through the vehicle's handle, so the pursuit
-            // keeps targeting him after he drives off.
-            int escapeTarget = gangVehicle != null && gangVehicle.Exists()
-                ? gangVehicle.Handle
-                : gangLeader.Handle;
+            // The combat task takes a ped, so a leader who is in a vehicle is still chased through
+            // his own handle, and the pursuit keeps targeting him after he drives off.
+            int escapeTarget = gangLeader.Handle;
 
             foreach (var police in alliedPeds)
             {
