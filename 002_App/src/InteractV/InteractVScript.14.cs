@@ -336,6 +336,7 @@ namespace InteractV
                                 newLeaderB_PR.Ped.AttachedBlip.Delete();
                             interaction.LeaderB = newLeaderB_PR.Ped;
                             interaction.AlliesB.Remove(newLeaderB_PR);
+                            interaction.SceneExecutor?.TryReplaceActor(I18n.Get("runtime.actor_role_team_b_leader"), newLeaderB_PR.Ped);
                             // Logs the current distance and how far it exceeds the initial
                             // distance.
                             DebugUtils.Log(config, string.Format(I18n.Get("runtime.bottom_leaderb_backoff_ally_promoted_separation_d0"), currentDist, (currentDist - interaction.InitialLeaderDistance))
