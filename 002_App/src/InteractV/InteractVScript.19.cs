@@ -448,7 +448,6 @@ private static bool IsArmedThreat(WeaponHash weapon, Ped ped)
                 case WeaponHash.GolfClub:
                 case WeaponHash.Flashlight:
                 case WeaponHash.PoolCue:
-                case WeaponHash.GrenadeLauncher:
                 case WeaponHash.Parachute:
                     return false;
             }
