@@ -378,8 +378,8 @@ namespace InteractV
                 {
                     ally.Vehicle = transportVehicle;
                     // Only side A allies are tied to the vehicle. The first takes the front
-                    // passenger seat and every later one the left rear seat.
-                    ally.OriginalSeat = i == 0 ? VehicleSeat.RightFront : VehicleSeat.LeftRear;
+                    // passenger seat, the next two the rear seats, and any later one a free seat.
+                    ally.OriginalSeat = i == 0 ? VehicleSeat.RightFront : i == 1 ? VehicleSeat.LeftRear : i == 2 ? VehicleSeat.RightRear : VehicleSeat.Any;
                 }
 
                 allies.Add(ally);
