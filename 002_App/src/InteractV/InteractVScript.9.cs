@@ -764,7 +764,7 @@ namespace InteractV
             List<Ped> leftSide = CollectActors(interaction, condition, leftTarget);
             List<Ped> rightSide = CollectActors(interaction, condition, rightTarget);
 
-            AddPedsFrom(leftSide, rightSide);
+            leftSide.RemoveAll(rightSide.Contains);
 
             // The first ped on each side leads, and the rest of that side become its allies.
             Ped leftLeader = leftSide.FirstOrDefault();
