@@ -38,17 +38,10 @@ namespace InteractV.LLM
         {
             if (!_isExecuting || _current == null) return null;
 
-            // First call after a load: the current action is handed out without waiting and
-            // becomes the time reference.
-            if (_nextRunTime == 0)
-            {
-                _nextRunTime = currentTime;
-                return _current;
-            }
-
-            // The wait is measured from the last hand-out, so an action with DelayMs 500 returned
-            // at 1000 is repeated at 1500 or later, then the next one advances.
-            if (currentTime - _nextRunTime >= _current.DelayMs)
+            // The first call after a load hands the first action out without waiting. After that
+            // the wait is measured from the last hand-out, so an action with DelayMs 500 that
+            // follows one returned at 1000 is returned at 1500 or later.
+            if (_nextRunTime == 0 || currentTime - _nextRunTime >= _current.DelayMs)
             {
                 var act = _current;
                 if (_queue.Count > 0)
@@ -60,8 +53,7 @@ namespace InteractV.LLM
                     _current = null;
                     _isExecuting = false;
                 }
-                // The next action's delay counts from this tick, not from when the previous one
-                // was first returned.
+                // The next action's delay counts from this tick.
                 _nextRunTime = currentTime;
                 return act;
             }
