@@ -33,6 +33,7 @@ namespace InteractV.LLM
         private const int MaxHistoryLength = 6;
         private List<string> _messageHistory = new List<string>();
         private bool _isProcessing = false;
+        private int _dialogueGeneration = 0;
 
         /// <summary>
         /// Get singleton instance
@@ -137,6 +138,7 @@ namespace InteractV.LLM
             // The flag is raised before the await and lowered in finally, so it clears even when
             // the request fails.
             _isProcessing = true;
+            int generation = _dialogueGeneration;
 
             try
             {
@@ -148,6 +150,10 @@ namespace InteractV.LLM
                 };
 
                 var response = await _ollamaClient.GetDialogueAsync(request);
+
+                // A dialogue cancelled while waiting drops its late reply.
+                if (generation != _dialogueGeneration)
+                    return null;
 
                 if (response != null)
                 {
@@ -185,7 +191,8 @@ namespace InteractV.LLM
             }
             finally
             {
-                _isProcessing = false;
+                if (generation == _dialogueGeneration)
+                    _isProcessing = false;
             }
         }
 
@@ -209,6 +216,7 @@ namespace InteractV.LLM
             // Clearing the history means the next conversation starts with no earlier lines in its
             // prompt.
             _messageHistory.Clear();
+            _dialogueGeneration++;
             _isProcessing = false;
             _currentTarget = null;
         }
