@@ -23,8 +23,11 @@ namespace InteractV.LLM
             if (string.IsNullOrEmpty(text) || speaker == null || !speaker.Exists()) return;
 
             Function.Call(Hash.BEGIN_TEXT_COMMAND_PRINT, Localization.StringTable.TextSlot117());
-            // The whole speech goes in as a single player-name substring component.
-            Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, text);
+            // The speech goes in as consecutive player-name substring components of up to 99 characters.
+            for (int i = 0; i < text.Length; i += 99)
+            {
+                Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, text.Substring(i, System.Math.Min(99, text.Length - i)));
+            }
             // The second argument asks the game to show the text at once instead of waiting behind
             // earlier prints.
             Function.Call(Hash.END_TEXT_COMMAND_PRINT, durationMs, true);
