@@ -85,10 +85,10 @@ namespace InteractV.Runtime
             if (type == StringTable.ConditionArmedNearby())
                 return IsArmedPedNearby(condition, inter);
             // This negates IsGroupNearby, so anything that makes that return false also makes this
-            // fire. That includes a missing groupType, a missing leader, and the one-second
-            // throttle window.
+            // fire. That includes a missing groupType and a missing leader. Inside the one-second
+            // throttle window it does not fire.
             if (type == StringTable.ConditionNoGroupNearby())
-                return !IsGroupNearby(condition, inter, config);
+                return Game.GameTime >= inter.NextPoliceCheckTime && !IsGroupNearby(condition, inter, config);
             if (type == StringTable.ConditionViolence())
                 return IsViolenceStarted(condition, inter);
             if (type == StringTable.ConditionPlayerTooFar())
@@ -416,9 +416,9 @@ namespace InteractV.Runtime
                 return false;
             }
 
-            // This reads the shared throttle but never advances it. It only runs in the gap after
-            // IsGroupNearby has last set the throttle.
-            if (Game.GameTime < inter.NextPoliceCheckTime)
+            // This reads the shared throttle but never advances it. It runs while the throttle is
+            // open, or on the same tick that IsGroupNearby has just set it.
+            if (Game.GameTime < inter.NextPoliceCheckTime && inter.NextPoliceCheckTime - 1000 != Game.GameTime)
             {
                 return false;
             }
