@@ -219,24 +219,23 @@ namespace InteractV.Runtime.Economy
             }
 
             XmlNode weaponNameRoot = economy.SelectSingleNode(StringTable.BWE());
-            if (weaponNameRoot == null)
+            if (weaponNameRoot != null)
             {
-                // This early return also skips the weapon price section below whenever the name
-                // section is absent.
-                return;
-            }
-            foreach (XmlNode wn in weaponNameRoot.SelectNodes(StringTable.wt()))
-            {
-                string n = Read(wn, StringTable.TextSlot87(), StringTable.IQ()).Trim();
-                if (n.Length == 0)
+                // The weapon price section below is read whether or not the name section is
+                // present.
+                foreach (XmlNode wn in weaponNameRoot.SelectNodes(StringTable.wt()))
                 {
-                    continue;
+                    string n = Read(wn, StringTable.TextSlot87(), StringTable.IQ()).Trim();
+                    if (n.Length == 0)
+                    {
+                        continue;
+                    }
+                    weaponNames[n] = new EconomyWeaponName
+                    {
+                        En = Read(wn, StringTable.lH(), StringTable.IQ()).Trim(),
+                        Fr = Read(wn, StringTable.LH(), StringTable.IQ()).Trim()
+                    };
                 }
-                weaponNames[n] = new EconomyWeaponName
-                {
-                    En = Read(wn, StringTable.lH(), StringTable.IQ()).Trim(),
-                    Fr = Read(wn, StringTable.LH(), StringTable.IQ()).Trim()
-                };
             }
 
             XmlNode weaponRoot = economy.SelectSingleNode(StringTable.Bgi());
