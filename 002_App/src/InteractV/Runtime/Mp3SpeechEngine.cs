@@ -467,8 +467,8 @@ namespace InteractV.Runtime
         {
             if (!Directory.Exists(folderPath)) return null;
 
-            // Only numbered variants like name_0.ext match. A bare name.ext is never returned from
-            // a folder.
+            // Numbered variants like name_0.ext are preferred. A bare name.ext is returned only
+            // when no numbered variant exists.
             string[] files = Directory.GetFiles(folderPath, fileName + "_*." + ext);
 
             List<string> candidates = new List<string>();
@@ -498,6 +498,9 @@ namespace InteractV.Runtime
                 // contiguous.
                 return candidates[RandomPicker.Next(candidates.Count)];
             }
+
+            string barePath = Path.Combine(folderPath, fileName + "." + ext);
+            if (File.Exists(barePath)) return barePath;
 
             return null;
         }
