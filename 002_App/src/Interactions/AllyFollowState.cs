@@ -655,6 +655,7 @@ namespace Interactions
             reactionHandled = true;
             if (target == null || !target.Exists() || target.IsDead)
             {
+                ResetTarget();
                 return;
             }
             if (hasPreferredTarget)
@@ -691,13 +692,14 @@ namespace Interactions
         // The pushed ped turns to the pusher and answers
         private void TargetRespond()
         {
-            // Tasks are cleared before the null check, so target must still be set when aftermath
-            // reaches this point.
-            target.Task.ClearAll();
+            // Tasks are cleared only after the check, so a lost target still lets the aftermath
+            // move on.
             if (target == null || !target.Exists() || target.IsDead)
             {
+                targetResponded = true;
                 return;
             }
+            target.Task.ClearAll();
             targetResponded = true;
             Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, target.Handle, Ped.Handle, 2500);
             // The pusher answers 2.5 to 4 s later, giving the target's line time to play.
@@ -833,7 +835,7 @@ namespace Interactions
             delta = Ped.Position;
             distToLeader = delta.DistanceTo(bLeader.Position);
 
-            if (distToLeader > SearchRadius)
+            if (distToLeader > HoldRadius)
             {
                 Status = string.Format(StringTable.CIF(), distToLeader);
                 Vector3 away = Ped.Position - bLeader.Position;
