@@ -176,8 +176,13 @@ namespace Interactions
 
         private bool StartNearbyVehicleCheck(int now)
         {
-            vehicle = GetNearbyUsableVehicle();
-            if (vehicle == null) return false;
+            Vehicle found = GetNearbyUsableVehicle();
+            if (found == null) return false;
+            if (vehicle != null && vehicle.Exists() && vehicle.Handle != found.Handle)
+            {
+                vehicle.MarkAsNoLongerNeeded();
+            }
+            vehicle = found;
             stage = PursuitStage.EnterVehicle;
             stageStartTime = now;
             nextTaskTime = 0;
@@ -205,7 +210,7 @@ namespace Interactions
 
             List<int> hashes = PedUtils.GetModelHashesForGang(config, gangId);
             // Any return false from here on leaves the spawned persistent vehicle assigned to the
-            // field; OnExit is what releases it.
+            // field; OnExit, or a later nearby vehicle check, releases it.
             if (hashes == null || hashes.Count == 0) return false;
             Model modelPed = new Model(hashes[random.Next(hashes.Count)]);
             modelPed.Request(800);
