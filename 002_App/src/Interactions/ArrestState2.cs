@@ -43,8 +43,8 @@ namespace Interactions
         private const int SynchronizedSceneTaskIndex = 135;
         private static readonly string ArrestEnterClipDictionary = StringTable.ArrestEnter_AnimDict();
         /// <summary>
-        /// This is the same dictionary as the enter clips, so the hands-up hold is loaded by the
-        /// one request in OnEnter.
+        /// This is the same dictionary as the default enter clips; OnEnter requests it on its own
+        /// too, since a custom clip dictionary may replace the enter one.
         /// </summary>
         private static readonly string HandsUpClipDictionary = StringTable.ArrestEnter_AnimDict();
         private static readonly string HandsUpClipName = StringTable.HandsUp_AnimName();
@@ -111,9 +111,10 @@ namespace Interactions
 
         public override void OnEnter()
         {
-            // Only the scene dictionary is requested here; nothing waits for it to load before the
-            // clips are used later.
+            // The scene dictionary and the hands-up dictionary are requested here; nothing waits
+            // for them to load before the clips are used later.
             Function.Call(Hash.REQUEST_ANIM_DICT, _arrestClipDictionary);
+            Function.Call(Hash.REQUEST_ANIM_DICT, HandsUpClipDictionary);
             ArrestArea.StartArrestArea(_targetPed.Position, _config.ArrestAreaBlockRadius, _config,
                 DisplayName, null);
             _arrestAreaActive = true;
