@@ -789,7 +789,7 @@ namespace Interactions {
                     {
                         this.interaction.TransportVehicle = candidate;
                         TransportSeatRegistry.Reserve(candidate, this.Ped, null);
-                        bool flag4 = candidate.Driver != null && candidate.Driver.Exists();
+                        bool flag4 = candidate.Driver != null && candidate.Driver.Exists() && candidate.Driver.IsAlive && !candidate.Driver.IsPlayer;
 
                         if (flag4)
                         {
@@ -800,6 +800,10 @@ namespace Interactions {
                         // null.
                         this.PrepareDriver(candidate.Driver);
                         this.OrderDriveTowardsLeader(candidate);
+                        if (!flag4)
+                        {
+                            this.AssignAllyDriver(candidate);
+                        }
                     }
 
                     this.Status = Localization.StringTable.GetString12087();
@@ -848,9 +852,9 @@ namespace Interactions {
         }
 
         /// <summary>
-        /// Hands the previous vehicle and its non-player driver back to the game by clearing
-        /// persistence. Nothing is done when the old vehicle is missing or is the one being
-        /// switched to.
+        /// Hands the previous vehicle and its driver back to the game by clearing persistence; a
+        /// driver who is the player, LeaderA or an ally of A is left alone. Nothing is done when
+        /// the old vehicle is missing or is the one being switched to.
         /// </summary>
         private void ReleaseVehicle(Vehicle aa, Ped ab, Vehicle ac)
         {
@@ -860,7 +864,7 @@ namespace Interactions {
                 bool flag2 = ac != null && ac.Exists() && aa.Handle == ac.Handle;
                 if (!flag2)
                 {
-                    bool flag3 = ab != null && ab.Exists() && !ab.IsPlayer;
+                    bool flag3 = ab != null && ab.Exists() && !ab.IsPlayer && (this.interaction == null || !this.interaction.IsHandleTeamA(ab.Handle));
 
                     if (flag3)
                     {
@@ -895,9 +899,9 @@ namespace Interactions {
                 if (!flag2)
                 {
                     Ped driver = aa.Driver;
-                    bool flag3 = driver == null || !driver.Exists() || !driver.IsAlive;
+                    bool flag3 = driver == null || !driver.Exists() || !driver.IsAlive || driver.IsPlayer;
 
-                    // When there is no living driver, LeaderA is only recorded as the driver; no
+                    // When there is no living NPC driver, LeaderA is only recorded as the driver; no
                     // drive task is issued on this call.
                     if (flag3)
                     {
