@@ -76,9 +76,13 @@ namespace Interactions
             }
 
             // Once Engaged, the native combat task runs on its own and this state never issues
-            // another order.
+            // another order; it ends once that target is dead or gone.
             if (phase == CombatPhase.Engaged)
+            {
+                if (!IsLiving(target))
+                    IsDone = true;
                 return;
+            }
 
             bool sarge = IsSargeChargePhase();
             ApplyAggressionProfile(sarge);
