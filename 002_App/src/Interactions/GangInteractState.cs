@@ -62,6 +62,7 @@ namespace Interactions
         private bool _aimSettled;
         private PropEntry _currentCash;
         private bool _pickupStarted;
+        private bool _pickupAnimSeen;
         private bool _cashCollected;
         private Vector3 _standPoint;
         private Vector3 _standPointFor;
@@ -361,7 +362,10 @@ namespace Interactions
             {
                 // The current weapon is remembered so it can be restored after the shove, both in
                 // FinishShove and in OnExit.
-                _previousWeapon = Function.Call<uint>(Hash.GET_SELECTED_PED_WEAPON, Ped.Handle);
+                if (_previousWeapon == 0)
+                {
+                    _previousWeapon = Function.Call<uint>(Hash.GET_SELECTED_PED_WEAPON, Ped.Handle);
+                }
                 Function.Call(Hash.SET_CURRENT_PED_WEAPON, Ped.Handle, 2725352035u, true);
                 PedSpeech.PlaySpeech(Ped, StringTable.ShoutSpeechName(), StringTable.ShoutSpeechParam());
                 Function.Call(Hash.REQUEST_ANIM_DICT, StringTable.ShoveAnimDict());
@@ -507,7 +511,7 @@ namespace Interactions
             }
             // Without aiming at the victim, the first target's prop is aimed at, even if it is
             // null or gone. In that case the code goes straight to shooting.
-            Entity aimEntity = _aimAtTarget ? (Entity)_target : (_targets.Count > 0 ? _targets[0].GetAttachedProp() : null);
+            Entity aimEntity = _aimAtTarget ? (Entity)_target : (_targets.Count > 0 ? _targets[0]?.GetAttachedProp() : null);
             if (aimEntity == null || !aimEntity.Exists())
             {
                 _phase = ActionPhase.Deposit;
@@ -830,6 +834,7 @@ namespace Interactions
             {
                 Function.Call(Hash.SET_ENTITY_ANIM_SPEED, Ped.Handle, StringTable.GetString12276(), StringTable.CachedText12331(), animSpeed);
             }
+            _pickupAnimSeen = false;
             _pickupStarted = true;
             _phase = ActionPhase.Drop;
             Status = StringTable.CachedText12332();
@@ -846,7 +851,8 @@ namespace Interactions
             bool playing = Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, Ped.Handle, StringTable.GetString12276(), StringTable.CachedText12331(), 3);
             // A clip that stopped before its end advances the pickup if the cash was already
             // credited. Otherwise it returns to Carry to retry the same stack.
-            if (!playing && animTime <= 0f)
+            _pickupAnimSeen |= playing;
+            if (_pickupAnimSeen && !playing && animTime <= 0f)
             {
                 if (_cashCollected)
                 {
