@@ -37,6 +37,7 @@ namespace GTA
             { "TASK_FOLLOW_TO_OFFSET_OF_ENTITY", new Walk { Entity = 0, Offset = 1, Speed = 4, Timeout = 5, Radius = 6, Persist = 7 } },
             { "FollowToOffsetFromEntity", new Walk { Entity = 0, Offset = 1, Speed = 2, Timeout = 3, Radius = 4, Persist = 5 } },
             { "RunTo", new Walk { Coord = 0, Timeout = 2, FixedSpeed = 2f } },
+            { "GoTo", new Walk { Coord = 0, Timeout = 1, FixedSpeed = 1f } },
         };
 
         /// <summary>Moves each walking ped on by the frame's time (called by Game.AdvanceFrame).</summary>

@@ -33,6 +33,23 @@ namespace GTA
         public override string ToString() => Name + "(" + string.Join(", ", Arguments.Select(a => a?.ToString() ?? "null")) + ")";
     }
 
+    /// <summary>A list of tasks given one after another: AddTask records them, TaskInvoker.PerformSequence gives them.</summary>
+    public sealed class TaskSequence : IDisposable
+    {
+        /// <summary>Records the tasks of the sequence.</summary>
+        public TaskInvoker AddTask { get; } = new TaskInvoker(null);
+
+        /// <summary>Ends the list.</summary>
+        public void Close()
+        {
+        }
+
+        /// <inheritdoc />
+        public void Dispose()
+        {
+        }
+    }
+
     /// <summary>Gives tasks to a ped and records them.</summary>
     public sealed class TaskInvoker
     {
@@ -182,6 +199,21 @@ namespace GTA
         public void FleeFrom(Vector3 position, int duration = -1)
         {
             Record("FleeFrom", position, duration);
+        }
+
+        /// <summary>Walks to a position.</summary>
+        public void GoTo(Vector3 position, int timeout = -1)
+        {
+            Record("GoTo", position, timeout);
+        }
+
+        /// <summary>Runs the tasks of a closed sequence; the ped takes them on in order, the last one current.</summary>
+        public void PerformSequence(TaskSequence sequence)
+        {
+            foreach (GivenTask task in sequence.AddTask.History)
+            {
+                Record(task.Name, task.Arguments);
+            }
         }
 
         /// <summary>Runs to a position.</summary>

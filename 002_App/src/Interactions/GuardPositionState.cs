@@ -47,7 +47,7 @@ namespace Interactions
             if (Ped.Position.DistanceTo(_guardPos) > LeashDistance
                 && Game.GameTime >= _lastWanderReset)
             {
-                SetGuardTask();
+                ReturnToGuardPos();
             }
         }
 
@@ -63,6 +63,20 @@ namespace Interactions
             Function.Call(
                 Hash.TASK_GUARD_CURRENT_POSITION,
                 Ped.Handle, GuardRadius, GuardMinDistance, true);
+            _lastWanderReset = Game.GameTime + RetaskDelay;
+        }
+
+        private void ReturnToGuardPos()
+        {
+            using (var seq = new TaskSequence())
+            {
+                seq.AddTask.GoTo(_guardPos);
+                Function.Call(
+                    Hash.TASK_GUARD_CURRENT_POSITION,
+                    0, GuardRadius, GuardMinDistance, true);
+                seq.Close();
+                Ped.Task.PerformSequence(seq);
+            }
             _lastWanderReset = Game.GameTime + RetaskDelay;
         }
     }
