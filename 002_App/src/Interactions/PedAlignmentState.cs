@@ -338,10 +338,10 @@ namespace Interactions
             // through to the geometric choice.
             if (forced > 0) return PositiveSideClip;
             if (forced < 0) return NegativeSideClip;
-            // Heading is in degrees with forward as (sin, cos), so 0 degrees faces +Y and 90
-            // degrees faces +X.
+            // Heading is in degrees with forward as (-sin, cos), so 0 degrees faces +Y and 90
+            // degrees faces -X.
             float radians = other.Heading * 3.1415927f / 180f;
-            GTA.Math.Vector3 forward = new GTA.Math.Vector3((float)System.Math.Sin(radians), (float)System.Math.Cos(radians), 0f);
+            GTA.Math.Vector3 forward = new GTA.Math.Vector3(-(float)System.Math.Sin(radians), (float)System.Math.Cos(radians), 0f);
             GTA.Math.Vector3 offset = Ped.Position - other.Position;
             forward.Z = 0f;
             offset.Z = 0f;
@@ -358,9 +358,9 @@ namespace Interactions
             global::App.PhoneSettings.PursuitGeometry.PositionHeading stand = global::App.PhoneSettings.PursuitGeometry.ComputeAnchorPoint(
                 other, AnimDictionary, OtherSceneClip, InteractV.Runtime.StateTuning.Get(Localization.StringTable.WD()));
             GTA.Math.Vector3 expected = global::App.PhoneSettings.PursuitGeometry.ResolvePoint(AnimDictionary, pedClip, stand, 0f);
-            // The expected spot comes back in world coordinates from ResolvePoint and is pushed
-            // through Other's entity offset, so the aligner gets X/Y along Other's own axes.
-            GTA.Math.Vector3 localSpot = GTA.Native.Function.Call<GTA.Math.Vector3>(GTA.Native.Hash.GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS,
+            // The expected spot comes back in world coordinates from ResolvePoint and is converted
+            // into Other's local frame, so the aligner gets X/Y along Other's own axes.
+            GTA.Math.Vector3 localSpot = GTA.Native.Function.Call<GTA.Math.Vector3>(GTA.Native.Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS,
                                                   other.Handle, expected.X, expected.Y, expected.Z);
             float spotHeading = global::App.PhoneSettings.PursuitGeometry.ResolveHeading(AnimDictionary, pedClip, stand, 0f);
             // The aligner takes the target heading relative to Other's heading, not as a world
