@@ -28,7 +28,7 @@ namespace Interactions
 
         public override void OnEnter()
         {
-            Ped.Task.LookAt(_target, -1);
+            if (_target != null) Ped.Task.LookAt(_target, -1);
             Status = StringTable.AmbushStart();
         }
 
