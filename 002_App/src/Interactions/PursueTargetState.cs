@@ -402,7 +402,7 @@ namespace Interactions
                     // Forced aiming starts only with line of sight, no ally within 1.5 m, and a
                     // distance between StaticTooCloseDistance and StaticIdealDistance + 1 m. The
                     // extra metre keeps the ped from flickering out at exactly the ideal distance.
-                    if (!_forcedPursuitMode && hasLineOfSight && !hasAllyCollision && 
+                    if (!_forcedPursuitMode && hasLineOfSight && !hasAllyCollision && Game.GameTime >= _lastForceLeaveTick &&
                         distToTarget >= _tactical.StaticTooCloseDistance && distToTarget <= backOffThreshold)
                     {
                         _forcedPursuitMode = true;
