@@ -22,6 +22,7 @@ namespace Interactions
         private bool _approachStarted;
         private bool _faceSuspectStarted;
         private int _stateStartTime;
+        private bool _areaActive;
         private const int FaceTime = 3000;
 
         public override string DisplayName => LanguageManager.Get("STATE_COMBAT_ARREST_DISPLAY");
@@ -58,6 +59,7 @@ namespace Interactions
             
             // 在嫌疑人周围划定交通和通行阻断区域
             ArrestArea.StartArrestArea(_suspect.Position, _config.ArrestAreaBlockRadius, _config, LanguageManager.Get("LOG_ARREST_SUSPECT_IN_ZONE"), null);
+            _areaActive = true;
 
         }
 
@@ -107,9 +109,10 @@ namespace Interactions
                 Status = LanguageManager.Get("STATE_COMBAT_ARREST_STATUS_DONE");
                 IsDone = true;
                 
-                // The area is stopped only on success. On timeout or a lost suspect it is left
-                // running.
+                // The area is stopped here on success. On timeout or a lost suspect it is stopped
+                // in OnExit.
                 ArrestArea.StopArrestArea(_config, LanguageManager.Get("LOG_ARREST_SUSPECT_IN_ZONE"));
+                _areaActive = false;
                 CopPickup.TryStartCopPickup(_interaction, _suspect, _config, LanguageManager.Get("LOG_ARREST_SUSPECT_IN_ZONE"), null);
             }
             else
@@ -126,6 +129,11 @@ namespace Interactions
 
         public override void OnExit()
         {
+            if (_areaActive)
+            {
+                ArrestArea.StopArrestArea(_config, LanguageManager.Get("LOG_ARREST_SUSPECT_IN_ZONE"));
+                _areaActive = false;
+            }
         }
 
         public override bool CheckCompletion()
