@@ -276,9 +276,9 @@ namespace Interactions2
             if (_targetVehicle == null || !_targetVehicle.Exists()) return VehicleSeat.None;
 
             int capacity = _targetVehicle.PassengerCapacity;
-            // Seat 0 (the driver) is skipped. The first passenger seat that is empty, or holds a
+            // The driver seat is not checked. The first passenger seat that is empty, or holds a
             // ped that no longer exists, is returned.
-            for (int i = 1; i <= capacity; i++)
+            for (int i = 0; i < capacity; i++)
             {
                 VehicleSeat seat = (VehicleSeat)i;
                 Ped pedInSeat = _targetVehicle.GetPedOnSeat(seat);
@@ -576,7 +576,7 @@ namespace Interactions2
             if (!RoadPositioning.TryFindNearbyRoadNode(escortReference, out escortGround, 4.5f, 18f))
                 escortGround = escortReference;
 
-            int escortSeats = _escortDriverCount;
+            int escortSeats = _escortDriverCount + 1;
             List<Ped> spawnedEscortPeds;
             // Failing to spawn the escort is not fatal. Every later escort step checks for null or
             // missing entities and skips itself.
@@ -713,13 +713,13 @@ namespace Interactions2
                 Function.Call(Hash.SET_VEHICLE_COLOURS, vehicle.Handle, profileColor, profileColor);
             }
 
-            // Seats are cast straight from the loop index, so index 0 is the driver seat and the
-            // rest are passenger seats. The crew is capped at the model's capacity, so a small
-            // fallback car spawns fewer riders than asked for.
-            int seatsToFill = Math.Min(requiredSeats, capacity);
+            // Seats are the loop index minus one, so index 0 is the driver seat and the rest are
+            // passenger seats. One requested seat is left empty, and the crew is capped at the
+            // model's capacity, so a small fallback car spawns fewer riders than asked for.
+            int seatsToFill = Math.Min(requiredSeats - 1, capacity);
             for (int i = 0; i < seatsToFill; i++)
             {
-                VehicleSeat seat = (VehicleSeat)i;
+                VehicleSeat seat = (VehicleSeat)(i - 1);
                 int hashIndex = SelectRandomModelIndex(hashes.Count);
                 Model riderModel = new Model(hashes[hashIndex]);
                 if (!riderModel.Request(1500))
@@ -753,9 +753,9 @@ namespace Interactions2
                 PedUtils.ApplyGangRelationship(rider, profile);
                 PedUtils.ApplyLoadout(rider, profile, false, null);
                 riders.Add(rider);
-                // Only the rider on seat 0 becomes leader. If that rider's model fails to load or
-                // seat creation throws, there is no leader and the whole spawn reports failure
-                // even though other riders exist.
+                // Only the rider on the driver seat becomes leader. If that rider's model fails to
+                // load or seat creation throws, there is no leader and the whole spawn reports
+                // failure even though other riders exist.
                 if (i == 0) leader = rider;
             }
 
