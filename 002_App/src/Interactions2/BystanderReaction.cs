@@ -55,15 +55,25 @@ namespace Interactions2
             {
                 threatStarted = true;
                 strikeTime = (Game.GameTime + 350);
-                StartThreat();
+                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, threatAnimDict)) StartThreat();
             }
         }
 
         public override void Process()
         {
             if (target == null || !target.Exists() || target.IsDead) { IsDone = true; return; }
-            // Only the approach phase can time out. Once the threat has started, the state ends
-            // through the strike and recovery path instead.
+            if (threatStarted && chosenThreatAnim == null)
+            {
+                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, threatAnimDict))
+                {
+                    if (Game.GameTime - startTime > ApproachTimeoutMs) { Status = StringTable.CachedText12563(); IsDone = true; }
+                    return;
+                }
+                strikeTime = (Game.GameTime + 350);
+                StartThreat();
+            }
+            // Only the approach phase and the wait for the threat dictionary can time out. Once
+            // the threat has started, the state ends through the strike and recovery path instead.
             if (!threatStarted && (Game.GameTime - startTime > ApproachTimeoutMs))
             { Status = StringTable.CachedText12563(); IsDone = true; return; }
 
