@@ -1151,6 +1151,10 @@ namespace Interactions2
 
             _driver = replacement;
             replacement.Task.ClearAll();
+            if (replacement.IsInVehicle(_vehicle) && replacement.SeatIndex != VehicleSeat.Driver)
+            {
+                Function.Call(Hash.SET_PED_INTO_VEHICLE, replacement.Handle, _vehicle.Handle, (int)VehicleSeat.Driver);
+            }
             VehicleSeat previousSeat = _originalSeats.TryGetValue(replacement.Handle, out VehicleSeat seat) ? seat : VehicleSeat.Any;
             // The replacement's remembered seat becomes the driver seat, so remounting puts them
             // behind the wheel.
