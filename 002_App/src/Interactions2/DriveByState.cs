@@ -93,6 +93,7 @@ namespace Interactions2
         private int _remountStartedAt;
         private int _nextRemountAt;
         private VehicleSeatGuard _seatGuard;
+        private bool _crewReleased;
 
         public bool IsSuppressed { get; private set; }
 
@@ -771,6 +772,7 @@ namespace Interactions2
 
         private void ReleaseCrew()
         {
+            _crewReleased = true;
             _seatGuard?.ReleaseLocks();
             Ped player = Game.Player.Character;
             foreach (Ped p in _peds)
@@ -797,7 +799,7 @@ namespace Interactions2
             _seatGuard?.ReleaseLocks();
 
             // If the whole crew is dead, remaining bodies and the car are handed back; otherwise
-            // the living just have their tasks cleared and stay owned.
+            // the living have their tasks cleared, except passengers already sent fleeing.
             bool anyCrewAlive = _peds.Any(PedQuery.IsAlive);
 
             foreach (Ped p in _peds)
@@ -806,7 +808,7 @@ namespace Interactions2
                 p.BlockPermanentEvents = false;
                 if (anyCrewAlive && PedQuery.IsAlive(p))
                 {
-                    p.Task.ClearAll();
+                    if (!_crewReleased || (Ped != null && p.Handle == Ped.Handle)) p.Task.ClearAll();
                 }
                 else
                 {
