@@ -297,9 +297,9 @@ namespace Interactions2
             }
 
             var capacity = vehicle.PassengerCapacity;
-            // Passenger seats are indexed 1 to PassengerCapacity; the first empty one or one whose
-            // occupant no longer exists is taken.
-            for (var index = 1; index <= capacity; index++)
+            // Passenger seats are indexed 0 to PassengerCapacity - 1; the first empty one or one
+            // whose occupant no longer exists is taken.
+            for (var index = 0; index < capacity; index++)
             {
                 var seat = (VehicleSeat)index;
                 var occupant = vehicle.GetPedOnSeat(seat);
