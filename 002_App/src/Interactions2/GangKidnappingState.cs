@@ -55,6 +55,7 @@ namespace Interactions2
         private int victimSpokeAt;
         private int victimPleadedAt;
         private bool victimSeated;
+        private bool driveOrderPending;
         private const int VehicleDrivingFlagsAvoidingCars = 786478;
         private const float ClashRadius = 150.0f;
         private const float BackupArrivalRadius = 35.0f;
@@ -752,6 +753,19 @@ namespace Interactions2
         {
             TickPressure();
 
+            // A promoted driver gets the drive order once it sits in the driver seat.
+            if (driveOrderPending && IsValidPed(k0) && IsValidVehicle(vehicle) &&
+                vehicle.Driver == k0)
+            {
+                driveOrderPending = false;
+                vehicle.IsEngineRunning = true;
+                Function.Call(Hash.SET_DRIVER_ABILITY, k0.Handle, 1f);
+                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, k0.Handle, 1f);
+                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, k0.Handle, vehicle.Handle,
+                    destination.X, destination.Y, destination.Z, pointingRadius, 0,
+                    vehicle.Model.Hash, VehicleDrivingFlagsAvoidingCars, 15f, true);
+            }
+
             Ped player = Game.Player.Character;
             float playerDist = player != null && player.Exists() && vehicle != null && vehicle.Exists()
                 ? Dist2D(vehicle.Position, player.Position)
@@ -1128,6 +1142,7 @@ namespace Interactions2
             if (phase == KidnapStage.Releasing)
             {
                 Function.Call(Hash.TASK_ENTER_VEHICLE, replacement.Handle, vehicle.Handle, 20000, -1, 2f, 1, 0);
+                driveOrderPending = true;
             }
             return true;
         }
