@@ -249,7 +249,7 @@ namespace Interactions2
                 // full-body when already within 2.5 m.
                 if (wasArmed || !isHandgun)
                 {
-                    if (!isClose)
+                    if (!isClose && target != null)
                     {
                         Function.Call(
                             Hash.TASK_GO_TO_ENTITY,
@@ -270,6 +270,7 @@ namespace Interactions2
                         this.PlayAnimation(animName, 2800, 48);
 
 
+                        if (target != null)
                         Function.Call(
                             Hash.TASK_GO_TO_ENTITY,
                             Ped.Handle,
