@@ -100,6 +100,11 @@ namespace Interactions2
 
             if (Ped == null || !Ped.Exists() || Ped.IsDead || target == null || !target.Exists())
             {
+                if (Ped != null && Ped.Exists())
+                {
+                    this.SetEventsBlocked(false);
+                }
+
                 IsDone = true;
                 return;
             }
@@ -278,6 +283,10 @@ namespace Interactions2
 
         public override void OnExit()
         {
+            if (Ped != null && Ped.Exists())
+            {
+                this.SetEventsBlocked(false);
+            }
         }
     }
 }
