@@ -144,7 +144,7 @@ namespace Interactions2
 
         private bool IsInExchangePosition()
         {
-            var toTarget = (Ped.Position - receiver.Position);
+            var toTarget = (receiver.Position - Ped.Position);
             toTarget.Z = 0f;
             float dist = toTarget.Length();
 
