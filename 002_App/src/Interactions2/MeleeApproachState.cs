@@ -384,13 +384,14 @@ namespace Interactions2
             }
 
             // When the reactor is in position but not facing the right way, it is turned in place
-            // rather than walked again. The turn is issued once, as guarded by _alignTaskIssued.
+            // rather than walked again. The turn is re-issued at most every 500 ms.
             if (inPosition)
             {
                 StopMoveAnim();
-                if (!_alignTaskIssued)
+                if (!_alignTaskIssued || Game.GameTime - _lastMoveTaskTime > kApproachTaskRefreshIntervalMs)
                 {
                     _alignTaskIssued = true;
+                    _lastMoveTaskTime = Game.GameTime;
                     Function.Call(Hash.TASK_TURN_PED_TO_FACE_COORD, Ped.Handle, _target.Position.X, _target.Position.Y, _target.Position.Z, -1);
                 }
 
@@ -398,12 +399,13 @@ namespace Interactions2
                 return;
             }
 
-            // _alignTaskIssued is shared by the walk and the turn. If the walk was issued first,
-            // the later turn branch sees the flag already set and issues nothing further.
+            // _alignTaskIssued is shared by the walk and the turn. Either task is re-issued at most
+            // every 500 ms, so a walk that ends short or a drift after the turn is corrected.
             StopMoveAnim();
-            if (!_alignTaskIssued)
+            if (!_alignTaskIssued || Game.GameTime - _lastMoveTaskTime > kApproachTaskRefreshIntervalMs)
             {
                 _alignTaskIssued = true;
+                _lastMoveTaskTime = Game.GameTime;
                 Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, Ped.Handle, _alignPosition.X, _alignPosition.Y, _alignPosition.Z, kApproachWalkSpeed, -1, _alignHeading, kAlignSlideDistance);
             }
 
@@ -1210,8 +1212,8 @@ namespace Interactions2
         /// <summary>
         /// Runs on every exit, whether the state completed, aborted or was removed. Scenes are
         /// released, the reactor's weapon and event blocking are restored, and the target's
-        /// invincibility is put back. Mode4 keeps the reactor's tasks because the fight set up
-        /// below replaces them.
+        /// invincibility is put back. A completed Mode4 keeps the reactor's tasks because the fight
+        /// set up below replaces them.
         /// </summary>
         public override void OnExit()
         {
@@ -1228,7 +1230,7 @@ namespace Interactions2
             if (Ped != null && Ped.Exists())
             {
                 RestoreReactorWeapon();
-                if (_outcome != CompletionMode.Mode4)
+                if (_outcome != CompletionMode.Mode4 || !_completed)
                 {
                     Ped.Task.ClearAll();
                 }
