@@ -243,7 +243,7 @@ namespace Interactions2
             else
             {
                 this.Status = string.Format(StringTable.PooledText12703(), targetDistance, speed);
-                Function.Call(FollowVehicleNative, this.Ped.Handle, this.vehicle.Handle, target.Handle, (int)flags, speed, 6.0f);
+                Function.Call(FollowVehicleNative, this.Ped.Handle, this.vehicle.Handle, target.Handle, speed, (int)flags, 6);
             }
         }
 
