@@ -135,8 +135,9 @@ namespace Interactions2
                 }
 
                 // The state stays active until the dropped weapon has actually left the ped's
-                // inventory.
-                if (Ped.Weapons.HasWeapon((GTA.WeaponHash)(uint)GTA.AtHashValue.FromString(_weaponName)))
+                // inventory, or until Duration has passed since the state started.
+                if (Ped.Weapons.HasWeapon((GTA.WeaponHash)(uint)GTA.AtHashValue.FromString(_weaponName))
+                    && Game.GameTime - StartTime <= Duration)
                 {
                     return;
                 }
