@@ -120,7 +120,7 @@ namespace Interactions2
                 }
                 Status = StringTable.CvZ();
             }
-            else if (!hasTarget)
+            else if (!hasTarget && !isStopping)
             {
                 // A driver with no target means every parking search in BeginPullOver failed, so
                 // the car stops where it is.
