@@ -280,12 +280,12 @@ namespace Interactions2
         }
 
         /// <summary>
-        /// The point is 0.65 units along the target's forward vector. It is set to the target's
+        /// The point is 0.65 units behind the target, against its forward vector. It is set to the target's
         /// height, so the reach check measures only ground distance.
         /// </summary>
         private GTA.Math.Vector3 GetApproachPoint()
         {
-            GTA.Math.Vector3 aa = ((GTA.Entity)target).Position +
+            GTA.Math.Vector3 aa = ((GTA.Entity)target).Position -
                                   ((GTA.Entity)target).ForwardVector * 0.65f;
 
             aa.Z = ((GTA.Entity)target).Position.Z;
