@@ -127,9 +127,9 @@ namespace Interactions2
             {
                 HoldTargetDriver();
             }
-            // With an own vehicle, distance is measured to the target vehicle's centre rather than
-            // to the computed spot, and arrival is judged by IsBlockingPosition.
-            GTAVector3 destination = ownVehicle != null ? targetVehicle.Position : ComputeDestination();
+            // Distance is measured to the computed spot. With an own vehicle, arrival is judged by
+            // IsBlockingPosition.
+            GTAVector3 destination = ComputeDestination();
             float distance = GetApproachPosition().DistanceTo(destination);
             if (ownVehicle != null)
             {
