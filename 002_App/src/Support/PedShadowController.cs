@@ -328,6 +328,8 @@ namespace Support
                 {
                     Function.Call(Hash.STOP_ANIM_TASK, _owner.Handle,
                         StringTable.OwnerWalkDict(), StringTable.OwnerWalkClip(), -4.0f);
+                    Function.Call(Hash.STOP_ANIM_TASK, _owner.Handle,
+                        StringTable.OwnerIdleDict(), StringTable.OwnerIdleClip(), -4.0f);
                 }
                 else
                 {
