@@ -629,6 +629,8 @@ namespace Support
             _callActive = false;
             _menuWasVisible = false;
             _closeCallAtMs = 0;
+            _pendingOperation = null;
+            _pendingAssignment = null;
             _dial.Reset();
             try
             {
