@@ -83,7 +83,7 @@ namespace Support
                 if (Function.Call<bool>(
                     Hash.GET_NTH_CLOSEST_VEHICLE_NODE_FAVOUR_DIRECTION,
                     origin.X, origin.Y, origin.Z,
-                    to.X, to.Y, to.Z,
+                    target.X, target.Y, target.Z,
                     i,
                     nodeArg,
                     headingArg,
