@@ -71,13 +71,13 @@ namespace Support
 			{
 				return;
 			}
-			// Walks the current occupant collection, so a locked ped no longer in it keeps ragdoll
-			// off even though its handle is cleared.
-			foreach (Ped ped in occupants)
+			// Walks the recorded handles, so a locked ped no longer in the occupant collection
+			// still gets ragdoll back before its handle is cleared.
+			foreach (int handle in lockedHandles)
 			{
-				if (ped != null && ped.Exists() && !ped.IsPlayer && lockedHandles.Contains(ped.Handle))
+				if (Function.Call<bool>(Hash.DOES_ENTITY_EXIST, handle))
 				{
-					Function.Call(Hash.SET_PED_CAN_RAGDOLL, ped.Handle, true);
+					Function.Call(Hash.SET_PED_CAN_RAGDOLL, handle, true);
 				}
 			}
 			lockedHandles.Clear();
