@@ -50,7 +50,7 @@ namespace AnimationStates
     internal abstract class TrunkReactionBase : StateBase
     {
         protected const string TrunkAnimDict = "anim@scripted@cbr3@ig1_vehicle_trunk_reaction@male@";
-        private const int UpperBodyFlag = 2;
+        private const int UpperBodyFlag = 48;
         private const float FinishPhase = 0.95f;
         private readonly string clipName;
         private readonly string speechName;
@@ -163,8 +163,8 @@ namespace AnimationStates
                 return;
             }
 
-            // The clip is replayed only if it was seen playing and then stopped short of 95%. The
-            // replay is logged only the first time.
+            // The clip is played again if it stopped short of 95% or has not started yet. Only a
+            // replay after it was seen playing is logged, and only the first time.
             if (wasPlaying)
             {
                 // The clip stopped before finishing: play it again.
@@ -174,6 +174,10 @@ namespace AnimationStates
                     DebugUtils.Log(configuration, string.Format(StringTable.bRh(), Ped.Handle, clipName));
                 }
                 wasPlaying = false;
+                PlayReaction();
+            }
+            else
+            {
                 PlayReaction();
             }
         }
