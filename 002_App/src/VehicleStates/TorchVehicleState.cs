@@ -132,6 +132,7 @@ namespace VehicleStates
             if (_target == null)
             {
                 DebugUtils.Log(_config, Config_en.TorchVehicleNoTargetLog + _searchRadius + Config_en.TorchVehicleNoTargetLogSuffix);
+                _cleaningUp = true;
                 IsDone = true;
                 return;
             }
