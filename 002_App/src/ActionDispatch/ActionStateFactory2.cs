@@ -37,7 +37,7 @@ namespace ActionDispatch
             StateBase result = null;
             // The type is upper-cased once, so every comparison below assumes the table names are
             // upper case. A null Type throws here.
-            string actionType = action.Type.ToUpper();
+            string actionType = action.Type.ToUpperInvariant();
 
             if (actionType == StringTable.VehicleApproachAction())
             {
@@ -398,7 +398,7 @@ namespace ActionDispatch
                 }
                 // Recomputes the upper-cased type to choose between the closing and opening trunk
                 // states.
-                result = (action.Type.ToUpper() == StringTable.CloseTrunkAction())
+                result = (action.Type.ToUpperInvariant() == StringTable.CloseTrunkAction())
                     ? (StateBase)new CloseTrunkState(
                         actor,
                         stepIndex,

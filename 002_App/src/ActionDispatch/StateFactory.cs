@@ -47,7 +47,7 @@ namespace ActionDispatch
 			StateBase stateBase = null;
 			StateFactory.AllyFilter allyFilter = new StateFactory.AllyFilter();
 			allyFilter.ActorHolder = capture;
-			if (action.Type.ToUpper() == StringTable.aVA() || action.Type.ToUpper() == StringTable.bcS())
+			if (action.Type.ToUpperInvariant() == StringTable.aVA() || action.Type.ToUpperInvariant() == StringTable.bcS())
 			{
 				Interaction interaction = ((scene == null) ? null : scene.Interaction);
 				string profileName = action.GetParam(StringTable.BEU(), StringTable.IQ());
@@ -78,11 +78,11 @@ namespace ActionDispatch
 				// An empty phase is passed as null rather than as an empty string.
 				stateBase = new StateReactiveAI(capture.Actor, step.Duration, target, config, interaction, behaviorProfile, (!string.IsNullOrEmpty(phase)) ? phase : null, forcedIntent, forcedDurationMs);
 			}
-			else if (action.Type.ToUpper() == StringTable.aFT())
+			else if (action.Type.ToUpperInvariant() == StringTable.aFT())
 			{
 				stateBase = new StareState(capture.Actor, step.Duration, target, config, false);
 			}
-			else if (action.Type.ToUpper() == StringTable.aDp())
+			else if (action.Type.ToUpperInvariant() == StringTable.aDp())
 			{
 				Entity followTarget = StateFactory.ResolveExtractionTarget(capture.Actor, target, action, scene);
 				if (followTarget == null || !followTarget.Exists())
@@ -117,41 +117,41 @@ namespace ActionDispatch
 					stateBase = new FollowState(capture.Actor, step.Duration, followTarget, stopDistance, action.GetFloat(StringTable.BEw(), 1f), 0, requireLos, optionFlag, config);
 				}
 			}
-			else if (action.Type.ToUpper() == StringTable.aDy())
+			else if (action.Type.ToUpperInvariant() == StringTable.aDy())
 			{
 				Ped walkTarget = scene.GetActor(action.Target);
 				stateBase = new WalkToPointState(capture.Actor, step.Duration, walkTarget, config);
 			}
-			else if (action.Type.ToUpper() == StringTable.aDr())
+			else if (action.Type.ToUpperInvariant() == StringTable.aDr())
 			{
 				Ped leader = scene.GetActor(action.Target);
 				float spacing = action.GetFloat(StringTable.agj(), 3f);
 				stateBase = new GroupFollowState(capture.Actor, step.Duration, leader, spacing);
 			}
-			else if (action.Type.ToUpper() == StringTable.aEm())
+			else if (action.Type.ToUpperInvariant() == StringTable.aEm())
 			{
 				stateBase = new ReviveTargetState(capture.Actor, step.Duration, target, action.GetInt(StringTable.aEN(), 100));
 			}
-			else if (action.Type.ToUpper() == StringTable.adK())
+			else if (action.Type.ToUpperInvariant() == StringTable.adK())
 			{
 				stateBase = new HugGuyInteraction(capture.Actor, step.Duration, target, config);
 			}
-			else if (action.Type.ToUpper() == StringTable.adL())
+			else if (action.Type.ToUpperInvariant() == StringTable.adL())
 			{
 				Ped partner = target;
 				stateBase = ((partner != null) ? (StateBase)new HandshakeState(capture.Actor, timeoutMs, partner, config) : new FaceTargetState(capture.Actor, timeoutMs, target, config, null));
 			}
-			else if (action.Type.ToUpper() == StringTable.adM())
+			else if (action.Type.ToUpperInvariant() == StringTable.adM())
 			{
 				Ped partner = target;
 				stateBase = ((partner != null) ? (StateBase)new HighFiveState(capture.Actor, timeoutMs, partner, config) : new FaceTargetState(capture.Actor, timeoutMs, target, config, null));
 			}
-			else if (action.Type.ToUpper() == StringTable.adN())
+			else if (action.Type.ToUpperInvariant() == StringTable.adN())
 			{
 				Ped partner = target;
 				stateBase = ((partner != null) ? (StateBase)new InsultGestureState(capture.Actor, timeoutMs, partner, config) : new FaceTargetState(capture.Actor, timeoutMs, target, config, null));
 			}
-			else if (action.Type.ToUpper() == StringTable.adE())
+			else if (action.Type.ToUpperInvariant() == StringTable.adE())
 			{
 				Ped reactionTarget = null;
 				bool pickAlly = action.GetParam(StringTable.BEv(), StringTable.IQ()) == StringTable.adV();
@@ -180,12 +180,12 @@ namespace ActionDispatch
 				}
 				stateBase = ((reactionTarget != null) ? (StateBase)new BystanderReaction(capture.Actor, timeoutMs, reactionTarget, config, false) : new FaceTargetState(capture.Actor, timeoutMs, target, config, null));
 			}
-			else if (action.Type.ToUpper() == StringTable.adf())
+			else if (action.Type.ToUpperInvariant() == StringTable.adf())
 			{
 				Ped victim = target;
 				stateBase = ((victim != null) ? (StateBase)new RearTakedownState(capture.Actor, timeoutMs, victim, config) : new FaceTargetState(capture.Actor, timeoutMs, target, config, null));
 			}
-			else if (action.Type.ToUpper() == StringTable.Jy())
+			else if (action.Type.ToUpperInvariant() == StringTable.Jy())
 			{
 				Ped opponent = target;
 				if (opponent != null)
@@ -201,7 +201,7 @@ namespace ActionDispatch
 					stateBase = new FaceTargetState(capture.Actor, timeoutMs, target, config, null);
 				}
 			}
-			else if (action.Type.ToUpper() == StringTable.ade())
+			else if (action.Type.ToUpperInvariant() == StringTable.ade())
 			{
 				Ped victim = null;
 				bool pickAlly = action.GetParam(StringTable.BEv(), StringTable.IQ()) == StringTable.adV();
@@ -222,11 +222,11 @@ namespace ActionDispatch
 				}
 				stateBase = ((victim != null) ? (StateBase)new HeadbuttTakedownState(capture.Actor, timeoutMs, victim, config) : new FaceTargetState(capture.Actor, timeoutMs, target, config, null));
 			}
-			else if (action.Type.ToUpper() == StringTable.aEA())
+			else if (action.Type.ToUpperInvariant() == StringTable.aEA())
 			{
 				stateBase = new WeaponSwitch(capture.Actor, step.Duration);
 			}
-			else if (action.Type.ToUpper() == StringTable.adC() || action.Type.ToUpper() == StringTable.kG())
+			else if (action.Type.ToUpperInvariant() == StringTable.adC() || action.Type.ToUpperInvariant() == StringTable.kG())
 			{
 				StateBase threatState;
 				if (!(target != null) || !target.IsPlayer || !PedQuery.C(config, capture.Actor))
@@ -239,7 +239,7 @@ namespace ActionDispatch
 				}
 				stateBase = threatState;
 			}
-			else if (action.Type.ToUpper() == StringTable.adD())
+			else if (action.Type.ToUpperInvariant() == StringTable.adD())
 			{
 				StateBase threatState;
 				if (!(target != null) || !target.IsPlayer || !PedQuery.C(config, capture.Actor))
@@ -252,11 +252,11 @@ namespace ActionDispatch
 				}
 				stateBase = threatState;
 			}
-			else if (action.Type.ToUpper() == StringTable.kg())
+			else if (action.Type.ToUpperInvariant() == StringTable.kg())
 			{
 				stateBase = new CombatTask(capture.Actor, step.Duration, target, config, action, (scene != null) ? scene.Interaction : null);
 			}
-			else if (action.Type.ToUpper() == StringTable.aEC())
+			else if (action.Type.ToUpperInvariant() == StringTable.aEC())
 			{
 				Interaction interaction = ((scene == null) ? null : scene.Interaction);
 				// Only one actor may fire the execution shot. Any other actor that reaches this
@@ -280,7 +280,7 @@ namespace ActionDispatch
 					stateBase = new CountdownState(capture.Actor, step.Duration, false);
 				}
 			}
-			else if (action.Type.ToUpper() == StringTable.bcU())
+			else if (action.Type.ToUpperInvariant() == StringTable.bcU())
 			{
 				if (target != null)
 				{
@@ -301,7 +301,7 @@ namespace ActionDispatch
 					stateBase = new CountdownState(capture.Actor, step.Duration, false);
 				}
 			}
-			else if (action.Type.ToUpper() == StringTable.JZ())
+			else if (action.Type.ToUpperInvariant() == StringTable.JZ())
 			{
 				if (target != null)
 				{
@@ -314,11 +314,11 @@ namespace ActionDispatch
 					stateBase = new CountdownState(capture.Actor, step.Duration, false);
 				}
 			}
-			else if (action.Type.ToUpper() == StringTable.bct() || action.Type.ToUpper() == StringTable.adA())
+			else if (action.Type.ToUpperInvariant() == StringTable.bct() || action.Type.ToUpperInvariant() == StringTable.adA())
 			{
 				stateBase = new ArgueState(capture.Actor, step.Duration, target, config, action.GetParam(StringTable.aGU(), StringTable.bDn()), action);
 			}
-			else if (action.Type.ToUpper() == StringTable.adB())
+			else if (action.Type.ToUpperInvariant() == StringTable.adB())
 			{
 				Ped fleer = capture.Actor;
 				int durationMs = step.Duration;
@@ -333,24 +333,24 @@ namespace ActionDispatch
 				}
 				stateBase = new Interactions2.FleeState(fleer, durationMs, threat, config, (scene != null) ? scene.Interaction : null);
 			}
-			else if (action.Type.ToUpper() == StringTable.Kw())
+			else if (action.Type.ToUpperInvariant() == StringTable.Kw())
 			{
 				stateBase = new StareState(capture.Actor, step.Duration, target, config, string.Equals(action.GetParam(StringTable.bDO(), StringTable.aGT()), StringTable.adV(), StringComparison.OrdinalIgnoreCase));
 			}
-			else if (action.Type.ToUpper() == StringTable.aDw())
+			else if (action.Type.ToUpperInvariant() == StringTable.aDw())
 			{
 				stateBase = new IdleWanderState(capture.Actor, step.Duration, action.GetInt(StringTable.aDX(), 1));
 			}
-			else if (action.Type.ToUpper() == StringTable.aEB())
+			else if (action.Type.ToUpperInvariant() == StringTable.aEB())
 			{
 				// Runs for a fixed 600000 ms (ten minutes) instead of the step's duration.
 				stateBase = new WritheState(capture.Actor, config, 600000);
 			}
-			else if (action.Type.ToUpper() == StringTable.adJ())
+			else if (action.Type.ToUpperInvariant() == StringTable.adJ())
 			{
 				stateBase = ConfrontState.CreateState(capture.Actor, target, step.Duration, action.GetParam(StringTable.ado(), StringTable.bDo()), action.GetParam(StringTable.adp(), StringTable.bDP()), action.GetParam(StringTable.aGV(), StringTable.IQ()), config);
 			}
-			else if (action.Type.ToUpper() == StringTable.bcs())
+			else if (action.Type.ToUpperInvariant() == StringTable.bcs())
 			{
 				Ped opponent = target;
 				if (opponent == null || !opponent.Exists() || opponent.IsDead)
@@ -364,7 +364,7 @@ namespace ActionDispatch
 				// by the step's timing.
 				stateBase = ((opponent != null && opponent.Exists() && !opponent.IsDead) ? (StateBase)new ConfrontState(capture.Actor, int.MaxValue, opponent, true) : new CountdownState(capture.Actor, step.Duration, false));
 			}
-			else if (action.Type.ToUpper() == StringTable.kh() || action.Type.ToUpper() == StringTable.kI() || action.Type.ToUpper() == StringTable.adx())
+			else if (action.Type.ToUpperInvariant() == StringTable.kh() || action.Type.ToUpperInvariant() == StringTable.kI() || action.Type.ToUpperInvariant() == StringTable.adx())
 			{
 				Ped opponent = target;
 				if (opponent == null || !opponent.Exists() || opponent.IsDead)
@@ -387,39 +387,39 @@ namespace ActionDispatch
 				Interaction interaction = ((scene != null) ? scene.Interaction : null);
 				stateBase = new ArmedCombatState(combatant, durationMs, leadTarget, actionDef, combatConfig, interaction);
 			}
-			else if (action.Type.ToUpper() == StringTable.Ku())
+			else if (action.Type.ToUpperInvariant() == StringTable.Ku())
 			{
 				bool countdownFlag = string.Equals(action.GetParam(StringTable.bDp(), StringTable.aGT()), StringTable.adV(), StringComparison.OrdinalIgnoreCase);
 				stateBase = new CountdownState(capture.Actor, step.Duration, countdownFlag);
 			}
-			else if (action.Type.ToUpper() == StringTable.adO())
+			else if (action.Type.ToUpperInvariant() == StringTable.adO())
 			{
 				string propName = action.GetParam(StringTable.bDQ(), StringTable.IQ()).Trim();
 				stateBase = new PropHandoffState(capture.Actor, step.Duration, action.GetParam(StringTable.ado(), StringTable.IQ()), action.GetParam(StringTable.adp(), StringTable.IQ()), action.GetInt(StringTable.so(), 0), propName, ParseVector3(action.GetParam(StringTable.bDq(), StringTable.IQ())), ParseVector3(action.GetParam(StringTable.bDR(), StringTable.IQ())), config, target, action.GetFloat(StringTable.bDr(), -1f), (scene != null) ? scene.Interaction : null, action.GetParam(StringTable.bDS(), StringTable.IQ()), action.GetFloat(StringTable.bDs(), -1f), action.GetParam(StringTable.bDT(), StringTable.IQ()), action.GetFloat(StringTable.bDt(), -1f), action.GetParam(StringTable.bDU(), StringTable.IQ()));
 			}
-			else if (action.Type.ToUpper() == StringTable.KV())
+			else if (action.Type.ToUpperInvariant() == StringTable.KV())
 			{
 				string fleeStyle = action.GetParam(StringTable.we(), StringTable.aDT());
 				// The two numbers are fixed constants passed in rather than read from the action.
 				stateBase = new StateFlee(capture.Actor, step.Duration, target, fleeStyle, 150f, 80f, true);
 			}
-			else if (action.Type.ToUpper() == StringTable.KW())
+			else if (action.Type.ToUpperInvariant() == StringTable.KW())
 			{
 				stateBase = new HandsUpState3(capture.Actor, step.Duration);
 			}
-			else if (action.Type.ToUpper() == StringTable.kH())
+			else if (action.Type.ToUpperInvariant() == StringTable.kH())
 			{
 				stateBase = new PedFollowState(capture.Actor, step.Duration, target, action.GetParam(StringTable.aEj(), StringTable.aEK()));
 			}
-			else if (action.Type.ToUpper() == StringTable.aEL())
+			else if (action.Type.ToUpperInvariant() == StringTable.aEL())
 			{
 				stateBase = new LookAtGestureState(capture.Actor, step.Duration, target, action.GetParam(StringTable.wt(), StringTable.aEl()));
 			}
-			else if (action.Type.ToUpper() == StringTable.aDv())
+			else if (action.Type.ToUpperInvariant() == StringTable.aDv())
 			{
 				stateBase = new Interactions2.FollowTargetState(capture.Actor, step.Duration, null, null, config);
 			}
-			else if (action.Type.ToUpper() == StringTable.Kv())
+			else if (action.Type.ToUpperInvariant() == StringTable.Kv())
 			{
 				// Records each actor's exit only once per interaction; the log line is written
 				// only the first time.
@@ -430,19 +430,19 @@ namespace ActionDispatch
 				}
 				stateBase = new WanderState(capture.Actor, step.Duration);
 			}
-			else if (action.Type.ToUpper() == StringTable.bcT() || action.Type.ToUpper() == StringTable.adt())
+			else if (action.Type.ToUpperInvariant() == StringTable.bcT() || action.Type.ToUpperInvariant() == StringTable.adt())
 			{
 				stateBase = new PedFollowTargetState(capture.Actor, step.Duration, action.GetParam(StringTable.adU(), StringTable.qF()), target, string.Equals(action.GetParam(StringTable.adu(), StringTable.aGT()), StringTable.adV(), StringComparison.OrdinalIgnoreCase), action.GetInt(StringTable.bCc(), 1500), action.GetFloat(StringTable.bCD(), 20f));
 			}
-			else if (action.Type.ToUpper() == StringTable.aFn())
+			else if (action.Type.ToUpperInvariant() == StringTable.aFn())
 			{
 				stateBase = new RobberyGiveMoneyState(capture.Actor, step.Duration, target, action.GetParam(StringTable.ado(), StringTable.bDv()), action.GetParam(StringTable.adp(), StringTable.bDW()), action.GetParam(StringTable.bDQ(), StringTable.Bzm()), action.GetInt(StringTable.bDw(), 0), action.GetFloat(StringTable.bDX(), 9f), action.GetFloat(StringTable.bDx(), 1.2f), action.GetInt(StringTable.bDY(), 4500));
 			}
-			else if (action.Type.ToUpper() == StringTable.bcu())
+			else if (action.Type.ToUpperInvariant() == StringTable.bcu())
 			{
 				stateBase = StateSearchBody.ForRegisteredGroundPickup(capture.Actor, step.Duration, config, action.GetFloat(StringTable.bDy(), 1.5f));
 			}
-			else if (action.Type.ToUpper() == StringTable.adI())
+			else if (action.Type.ToUpperInvariant() == StringTable.adI())
 			{
 				stateBase = new DisarmState(capture.Actor, step.Duration, target);
 			}

@@ -122,7 +122,7 @@ namespace InteractV
 
                 ActorAction action = new ActorAction
                 {
-                    Type = rule.ToUpper(),
+                    Type = rule.ToUpperInvariant(),
                     Target = StringTable.TextSlot889(),
                     Parameters = request.Parameters ?? new Dictionary<string, string>()
                 };

@@ -176,7 +176,7 @@ namespace InteractV.Runtime
 
             // Mappings are matched against the upper-cased step type, so a mapping's StepType must
             // be written in upper case to ever match.
-            string stepType = stepDef.Type?.ToUpper() ?? StringTable.IQ();
+            string stepType = stepDef.Type?.ToUpperInvariant() ?? StringTable.IQ();
             var inter = _context.Interaction;
             foreach (var profilePair in _actorProfiles)
             {
@@ -1279,7 +1279,7 @@ namespace InteractV.Runtime
             // else ends the scene.
             if (_context.Interaction != null && !isExemptFromRecruitCheck && gangProfile?.GroupType != StringTable.Ij())
             {
-                string stepType = currentStep.Type?.ToUpper() ?? StringTable.IQ();
+                string stepType = currentStep.Type?.ToUpperInvariant() ?? StringTable.IQ();
                 bool isWatchedStepType = stepType == StringTable.adC() || stepType == StringTable.kG() || stepType == StringTable.adD()
                     || stepType == StringTable.kh() || stepType == StringTable.kI() || stepType == StringTable.ki()
                     || stepType == StringTable.kg() || stepType == StringTable.kH();
