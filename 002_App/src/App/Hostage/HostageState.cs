@@ -415,6 +415,8 @@ namespace App.Hostage
                 Abort(string.Format(StringTable.AbortOtherTaker(), interaction_.HostageTakerHandle) + StringTable.AbortOtherTakerSuffix());
                 return;
             }
+            Function.Call(Hash.CLEAR_PED_LAST_WEAPON_DAMAGE, victim_.Handle);
+            Function.Call(Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY, victim_.Handle);
             if (interaction_ != null)
             {
                 interaction_.HostageTakerHandle = Ped.Handle;
