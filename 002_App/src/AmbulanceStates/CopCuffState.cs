@@ -494,7 +494,7 @@ namespace AmbulanceStates
         private string PickApproachClip()
         {
             float headingRadians = suspect.Heading * 3.1415927f / 180f;
-            Vector3 facing = new Vector3((float)Math.Sin((double)headingRadians), (float)Math.Cos((double)headingRadians), 0f);
+            Vector3 facing = new Vector3(-(float)Math.Sin((double)headingRadians), (float)Math.Cos((double)headingRadians), 0f);
             Vector3 toCop = Ped.Position - suspect.Position;
             facing.Z = 0f;
             toCop.Z = 0f;

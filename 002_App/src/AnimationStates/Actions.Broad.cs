@@ -195,11 +195,11 @@ namespace AnimationStates
                 yaw);
 
             // A non-zero tuning value pushes the scene origin along the facing yaw. With yaw 90
-            // the direction is (1, 0), so a value of 0.2 moves the origin 0.2 m along +X.
+            // the direction is (-1, 0), so a value of 0.2 moves the origin 0.2 m along -X.
             var apart = StateTuning.Get(StringTable.azJ());
             if (apart != 0f)
             {
-                var toward = new Vector3((float)Math.Sin(yaw * Math.PI / 180.0), (float)Math.Cos(yaw * Math.PI / 180.0), 0f);
+                var toward = new Vector3(-(float)Math.Sin(yaw * Math.PI / 180.0), (float)Math.Cos(yaw * Math.PI / 180.0), 0f);
                 origin.Meet += toward * apart;
             }
 

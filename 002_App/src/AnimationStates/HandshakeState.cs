@@ -176,7 +176,7 @@ namespace AnimationStates
             if (offset != 0f)
             {
                 float rad = sceneHeading * (float)Math.PI / 180f;
-                Vector3 fwd = new Vector3((float)Math.Sin(rad), (float)Math.Cos(rad), 0f);
+                Vector3 fwd = new Vector3(-(float)Math.Sin(rad), (float)Math.Cos(rad), 0f);
                 stage.Meet += fwd * offset;
             }
             // Start positions are recorded so a later log can show how far each ped was moved into

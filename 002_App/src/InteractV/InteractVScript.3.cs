@@ -215,10 +215,10 @@ namespace InteractV
             sceneYaw = NormalizeHeading(AnchorHeading + spec.SceneYawDeg);
 
             // Worked example: at sceneYaw 0, forward is (0,1,0) and right is (1,0,0). At 90,
-            // forward is (1,0,0) and right is (0,-1,0). Right is always forward turned 90 degrees
+            // forward is (-1,0,0) and right is (0,1,0). Right is always forward turned 90 degrees
             // clockwise in the XY plane.
             float yawRad = sceneYaw * 3.1415927f / 180.0f;
-            Vector3 forward = new Vector3((float)Math.Sin(yawRad), (float)Math.Cos(yawRad), 0.0f);
+            Vector3 forward = new Vector3(-(float)Math.Sin(yawRad), (float)Math.Cos(yawRad), 0.0f);
             Vector3 right = new Vector3(forward.Y, -forward.X, 0.0f);
 
             // For example, AnchorOffsetForward 2 at sceneYaw 0 moves the origin 2 units along +Y.

@@ -88,9 +88,9 @@ namespace App.PhoneSettings
         internal static PositionHeading OffsetAnchor(PositionHeading anchor, float lateralOffset, float forwardOffset, float headingOffset)
         {
             // Converts heading to a forward vector: heading 0 gives (0,1) and heading 90 gives
-            // (1,0).
+            // (-1,0).
             float rad = anchor.Heading * 3.1415927f / 180f;
-            Vector3 forward = new Vector3((float)System.Math.Sin(rad), (float)System.Math.Cos(rad), 0f);
+            Vector3 forward = new Vector3(-(float)System.Math.Sin(rad), (float)System.Math.Cos(rad), 0f);
             // The lateral axis is forward rotated by -90 degrees. At heading 0 a positive lateral
             // offset moves toward +X.
             Vector3 lateral = new Vector3(forward.Y, -forward.X, 0f);
