@@ -398,6 +398,18 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void PullOver_AStopAtOnce_EndsWhenTheCarStandsStill()
+        {
+            Vehicle car = World.CreateVehicle(new Model("baller"), Vector3.Zero);
+            Ped driver = car.CreatePedOnSeat(VehicleSeat.Driver, new Model("a_m_y_skater_01"));
+            var machine = new PedStateMachine(driver);
+            machine.SetState(new Interactions2.PullOverState(driver, 3000, config, null, true));
+            Tick(machine, 100);
+            Tick(machine, 100);
+            Assert.True(machine.IsStateDone());
+        }
+
+        [Fact]
         public void ReactionStateFactory_Pursue_FollowsALeaderWhoLeftTheScene()
         {
             Ped leaderA = NewPed(0f);

@@ -39,12 +39,23 @@ namespace InteractV.Tests.Script
             Assert.DoesNotContain("!! exception", output.ToString());
         }
 
+        [Fact]
+        public void APedHurtBeforeTheHoldIsStillHeld()
+        {
+            var output = new StringWriter();
+            Host.ScriptHost host = StartHold(output, out Ped victim, 150);
+            Assert.True(victim.IsAttached());
+            host.Execute("quit");
+            Assert.DoesNotContain("!! exception", output.ToString());
+        }
+
         /// <summary>The start with the ped menu on, the player armed, and the hostage item picked on the nearest ped.</summary>
-        private static Host.ScriptHost StartHold(StringWriter output, out Ped victim)
+        private static Host.ScriptHost StartHold(StringWriter output, out Ped victim, int victimHealth = 0)
         {
             Host.ScriptHost host = ScriptStart.Host(output, "[PLAYER_COMMAND]", "Enabled=true");
             Ped player = Game.Player.Character;
             victim = ScriptStart.NearestPed();
+            if (victimHealth > 0) host.Execute("health " + victim.Handle + " " + victimHealth);
             host.Execute("weapon " + player.Handle + " Pistol");
             host.Execute("tick 600");
             host.Execute("place " + player.Handle + " 248.5 -999.5");

@@ -76,6 +76,22 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void TheBugReportMenuStillOpensAfterTheMenusAreRebuilt()
+        {
+            Config config = NewConfig();
+            config.BugReportEnabled = true;
+            config.BugReportWebhookUrl = "https://example.invalid/hook";
+            menu = Build(config);
+
+            // A language change rebuilds every menu through ApplyConfig.
+            menu.ApplyConfig(config);
+            menu.ShowBugReportMenu();
+            Frame();
+
+            Assert.True(menu.AreMenusVisible());
+        }
+
+        [Fact]
         public void TheRecruitsSubmenuTogglesRecruitsJoiningInteractions()
         {
             Config config = NewConfig();

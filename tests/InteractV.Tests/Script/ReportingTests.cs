@@ -355,6 +355,19 @@ namespace InteractV.Tests.Script
             Assert.All(crew, ped => Assert.False(ped.IsPersistent));
         }
 
+        [Fact]
+        public void GangRegistry_ConvoyBoardingGivesEachOccupantItsOwnSeat()
+        {
+            var registry = new GangRegistry(config, new Random(7), new TerritoryEngine(config), null, null, null, null);
+            Vehicle car = World.CreateVehicle(new Model("baller"), new Vector3(10f, 0f, 0f));
+            var slot = new ConquestConvoyVehicleSlot { Vehicle = car, Occupants = { NewPed(14f), NewPed(16f) } };
+
+            typeof(GangRegistry).GetMethod("BeginBoarding", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(registry, new object[] { new ConquestVehicleConvoyContext(), slot, 0 });
+
+            Assert.Equal(2, slot.OccupantSeats.Where(seat => seat != VehicleSeat.None).Distinct().Count());
+        }
+
         // ---- a step's transport ----
 
         /// <summary>A transport controller that has given up, as a lost driver or vehicle leaves it.</summary>

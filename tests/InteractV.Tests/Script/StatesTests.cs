@@ -274,6 +274,23 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void CombatApproach_OnceInCombat_EndsWhenItsTargetDies()
+        {
+            Ped dog = NewPed(0f);
+            Ped rival = NewPed(10f);
+            var interaction = new Interaction { LeaderA = NewPed(1f), LeaderB = rival, Phase = InteractV.Enums.Phase.Combat };
+            var state = new CombatApproachState(dog, interaction, true, config, new Random(1));
+            var machine = new PedStateMachine(dog);
+            machine.SetState(state);
+            Tick(machine, 100);
+            Assert.True(dog.IsInCombatAgainst(rival));
+
+            rival.Health = 0;
+            Tick(machine, 100);
+            Assert.True(state.IsDone);
+        }
+
+        [Fact]
         public void VehiclePatrol_DrivesTheColumnAndFinishesWhenAMemberFights()
         {
             Vehicle lead = World.CreateVehicle(new Model("crusader"), new Vector3(0f, 0f, 0f));
@@ -305,6 +322,26 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void MedicTreat_WithNoCorpses_BoardsAndDrives_WithoutEndingAsStuckOnTheNextTick()
+        {
+            Ped leader = NewPed(0f);
+            Vehicle ambulance = World.CreateVehicle(new Model("ambulance"), new Vector3(5f, 0f, 0f));
+            var interaction = new Interaction { LeaderA = leader, LeaderB = NewPed(20f), LeaderAOriginalVehicle = ambulance };
+            var state = new MedicTreatState(leader, 600000, null, interaction, config);
+            var machine = new PedStateMachine(leader);
+            machine.SetState(state);
+
+            for (int i = 0; i < 10 && !WasTasked(leader, "TASK_VEHICLE_DRIVE_TO_COORD"); i++)
+            {
+                Tick(machine, 100);
+            }
+            Assert.True(WasTasked(leader, "TASK_VEHICLE_DRIVE_TO_COORD"));
+
+            Tick(machine, 100);
+            Assert.False(state.IsDone, "the state ended as stuck on the tick after the drive task");
+        }
+
+        [Fact]
         public void VehiclePatrol_FinishesWhenTheLeaderLosesItsVehicle()
         {
             Vehicle lead = World.CreateVehicle(new Model("crusader"), Vector3.Zero);
@@ -316,6 +353,18 @@ namespace InteractV.Tests.Script
             lead.Delete();
             Tick(machine, 100);
             Assert.True(patrol.f());
+        }
+
+        [Fact]
+        public void ItemExchange_AGiverFacingTheReceiverPlaysTheExchange()
+        {
+            Ped giver = NewPed(0f);
+            Ped receiver = NewPed(0f, 1f);
+            var machine = new PedStateMachine(giver);
+            machine.SetState(new ItemExchangeState(giver, receiver, "dict", "give", "take", config));
+
+            Assert.False(machine.IsStateDone());
+            Assert.True(WasTasked(receiver, "TASK_PLAY_ANIM"));
         }
     }
 }
