@@ -125,11 +125,11 @@ namespace ActionDispatch
                     return false;
             }
 
-            GangProfile profile = PedQuery.A(_config, ped);
+            GangProfile profile = PedQuery.GetGangProfile(_config, ped);
             if (profile != null)
                 PedUtils.ApplyGangRelationship(ped, profile);
 
-            PedQuery.A(ped, StringTable.bbt());
+            PedQuery.TagPed(ped, StringTable.bbt());
             Ally newAlly = new Ally(ped);
             allies.Add(newAlly);
             NotifyAllyAdded(newAlly, isTeamA);
@@ -198,10 +198,10 @@ namespace ActionDispatch
                 return;
             }
 
-            if (!string.Equals(PedQuery.A(_config), StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(PedQuery.GetPlayerGroupType(_config), StringTable.gr(), StringComparison.OrdinalIgnoreCase))
                 return;
 
-            HashSet<GangId> playerGangs = new HashSet<GangId>(PedQuery.a(_config));
+            HashSet<GangId> playerGangs = new HashSet<GangId>(PedQuery.GetPlayerGangs(_config));
             bool ownsA = playerGangs.Contains(interaction.GangA);
             bool ownsB = playerGangs.Contains(interaction.GangB);
             if (!ownsA && !ownsB)
@@ -275,7 +275,7 @@ namespace ActionDispatch
             if (interaction?.LeaderA == null || !interaction.LeaderA.Exists())
                 return false;
 
-            GangProfile profile = PedQuery.A(_config, interaction.LeaderA);
+            GangProfile profile = PedQuery.GetGangProfile(_config, interaction.LeaderA);
             if (profile == null || !string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
                 return false;
 

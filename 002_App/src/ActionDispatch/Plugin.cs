@@ -132,7 +132,7 @@ internal sealed class PedVehicleScanner
 
 	private void ScanPeds(Vector3 aaOrigin, int abNow, HashSet<int> acSeen)
 	{
-		foreach (Ped val in PedQuery.A(aaOrigin, ScanRadius))
+		foreach (Ped val in PedQuery.GetNearbyPeds(aaOrigin, ScanRadius))
 		{
 			string type;
 			if ((Entity)(object)val == (Entity)null || !((PoolObject)val).Exists() || val.IsPlayer || ((Entity)val).IsDead || !((Entity)val).IsPersistent || !W.A(val, out type))
@@ -148,7 +148,7 @@ internal sealed class PedVehicleScanner
 
 	private void ScanVehicles(Vector3 aaOrigin, int abNow, HashSet<int> acSeen)
 	{
-		foreach (Vehicle val in PedQuery.a(aaOrigin, ScanRadius))
+		foreach (Vehicle val in PedQuery.GetNearbyVehicles(aaOrigin, ScanRadius))
 		{
 			string type;
 			if ((Entity)(object)val != (Entity)null && ((PoolObject)val).Exists() && !((Entity)val).IsDead && ((Entity)val).IsPersistent && W.A(val, out type))

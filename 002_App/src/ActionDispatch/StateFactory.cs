@@ -229,7 +229,7 @@ namespace ActionDispatch
 			else if (action.Type.ToUpperInvariant() == StringTable.adC() || action.Type.ToUpperInvariant() == StringTable.kG())
 			{
 				StateBase threatState;
-				if (!(target != null) || !target.IsPlayer || !PedQuery.C(config, capture.Actor))
+				if (!(target != null) || !target.IsPlayer || !PedQuery.IsGangMember(config, capture.Actor))
 				{
 					threatState = new ThreatResponseState(capture.Actor, timeoutMs, target, action, step, sceneName, config);
 				}
@@ -242,7 +242,7 @@ namespace ActionDispatch
 			else if (action.Type.ToUpperInvariant() == StringTable.adD())
 			{
 				StateBase threatState;
-				if (!(target != null) || !target.IsPlayer || !PedQuery.C(config, capture.Actor))
+				if (!(target != null) || !target.IsPlayer || !PedQuery.IsGangMember(config, capture.Actor))
 				{
 					threatState = new ThreatResponseState(capture.Actor, timeoutMs, target, action, step, sceneName, config);
 				}
@@ -287,7 +287,7 @@ namespace ActionDispatch
 					Ped rival = target;
 					System.Random random = new Random();
 					List<PropAttachment> props = PropSearch.BuildTargetList(capture.Actor, rival, action.GetFloat(StringTable.bDC(), 15f), random);
-					GangId gangId = PedQuery.B(config, capture.Actor);
+					GangId gangId = PedQuery.GetGangId(config, capture.Actor);
 					SpawnState spawnState = new SpawnState();
 					spawnState.SetHasTarget(true);
 					spawnState.SetAttempts(0);

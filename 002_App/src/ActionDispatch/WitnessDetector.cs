@@ -132,12 +132,6 @@ namespace ActionDispatch
         public static bool IsWitness(Ped ped) => IsLawEnforcementPed(ped);
 
         /// <summary>Same as IsGangMember.</summary>
-        public static bool A(Ped ped, Config config) => IsGangMember(ped, config);
-
-        /// <summary>Same as IsGangMember.</summary>
         public static bool IsAvailable(Ped ped, Config config) => IsGangMember(ped, config);
-
-        /// <summary>Same as IsPlayerInGang.</summary>
-        public static bool A(Config config) => IsPlayerInGang(config);
     }
 }

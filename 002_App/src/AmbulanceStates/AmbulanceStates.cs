@@ -482,7 +482,7 @@ return;
 }
 Ped driver=target.Driver;
 // A driver that passes PedQuery.d leaves the vehicle untouched, siren and persistence included.
-if (driver!=null && driver.Exists() && global::Support.PedQuery.d(driver)) {
+if (driver!=null && driver.Exists() && global::Support.PedQuery.IsExcludedPed(driver)) {
 InteractV.Helpers.DebugUtils.Log(this.config,string.Format(StringTable.btZ(),this.Ped.Handle,target.Handle,driver.Handle));
 return;
 }

@@ -192,7 +192,7 @@ namespace Animations
                 }
             }
 
-            foreach (Vehicle candidate in PedQuery.a(center, OuterRadius))
+            foreach (Vehicle candidate in PedQuery.GetNearbyVehicles(center, OuterRadius))
             {
                 if (candidate == null || !candidate.Exists() || trackedVehicles.ContainsKey(candidate.Handle) || !IsControllableVehicle(candidate)) continue;
                 float distance = candidate.Position.DistanceTo(center);

@@ -63,7 +63,7 @@ namespace InteractV
             // LeaderA is required even though LeaderB is used for distances below.
             if (ia == null || ia.LeaderA == null || !ia.LeaderA.Exists()) return false;
 
-            var peds = PedQuery.A(ia.LeaderA.Position, 80f)
+            var peds = PedQuery.GetNearbyPeds(ia.LeaderA.Position, 80f)
                 .Where(p => p != null && p.Exists() && !p.IsPlayer);
             // Only the first InteractionDetected condition is read; without one, the entrance
             // radius is 20.
@@ -161,7 +161,7 @@ namespace InteractV
             var nearby = new NearbyPedFilter { Ped = origin };
             if (origin == null || !origin.Exists() || origin.IsDead) return null;
 
-            var peds = PedQuery.A(origin.Position, 140f)
+            var peds = PedQuery.GetNearbyPeds(origin.Position, 140f)
                 .Where(nearby.IsOtherFreePed)
                 .OrderBy(p => origin.Position.DistanceTo(p.Position))
                 .ToList();
@@ -172,7 +172,7 @@ namespace InteractV
             {
                 if (!IsFriendlyPed(gang)) continue;
                 if (processedGang.Contains(gang.Handle)) continue;
-                if (PedQuery.A(gang.Handle)) continue;
+                if (PedQuery.IsHandleReserved(gang.Handle)) continue;
 
                 if (pedCooldowns.TryGetValue(gang.Handle, out var until))
                 {
@@ -183,7 +183,7 @@ namespace InteractV
                 if (gang.IsInVehicle() && gang.SeatIndex != VehicleSeat.Driver) continue;
                 if (IsInSuitableVehicle(gang)) continue;
 
-                if (PedQuery.a(gang, PedQuery.gyi))
+                if (PedQuery.IsInInteraction(gang, PedQuery.gyi))
                 {
                     DebugUtils.Log(config, string.Format(StringTable.kB(), gang.Handle));
                     continue;
@@ -192,7 +192,7 @@ namespace InteractV
                 // Recording the handle here keeps the second ClaimNearbyPed call in RunInteraction
                 // from picking the same ped.
                 processedGang.Add(gang.Handle);
-                PedQuery.A(gang.Handle, 12000);
+                PedQuery.Reserve(gang.Handle, 12000);
                 DebugUtils.Log(config, $"COP/TA counter {gang.Handle} engaging while original NPC handles the player");
                 return gang;
             }
@@ -219,8 +219,8 @@ namespace InteractV
             leader.BlockPermanentEvents = true;
             Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, leader.Handle, true);
             Function.Call(Hash.SET_PED_COMBAT_ABILITY, leader.Handle, 0);
-            var groupA = PedQuery.B(config, counterPed);
-            var groupB = PedQuery.B(config, leader);
+            var groupA = PedQuery.GetGangId(config, counterPed);
+            var groupB = PedQuery.GetGangId(config, leader);
 
             TryStartInteraction(counterPed, leader, groupA, groupB, def);
 
@@ -235,7 +235,7 @@ namespace InteractV
 
             // Runs whether or not an interaction was found.
             pedBehaviors.Remove(leader.Handle);
-            PedQuery.a(counterPed.Handle);
+            PedQuery.ReleaseHandle(counterPed.Handle);
             DebugUtils.Log(config, $"COP/TA counter issued for ped={leader.Handle}, counterPed={counterPed.Handle}");
             return copInteraction != null;
         }
@@ -270,7 +270,7 @@ namespace InteractV
             if (origin == null || !origin.Exists()) return null;
             Ped best = null;
             float bestDist = float.MaxValue;
-            foreach (var m in PedQuery.A(origin.Position, 80f))
+            foreach (var m in PedQuery.GetNearbyPeds(origin.Position, 80f))
             {
                 if (!IsFriendlyPed(m)) continue;
                 float d = origin.Position.DistanceTo(m.Position);
@@ -327,7 +327,7 @@ namespace InteractV
         {
             var filter = new LivePedDistance { Owner = this, Ped = origin };
             if (origin == null || !origin.Exists()) return null;
-            var candidates = PedQuery.A(origin.Position, radius)
+            var candidates = PedQuery.GetNearbyPeds(origin.Position, radius)
                 .Where(filter.IsLiveNearbyPed)
                 .OrderBy(p => origin.Position.DistanceTo(p.Position))
                 .Take(3)
@@ -365,7 +365,7 @@ namespace InteractV
 
         private static bool IsValidInteraction(Interaction ia)
         {
-            return PedQuery.a(ia);
+            return PedQuery.AreAnyNPCsInActiveCombat(ia);
         }
 
         private static bool IsSpecialInteractionName(string name)
@@ -432,7 +432,7 @@ namespace InteractV
 
             Ped best = null;
             float bestD = float.MaxValue;
-            foreach (var p in PedQuery.A(leader.Position, 30f))
+            foreach (var p in PedQuery.GetNearbyPeds(leader.Position, 30f))
             {
                 if (p == null || !p.Exists() || p.IsDead || p.IsPlayer) continue;
                 if (processed.Contains(p.Handle)) continue;
@@ -446,8 +446,8 @@ namespace InteractV
 
             if (best == null) return false;
 
-            var groupLeader = PedQuery.B(config, leader);
-            var groupTarget = PedQuery.B(config, best);
+            var groupLeader = PedQuery.GetGangId(config, leader);
+            var groupTarget = PedQuery.GetGangId(config, best);
             var pair = TryStartInteraction(leader, best, groupLeader, groupTarget, def);
             DebugUtils.Log(config, $"ActionDef {actionType} applied {leader.Handle}->{best.Handle} applied={pair != null}");
             return pair != null;

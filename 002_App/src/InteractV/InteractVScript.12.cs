@@ -64,7 +64,7 @@ namespace InteractV
 
             if (!actor.IsDead)
             {
-                if (PedQuery.d(actor)) { DebugUtils.Log(config, string.Format(StringTable.kP(), (object)actor.Handle, (object)weaponHash)); return; }
+                if (PedQuery.IsExcludedPed(actor)) { DebugUtils.Log(config, string.Format(StringTable.kP(), (object)actor.Handle, (object)weaponHash)); return; }
                 // Disarm roll: failing it leaves the ped holding its weapon
                 int disarmChancePct = Math.Max(0, Math.Min(100, config.GangWeaponDisarmChancePct));
                 if (random.Next(100) >= disarmChancePct)
@@ -138,7 +138,7 @@ namespace InteractV
             int killerHandle = Function.Call<int>(Hash.GET_PED_SOURCE_OF_DEATH, actor.Handle);
             // A non-positive handle or an entity that is not a ped leaves killer null.
             Ped killer = (killerHandle > 0 ? Entity.FromHandle(killerHandle) : null) as Ped;
-            GangId killerGangId = killer != null && killer.Exists() ? PedQuery.B(config, killer) : GangId.None;
+            GangId killerGangId = killer != null && killer.Exists() ? PedQuery.GetGangId(config, killer) : GangId.None;
 
             uint    groupHash         = Function.Call<uint>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, actor.Handle);
             uint    killerGroupHash   = killer != null && killer.Exists() ? Function.Call<uint>(Hash.GET_PED_RELATIONSHIP_GROUP_HASH, killer.Handle) : 0u;
@@ -164,7 +164,7 @@ namespace InteractV
             // returns it. When distances are equal, the first ped found is kept.
             float     bestD   = radius;
 
-            foreach (Ped ped in PedQuery.A(disarmedGangActor.Position, radius))
+            foreach (Ped ped in PedQuery.GetNearbyPeds(disarmedGangActor.Position, radius))
             {
                 if (!IsValidRivalTarget(ped, disarmedGangActor, gangId, weaponHash))
                     continue;
@@ -205,14 +205,14 @@ namespace InteractV
                 return false;
             }
 
-            if (PedQuery.d(pickupActor)) return false;
+            if (PedQuery.IsExcludedPed(pickupActor)) return false;
 
 
             // Actor should be in combat 
             if (!pickupActor.IsInCombat && !pickupActor.IsShooting) return false ;
 
             // Must belong to a different, real gang
-            GangId actorGangId = PedQuery.B(config, pickupActor);
+            GangId actorGangId = PedQuery.GetGangId(config, pickupActor);
             // Civil and same-gang peds never qualify.
             if (actorGangId == GangId.None || actorGangId == GangId.Civil || actorGangId == gangId) return false;
 
@@ -375,7 +375,7 @@ namespace InteractV
         private GangId GetPedGang(Ped ba)
         {
             if (ba != null && ba.Exists())
-                return PedQuery.c(config, ba);
+                return PedQuery.GetGangId(config, ba);
             return GangId.None;
         }
         private bool IsHostileGangPed2(Ped ba)
@@ -496,7 +496,7 @@ namespace InteractV
             }
 
             this.ResolveAftermath(at, wait);
-            PedQuery.A(at, wait, config);
+            PedQuery.EndInteraction(at, wait, config);
         }
 
 
@@ -555,7 +555,7 @@ namespace InteractV
         /// </summary>
         private void ApplyStandingChange(Interaction at)
         {
-            GangId pSideId = PedQuery.c(config);
+            GangId pSideId = PedQuery.GetPlayerGang(config);
 
             if (pSideId == GangId.None)
                 return;
@@ -731,7 +731,7 @@ namespace InteractV
 
             // Takes the first ped of the losing gang within 25 units of the spot centre, in query
             // order.
-            var lead = PedQuery.A(center, 25f)
+            var lead = PedQuery.GetNearbyPeds(center, 25f)
                 .FirstOrDefault(p => GetPedGang(p) == from);
             if (lead == null) return;
 

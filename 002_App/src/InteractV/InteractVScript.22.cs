@@ -500,7 +500,7 @@ public partial class InteractVScript : Script
 		// Only existing, living peds are passed on; others are silently skipped.
 		if (ba != null && ba.Exists() && !ba.IsDead)
 		{
-			PedQuery.A(ba.Handle, bb.Index);
+			PedQuery.Reserve(ba.Handle, bb.Index);
 		}
 	}
 
@@ -513,7 +513,7 @@ public partial class InteractVScript : Script
 		}
 		// Falls back to defaultPoliceReaction when the ped has no gang profile or its profile has no
 		// PoliceReaction.
-		PoliceReactionProfile bd = PedQuery.A(config, ba)?.PoliceReaction ?? defaultPoliceReaction;
+		PoliceReactionProfile bd = PedQuery.GetGangProfile(config, ba)?.PoliceReaction ?? defaultPoliceReaction;
 		StartPoliceReaction(ba, bc.Ped, bd, bb);
 	}
 
@@ -560,7 +560,7 @@ public partial class InteractVScript : Script
 		// count rises.
 		if (ba != null && ba.Exists() && !ba.IsDead && !ba.IsPlayer)
 		{
-			PedQuery.A(ba, null, VehicleSeat.None);
+			PedQuery.ReleasePedSeat(ba, null, VehicleSeat.None);
 			bb.Count++;
 		}
 	}
@@ -569,7 +569,7 @@ public partial class InteractVScript : Script
 	{
 		if (ba != null && ba.Exists() && !ba.IsDead)
 		{
-			return PedQuery.B(config, ba) == GangId.Cop;
+			return PedQuery.GetGangId(config, ba) == GangId.Cop;
 		}
 		return false;
 	}
@@ -578,7 +578,7 @@ public partial class InteractVScript : Script
 	{
 		if (ba != null && ba.Exists() && !ba.IsDead)
 		{
-			return PedQuery.B(config, ba) == GangId.Cop;
+			return PedQuery.GetGangId(config, ba) == GangId.Cop;
 		}
 		return false;
 	}

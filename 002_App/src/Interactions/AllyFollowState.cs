@@ -428,7 +428,7 @@ namespace Interactions
                         // The player is considered only as a last resort, never when the player
                         // leads this side, and not while WitnessDetector reports a block.
                         bool playerIsLeader = currentLeader != null && currentLeader.Exists() && player != null && currentLeader.Handle == player.Handle;
-                        bool blocked = WitnessDetector.A(config);
+                        bool blocked = WitnessDetector.IsPlayerInGang(config);
                         if (blocked)
                         {
                             DebugUtils.LogState(config, StringTable.CiA() + Ped.Handle.ToString(), string.Format(StringTable.Cia(), Ped.Handle));
@@ -767,7 +767,7 @@ namespace Interactions
                 interaction.ExitedActors.Add(allyPed.Handle);
             }
 
-            PedQuery.A(allyPed, ally.OriginalPos, ally.WasUsingScenario, false, null, null, VehicleSeat.None, false, false, false, false, false, false, null, false);
+            PedQuery.ReleasePed(allyPed, ally.OriginalPos, ally.WasUsingScenario, false, null, null, VehicleSeat.None, false, false, false, false, false, false, null, false);
 
             RemoveSceneStateMachine(allyPed);
         }
@@ -970,7 +970,7 @@ namespace Interactions
 
             // One shocking event is made around the pusher and nearby ambient peds react to it;
             // players, animals, persistent peds and peds ignoring events are left alone.
-            int shockingEvent = PedQuery.A(108, Ped, 9000);
+            int shockingEvent = PedQuery.AddShockingEvent(108, Ped, 9000);
             foreach (GTA.Ped p in World.GetNearbyPeds(Ped.Position, 25f))
             {
                 int pType = Function.Call<int>(Hash.GET_PED_TYPE, p.Handle);
@@ -1302,7 +1302,7 @@ namespace Interactions
                 }
                 // Peds that WitnessDetector flags, that are falling, fleeing, moving over 2 m/s or
                 // using a scenario are skipped.
-                if (WitnessDetector.A(candidate, config) || candidate.IsRagdoll || candidate.IsFleeing || !IsCalm(candidate) || IsUsingScenario(candidate))
+                if (WitnessDetector.IsGangMember(candidate, config) || candidate.IsRagdoll || candidate.IsFleeing || !IsCalm(candidate) || IsUsingScenario(candidate))
                 {
                     continue;
                 }

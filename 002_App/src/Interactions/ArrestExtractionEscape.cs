@@ -64,7 +64,7 @@ namespace Interactions
 
             ClearTasks();
 
-            gangId = PedQuery.B(config, Ped);
+            gangId = PedQuery.GetGangId(config, Ped);
             if (config != null && config.GangLoadouts != null)
             {
                 config.GangLoadouts.TryGetValue(gangId, out gangProfile);

@@ -539,7 +539,7 @@ namespace Interactions
                 {
                     return true;
                 }
-                GangProfile gangProfile = PedQuery.A(_config, pedOnSeat);
+                GangProfile gangProfile = PedQuery.GetGangProfile(_config, pedOnSeat);
                 if (gangProfile != null && string.Equals(gangProfile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
@@ -670,7 +670,7 @@ namespace Interactions
                 Ally ally = new Ally(ped4);
                 ally.Vehicle = vehicle;
                 GangBlips.UpdateAllyBlip(ally, true, _config);
-                PedQuery.A(ped4, StringTable.CJD());
+                PedQuery.TagPed(ped4, StringTable.CJD());
                 _interaction.AlliesA.Add(ally);
             }
             // The vehicle is marked mission-owned and persistent so the game does not remove it
@@ -678,7 +678,7 @@ namespace Interactions
             _interaction.BackupPatrolVehicle = vehicle;
             global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_ENTITY_AS_MISSION_ENTITY, vehicle.Handle, true, true);
             vehicle.IsPersistent = true;
-            PedQuery.a(vehicle);
+            PedQuery.HoldVehicle(vehicle);
             Vector3 direction = outPosition - position;
             direction.Z = 0f;
             if (direction.Length() > 0.1f)
@@ -790,14 +790,14 @@ namespace Interactions
             {
                 return;
             }
-            if (!PedQuery.A(ped, PedQuery.gyi))
+            if (!PedQuery.IsPedFree(ped, PedQuery.gyi))
             {
                 return;
             }
             Ally ally = new Ally(ped);
             ally.Vehicle = vehicle;
             GangBlips.UpdateAllyBlip(ally, true, _config);
-            PedQuery.A(ped, StringTable.CJD());
+            PedQuery.TagPed(ped, StringTable.CJD());
             _interaction.AlliesA.Add(ally);
         }
 

@@ -2196,7 +2196,7 @@ namespace Interactions
             Ally ownAlly = FindOwnAlly();
             Vehicle allyVehicle = ResolveAllyVehicle(ownAlly);
 
-            PedQuery.A(
+            PedQuery.ReleasePed(
                 Ped,
                 Ped.Position,
                 false,
@@ -2554,7 +2554,7 @@ namespace Interactions
                 interaction.BackupPatrolVehicle = spawnedVehicle;
             }
 
-            PedQuery.A(
+            PedQuery.ReleaseVehicle(
                 spawnedVehicle,
                 config,
                 spawnedDriver,

@@ -218,7 +218,7 @@ namespace Interactions
             }
 
             // A ped with no gang has no rivals, so the search is skipped.
-            GangId gangId = PedQuery.B(config, Ped);
+            GangId gangId = PedQuery.GetGangId(config, Ped);
             if (gangId == GangId.None)
             {
                 return null;
@@ -239,7 +239,7 @@ namespace Interactions
                 }
 
                 // Check if it's a rival gang.
-                GangId otherGang = PedQuery.B(config, other);
+                GangId otherGang = PedQuery.GetGangId(config, other);
                 // Gangless peds, civilians and members of the ped's own gang are never treated as
                 // rivals.
                 if (otherGang == GangId.None || otherGang == GangId.Civil || otherGang == gangId)

@@ -136,7 +136,7 @@ namespace Interactions
         private void EquipStunGunIfNeeded()
         {
             if (Ped == null || !Ped.Exists()) return;
-            var profile = PedQuery.A(cfg, Ped);
+            var profile = PedQuery.GetGangProfile(cfg, Ped);
             if (profile == null || !string.Equals(profile.RefName, StringTable.TextSlot330(), System.StringComparison.OrdinalIgnoreCase)) return;
 
             // The stun gun is given only when nobody within 40 m is shooting and the ped is not in

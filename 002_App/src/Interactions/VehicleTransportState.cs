@@ -82,7 +82,7 @@ namespace Interactions
 
             if (interaction != null)
             {
-                interaction.CaptorIsLaw = PedQuery.A(config, interaction);
+                interaction.CaptorIsLaw = PedQuery.IsCaptorLaw(config, interaction);
             }
 
             // Validate transport vehicle

@@ -159,7 +159,7 @@ namespace Interactions2
                     passengers.Add(member);
                 }
             }
-            InteractV.Enums.GangId targetGang = target != null && target.Exists() ? global::Support.PedQuery.B(config, target) : InteractV.Enums.GangId.None;
+            InteractV.Enums.GangId targetGang = target != null && target.Exists() ? global::Support.PedQuery.GetGangId(config, target) : InteractV.Enums.GangId.None;
             // Handoff needs a registered handler that returns true and a non-null interaction,
             // otherwise the crew fights instead. The handler is still called when the interaction
             // is null.

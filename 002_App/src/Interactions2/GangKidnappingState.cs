@@ -866,7 +866,7 @@ namespace Interactions2
         private Ped FindInterferer()
         {
             // Searches 35 m around the vehicle, or around the state's ped if the vehicle is gone.
-            Ped[] nearby = PedQuery.A(vehicle != null && vehicle.Exists() ? vehicle.Position : Ped.Position, BackupArrivalRadius);
+            Ped[] nearby = PedQuery.GetNearbyPeds(vehicle != null && vehicle.Exists() ? vehicle.Position : Ped.Position, BackupArrivalRadius);
             if (nearby == null || nearby.Length == 0) return null;
 
             var crew = new HashSet<int>();

@@ -205,7 +205,7 @@ namespace Interactions2
                 || target.IsInMeleeCombat
                 || target.IsShooting;
 
-            bool isPlayerCloseEnough = PedQuery.A(
+            bool isPlayerCloseEnough = PedQuery.IsPlayerNear(
                 InteractV.Helpers.PedUtils.ActiveConfig,
                 Ped.Position,
                 PlayerNearDistance

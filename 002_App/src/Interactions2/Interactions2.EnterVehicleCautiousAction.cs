@@ -127,7 +127,7 @@ namespace Interactions2
             }
 
             seatReleased = true;
-            PedQuery.b(vehicle, seat);
+            PedQuery.ReleaseSeat(vehicle, seat);
         }
 
         public override void OnExit()

@@ -433,7 +433,7 @@ namespace Interactions2
         {
             int count = 0;
             // Excludes the player, the crew and the driver, so the count is of bystanders only.
-            Ped[] nearbyPeds = PedQuery.A(_shopPosition, _searchRadius) ?? new Ped[0];
+            Ped[] nearbyPeds = PedQuery.GetNearbyPeds(_shopPosition, _searchRadius) ?? new Ped[0];
 
             for (int i = 0; i < nearbyPeds.Length; i++)
             {
@@ -541,7 +541,7 @@ namespace Interactions2
             {
                 // Keeps the reservation refreshed in 5 s slices while the state waits to be
                 // finished.
-                PedQuery.A(_target.Handle, 5000);
+                PedQuery.Reserve(_target.Handle, 5000);
             }
 
             if (Game.GameTime >= _nextPhaseDecision)
@@ -665,7 +665,7 @@ namespace Interactions2
             _target = found;
             CurrentTarget = found;
             // Reserved for the full Duration plus 5 s; ReleaseTarget undoes this on any exit path.
-            PedQuery.A(_target.Handle, Duration + 5000);
+            PedQuery.Reserve(_target.Handle, Duration + 5000);
             _targetReserved = true;
             _destinationBlip.ShowPedDestination(_target, _config, StringTable.Cwf(), StringTable.CwG());
             DebugUtils.Log(_config, string.Format(StringTable.Cwg(), _selectedShopName, _target.Handle)
@@ -790,7 +790,7 @@ namespace Interactions2
         {
             if (!_targetReserved || _target == null) return;
 
-            PedQuery.a(_target.Handle);
+            PedQuery.ReleaseHandle(_target.Handle);
             _targetReserved = false;
         }
 

@@ -191,7 +191,7 @@ namespace Support
             Vector3 enemyEye = enemy.Position + Vector3.WorldUp * EyeHeight;
 
             // 载具寻找范围 25m 进行子弹隔离掩体判定
-            Vehicle[] nearbyVehicles = PedQuery.a(center, VehicleSearchRadius);
+            Vehicle[] nearbyVehicles = PedQuery.GetNearbyVehicles(center, VehicleSearchRadius);
 
             if (nearbyVehicles != null && nearbyVehicles.Length > 0)
             {

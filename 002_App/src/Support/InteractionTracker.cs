@@ -154,21 +154,6 @@ namespace Support
                    + String.Format(StringTable.TrackerDebugSuffix(), confrontCount, approachCount, Chance());
         }
 
-        /// <summary>Same as Start.</summary>
-        public void A(Interaction interaction, int leaderAHandle, int leaderBHandle, float chance) => Start(interaction, leaderAHandle, leaderBHandle, chance);
-
-        /// <summary>Same as GetGeneration: the token a later MarkTriggered or Deactivate passes back.</summary>
-        public int A() => GetGeneration();
-
-        /// <summary>Same as MarkTriggered.</summary>
-        public void b(int generation) => MarkTriggered(generation);
-
-        /// <summary>Same as Deactivate.</summary>
-        public void C(int generation) => Deactivate(generation);
-
-        /// <summary>Same as Describe.</summary>
-        public string D() => Describe();
-
         /// <summary>
         /// True for side A, false for side B, null for unknown. Leader A and allies A are checked
         /// first, so a handle listed on both sides counts as side A.

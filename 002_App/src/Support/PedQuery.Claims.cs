@@ -56,9 +56,6 @@ namespace Support
         }
 
         /// <summary>Same as Reserve.</summary>
-        public static void A(int handle, int durationMs) => Reserve(handle, durationMs);
-
-        /// <summary>Same as Reserve.</summary>
         public static void ReservePed(int handle, int durationMs) => Reserve(handle, durationMs);
 
         /// <summary>Same as Reserve.</summary>
@@ -72,9 +69,6 @@ namespace Support
         {
             return handle != 0 && reservations.TryGetValue(handle, out int until) && until > Game.GameTime;
         }
-
-        /// <summary>Same as IsHandleReserved.</summary>
-        public static bool A(int handle) => IsHandleReserved(handle);
 
         /// <summary>Same as IsHandleReserved.</summary>
         public static bool IsReservedHandle(int handle) => IsHandleReserved(handle);
@@ -96,9 +90,6 @@ namespace Support
 
         /// <summary>Same as ReleaseHandle.</summary>
         public static void ReleasePed(int handle) => ReleaseHandle(handle);
-
-        /// <summary>Same as ReleaseHandle.</summary>
-        public static void a(int handle) => ReleaseHandle(handle);
 
         /// <summary>Ends the hold of every handle.</summary>
         public static void ReleaseHandles(IEnumerable<int> handles)
@@ -147,9 +138,6 @@ namespace Support
                 gxs?.Invoke(ped, tag);
             }
         }
-
-        /// <summary>Same as TagPed.</summary>
-        public static void A(Ped ped, string tag) => TagPed(ped, tag);
 
         /// <summary>Same as TagPed.</summary>
         public static void Tag(Ped ped, string tag) => TagPed(ped, tag);
@@ -242,9 +230,6 @@ namespace Support
         /// <summary>True when the script manages the handle (its mission peds).</summary>
         public static bool IsManagedHandle(int handle) => managedHandles.Contains(handle);
 
-        /// <summary>Same as IsManagedHandle.</summary>
-        public static bool d(int handle) => IsManagedHandle(handle);
-
         /// <summary>True for a mission entity of another owner: not managed, tagged or in an interaction here.</summary>
         public static bool IsScriptMissionEntity(int handle)
         {
@@ -276,9 +261,6 @@ namespace Support
 
         /// <summary>Same as IsExcludedPed.</summary>
         public static bool IsExcluded(Ped ped) => IsExcludedPed(ped);
-
-        /// <summary>Same as IsExcludedPed.</summary>
-        public static bool d(Ped ped) => IsExcludedPed(ped);
 
         /// <summary>True when the ped is in the given handle set or otherwise excluded.</summary>
         public static bool IsExcluded(Ped ped, HashSet<int> excluded) => IsValid(ped) && ((excluded != null && excluded.Contains(ped.Handle)) || IsExcludedPed(ped));
@@ -445,9 +427,6 @@ namespace Support
         }
 
         /// <summary>Same as IsEligiblePed.</summary>
-        public static bool A(Ped ped, Config config, bool allowInVehicle, bool allowBusy) => IsEligiblePed(ped, config, allowInVehicle, allowBusy);
-
-        /// <summary>Same as IsEligiblePed.</summary>
         public static bool CanPedInteract(Ped ped, Config config, bool allowInVehicle, bool allowBusy) => IsEligiblePed(ped, config, allowInVehicle, allowBusy);
 
         /// <summary>Same as IsEligiblePed.</summary>
@@ -526,9 +505,6 @@ namespace Support
                 ForgetHandle(ped.Handle);
             }
         }
-
-        /// <summary>Same as ForgetPed.</summary>
-        public static void D(Ped ped) => ForgetPed(ped);
 
         /// <summary>Same as ForgetPed.</summary>
         public static void ReleasePed(Ped ped) => ForgetPed(ped);

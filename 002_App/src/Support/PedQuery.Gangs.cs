@@ -80,15 +80,6 @@ namespace Support
         }
 
         /// <summary>Same as GetGangId.</summary>
-        public static GangId B(Config config, Ped ped) => GetGangId(config, ped);
-
-        /// <summary>Same as GetGangId.</summary>
-        public static GangId b(Config config, Ped ped) => GetGangId(config, ped);
-
-        /// <summary>Same as GetGangId.</summary>
-        public static GangId c(Config config, Ped ped) => GetGangId(config, ped);
-
-        /// <summary>Same as GetGangId.</summary>
         public static GangId GetPedGang(Config config, Ped ped) => GetGangId(config, ped);
 
         /// <summary>Same as GetGangId.</summary>
@@ -156,9 +147,6 @@ namespace Support
         }
 
         /// <summary>Same as GetGangProfile.</summary>
-        public static GangProfile A(Config config, Ped ped) => GetGangProfile(config, ped);
-
-        /// <summary>Same as GetGangProfile.</summary>
         public static GangProfile ResolveGangProfile(Config config, Ped ped) => GetGangProfile(config, ped);
 
         /// <summary>Same as GetGangProfile.</summary>
@@ -187,9 +175,6 @@ namespace Support
         public static GangId GetPlayerGang(Config config) => GangAllyHelper.GetGangForGroupType(config ?? ActiveConfig);
 
         /// <summary>Same as GetPlayerGang.</summary>
-        public static GangId c(Config config) => GetPlayerGang(config);
-
-        /// <summary>Same as GetPlayerGang.</summary>
         public static GangId GetPlayerGangId(Config config) => GetPlayerGang(config);
 
         /// <summary>Same as GetPlayerGang.</summary>
@@ -200,9 +185,6 @@ namespace Support
 
         /// <summary>The player's affiliations in order, without None or repeats.</summary>
         public static List<GangId> GetPlayerGangs(Config config) => GangAllyHelper.GetPlayerGangs(config ?? ActiveConfig);
-
-        /// <summary>Same as GetPlayerGangs.</summary>
-        public static List<GangId> a(Config config) => GetPlayerGangs(config);
 
         /// <summary>Every gang with a loaded profile.</summary>
         public static List<GangId> GetEnabledGangs(Config config)
@@ -220,9 +202,6 @@ namespace Support
 
         /// <summary>The player's group type (gang, cop, civil, ...).</summary>
         public static string GetPlayerGroupType(Config config) => GangAllyHelper.GetPlayerGroupType(config ?? ActiveConfig);
-
-        /// <summary>Same as GetPlayerGroupType.</summary>
-        public static string A(Config config) => GetPlayerGroupType(config);
 
         /// <summary>Same as GetPlayerGroupType.</summary>
         public static string GetGroupType(Config config) => GetPlayerGroupType(config);
@@ -246,9 +225,6 @@ namespace Support
             return gang != GangId.None && gang != GangId.Cop && gang != GangId.Army && gang != GangId.Ambulance
                 && gang != GangId.Civil && gang != GangId.Commercial && gang != GangId.Bum && !IsPoliceProfile(GetGangProfile(config, ped));
         }
-
-        /// <summary>Same as IsGangMember(Config, Ped).</summary>
-        public static bool C(Config config, Ped ped) => IsGangMember(config, ped);
 
         /// <summary>True when the ped follows the player's squad.</summary>
         public static bool IsGangMember(Ped ped) => IsPlayerSquadMember(ped);

@@ -32,23 +32,14 @@ namespace Support
         /// <summary>Same as IsInInteraction.</summary>
         public static bool IsPedInTrackedInteraction(Ped ped, IEnumerable<Interaction> interactions) => IsInInteraction(ped, interactions);
 
-        /// <summary>Same as IsInInteraction.</summary>
-        public static bool a(Ped ped, IEnumerable<Interaction> interactions) => IsInInteraction(ped, interactions);
-
         /// <summary>True when the ped is in none of the interactions and not reserved.</summary>
         public static bool IsPedFree(Ped ped, IEnumerable<Interaction> interactions)
         {
             return IsValid(ped) && !IsInInteraction(ped, interactions) && !IsPedReserved(ped);
         }
 
-        /// <summary>Same as IsPedFree.</summary>
-        public static bool A(Ped ped, IEnumerable<Interaction> interactions) => IsPedFree(ped, interactions);
-
         /// <summary>The first running interaction that lists the ped, or null.</summary>
         public static Interaction FindInteraction(Ped ped) => FindInteraction(ped, ActiveInteractions);
-
-        /// <summary>Same as FindInteraction.</summary>
-        public static Interaction b(Ped ped) => FindInteraction(ped);
 
         /// <summary>Same as FindInteraction.</summary>
         public static Interaction GetInteraction(Ped ped) => FindInteraction(ped);
@@ -141,9 +132,6 @@ namespace Support
             }
         }
 
-        /// <summary>Same as EndInteraction.</summary>
-        public static void A(Interaction interaction, bool keepTasks, Config config) => EndInteraction(interaction, keepTasks, config);
-
         /// <summary>Ends the interaction and sends its peds back.</summary>
         public static void ReleaseInteraction(Config config, Interaction interaction) => EndInteraction(interaction, false, config);
 
@@ -187,9 +175,6 @@ namespace Support
             return Participants(interaction).Any(p => !p.IsPlayer && !p.IsDead && (p.IsInCombat || p.IsInMeleeCombat || p.IsShooting));
         }
 
-        /// <summary>Same as AreAnyNPCsInActiveCombat.</summary>
-        public static bool a(Interaction interaction) => AreAnyNPCsInActiveCombat(interaction);
-
         /// <summary>True when peds of opposite sides stand within melee reach and one of them melees.</summary>
         public static bool AreAnyNPCsInCloseMeleeRange(Interaction interaction)
         {
@@ -205,9 +190,6 @@ namespace Support
                 && x.Position.DistanceTo(y.Position) <= CloseMeleeRange));
         }
 
-        /// <summary>Same as AreAnyNPCsInCloseMeleeRange.</summary>
-        public static bool b(Interaction interaction) => AreAnyNPCsInCloseMeleeRange(interaction);
-
         /// <summary>True when both leaders dislike or hate each other, in both directions.</summary>
         public static bool AreTeamsMutuallyHostile(Interaction interaction)
         {
@@ -220,9 +202,6 @@ namespace Support
             int ba = Function.Call<int>(Hash.GET_RELATIONSHIP_BETWEEN_PEDS, interaction.LeaderB.Handle, interaction.LeaderA.Handle);
             return ab >= RelationshipDislike && ab <= RelationshipHate && ba >= RelationshipDislike && ba <= RelationshipHate;
         }
-
-        /// <summary>Same as AreTeamsMutuallyHostile.</summary>
-        public static bool B(Interaction interaction) => AreTeamsMutuallyHostile(interaction);
 
         /// <summary>True when the capturing side (leader A) is law: the Cop gang, a police profile or a law ped.</summary>
         public static bool IsCaptorLaw(Config config, Interaction interaction)
@@ -245,9 +224,6 @@ namespace Support
             Ped captor = interaction.LeaderA;
             return IsValid(captor) && (WitnessDetector.IsLawEnforcementPed(captor) || IsPoliceProfile(GetGangProfile(config, captor)));
         }
-
-        /// <summary>Same as IsCaptorLaw.</summary>
-        public static bool A(Config config, Interaction interaction) => IsCaptorLaw(config, interaction);
 
         /// <summary>
         /// True when the player is not law and the shooting has law witnesses: a law side in the
@@ -304,9 +280,6 @@ namespace Support
             return false;
         }
 
-        /// <summary>Same as HasGangTargetNearby.</summary>
-        public static bool A(Config config, Interaction interaction, float radius) => HasGangTargetNearby(config, interaction, radius);
-
         /// <summary>The player's side in the interaction: 0 none, 1 side A, 2 side B.</summary>
         public static int a(Config config, Interaction interaction) => GangAllyHelper.GetInvolvementSide(config, interaction);
 
@@ -323,9 +296,6 @@ namespace Support
                 || interaction.FleeingActors.Contains(handle) || interaction.HandedOffActors.Contains(handle)
                 || interaction.ReleasedBackedDownActors.Contains(handle) || interaction.VoluntaryRetreatActors.Contains(handle);
         }
-
-        /// <summary>Same as IsOutOfInteraction.</summary>
-        public static bool A(Ped ped, Interaction interaction) => IsOutOfInteraction(ped, interaction);
 
         private const float CloseMeleeRange = 3f;
         private const float WantedWitnessRadius = 50f;

@@ -111,12 +111,6 @@ namespace Support
         }
 
         /// <summary>Same as ReleasePed.</summary>
-        public static void A(Ped ped, Vector3 position, bool resumeScenario, bool keepTasks, Config config,
-            Vehicle vehicle, VehicleSeat seat, bool clearTasks, bool rememberVehiclePreference, bool suppressVehicleSearch,
-            bool getaway, bool releaseNow, bool walkToPosition, Action<Ped> onReleased, bool wander)
-            => ReleasePed(ped, position, resumeScenario, keepTasks, config, vehicle, seat, clearTasks, rememberVehiclePreference, suppressVehicleSearch, getaway, releaseNow, walkToPosition, onReleased, wander);
-
-        /// <summary>Same as ReleasePed.</summary>
         public static void RestoreAmbient(Ped ped, Vector3 position, bool resumeScenario, bool keepTasks, Config config,
             Vehicle vehicle, VehicleSeat seat, bool clearTasks, bool rememberVehiclePreference, bool suppressVehicleSearch,
             bool getaway, bool releaseNow, bool walkToPosition, Action<Ped> onReleased, bool wander)

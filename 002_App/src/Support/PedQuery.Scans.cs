@@ -32,9 +32,6 @@ namespace Support
         }
 
         /// <summary>Same as GetNearbyPeds.</summary>
-        public static Ped[] A(Vector3 position, float radius) => GetNearbyPeds(position, radius);
-
-        /// <summary>Same as GetNearbyPeds.</summary>
         public static Ped[] GetPedsNear(Vector3 position, float radius) => GetNearbyPeds(position, radius);
 
         /// <summary>Same as GetNearbyPeds.</summary>
@@ -113,9 +110,6 @@ namespace Support
         }
 
         /// <summary>Same as GetNearbyVehicles.</summary>
-        public static Vehicle[] a(Vector3 position, float radius) => GetNearbyVehicles(position, radius);
-
-        /// <summary>Same as GetNearbyVehicles.</summary>
         public static Vehicle[] GetVehiclesNear(Vector3 position, float radius) => GetNearbyVehicles(position, radius);
 
         /// <summary>True when a living non-player ped within radius fights, melees or shoots.</summary>
@@ -123,9 +117,6 @@ namespace Support
         {
             return GetNearbyPeds(position, radius).Any(p => !p.IsDead && !p.IsPlayer && (p.IsInCombat || p.IsInMeleeCombat || p.IsShooting));
         }
-
-        /// <summary>Same as IsCombatNear.</summary>
-        public static bool B(Vector3 position, float radius) => IsCombatNear(position, radius);
 
         /// <summary>True when a living ped within radius fights the player or hates the player.</summary>
         public static bool HasHostilesNear(Vector3 position, float radius)
@@ -147,9 +138,6 @@ namespace Support
             return IsValid(player) && !player.IsDead && player.Position.DistanceTo(position) <= distance;
         }
 
-        /// <summary>Same as IsPlayerNear.</summary>
-        public static bool A(Config config, Vector3 position, float distance) => IsPlayerNear(config, position, distance);
-
         /// <summary>Adds a shocking event of the given type around the ped; returns the event's handle.</summary>
         public static int AddShockingEvent(int eventType, Ped ped, int durationMs)
         {
@@ -160,9 +148,6 @@ namespace Support
 
             return Function.Call<int>(AddShockingEventForEntity, eventType, ped.Handle, durationMs / 1000f);
         }
-
-        /// <summary>Same as AddShockingEvent.</summary>
-        public static int A(int eventType, Ped ped, int durationMs) => AddShockingEvent(eventType, ped, durationMs);
 
         /// <summary>Same as AddShockingEvent.</summary>
         public static int RegisterEvent(int eventType, Ped ped, int durationMs) => AddShockingEvent(eventType, ped, durationMs);
@@ -178,9 +163,6 @@ namespace Support
         {
             return Function.Call<int>(AddShockingEventAtPosition, eventType, position.X, position.Y, position.Z, durationMs / 1000f);
         }
-
-        /// <summary>Same as RegisterLocationEvent.</summary>
-        public static int A(int eventType, Vector3 position, float durationMs) => RegisterLocationEvent(eventType, position, durationMs);
 
         /// <summary>
         /// True once the ped has kept watching the target for watchMs without a break: the target

@@ -39,9 +39,6 @@ namespace Support
         }
 
         /// <summary>Same as HoldVehicle.</summary>
-        public static void a(Vehicle vehicle) => HoldVehicle(vehicle);
-
-        /// <summary>Same as HoldVehicle.</summary>
         public static void ClaimVehicle(Vehicle vehicle) => HoldVehicle(vehicle);
 
         /// <summary>Same as HoldVehicle.</summary>
@@ -69,14 +66,8 @@ namespace Support
         /// <summary>Same as TagVehicle.</summary>
         public static void PrepareVehicle(Vehicle vehicle, Config config, string tag) => TagVehicle(vehicle, config, tag);
 
-        /// <summary>Same as TagVehicle.</summary>
-        public static void A(Vehicle vehicle, Config config, string tag) => TagVehicle(vehicle, config, tag);
-
         /// <summary>True when the script holds the vehicle.</summary>
         public static bool IsVehicleHeld(Vehicle vehicle) => IsValid(vehicle) && heldVehicles.Contains(vehicle.Handle);
-
-        /// <summary>Same as IsVehicleHeld.</summary>
-        public static bool B(Vehicle vehicle) => IsVehicleHeld(vehicle);
 
         /// <summary>Marks the vehicle as a law vehicle and holds it.</summary>
         public static void MarkAsLaw(Vehicle vehicle)
@@ -121,9 +112,6 @@ namespace Support
             vehicle.IsPersistent = false;
             vehicle.MarkAsNoLongerNeeded();
         }
-
-        /// <summary>Same as ReleaseVehicle.</summary>
-        public static void A(Vehicle vehicle, Config config, Ped driver, bool releaseOccupants) => ReleaseVehicle(vehicle, config, driver, releaseOccupants);
 
         /// <summary>Same as ReleaseVehicle, without a driver.</summary>
         public static void A(Vehicle vehicle, Config config) => ReleaseVehicle(vehicle, config, null, false);
@@ -227,9 +215,6 @@ namespace Support
         }
 
         /// <summary>Same as IsSeatFree.</summary>
-        public static bool A(Vehicle vehicle, VehicleSeat seat) => IsSeatFree(vehicle, seat);
-
-        /// <summary>Same as IsSeatFree.</summary>
         public static bool IsSeatAvailable(Vehicle vehicle, VehicleSeat seat) => IsSeatFree(vehicle, seat);
 
         /// <summary>Same as IsSeatFree.</summary>
@@ -240,9 +225,6 @@ namespace Support
 
         /// <summary>Claims the seat when it is free; false when taken or claimed.</summary>
         public static bool TryReserveSeat(Vehicle vehicle, VehicleSeat seat) => ClaimSeat(vehicle, seat, 0);
-
-        /// <summary>Same as TryReserveSeat.</summary>
-        public static bool B(Vehicle vehicle, VehicleSeat seat) => TryReserveSeat(vehicle, seat);
 
         /// <summary>Same as TryReserveSeat.</summary>
         public static bool TryClaimSeat(Vehicle vehicle, VehicleSeat seat) => TryReserveSeat(vehicle, seat);
@@ -259,9 +241,6 @@ namespace Support
                 }
             }
         }
-
-        /// <summary>Same as ReleaseSeat.</summary>
-        public static void b(Vehicle vehicle, VehicleSeat seat) => ReleaseSeat(vehicle, seat);
 
         /// <summary>
         /// Gives up the seats the ped claimed: in the given vehicle or any, and only the given seat
@@ -288,9 +267,6 @@ namespace Support
                 }
             }
         }
-
-        /// <summary>Same as ReleasePedSeat.</summary>
-        public static void A(Ped ped, Vehicle vehicle, VehicleSeat seat) => ReleasePedSeat(ped, vehicle, seat);
 
         /// <summary>Claims the seat for the ped and sends it there; false when the seat is taken or claimed.</summary>
         public static bool TryEnterSeat(Ped ped, Vehicle vehicle, VehicleSeat seat, Config config)

@@ -66,12 +66,12 @@ namespace InteractV.Tests.Script
             RivalryTable table = NewTable(log);
 
             table.BeginHostility(GangId.Ballas, GangId.Vagos, "one");
-            table.A(GangId.Vagos, GangId.Ballas, "two");
+            table.BeginHostility(GangId.Vagos, GangId.Ballas, "two");
             Assert.True(table.AreRivals(GangId.Ballas, GangId.Vagos));
             Assert.Equal(new[] { (GangId.Ballas, GangId.Vagos, 5) }, log.Heat);
             Assert.Equal(1, log.Snapshots);
 
-            table.a(GangId.Ballas, GangId.Vagos, "one");
+            table.EndHostility(GangId.Ballas, GangId.Vagos, "one");
             Assert.True(table.AreRivals(GangId.Vagos, GangId.Ballas));
             Assert.Single(log.Heat);
 
@@ -105,14 +105,14 @@ namespace InteractV.Tests.Script
         {
             RivalryTable table = NewTable(new HeatLog());
 
-            Assert.Equal(1, table.A(GangId.Ballas, GangId.Vagos));
+            Assert.Equal(1, table.AddScore(GangId.Ballas, GangId.Vagos));
             Assert.Equal(2, table.AddScore(GangId.Ballas, GangId.Vagos));
-            table.A(GangId.Vagos, GangId.Ballas, 3);
-            Assert.Equal(5, table.a(GangId.Ballas, GangId.Vagos));
-            Assert.Equal(2, table.B());
+            table.SetScore(GangId.Vagos, GangId.Ballas, 3);
+            Assert.Equal(5, table.ScoreBetween(GangId.Ballas, GangId.Vagos));
+            Assert.Equal(2, table.CountScores());
 
             // The cap is 10 and the floor -10 by default.
-            table.B(GangId.Ballas, GangId.Vagos, 50);
+            table.ApplyScoreDelta(GangId.Ballas, GangId.Vagos, 50);
             Assert.Equal(10, table.Scores.Single(s => s.Key == (GangId.Ballas, GangId.Vagos)).Value);
             table.ApplyScoreDelta(GangId.Vagos, GangId.Ballas, -50);
             Assert.Equal(-10, table.Scores.Single(s => s.Key == (GangId.Vagos, GangId.Ballas)).Value);
@@ -120,8 +120,8 @@ namespace InteractV.Tests.Script
             table.ApplyScoreDelta(GangId.Vagos, GangId.Ballas, 10);
             Assert.Equal(1, table.CountScores());
 
-            table.b();
-            Assert.Equal(0, table.B());
+            table.ClearScores();
+            Assert.Equal(0, table.CountScores());
         }
 
         [Fact]
@@ -132,13 +132,13 @@ namespace InteractV.Tests.Script
             table.SetScore(GangId.Vagos, GangId.Family, 4);
             table.SetScore(GangId.Lost, GangId.Family, -3);
 
-            Assert.Equal(GangId.Vagos, table.a(GangId.Family));
+            Assert.Equal(GangId.Vagos, table.StrongestRivalOf(GangId.Family));
             Assert.Equal(GangId.None, table.StrongestRivalOf(GangId.Lost));
 
-            table.A("DAVIS", GangId.Family, GangId.Ballas, 2);
-            Assert.Equal(GangId.Ballas, table.A("DAVIS", GangId.Family));
+            table.ApplyLabelScore("DAVIS", GangId.Family, GangId.Ballas, 2);
+            Assert.Equal(GangId.Ballas, table.StrongestRivalForLabel("DAVIS", GangId.Family));
             Assert.Equal(GangId.Family, table.StrongestRivalForLabel("DAVIS", GangId.Ballas));
-            Assert.Equal(GangId.None, table.A("VESPUCCI", GangId.Family));
+            Assert.Equal(GangId.None, table.StrongestRivalForLabel("VESPUCCI", GangId.Family));
         }
 
         [Fact]
@@ -146,19 +146,19 @@ namespace InteractV.Tests.Script
         {
             var log = new HeatLog();
             RivalryTable table = NewTable(log);
-            table.B("spot-1", GangId.Ballas, GangId.Vagos);
-            table.B("spot-2", GangId.Lost, GangId.Family);
+            table.TrackSource("spot-1", GangId.Ballas, GangId.Vagos);
+            table.TrackSource("spot-2", GangId.Lost, GangId.Family);
             Assert.True(table.AreRivals(GangId.Ballas, GangId.Vagos));
 
             // Keep the sources whose spot part still has a recent kill: only spot-1.
-            table.A((key, pair) => key.Substring(0, key.IndexOf('|')) == "spot-1",
-                (key, pair) => table.a(key, "expired"));
+            table.PruneSources((key, pair) => key.Substring(0, key.IndexOf('|')) == "spot-1",
+                (key, pair) => table.UntrackSource(key, "expired"));
 
             Assert.True(table.AreRivals(GangId.Ballas, GangId.Vagos));
             Assert.False(table.AreRivals(GangId.Lost, GangId.Family));
 
             // The conquest feud ends by spot id and pair, in either gang order.
-            table.A("spot-1", GangId.Vagos, GangId.Ballas, "done");
+            table.EndSourceFeud("spot-1", GangId.Vagos, GangId.Ballas, "done");
             Assert.False(table.AreRivals(GangId.Ballas, GangId.Vagos));
         }
 
@@ -169,20 +169,20 @@ namespace InteractV.Tests.Script
             RivalryTable table = NewTable(log);
             var interaction = new Interaction();
 
-            table.A("spot-9", GangId.Ballas, GangId.Vagos);
-            table.A("spot-9", GangId.Ballas, GangId.Vagos);
+            table.TrackLabel("spot-9", GangId.Ballas, GangId.Vagos);
+            table.TrackLabel("spot-9", GangId.Ballas, GangId.Vagos);
             table.TrackInteraction(interaction, GangId.Vagos, GangId.Ballas);
             table.TrackInteraction(interaction, GangId.Vagos, GangId.Ballas);
 
-            table.A("spot-9", "gone");
+            table.UntrackLabel("spot-9", "gone");
             Assert.True(table.AreRivals(GangId.Ballas, GangId.Vagos));
-            table.A(interaction, "ended");
+            table.UntrackInteraction(interaction, "ended");
             Assert.False(table.AreRivals(GangId.Ballas, GangId.Vagos));
 
             table.BeginHostility(GangId.Lost, GangId.Family, "x");
             table.BeginHostility(GangId.Lost, GangId.Family, "y");
             int heatBefore = log.Heat.Count;
-            table.A("reset");
+            table.ClearAllHostilities("reset");
             Assert.False(table.AreRivals(GangId.Lost, GangId.Family));
             Assert.Equal(heatBefore + 1, log.Heat.Count);
         }

@@ -61,7 +61,7 @@ namespace InteractV.Tests.Script
             Assert.Equal(GangId.Ballas, PedQuery.GetGangId(config, grouped));
             Assert.Same(config.GangLoadouts[GangId.Ballas], PedQuery.GetGangProfile(config, grouped));
             Assert.Equal(GangId.Vagos, PedQuery.GetPedGang(config, vagos));
-            Assert.Equal(GangId.None, PedQuery.B(config, civilian));
+            Assert.Equal(GangId.None, PedQuery.GetGangId(config, civilian));
             Assert.Null(PedQuery.GetGangProfile(config, civilian));
         }
 
@@ -99,7 +99,7 @@ namespace InteractV.Tests.Script
             Assert.True(PedQuery.IsInInteraction(leaderA, PedQuery.ActiveInteractions));
             Assert.True(PedQuery.IsInAnyInteraction(leaderB, PedQuery.gyi));
             Assert.Same(interaction, PedQuery.FindInteraction(ally));
-            Assert.Null(PedQuery.b(outsider));
+            Assert.Null(PedQuery.FindInteraction(outsider));
             Assert.True(PedQuery.IsPedFree(outsider, PedQuery.ActiveInteractions));
             Assert.True(PedQuery.IsRegisteredLeader(config, leaderB));
             Assert.False(PedQuery.IsRegisteredLeader(config, ally));
@@ -190,7 +190,7 @@ namespace InteractV.Tests.Script
             Assert.DoesNotContain(farCar, vehicles);
 
             near.Delete();
-            Assert.DoesNotContain(near, PedQuery.A(Vector3.Zero, 25f));
+            Assert.DoesNotContain(near, PedQuery.GetNearbyPeds(Vector3.Zero, 25f));
         }
 
         [Fact]

@@ -679,7 +679,7 @@ namespace App.Hostage
                         bool flag13 = (flag2 && num == 2) || (!flag2 && num == 1);
                         if (!flag13)
                         {
-                            GangId gangId = PedQuery.B(this.config, this.Ped);
+                            GangId gangId = PedQuery.GetGangId(this.config, this.Ped);
                             // Gangs without a loadout entry are treated as hostile to the player
                             // by default.
                             bool flag14 = true;
@@ -749,7 +749,7 @@ namespace App.Hostage
                     else
                     {
                         // Peds for which PedQuery.A is true are never targets.
-                        bool flag4 = PedQuery.A(candidate, this.interaction);
+                        bool flag4 = PedQuery.IsOutOfInteraction(candidate, this.interaction);
                         if (flag4)
                         {
                             result = false;

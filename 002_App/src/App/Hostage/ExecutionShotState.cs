@@ -179,9 +179,9 @@ internal sealed partial class ExecutionShotState : StateBase
 		if (useGangStore)
 		{
 			float speedCap = StateTuning.Get(StringTable.aXi());
-			interaction.store.A(interaction, Ped.Handle, victim.Handle, speedCap);
-			storeToken = interaction.store.A();
-			DebugUtils.Log(config, StringTable.CeU() + interaction.store.D());
+			interaction.store.Start(interaction, Ped.Handle, victim.Handle, speedCap);
+			storeToken = interaction.store.GetGeneration();
+			DebugUtils.Log(config, StringTable.CeU() + interaction.store.Describe());
 		}
 		// A tuned profile index outside the table means "pick automatically". The pick is based on
 		// which side the shooter stands and on the weapon class.
@@ -508,7 +508,7 @@ internal sealed partial class ExecutionShotState : StateBase
 			interaction.ExecutionShotHasFired = true;
 			if (useGangStore)
 			{
-				interaction.store.b(storeToken);
+				interaction.store.MarkTriggered(storeToken);
 			}
 		}
 		Function.Call(unchecked((Hash)(-8757719191175270612L)), muzzle.X, muzzle.Y, muzzle.Z, target.X, target.Y, target.Z, shotDamage, true, weaponHash, Ped.Handle, true, false, -1f);
@@ -650,7 +650,7 @@ internal sealed partial class ExecutionShotState : StateBase
 		// firing, FireShot has already completed it.
 		if (useGangStore && !shotFired)
 		{
-			interaction?.store.C(storeToken);
+			interaction?.store.Deactivate(storeToken);
 		}
 		IsDone = true;
 	}

@@ -277,7 +277,7 @@ internal sealed class ConquestSpawner
 				mission.Escorts.RemoveAt(num);
 				continue;
 			}
-			PedQuery.A(dog.Handle, 4000);
+			PedQuery.Reserve(dog.Handle, 4000);
 			machine.Update(DebugUtils.IsActive);
 			if (!machine.IsStateDone())
 			{

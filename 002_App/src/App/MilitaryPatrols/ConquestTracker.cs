@@ -103,10 +103,10 @@ namespace App.MilitaryPatrols
             // 35.
             float tracked = Math.Max(20f, config.PhoneConquestProposalEnemyRadius);
             List<Ped> initial = new List<Ped>();
-            foreach (Ped ped in PedQuery.A(Origin, tracked))
+            foreach (Ped ped in PedQuery.GetNearbyPeds(Origin, tracked))
             {
                 // Only living non-player members of the owner gang at the start are tracked.
-                if (ped == null || !ped.Exists() || ped.IsDead || !ped.IsAlive || ped.IsPlayer || PedQuery.B(config, ped) != Owner)
+                if (ped == null || !ped.Exists() || ped.IsDead || !ped.IsAlive || ped.IsPlayer || PedQuery.GetGangId(config, ped) != Owner)
                 {
                     continue;
                 }
@@ -225,7 +225,7 @@ namespace App.MilitaryPatrols
             Ped target = mission.Driver;
             // The current driver is kept only while it is alive and still in the owner gang.
             // Otherwise another ped is resolved.
-            if (target == null || !target.Exists() || !target.IsAlive || target.IsDead || PedQuery.B(config, target) != pending.OwnerGang)
+            if (target == null || !target.Exists() || !target.IsAlive || target.IsDead || PedQuery.GetGangId(config, target) != pending.OwnerGang)
             {
                 target = ResolvePed(mission);
             }

@@ -88,7 +88,7 @@ namespace App.MilitaryPatrols
             // Cluster events only accept a profile whose group type is a crew.
             if (eventLogic.AdoptCluster || eventLogic.RallyCluster)
             {
-                GangProfile clusterResponder = PedQuery.A(_config, player);
+                GangProfile clusterResponder = PedQuery.GetGangProfile(_config, player);
                 if (clusterResponder != null && string.Equals(clusterResponder.GroupType, "crew", StringComparison.OrdinalIgnoreCase))
                 {
                     return clusterResponder;
@@ -112,7 +112,7 @@ namespace App.MilitaryPatrols
             // Only resolved when weighted sources exist. This id drives the same-gang rejection,
             // the groupRef exclusion, the rivalry lookups and the declaration roll for every
             // candidate.
-            attackerId = PedQuery.B(_config, player);
+            attackerId = PedQuery.GetGangId(_config, player);
             // A single timestamp is shared by every candidate, so all spawn cooldown checks in one
             // pick measure against the same moment.
             now = Game.GameTime;
@@ -558,7 +558,7 @@ namespace App.MilitaryPatrols
                 }
                 foreach (Vehicle passengerCrewVehicle in context.EnumerateVehicles())
                 {
-                    PedQuery.A(passengerCrewVehicle, (Config)null, (Ped)null, false);
+                    PedQuery.ReleaseVehicle(passengerCrewVehicle, (Config)null, (Ped)null, false);
                 }
 
                 context.CombatTask = Slot.i;
@@ -587,7 +587,7 @@ namespace App.MilitaryPatrols
             Vehicle best = null;
             float bestDistance = float.MaxValue;
 
-            foreach (Vehicle candidate in PedQuery.a(origin, maxDistance))
+            foreach (Vehicle candidate in PedQuery.GetNearbyVehicles(origin, maxDistance))
             {
                 // A candidate must exist, be alive and be driveable. A vehicle whose driver seat
                 // is empty or holds a dead ped still counts as idle.

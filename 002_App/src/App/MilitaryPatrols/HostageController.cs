@@ -107,7 +107,7 @@ namespace App.MilitaryPatrols
                 reason = LocalizationUtils.Pick(StringTable.bFn(), StringTable.bFO(), this.config?.Language);
                 return false;
             }
-            Interaction existing = PedQuery.b(target);
+            Interaction existing = PedQuery.FindInteraction(target);
             // A target already claimed by another taker is refused. The same attacker may start
             // again on its own victim.
             if (existing != null && existing.HostageTakerHandle != 0 && existing.HostageTakerHandle != attacker.Handle)
@@ -182,7 +182,7 @@ namespace App.MilitaryPatrols
             Function.Call(Hash.CLEAR_PED_LAST_WEAPON_DAMAGE, target.Handle);
             Function.Call(Hash.CLEAR_ENTITY_LAST_DAMAGE_ENTITY, target.Handle);
             this.weaponHash = (uint)attacker.Weapons.Current.Hash;
-            this.interaction = PedQuery.b(target);
+            this.interaction = PedQuery.FindInteraction(target);
             // This marks the target as taken by this attacker. Reset clears the mark only while it
             // still holds the player's handle.
             if (this.interaction != null)

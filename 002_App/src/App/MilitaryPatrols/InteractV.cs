@@ -44,15 +44,15 @@ namespace App.MilitaryPatrols
         public static bool IsAloneInGang(InteractV.Configuration.Config config, GTA.Ped ped, float radius)
         {
             // A ped whose gang is None always counts as alone.
-            InteractV.Enums.GangId gang = global::Support.PedQuery.B(config, ped);
+            InteractV.Enums.GangId gang = global::Support.PedQuery.GetGangId(config, ped);
             if (gang == InteractV.Enums.GangId.None)
             {
                 return true;
             }
-            foreach (GTA.Ped other in global::Support.PedQuery.A(((GTA.Entity)ped).Position, radius))
+            foreach (GTA.Ped other in global::Support.PedQuery.GetNearbyPeds(((GTA.Entity)ped).Position, radius))
             {
                 // The ped itself is skipped by handle so it does not count as its own companion.
-                if (!((GTA.Entity)other == (GTA.Entity)null) && other.Exists() && ((GTA.PoolObject)other).Handle != ((GTA.PoolObject)ped).Handle && global::Support.PedQuery.B(config, other) == gang)
+                if (!((GTA.Entity)other == (GTA.Entity)null) && other.Exists() && ((GTA.PoolObject)other).Handle != ((GTA.PoolObject)ped).Handle && global::Support.PedQuery.GetGangId(config, other) == gang)
                 {
                     return false;
                 }
@@ -84,8 +84,8 @@ namespace App.MilitaryPatrols
             {
                 return false;
             }
-            InteractV.Models.GangProfile driverProfile = global::Support.PedQuery.A(config, mission.Driver);
-            InteractV.Models.GangProfile leaderProfile = global::Support.PedQuery.A(config, mission.Leader);
+            InteractV.Models.GangProfile driverProfile = global::Support.PedQuery.GetGangProfile(config, mission.Driver);
+            InteractV.Models.GangProfile leaderProfile = global::Support.PedQuery.GetGangProfile(config, mission.Leader);
             // Both the driver and the leader must have a profile whose GroupType equals the same
             // fixed value, ignoring case. A missing profile fails the check.
             bool driverMatches = driverProfile != null && string.Equals(driverProfile.GroupType, Localization.StringTable.Ij(), System.StringComparison.OrdinalIgnoreCase);
@@ -135,9 +135,9 @@ namespace App.MilitaryPatrols
             // The search radius never drops below 25. A DetectRadius of 10 (or no event) searches
             // 25; a DetectRadius of 40 searches 40.
             float searchRadius = System.Math.Max(25f, mission.Event?.DetectRadius ?? 0f);
-            foreach (GTA.Ped candidate in global::Support.PedQuery.A(mission.RallyPoint, searchRadius))
+            foreach (GTA.Ped candidate in global::Support.PedQuery.GetNearbyPeds(mission.RallyPoint, searchRadius))
             {
-                if (!((GTA.Entity)candidate == (GTA.Entity)null) && candidate.Exists() && !((GTA.Entity)candidate).IsDead && !candidate.IsPlayer && !ownHandles.Contains(((GTA.PoolObject)candidate).Handle) && !(global::Support.PedQuery.B(config, candidate) != mission.RivalGang))
+                if (!((GTA.Entity)candidate == (GTA.Entity)null) && candidate.Exists() && !((GTA.Entity)candidate).IsDead && !candidate.IsPlayer && !ownHandles.Contains(((GTA.PoolObject)candidate).Handle) && !(global::Support.PedQuery.GetGangId(config, candidate) != mission.RivalGang))
                 {
                     // Distance is measured from the rally point, not from the player or the
                     // leader.
@@ -159,7 +159,7 @@ namespace App.MilitaryPatrols
         /// </summary>
         public static bool MatchesTargetSpec(InteractV.Configuration.Config config, GTA.Ped ped, InteractV.Models.TargetSpec spec, InteractV.Enums.GangId ownGang)
         {
-            InteractV.Enums.GangId gangOfPed = global::Support.PedQuery.B(config, ped);
+            InteractV.Enums.GangId gangOfPed = global::Support.PedQuery.GetGangId(config, ped);
             if (string.Equals(spec.Faction, Localization.StringTable.bhh(), System.StringComparison.OrdinalIgnoreCase))
             {
                 if (gangOfPed != ownGang)

@@ -92,7 +92,7 @@ internal static class InteractionChecks
 		{
 			return true;
 		}
-		foreach (Ped ped in PedQuery.A(center, radius))
+		foreach (Ped ped in PedQuery.GetNearbyPeds(center, radius))
 		{
 			if (!(ped == null) && ped.Exists() && !ped.IsDead && ped.IsAlive && !ped.IsPlayer && (ped.IsInCombat || ped.IsInMeleeCombat || ped.IsShooting))
 			{

@@ -395,7 +395,7 @@ namespace App.MilitaryPatrols
                     // Clearing mission-entity status together with IsPersistent hands the vehicle
                     // back to the game, which may then clean it up.
                     Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, vehicle.Handle, false, true);
-                    global::Support.PedQuery.A(vehicle, this.config, null, false);
+                    global::Support.PedQuery.ReleaseVehicle(vehicle, this.config, null, false);
                 }
             }
         }

@@ -497,9 +497,9 @@ namespace App.MilitaryPatrols
 
             GangId rivalGang = GangProfile.MapRefNameToGangId(NAK.qJ());
 
-            var survivors = PedQuery.A(patrol.Destination, _gangConfig.ScatterDistance)
+            var survivors = PedQuery.GetNearbyPeds(patrol.Destination, _gangConfig.ScatterDistance)
                 .Where(ped => ped != null && ped.Exists() && ped.IsAlive &&
-                              PedQuery.B(_config, ped) == rivalGang)
+                              PedQuery.GetGangId(_config, ped) == rivalGang)
                 .ToList();
 
             patrol.TargetPeds.AddRange(survivors);

@@ -45,7 +45,7 @@ namespace App.MilitaryPatrols
             if (target == null || !target.Exists() || target.IsDead || target.IsPlayer) return;
             if (IsBusy) return;
 
-            var interaction = PedQuery.b(target);
+            var interaction = PedQuery.FindInteraction(target);
 
             _machine = new PedStateMachine(player, null, StringTable.bfe());
             _machine.SetState(new Interactions2.BystanderReaction(player, 0, target, _config, alternate));
@@ -53,7 +53,7 @@ namespace App.MilitaryPatrols
             interaction?.AddScore(StringTable.Pt(), 1f, 100f);
 
             _log(string.Format(StringTable.bfF(), target.Handle, alternate)
-                + string.Format(StringTable.bff(), PedQuery.b(_config, target))
+                + string.Format(StringTable.bff(), PedQuery.GetGangId(_config, target))
                 + StringTable.Nl()
                 + (interaction?.InteractionName ?? StringTable.BA()));
         }
@@ -68,7 +68,7 @@ namespace App.MilitaryPatrols
             _machine.SetState(new Interactions2.PedSyncSceneState(player, target, _config));
 
             _log(string.Format(StringTable.bfG(), target.Handle)
-                + string.Format(StringTable.bfg(), PedQuery.b(_config, target)));
+                + string.Format(StringTable.bfg(), PedQuery.GetGangId(_config, target)));
         }
 
         public void StartSoloInteraction(Ped player)
@@ -200,7 +200,7 @@ namespace App.MilitaryPatrols
                 return false;
             }
 
-            var interaction = PedQuery.b(ped);
+            var interaction = PedQuery.FindInteraction(ped);
             // A ped marked by RecordDemand cannot be asked again.
             if (interaction != null && interaction.GetScore(StringTable.bfL()) > 0f)
             {
@@ -228,7 +228,7 @@ namespace App.MilitaryPatrols
         public static void RecordDemand(Ped ped)
         {
             _lastDemandTime = Game.GameTime;
-            PedQuery.b(ped)?.SetScore(StringTable.bfL(), 1f, 1f);
+            PedQuery.FindInteraction(ped)?.SetScore(StringTable.bfL(), 1f, 1f);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace App.MilitaryPatrols
         public static void TrackPed(Ped ped, Vehicle vehicle = null, VehicleSeat seat = VehicleSeat.None)
         {
             // Dead peds, the player and peds rejected by PedQuery.d never enter the queue.
-            if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || PedQuery.d(ped))
+            if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || PedQuery.IsExcludedPed(ped))
                 return;
 
             int now = Game.GameTime;
@@ -122,7 +122,7 @@ namespace App.MilitaryPatrols
                 if (entry.Ped == null || !entry.Ped.Exists() || entry.Ped.IsDead)
                     continue;
 
-                PedQuery.A(entry.Ped, entry.Ped.Position, false, false, config, entry.Vehicle, entry.Seat,
+                PedQuery.ReleasePed(entry.Ped, entry.Ped.Position, false, false, config, entry.Vehicle, entry.Seat,
                     false, false, ignoreRoadDistance, true, true, false, null, false);
             }
 
@@ -169,7 +169,7 @@ namespace App.MilitaryPatrols
 
                 // A ped within 50 of the check resets its timer, unless the maximum has already
                 // passed.
-                if (!maxElapsed && PedQuery.B(ped.Position, 50f))
+                if (!maxElapsed && PedQuery.IsCombatNear(ped.Position, 50f))
                 {
                     entry.LastNearbyTime = gameTime;
                     // The queue holds value tuples, so the modified copy must be written back or
@@ -196,7 +196,7 @@ namespace App.MilitaryPatrols
 
                     // maxElapsed is passed through, so forced expiry calls PedQuery.A differently
                     // from a normal one.
-                    PedQuery.A(ped, ped.Position, false, false, config, entry.Vehicle, entry.Seat,
+                    PedQuery.ReleasePed(ped, ped.Position, false, false, config, entry.Vehicle, entry.Seat,
                         false, false, false, true, maxElapsed, false, null, false);
                 }
             }

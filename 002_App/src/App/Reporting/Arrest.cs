@@ -196,7 +196,7 @@ namespace App.Reporting
 
             _gangRoster = new App.PhoneSettings.c(config);
             _threatScanner = new ThreatScanner(
-                (position, dist) => PedQuery.A(position, dist),
+                (position, dist) => PedQuery.GetNearbyPeds(position, dist),
                 handle => _pedPool.Contains(handle),
                 msg => DebugUtils.Log(config, msg));
 
@@ -589,7 +589,7 @@ namespace App.Reporting
         /// </summary>
         private static readonly CombatMonitor CombatMonitorInstance = new CombatMonitor(
             () => Game.GameTime,
-            (pos, dist) => PedQuery.A(pos, dist),
+            (pos, dist) => PedQuery.GetNearbyPeds(pos, dist),
             ClearWanted,
             msg => DebugUtils.Log(PedUtils.ActiveConfig, msg));
 

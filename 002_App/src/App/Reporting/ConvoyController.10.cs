@@ -68,7 +68,7 @@ namespace App.Reporting
             // the failure ticker.
             bool accepted = CanClaimTerritory(player, ped) && PairFilter?.Invoke(ped, player) == true;
             if (accepted)
-                AdjustTerritoryRivalry(PedQuery.b(config, ped), StringTable.Bid());
+                AdjustTerritoryRivalry(PedQuery.GetGangId(config, ped), StringTable.Bid());
             DebugUtils.Log(config, string.Format(StringTable.BiE(), ped.Handle, source, accepted));
             ShowTicker(accepted, StringTable.Bie(), StringTable.BiF(), StringTable.Bif(), StringTable.BiG());
         }
@@ -93,7 +93,7 @@ namespace App.Reporting
             delta = configured.GetValueOrDefault();
             if (territory == null || delta == 0)
                 return;
-            territory.AdjustRivalry(PedQuery.c(config), gang, delta, null, reason);
+            territory.AdjustRivalry(PedQuery.GetPlayerGang(config), gang, delta, null, reason);
         }
 
         private void OfferFactionDeal(GTA.Ped ped, string title)
@@ -144,7 +144,7 @@ namespace App.Reporting
 
         private string GetGangRef(GTA.Ped ped)
         {
-            var gang = PedQuery.b(config, ped);
+            var gang = PedQuery.GetGangId(config, ped);
             return gang == InteractV.Enums.GangId.None ? null : gang.Ref;
         }
 
@@ -173,7 +173,7 @@ namespace App.Reporting
 
         private void HandleEncounter(GTA.Ped ped, string source = "explicit-row")
         {
-            DebugUtils.Log(config, string.Format(StringTable.BiS(), source, ped != null && ped.Exists() ? ped.Handle.ToString() : StringTable.TextSlot104(), ped != null && PedQuery.b(ped) != null, ped != null && ped.Exists() && blockedHandles.Contains(ped.Handle) ? StringTable.BiT() : StringTable.Bis()));
+            DebugUtils.Log(config, string.Format(StringTable.BiS(), source, ped != null && ped.Exists() ? ped.Handle.ToString() : StringTable.TextSlot104(), ped != null && PedQuery.FindInteraction(ped) != null, ped != null && ped.Exists() && blockedHandles.Contains(ped.Handle) ? StringTable.BiT() : StringTable.Bis()));
             menu?.Hide();
             // Tracking an approaching dealer takes precedence, and the farewell is skipped in that
             // case.
@@ -282,7 +282,7 @@ namespace App.Reporting
 
         private static bool HasGang(GTA.Ped ped)
         {
-            return ped != null && PedQuery.b(ped) != null;
+            return ped != null && PedQuery.FindInteraction(ped) != null;
         }
 
         private void OfferWeaponTrade(GTA.Ped owner, GTA.Ped seller, GTA.WeaponHash excluded = GTA.WeaponHash.Unarmed, System.Action onDone = null, bool inDialogue = false)
@@ -514,7 +514,7 @@ namespace App.Reporting
                     FinishVehicleTask(handle, task);
                     continue;
                 }
-                if (IsFollower(task.Passenger) || PedQuery.b(task.Passenger) != null)
+                if (IsFollower(task.Passenger) || PedQuery.FindInteraction(task.Passenger) != null)
                 {
                     task.StateMachine.SetState(null);
                     attackTasks.Remove(handle);
@@ -530,13 +530,13 @@ namespace App.Reporting
         {
             task.StateMachine.SetState(null);
             attackTasks.Remove(handle);
-            if (task.Passenger == null || !task.Passenger.Exists() || IsFollower(task.Passenger) || PedQuery.b(task.Passenger) != null)
+            if (task.Passenger == null || !task.Passenger.Exists() || IsFollower(task.Passenger) || PedQuery.FindInteraction(task.Passenger) != null)
                 return;
             // Tasks are cleared only when the passenger is on foot, so a seated passenger's
             // vehicle tasks are kept.
             if (!task.Passenger.IsInVehicle())
                 task.Passenger.Task.ClearAll();
-            PedQuery.A(task.Passenger, task.Destination, task.IsDriving, false, config, task.Vehicle, task.Seat, true, false, false, false, false, false, null, false);
+            PedQuery.ReleasePed(task.Passenger, task.Destination, task.IsDriving, false, config, task.Vehicle, task.Seat, true, false, false, false, false, false, null, false);
         }
 
         private string BuildWeaponLabel(GTA.Ped ped)

@@ -402,7 +402,7 @@ namespace App.Reporting
                 }
                 else
                 {
-                    GangId gangId = PedQuery.B(this.config, ped);
+                    GangId gangId = PedQuery.GetGangId(this.config, ped);
                     bool matchesA = interaction.GangA == gangId;
                     bool matchesB = interaction.GangB == gangId;
                     if (!matchesA && !matchesB)
@@ -517,7 +517,7 @@ namespace App.Reporting
         /// </summary>
         private Interaction FindNearestInteraction(Ped ped)
         {
-            GangId gangId = PedQuery.B(this.config, ped);
+            GangId gangId = PedQuery.GetGangId(this.config, ped);
             if (gangId == GangId.None)
             {
                 return null;
@@ -579,14 +579,14 @@ namespace App.Reporting
                 return false;
             }
 
-            GangProfile gangProfile = PedQuery.A(this.config, interaction.LeaderA);
-            GangProfile gangProfile2 = PedQuery.A(this.config, interaction.LeaderB);
+            GangProfile gangProfile = PedQuery.GetGangProfile(this.config, interaction.LeaderA);
+            GangProfile gangProfile2 = PedQuery.GetGangProfile(this.config, interaction.LeaderB);
             return gangProfile != null && gangProfile2 != null && string.Equals(gangProfile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase) && string.Equals(gangProfile2.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
         }
 
         private void RecruitAlly(Ped ped, Interaction interaction, bool immediate = false, bool? sideA = null)
         {
-            GangId gangId = PedQuery.B(this.config, ped);
+            GangId gangId = PedQuery.GetGangId(this.config, ped);
             // An explicit side wins. Otherwise a ped whose gang is not GangA goes to side B.
             bool joinSideA = sideA != null ? sideA.GetValueOrDefault() : interaction.GangA == gangId;
             Ally ally = new Ally(ped)
@@ -594,7 +594,7 @@ namespace App.Reporting
                 IsSquadOrigin = true,
                 ImmediateActor = immediate
             };
-            PedQuery.A(ped, StringTable.BJq());
+            PedQuery.TagPed(ped, StringTable.BJq());
             // Permanent events are unblocked both through the property and the native, so the ped
             // reacts to the fight on its own.
             ped.BlockPermanentEvents = false;
@@ -751,7 +751,7 @@ namespace App.Reporting
             if (candidate == null)
             {
                 // With a free seat but no candidate, PedQuery.b is called with that seat instead.
-                PedQuery.b(currentVehicle, vehicleSeat);
+                PedQuery.ReleaseSeat(currentVehicle, vehicleSeat);
                 return;
             }
 
@@ -770,7 +770,7 @@ namespace App.Reporting
         {
             Ped nearest = null;
             float bestDistance = radius;
-            foreach (Ped candidate in PedQuery.A(origin.Position, radius))
+            foreach (Ped candidate in PedQuery.GetNearbyPeds(origin.Position, radius))
             {
                 if (candidate == null || !candidate.Exists() || candidate.IsDead || candidate.IsPlayer || candidate.IsInVehicle() || this.nearbyPeds.Contains(candidate) || this.IsAlreadyAllied(candidate) || this.IsEngaged(candidate))
                 {
@@ -797,7 +797,7 @@ namespace App.Reporting
 
         private bool IsFeatureEnabled()
         {
-            return WitnessDetector.A(this.config);
+            return WitnessDetector.IsPlayerInGang(this.config);
         }
 
         private bool HasRecruitableGroupType(Ped ped)
@@ -807,7 +807,7 @@ namespace App.Reporting
                 return false;
             }
 
-            GangProfile gangProfile = PedQuery.A(this.config, ped);
+            GangProfile gangProfile = PedQuery.GetGangProfile(this.config, ped);
             return gangProfile != null && string.Equals(gangProfile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase);
         }
 
@@ -833,7 +833,7 @@ namespace App.Reporting
                 return false;
             }
 
-            if (PedQuery.b(target) != null)
+            if (PedQuery.FindInteraction(target) != null)
             {
                 return false;
             }
@@ -1111,7 +1111,7 @@ namespace App.Reporting
                 });
                 Function.Call(Hash.SET_ENABLE_HANDCUFFS, session.Rider.Handle, false);
                 HandcuffService.Release(session.Rider);
-                PedQuery.A(session.Rider, session.Goal, session.IsArrived, false, this.config, null, VehicleSeat.None, true, false, false, false, false, true, null, false);
+                PedQuery.ReleasePed(session.Rider, session.Goal, session.IsArrived, false, this.config, null, VehicleSeat.None, true, false, false, false, false, true, null, false);
                 if (released)
                 {
                     NotificationHelper.ShowLocalizedMessage(this.config, StringTable.BjH(), StringTable.Bjh(), 5000);

@@ -68,7 +68,7 @@ namespace App.Reporting
             // Look up the configured per-gang loadout for this ped's gang.
             GangProfile gangProfile = null;
             if (config.GangLoadouts != null) {
-                GangId gangId = PedQuery.B(config, ped);
+                GangId gangId = PedQuery.GetGangId(config, ped);
                 // An exact gang entry wins. The GangId.None entry acts as the default for gangs
                 // without their own loadout, and if neither exists the profile stays null.
                 if (config.GangLoadouts.ContainsKey(gangId))
@@ -289,7 +289,7 @@ namespace App.Reporting
             internal bool IsAliveOnFootNonPlayer(GTA.Ped ped) => ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !ped.IsInVehicle();
             internal bool IsAliveOnFootCheck(GTA.Ped ped) => ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !ped.IsInVehicle();
             internal bool IsAliveOnFootAlt(GTA.Ped ped) => ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !ped.IsInVehicle();
-            internal bool HasNoGang(GTA.Ped ped) => PedQuery.b(ped) == null;
+            internal bool HasNoGang(GTA.Ped ped) => PedQuery.FindInteraction(ped) == null;
             /// <summary>
             /// This is true only when the registry holds no state name for the ped. The name it
             /// returns is discarded.
@@ -651,7 +651,7 @@ namespace App.Reporting
             public GangId Gang;
             public Vector3 Position;
 
-            internal bool IsInGang(GTA.Ped ped) => PedQuery.b(Controller.config, ped) == Gang;
+            internal bool IsInGang(GTA.Ped ped) => PedQuery.GetGangId(Controller.config, ped) == Gang;
             internal bool IsOutsidePosition(GTA.Ped ped) => !Controller.IsInGangTerritory(ped.Position);
             internal float GetDistanceToPosition(GTA.Ped ped) => ped.Position.DistanceTo(Position);
         }

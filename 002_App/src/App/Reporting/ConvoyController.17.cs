@@ -690,7 +690,7 @@ namespace App.Reporting
                 // and seat go to PedQuery.b and no boarding state is set.
                 if (Ped == null || !Ped.Exists() || Ped.IsDead || Manager.nearbyPeds.Count >= 4)
                 {
-                    PedQuery.b(Vehicle, Seat);
+                    PedQuery.ReleaseSeat(Vehicle, Seat);
                     return;
                 }
                 // A recruitable ped gets false for the last two flags of AddFollower. A non-recruitable ped
@@ -947,7 +947,7 @@ namespace App.Reporting
                 // VehicleSeatAction.
                 if (Ped == null || !Ped.Exists() || Ped.IsDead || Manager.nearbyPeds.Count >= 4)
                 {
-                    PedQuery.b(Vehicle, Seat);
+                    PedQuery.ReleaseSeat(Vehicle, Seat);
                     return;
                 }
                 // Unlike VehicleSeatAction, the partner is always the player character and the
@@ -1032,7 +1032,7 @@ namespace App.Reporting
             {
                 // Keeps only live, non-player, on-foot peds whose PedQuery.c result is
                 // GangId.Commercial. The checks before it keep missing peds away from that call.
-                return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !ped.IsInVehicle() && PedQuery.c(Manager.config, ped) == GangId.Commercial;
+                return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !ped.IsInVehicle() && PedQuery.GetGangId(Manager.config, ped) == GangId.Commercial;
             }
             
             internal float DistanceFromReferenceAlternate(Ped ped)
@@ -1140,7 +1140,7 @@ namespace App.Reporting
             
             internal bool IsGangMember(Ped ped)
             {
-                return PedQuery.b(Manager.config, ped) == Gang;
+                return PedQuery.GetGangId(Manager.config, ped) == Gang;
             }
             
             internal float DistanceToPoint(Ped ped)
@@ -1165,7 +1165,7 @@ namespace App.Reporting
             
             internal bool IsInGangArea(Ped ped)
             {
-                return PedQuery.C(Manager.config, ped);
+                return PedQuery.IsGangMember(Manager.config, ped);
             }
             
             internal float DistanceToArea(Ped ped)

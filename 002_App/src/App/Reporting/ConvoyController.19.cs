@@ -132,7 +132,7 @@ namespace App.Reporting
                 return;
             }
 
-            if (!TryRecruitPed(player, ped, PedQuery.b(config, ped)))
+            if (!TryRecruitPed(player, ped, PedQuery.GetGangId(config, ped)))
             {
                 PedSpeech.PlaySpeech(ped, StringTable.aSv(), StringTable.kF());
             }

@@ -41,12 +41,12 @@ namespace App.Reporting
 				// count, and at equal distance the first one found stays.
 				float nearestDistance = 90f;
 				TerritoryEngine active = TerritoryEngine.Active;
-				foreach (Ped candidate in PedQuery.A(ped.Position, 90f))
+				foreach (Ped candidate in PedQuery.GetNearbyPeds(ped.Position, 90f))
 				{
 					bool skip = candidate == null || !candidate.Exists() || candidate.IsDead || candidate.IsPlayer || candidate.IsInVehicle() || nearbyPeds.Contains(candidate);
 					if (!skip)
 					{
-						GangId gangId = PedQuery.B(config, candidate);
+						GangId gangId = PedQuery.GetGangId(config, candidate);
 						bool ignoredGang = gangId == GangId.None || gangId == GangId.Civil || gangId == ownGang;
 						if (!ignoredGang)
 						{
@@ -364,7 +364,7 @@ namespace App.Reporting
 			if (!IsSpeaking && !IsCrowdPaused)
 			{
 				Ped gangPed = this.FindGangPedNearby(target);
-				GangId playerGang = PedQuery.c(config);
+				GangId playerGang = PedQuery.GetPlayerGang(config);
 				// The Pathing callback can take over the encounter. The crowd then stays paused
 				// until the next Start or Stop.
 				if (gangPed != null && Pathing != null && Pathing.Invoke(gangPed, target, playerGang, IsFormationActive))
@@ -549,7 +549,7 @@ namespace App.Reporting
 				// started.
 				return BoardIndex != 0;
 			}
-			GangId playerGang = PedQuery.c(config);
+			GangId playerGang = PedQuery.GetPlayerGang(config);
 			List<Prop> freeProps = this.FindNearbyProps(collector.Ped, false).Where(PredicateCache.Instance.IsPropNotExcluded).ToList();
 			collector.PedProps = candidates.ToDictionary<Ped, int, List<PropAttachment>>(PredicateCache.Instance.GetPedHandle, collector.GetPedProps);
 			int unassigned = 0;

@@ -229,7 +229,7 @@ namespace App.Reporting
                 KeepPedTask(ped);
                 // A ped that PedQuery.b reports as claimed keeps its persistence and current
                 // behaviour. Only unclaimed peds are handed back to the game.
-                bool claimed = PedQuery.b(ped) != null;
+                bool claimed = PedQuery.FindInteraction(ped) != null;
                 if (!ped.IsDead && !claimed)
                 {
                     ped.BlockPermanentEvents = false;
@@ -248,7 +248,7 @@ namespace App.Reporting
                     ped.KeepTaskWhenMarkedAsNoLongerNeeded = true;
                     ped.IsPersistent = false;
                     ped.MarkAsNoLongerNeeded();
-                    PedQuery.D(ped);
+                    PedQuery.ForgetPed(ped);
                 }
             }
             foreach (AttackTask task in attackTasks.Values)
@@ -437,7 +437,7 @@ namespace App.Reporting
                         GroupFormationUtils.RemoveMember(Group, ped);
                         RemovePlayerBlip(ped.Handle);
                         ClearHandleState(ped.Handle);
-                        PedQuery.D(ped);
+                        PedQuery.ForgetPed(ped);
                     }
                     nearbyPeds.RemoveAt(i);
                 }
@@ -478,7 +478,7 @@ namespace App.Reporting
         private void RefreshFollowerLoadout(Ped ped)
         {
             if (ped == null || !ped.Exists() || ped.IsDead) return;
-            GangProfile profile = PedQuery.A(config, ped);
+            GangProfile profile = PedQuery.GetGangProfile(config, ped);
             if (profile == null) return;
             PedUtils.ApplyGangRelationship(ped, profile);
             PedUtils.ApplyPlayerAllyProtection(ped);
@@ -502,13 +502,13 @@ namespace App.Reporting
             // A failed charge returns before any state is touched, so the ped is not added at all.
             if (charge && !TryChargeRecruitCost()) return;
             DebugUtils.Log(config, string.Format(StringTable.BGY(), ped?.Handle ?? 0) + string.Format(StringTable.BGy(), recruitable, tryHug, charge) + string.Format(StringTable.BGZ(), follow, nearbyPeds.Count));
-            PedQuery.A(ped, StringTable.BGz());
+            PedQuery.TagPed(ped, StringTable.BGz());
             nearbyPeds.Add(ped);
             followerTimestamps.Remove(ped.Handle);
             FollowerActive[ped.Handle] = false;
             // Replaces any machine already stored for this handle with a fresh one.
             stateMachines[ped.Handle] = new PedStateMachine(ped, null, StringTable.BgA());
-            GangProfile profile = PedQuery.A(config, ped);
+            GangProfile profile = PedQuery.GetGangProfile(config, ped);
             if (profile != null)
             {
                 PedUtils.ApplyGangRelationship(ped, profile);
@@ -540,7 +540,7 @@ namespace App.Reporting
             int cost = config?.SquadRecruitCostPerMember ?? 0;
             if (cost <= 0) return true;
             if (economy == null || !economy.IsEnabled) return true;
-            GangId gang = PedQuery.c(config);
+            GangId gang = PedQuery.GetPlayerGang(config);
             if (gang == GangId.None) return true;
             if (economy.TrySpend(gang.Ref, cost)) return true;
             Notification.PostTicker(LocalizationUtils.Pick(string.Format(StringTable.Bgc(), cost), string.Format(StringTable.BgD(), cost), config?.Language), false, true);
@@ -568,7 +568,7 @@ namespace App.Reporting
             if (target == null || !target.Exists() || target.IsDead || target.IsInVehicle()) return false;
             if (ped.IsInCombat || ped.IsInMeleeCombat || ped.IsShooting) return false;
             if (target.IsInCombat || target.IsInMeleeCombat || target.IsShooting) return false;
-            GangId gang = PedQuery.B(config, ped);
+            GangId gang = PedQuery.GetGangId(config, ped);
             if (!recruitableGangs.Contains(gang)) return false;
             if (IsHugTargetTaken(ped, target)) return false;
             GetOrCreateStateMachine(ped).SetState(new HugGuyInteraction(ped, 10000, target, config));
@@ -630,7 +630,7 @@ namespace App.Reporting
                 // one of its two sides, lead to an ally recruit.
                 if (interaction != null && PedQuery.gyi.Contains(interaction) && !IsAlreadyAllied(ped))
                 {
-                    GangId gang = PedQuery.B(config, ped);
+                    GangId gang = PedQuery.GetGangId(config, ped);
                     if (interaction.GangA == gang || interaction.GangB == gang)
                     {
                         RecruitAlly(ped, interaction, true, null);

@@ -52,10 +52,10 @@ namespace App.Reporting
 			else
 			{
 				List<ValueTuple<string, string, Ped, Action>> list = new List<ValueTuple<string, string, Ped, Action>>();
-				Interaction interaction = global::Support.PedQuery.b(target);
+				Interaction interaction = global::Support.PedQuery.FindInteraction(target);
 				bool inInteraction = interaction != null;
-				actions.Gang = global::Support.PedQuery.b(this.config, target);
-				GangId playerGang = global::Support.PedQuery.c(this.config);
+				actions.Gang = global::Support.PedQuery.GetGangId(this.config, target);
+				GangId playerGang = global::Support.PedQuery.GetPlayerGang(this.config);
 				bool gangActive = this.IsGangActive(actions.Gang);
 				PedRelation relation = this.GetRelation(target);
 				bool friendly = relation == PedRelation.UnsetAlt;
@@ -218,7 +218,7 @@ namespace App.Reporting
 		{
 			CrowdContext context = new CrowdContext();
 			context.Reference = ped;
-			bool anyHostile = global::Support.PedQuery.A(ped.Position, 5f).Any(new Func<Ped, bool>(context.IsHostileOther));
+			bool anyHostile = global::Support.PedQuery.GetNearbyPeds(ped.Position, 5f).Any(new Func<Ped, bool>(context.IsHostileOther));
 			if (anyHostile)
 			{
 				Notification.PostTicker(g.Pick(NativeMenuText.CommanderSearchLimitReached, "当前1:1上限内无可用警犬。", this.config?.Language), false, true);
@@ -243,7 +243,7 @@ namespace App.Reporting
 			{
 				// Returns at most 3 peds within 5 units, nearest first, or an empty list if the
 				// reference ped is gone.
-				result = global::Support.PedQuery.A(ped.Position, 5f).Where(new Func<Ped, bool>(context.IsValidOther)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsNativeFlagSet)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsOnFootSimple)).Where(new Func<Ped, bool>(context.IsRelatedToReference)).OrderBy(new Func<Ped, float>(context.DistanceFromReference)).Take(3).ToList<Ped>();
+				result = global::Support.PedQuery.GetNearbyPeds(ped.Position, 5f).Where(new Func<Ped, bool>(context.IsValidOther)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsNativeFlagSet)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsOnFootSimple)).Where(new Func<Ped, bool>(context.IsRelatedToReference)).OrderBy(new Func<Ped, float>(context.DistanceFromReference)).Take(3).ToList<Ped>();
 			}
 			return result;
 		}
@@ -262,7 +262,7 @@ namespace App.Reporting
 			{
 				// Returns at most one ped, the nearest match within 5 units, or an empty list if
 				// the reference ped is gone.
-				result = global::Support.PedQuery.A(ped.Position, 5f).Where(new Func<Ped, bool>(PredicateCache.Instance.IsDeadWithoutRevive)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsNativeFlagSetAlt)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsNotInVehicleCheck)).Where(new Func<Ped, bool>(context.IsRelatedToReferenceGang)).OrderBy(new Func<Ped, float>(context.DistanceToReference)).Take(1).ToList<Ped>();
+				result = global::Support.PedQuery.GetNearbyPeds(ped.Position, 5f).Where(new Func<Ped, bool>(PredicateCache.Instance.IsDeadWithoutRevive)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsNativeFlagSetAlt)).Where(new Func<Ped, bool>(PredicateCache.Instance.IsNotInVehicleCheck)).Where(new Func<Ped, bool>(context.IsRelatedToReferenceGang)).OrderBy(new Func<Ped, float>(context.DistanceToReference)).Take(1).ToList<Ped>();
 			}
 			return result;
 		}
@@ -338,7 +338,7 @@ namespace App.Reporting
 						}
 						else
 						{
-							GangId gangId = global::Support.PedQuery.b(this.config, target);
+							GangId gangId = global::Support.PedQuery.GetGangId(this.config, target);
 							result = this.config.PlayerGangAffiliations != null && this.config.PlayerGangAffiliations.Contains(gangId);
 						}
 					}
@@ -377,7 +377,7 @@ namespace App.Reporting
 					}
 					else
 					{
-						GangId gangId = global::Support.PedQuery.B(this.config, target);
+						GangId gangId = global::Support.PedQuery.GetGangId(this.config, target);
 						bool cannotOwn = gangId == GangId.None || !active.CanOwnTerritory(gangId);
 						if (cannotOwn)
 						{
@@ -392,7 +392,7 @@ namespace App.Reporting
 							}
 							else
 							{
-								GangId gangId2 = global::Support.PedQuery.c(this.config);
+								GangId gangId2 = global::Support.PedQuery.GetPlayerGang(this.config);
 								// A player without a gang may claim from any eligible gang.
 								// Otherwise the two gangs must not be allied.
 								result = gangId2 == GangId.None || !active.AreAllied(gangId2, gangId);
@@ -456,7 +456,7 @@ namespace App.Reporting
 			}
 			else
 			{
-				GangId gangId = global::Support.PedQuery.b(this.config, target);
+				GangId gangId = global::Support.PedQuery.GetGangId(this.config, target);
 				if (this.IsCivilianGang(gangId))
 				{
 					result = true;
@@ -469,11 +469,11 @@ namespace App.Reporting
 				{
 					// For the player, a gang is hostile unless it is in this collection. For any
 					// other actor, only a different gang is hostile.
-					result = !global::Support.PedQuery.a(this.config).Contains(gangId);
+					result = !global::Support.PedQuery.GetPlayerGangs(this.config).Contains(gangId);
 				}
 				else
 				{
-					result = (global::Support.PedQuery.b(this.config, actor) != gangId);
+					result = (global::Support.PedQuery.GetGangId(this.config, actor) != gangId);
 				}
 			}
 			return result;
@@ -528,13 +528,13 @@ namespace App.Reporting
 			{
 				result = false;
 			}
-			else if (global::Support.PedQuery.b(ped) != null)
+			else if (global::Support.PedQuery.FindInteraction(ped) != null)
 			{
 				result = false;
 			}
 			else
 			{
-				result = this.IsGangActive(global::Support.PedQuery.b(this.config, ped));
+				result = this.IsGangActive(global::Support.PedQuery.GetGangId(this.config, ped));
 			}
 			return result;
 		}
@@ -551,8 +551,8 @@ namespace App.Reporting
 			{
 				return PedRelation.Unset;
 			}
-			GangId gangId = global::Support.PedQuery.b(this.config, ped);
-			GangId gangId2 = global::Support.PedQuery.c(this.config);
+			GangId gangId = global::Support.PedQuery.GetGangId(this.config, ped);
+			GangId gangId2 = global::Support.PedQuery.GetPlayerGang(this.config);
 			if (!this.IsGangActive(gangId2))
 			{
 				return PedRelation.Unset;
@@ -620,7 +620,7 @@ namespace App.Reporting
 		{
 			// Talks start only outside an interaction, always with the player character as
 			// partner.
-			bool inInteraction = global::Support.PedQuery.b(ped) != null;
+			bool inInteraction = global::Support.PedQuery.FindInteraction(ped) != null;
 			if (!inInteraction)
 			{
 				this.BeginTalk(ped, Game.Player.Character, silent);
@@ -629,7 +629,7 @@ namespace App.Reporting
 
 		private void TryRecruit(Ped ped)
 		{
-			bool inInteraction = global::Support.PedQuery.b(ped) != null;
+			bool inInteraction = global::Support.PedQuery.FindInteraction(ped) != null;
 			if (!inInteraction)
 			{
 				bool notHostile = !this.IsHostileToPlayer(Game.Player.Character, ped);
@@ -648,7 +648,7 @@ namespace App.Reporting
 			{
 				// Inside an interaction, the speech is recorded and scored. Outside one, only
 				// hostile peds are put into the wait-for-trigger state.
-				Interaction interaction = global::Support.PedQuery.b(ped);
+				Interaction interaction = global::Support.PedQuery.FindInteraction(ped);
 				if (interaction != null)
 				{
 					string value = global::Support.PedSpeech.PlaySpeech(character, global::Localization.StringTable.aSl(), global::Localization.StringTable.kF());
@@ -695,7 +695,7 @@ namespace App.Reporting
 						Vehicle = (ped.IsInVehicle() ? ped.CurrentVehicle : null),
 						Seat = (ped.IsInVehicle() ? ped.SeatIndex : VehicleSeat.None)
 					};
-					global::Support.PedQuery.A(ped, NativeMenuText.InteractionDefaultReaction);
+					global::Support.PedQuery.TagPed(ped, NativeMenuText.InteractionDefaultReaction);
 				}
 				PedStateMachine pedStateMachine = new PedStateMachine(ped, null, NativeMenuText.InteractionDefaultOwner);
 				pedStateMachine.SetState(state);
@@ -730,7 +730,7 @@ namespace App.Reporting
 			}
 			else
 			{
-				result = (this.IsGangActive(global::Support.PedQuery.b(this.config, ped)) && this.IsGangActive(global::Support.PedQuery.c(this.config)));
+				result = (this.IsGangActive(global::Support.PedQuery.GetGangId(this.config, ped)) && this.IsGangActive(global::Support.PedQuery.GetPlayerGang(this.config)));
 			}
 			return result;
 		}

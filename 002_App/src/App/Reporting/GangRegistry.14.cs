@@ -177,7 +177,7 @@ namespace App.Reporting
             // A negative responder FootChance means unset and falls back to the event's value; 0
             // is a real value that disables foot arrival.
             int footChance = ((responder != null && responder.FootChance >= 0) ? responder.FootChance : definition.FootChance);
-            GangId attackerGang = PedQuery.B(config, target);
+            GangId attackerGang = PedQuery.GetGangId(config, target);
             // Rally events need CanRunEvent to pass; adopt events need a rival spot held near the
             // target, or they are skipped.
             if (definition.RallyCluster)
@@ -398,7 +398,7 @@ namespace App.Reporting
             // When the approval hook takes the dispatch, this call returns false and spawning
             // happens later through the callback. The callback stamps Game.GameTime because it may
             // run on a later tick than now.
-            if (economy?.Approval != null && economy.Approval.InterceptContestation(definition, gang, PedQuery.B(config, target), ((Entity)target).Position, now, strategy, committed, payer => TrySpawnGroup(definition, gang, target, Game.GameTime, spawnSpecs, strategy, committed, interaction, payer)))
+            if (economy?.Approval != null && economy.Approval.InterceptContestation(definition, gang, PedQuery.GetGangId(config, target), ((Entity)target).Position, now, strategy, committed, payer => TrySpawnGroup(definition, gang, target, Game.GameTime, spawnSpecs, strategy, committed, interaction, payer)))
             {
                 return false;
             }
@@ -427,7 +427,7 @@ namespace App.Reporting
                 DebugUtils.Log(config, text2);
                 return false;
             }
-            Interaction currentInteraction = PedQuery.b(target);
+            Interaction currentInteraction = PedQuery.FindInteraction(target);
             if (currentInteraction != null)
             {
                 Config config2 = this.config;

@@ -56,11 +56,11 @@ namespace App.Reporting
             }
             int num = 0;
             int num2 = 0;
-            foreach (GTA.Ped other in PedQuery.A(leader.Position, this.config.Territory.ReinforceCountRadius))
+            foreach (GTA.Ped other in PedQuery.GetNearbyPeds(leader.Position, this.config.Territory.ReinforceCountRadius))
             {
                 if (!(other == null) && other.Exists() && !other.IsDead)
                 {
-                    InteractV.Enums.GangId gangId = PedQuery.B(this.config, other);
+                    InteractV.Enums.GangId gangId = PedQuery.GetGangId(this.config, other);
                     if (gangId == ownGang)
                     {
                         num++;
@@ -536,7 +536,7 @@ namespace App.Reporting
             // Drive-by targets must be on foot and not allied. A target whose gang resolves to
             // None is rejected.
             targetPed = this.FindNearestHostilePed(gang, position, this.config?.PhoneDriveByTargetRadius ?? 0f, true, true);
-            targetGang = ((targetPed != null && targetPed.Exists()) ? PedQuery.B(this.config, targetPed) : InteractV.Enums.GangId.None);
+            targetGang = ((targetPed != null && targetPed.Exists()) ? PedQuery.GetGangId(this.config, targetPed) : InteractV.Enums.GangId.None);
             return targetPed != null && targetPed.Exists() && !targetPed.IsDead && targetGang != InteractV.Enums.GangId.None;
         }
 
@@ -553,7 +553,7 @@ namespace App.Reporting
                     IsActive = true,
                     Target = ped,
                     Position = ped.Position,
-                    Gang = PedQuery.B(this.config, ped)
+                    Gang = PedQuery.GetGangId(this.config, ped)
                 };
             }
             InteractV.Configuration.GangSpot gangSpot = this.FindRivalSpot(gang, position, out InteractV.Enums.GangId gangId);
@@ -775,7 +775,7 @@ namespace App.Reporting
             GTA.Ped ped = null;
             float num = float.MaxValue;
             HashSet<InteractV.Enums.GangId> hashSet = new HashSet<InteractV.Enums.GangId>(this.config.PlayerGangAffiliations ?? new List<InteractV.Enums.GangId>());
-            foreach (GTA.Ped ped2 in PedQuery.A(origin, radius))
+            foreach (GTA.Ped ped2 in PedQuery.GetNearbyPeds(origin, radius))
             {
                 if (!(ped2 == null) && ped2.Exists() && !ped2.IsDead && !ped2.IsPlayer)
                 {
@@ -784,9 +784,9 @@ namespace App.Reporting
                         // IS_PED_HUMAN keeps animals out of the candidates.
                         if (Function.Call<bool>(Hash.IS_PED_HUMAN, new GTA.Native.InputArgument[] { ped2.Handle }))
                         {
-                            if (PedQuery.A(ped2, this.config, false, false))
+                            if (PedQuery.IsEligiblePed(ped2, this.config, false, false))
                             {
-                                InteractV.Enums.GangId gangId = PedQuery.B(this.config, ped2);
+                                InteractV.Enums.GangId gangId = PedQuery.GetGangId(this.config, ped2);
                                 // None, Civil, the caller's own gang and the player's affiliations
                                 // are never chosen as targets.
                                 if (gangId != InteractV.Enums.GangId.None && gangId != InteractV.Enums.GangId.Civil && gangId != gang && !hashSet.Contains(gangId))

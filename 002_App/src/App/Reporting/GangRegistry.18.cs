@@ -933,7 +933,7 @@ namespace App.Reporting
               .Select(PredicateCache2.CachedPedHandleSelectorH ?? (PredicateCache2.CachedPedHandleSelectorH = new Func<GTA.Ped, int>(PredicateCache2.Instance.GetPedHandleJ))));
             // The nearby peds are queried once, around the rally point. Peds that arrive during
             // enumeration are never seen.
-            this.pedBuffer = PedQuery.A(this.zoneSource.RallyPoint, radius);
+            this.pedBuffer = PedQuery.GetNearbyPeds(this.zoneSource.RallyPoint, radius);
             this.index = 0;
             break;
           case 1:
@@ -950,7 +950,7 @@ namespace App.Reporting
           GTA.Ped ped = this.pedBuffer[this.index];
           if (GangRegistry.IsValidPed(ped) && !this.handles.Contains(ped.Handle))
           {
-            InteractV.Models.GangProfile profile = PedQuery.A(owner.config, ped);
+            InteractV.Models.GangProfile profile = PedQuery.GetGangProfile(owner.config, ped);
             bool matches = profile != null && string.Equals(profile.GroupType, this.gangType, StringComparison.OrdinalIgnoreCase);
             // The ped-type fallback applies only when the required type is the default one and the
             // ped has no gang profile. A ped whose profile names another group type is never

@@ -35,7 +35,7 @@ namespace App.Reporting {
                     this.config.ConquestMaxMarchDistance);
 
             List<Ped> nearby = new List<Ped>(
-                PedQuery.A(
+                PedQuery.GetNearbyPeds(
                     center,
                     searchRadius));
 
@@ -183,8 +183,8 @@ namespace App.Reporting {
                 if (target != null) {
                     conquest.Driver = target;
                     conquest.RivalGang = target.IsPlayer
-                        ? PedQuery.c(this.config)
-                        : PedQuery.B(this.config, target);
+                        ? PedQuery.GetPlayerGang(this.config)
+                        : PedQuery.GetGangId(this.config, target);
                     DebugUtils.Log(
                         this.config,
                         string.Format(
@@ -285,8 +285,8 @@ namespace App.Reporting {
             conquest.IsCompleted = false;
             conquest.RallyPoint = target.Position;
             conquest.RivalGang = target.IsPlayer
-                ? PedQuery.c(this.config)
-                : PedQuery.B(this.config, target);
+                ? PedQuery.GetPlayerGang(this.config)
+                : PedQuery.GetGangId(this.config, target);
             DebugUtils.Log(
                 this.config,
                 string.Format(
@@ -322,7 +322,7 @@ namespace App.Reporting {
             float searchRadius = engageRadius + spread;
 
             List<Ped> nearby = new List<Ped>(
-                PedQuery.A(
+                PedQuery.GetNearbyPeds(
                     anchor.Position,
                     searchRadius));
 
@@ -392,7 +392,7 @@ namespace App.Reporting {
                 true);
             if (target != null) {
                 conquest.Driver = target;
-                conquest.RivalGang = PedQuery.B(this.config, target);
+                conquest.RivalGang = PedQuery.GetGangId(this.config, target);
                 string scenario = string.IsNullOrWhiteSpace(conquest.Event.ArrivalScenarioFile)
                     ? StringTable.oK()
                     : conquest.Event.ArrivalScenarioFile;
@@ -421,7 +421,7 @@ namespace App.Reporting {
             Ped nearest = null;
             float nearestDistance = float.MaxValue;
             List<Ped> nearby = new List<Ped>(
-                PedQuery.A(
+                PedQuery.GetNearbyPeds(
                     center,
                     radius));
 
@@ -516,7 +516,7 @@ namespace App.Reporting {
                 return false;
             }
 
-            Interaction interaction = PedQuery.b(target);
+            Interaction interaction = PedQuery.FindInteraction(target);
             if (interaction != null) {
                 DebugUtils.LogState(
                     this.config,
@@ -531,8 +531,8 @@ namespace App.Reporting {
             // Reached only when the target is not busy, so the key logged above is forgotten here.
             DebugUtils.ForgetState(stateKey);
             GangId targetGang = target.IsPlayer
-                ? PedQuery.c(this.config)
-                : PedQuery.B(this.config, target);
+                ? PedQuery.GetPlayerGang(this.config)
+                : PedQuery.GetGangId(this.config, target);
             GangId ownGang = GetConquestGang(conquest);
             // Targets with no gang, or with the crew's own gang, are never valid.
             if (targetGang == GangId.None || targetGang == ownGang) {
@@ -892,7 +892,7 @@ namespace App.Reporting {
                 }
 
                 bool occupied = false;
-                foreach (Ped nearby in PedQuery.A(candidate, 2.5f)) {
+                foreach (Ped nearby in PedQuery.GetNearbyPeds(candidate, 2.5f)) {
                     if (nearby != null
                         && nearby.Exists()
                         && !nearby.IsDead

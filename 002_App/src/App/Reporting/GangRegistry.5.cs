@@ -274,7 +274,7 @@ namespace App.Reporting
             }
 
             mission.Driver = trackedPed;
-            mission.RivalGang = PedQuery.B(config, trackedPed);
+            mission.RivalGang = PedQuery.GetGangId(config, trackedPed);
             ClearBlips(mission);
 
             // Everyone leaves their vehicle before the encounter starts.
@@ -389,7 +389,7 @@ namespace App.Reporting
                 if (leftover.Vehicle != null && leftover.Vehicle.Exists())
                 {
                     spawnedVehicleHandles.Remove(leftover.Vehicle.Handle);
-                    PedQuery.A(leftover.Vehicle, config, null, false);
+                    PedQuery.ReleaseVehicle(leftover.Vehicle, config, null, false);
                 }
             }
 
@@ -500,7 +500,7 @@ namespace App.Reporting
                 if (slot.Vehicle != null && slot.Vehicle.Exists())
                 {
                     spawnedVehicleHandles.Remove(slot.Vehicle.Handle);
-                    PedQuery.A(slot.Vehicle, config, null, false);
+                    PedQuery.ReleaseVehicle(slot.Vehicle, config, null, false);
                 }
             }
 
@@ -601,7 +601,7 @@ namespace App.Reporting
             foreach (var ped in mission.EnumeratePeds())
             {
                 if (ped != null && ped.Exists())
-                    PedQuery.a(ped.Handle);
+                    PedQuery.ReleaseHandle(ped.Handle);
             }
 
             completionCallback?.Invoke();

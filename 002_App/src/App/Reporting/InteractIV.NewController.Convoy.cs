@@ -337,7 +337,7 @@ namespace App.Reporting
             // A companion is placed at the wheel only when the player is not driving and the
             // driver seat passes both PedQuery checks.
             if (vehicle == null || !vehicle.Exists() || player.SeatIndex == VehicleSeat.Driver
-                || !PedQuery.A(vehicle, VehicleSeat.Driver))
+                || !PedQuery.IsSeatFree(vehicle, VehicleSeat.Driver))
             {
                 return null;
             }
@@ -348,7 +348,7 @@ namespace App.Reporting
                 return null;
             }
 
-            if (!PedQuery.B(vehicle, VehicleSeat.Driver))
+            if (!PedQuery.TryReserveSeat(vehicle, VehicleSeat.Driver))
             {
                 return null;
             }
@@ -587,13 +587,13 @@ namespace App.Reporting
                         {
                             ped.Task.LeaveVehicle(LeaveVehicleFlags.None);
                         }
-                        PedQuery.A(ped, ped.Position, false, false, config, null, VehicleSeat.None, true, false, false, false, false, false, null, false);
+                        PedQuery.ReleasePed(ped, ped.Position, false, false, config, null, VehicleSeat.None, true, false, false, false, false, false, null, false);
                     }
                 }
 
                 if (slot.Vehicle != null && slot.Vehicle.Exists())
                 {
-                    PedQuery.A(slot.Vehicle, config, null, false);
+                    PedQuery.ReleaseVehicle(slot.Vehicle, config, null, false);
                 }
             }
 
@@ -605,12 +605,12 @@ namespace App.Reporting
             // Slots are released first, while convoyVehicle and convoyDriver are still set.
             ReleaseConvoySlots(false);
 
-            bool driverHasOwner = convoyDriver != null && convoyDriver.Exists() && PedQuery.b(convoyDriver) != null;
+            bool driverHasOwner = convoyDriver != null && convoyDriver.Exists() && PedQuery.FindInteraction(convoyDriver) != null;
             // The convoy vehicle is handed back only when the driver, if present, has no result
             // from PedQuery.b.
             if (!keepVehicle && !driverHasOwner && convoyVehicle != null && convoyVehicle.Exists())
             {
-                PedQuery.A(convoyVehicle, config, null, true);
+                PedQuery.ReleaseVehicle(convoyVehicle, config, null, true);
             }
 
             convoyVehicle = null;
@@ -811,7 +811,7 @@ namespace App.Reporting
             for (int seatIndex = 0; seatIndex < seatCount - 1; seatIndex++)
             {
                 VehicleSeat seat = (VehicleSeat)seatIndex;
-                if (PedQuery.A(vehicle, seat) && PedQuery.B(vehicle, seat))
+                if (PedQuery.IsSeatFree(vehicle, seat) && PedQuery.TryReserveSeat(vehicle, seat))
                 {
                     return seat;
                 }

@@ -220,7 +220,7 @@ namespace App.Reporting
 
             if (collect)
             {
-                foreach (Ped ped in PedQuery.A(player.Position, CollectRadius))
+                foreach (Ped ped in PedQuery.GetNearbyPeds(player.Position, CollectRadius))
                 {
                     if (members.Count >= MaxMembers)
                     {

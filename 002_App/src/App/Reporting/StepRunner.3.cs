@@ -389,7 +389,7 @@ namespace App.Reporting
             Ped result = null;
             float bestDistance = float.MaxValue;
             float step = Math.Max(0.01f, StepDefinitionLookup.GetFloatParameter(this.stepDefinition, "cone-step", 0.15f));
-            Ped[] list = PedQuery.A(this.focusPoint, radius);
+            Ped[] list = PedQuery.GetNearbyPeds(this.focusPoint, radius);
             foreach (Ped ped in list)
             {
                 if (!(ped == null) && ped.Exists() && !ped.IsDead && !ped.IsInVehicle() && !hashSet.Contains(ped.Handle))
@@ -400,7 +400,7 @@ namespace App.Reporting
                     }) != 6)
                     {
                         // The player is skipped while WitnessDetector.A reports true.
-                        if (!ped.IsPlayer || !WitnessDetector.A(this.config))
+                        if (!ped.IsPlayer || !WitnessDetector.IsPlayerInGang(this.config))
                         {
                             float distance = ped.Position.DistanceTo(this.focusPoint);
                             seenHandles.Add(ped.Handle);

@@ -317,7 +317,7 @@ namespace App.Reporting
             float radius = Math.Max(2f, StepDefinitionLookup.GetFloatParameter(stepDefinition, Localization.StringTable.BOn(), 15f));
             int added = 0;
             int skipped = 0;
-            Ped[] nearby = PedQuery.A(center, radius + 5f);
+            Ped[] nearby = PedQuery.GetNearbyPeds(center, radius + 5f);
             for (int index = 0; index < nearby.Length; index++)
             {
                 NonNullPedMatcher matcher = new NonNullPedMatcher();
@@ -325,7 +325,7 @@ namespace App.Reporting
                 if ((Entity)matcher.ped == (Entity)null || !matcher.ped.Exists() || !((Entity)matcher.ped).IsAlive || ((Entity)matcher.ped).IsDead || matcher.ped.IsPlayer || !Function.Call<bool>(Hash.IS_PED_HUMAN, new InputArgument[]
                 {
                     ((PoolObject)matcher.ped).Handle
-                }) || matcher.ped.IsInVehicle() || PedQuery.d(matcher.ped))
+                }) || matcher.ped.IsInVehicle() || PedQuery.IsExcludedPed(matcher.ped))
                 {
                     continue;
                 }
@@ -333,11 +333,11 @@ namespace App.Reporting
                 string stateName;
                 // Peds already running a registered state or otherwise claimed count as skipped
                 // and are never added.
-                if (PedStateRegistry.TryGetStateName(matcher.ped, out stateName, null) || PedQuery.a(matcher.ped, PedQuery.gyi) || PedQuery.A(((PoolObject)matcher.ped).Handle))
+                if (PedStateRegistry.TryGetStateName(matcher.ped, out stateName, null) || PedQuery.IsInInteraction(matcher.ped, PedQuery.gyi) || PedQuery.IsHandleReserved(((PoolObject)matcher.ped).Handle))
                 {
                     skipped++;
                 }
-                else if (!(PedQuery.B(config, matcher.ped) != gang) && !(center.DistanceTo(((Entity)matcher.ped).Position) > radius) && !candidatePeds.Any(new Func<Ped, bool>(matcher.IsSamePedNonNull)))
+                else if (!(PedQuery.GetGangId(config, matcher.ped) != gang) && !(center.DistanceTo(((Entity)matcher.ped).Position) > radius) && !candidatePeds.Any(new Func<Ped, bool>(matcher.IsSamePedNonNull)))
                 {
                     AddPedIfMissing(candidatePeds, matcher.ped);
                     added++;

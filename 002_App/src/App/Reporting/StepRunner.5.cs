@@ -148,7 +148,7 @@ namespace App.Reporting
             Ally driverAlly = new Ally(driver) { Vehicle = vehicle, StayInVehicle = true, IsInVehicle = true, OriginalSeat = VehicleSeat.Driver };
             interaction.AlliesA.Add(driverAlly);
 
-            PedQuery.A(driver, StringTable.Boe());
+            PedQuery.TagPed(driver, StringTable.Boe());
             activeStates.Add(state);
             // If the state is not a StateBase, the cast yields null and the driver's machine is
             // given no state.
@@ -163,7 +163,7 @@ namespace App.Reporting
             if (vehicle == null || !vehicle.Exists() || suspectCount < 1 || suspectCount > 2) { return false; }
             if (TransportSeatRegistry.MaxSuspects(vehicle) < suspectCount) { return false; }
             if (suspectCount == 1) { return PedQuery.C(vehicle); }
-            else { return PedQuery.A(vehicle, VehicleSeat.LeftRear) && PedQuery.A(vehicle, VehicleSeat.RightRear); }
+            else { return PedQuery.IsSeatFree(vehicle, VehicleSeat.LeftRear) && PedQuery.IsSeatFree(vehicle, VehicleSeat.RightRear); }
         }
 
         private void KeepAllyInVehicle(Ped ped)

@@ -70,7 +70,7 @@ namespace App.Reporting
                     // undriveable is given 35 seconds to recover before the spawn is abandoned and
                     // can be retried.
                     bystanderCount = Game.GameTime + 35000;
-                    PedQuery.A(spawnedVehicle, config, StringTable.BPE());
+                    PedQuery.TagVehicle(spawnedVehicle, config, StringTable.BPE());
                     float distance = spawnedVehicle.Position.DistanceTo(Game.Player.Character.Position);
                     DebugUtils.Log(config, string.Format(StringTable.BPe(), spawnedVehicle.Handle) + string.Format(StringTable.BPF(), spawnedVehicle.DisplayName, distance) + string.Format(StringTable.BPf(), pending.Count));
                     return;
@@ -88,7 +88,7 @@ namespace App.Reporting
                         {
                             // The car still exists but cannot drive, so it and its driver are
                             // handed back before hasVehicle is cleared for a respawn.
-                            PedQuery.A(spawnedVehicle, config, driverPed, false);
+                            PedQuery.ReleaseVehicle(spawnedVehicle, config, driverPed, false);
                         }
                         DebugUtils.Log(config, StringTable.BPG());
                         hasVehicle = false;
@@ -305,7 +305,7 @@ namespace App.Reporting
 
             // Searches 120 m around the center. Preferred models come first, since true sorts
             // before false when descending, and nearer cars come first within each group.
-            foreach (Vehicle vehicle in PedQuery.a(filter.Origin, 120f)
+            foreach (Vehicle vehicle in PedQuery.GetNearbyVehicles(filter.Origin, 120f)
                                         .Where(PredicateCache.Shared.IsUsableVehicle)
                                         .OrderByDescending(filter.IsInModelList)
                                         .ThenBy(filter.DistanceToOrigin))
@@ -318,7 +318,7 @@ namespace App.Reporting
                 // check made by PedQuery.C.
                 if (requiredSuspects >= 2)
                 {
-                    if (!PedQuery.A(vehicle, VehicleSeat.LeftRear) || !PedQuery.A(vehicle, VehicleSeat.RightRear))
+                    if (!PedQuery.IsSeatFree(vehicle, VehicleSeat.LeftRear) || !PedQuery.IsSeatFree(vehicle, VehicleSeat.RightRear))
                         continue;
                 }
                 else if (!PedQuery.C(vehicle))

@@ -146,7 +146,7 @@ namespace InteractV.Helpers
                 // the last broadcast time, so th_lastTime is compared directly against now.
                 if (!_taskCooldowns.TryGetValue(th_key, out int th_lastTime) || th_now >= th_lastTime)
                 {
-                    Support.PedQuery.A(thothotDialogueType, thinkPos, 8.0f);
+                    Support.PedQuery.RegisterLocationEvent(thothotDialogueType, thinkPos, 8.0f);
                     // Entries are keyed by handle and are never removed, so this dictionary keeps
                     // one entry per character that has ever broadcast.
                     _taskCooldowns[th_key] = th_now + THINK_INTERVAL;
@@ -277,7 +277,7 @@ namespace InteractV.Helpers
                 Function.Call(Hash.TASK_AIM_GUN_AT_ENTITY, me.Handle, target.Handle, -1, false);
 
                 // 【优先级 4】：2m 内有其他存活角色时，向反方向横向跑位 3 米拉开间隔
-                Ped friendToAvoid = System.Linq.Enumerable.FirstOrDefault(Support.PedQuery.A(me.Position, 2.0f), f => f != me && f.IsAlive);
+                Ped friendToAvoid = System.Linq.Enumerable.FirstOrDefault(Support.PedQuery.GetNearbyPeds(me.Position, 2.0f), f => f != me && f.IsAlive);
                 if (friendToAvoid != null)
                 {
                     Vector3 separationDir = me.Position - friendToAvoid.Position;

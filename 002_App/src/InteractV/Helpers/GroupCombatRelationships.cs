@@ -316,7 +316,7 @@ namespace InteractV.Helpers
                 {
                     // Activity within 50 m restarts the quiet timer. A revert needs 2 s in a row
                     // with none.
-                    if (PedQuery.B(ped.Position, 50f))
+                    if (PedQuery.IsCombatNear(ped.Position, 50f))
                     {
                         entry.LastSeenTime = now;
                         continue;
@@ -356,15 +356,15 @@ namespace InteractV.Helpers
             if (ped.IsPlayer)
                 return;
 
-            if (PedQuery.d(ped))
+            if (PedQuery.IsExcludedPed(ped))
                 return;
 
-            if (PedQuery.a(ped, PedQuery.gyi))
+            if (PedQuery.IsInInteraction(ped, PedQuery.gyi))
                 return;
 
             DebugUtils.Log(config, string.Format(StringTable.alB(), ped.Handle, forceGrace ? StringTable.alC() : StringTable.alb()));
 
-            PedQuery.A(ped, ped.Position, false, false, config, null, VehicleSeat.None, false, false, preferWaitingGetaway, true, true, false, null, false);
+            PedQuery.ReleasePed(ped, ped.Position, false, false, config, null, VehicleSeat.None, false, false, preferWaitingGetaway, true, true, false, null, false);
         }
 
         /// <summary>
@@ -459,13 +459,13 @@ namespace InteractV.Helpers
             var centerPos = ped.Position;
             // Scans 45 m around the leader, with no distance cut, unlike
             // GetGangMembersForPedHate's 40 m cut.
-            var nearbyPeds = PedQuery.A(centerPos, 45f);
+            var nearbyPeds = PedQuery.GetNearbyPeds(centerPos, 45f);
 
             foreach (var otherPed in nearbyPeds)
             {
                 if (otherPed == null || !otherPed.Exists() || otherPed.IsDead || otherPed.IsPlayer) continue;
 
-                GangId checkGang = PedQuery.B(config, otherPed);
+                GangId checkGang = PedQuery.GetGangId(config, otherPed);
                 if (checkGang != gangEnum) continue;
 
                 Function.Call(Hash.SET_CAN_ATTACK_FRIENDLY, otherPed.Handle, false, false);
@@ -500,7 +500,7 @@ namespace InteractV.Helpers
                 return found;
 
             var centerPos = centerPlayer.Position;
-            var nearbyPeds = PedQuery.A(centerPos, 45f);
+            var nearbyPeds = PedQuery.GetNearbyPeds(centerPos, 45f);
             // Duplicates HateSpreadRadius; change both together.
             float maxDistForSpread = 40f;
 
@@ -511,10 +511,10 @@ namespace InteractV.Helpers
                 // Peds in vehicles, peds matched by PedQuery.d and peds already in a running
                 // interaction are left out of the spread.
                 if (otherPed.IsInVehicle()) continue;
-                if (PedQuery.d(otherPed)) continue;
-                if (PedQuery.a(otherPed, PedQuery.gyi)) continue;
+                if (PedQuery.IsExcludedPed(otherPed)) continue;
+                if (PedQuery.IsInInteraction(otherPed, PedQuery.gyi)) continue;
 
-                GangId checkGang = PedQuery.B(config, otherPed);
+                GangId checkGang = PedQuery.GetGangId(config, otherPed);
                 if (checkGang != gangEnum) continue;
 
                 float dist = centerPos.DistanceTo(otherPed.Position);

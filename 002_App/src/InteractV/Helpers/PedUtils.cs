@@ -136,8 +136,8 @@ namespace InteractV.Helpers
             if (self == null || !self.Exists() || target == null || !target.Exists()) return false;
 
             var effectiveConfig = config ?? ActiveConfig;
-            GangId selfGang = PedQuery.B(effectiveConfig, self);
-            GangId targetGang = PedQuery.B(effectiveConfig, target);
+            GangId selfGang = PedQuery.GetGangId(effectiveConfig, self);
+            GangId targetGang = PedQuery.GetGangId(effectiveConfig, target);
 
             // Peds of a gang the player is affiliated with are never set hostile to the player, in
             // either direction.
@@ -222,7 +222,7 @@ namespace InteractV.Helpers
             Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p.Handle, 58, true);
             Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p.Handle, 78, true);
 
-            GangId id = PedQuery.B(config, p);
+            GangId id = PedQuery.GetGangId(config, p);
 
             InteractV.Models.GangProfile profile = null;
             if (config.GangLoadouts.ContainsKey(id)) profile = config.GangLoadouts[id];

@@ -129,7 +129,7 @@ namespace InteractV.Helpers
         public static Vehicle FindSearchableVehicle(Vector3 from, float radius, Config config)
         {
             // A null result means no candidates, not an error.
-            Vehicle[] nearby = PedQuery.a(from, radius);
+            Vehicle[] nearby = PedQuery.GetNearbyVehicles(from, radius);
             if (nearby == null) return null;
 
             Ped player = Game.Player.Character;

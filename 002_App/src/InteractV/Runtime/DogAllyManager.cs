@@ -181,7 +181,7 @@ namespace InteractV.Runtime
             {
                 if (participant == null || !participant.Exists() || participant.IsDead) continue;
 
-                foreach (var candidate in PedQuery.A(participant.Position, scanRadius))
+                foreach (var candidate in PedQuery.GetNearbyPeds(participant.Position, scanRadius))
                 {
                     if (candidate == null || !candidate.Exists() || candidate.IsDead) continue;
                     if (candidate.IsPlayer) continue;

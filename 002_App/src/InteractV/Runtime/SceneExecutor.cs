@@ -1073,8 +1073,8 @@ namespace InteractV.Runtime
             if (_context.Interaction != null
                 && !(_context.Interaction.RuleDef?.AllowActiveCombat ?? false)
                 && !(_context.Definition?.AllowActiveCombat ?? false)
-                && PedQuery.a(_context.Interaction)
-                && (!PedQuery.B(_context.Interaction) || PedQuery.b(_context.Interaction)))
+                && PedQuery.AreAnyNPCsInActiveCombat(_context.Interaction)
+                && (!PedQuery.AreTeamsMutuallyHostile(_context.Interaction) || PedQuery.AreAnyNPCsInCloseMeleeRange(_context.Interaction)))
             {
                 DebugUtils.Log(_config, StringTable.auZ() + (_context.Definition?.Name ?? StringTable.kf()) + StringTable.auz());
                 End();
@@ -1283,7 +1283,7 @@ namespace InteractV.Runtime
                 bool isWatchedStepType = stepType == StringTable.adC() || stepType == StringTable.kG() || stepType == StringTable.adD()
                     || stepType == StringTable.kh() || stepType == StringTable.kI() || stepType == StringTable.ki()
                     || stepType == StringTable.kg() || stepType == StringTable.kH();
-                if (isWatchedStepType && PedQuery.A(_config, _context.Interaction, 35f))
+                if (isWatchedStepType && PedQuery.HasGangTargetNearby(_config, _context.Interaction, 35f))
                 {
                     int recruitIndex = _context.Definition.Steps.FindIndex(step => step.Name == StringTable.CEz() || step.Name == StringTable.CeA());
                     if (recruitIndex != -1)

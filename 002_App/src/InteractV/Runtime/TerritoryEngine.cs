@@ -1027,7 +1027,7 @@ namespace InteractV.Runtime
             // below, so only kills still inside the window keep a hostility entry alive.
             conquestKills.RemoveAll(k => now - k.killedAt > Settings.DeathConquestWindowMs);
 
-            GetRivalryTable().A(
+            GetRivalryTable().PruneSources(
                 (key, pair) =>
                 {
                     // Keys may carry a suffix after the first '|'; only the part before it is
@@ -1092,7 +1092,7 @@ namespace InteractV.Runtime
 
             if (previousOwner != GangId.None && previousOwner != GangId.Civil && newOwner != GangId.None)
             {
-                int rivalry = GetRivalryTable().A(previousOwner, newOwner);
+                int rivalry = GetRivalryTable().AddScore(previousOwner, newOwner);
                 DebugUtils.Log(config, string.Format(StringTable.BDF(), previousOwner, newOwner, rivalry));
             }
 
@@ -1153,7 +1153,7 @@ namespace InteractV.Runtime
                     GangId gang = ResolvePedGang(ped);
                     // Peds that take part in an interaction are left out here; those fights are
                     // settled through the interaction instead.
-                    if (!CanOwnTerritory(gang) || PedQuery.a(ped, PedQuery.gyi))
+                    if (!CanOwnTerritory(gang) || PedQuery.IsInInteraction(ped, PedQuery.gyi))
                     {
                         continue;
                     }
@@ -1314,7 +1314,7 @@ namespace InteractV.Runtime
                 {
                     // Fighters near the spot who never entered the battle's lists are added, but
                     // only for gangs already in it; handles counted once are not counted again.
-                    foreach (Ped ped in PedQuery.A(spot.GetCenter(), Settings.DeathConquestRadius))
+                    foreach (Ped ped in PedQuery.GetNearbyPeds(spot.GetCenter(), Settings.DeathConquestRadius))
                     {
                         if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || counted.Contains(ped.Handle) || !IsPedFighting(ped))
                         {
@@ -1477,7 +1477,7 @@ namespace InteractV.Runtime
                 }
 
                 float radius = GetSpotRadius(spot, center) + SpotScanPadding;
-                Ped[] nearby = PedQuery.A(center, radius);
+                Ped[] nearby = PedQuery.GetNearbyPeds(center, radius);
                 if (nearby == null || nearby.Length == 0)
                 {
                     continue;
@@ -1500,7 +1500,7 @@ namespace InteractV.Runtime
                     }
                     GangId pedGang = ResolvePedGang(ped);
                     // Peds of any gang but the previous owner are left alone.
-                    if (pedGang == GangId.None || pedGang != previousGang || PedQuery.d(ped))
+                    if (pedGang == GangId.None || pedGang != previousGang || PedQuery.IsExcludedPed(ped))
                     {
                         continue;
                     }
@@ -1512,12 +1512,12 @@ namespace InteractV.Runtime
                     {
                         LogPedState(ped, pedGang, spotId, StringTable.BDp() + (pedSpot ?? StringTable.TextSlot104()));
                     }
-                    else if (PedQuery.a(ped, PedQuery.gyi))
+                    else if (PedQuery.IsInInteraction(ped, PedQuery.gyi))
                     {
                         LogPedState(ped, pedGang, spotId, StringTable.BDQ());
                         TryContestSpotPed(spot, ped, owner, previousGang, now, false);
                     }
-                    else if (PedQuery.A(ped.Handle))
+                    else if (PedQuery.IsHandleReserved(ped.Handle))
                     {
                         LogPedState(ped, pedGang, spotId, StringTable.BDq());
                         TryContestSpotPed(spot, ped, owner, previousGang, now, false);
@@ -1623,8 +1623,8 @@ namespace InteractV.Runtime
                             bool stillHere = old != null
                                 && old.Exists()
                                 && !old.IsDead
-                                && !PedQuery.a(old, PedQuery.gyi)
-                                && !PedQuery.A(old.Handle)
+                                && !PedQuery.IsInInteraction(old, PedQuery.gyi)
+                                && !PedQuery.IsHandleReserved(old.Handle)
                                 && ResolvePedGang(old) == previousGang
                                 && string.Equals(FindSpotIdAt(old.Position), spotId, StringComparison.OrdinalIgnoreCase);
                             if (!stillHere)
@@ -1805,18 +1805,18 @@ namespace InteractV.Runtime
                 {
                     continue;
                 }
-                GangId gang = PedQuery.B(config, ped);
+                GangId gang = PedQuery.GetGangId(config, ped);
                 if (gang == GangId.None || gang == GangId.Cop || gang == GangId.Civil || gang == GangId.Commercial)
                 {
                     continue;
                 }
-                GangProfile profile = PedQuery.A(config, ped);
+                GangProfile profile = PedQuery.GetGangProfile(config, ped);
                 if (profile == null
                     || !string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase)
-                    || PedQuery.d(ped)
-                    || PedQuery.a(ped, PedQuery.gyi)
-                    || PedQuery.d(ped.Handle)
-                    || PedQuery.A(ped.Handle))
+                    || PedQuery.IsExcludedPed(ped)
+                    || PedQuery.IsInInteraction(ped, PedQuery.gyi)
+                    || PedQuery.IsManagedHandle(ped.Handle)
+                    || PedQuery.IsHandleReserved(ped.Handle))
                 {
                     continue;
                 }
@@ -2106,7 +2106,7 @@ namespace InteractV.Runtime
         {
             Ped nearest = null;
             float nearestDist = float.MaxValue;
-            Ped[] peds = PedQuery.A(position, radius);
+            Ped[] peds = PedQuery.GetNearbyPeds(position, radius);
             if (peds == null)
             {
                 return null;
@@ -2114,10 +2114,10 @@ namespace InteractV.Runtime
             foreach (Ped ped in peds)
             {
                 if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer
-                    || PedQuery.B(config, ped) != gang
-                    || PedQuery.d(ped)
-                    || PedQuery.a(ped, PedQuery.gyi)
-                    || PedQuery.A(ped.Handle))
+                    || PedQuery.GetGangId(config, ped) != gang
+                    || PedQuery.IsExcludedPed(ped)
+                    || PedQuery.IsInInteraction(ped, PedQuery.gyi)
+                    || PedQuery.IsHandleReserved(ped.Handle))
                 {
                     continue;
                 }
@@ -2253,9 +2253,9 @@ namespace InteractV.Runtime
 
             Vector3 center = spot.GetCenter();
             int repainted = 0;
-            foreach (Vehicle vehicle in PedQuery.a(center, radius))
+            foreach (Vehicle vehicle in PedQuery.GetNearbyVehicles(center, radius))
             {
-                if (vehicle == null || !vehicle.Exists() || vehicle.IsDead || !IsGangVehicle(vehicle, previousProfile) || PedQuery.B(vehicle))
+                if (vehicle == null || !vehicle.Exists() || vehicle.IsDead || !IsGangVehicle(vehicle, previousProfile) || PedQuery.IsVehicleHeld(vehicle))
                 {
                     continue;
                 }
@@ -2270,14 +2270,14 @@ namespace InteractV.Runtime
                     || vehicle.PassengerCount > 0;
                 if (occupied)
                 {
-                    PedQuery.a(vehicle);
+                    PedQuery.HoldVehicle(vehicle);
                 }
                 else if (!(vehicle.Speed > 1f))
                 {
                     bool guarded = false;
-                    foreach (Ped ped in PedQuery.A(vehicle.Position, VehicleGuardRadius))
+                    foreach (Ped ped in PedQuery.GetNearbyPeds(vehicle.Position, VehicleGuardRadius))
                     {
-                        if (ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && PedQuery.B(config, ped) == owner)
+                        if (ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && PedQuery.GetGangId(config, ped) == owner)
                         {
                             guarded = true;
                             break;
@@ -2497,12 +2497,12 @@ namespace InteractV.Runtime
                         GangId second = new GangId(secondText);
                         if (!first.IsNone && !second.IsNone && int.TryParse(valueText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) && value != 0)
                         {
-                            GetRivalryTable().A(first, second, value);
+                            GetRivalryTable().SetScore(first, second, value);
                         }
                     }
-                    if (GetRivalryTable().B() > 0)
+                    if (GetRivalryTable().CountScores() > 0)
                     {
-                        DebugUtils.Log(config, string.Format(StringTable.Bdk(), GetRivalryTable().B()));
+                        DebugUtils.Log(config, string.Format(StringTable.Bdk(), GetRivalryTable().CountScores()));
                     }
                 }
             }
@@ -2521,7 +2521,7 @@ namespace InteractV.Runtime
         /// </summary>
         private void ApplyDefaultRivalries()
         {
-            if (GetRivalryTable().B() > 0)
+            if (GetRivalryTable().CountScores() > 0)
             {
                 return;
             }
@@ -2540,12 +2540,12 @@ namespace InteractV.Runtime
                 GangId second = new GangId(entry.Item2);
                 if (!first.IsNone && !second.IsNone && first != second)
                 {
-                    GetRivalryTable().A(first, second, entry.Item3);
+                    GetRivalryTable().SetScore(first, second, entry.Item3);
                 }
             }
-            if (GetRivalryTable().B() > 0)
+            if (GetRivalryTable().CountScores() > 0)
             {
-                DebugUtils.Log(config, string.Format(StringTable.Bdl(), GetRivalryTable().B()));
+                DebugUtils.Log(config, string.Format(StringTable.Bdl(), GetRivalryTable().CountScores()));
             }
         }
 
@@ -2671,7 +2671,7 @@ namespace InteractV.Runtime
                     continue;
                 }
                 float radius = GetSpotRadius(spot, center) + DogSearchPadding;
-                foreach (Ped ped in PedQuery.A(center, radius))
+                foreach (Ped ped in PedQuery.GetNearbyPeds(center, radius))
                 {
                     if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || !PedUtils.IsDog(ped))
                     {
@@ -2779,7 +2779,7 @@ namespace InteractV.Runtime
         /// </summary>
         public void CleanupBlips()
         {
-            GetRivalryTable().A(StringTable.Bdo());
+            GetRivalryTable().ClearAllHostilities(StringTable.Bdo());
             foreach (KeyValuePair<string, List<SpotBlipEntry>> entry in territoryBlips)
             {
                 foreach (SpotBlipEntry blipEntry in entry.Value)
@@ -2861,7 +2861,7 @@ namespace InteractV.Runtime
                 {
                     continue;
                 }
-                Ped[] peds = PedQuery.A(center, Settings.DeathConquestRadius);
+                Ped[] peds = PedQuery.GetNearbyPeds(center, Settings.DeathConquestRadius);
                 if (peds == null || peds.Length == 0)
                 {
                     continue;
@@ -2892,7 +2892,7 @@ namespace InteractV.Runtime
             {
                 return cached;
             }
-            GangId gang = PedQuery.B(config, ped);
+            GangId gang = PedQuery.GetGangId(config, ped);
             _pedGangCache[handle] = gang;
             return gang;
         }
@@ -3343,67 +3343,67 @@ namespace InteractV.Runtime
 
         public int GetRivalry(GangId a, GangId b)
         {
-            return GetRivalryTable().a(a, b);
+            return GetRivalryTable().ScoreBetween(a, b);
         }
 
         public GangId GetTopRivalAgainst(GangId target)
         {
-            return GetRivalryTable().a(target);
+            return GetRivalryTable().StrongestRivalOf(target);
         }
 
         public GangId GetTopRivalInZone(string zone, GangId target)
         {
-            return GetRivalryTable().A(zone, target);
+            return GetRivalryTable().StrongestRivalForLabel(zone, target);
         }
 
         private void AddRivalryRaw(GangId from, GangId to, int delta)
         {
-            GetRivalryTable().B(from, to, delta);
+            GetRivalryTable().ApplyScoreDelta(from, to, delta);
         }
 
         private void BeginHostility(GangId first, GangId second, string source)
         {
-            GetRivalryTable().A(first, second, source);
+            GetRivalryTable().BeginHostility(first, second, source);
         }
 
         private void EndHostility(GangId first, GangId second, string source)
         {
-            GetRivalryTable().a(first, second, source);
+            GetRivalryTable().EndHostility(first, second, source);
         }
 
         private void EndInteractionHostility(Interaction inter, string reason)
         {
-            GetRivalryTable().A(inter, reason);
+            GetRivalryTable().UntrackInteraction(inter, reason);
         }
 
         private void BeginSpotHostility(string spotId, GangId first, GangId second)
         {
-            GetRivalryTable().A(spotId, first, second);
+            GetRivalryTable().TrackLabel(spotId, first, second);
         }
 
         private void EndSpotHostility(string spotId, string reason)
         {
-            GetRivalryTable().A(spotId, reason);
+            GetRivalryTable().UntrackLabel(spotId, reason);
         }
 
         private void MarkSpotConquestHostility(string spotId, GangId attacker, GangId defender)
         {
-            GetRivalryTable().B(spotId, attacker, defender);
+            GetRivalryTable().TrackSource(spotId, attacker, defender);
         }
 
         private void ExpireSpotHostility(string key, string reason)
         {
-            GetRivalryTable().a(key, reason);
+            GetRivalryTable().UntrackSource(key, reason);
         }
 
         private void EndSpotConquestHostility(string spotId, GangId attacker, GangId defender, string reason)
         {
-            GetRivalryTable().A(spotId, attacker, defender, reason);
+            GetRivalryTable().EndSourceFeud(spotId, attacker, defender, reason);
         }
 
         private void RecordZoneRivalry(string zone, GangId first, GangId second, int delta)
         {
-            GetRivalryTable().A(zone, first, second, delta);
+            GetRivalryTable().ApplyLabelScore(zone, first, second, delta);
         }
 
         public int GetOwnedSpotCount(string zone, GangId gangId)
@@ -4169,7 +4169,7 @@ namespace InteractV.Runtime
 
         private static bool IsPositionClear(Vector3 position)
         {
-            foreach (Ped ped in PedQuery.A(position, SpotPositionClearRadius))
+            foreach (Ped ped in PedQuery.GetNearbyPeds(position, SpotPositionClearRadius))
             {
                 if (ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer)
                 {
@@ -4205,7 +4205,7 @@ namespace InteractV.Runtime
 
             DeleteTerritoryBlips();
             ReleaseAllTrackedPeds();
-            GetRivalryTable().A(StringTable.BEQ());
+            GetRivalryTable().ClearAllHostilities(StringTable.BEQ());
             GangSpotStore.Clear();
             ownedSpots.Clear();
             spotBattleWins.Clear();
@@ -4213,7 +4213,7 @@ namespace InteractV.Runtime
             ClearDebugState();
             spotFlipCooldowns.Clear();
             trackedSpotPeds.Clear();
-            GetRivalryTable().b();
+            GetRivalryTable().ClearScores();
             scenarioPeds.Clear();
             clusterBattles.Clear();
             pendingInteractionEnds.Clear();
