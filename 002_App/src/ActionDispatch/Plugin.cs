@@ -135,7 +135,7 @@ internal sealed class PedVehicleScanner
 		foreach (Ped val in PedQuery.GetNearbyPeds(aaOrigin, ScanRadius))
 		{
 			string type;
-			if ((Entity)(object)val == (Entity)null || !((PoolObject)val).Exists() || val.IsPlayer || ((Entity)val).IsDead || !((Entity)val).IsPersistent || !W.A(val, out type))
+			if ((Entity)(object)val == (Entity)null || !((PoolObject)val).Exists() || val.IsPlayer || ((Entity)val).IsDead || !((Entity)val).IsPersistent || !ScriptOwnership.IsOwned(val, out type))
 			{
 				continue;
 			}
@@ -151,7 +151,7 @@ internal sealed class PedVehicleScanner
 		foreach (Vehicle val in PedQuery.GetNearbyVehicles(aaOrigin, ScanRadius))
 		{
 			string type;
-			if ((Entity)(object)val != (Entity)null && ((PoolObject)val).Exists() && !((Entity)val).IsDead && ((Entity)val).IsPersistent && W.A(val, out type))
+			if ((Entity)(object)val != (Entity)null && ((PoolObject)val).Exists() && !((Entity)val).IsDead && ((Entity)val).IsPersistent && ScriptOwnership.IsOwned(val, out type))
 			{
 				acSeen.Add(((PoolObject)val).Handle);
 				bool flag = Function.Call<bool>(Hash.IS_ENTITY_A_MISSION_ENTITY, new InputArgument[1] { (Entity)val });

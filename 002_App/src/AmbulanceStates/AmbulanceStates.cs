@@ -481,7 +481,7 @@ if (target==null||!target.Exists()) {
 return;
 }
 Ped driver=target.Driver;
-// A driver that passes PedQuery.d leaves the vehicle untouched, siren and persistence included.
+// A driver that passes PedQuery.IsExcludedPed leaves the vehicle untouched, siren and persistence included.
 if (driver!=null && driver.Exists() && global::Support.PedQuery.IsExcludedPed(driver)) {
 InteractV.Helpers.DebugUtils.Log(this.config,string.Format(StringTable.btZ(),this.Ped.Handle,target.Handle,driver.Handle));
 return;

@@ -556,7 +556,7 @@ public partial class InteractVScript : Script
 
 	private static void CountOccupant(Ped ba, ref InteractVScript.CountHolder bb)
 	{
-		// Only living, non-player peds are counted. PedQuery.A runs for each of them before the
+		// Only living, non-player peds are counted. PedQuery.ReleasePedSeat runs for each of them before the
 		// count rises.
 		if (ba != null && ba.Exists() && !ba.IsDead && !ba.IsPlayer)
 		{
@@ -1009,8 +1009,8 @@ public partial class InteractVScript : Script
 
 		internal void HoldBattleGetaway(IReadOnlyCollection<int> ba)
 		{
-			// PedQuery.A runs on the handles before the combat hold is applied.
-			PedQuery.A(ba);
+			// PedQuery.ExcludeFromGetaway runs on the handles before the combat hold is applied.
+			PedQuery.ExcludeFromGetaway(ba);
 			CombatRelationshipUtils.HoldBattleGetawayActors(ba);
 		}
 

@@ -110,7 +110,7 @@ namespace InteractV
 
             FileLogger.Start2();
             ClearFeed();
-            PedQuery.A();
+            PedQuery.ResetAll();
             Tick += OnTick2;
             Aborted += OnAborted;
             KeyDown += InternalOnKeyDown;

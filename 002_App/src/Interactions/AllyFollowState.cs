@@ -99,7 +99,7 @@ namespace Interactions
         private readonly bool usesFallbackLeader;
         private readonly System.Nullable<GTA.Math.Vector3> holdPosition;
         private readonly System.Nullable<float> holdHeading;
-        private readonly ActionDispatch.s slotHandler;
+        private readonly ActionDispatch.IRallySlots slotHandler;
         private readonly int slotIndex = -1;
         private bool slotClaimed;
 
@@ -110,7 +110,7 @@ namespace Interactions
             this.excludeAllies = excludeAllies;
         }
 
-        internal AllyFollowState(GTA.Ped ped, int duration, InteractV.Models.Interaction interaction, InteractV.Configuration.Config config, GTA.Math.Vector3 position, float heading, ActionDispatch.s slotHandler = null, int slotIndex = -1) : this(ped, duration, interaction, config, true)
+        internal AllyFollowState(GTA.Ped ped, int duration, InteractV.Models.Interaction interaction, InteractV.Configuration.Config config, GTA.Math.Vector3 position, float heading, ActionDispatch.IRallySlots slotHandler = null, int slotIndex = -1) : this(ped, duration, interaction, config, true)
         {
             holdPosition = position;
             holdHeading = heading;
@@ -195,7 +195,7 @@ namespace Interactions
             // is released once.
             if (slotHandler != null)
             {
-                slotHandler.A(Ped, slotIndex);
+                slotHandler.ClaimSlot(Ped, slotIndex);
                 slotClaimed = true;
             }
             if (IsFallbackPed)
@@ -231,7 +231,7 @@ namespace Interactions
             // pick them after this state ends.
             if (slotClaimed && slotHandler != null)
             {
-                slotHandler.A(Ped);
+                slotHandler.ReleaseSlot(Ped);
                 slotClaimed = false;
             }
             if (target != null && target.Exists())
@@ -329,7 +329,7 @@ namespace Interactions
                 GTA.Ped leader = GetActiveLeader();
                 if (leader == null || !leader.Exists() || leader.IsDead)
                 {
-                    slotHandler?.A(Ped, false);
+                    slotHandler?.SetHolding(Ped, false);
                     holding = false;
                     idling = false;
                     FindTarget();
@@ -349,7 +349,7 @@ namespace Interactions
                 float maxDrift = holdPosition.HasValue ? 2.5f : HoldRadius;
                 if (drift > maxDrift)
                 {
-                    slotHandler?.A(Ped, false);
+                    slotHandler?.SetHolding(Ped, false);
                     holding = false;
                     idling = false;
                     Ped.Task.ClearAll();
@@ -445,7 +445,7 @@ namespace Interactions
                     }
                     if (target != null)
                     {
-                        slotHandler?.A(Ped, false);
+                        slotHandler?.SetHolding(Ped, false);
                         holding = false;
                         idling = false;
                         Ped.Task.ClearAll();
@@ -457,9 +457,9 @@ namespace Interactions
                 // while holding.
                 if (slotHandler != null)
                 {
-                    slotHandler.A(Ped, true);
-                    slotHandler.a(Ped);
-                    Status = slotHandler.B(Ped);
+                    slotHandler.SetHolding(Ped, true);
+                    slotHandler.TickHolding(Ped);
+                    Status = slotHandler.GetHoldingStatus(Ped);
                     return;
                 }
                 Status = StringTable.CIG();

@@ -781,7 +781,7 @@ namespace Interactions
         }
 
         /// <summary>
-        /// The leader and existing allies are never added twice. Peds that fail the PedQuery.A
+        /// The leader and existing allies are never added twice. Peds that fail the PedQuery.IsPedFree
         /// check are skipped as well.
         /// </summary>
         private void RecruitAlly(Ped ped, Vehicle vehicle)

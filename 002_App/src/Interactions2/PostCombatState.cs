@@ -612,7 +612,7 @@ namespace Interactions2
             if (this.walkOffRadius.HasValue)
             {
                 this.phase = NavigationPhase.Departing;
-                global::Support.PedQuery.F(this.Ped);
+                global::Support.PedQuery.ClearTasks(this.Ped);
                 GTA.Native.Function.Call((GTA.Native.Hash)0x94587F17E9C365D5, this.Ped.Handle, this.destination.X, this.destination.Y, this.destination.Z, this.walkOffRadius.Value, -1, false, false);
                 this.Status = StringTable.PooledText12718();
             }

@@ -339,7 +339,7 @@ namespace Interactions2
 
         private string SelectResponse(SpeechChain chain)
         {
-            var traits = PedQuery.D(_config, Ped);
+            var traits = PedQuery.GetPersonality(_config, Ped);
             var context = new SituationContext();
             context.IsTeamA = _isTeamA;
 

@@ -116,7 +116,7 @@ namespace Support
         }
 
         /// <summary>Keeps the handles out of the deferred getaway until ReleasePedHandles.</summary>
-        public static void A(IReadOnlyCollection<int> handles)
+        public static void ExcludeFromGetaway(IReadOnlyCollection<int> handles)
         {
             PedTracker.AddHandles(handles);
         }

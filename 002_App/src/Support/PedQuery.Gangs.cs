@@ -165,7 +165,7 @@ namespace Support
         public static GangProfile GetGangLoadout(Config config, Ped ped) => GetGangProfile(config, ped);
 
         /// <summary>The personality of the ped's gang; a gang-less ped gets a profile's defaults.</summary>
-        public static DecisionBrain.PersonalityTraits D(Config config, Ped ped)
+        public static DecisionBrain.PersonalityTraits GetPersonality(Config config, Ped ped)
         {
             GangProfile profile = GetGangProfile(config, ped);
             return profile != null ? profile.Personality : new DecisionBrain.PersonalityTraits { Aggression = 0f, Fear = 1f, Discipline = 0.5f };
@@ -213,7 +213,7 @@ namespace Support
         public static HashSet<string> GetPlayerGroupNames(Config config) => GangAllyHelper.GetGangRefNames(config ?? ActiveConfig);
 
         /// <summary>True when the ped belongs to one of the player's gangs.</summary>
-        public static bool a(Config config, Ped ped) => GangAllyHelper.IsPedInPlayerGang(config ?? ActiveConfig, ped);
+        public static bool IsInPlayerGang(Config config, Ped ped) => GangAllyHelper.IsPedInPlayerGang(config ?? ActiveConfig, ped);
 
         /// <summary>
         /// True when the ped's gang is a street gang: a loaded gang other than the law, army,
@@ -259,7 +259,7 @@ namespace Support
         }
 
         /// <summary>Records the ped's gang; nothing else about the ped changes.</summary>
-        public static void A(Ped ped, GangId gang)
+        public static void AssignGang(Ped ped, GangId gang)
         {
             if (!IsValid(ped) || ped.IsPlayer)
             {
@@ -284,7 +284,7 @@ namespace Support
                 return;
             }
 
-            A(ped, gang);
+            AssignGang(ped, gang);
             Config config = ActiveConfig;
             if (gang != GangId.None && !ped.IsPlayer && config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(gang, out GangProfile profile) && profile != null)
             {

@@ -281,7 +281,7 @@ namespace Support
         }
 
         /// <summary>The player's side in the interaction: 0 none, 1 side A, 2 side B.</summary>
-        public static int a(Config config, Interaction interaction) => GangAllyHelper.GetInvolvementSide(config, interaction);
+        public static int GetInvolvementSide(Config config, Interaction interaction) => GangAllyHelper.GetInvolvementSide(config, interaction);
 
         /// <summary>True when the ped has left the interaction: dismissed, exited, fled, handed off or released.</summary>
         public static bool IsOutOfInteraction(Ped ped, Interaction interaction)

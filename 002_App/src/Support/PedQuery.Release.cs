@@ -165,7 +165,7 @@ namespace Support
         }
 
         /// <summary>Clears the ped's tasks so the next one starts at once.</summary>
-        public static void F(Ped ped)
+        public static void ClearTasks(Ped ped)
         {
             if (IsValid(ped) && !ped.IsDead)
             {

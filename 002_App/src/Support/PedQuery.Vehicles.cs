@@ -114,7 +114,7 @@ namespace Support
         }
 
         /// <summary>Same as ReleaseVehicle, without a driver.</summary>
-        public static void A(Vehicle vehicle, Config config) => ReleaseVehicle(vehicle, config, null, false);
+        public static void ReleaseVehicle(Vehicle vehicle, Config config) => ReleaseVehicle(vehicle, config, null, false);
 
         /// <summary>Same as ReleaseVehicle.</summary>
         public static void DismissVehicle(Vehicle vehicle, Config config, Ped driver, bool releaseOccupants) => ReleaseVehicle(vehicle, config, driver, releaseOccupants);
@@ -221,7 +221,7 @@ namespace Support
         public static bool IsSeatClear(Vehicle vehicle, VehicleSeat seat) => IsSeatFree(vehicle, seat);
 
         /// <summary>True when either rear seat is free.</summary>
-        public static bool C(Vehicle vehicle) => IsSeatFree(vehicle, VehicleSeat.LeftRear) || IsSeatFree(vehicle, VehicleSeat.RightRear);
+        public static bool IsRearSeatFree(Vehicle vehicle) => IsSeatFree(vehicle, VehicleSeat.LeftRear) || IsSeatFree(vehicle, VehicleSeat.RightRear);
 
         /// <summary>Claims the seat when it is free; false when taken or claimed.</summary>
         public static bool TryReserveSeat(Vehicle vehicle, VehicleSeat seat) => ClaimSeat(vehicle, seat, 0);

@@ -140,7 +140,7 @@ namespace Support
         private static Config ActiveConfig => activeConfig ?? PedUtils.ActiveConfig;
 
         /// <summary>Clears every registry; the script calls it once when it starts.</summary>
-        public static void A()
+        public static void ResetAll()
         {
             ClearTracked();
             ClearCooldowns();
@@ -197,7 +197,7 @@ namespace Support
         /// <summary>Clears everything and unhooks the script's own hooks.</summary>
         public static void Shutdown()
         {
-            A();
+            ResetAll();
             gxu = null;
             gxx = null;
             gxn = false;

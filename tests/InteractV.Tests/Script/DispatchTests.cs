@@ -281,15 +281,15 @@ namespace InteractV.Tests.Script
         public void Handset_IsHeldInTheHandUntilReleased()
         {
             Ped caller = NewPed(0f);
-            var handset = new U();
-            handset.A(caller);
+            var handset = new PhoneHandset();
+            handset.Attach(caller);
             Prop prop = World.Entities.OfType<Prop>().Single();
             Assert.True(prop.IsAttached());
 
-            handset.A(caller);
+            handset.Attach(caller);
             Assert.Single(World.Entities.OfType<Prop>());
 
-            handset.a();
+            handset.Remove();
             Assert.Empty(World.Entities.OfType<Prop>());
         }
 
@@ -304,12 +304,12 @@ namespace InteractV.Tests.Script
             PedQuery.HoldVehicle(held);
             try
             {
-                Assert.True(W.A(tagged, out string type));
+                Assert.True(ScriptOwnership.IsOwned(tagged, out string type));
                 Assert.Equal("escort", type);
-                Assert.False(W.A(stranger, out _));
-                Assert.True(W.A(held, out string vehicleType));
+                Assert.False(ScriptOwnership.IsOwned(stranger, out _));
+                Assert.True(ScriptOwnership.IsOwned(held, out string vehicleType));
                 Assert.Equal("held", vehicleType);
-                Assert.False(W.A(parked, out _));
+                Assert.False(ScriptOwnership.IsOwned(parked, out _));
             }
             finally
             {

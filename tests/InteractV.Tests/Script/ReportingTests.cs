@@ -232,21 +232,21 @@ namespace InteractV.Tests.Script
             Ped first = NewPed(1f);
             Ped second = NewPed(2f);
             var ring = new CrowdSpawner(config);
-            ring.A(first, 0);
-            ring.A(second, 1);
-            ring.A(first, true);
+            ring.ClaimSlot(first, 0);
+            ring.ClaimSlot(second, 1);
+            ring.SetHolding(first, true);
 
-            Assert.Equal("Rally 1 (1/2 in place, 0s)", ring.B(first));
+            Assert.Equal("Rally 1 (1/2 in place, 0s)", ring.GetHoldingStatus(first));
             Game.AdvanceFrame(3000);
-            Assert.Equal("Rally 1 (1/2 in place, 3s)", ring.B(first));
+            Assert.Equal("Rally 1 (1/2 in place, 3s)", ring.GetHoldingStatus(first));
 
             second.Delete();
-            ring.a(first);
-            Assert.Equal("Rally 1 (1/1 in place, 3s)", ring.B(first));
-            Assert.Equal(string.Empty, ring.B(second));
+            ring.TickHolding(first);
+            Assert.Equal("Rally 1 (1/1 in place, 3s)", ring.GetHoldingStatus(first));
+            Assert.Equal(string.Empty, ring.GetHoldingStatus(second));
 
             ring.A();
-            Assert.Equal(string.Empty, ring.B(first));
+            Assert.Equal(string.Empty, ring.GetHoldingStatus(first));
         }
 
         [Fact]

@@ -204,9 +204,9 @@ namespace App.Hostage
                 if (!PedQuery.gxn && p != null && p.Exists() && !p.IsDead)
                 {
                     // The player counts as a threat only while free-aiming at this ped, and only
-                    // when PedQuery.a is false for this ped. Shooting without aiming at it does
+                    // when PedQuery.IsInPlayerGang is false for this ped. Shooting without aiming at it does
                     // not count here.
-                    isPlayerThreat = !PedQuery.a(this.config, this.Ped) && Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player.Handle, this.Ped.Handle);
+                    isPlayerThreat = !PedQuery.IsInPlayerGang(this.config, this.Ped) && Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player.Handle, this.Ped.Handle);
                 }
 
                 if (isPlayerThreat)
@@ -666,8 +666,8 @@ namespace App.Hostage
                     bool flag11 = ped != null && ped.Exists() && !ped.IsDead && ped.Handle != this.Ped.Handle;
                     if (flag11)
                     {
-                        int num = PedQuery.a(this.config, this.interaction);
-                        // Depending on the value PedQuery.a returns for this side, the player is
+                        int num = PedQuery.GetInvolvementSide(this.config, this.interaction);
+                        // Depending on the value PedQuery.GetInvolvementSide returns for this side, the player is
                         // either left out entirely, added whenever within PlayerInvolvementDist,
                         // or, in any other case, judged by the gang profile below.
                         bool flag12 = flag2 && num == 1 || (!flag2 && num == 2);
@@ -748,7 +748,7 @@ namespace App.Hostage
                     }
                     else
                     {
-                        // Peds for which PedQuery.A is true are never targets.
+                        // Peds for which PedQuery.IsOutOfInteraction is true are never targets.
                         bool flag4 = PedQuery.IsOutOfInteraction(candidate, this.interaction);
                         if (flag4)
                         {

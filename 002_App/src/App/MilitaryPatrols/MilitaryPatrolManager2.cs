@@ -639,7 +639,7 @@ namespace App.MilitaryPatrols
 
             vehicle.IsPersistent = false;
             Function.Call((GTA.Native.Hash)0xAD738C3085FE7E11UL, vehicle.Handle, false, true);
-            PedQuery.A(vehicle, _config);
+            PedQuery.ReleaseVehicle(vehicle, _config);
         }
 
         private void EndAllPatrols(string reason)

@@ -247,7 +247,7 @@ namespace App.MilitaryPatrols
             // divisor at least 1.
             int otherStrength = onSideA ? 1 + interaction.AlliesB.Count : 1 + interaction.AlliesA.Count;
 
-            int playerSide = PedQuery.a(config, interaction);
+            int playerSide = PedQuery.GetInvolvementSide(config, interaction);
 
             if ((onSideA && playerSide == 1) || (!onSideA && playerSide == 2)) ownStrength++;
             else if ((onSideA && playerSide == 2) || (!onSideA && playerSide == 1)) otherStrength++;

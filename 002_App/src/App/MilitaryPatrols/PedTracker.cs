@@ -13,7 +13,7 @@ namespace App.MilitaryPatrols
 {
     /// <summary>
     /// Static state shared by every caller: a set of excluded handles and a queue of peds waiting
-    /// to be handed back to PedQuery.A. ClearAll empties both.
+    /// to be handed back to PedQuery.ReleasePed. ClearAll empties both.
     /// </summary>
     internal static class PedTracker
     {
@@ -24,7 +24,7 @@ namespace App.MilitaryPatrols
         private static readonly HashSet<int> _excludedHandles = new HashSet<int>();
 
         /// <summary>
-        /// The vehicle and seat are passed back to PedQuery.A with the ped. QueuedTime is only used
+        /// The vehicle and seat are passed back to PedQuery.ReleasePed with the ped. QueuedTime is only used
         /// in the log; LastNearbyTime drives expiry.
         /// </summary>
         private static readonly List<(Ped Ped, Vehicle Vehicle, VehicleSeat Seat, int QueuedTime, int LastNearbyTime)> _queue =
@@ -32,7 +32,7 @@ namespace App.MilitaryPatrols
 
         public static void TrackPed(Ped ped, Vehicle vehicle = null, VehicleSeat seat = VehicleSeat.None)
         {
-            // Dead peds, the player and peds rejected by PedQuery.d never enter the queue.
+            // Dead peds, the player and peds rejected by PedQuery.IsExcludedPed never enter the queue.
             if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || PedQuery.IsExcludedPed(ped))
                 return;
 
@@ -194,7 +194,7 @@ namespace App.MilitaryPatrols
                     DebugUtils.Log(config, string.Format(StringTable.bfJ(), ped.Handle,
                         maxElapsed ? StringTable.alC() : StringTable.bfj(), gameTime - entry.QueuedTime));
 
-                    // maxElapsed is passed through, so forced expiry calls PedQuery.A differently
+                    // maxElapsed is passed through, so forced expiry calls PedQuery.ReleasePed differently
                     // from a normal one.
                     PedQuery.ReleasePed(ped, ped.Position, false, false, config, entry.Vehicle, entry.Seat,
                         false, false, false, true, maxElapsed, false, null, false);

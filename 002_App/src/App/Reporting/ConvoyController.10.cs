@@ -277,7 +277,7 @@ namespace App.Reporting
         private bool IsEligibleTarget(GTA.Ped ped)
         {
             // The same as IsValidTarget, except that the player ped is also excluded.
-            return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && PedQuery.a(config, ped);
+            return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && PedQuery.IsInPlayerGang(config, ped);
         }
 
         private static bool HasGang(GTA.Ped ped)
@@ -428,7 +428,7 @@ namespace App.Reporting
 
         private bool IsValidTarget(GTA.Ped ped)
         {
-            return ped != null && ped.Exists() && !ped.IsDead && PedQuery.a(config, ped);
+            return ped != null && ped.Exists() && !ped.IsDead && PedQuery.IsInPlayerGang(config, ped);
         }
 
         private void UpdateStateMachines()

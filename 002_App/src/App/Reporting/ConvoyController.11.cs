@@ -750,7 +750,7 @@ namespace App.Reporting
             Ped candidate = this.FindNearestFreePed(driver, 20f);
             if (candidate == null)
             {
-                // With a free seat but no candidate, PedQuery.b is called with that seat instead.
+                // With a free seat but no candidate, PedQuery.ReleaseSeat is called with that seat instead.
                 PedQuery.ReleaseSeat(currentVehicle, vehicleSeat);
                 return;
             }

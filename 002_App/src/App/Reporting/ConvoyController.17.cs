@@ -687,7 +687,7 @@ namespace App.Reporting
             internal void EnterVehicleIfFree()
             {
                 // Once nearbyPeds holds 4 or more, or when the ped is gone or dead, the vehicle
-                // and seat go to PedQuery.b and no boarding state is set.
+                // and seat go to PedQuery.ReleaseSeat and no boarding state is set.
                 if (Ped == null || !Ped.Exists() || Ped.IsDead || Manager.nearbyPeds.Count >= 4)
                 {
                     PedQuery.ReleaseSeat(Vehicle, Seat);
@@ -943,7 +943,7 @@ namespace App.Reporting
             
             internal void TryEnterVehicle()
             {
-                // Uses the same nearby-peds cap of 4 and the same fallback to PedQuery.b as
+                // Uses the same nearby-peds cap of 4 and the same fallback to PedQuery.ReleaseSeat as
                 // VehicleSeatAction.
                 if (Ped == null || !Ped.Exists() || Ped.IsDead || Manager.nearbyPeds.Count >= 4)
                 {
@@ -1030,7 +1030,7 @@ namespace App.Reporting
             
             internal bool IsCommercialGangMember(Ped ped)
             {
-                // Keeps only live, non-player, on-foot peds whose PedQuery.c result is
+                // Keeps only live, non-player, on-foot peds whose PedQuery.GetGangId result is
                 // GangId.Commercial. The checks before it keep missing peds away from that call.
                 return ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer && !ped.IsInVehicle() && PedQuery.GetGangId(Manager.config, ped) == GangId.Commercial;
             }

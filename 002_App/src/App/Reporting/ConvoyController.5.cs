@@ -227,7 +227,7 @@ namespace App.Reporting
                 GroupFormationUtils.SetNeverLeavesGroup(ped, false);
                 GroupFormationUtils.RemoveMember(Group, ped);
                 KeepPedTask(ped);
-                // A ped that PedQuery.b reports as claimed keeps its persistence and current
+                // A ped that PedQuery.FindInteraction reports as claimed keeps its persistence and current
                 // behaviour. Only unclaimed peds are handed back to the game.
                 bool claimed = PedQuery.FindInteraction(ped) != null;
                 if (!ped.IsDead && !claimed)

@@ -600,7 +600,7 @@ namespace App.Reporting
 			{
 				// Both interaction gangs must be active and distinct. The ped must also be an
 				// existing leader, or the value checked last must be nonzero.
-				result = (this.IsGangActive(interaction.GangA) && this.IsGangActive(interaction.GangB) && interaction.GangA != interaction.GangB && ((interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.Handle == ped.Handle) || (interaction.LeaderB != null && interaction.LeaderB.Exists() && interaction.LeaderB.Handle == ped.Handle) || global::Support.PedQuery.a(this.config, interaction) != 0));
+				result = (this.IsGangActive(interaction.GangA) && this.IsGangActive(interaction.GangB) && interaction.GangA != interaction.GangB && ((interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.Handle == ped.Handle) || (interaction.LeaderB != null && interaction.LeaderB.Exists() && interaction.LeaderB.Handle == ped.Handle) || global::Support.PedQuery.GetInvolvementSide(this.config, interaction) != 0));
 			}
 			return result;
 		}

@@ -10,7 +10,7 @@ namespace App.Reporting
     /// their spot, and the status each shows while holding. One instance is shared by every rally
     /// follower of a runner.
     /// </summary>
-    internal sealed class CrowdSpawner : ActionDispatch.s
+    internal sealed class CrowdSpawner : ActionDispatch.IRallySlots
     {
         private readonly Config config;
         private readonly Dictionary<int, int> slotByHandle = new Dictionary<int, int>();
@@ -23,7 +23,7 @@ namespace App.Reporting
         }
 
         /// <summary>Claims the slot for the ped; a later claim by the same ped replaces it.</summary>
-        public void A(Ped ped, int slot)
+        public void ClaimSlot(Ped ped, int slot)
         {
             if (ped == null)
             {
@@ -35,7 +35,7 @@ namespace App.Reporting
         }
 
         /// <summary>Gives the ped's slot back.</summary>
-        public void A(Ped ped)
+        public void ReleaseSlot(Ped ped)
         {
             if (ped == null)
             {
@@ -48,7 +48,7 @@ namespace App.Reporting
         }
 
         /// <summary>Marks whether the ped stands at its spot.</summary>
-        public void A(Ped ped, bool holding)
+        public void SetHolding(Ped ped, bool holding)
         {
             if (ped == null)
             {
@@ -73,7 +73,7 @@ namespace App.Reporting
         /// Called every tick for a holding ped: drops rally members that no longer exist, so the
         /// ring count only holds peds still on scene.
         /// </summary>
-        public void a(Ped ped)
+        public void TickHolding(Ped ped)
         {
             List<int> gone = null;
             foreach (int handle in slotByHandle.Keys)
@@ -99,7 +99,7 @@ namespace App.Reporting
         }
 
         /// <summary>Status of a holding ped: its slot, how many stand in place, and for how long.</summary>
-        public string B(Ped ped)
+        public string GetHoldingStatus(Ped ped)
         {
             if (ped == null || !slotByHandle.TryGetValue(ped.Handle, out int slot))
             {

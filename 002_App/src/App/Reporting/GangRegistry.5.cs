@@ -595,7 +595,7 @@ namespace App.Reporting
             if (convoyFilter == null || context == null)
                 return false;
 
-            // PedQuery.a and the callback run on every attempt, even when convoyFilter then
+            // PedQuery.ReleaseHandle and the callback run on every attempt, even when convoyFilter then
             // rejects. Because UpdateConvoy retries each tick, they can run many times before
             // completion.
             foreach (var ped in mission.EnumeratePeds())
@@ -613,7 +613,7 @@ namespace App.Reporting
             mission.Group = null;
             mission.Machines.Clear();
             // Here vehicles are only removed from spawnedVehicleHandles. Unlike the fallback
-            // paths, they are not passed to PedQuery.A.
+            // paths, they are not passed to PedQuery.ReleaseVehicle.
             foreach (var slot in context.Slots)
             {
                 if (slot.Vehicle != null && slot.Vehicle.Exists())

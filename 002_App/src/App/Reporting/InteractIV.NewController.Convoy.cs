@@ -607,7 +607,7 @@ namespace App.Reporting
 
             bool driverHasOwner = convoyDriver != null && convoyDriver.Exists() && PedQuery.FindInteraction(convoyDriver) != null;
             // The convoy vehicle is handed back only when the driver, if present, has no result
-            // from PedQuery.b.
+            // from PedQuery.FindInteraction.
             if (!keepVehicle && !driverHasOwner && convoyVehicle != null && convoyVehicle.Exists())
             {
                 PedQuery.ReleaseVehicle(convoyVehicle, config, null, true);

@@ -159,10 +159,10 @@ namespace App.Reporting
         private static bool CanCarrySuspects(Vehicle vehicle, int suspectCount)
         {
             // Only one or two suspects are supported. Two need both rear seats; one needs whatever
-            // PedQuery.C accepts.
+            // PedQuery.IsRearSeatFree accepts.
             if (vehicle == null || !vehicle.Exists() || suspectCount < 1 || suspectCount > 2) { return false; }
             if (TransportSeatRegistry.MaxSuspects(vehicle) < suspectCount) { return false; }
-            if (suspectCount == 1) { return PedQuery.C(vehicle); }
+            if (suspectCount == 1) { return PedQuery.IsRearSeatFree(vehicle); }
             else { return PedQuery.IsSeatFree(vehicle, VehicleSeat.LeftRear) && PedQuery.IsSeatFree(vehicle, VehicleSeat.RightRear); }
         }
 

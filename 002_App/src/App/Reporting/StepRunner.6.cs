@@ -315,13 +315,13 @@ namespace App.Reporting
                 if (TransportSeatRegistry.MaxSuspects(vehicle) < requiredSuspects) continue;
 
                 // Two or more suspects need both rear seats free; a single suspect only needs the
-                // check made by PedQuery.C.
+                // check made by PedQuery.IsRearSeatFree.
                 if (requiredSuspects >= 2)
                 {
                     if (!PedQuery.IsSeatFree(vehicle, VehicleSeat.LeftRear) || !PedQuery.IsSeatFree(vehicle, VehicleSeat.RightRear))
                         continue;
                 }
-                else if (!PedQuery.C(vehicle))
+                else if (!PedQuery.IsRearSeatFree(vehicle))
                 {
                     continue;
                 }

@@ -344,7 +344,7 @@ namespace InteractV.Helpers
         }
 
         /// <summary>
-        /// Skips players, peds that PedQuery.d matches, and peds still in an interaction in
+        /// Skips players, peds that PedQuery.IsExcludedPed matches, and peds still in an interaction in
         /// PedQuery.gyi, so only free actors are sent to getaway logic.
         /// </summary>
         private static void RefreshBattleActorGetawayLogic(
@@ -508,7 +508,7 @@ namespace InteractV.Helpers
             {
                 if (otherPed == null || !otherPed.Exists() || otherPed.IsDead || !otherPed.IsAlive) continue;
                 if (otherPed.IsPlayer || !Function.Call<bool>(Hash.IS_PED_HUMAN, otherPed.Handle)) continue;
-                // Peds in vehicles, peds matched by PedQuery.d and peds already in a running
+                // Peds in vehicles, peds matched by PedQuery.IsExcludedPed and peds already in a running
                 // interaction are left out of the spread.
                 if (otherPed.IsInVehicle()) continue;
                 if (PedQuery.IsExcludedPed(otherPed)) continue;

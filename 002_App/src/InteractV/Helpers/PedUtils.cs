@@ -76,7 +76,7 @@ namespace InteractV.Helpers
 
             // The gang tag is recorded before the early return below, so a profile without a
             // relationship group still gets its gang id and friendly-fire block.
-            PedQuery.A(p, profile.GangId);
+            PedQuery.AssignGang(p, profile.GangId);
             Function.Call(Hash.SET_CAN_ATTACK_FRIENDLY, p.Handle, false, false);
 
             if (string.IsNullOrEmpty(profile.RelationshipGroup)) return;

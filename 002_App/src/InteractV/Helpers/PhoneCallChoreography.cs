@@ -35,7 +35,7 @@ namespace InteractV.Helpers
         private int _state;            // 0=enter,1=idle,2=exit,3=done
         private int _deadline;
         private bool _spoke;
-        private readonly ActionDispatch.U _anchor = new ActionDispatch.U();
+        private readonly ActionDispatch.PhoneHandset _anchor = new ActionDispatch.PhoneHandset();
 
         /// <param name="speeches">Speech lines; one is picked at random and spoken once.</param>
         /// <param name="reactDelayMs">Delay in ms before the enter animation starts.</param>
@@ -117,9 +117,9 @@ namespace InteractV.Helpers
             return false;
         }
 
-        private void Anchor() => _anchor.A(_ped);
+        private void Anchor() => _anchor.Attach(_ped);
 
-        private void End() => _anchor.a();
+        private void End() => _anchor.Remove();
 
         private static bool Start(GTA.Ped ped, string dict, string clip, bool holdLast)
         {

@@ -7,7 +7,7 @@ namespace ActionDispatch
     /// Puts a handset in a ped's right hand for a phone call and takes it away again. One
     /// instance holds at most one handset.
     /// </summary>
-    internal sealed class U
+    internal sealed class PhoneHandset
     {
         private const string HandsetModel = "prop_npc_phone_02";
 
@@ -17,9 +17,9 @@ namespace ActionDispatch
         /// Attaches a handset to the ped's right hand. A handset already held is released first,
         /// so calling this twice never leaves two props behind.
         /// </summary>
-        public void A(Ped ped)
+        public void Attach(Ped ped)
         {
-            a();
+            Remove();
             if (ped == null || !ped.Exists() || ped.IsDead)
             {
                 return;
@@ -39,7 +39,7 @@ namespace ActionDispatch
         /// <summary>
         /// Detaches and deletes the handset; does nothing when none is held.
         /// </summary>
-        public void a()
+        public void Remove()
         {
             if (handset == null)
             {

@@ -7,13 +7,13 @@ namespace ActionDispatch
     /// Tells whether the script owns an entity, and names the kind of ownership for the stuck
     /// entity report.
     /// </summary>
-    internal static class W
+    internal static class ScriptOwnership
     {
         /// <summary>
         /// True for a ped the script tags, manages, has on a mission or has reserved; type is the
         /// ped's tag when it has one, otherwise the kind of hold.
         /// </summary>
-        public static bool A(Ped ped, out string type)
+        public static bool IsOwned(Ped ped, out string type)
         {
             type = null;
             if (ped == null || !ped.Exists())
@@ -46,7 +46,7 @@ namespace ActionDispatch
         /// <summary>
         /// True for a vehicle the script holds.
         /// </summary>
-        public static bool A(Vehicle vehicle, out string type)
+        public static bool IsOwned(Vehicle vehicle, out string type)
         {
             type = PedQuery.IsVehicleHeld(vehicle) ? "held" : null;
             return type != null;
