@@ -1489,7 +1489,7 @@ namespace AmbulanceStates
                 // The leader drives and crew take any free seat.
                 VehicleSeat seat = agent.IsPrimary ? VehicleSeat.Driver : VehicleSeat.Any;
                 float distance = agent.Ped.Position.DistanceTo(_arrivalVehicle.Position);
-                bool seated = PedVehicleActions.IsPedSeated(agent.Ped);
+                bool seated = PedVehicleActions.IsEnteringVehicle(agent.Ped);
                 // The enter order counts as progressing while the ped gets EnterProgressDelta
                 // (0.35 m) closer, or while it is seated. Otherwise it is re-issued after
                 // EnterRetryMs (2.5 s).

@@ -576,8 +576,8 @@ namespace Animations
                 NativeCheckboxItem autoDispatchItem = new NativeCheckboxItem(
                     Loc(StringTable.TextSlot1813(), StringTable.TextSlot1814()),
                     Loc(StringTable.TextSlot1815(), StringTable.TextSlot1816()),
-                    GetAutoDispatch());
-                autoDispatchItem.CheckboxChanged += delegate { SetAutoDispatch(autoDispatchItem.Checked); };
+                    GetAskBeforeOperations());
+                autoDispatchItem.CheckboxChanged += delegate { SetAskBeforeOperations(autoDispatchItem.Checked); };
                 menu.Add(autoDispatchItem);
                 NativeItem callItem = new NativeItem(Loc(StringTable.TextSlot1817(), StringTable.TextSlot1818()), Loc(StringTable.TextSlot1819(), StringTable.TextSlot1820()));
                 callItem.Activated += delegate { StartTerritoryCall(); };
@@ -1054,22 +1054,22 @@ namespace Animations
             }
         }
 
-        public bool GetAutoDispatch()
+        public bool GetAskBeforeOperations()
         {
             // The stored "ask before operations" setting is read, with the inverse of the config's
             // auto-dispatch flag used when nothing is stored.
             return PhoneSettingsStore.GetAskBeforeOperations(settings, !settings.PhoneConquestProposalAutoDispatch);
         }
 
-        private void SetAutoDispatch(bool enabled)
+        private void SetAskBeforeOperations(bool askFirst)
         {
-            PhoneSettingsStore.SetAskBeforeOperations(settings, enabled);
+            PhoneSettingsStore.SetAskBeforeOperations(settings, askFirst);
             if (FactionEconomyService.Active != null)
             {
                 // A checked box means asking first, so auto-approval is the inverse.
-                FactionEconomyService.Active.AutoApprovePlayerOperations = !enabled;
+                FactionEconomyService.Active.AutoApprovePlayerOperations = !askFirst;
             }
-            DebugUtils.Log(settings, string.Format(StringTable.TextSlot1878(), enabled));
+            DebugUtils.Log(settings, string.Format(StringTable.TextSlot1878(), askFirst));
         }
 
         private void BuildApprovalMenu()

@@ -362,7 +362,7 @@ namespace InteractV
                 return false;
             }
 
-            if (PedVehicleActions.IsPedSeated(ped))
+            if (PedVehicleActions.IsEnteringVehicle(ped))
             {
                 return false;
             }
@@ -501,7 +501,7 @@ namespace InteractV
                     continue;
                 }
 
-                bool isOccupationPending = PedVehicleActions.IsPedSeated(ped);
+                bool isOccupationPending = PedVehicleActions.IsEnteringVehicle(ped);
                 // Fleeing, being in or seated toward a vehicle, or fighting aborts the pickup. The
                 // ped is left as it is, with no release or follow-up.
                 if (ped.IsFleeing || isOccupationPending || ped.IsInVehicle() || ped.IsInCombat || ped.IsInMeleeCombat || ped.IsShooting)

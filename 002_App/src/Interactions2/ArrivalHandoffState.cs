@@ -128,7 +128,7 @@ namespace Interactions2
                 allAboard = false;
                 // A member is re-ordered to board only once the retry window has passed and it is
                 // not already in a seat.
-                if (GTA.Game.GameTime < nextBoardTime || global::Support.PedVehicleActions.IsPedSeated(member))
+                if (GTA.Game.GameTime < nextBoardTime || global::Support.PedVehicleActions.IsEnteringVehicle(member))
                 {
                     continue;
                 }

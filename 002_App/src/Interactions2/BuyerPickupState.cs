@@ -245,7 +245,7 @@ namespace Interactions2
                     _waitingForPlayer = true;
                     DebugUtils.Log(_config, string.Format(StringTable.PooledText12752(), _targetVehicle.Handle, _targetVehicle.PassengerCapacity));
                 }
-                bool playerInThisVehicle = PedVehicleActions.IsPedSeated(Ped);
+                bool playerInThisVehicle = PedVehicleActions.IsEnteringVehicle(Ped);
                 if (playerInThisVehicle) _sawPlayerInVehicle = true;
                 else if (_sawPlayerInVehicle && !Ped.IsInVehicle())
                 {

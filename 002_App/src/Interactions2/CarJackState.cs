@@ -274,7 +274,7 @@ namespace Interactions2
                 {
                     // Entry is not re-issued while the ped is already seated or ragdolling, which
                     // would restart the animation.
-                    if (Game.GameTime >= nextActionTime && !PedVehicleActions.IsPedSeated(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
+                    if (Game.GameTime >= nextActionTime && !PedVehicleActions.IsEnteringVehicle(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
                     {
                         EnterDriverSeat();
                     }
@@ -288,7 +288,7 @@ namespace Interactions2
 
             // nextActionTime of 0 from StartTakeover makes the first attempt fire on the next
             // tick.
-            if (Game.GameTime >= nextActionTime && !PedVehicleActions.IsPedSeated(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
+            if (Game.GameTime >= nextActionTime && !PedVehicleActions.IsEnteringVehicle(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
             {
                 PedVehicleActions.SeatPedInVehicle(Ped, vehicle, VehicleSeat.Driver, 12000, 2f);
                 nextActionTime = Game.GameTime + RetryInterval;

@@ -704,7 +704,7 @@ namespace Interactions2
                 _boardRetryAt[member.Handle] = now + RetryIntervalMs;
                 // A ped already seated or ragdolling is in the middle of boarding or recovering,
                 // so the attempt count is reset rather than counted.
-                if (PedVehicleActions.IsPedSeated(member) || PedVehicleActions.IsPedRagdolling(member))
+                if (PedVehicleActions.IsEnteringVehicle(member) || PedVehicleActions.IsPedRagdolling(member))
                 {
                     _boardAttempts[member.Handle] = 0;
                     continue;
@@ -758,7 +758,7 @@ namespace Interactions2
                 return true;
             }
 
-            if (!PedVehicleActions.IsPedSeated(driver))
+            if (!PedVehicleActions.IsEnteringVehicle(driver))
             {
                 driver.Task.ClearAll();
                 PedVehicleActions.SeatPedInVehicle(driver, _vehicle, VehicleSeat.Driver, 60000, 1f);

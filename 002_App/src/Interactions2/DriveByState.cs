@@ -394,7 +394,7 @@ namespace Interactions2
 
             // Re-seat only while the rider is neither seated nor ragdolling, and at most every 2.5
             // s, so an entry task already running is not interrupted.
-            if (now >= _nextRemountAt && !PedVehicleActions.IsPedSeated(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
+            if (now >= _nextRemountAt && !PedVehicleActions.IsEnteringVehicle(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
             {
                 _nextRemountAt = now + ReissueMs;
                 PedVehicleActions.SeatPedInVehicle(Ped, _vehicle, VehicleSeat.Driver, 60000, 2f);

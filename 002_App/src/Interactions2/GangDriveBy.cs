@@ -249,7 +249,7 @@ namespace Interactions2
 
             // Reseat is retried every 2.5 s, and never while the driver is already seating or
             // ragdolling, so a running enter task is not restarted.
-            if (now >= nextReseatTime && !PedVehicleActions.IsPedSeated(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
+            if (now >= nextReseatTime && !PedVehicleActions.IsEnteringVehicle(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
             {
                 nextReseatTime = now + 2500;
                 PedVehicleActions.SeatPedInVehicle(Ped, vehicle, VehicleSeat.Driver, 60000, 2f);

@@ -283,7 +283,7 @@ namespace Interactions2
             var seat = FindFreePassengerSeat();
             // The seat task is issued only while the ped is not already seated; with no free
             // passenger seat the ped keeps waiting.
-            if (seat != VehicleSeat.None && !PedVehicleActions.IsPedSeated(Ped))
+            if (seat != VehicleSeat.None && !PedVehicleActions.IsEnteringVehicle(Ped))
             {
                 PedVehicleActions.SeatPedInVehicle(Ped, vehicle, seat, 20000, 2f);
             }

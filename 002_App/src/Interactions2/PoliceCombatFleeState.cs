@@ -289,7 +289,7 @@ namespace Interactions2
             bool twoWheeled = PedVehicleActions.IsTwoWheeled(_vehicle);
             // Two-wheelers get the entry order again every 2.5 s while the ped is standing and not
             // ragdolling. The longer two-wheeler timeout leaves room for these retries.
-            if (twoWheeled && Game.GameTime >= _enterRetryTime && !PedVehicleActions.IsPedSeated(Ped) && !PedVehicleActions.IsPedRagdolling(Ped) && !Ped.IsInVehicle())
+            if (twoWheeled && Game.GameTime >= _enterRetryTime && !PedVehicleActions.IsEnteringVehicle(Ped) && !PedVehicleActions.IsPedRagdolling(Ped) && !Ped.IsInVehicle())
             {
                 DebugUtils.Log(null, string.Format(StringTable.PooledText12919(), Ped.Handle, _vehicle.Handle));
                 _enterIssued = false;

@@ -704,7 +704,7 @@ namespace Interactions2
             if (pursuer?.Driver == null
                 || !pursuer.Driver.Exists()
                 || pursuer.Driver.IsDead
-                || PedVehicleActions.IsPedSeated(pursuer.Driver)
+                || PedVehicleActions.IsEnteringVehicle(pursuer.Driver)
                 || PedVehicleActions.IsPedRagdolling(pursuer.Driver)
                 || pursuer.Driver.Position.DistanceTo(pursuer.Vehicle.Position) > NearbyRange)
             {
@@ -1400,7 +1400,7 @@ namespace Interactions2
                     // driver is already seated or ragdolling, so a running seat task is not
                     // restarted every tick.
                     if (Game.GameTime >= tracker.NextDriverOrderTime
-                        && !PedVehicleActions.IsPedSeated(pursuer.Driver)
+                        && !PedVehicleActions.IsEnteringVehicle(pursuer.Driver)
                         && !PedVehicleActions.IsPedRagdolling(pursuer.Driver))
                     {
                         PedVehicleActions.SeatPedInVehicle(pursuer.Driver, pursuer.Vehicle, VehicleSeat.Driver, 60000, 3f);

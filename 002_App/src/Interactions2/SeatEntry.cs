@@ -95,7 +95,7 @@ namespace Interactions2
 				Finish(StringTable.PooledText12902());
 				return;
 			}
-			if (Game.GameTime >= nextEnterTime && !PedVehicleActions.IsPedSeated(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
+			if (Game.GameTime >= nextEnterTime && !PedVehicleActions.IsEnteringVehicle(Ped) && !PedVehicleActions.IsPedRagdolling(Ped))
 			{
 				EnterSeat();
 			}

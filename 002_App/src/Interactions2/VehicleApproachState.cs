@@ -144,7 +144,7 @@ namespace Interactions2
                 // ragdolling.
                 if (!Ped.IsInVehicle(ownVehicle))
                 {
-                    if (!global::Support.PedVehicleActions.IsPedSeated(Ped) && !global::Support.PedVehicleActions.IsPedRagdolling(Ped))
+                    if (!global::Support.PedVehicleActions.IsEnteringVehicle(Ped) && !global::Support.PedVehicleActions.IsPedRagdolling(Ped))
                     {
                         global::Support.PedVehicleActions.SeatPedInVehicle(Ped, ownVehicle, GTA.VehicleSeat.Driver, 8000, 2f);
                     }

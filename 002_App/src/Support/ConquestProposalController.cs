@@ -148,9 +148,9 @@ namespace Support
             // The registry claim is taken before either branch. Every path that leaves a proposal
             // later hands it back through ReleaseProposal.
             _registry.ClaimProposal();
-            // With no phone session, or one that declines automatic dispatch, reinforcements go
-            // out at once and no notification is shown.
-            if (_offer == null || !_offer.ShouldDispatchAutomatically())
+            // With no phone session, or one that does not ask before operations, reinforcements
+            // go out at once and no notification is shown.
+            if (_offer == null || !_offer.ShouldAskBeforeOperations())
             {
                 _current = target;
                 DebugUtils.Log(_config, StringTable.TextSlot4623() + target.SpotName

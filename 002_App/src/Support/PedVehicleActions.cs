@@ -16,7 +16,7 @@ namespace Support
             return vehicle != null && vehicle.Exists() && (vehicle.Model.IsBike || vehicle.Model.IsQuadBike);
         }
 
-        public static bool IsPedSeated(Ped ped)
+        public static bool IsEnteringVehicle(Ped ped)
         {
             return ped != null && ped.Exists() && Function.Call<bool>(Hash.GET_IS_TASK_ACTIVE, ped.Handle, 160);
         }

@@ -305,11 +305,11 @@ namespace Support
             _menu?.CloseConquest();
         }
 
-        public bool ShouldDispatchAutomatically()
+        public bool ShouldAskBeforeOperations()
         {
             if (_menu == null)
             {return !_cfg.PhoneConquestProposalAutoDispatch;}
-            return _menu.GetAutoDispatch();
+            return _menu.GetAskBeforeOperations();
         }
 
         public void SetConquestHandler(ConquestProposalController controller)

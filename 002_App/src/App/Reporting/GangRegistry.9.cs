@@ -89,7 +89,7 @@ namespace App.Reporting
                 return true;
             }
 
-            if (!PedVehicleActions.IsPedSeated(@as))
+            if (!PedVehicleActions.IsEnteringVehicle(@as))
             {
                 @as.Task.ClearAll();
                 PedVehicleActions.SeatPedInVehicle(@as, ar, VehicleSeat.Driver, 10000, 1f);
