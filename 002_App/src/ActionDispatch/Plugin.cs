@@ -22,16 +22,16 @@ internal sealed class StatusReporter
 
 	private bool active;
 
-	public StatusReporter(Action<string> aaAction)
+	public StatusReporter(Action<string> logAction)
 	{
-		log = aaAction;
+		log = logAction;
 	}
 
-	public void Refresh(bool aaBusy, int abPendingCount, bool acState)
+	public void Refresh(bool busy, int pendingCount, bool state)
 	{
-		// Reporting only applies while busy with something pending or acState set; otherwise the
+		// Reporting only applies while busy with something pending or state set; otherwise the
 		// active flag is cleared and the end is logged once.
-		if (!aaBusy || (abPendingCount <= 0 && !acState))
+		if (!busy || (pendingCount <= 0 && !state))
 		{
 			if (active)
 			{
@@ -55,7 +55,7 @@ internal sealed class StatusReporter
 		if (!active)
 		{
 			active = true;
-			log?.Invoke(StringTable.bah() + string.Format(StringTable.baI(), abPendingCount, acState));
+			log?.Invoke(StringTable.bah() + string.Format(StringTable.baI(), pendingCount, state));
 		}
 	}
 }
@@ -88,9 +88,9 @@ internal sealed class PedVehicleScanner
 
 	private const int AlertCooldownMs = 120000;
 
-	public PedVehicleScanner(Action<string> aaAction)
+	public PedVehicleScanner(Action<string> logAction)
 	{
-		log = aaAction ?? throw new ArgumentNullException(StringTable.aHx());
+		log = logAction ?? throw new ArgumentNullException(StringTable.aHx());
 	}
 
 	public void Scan()
@@ -109,55 +109,55 @@ internal sealed class PedVehicleScanner
 			return;
 		}
 		Vector3 position = ((Entity)character).Position;
-		HashSet<int> hashSet = new HashSet<int>();
-		ScanPeds(position, gameTime, hashSet);
-		ScanVehicles(position, gameTime, hashSet);
+		HashSet<int> seen = new HashSet<int>();
+		ScanPeds(position, gameTime, seen);
+		ScanVehicles(position, gameTime, seen);
 		// Keys are collected first and removed afterwards because a Dictionary cannot be changed
 		// while it is being enumerated.
-		List<int> list = new List<int>();
+		List<int> staleKeys = new List<int>();
 		// Entries not seen in this scan are dropped, so an entity that leaves the 120-unit radius
 		// or stops qualifying starts fresh if it returns.
 		foreach (KeyValuePair<int, TrackedEntry> item in tracked)
 		{
-			if (!hashSet.Contains(item.Key))
+			if (!seen.Contains(item.Key))
 			{
-				list.Add(item.Key);
+				staleKeys.Add(item.Key);
 			}
 		}
-		foreach (int item2 in list)
+		foreach (int key in staleKeys)
 		{
-			tracked.Remove(item2);
+			tracked.Remove(key);
 		}
 	}
 
-	private void ScanPeds(Vector3 aaOrigin, int abNow, HashSet<int> acSeen)
+	private void ScanPeds(Vector3 origin, int now, HashSet<int> seen)
 	{
-		foreach (Ped val in PedQuery.GetNearbyPeds(aaOrigin, ScanRadius))
+		foreach (Ped val in PedQuery.GetNearbyPeds(origin, ScanRadius))
 		{
 			string type;
 			if ((Entity)(object)val == (Entity)null || !((PoolObject)val).Exists() || val.IsPlayer || ((Entity)val).IsDead || !((Entity)val).IsPersistent || !ScriptOwnership.IsOwned(val, out type))
 			{
 				continue;
 			}
-			acSeen.Add(((PoolObject)val).Handle);
-			bool flag = Function.Call<bool>(Hash.IS_ENTITY_A_MISSION_ENTITY, new InputArgument[1] { (Entity)val });
-			string mode = string.Format(StringTable.bai(), ((Entity)val).Health, ((Entity)val).MaxHealth, flag ? StringTable.Brm() : StringTable.BrM()) + StringTable.baJ() + (val.IsInVehicle() ? StringTable.Brm() : StringTable.BrM());
-			Track(((PoolObject)val).Handle, StringTable.Bjd(), string.Format(StringTable.baj(), ((Entity)val).Model.Hash), ((Entity)val).Position, ((Entity)val).Speed, aaOrigin, abNow, type, mode);
+			seen.Add(((PoolObject)val).Handle);
+			bool isMissionEntity = Function.Call<bool>(Hash.IS_ENTITY_A_MISSION_ENTITY, new InputArgument[1] { (Entity)val });
+			string mode = string.Format(StringTable.bai(), ((Entity)val).Health, ((Entity)val).MaxHealth, isMissionEntity ? StringTable.Brm() : StringTable.BrM()) + StringTable.baJ() + (val.IsInVehicle() ? StringTable.Brm() : StringTable.BrM());
+			Track(((PoolObject)val).Handle, StringTable.Bjd(), string.Format(StringTable.baj(), ((Entity)val).Model.Hash), ((Entity)val).Position, ((Entity)val).Speed, origin, now, type, mode);
 		}
 	}
 
-	private void ScanVehicles(Vector3 aaOrigin, int abNow, HashSet<int> acSeen)
+	private void ScanVehicles(Vector3 origin, int now, HashSet<int> seen)
 	{
-		foreach (Vehicle val in PedQuery.GetNearbyVehicles(aaOrigin, ScanRadius))
+		foreach (Vehicle val in PedQuery.GetNearbyVehicles(origin, ScanRadius))
 		{
 			string type;
 			if ((Entity)(object)val != (Entity)null && ((PoolObject)val).Exists() && !((Entity)val).IsDead && ((Entity)val).IsPersistent && ScriptOwnership.IsOwned(val, out type))
 			{
-				acSeen.Add(((PoolObject)val).Handle);
-				bool flag = Function.Call<bool>(Hash.IS_ENTITY_A_MISSION_ENTITY, new InputArgument[1] { (Entity)val });
-				int num = ((((Entity)val.Driver != (Entity)null) && ((PoolObject)val.Driver).Exists()) ? 1 : 0) + val.PassengerCount;
-				string mode = StringTable.BrK() + (Function.Call<bool>(unchecked((Hash)(-5894675489681108178L)), new InputArgument[1] { (Entity)val }) ? StringTable.Brm() : StringTable.BrM()) + StringTable.TextSlot51() + string.Format(StringTable.baK(), num, flag ? StringTable.Brm() : StringTable.BrM());
-				Track(((PoolObject)val).Handle, StringTable.bak(), val.DisplayName, ((Entity)val).Position, ((Entity)val).Speed, aaOrigin, abNow, type, mode);
+				seen.Add(((PoolObject)val).Handle);
+				bool isMissionEntity = Function.Call<bool>(Hash.IS_ENTITY_A_MISSION_ENTITY, new InputArgument[1] { (Entity)val });
+				int occupantCount = ((((Entity)val.Driver != (Entity)null) && ((PoolObject)val.Driver).Exists()) ? 1 : 0) + val.PassengerCount;
+				string mode = StringTable.BrK() + (Function.Call<bool>(unchecked((Hash)(-5894675489681108178L)), new InputArgument[1] { (Entity)val }) ? StringTable.Brm() : StringTable.BrM()) + StringTable.TextSlot51() + string.Format(StringTable.baK(), occupantCount, isMissionEntity ? StringTable.Brm() : StringTable.BrM());
+				Track(((PoolObject)val).Handle, StringTable.bak(), val.DisplayName, ((Entity)val).Position, ((Entity)val).Speed, origin, now, type, mode);
 			}
 		}
 	}
@@ -167,28 +167,28 @@ internal sealed class PedVehicleScanner
 	/// idle clock and clears the alert. Otherwise, after 30 s idle, an alert fires, repeating at
 	/// most every 120 s.
 	/// </summary>
-	private void Track(int aaKey, string abKind, string acName, Vector3 adPosition, float aeSpeed, Vector3 afOrigin, int agNow, string ahType, string aiMode)
+	private void Track(int key, string kind, string name, Vector3 position, float speed, Vector3 origin, int now, string type, string mode)
 	{
-		if (!tracked.TryGetValue(aaKey, out var value))
+		if (!tracked.TryGetValue(key, out var value))
 		{
-			tracked[aaKey] = new TrackedEntry
+			tracked[key] = new TrackedEntry
 			{
-				Position = adPosition,
-				LastReportTime = agNow
+				Position = position,
+				LastReportTime = now
 			};
 		}
-		else if (adPosition.DistanceTo(value.Position) > MoveThreshold || aeSpeed > SpeedThreshold)
+		else if (position.DistanceTo(value.Position) > MoveThreshold || speed > SpeedThreshold)
 		{
-			value.Position = adPosition;
-			value.LastReportTime = agNow;
+			value.Position = position;
+			value.LastReportTime = now;
 			// Zero means no alert yet, so the next idle period alerts as soon as it reaches 30 s.
 			value.LastAlertTime = 0;
 		}
-		else if (agNow - value.LastReportTime >= IdleThresholdMs && (value.LastAlertTime == 0 || agNow - value.LastAlertTime >= AlertCooldownMs))
+		else if (now - value.LastReportTime >= IdleThresholdMs && (value.LastAlertTime == 0 || now - value.LastAlertTime >= AlertCooldownMs))
 		{
-			value.LastAlertTime = agNow;
+			value.LastAlertTime = now;
 			// Idle time is reported in whole seconds, by integer division of the milliseconds.
-			log(string.Format(StringTable.baL(), abKind, aaKey, acName, adPosition.X, adPosition.Y, adPosition.Z) + string.Format(StringTable.bal(), adPosition.DistanceTo(afOrigin), aeSpeed) + string.Format(StringTable.baM(), (agNow - value.LastReportTime) / 1000, aiMode, ahType));
+			log(string.Format(StringTable.baL(), kind, key, name, position.X, position.Y, position.Z) + string.Format(StringTable.bal(), position.DistanceTo(origin), speed) + string.Format(StringTable.baM(), (now - value.LastReportTime) / 1000, mode, type));
 		}
 	}
 }
@@ -212,45 +212,45 @@ internal sealed class CooldownManager
 
 	private bool overloaded;
 
-	public CooldownManager(Func<int> aaNow, Action<string> abLog)
+	public CooldownManager(Func<int> now, Action<string> logAction)
 	{
-		clock = aaNow ?? throw new ArgumentNullException(StringTable.BZL());
-		log = abLog ?? throw new ArgumentNullException(StringTable.aHx());
+		clock = now ?? throw new ArgumentNullException(StringTable.BZL());
+		log = logAction ?? throw new ArgumentNullException(StringTable.aHx());
 	}
 
-	public int ApplyToPed(int aaPedHandle, Ped abPed, int acMillis)
+	public int ApplyToPed(int pedHandle, Ped ped, int millis)
 	{
-		if ((Entity)(object)abPed == (Entity)null || !((PoolObject)abPed).Exists())
+		if ((Entity)(object)ped == (Entity)null || !((PoolObject)ped).Exists())
 		{
 			return 0;
 		}
 		try
 		{
-			int num = Function.Call<int>((Hash)9212381037151687714uL, (InputArgument)aaPedHandle, (InputArgument)((PoolObject)abPed).Handle, (InputArgument)0f);
-			Schedule(num, acMillis, StringTable.bam() + aaPedHandle, string.Format(StringTable.baN(), aaPedHandle, ((PoolObject)abPed).Handle));
-			return num;
+			int handle = Function.Call<int>((Hash)9212381037151687714uL, (InputArgument)pedHandle, (InputArgument)((PoolObject)ped).Handle, (InputArgument)0f);
+			Schedule(handle, millis, StringTable.bam() + pedHandle, string.Format(StringTable.baN(), pedHandle, ((PoolObject)ped).Handle));
+			return handle;
 		}
 		catch (Exception arg)
 		{
-			ReportFailure(StringTable.ban(), arg, string.Format(StringTable.baO(), aaPedHandle, ((PoolObject)abPed).Handle));
+			ReportFailure(StringTable.ban(), arg, string.Format(StringTable.baO(), pedHandle, ((PoolObject)ped).Handle));
 			return 0;
 		}
 	}
 
-	public int ApplyAtPosition(int aaAssetHandle, Vector3 abPosition, float acScale)
+	public int ApplyAtPosition(int assetHandle, Vector3 position, float scale)
 	{
 		try
 		{
-			int num = Function.Call<int>(unchecked((Hash)(-2740364146012510743L)), (InputArgument)aaAssetHandle, (InputArgument)abPosition.X, (InputArgument)abPosition.Y, (InputArgument)abPosition.Z, (InputArgument)acScale);
+			int handle = Function.Call<int>(unchecked((Hash)(-2740364146012510743L)), (InputArgument)assetHandle, (InputArgument)position.X, (InputArgument)position.Y, (InputArgument)position.Z, (InputArgument)scale);
 			// Lifetime is scale in seconds plus 1 s padding, with scale floored at 0.5; a scale of
 			// 2 gives 3000 ms and a scale of 0.2 gives 1500 ms.
-			int num2 = (int)(Math.Max(0.5f, acScale) * 1000f) + LifetimePaddingMs;
-			Schedule(num, num2, StringTable.bao() + aaAssetHandle, string.Format(StringTable.baP(), aaAssetHandle, acScale));
-			return num;
+			int lifetimeMs = (int)(Math.Max(0.5f, scale) * 1000f) + LifetimePaddingMs;
+			Schedule(handle, lifetimeMs, StringTable.bao() + assetHandle, string.Format(StringTable.baP(), assetHandle, scale));
+			return handle;
 		}
 		catch (Exception arg)
 		{
-			ReportFailure(StringTable.bap(), arg, string.Format(StringTable.baQ(), aaAssetHandle, acScale));
+			ReportFailure(StringTable.bap(), arg, string.Format(StringTable.baQ(), assetHandle, scale));
 			return 0;
 		}
 	}
@@ -261,15 +261,15 @@ internal sealed class CooldownManager
 		{
 			return;
 		}
-		int num = clock();
+		int now = clock();
 		// Walking backwards lets RemoveAt run inside the loop without skipping the next entry.
-		for (int num2 = pending.Count - 1; num2 >= 0; num2--)
+		for (int i = pending.Count - 1; i >= 0; i--)
 		{
-			(int, int) tuple = pending[num2];
-			if (tuple.Item2 <= num)
+			(int, int) tuple = pending[i];
+			if (tuple.Item2 <= now)
 			{
 				Expire(tuple.Item1);
-				pending.RemoveAt(num2);
+				pending.RemoveAt(i);
 			}
 		}
 		// The backlog is checked again after expiry so the overloaded state can clear once the
@@ -282,9 +282,9 @@ internal sealed class CooldownManager
 		if (pending.Count != 0)
 		{
 			int count = pending.Count;
-			for (int num = pending.Count - 1; num >= 0; num--)
+			for (int i = pending.Count - 1; i >= 0; i--)
 			{
-				Expire(pending[num].Item1);
+				Expire(pending[i].Item1);
 			}
 			pending.Clear();
 			overloaded = false;
@@ -292,37 +292,37 @@ internal sealed class CooldownManager
 		}
 	}
 
-	private void Schedule(int aaHandle, int abMillisFromNow, string acCleanedContext, string adPersistentContext)
+	private void Schedule(int handle, int millisFromNow, string cleanedContext, string persistentContext)
 	{
 		// A handle of zero or less is not scheduled; the problem is logged once for its context
 		// key.
-		if (aaHandle <= 0)
+		if (handle <= 0)
 		{
-			ReportOnce(acCleanedContext, StringTable.baR() + adPersistentContext);
+			ReportOnce(cleanedContext, StringTable.baR() + persistentContext);
 			return;
 		}
 		// Every entry lives at least 500 ms whatever delay the caller asks for.
-		int item = clock() + Math.Max(MinLifetimeMs, abMillisFromNow);
-		pending.Add((aaHandle, item));
+		int expiresAt = clock() + Math.Max(MinLifetimeMs, millisFromNow);
+		pending.Add((handle, expiresAt));
 		CheckBacklog();
 	}
 
-	private void Expire(int aaHandle)
+	private void Expire(int handle)
 	{
-		if (aaHandle <= 0)
+		if (handle <= 0)
 		{
 			return;
 		}
 		try
 		{
-			if (!Function.Call<bool>((Hash)3231987544506158309uL, (InputArgument)aaHandle))
+			if (!Function.Call<bool>((Hash)3231987544506158309uL, (InputArgument)handle))
 			{
-				ReportOnce(StringTable.bar(), string.Format(StringTable.baS(), aaHandle));
+				ReportOnce(StringTable.bar(), string.Format(StringTable.baS(), handle));
 			}
 		}
 		catch (Exception arg)
 		{
-			ReportFailure(StringTable.bas(), arg, string.Format(StringTable.baT(), aaHandle));
+			ReportFailure(StringTable.bas(), arg, string.Format(StringTable.baT(), handle));
 		}
 	}
 
@@ -344,33 +344,33 @@ internal sealed class CooldownManager
 		}
 	}
 
-	private void ReportFailure(string aaCleanedContext, Exception abException, string acPersistentContext)
+	private void ReportFailure(string cleanedContext, Exception exception, string persistentContext)
 	{
 		// The dedup key is the context plus the exception type, so one context still logs once for
 		// each distinct exception type.
-		string text = aaCleanedContext + StringTable.FA() + abException.GetType().FullName;
-		ReportOnce(text, StringTable.bau() + aaCleanedContext + StringTable.baV() + acPersistentContext + StringTable.bav() + abException.GetType().Name + StringTable.Hr() + abException.Message);
+		string reportKey = cleanedContext + StringTable.FA() + exception.GetType().FullName;
+		ReportOnce(reportKey, StringTable.bau() + cleanedContext + StringTable.baV() + persistentContext + StringTable.bav() + exception.GetType().Name + StringTable.Hr() + exception.Message);
 	}
 
-	private void ReportOnce(string aaKey, string abMessage)
+	private void ReportOnce(string key, string message)
 	{
 		// HashSet.Add returns false for a key already present, so each key is logged at most once
 		// for this instance's lifetime, even across ClearAll.
-		if (reportedKeys.Add(aaKey))
+		if (reportedKeys.Add(key))
 		{
-			log(abMessage);
+			log(message);
 		}
 	}
 }
 internal static class VehicleChecks
 {
-	public static bool IsExcludedModel(Vehicle aaVehicle)
+	public static bool IsExcludedModel(Vehicle vehicle)
 	{
-		if ((Entity)(object)aaVehicle == (Entity)null || !((PoolObject)aaVehicle).Exists())
+		if ((Entity)(object)vehicle == (Entity)null || !((PoolObject)vehicle).Exists())
 		{
 			return false;
 		}
-		return (uint)((Entity)aaVehicle).Model.Hash switch
+		return (uint)((Entity)vehicle).Model.Hash switch
 		{
 			456714581u => true, 
 			741586030u => true, 
@@ -388,9 +388,9 @@ internal static class VehicleChecks
 		};
 	}
 
-	public static bool IsPlayerVehicle(Vehicle aaVehicle)
+	public static bool IsPlayerVehicle(Vehicle vehicle)
 	{
-		if ((Entity)(object)aaVehicle == (Entity)null || !((PoolObject)aaVehicle).Exists())
+		if ((Entity)(object)vehicle == (Entity)null || !((PoolObject)vehicle).Exists())
 		{
 			return false;
 		}
@@ -399,7 +399,7 @@ internal static class VehicleChecks
 		{
 			return false;
 		}
-		if (character.IsInVehicle(aaVehicle))
+		if (character.IsInVehicle(vehicle))
 		{
 			return true;
 		}
@@ -408,37 +408,37 @@ internal static class VehicleChecks
 		{
 			// When the player is not inside it, the vehicle still counts as the player's if it is
 			// the last vehicle the player used.
-			return ((PoolObject)lastVehicle).Handle == ((PoolObject)aaVehicle).Handle;
+			return ((PoolObject)lastVehicle).Handle == ((PoolObject)vehicle).Handle;
 		}
 		return false;
 	}
 
-	public static bool IsTransportingSuspect(Ped aaPed, List<Interaction> abInteractions)
+	public static bool IsTransportingSuspect(Ped ped, List<Interaction> interactions)
 	{
-		if ((Entity)(object)aaPed == (Entity)null || !((PoolObject)aaPed).Exists())
+		if ((Entity)(object)ped == (Entity)null || !((PoolObject)ped).Exists())
 		{
 			return false;
 		}
-		if (abInteractions == null)
+		if (interactions == null)
 		{
 			return false;
 		}
-		int handle = ((PoolObject)aaPed).Handle;
-		foreach (Interaction abInteraction in abInteractions)
+		int handle = ((PoolObject)ped).Handle;
+		foreach (Interaction interaction in interactions)
 		{
 			// Only interactions whose ArrestState value is 4 or higher are considered.
-			if (abInteraction == null || (int)abInteraction.ArrestState < 4)
+			if (interaction == null || (int)interaction.ArrestState < 4)
 			{
 				continue;
 			}
-			Vehicle transportVehicle = abInteraction.TransportVehicle;
+			Vehicle transportVehicle = interaction.TransportVehicle;
 			if ((Entity)(object)transportVehicle != (Entity)null && ((PoolObject)transportVehicle).Exists())
 			{
-				if ((Entity)(object)abInteraction.TransportDriver != (Entity)null && ((PoolObject)abInteraction.TransportDriver).Handle == handle)
+				if ((Entity)(object)interaction.TransportDriver != (Entity)null && ((PoolObject)interaction.TransportDriver).Handle == handle)
 				{
 					return true;
 				}
-				if (aaPed.IsInVehicle(transportVehicle))
+				if (ped.IsInVehicle(transportVehicle))
 				{
 					return true;
 				}
@@ -447,13 +447,13 @@ internal static class VehicleChecks
 		return false;
 	}
 
-	public static bool IsDrivableClass(Vehicle aaVehicle)
+	public static bool IsDrivableClass(Vehicle vehicle)
 	{
-		if ((Entity)(object)aaVehicle == (Entity)null || !((PoolObject)aaVehicle).Exists() || !aaVehicle.IsDriveable)
+		if ((Entity)(object)vehicle == (Entity)null || !((PoolObject)vehicle).Exists() || !vehicle.IsDriveable)
 		{
 			return false;
 		}
-		return aaVehicle.ClassType switch
+		return vehicle.ClassType switch
 		{
 			VehicleClass.Industrial => false, 
 			VehicleClass.Utility => false, 
@@ -535,60 +535,60 @@ internal sealed class SpatialSampler
 
 	private readonly CellStats vehicleStats = new CellStats();
 
-	public SpatialSampler(Func<int> aaNow, Func<Vector3, float, Ped[]> abPedCandidates, Func<Vector3, float, Vehicle[]> acVehicleCandidates, Func<bool> adDiagnosticsEnabled, Action<string> aeLog)
+	public SpatialSampler(Func<int> now, Func<Vector3, float, Ped[]> getPedCandidates, Func<Vector3, float, Vehicle[]> getVehicleCandidates, Func<bool> isDiagnosticsEnabled, Action<string> logAction)
 	{
-		clock = aaNow ?? throw new ArgumentNullException(StringTable.BZL());
-		pedCandidates = abPedCandidates ?? throw new ArgumentNullException(StringTable.baW());
-		vehicleCandidates = acVehicleCandidates ?? throw new ArgumentNullException(StringTable.baw());
-		diagnosticsEnabled = adDiagnosticsEnabled ?? throw new ArgumentNullException(StringTable.baX());
-		log = aeLog ?? throw new ArgumentNullException(StringTable.aHx());
+		clock = now ?? throw new ArgumentNullException(StringTable.BZL());
+		pedCandidates = getPedCandidates ?? throw new ArgumentNullException(StringTable.baW());
+		vehicleCandidates = getVehicleCandidates ?? throw new ArgumentNullException(StringTable.baw());
+		diagnosticsEnabled = isDiagnosticsEnabled ?? throw new ArgumentNullException(StringTable.baX());
+		log = logAction ?? throw new ArgumentNullException(StringTable.aHx());
 	}
 
 	/// <summary>
 	/// Positions are rounded to the nearest multiple of 5 on each axis, so (7, -3, 12.4) becomes
 	/// (5, -5, 10) and nearby samples share one cell key.
 	/// </summary>
-	private static Vector3 Snap(Vector3 aaPosition)
+	private static Vector3 Snap(Vector3 position)
 	{
-		return new Vector3((float)Math.Round(aaPosition.X / 5f) * 5f, (float)Math.Round(aaPosition.Y / 5f) * 5f, (float)Math.Round(aaPosition.Z / 5f) * 5f);
+		return new Vector3((float)Math.Round(position.X / 5f) * 5f, (float)Math.Round(position.Y / 5f) * 5f, (float)Math.Round(position.Z / 5f) * 5f);
 	}
 
 	/// <summary>
 	/// Counters only move while diagnostics are on, so the report covers only the time spent
 	/// enabled.
 	/// </summary>
-	private void CountValid(CellStats aaSnapshot)
+	private void CountValid(CellStats snapshot)
 	{
 		if (diagnosticsEnabled())
 		{
-			aaSnapshot.ValidCount++;
+			snapshot.ValidCount++;
 		}
 	}
 
-	private void CountInvalid(CellStats aaSnapshot)
+	private void CountInvalid(CellStats snapshot)
 	{
 		if (diagnosticsEnabled())
 		{
-			aaSnapshot.InvalidCount++;
+			snapshot.InvalidCount++;
 		}
 	}
 
-	private void CountProximity(CellStats aaSnapshot, bool abReused)
+	private void CountProximity(CellStats snapshot, bool reused)
 	{
 		if (diagnosticsEnabled())
 		{
-			if (abReused)
+			if (reused)
 			{
-				aaSnapshot.NearCount++;
+				snapshot.NearCount++;
 			}
 			else
 			{
-				aaSnapshot.FarCount++;
+				snapshot.FarCount++;
 			}
 		}
 	}
 
-	private void MaybeReport(int aaNow)
+	private void MaybeReport(int now)
 	{
 		if (!diagnosticsEnabled())
 		{
@@ -598,26 +598,26 @@ internal sealed class SpatialSampler
 		// has passed.
 		if (nextReportTime == 0)
 		{
-			nextReportTime = aaNow + ReportIntervalMs;
+			nextReportTime = now + ReportIntervalMs;
 		}
-		else if (aaNow >= nextReportTime)
+		else if (now >= nextReportTime)
 		{
 			Report(StringTable.bax(), pedStats, pedCells.Count);
 			Report(StringTable.baY(), vehicleStats, vehicleCells.Count);
 			pedStats.Reset();
 			vehicleStats.Reset();
-			nextReportTime = aaNow + ReportIntervalMs;
+			nextReportTime = now + ReportIntervalMs;
 		}
 	}
 
-	private void Report(string aaKind, CellStats abStats, int acCacheCount)
+	private void Report(string kind, CellStats stats, int cacheCount)
 	{
-		if (abStats.Total() != 0)
+		if (stats.Total() != 0)
 		{
 			// Integer percentage, truncated: 2 valid out of 3 gives 66. A zero total is skipped
 			// above, so there is no division by zero.
-			int num = abStats.ValidCount * 100 / abStats.Total();
-			log(string.Format(StringTable.bay(), aaKind, abStats.Total(), abStats.ValidCount) + string.Format(StringTable.baZ(), abStats.InvalidCount, num) + string.Format(StringTable.baz(), abStats.NearCount) + string.Format(StringTable.bBA(), abStats.FarCount, acCacheCount));
+			int validPercent = stats.ValidCount * 100 / stats.Total();
+			log(string.Format(StringTable.bay(), kind, stats.Total(), stats.ValidCount) + string.Format(StringTable.baZ(), stats.InvalidCount, validPercent) + string.Format(StringTable.baz(), stats.NearCount) + string.Format(StringTable.bBA(), stats.FarCount, cacheCount));
 		}
 	}
 }
@@ -633,33 +633,33 @@ internal sealed class CooldownGate
 
 	private int targetSince;
 
-	public bool TryAcquire(Ped aaPed, Ped abTarget, int acNow, int adFirstDelay, int aeCooldown, float afViewAngle)
+	public bool TryAcquire(Ped ped, Ped target, int now, int firstDelay, int cooldown, float viewAngle)
 	{
-		if ((Entity)(object)abTarget == (Entity)null || !((PoolObject)abTarget).Exists() || !IsFacingTarget(aaPed, abTarget, afViewAngle))
+		if ((Entity)(object)target == (Entity)null || !((PoolObject)target).Exists() || !IsFacingTarget(ped, target, viewAngle))
 		{
 			currentTarget = -1;
 			return false;
 		}
-		if (((PoolObject)abTarget).Handle != currentTarget)
+		if (((PoolObject)target).Handle != currentTarget)
 		{
-			currentTarget = ((PoolObject)abTarget).Handle;
-			targetSince = acNow;
+			currentTarget = ((PoolObject)target).Handle;
+			targetSince = now;
 		}
-		// The target must stay in view for adFirstDelay ms before any attempt counts; switching to
+		// The target must stay in view for firstDelay ms before any attempt counts; switching to
 		// another handle restarts this wait.
-		if (acNow - targetSince < adFirstDelay)
+		if (now - targetSince < firstDelay)
 		{
 			return false;
 		}
 		// Cooldowns are kept per handle and are never pruned except by Reset, so the dictionary
 		// grows with every distinct target acquired.
-		if (cooldowns.TryGetValue(((PoolObject)abTarget).Handle, out var value) && acNow < value)
+		if (cooldowns.TryGetValue(((PoolObject)target).Handle, out var value) && now < value)
 		{
 			return false;
 		}
-		// Success arms the cooldown at once; with acNow 1000 and aeCooldown 5000 the same target
+		// Success arms the cooldown at once; with now 1000 and cooldown 5000 the same target
 		// is refused until 6000.
-		cooldowns[((PoolObject)abTarget).Handle] = acNow + aeCooldown;
+		cooldowns[((PoolObject)target).Handle] = now + cooldown;
 		return true;
 	}
 
@@ -670,22 +670,22 @@ internal sealed class CooldownGate
 	}
 
 	/// <summary>
-	/// acDotThreshold is compared against a cosine, so 1 means straight ahead and 0 means within 90
+	/// dotThreshold is compared against a cosine, so 1 means straight ahead and 0 means within 90
 	/// degrees either side.
 	/// </summary>
-	public static bool IsFacingTarget(Ped aaPed, Ped abPed, float acDotThreshold)
+	public static bool IsFacingTarget(Ped ped, Ped target, float dotThreshold)
 	{
-		if ((Entity)(object)aaPed == (Entity)null || !((PoolObject)aaPed).Exists() || (Entity)(object)abPed == (Entity)null || !((PoolObject)abPed).Exists())
+		if ((Entity)(object)ped == (Entity)null || !((PoolObject)ped).Exists() || (Entity)(object)target == (Entity)null || !((PoolObject)target).Exists())
 		{
 			return false;
 		}
-		Vector3 val = ((Entity)abPed).Position - ((Entity)aaPed).Position;
+		Vector3 toTarget = ((Entity)target).Position - ((Entity)ped).Position;
 		// Height is dropped so a target above or below still counts as in view when it is ahead on
 		// the ground plane.
-		val.Z = 0f;
+		toTarget.Z = 0f;
 		// A target almost on top of the ped (under 0.1 units apart) has no usable direction and is
 		// treated as faced.
-		if (val.LengthSquared() < 0.01f)
+		if (toTarget.LengthSquared() < 0.01f)
 		{
 			return true;
 		}
@@ -695,7 +695,7 @@ internal sealed class CooldownGate
 		// vector is used instead.
 		if (direction.LengthSquared() < 0.01f)
 		{
-			direction = ((Entity)aaPed).ForwardVector;
+			direction = ((Entity)ped).ForwardVector;
 			direction.Z = 0f;
 		}
 		// If neither direction is usable the check passes rather than blocking interaction.
@@ -703,6 +703,6 @@ internal sealed class CooldownGate
 		{
 			return true;
 		}
-		return Vector3.Dot(direction.Normalized, val.Normalized) >= acDotThreshold;
+		return Vector3.Dot(direction.Normalized, toTarget.Normalized) >= dotThreshold;
 	}
 }
