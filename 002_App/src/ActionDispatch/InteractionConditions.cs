@@ -34,14 +34,14 @@ namespace ActionDispatch
 
             // Arson is checked around leader A, or around leader B when A is missing, within 45
             // units.
-            var jp = CurrentContext().Interaction.LeaderA;
-            if (jp == null || !jp.Exists())
-                jp = CurrentContext().Interaction.LeaderB;
+            var leader = CurrentContext().Interaction.LeaderA;
+            if (leader == null || !leader.Exists())
+                leader = CurrentContext().Interaction.LeaderB;
 
-            if (jp == null || !jp.Exists())
+            if (leader == null || !leader.Exists())
                 return false;
 
-            return VehicleArsonUtils.FindArsonTarget(jp.Position, 45.0f, CurrentConfig()) != null;
+            return VehicleArsonUtils.FindArsonTarget(leader.Position, 45.0f, CurrentConfig()) != null;
         }
 
         public bool LeaderBHasDriveableVehicle()
@@ -49,23 +49,23 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var kb = CurrentContext().Interaction.LeaderB;
+            var leaderB = CurrentContext().Interaction.LeaderB;
 
-            if (kb != null && kb.Exists())
+            if (leaderB != null && leaderB.Exists())
             {
-                if (kb.IsInVehicle())
+                if (leaderB.IsInVehicle())
                 {
-                    var ny = kb.CurrentVehicle;
-                    if (ny != null && ny.Exists() && ny.IsDriveable && !ny.IsDead)
+                    var vehicle = leaderB.CurrentVehicle;
+                    if (vehicle != null && vehicle.Exists() && vehicle.IsDriveable && !vehicle.IsDead)
                         return true;
                 }
 
                 // With no usable own vehicle, leader B still counts as having one if a driveable
                 // vehicle with a living driver is within 15 units.
-                foreach (var nz in PedQuery.GetNearbyVehicles(kb.Position, 15.0f))
+                foreach (var nearbyVehicle in PedQuery.GetNearbyVehicles(leaderB.Position, 15.0f))
                 {
-                    if (nz != null && nz.Exists() && nz.IsDriveable && !nz.IsDead &&
-                        nz.Driver != null && nz.Driver.Exists() && nz.Driver.IsAlive)
+                    if (nearbyVehicle != null && nearbyVehicle.Exists() && nearbyVehicle.IsDriveable && !nearbyVehicle.IsDead &&
+                        nearbyVehicle.Driver != null && nearbyVehicle.Driver.Exists() && nearbyVehicle.Driver.IsAlive)
                         return true;
                 }
             }
@@ -78,9 +78,9 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var kc = CurrentContext().Interaction.LeaderB;
+            var leaderB = CurrentContext().Interaction.LeaderB;
 
-            return kc != null && kc.Exists() && !kc.IsInVehicle();
+            return leaderB != null && leaderB.Exists() && !leaderB.IsInVehicle();
         }
 
         public bool IsLeaderAInVehicle()
@@ -88,11 +88,11 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var ld = CurrentContext().Interaction.LeaderA;
-            if (ld == null || !ld.Exists())
+            var leaderA = CurrentContext().Interaction.LeaderA;
+            if (leaderA == null || !leaderA.Exists())
                 return false;
 
-            return ld.IsInVehicle();
+            return leaderA.IsInVehicle();
         }
 
         public bool AreLeadersApart()
@@ -100,15 +100,15 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var ld = CurrentContext().Interaction.LeaderA;
-            var le = CurrentContext().Interaction.LeaderB;
+            var leaderA = CurrentContext().Interaction.LeaderA;
+            var leaderB = CurrentContext().Interaction.LeaderB;
 
             // Leaders that no longer exist are not rejected here, only null ones.
-            if (ld == null || le == null)
+            if (leaderA == null || leaderB == null)
                 return false;
 
             // Distances between 10 and 20 units count as neither apart nor close.
-            return ld.Position.DistanceTo(le.Position) > 20.0f;
+            return leaderA.Position.DistanceTo(leaderB.Position) > 20.0f;
         }
 
         public bool AreLeadersClose()
@@ -116,13 +116,13 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var ld = CurrentContext().Interaction.LeaderA;
-            var le = CurrentContext().Interaction.LeaderB;
+            var leaderA = CurrentContext().Interaction.LeaderA;
+            var leaderB = CurrentContext().Interaction.LeaderB;
 
-            if (ld == null || le == null)
+            if (leaderA == null || leaderB == null)
                 return false;
 
-            return ld.Position.DistanceTo(le.Position) <= 10.0f;
+            return leaderA.Position.DistanceTo(leaderB.Position) <= 10.0f;
         }
 
         public bool IsGangTargetNearby()
@@ -137,64 +137,64 @@ namespace ActionDispatch
         {
             // The interaction's leader B is preferred; the actor registered under the leader B key
             // is the fallback.
-            var lg = CurrentContext()?.Interaction?.LeaderB;
-            if (lg == null || !lg.Exists())
-                lg = CurrentContext()?.GetActor(StringTable.LeaderBKey());
+            var leaderB = CurrentContext()?.Interaction?.LeaderB;
+            if (leaderB == null || !leaderB.Exists())
+                leaderB = CurrentContext()?.GetActor(StringTable.LeaderBKey());
 
-            return lg;
+            return leaderB;
         }
 
         public bool IsTargetDead()
         {
-            var lh = ResolveTargetPed();
+            var target = ResolveTargetPed();
             // A missing target is neither dead nor alive, so both checks can be false at once.
-            return lh != null && lh.Exists() && lh.IsDead;
+            return target != null && target.Exists() && target.IsDead;
         }
 
         public bool IsTargetAlive()
         {
-            var lh = ResolveTargetPed();
-            return lh != null && lh.Exists() && !lh.IsDead;
+            var target = ResolveTargetPed();
+            return target != null && target.Exists() && !target.IsDead;
         }
 
-        public bool IsActorInSeat(string lj)
+        public bool IsActorInSeat(string actorKey)
         {
             if (CurrentContext() == null)
                 return false;
 
-            var lk = CurrentContext().GetActor(lj);
-            if (lk == null || !lk.Exists())
+            var actor = CurrentContext().GetActor(actorKey);
+            if (actor == null || !actor.Exists())
                 return false;
 
-            if (!lk.IsInVehicle())
+            if (!actor.IsInVehicle())
                 return false;
 
-            var ll = lk.SeatIndex;
+            var seat = actor.SeatIndex;
 
             // Only the front passenger and the two rear seats count; the driver's seat and any
             // extra seats do not.
-            return ll == VehicleSeat.Passenger ||
-                   ll == VehicleSeat.LeftRear ||
-                   ll == VehicleSeat.RightRear;
+            return seat == VehicleSeat.Passenger ||
+                   seat == VehicleSeat.LeftRear ||
+                   seat == VehicleSeat.RightRear;
         }
-        public bool HasAllyAdvantage(string lj)
+        public bool HasAllyAdvantage(string actorKey)
         {
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
             // Each side's strength is its leader plus its living allies, so the leader counts even
             // when dead or absent.
-            int lp =
-                1 + CurrentContext().Interaction.AlliesA.Count(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive);
-            int lq =
-                1 + CurrentContext().Interaction.AlliesB.Count(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive);
+            int countA =
+                1 + CurrentContext().Interaction.AlliesA.Count(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive);
+            int countB =
+                1 + CurrentContext().Interaction.AlliesB.Count(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive);
 
             // Only the two leader keys are recognised; any other key returns false.
-            if (lj == StringTable.LeaderAKey())
-                return lp > lq;
+            if (actorKey == StringTable.LeaderAKey())
+                return countA > countB;
 
-            if (lj == StringTable.LeaderBKey())
-                return lq > lp;
+            if (actorKey == StringTable.LeaderBKey())
+                return countB > countA;
 
             return false;
         }
@@ -203,12 +203,12 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            int lp =
-                1 + CurrentContext().Interaction.AlliesA.Count(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive);
-            int lq =
-                1 + CurrentContext().Interaction.AlliesB.Count(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive);
+            int countA =
+                1 + CurrentContext().Interaction.AlliesA.Count(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive);
+            int countB =
+                1 + CurrentContext().Interaction.AlliesB.Count(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive);
 
-            return lp == lq;
+            return countA == countB;
         }
 
         public bool HasNoAlliesA()
@@ -218,7 +218,7 @@ namespace ActionDispatch
 
             // Unlike the strength counts, this tests the allies alone, without the leader.
             return CurrentContext().Interaction.AlliesA.Count(
-                lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive) == 0;
+                ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive) == 0;
         }
 
         public bool HasFewerAlliesA()
@@ -226,66 +226,66 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            int lp =
-                1 + CurrentContext().Interaction.AlliesA.Count(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive);
-            int lq =
-                1 + CurrentContext().Interaction.AlliesB.Count(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive);
+            int countA =
+                1 + CurrentContext().Interaction.AlliesA.Count(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive);
+            int countB =
+                1 + CurrentContext().Interaction.AlliesB.Count(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive);
 
-            return lp < lq;
+            return countA < countB;
         }
         public bool NeedsMoreVehicles()
         {
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var lr = CurrentContext().Interaction;
+            var interaction = CurrentContext().Interaction;
 
-            var ls = lr.AlliesA
-                .Where(lm => lm.Ped != null && lm.Ped.Exists() && lm.Ped.IsAlive)
-                .Select(lm => lm.Ped)
+            var people = interaction.AlliesA
+                .Where(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive)
+                .Select(ally => ally.Ped)
                 .ToList();
 
             // Leader A is counted at the front of the list only while alive, alongside the living
             // A allies.
-            if (lr.LeaderA != null && lr.LeaderA.Exists() && lr.LeaderA.IsAlive)
-                ls.Insert(0, lr.LeaderA);
+            if (interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.IsAlive)
+                people.Insert(0, interaction.LeaderA);
 
             // With no living leader A and no living allies A there is nobody to seat, so no
             // vehicles are requested.
-            if (ls.Count == 0)
+            if (people.Count == 0)
                 return false;
 
-            var vehicles = ResolveRelevantVehicles(lr);
+            var vehicles = ResolveRelevantVehicles(interaction);
 
-            int lt = vehicles.Count;
+            int vehicleCount = vehicles.Count;
             bool hasSuspectCapableVehicle = vehicles.Any(HasSuspectCapableBackSeat);
             // Demand counts the relevant side plus one extra seat, at four seats per vehicle; e.g.
             // 6 people and 1 vehicle give 6 + 1 - 4 = 3 unseated.
-            int lu = ls.Count + 1 - 4 * lt;
+            int unseated = people.Count + 1 - 4 * vehicleCount;
             // Unseated people are spread three to a new vehicle and rounded up, so 3 unseated
             // gives 1 and 4 gives 2; zero or negative demand means no extra vehicles.
-            int lv = lu > 0 ? (int)Math.Ceiling(lu / 3.0) : 0;
+            int extraVehicles = unseated > 0 ? (int)Math.Ceiling(unseated / 3.0) : 0;
 
             DebugUtils.Log(CurrentConfig(), string.Format(StringTable.VehicleDemandLogFormat(),
-                ls.Count, lt, lu, lv, hasSuspectCapableVehicle));
+                people.Count, vehicleCount, unseated, extraVehicles, hasSuspectCapableVehicle));
 
             // More vehicles are wanted even when seats suffice if no vehicle in the list has a
             // back seat that can take a suspect.
-            return lv > 0 || !hasSuspectCapableVehicle;
+            return extraVehicles > 0 || !hasSuspectCapableVehicle;
         }
 
         public bool IsLeaderBStateMatched()
         {
-            var lw = CurrentContext()?.Interaction?.LeaderB;
-            if (lw == null || !lw.Exists())
+            var leaderB = CurrentContext()?.Interaction?.LeaderB;
+            if (leaderB == null || !leaderB.Exists())
                 return false;
 
-            var lx = new OutputArgument();
+            var result = new OutputArgument();
             // The native call fills the output argument for leader B's handle; the result is
             // compared with a fixed value.
-            Function.Call((Hash)0xD7594EC620B9649C, lw.Handle, lx);
+            Function.Call((Hash)0xD7594EC620B9649C, leaderB.Handle, result);
             // Only an exact match counts; any other result, or a missing leader B, gives false.
-            return lx.GetResult<int>() == 31086;
+            return result.GetResult<int>() == 31086;
         }
 
         /// <summary>
@@ -293,24 +293,24 @@ namespace ActionDispatch
         /// transport and backup patrol vehicles, the A allies' own and current vehicles, then
         /// qualifying vehicles near the anchor.
         /// </summary>
-        private List<Vehicle> ResolveRelevantVehicles(Interaction ley)
+        private List<Vehicle> ResolveRelevantVehicles(Interaction interaction)
         {
             var vehicles = new List<Vehicle>();
             var seen = new HashSet<int>();
             // The anchor is leader B's position, falling back to leader A's; with neither present
             // it stays at the zero vector and the nearby scan is skipped.
             Vector3 primaryPosition =
-                ley.LeaderB != null && ley.LeaderB.Exists() ? ley.LeaderB.Position
-                : ley.LeaderA != null && ley.LeaderA.Exists() ? ley.LeaderA.Position
+                interaction.LeaderB != null && interaction.LeaderB.Exists() ? interaction.LeaderB.Position
+                : interaction.LeaderA != null && interaction.LeaderA.Exists() ? interaction.LeaderA.Position
                 : Vector3.Zero;
 
-            if (ley.LeaderA != null && ley.LeaderA.Exists() && ley.LeaderA.IsInVehicle())
-                TryAddRelevantVehicle(ley.LeaderA.CurrentVehicle, vehicles, seen);
+            if (interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.IsInVehicle())
+                TryAddRelevantVehicle(interaction.LeaderA.CurrentVehicle, vehicles, seen);
 
-            TryAddRelevantVehicle(ley.TransportVehicle, vehicles, seen);
-            TryAddRelevantVehicle(ley.BackupPatrolVehicle, vehicles, seen);
+            TryAddRelevantVehicle(interaction.TransportVehicle, vehicles, seen);
+            TryAddRelevantVehicle(interaction.BackupPatrolVehicle, vehicles, seen);
 
-            foreach (var ally in ley.AlliesA)
+            foreach (var ally in interaction.AlliesA)
             {
                 if (ally?.Vehicle != null)
                     TryAddRelevantVehicle(ally.Vehicle, vehicles, seen);
@@ -324,7 +324,7 @@ namespace ActionDispatch
                 {
                     if (nearby == null || !nearby.Exists())
                         continue;
-                    if (!IsVehicleRelevant(nearby, ley, primaryPosition))
+                    if (!IsVehicleRelevant(nearby, interaction, primaryPosition))
                         continue;
                     TryAddRelevantVehicle(nearby, vehicles, seen);
                 }
@@ -337,7 +337,7 @@ namespace ActionDispatch
         /// A vehicle must be live, driveable and an emergency vehicle; after that, the
         /// interaction's own vehicles always qualify.
         /// </summary>
-        public bool IsVehicleRelevant(Vehicle veh, Interaction ley, Vector3 anchor)
+        public bool IsVehicleRelevant(Vehicle veh, Interaction interaction, Vector3 anchor)
         {
             if (veh == null || !veh.Exists() || veh.IsDead || !veh.IsDriveable)
                 return false;
@@ -345,12 +345,12 @@ namespace ActionDispatch
             if (!VehicleClassifier.IsEmergencyVehicle(veh))
                 return false;
 
-            if (ley.TransportVehicle != null && ley.TransportVehicle.Exists() &&
-                ley.TransportVehicle.Handle == veh.Handle)
+            if (interaction.TransportVehicle != null && interaction.TransportVehicle.Exists() &&
+                interaction.TransportVehicle.Handle == veh.Handle)
                 return true;
 
-            if (ley.BackupPatrolVehicle != null && ley.BackupPatrolVehicle.Exists() &&
-                ley.BackupPatrolVehicle.Handle == veh.Handle)
+            if (interaction.BackupPatrolVehicle != null && interaction.BackupPatrolVehicle.Exists() &&
+                interaction.BackupPatrolVehicle.Handle == veh.Handle)
                 return true;
 
             // Seat -1 is the driver's seat, so the loop covers the driver and every passenger
@@ -362,8 +362,8 @@ namespace ActionDispatch
                     continue;
 
                 bool isPlayerSide =
-                    (ley.LeaderA != null && ley.LeaderA.Exists() && ley.LeaderA.Handle == occupant.Handle) ||
-                    ley.AlliesA.Any(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.Handle == occupant.Handle);
+                    (interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.Handle == occupant.Handle) ||
+                    interaction.AlliesA.Any(ally => ally.Ped != null && ally.Ped.Exists() && ally.Ped.Handle == occupant.Handle);
                 // A vehicle holding leader A or any living A ally belongs to that side.
                 if (isPlayerSide)
                     return true;
@@ -389,43 +389,43 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var ld = CurrentContext().Interaction.LeaderA;
-            if (ld == null || !ld.Exists())
+            var leaderA = CurrentContext().Interaction.LeaderA;
+            if (leaderA == null || !leaderA.Exists())
                 return false;
 
-            var nb = PedQuery.GetNearbyVehicles(ld.Position, 50.0f);
+            var nearbyVehicles = PedQuery.GetNearbyVehicles(leaderA.Position, 50.0f);
 
-            foreach (var nz in nb)
+            foreach (var vehicle in nearbyVehicles)
             {
-                if (nz == null || !nz.Exists() || nz.IsDead)
+                if (vehicle == null || !vehicle.Exists() || vehicle.IsDead)
                     continue;
-                if (!nz.IsDriveable)
+                if (!vehicle.IsDriveable)
                     continue;
                 // Emergency vehicles are excluded here, so this looks for ordinary stopped
                 // vehicles within 50 units with a free rear seat.
-                if (nz.ClassType == VehicleClass.Emergency)
+                if (vehicle.ClassType == VehicleClass.Emergency)
                     continue;
                 // Vehicles moving faster than 5 are skipped as not free to use.
-                if (nz.Speed > 5.0f)
+                if (vehicle.Speed > 5.0f)
                     continue;
 
-                if (nz.IsSeatFree(VehicleSeat.LeftRear) || nz.IsSeatFree(VehicleSeat.RightRear))
+                if (vehicle.IsSeatFree(VehicleSeat.LeftRear) || vehicle.IsSeatFree(VehicleSeat.RightRear))
                     return true;
             }
 
             return false;
         }
 
-        public bool IsLeaderBInGroup(string nc)
+        public bool IsLeaderBInGroup(string groupType)
         {
-            var kb = CurrentContext()?.Interaction?.LeaderB;
-            if (kb == null || !kb.Exists())
+            var leaderB = CurrentContext()?.Interaction?.LeaderB;
+            if (leaderB == null || !leaderB.Exists())
                 return false;
 
-            var nd = PedQuery.GetGangProfile(CurrentConfig(), kb);
+            var profile = PedQuery.GetGangProfile(CurrentConfig(), leaderB);
 
             // The group name is matched without regard to case.
-            return nd != null && string.Equals(nd.GroupType, nc, StringComparison.OrdinalIgnoreCase);
+            return profile != null && string.Equals(profile.GroupType, groupType, StringComparison.OrdinalIgnoreCase);
         }
 
         public bool IsLeaderBInDriveableVehicle()
@@ -433,15 +433,15 @@ namespace ActionDispatch
             if (CurrentContext() == null || CurrentContext().Interaction == null)
                 return false;
 
-            var kc = CurrentContext().Interaction.LeaderB;
-            if (kc == null || !kc.Exists())
+            var leaderB = CurrentContext().Interaction.LeaderB;
+            if (leaderB == null || !leaderB.Exists())
                 return false;
 
-            if (!kc.IsInVehicle())
+            if (!leaderB.IsInVehicle())
                 return false;
 
-            var ny = kc.CurrentVehicle;
-            return ny != null && ny.Exists() && ny.IsDriveable;
+            var vehicle = leaderB.CurrentVehicle;
+            return vehicle != null && vehicle.Exists() && vehicle.IsDriveable;
         }
         private static void TryAddRelevantVehicle(
             Vehicle veh,
