@@ -566,7 +566,7 @@ namespace InteractV
                 PedSnapshot snapshot = snapshots[i];
                 Ped ped = snapshot.Ped;
                 if (ped == null || !ped.Exists() || ped.IsPlayer || !ped.IsAlive
-                    || !Function.Call<bool>(Hash.IS_PED_HUMAN, ped.Handle) || snapshot.IsInVehicle)
+                    || !Function.Call<bool>(Hash.IS_PED_HUMAN, ped.Handle) || snapshot.IsTracked)
                     continue;
 
                 GangId gang = PedQuery.GetPedGang(config, ped);
@@ -574,7 +574,7 @@ namespace InteractV
                     continue;
 
                 float distance = ped.Position.DistanceTo(player.Position);
-                bool fleeing = snapshot.IsFleeing;
+                bool fleeing = snapshot.IsEligible;
 
                 // Pair tracking happens before the combat, flee and free checks, so fighting or
                 // fleeing peds in range are still updated.
@@ -584,13 +584,13 @@ namespace InteractV
                     UpdatePedPairInteraction(ped, player, gang, distance, fleeing);
                 }
 
-                if (snapshot.IsInCombat || fleeing)
+                if (snapshot.IsInSuitableVehicle || fleeing)
                     continue;
 
                 // In flaggedOnly mode, the snapshot flag replaces the CanPedInteract check.
                 if (flaggedOnly)
                 {
-                    if (!snapshot.IsDead)
+                    if (!snapshot.IsCandidate)
                         continue;
                 }
                 else if (!PedQuery.CanPedInteract(ped, config, false, false))

@@ -210,10 +210,10 @@ namespace InteractV
             if (rule.GenderA != null || rule.GenderB != null || rule.SameGender)
             {
                 bool isMaleA = snapshotA.HasValue && snapshotA.Value.Ped.Handle == pedA.Handle
-                    ? snapshotA.Value.IsGangMember
+                    ? snapshotA.Value.IsMale
                     : pedA != null && pedA.Exists() && Function.Call<bool>(Hash.IS_PED_MALE, pedA.Handle);
                 bool isMaleB = snapshotB.HasValue && snapshotB.Value.Ped.Handle == pedB.Handle
-                    ? snapshotB.Value.IsGangMember
+                    ? snapshotB.Value.IsMale
                     : Function.Call<bool>(Hash.IS_PED_MALE, pedB.Handle);
 
                 // Only the two recognised values constrain gender. Any other value, or null,
@@ -475,7 +475,7 @@ namespace InteractV
                 // state is not read.
                 if (known.HasValue)
                 {
-                    return !known.Value.IsPlayerGang;
+                    return !known.Value.IsInVehicle;
                 }
                 return !subject.IsInVehicle();
             }
@@ -504,7 +504,7 @@ namespace InteractV
                     }
 
                     bool flagged = known.HasValue
-                        ? known.Value.IsCop
+                        ? known.Value.IsUsingScenario
                         : Function.Call<bool>((Hash)0x57AB4A3080F85143, ped.Handle);
                     if (flagged)
                     {
@@ -612,9 +612,9 @@ namespace InteractV
             {
                 float radius = condition.GetFloat(StringTable.TextSlot1033(), 60f);
                 Vector3 center = pedA.Position;
-                // When both snapshots are dead and the radius is at most 60, the gunfire check is
+                // When both snapshots are candidates and the radius is at most 60, the gunfire check is
                 // skipped.
-                if (snapshotA.HasValue && snapshotB.HasValue && snapshotA.Value.IsDead && snapshotB.Value.IsDead && radius <= 60f)
+                if (snapshotA.HasValue && snapshotB.HasValue && snapshotA.Value.IsCandidate && snapshotB.Value.IsCandidate && radius <= 60f)
                 {
                     return true;
                 }

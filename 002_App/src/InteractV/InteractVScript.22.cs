@@ -692,54 +692,54 @@ public partial class InteractVScript : Script
 
 		public readonly Vector3 Position;
 
-		public readonly bool HasPosition;
-
-		public readonly bool IsHostile;
-
-		public readonly bool IsArmed;
-
-		public readonly bool IsInVehicle;
-
-		public readonly bool IsInCombat;
-
-		public readonly bool IsFleeing;
+		public readonly bool Exists;
 
 		public readonly bool IsDead;
 
-		public readonly bool IsPlayerGang;
+		public readonly bool IsLivingHuman;
 
-		public readonly bool IsCop;
+		public readonly bool IsTracked;
 
-		public readonly bool IsGangMember;
+		public readonly bool IsInSuitableVehicle;
 
-		public readonly bool IsConquestTarget;
+		public readonly bool IsEligible;
+
+		public readonly bool IsCandidate;
+
+		public readonly bool IsInVehicle;
+
+		public readonly bool IsUsingScenario;
+
+		public readonly bool IsMale;
+
+		public readonly bool HasRule;
 
 		public readonly GangId GangId;
 
 		public readonly GangProfile GangProfile;
 
 		/// <summary>
-		/// The parameter order differs from the field order: isConquestTarget comes before gangId,
-		/// and isPlayerGang, isCop and isGangMember come last. Positional callers must follow the
+		/// The parameter order differs from the field order: hasRule comes before gangId,
+		/// and isInVehicle, isUsingScenario and isMale come last. Positional callers must follow the
 		/// parameters, not the fields.
 		/// </summary>
-		public PedSnapshot(Ped ped, Vector3 position, bool hasPosition, bool isHostile, bool isArmed, bool isInVehicle, bool isInCombat, bool isFleeing, bool isDead, bool isConquestTarget, GangId gangId, GangProfile gangProfile, bool isPlayerGang, bool isCop, bool isGangMember)
+		public PedSnapshot(Ped ped, Vector3 position, bool exists, bool isDead, bool isLivingHuman, bool isTracked, bool isInSuitableVehicle, bool isEligible, bool isCandidate, bool hasRule, GangId gangId, GangProfile gangProfile, bool isInVehicle, bool isUsingScenario, bool isMale)
 		{
 			Ped = ped;
 			Position = position;
-			HasPosition = hasPosition;
-			IsHostile = isHostile;
-			IsArmed = isArmed;
-			IsInVehicle = isInVehicle;
-			IsInCombat = isInCombat;
-			IsFleeing = isFleeing;
+			Exists = exists;
 			IsDead = isDead;
-			IsConquestTarget = isConquestTarget;
+			IsLivingHuman = isLivingHuman;
+			IsTracked = isTracked;
+			IsInSuitableVehicle = isInSuitableVehicle;
+			IsEligible = isEligible;
+			IsCandidate = isCandidate;
+			HasRule = hasRule;
 			GangId = gangId;
 			GangProfile = gangProfile;
-			IsPlayerGang = isPlayerGang;
-			IsCop = isCop;
-			IsGangMember = isGangMember;
+			IsInVehicle = isInVehicle;
+			IsUsingScenario = isUsingScenario;
+			IsMale = isMale;
 		}
 	}
 
