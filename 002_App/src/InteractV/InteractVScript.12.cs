@@ -227,8 +227,8 @@ namespace InteractV
                     return false;
                 }
             }
-            // The weapon match decides the result. Every earlier check can only reject.
-            return IsWeaponMatch(GetPedWeapon(pickupActor), weaponHash);
+            // The upgrade check decides the result. Every earlier check can only reject.
+            return IsWeaponUpgrade(GetPedWeapon(pickupActor), weaponHash);
         }
 
 
@@ -372,38 +372,38 @@ namespace InteractV
         }
 
 
-        private GangId GetPedGang(Ped ba)
+        private GangId GetPedGang(Ped ped)
         {
-            if (ba != null && ba.Exists())
-                return PedQuery.c(config, ba);
+            if (ped != null && ped.Exists())
+                return PedQuery.c(config, ped);
             return GangId.None;
         }
-        private bool IsHostileGangPed2(Ped ba)
+        private bool IsHostileGangPed2(Ped ped)
         {
-            var gangId = GetPedGang(ba);
+            var gangId = GetPedGang(ped);
             return gangId != GangId.None && gangId != GangId.Civil && HasGangGroupType(gangId);
         }
 
-        private bool HasGangGroupType(GangId ba)
+        private bool HasGangGroupType(GangId gangId)
         {
             // A missing config, loadout map or profile gives false. The group type comparison
             // ignores case.
-            return config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(ba, out var profile) && profile != null && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
+            return config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(gangId, out var profile) && profile != null && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
         }
 
         private static int ToWeaponScore(WeaponHash weaponHash)
         {
-            return WeaponHashUtil.A(weaponHash);
+            return WeaponHashUtil.GetWeaponScore(weaponHash);
         }
 
-        internal static bool IsWeaponMatch(WeaponHash a, WeaponHash b)
+        internal static bool IsWeaponUpgrade(WeaponHash held, WeaponHash offered)
         {
-            return WeaponHashUtil.A(a, b);
+            return WeaponHashUtil.IsBetterWeapon(held, offered);
         }
 
         internal static WeaponHash GetPedWeapon(Ped ped)
         {
-            return WeaponHashUtil.A(ped);
+            return WeaponHashUtil.GetCurrentWeapon(ped);
         }
 
         /// <summary>Same as GetPedWeapon.</summary>
@@ -412,9 +412,9 @@ namespace InteractV
             return GetPedWeapon(ped);
         }
 
-        private static string GetWeaponName(WeaponHash h)
+        private static string GetWeaponName(WeaponHash weapon)
         {
-            return WeaponHashUtil.a(h);
+            return WeaponHashUtil.GetWeaponName(weapon);
         }
 
         private bool UpdateSpeedingState()
@@ -462,63 +462,63 @@ namespace InteractV
             return !isCrowdAware;
         }
 
-        private void EndInteraction(Interaction at, bool wait = false, bool endedInCombat = false)
+        private void EndInteraction(Interaction interaction, bool wait = false, bool endedInCombat = false)
         {
             // wait skips economy settlement, but the aftermath still runs with the same flag.
             if (!wait)
-                this.ApplyInteractionEconomy(at);
+                this.ApplyInteractionEconomy(interaction);
             
             if (!endedInCombat)
-                territory?.OnInteractionEnded(at);
+                territory?.OnInteractionEnded(interaction);
             else
-                territory?.CancelTemporaryConquestRivalry(at);
+                territory?.CancelTemporaryConquestRivalry(interaction);
 
             int now = Game.GameTime;
             // Every non-player participant, plus every actor that left, is stamped with the end
             // time itself, not an expiry. Exited handles are stamped without an existence check.
-            if (at.LeaderA != null && at.LeaderA.Exists() && !at.LeaderA.IsPlayer)
-                beefCooldowns[at.LeaderA.Handle] = now;
-            if (at.LeaderB != null && at.LeaderB.Exists() && !at.LeaderB.IsPlayer)
-                beefCooldowns[at.LeaderB.Handle] = now;
-            foreach (var a in at.AlliesA)
+            if (interaction.LeaderA != null && interaction.LeaderA.Exists() && !interaction.LeaderA.IsPlayer)
+                beefCooldowns[interaction.LeaderA.Handle] = now;
+            if (interaction.LeaderB != null && interaction.LeaderB.Exists() && !interaction.LeaderB.IsPlayer)
+                beefCooldowns[interaction.LeaderB.Handle] = now;
+            foreach (var a in interaction.AlliesA)
                 if (a?.Ped != null && a.Ped.Exists() && !a.Ped.IsPlayer)
                     beefCooldowns[a.Ped.Handle] = now;
-            foreach (var a in at.AlliesB)
+            foreach (var a in interaction.AlliesB)
                 if (a?.Ped != null && a.Ped.Exists() && !a.Ped.IsPlayer)
                     beefCooldowns[a.Ped.Handle] = now;
-            foreach (int exitedHandle in at.ExitedActors)
+            foreach (int exitedHandle in interaction.ExitedActors)
                 beefCooldowns[exitedHandle] = now;
 
-            if (at.UseXmlScenario && at.SceneExecutor != null && at.SceneExecutor.IsRunning)
+            if (interaction.UseXmlScenario && interaction.SceneExecutor != null && interaction.SceneExecutor.IsRunning)
             {
-                DebugUtils.Log(config, StringTable.kz() + (at.InteractionName ?? StringTable.Jl()));
-                at.SceneExecutor.End();
+                DebugUtils.Log(config, StringTable.kz() + (interaction.InteractionName ?? StringTable.Jl()));
+                interaction.SceneExecutor.End();
             }
 
-            this.ResolveAftermath(at, wait);
-            PedQuery.A(at, wait, config);
+            this.ResolveAftermath(interaction, wait);
+            PedQuery.A(interaction, wait, config);
         }
 
 
         /// <summary>
         /// Settles the economy for an ended interaction: player standing, dealer sales and supply deliveries.
         /// </summary>
-        private void ApplyInteractionEconomy(Interaction at)
+        private void ApplyInteractionEconomy(Interaction interaction)
         {
-            if (economyService == null || !economyService.IsEnabled || at == null) return;
+            if (economyService == null || !economyService.IsEnabled || interaction == null) return;
             // Standing is applied before the name checks, so it counts for every interaction type.
-            this.ApplyStandingChange(at);
-            string interactionName = at.InteractionName ?? StringTable.IQ();
+            this.ApplyStandingChange(interaction);
+            string interactionName = interaction.InteractionName ?? StringTable.IQ();
 
             // Dealer interactions: record a sale for the dealer's gang at the dealer's position
             if (interactionName.IndexOf(StringTable.LA(), StringComparison.OrdinalIgnoreCase) >= 0 || interactionName.IndexOf(StringTable.kA(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 // Side A is the dealer when it can hold territory, otherwise side B if it can. If
                 // neither can, no sale is recorded.
-                bool dealerIsSideA = CanGangHoldTerritory(at.GangA);
+                bool dealerIsSideA = CanGangHoldTerritory(interaction.GangA);
 
-                var dealerGang  = dealerIsSideA ? at.GangA : (CanGangHoldTerritory(at.GangB) ? at.GangB : GangId.None);
-                var dealerActor = dealerIsSideA ? at.LeaderA : at.LeaderB;
+                var dealerGang  = dealerIsSideA ? interaction.GangA : (CanGangHoldTerritory(interaction.GangB) ? interaction.GangB : GangId.None);
+                var dealerActor = dealerIsSideA ? interaction.LeaderA : interaction.LeaderB;
 
                 if (dealerGang != GangId.None && dealerActor != null && dealerActor.Exists())
                     economyService.RecordDealerSale(dealerGang.Ref, dealerActor.Position);
@@ -529,20 +529,20 @@ namespace InteractV
             // Supply: the receiver pays the giver for the units delivered and gains reserve
             if (interactionName.IndexOf(StringTable.La(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                if (at.SupplyDeliveryUnits <= 0) return;
+                if (interaction.SupplyDeliveryUnits <= 0) return;
 
                 // Both sides must be territory gangs
-                if (!CanGangHoldTerritory(at.GangA) || !CanGangHoldTerritory(at.GangB)) return;
+                if (!CanGangHoldTerritory(interaction.GangA) || !CanGangHoldTerritory(interaction.GangB)) return;
 
-                int units       = at.SupplyDeliveryUnits;
+                int units       = interaction.SupplyDeliveryUnits;
                 // For example, 3 units at a price of 50 cost 150.
                 int totalCost   = units * economyService.Tuning.SupplyUnitPrice;
                 // GangB receives and pays, and GangA is the giver. If GangB cannot cover the whole
                 // cost, nothing is transferred and no reserve is added.
-                if (economyService.TrySpend(at.GangB.Ref, totalCost))
+                if (economyService.TrySpend(interaction.GangB.Ref, totalCost))
                 {
-                    economyService.Credit(at.GangA.Ref, totalCost);
-                    economyService.CreditReserve(at.GangB.Ref, units * economyService.Tuning.SupplyReservePerUnit);
+                    economyService.Credit(interaction.GangA.Ref, totalCost);
+                    economyService.CreditReserve(interaction.GangB.Ref, units * economyService.Tuning.SupplyReservePerUnit);
                 }
             }
 
@@ -553,7 +553,7 @@ namespace InteractV
         /// Adjusts the player's standing with their gang: a loss of standing when the player backed down,
         /// a gain when the player led a fight and the rival side was wiped out.
         /// </summary>
-        private void ApplyStandingChange(Interaction at)
+        private void ApplyStandingChange(Interaction interaction)
         {
             GangId pSideId = PedQuery.c(config);
 
@@ -562,23 +562,23 @@ namespace InteractV
 
             // Backing down costs 4 and returns at once, so no gain can follow in the same
             // interaction.
-            if (at.PlayerBackedDown)
+            if (interaction.PlayerBackedDown)
             {
                 economyService.AdjustCurrentPlayerStanding(pSideId.Ref, -4f, StringTable.LB());
                 return;
             }
 
-            bool playerLeadsSideA = at.LeaderA != null && at.LeaderA.Exists() && at.LeaderA.IsPlayer;
-            bool playerLeadsSideB = at.LeaderB != null && at.LeaderB.Exists() && at.LeaderB.IsPlayer;
+            bool playerLeadsSideA = interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.IsPlayer;
+            bool playerLeadsSideB = interaction.LeaderB != null && interaction.LeaderB.Exists() && interaction.LeaderB.IsPlayer;
 
             // A gain requires that combat happened and that the player led one side.
-            if (!at.EverInCombat || (!playerLeadsSideA && !playerLeadsSideB))
+            if (!interaction.EverInCombat || (!playerLeadsSideA && !playerLeadsSideB))
                 return;
             
             // Side B is checked when the player leads A, and side A otherwise.
             bool rivalAlive = playerLeadsSideA
-                ? HasLiveGangMember(at.LeaderB, at.AlliesB)
-                : HasLiveGangMember(at.LeaderA, at.AlliesA);
+                ? HasLiveGangMember(interaction.LeaderB, interaction.AlliesB)
+                : HasLiveGangMember(interaction.LeaderA, interaction.AlliesA);
 
             if (!rivalAlive)
                 economyService.AdjustCurrentPlayerStanding(pSideId.Ref, 2f, StringTable.Lb());
@@ -597,16 +597,16 @@ namespace InteractV
         /// <summary>
         /// True when this gang has the territory group type and the territory engine lets it own territory.
         /// </summary>
-        private bool CanGangHoldTerritory(GangId a)
+        private bool CanGangHoldTerritory(GangId gangId)
         {
             // A missing territory engine counts as allowing ownership. GangId.None never
             // qualifies.
-            return a != GangId.None
+            return gangId != GangId.None
                 && config?.GangLoadouts != null
-                && config.GangLoadouts.TryGetValue(a, out var p)
-                && p != null
-                && string.Equals(p.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase)
-                && (territory?.CanOwnTerritory(a) ?? true);
+                && config.GangLoadouts.TryGetValue(gangId, out var profile)
+                && profile != null
+                && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase)
+                && (territory?.CanOwnTerritory(gangId) ?? true);
         }
 
         private void NotifySpotFlipped(GangId from, GangId to, string territory)

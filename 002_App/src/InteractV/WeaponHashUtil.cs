@@ -14,7 +14,7 @@ namespace InteractV
         /// Worth of a weapon: 0 unarmed, 1 any other weapon that is no firearm (melee, thrown),
         /// 2 a pistol, 3 any other firearm.
         /// </summary>
-        public static int A(WeaponHash weapon)
+        public static int GetWeaponScore(WeaponHash weapon)
         {
             if (weapon == WeaponHash.Unarmed)
             {
@@ -28,19 +28,19 @@ namespace InteractV
         }
 
         /// <summary>True when the offered weapon is worth more than the one held.</summary>
-        public static bool A(WeaponHash held, WeaponHash offered)
+        public static bool IsBetterWeapon(WeaponHash held, WeaponHash offered)
         {
-            return A(offered) > A(held);
+            return GetWeaponScore(offered) > GetWeaponScore(held);
         }
 
         /// <summary>The weapon the ped holds; Unarmed for a missing ped.</summary>
-        public static WeaponHash A(Ped ped)
+        public static WeaponHash GetCurrentWeapon(Ped ped)
         {
             return PedWeaponUtils.GetCurrentWeapon(ped);
         }
 
         /// <summary>The weapon's name for the log, or its number when it has none.</summary>
-        public static string a(WeaponHash weapon)
+        public static string GetWeaponName(WeaponHash weapon)
         {
             return weapon.ToString();
         }
