@@ -148,14 +148,14 @@ namespace InteractV
                 return;
 
             currentFactionKey = message;
-            A(message, -1, false);
+            DisplayHelpText(message, -1, false);
         }
 
         /// <summary>
         /// Shows text as help at the top left. A duration of -1 keeps it up until it is replaced
         /// or cleared; any other duration is in milliseconds. beep plays the help sound.
         /// </summary>
-        private void A(string text, int duration, bool beep)
+        private void DisplayHelpText(string text, int duration, bool beep)
         {
             if (string.IsNullOrWhiteSpace(text))
                 return;
@@ -170,11 +170,11 @@ namespace InteractV
         /// </summary>
         private void ShowHelpText(string text)
         {
-            A(text, 4000, true);
+            DisplayHelpText(text, 4000, true);
         }
 
         /// <summary>Same as ShowHelpText.</summary>
-        private void P(string text)
+        private void ShowNotice(string text)
         {
             ShowHelpText(text);
         }
@@ -183,7 +183,7 @@ namespace InteractV
         /// Records when the greeting was shown. The starting recruits are offered 3500 ms after
         /// this time.
         /// </summary>
-        private void D(int now)
+        private void RecordGreetingTime(int now)
         {
             lastGreetingTime = now;
         }
@@ -484,7 +484,7 @@ namespace InteractV
 
             isSceneActive = true;
             hasTarget = RaycastFromCamera(player, out anchorPosition);
-            A(Localize(StringTable.GB(), StringTable.Gb()), -1, false);
+            DisplayHelpText(Localize(StringTable.GB(), StringTable.Gb()), -1, false);
             DebugUtils.Log(config, StringTable.GC());
         }
 
@@ -610,7 +610,7 @@ namespace InteractV
         private void ToggleRadialMenu(bool enabled)
         {
             ambientDirector2?.C(enabled);
-            P(enabled ? Localize(StringTable.GH(), StringTable.Gh()) : Localize(StringTable.GG(), StringTable.Gg()));
+            ShowNotice(enabled ? Localize(StringTable.GH(), StringTable.Gh()) : Localize(StringTable.GG(), StringTable.Gg()));
         }
 
         private void TryGreeting()
@@ -626,11 +626,11 @@ namespace InteractV
                 return;
 
             greetingPending = true;
-            P(LocalizationUtils.Pick(
+            ShowNotice(LocalizationUtils.Pick(
                 greetingSource.GetPrimaryLabel() + StringTable.GI() + greetingSource.GetSecondaryLabel() + StringTable.Gi(),
                 greetingSource.GetPrimaryLabel() + StringTable.GJ() + greetingSource.GetSecondaryLabel() + StringTable.Gj(),
                 config.Language));
-            D(now);
+            RecordGreetingTime(now);
         }
 
         private RadialMenuUI.RadialEntryDef CreateEntry(string id, int order, string label, string icon)

@@ -82,12 +82,12 @@ namespace InteractV
             Ped player = Game.Player.Character;
             if (player == null || !player.Exists() || player.IsDead) return false;
 
-            // On the apology path, d returning 0 cancels the apology. A return of 1 means
+            // On the apology path, GetApologyWatcherSide returning 0 cancels the apology. A return of 1 means
             // LeaderB's side is watching; any other value means LeaderA's. The TryConfront result
             // is ignored here; only PlayerApologyResolveAt decides.
             if (def.PlayerApologyPending)
             {
-                int observation = d(def, player);
+                int observation = GetApologyWatcherSide(def, player);
                 if (observation == 0)
                 {
                     def.PlayerApologyPending = false;
@@ -416,7 +416,7 @@ namespace InteractV
         private void BeginDownSequence(Ped player, int health)
         {
             isDownActive = true;
-            hospitalDoctorPed = Y(player);
+            hospitalDoctorPed = FindPlayerAttacker(player);
             handledActorHandles.Clear();
             if (health > 0)
                 Function.Call(Hash.SET_ENTITY_HEALTH, player.Handle, health, 0, 0);
@@ -425,7 +425,7 @@ namespace InteractV
             foreach (Interaction interaction in PedQuery.gyi)
             {
                 if (interaction == null) continue;
-                int team = D(interaction, player);
+                int team = GetPlayerSide(interaction, player);
                 if (team != 0)
                     pendingInteractions.Add((interaction, team));
             }
@@ -442,8 +442,8 @@ namespace InteractV
             Function.Call(Hash.SET_EVERYONE_IGNORE_PLAYER, Game.Player.Handle, true);
             Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, true);
             Function.Call(Hash.SET_PED_TO_RAGDOLL, player.Handle, 1500, 1500, 0, false, false, false);
-            X(player);
-            x(player);
+            RemovePlayerFromPendingInteractions(player);
+            StopPedsFightingPlayer(player);
 
             // The menu is built once and reused across down sequences. The last delegate accepts
             // only peds that exist and do not belong to this script.
@@ -605,7 +605,7 @@ namespace InteractV
         /// the player, otherwise the nearest living ped within 50 m that is in combat with the
         /// player. Null when there is none.
         /// </summary>
-        private Ped Y(Ped player)
+        private Ped FindPlayerAttacker(Ped player)
         {
             if (player == null || !player.Exists())
                 return null;
@@ -638,7 +638,7 @@ namespace InteractV
         /// The player's side in an interaction: 1 for side A, 2 for side B, 0 when the player is
         /// neither leader, ally nor virtual ally there, or has already left it.
         /// </summary>
-        private static int D(Interaction interaction, Ped player)
+        private static int GetPlayerSide(Interaction interaction, Ped player)
         {
             if (interaction == null || player == null || !player.Exists())
                 return 0;
@@ -660,9 +660,9 @@ namespace InteractV
         /// side A, 2 for LeaderA's side when the player is on side B. 0 when the player is on
         /// neither side or no member of the other side is still alive and in the interaction.
         /// </summary>
-        private static int d(Interaction interaction, Ped player)
+        private static int GetApologyWatcherSide(Interaction interaction, Ped player)
         {
-            int team = D(interaction, player);
+            int team = GetPlayerSide(interaction, player);
             if (team == 0)
                 return 0;
 
@@ -685,7 +685,7 @@ namespace InteractV
         /// Takes the downed player out of the fights recorded in pendingInteractions: each lists
         /// the player as exited and drops the virtual-ally flag of the player's side.
         /// </summary>
-        private void X(Ped player)
+        private void RemovePlayerFromPendingInteractions(Ped player)
         {
             if (player == null || !player.Exists())
                 return;
@@ -704,7 +704,7 @@ namespace InteractV
         /// Every ped within 50 m that is fighting the downed player stops: its tasks are cleared
         /// and its handle goes into handledActorHandles, so it is handled once per down sequence.
         /// </summary>
-        private void x(Ped player)
+        private void StopPedsFightingPlayer(Ped player)
         {
             if (player == null || !player.Exists())
                 return;

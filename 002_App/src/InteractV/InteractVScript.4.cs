@@ -306,14 +306,14 @@ namespace InteractV
             cleanupService?.SetAllyPedCollector(new Func<ConquestVehicleConvoyContext, bool>(TryStartConvoy));
             actorCoordinator = new PedActionMenu(config);
             ambientDirector2.Initialize(actorCoordinator, TryStartAmbientInteraction, IsHostileGangPed, IsPedEligibleForInteraction, economyService, streetCrowd,
-                                        TryAssignCopInteraction, IsRivalGangPed, b);
+                                        TryAssignCopInteraction, IsRivalGangPed, CallRespondersOnPed);
             interactionGate = new App.MilitaryPatrols.HostageController(config);
             ambientDirector2.SetConversationCheck(CanInteractWith, new ConvoyController.PedPairMatcher(TryConquestInteract));
             bribeRegistry = new PedDragController(config, IsInteractionGateOpen);
             ambientDirector2.SetConversationFilter(TryCombatInteract, new ConvoyController.PedPairValidator(TryCombatInteractWithReason));
             missionTracker = new MissionTracker(config);
             dispatcher = new PedDiveAssist(config, null, IsAnyGateBlocking, null);
-            PedQuery.gxx = Z;
+            PedQuery.gxx = IsPlayerHeldByScript;
             cleanupService?.SetAllyPedCollector(new Func<Ped, bool>(IsConquestParticipant));
         }
         /// <summary>
@@ -657,7 +657,7 @@ namespace InteractV
         /// Calls the responders of the group reference in on the ped, reported like a call made
         /// with a suspect. A ped that is gone or dead is ignored.
         /// </summary>
-        private void b(Ped ped, string groupRef)
+        private void CallRespondersOnPed(Ped ped, string groupRef)
         {
             if (ped == null || !ped.Exists() || ped.IsDead)
             {
@@ -670,7 +670,7 @@ namespace InteractV
         /// True while the script holds the player in something of its own: the down state, a
         /// hostage hold or a drag.
         /// </summary>
-        private bool Z()
+        private bool IsPlayerHeldByScript()
         {
             return isDownActive || IsAnyGateBlocking();
         }
