@@ -19,99 +19,99 @@ namespace InteractV;
 
 public partial class InteractVScript : Script
 {
-	private void HandlePrimaryRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandlePrimaryRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		PlayAnimation(StringTable.qF());
 	}
 
-	private void HandleSecondaryRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleSecondaryRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		PlayAnimation(StringTable.qf());
 	}
 
-	private void HandleTertiaryRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleTertiaryRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		PlayAnimation(StringTable.qG());
 	}
 
-	private void HandleQuaternaryRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleQuaternaryRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		PlayAnimation(StringTable.qg());
 	}
 
-	private void HandleConvoyRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleConvoyRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
-		ambientDirector2?.ApplyGroupOrder(ba.VariantId);
+		ambientDirector2?.ApplyGroupOrder(result.VariantId);
 	}
 
-	private void HandleMainRadialMenu(RadialMenuUI.RadialMenuResult ba)
+	private void HandleMainRadialMenu(RadialMenuUI.RadialMenuResult result)
 	{
 		// VariantId is matched against table ids in order. An unmatched id does nothing.
 		// BeginTargeting runs even without ambientDirector2; the other options are skipped when it
 		// is null.
-		if (ba.VariantId == StringTable.TextSlot98())
+		if (result.VariantId == StringTable.TextSlot98())
 		{
 			ambientDirector2?.DismissFollowers();
 		}
-		else if (ba.VariantId == StringTable.TextSlot96())
+		else if (result.VariantId == StringTable.TextSlot96())
 		{
 			BeginTargeting();
 		}
-		else if (ba.VariantId == StringTable.TextSlot258())
+		else if (result.VariantId == StringTable.TextSlot258())
 		{
 			ambientDirector2?.MoveFollowersToTarget();
 		}
-		else if (ba.VariantId == StringTable.TextSlot261())
+		else if (result.VariantId == StringTable.TextSlot261())
 		{
 			ambientDirector2?.RunFollowersToTarget();
 		}
-		else if (ba.VariantId == StringTable.TextSlot94())
+		else if (result.VariantId == StringTable.TextSlot94())
 		{
 			ambientDirector2?.RecruitNearbyGang();
 		}
-		else if (ba.VariantId == StringTable.TextSlot179())
+		else if (result.VariantId == StringTable.TextSlot179())
 		{
 			ambientDirector2?.StartGangRecruitment();
 		}
-		else if (ba.VariantId == StringTable.TextSlot268())
+		else if (result.VariantId == StringTable.TextSlot268())
 		{
 			ambientDirector2?.AttemptCommandOnFollowers();
 		}
 	}
 
-	private void HandleExitRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleExitRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		ClearFocus();
 	}
 
-	private void HandleCloseRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleCloseRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		ClearFocus();
 	}
 
-	private void HandleConquestRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleConquestRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
-		ambientDirector2?.DispatchCommand(ba.VariantId);
+		ambientDirector2?.DispatchCommand(result.VariantId);
 	}
 
-	private void HandleHelpRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleHelpRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
-		BH();
+		ShowFactionMenuHelp();
 	}
 
-	private void HandleTargetRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleTargetRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
-		ApplyConquestProposalScale(ba.VariantId);
+		ApplyConquestProposalScale(result.VariantId);
 	}
 
-	private void HandleDismissRadialOption(RadialMenuUI.RadialMenuResult ba)
+	private void HandleDismissRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
 		SpawnController?.RequestClose();
 	}
 
-	private void LogDebugMessage(string ba)
+	private void LogDebugMessage(string message)
 	{
-		DebugUtils.Log(config, ba);
+		DebugUtils.Log(config, message);
 	}
 
 	private string GetLanguage()
@@ -119,14 +119,14 @@ public partial class InteractVScript : Script
 		return config.Language;
 	}
 
-	private void ShowNotification(string ba)
+	private void ShowNotification(string message)
 	{
-		A(ba, 9000, true);
+		DisplayHelpText(message, 9000, true);
 	}
 
-	private void ReportPlayerPosition(Vector3 ba)
+	private void ReportPlayerPosition(Vector3 position)
 	{
-		ambientDirector?.SpawnPatrolAt(ba);
+		ambientDirector?.SpawnPatrolAt(position);
 	}
 
 	private int GetActiveConquestCount()
@@ -135,14 +135,14 @@ public partial class InteractVScript : Script
 		return ambientDirector2?.GetFollowers()?.Count ?? 0;
 	}
 
-	private void RegisterGangEncounter(GangId ba, GangId bb, Vector3 bc, IReadOnlyCollection<int> bd, IReadOnlyCollection<int> be)
+	private void RegisterGangEncounter(GangId attacker, GangId defender, Vector3 position, IReadOnlyCollection<int> pedHandles, IReadOnlyCollection<int> vehicleHandles)
 	{
-		cleanupService.RegisterConvoy(ba, bb, bc, bd, be);
+		cleanupService.RegisterConvoy(attacker, defender, position, pedHandles, vehicleHandles);
 	}
 
-	private bool TryStartPedTask(string ba, Vector3 bb, string bc, Ped bd)
+	private bool TryStartPedTask(string eventName, Vector3 position, string responderGroupRef, Ped target)
 	{
-		return cleanupService.StartEventAtWithResponder(ba, bb, bc, bd);
+		return cleanupService.StartEventAtWithResponder(eventName, position, responderGroupRef, target);
 	}
 
 	private void RefreshTerritoryBlips()
@@ -150,9 +150,9 @@ public partial class InteractVScript : Script
 		territory?.RefreshTerritoryBlipVisibility();
 	}
 
-	private void ApplyGangStatus(GangId ba, string bb, bool bc)
+	private void ApplyGangStatus(GangId gang, string modelName, bool randomizeOutfit)
 	{
-		ChangePlayerGang(ba, bb, bc);
+		ChangePlayerGang(gang, modelName, randomizeOutfit);
 	}
 
 	private List<(int, string)> GetGangRosterEntries()
@@ -162,9 +162,9 @@ public partial class InteractVScript : Script
 		return cleanupService?.ListActiveMissions() ?? new List<(int, string)>();
 	}
 
-	private void RemoveGangMember(int ba)
+	private void RemoveGangMember(int handle)
 	{
-		cleanupService?.AbortMissionByHandle(ba);
+		cleanupService?.AbortMissionByHandle(handle);
 	}
 
 	private void ClearGangRoster()
@@ -189,9 +189,9 @@ public partial class InteractVScript : Script
 		return GetNearbyPeds(50f);
 	}
 
-	private bool IsPedEligibleForGang(Ped ba)
+	private bool IsPedEligibleForGang(Ped ped)
 	{
-		return TryTakeOverPed(ba, false);
+		return TryTakeOverPed(ped, false);
 	}
 
 	private void ResetEncounter()
@@ -204,19 +204,19 @@ public partial class InteractVScript : Script
 		ambientDirector2?.ExtendDeadline();
 	}
 
-	private bool TryStartConvoy(ConquestVehicleConvoyContext ba)
+	private bool TryStartConvoy(ConquestVehicleConvoyContext context)
 	{
 		// Returns false when no director is present, without attempting a start.
 		if (ambientDirector2 != null)
 		{
-			return ambientDirector2.StartConquestConvoy(ba);
+			return ambientDirector2.StartConquestConvoy(context);
 		}
 		return false;
 	}
 
-	private bool IsPedEligibleForInteraction(Ped ba)
+	private bool IsPedEligibleForInteraction(Ped ped)
 	{
-		return TryTakeOverPed(ba, false);
+		return TryTakeOverPed(ped, false);
 	}
 
 	private bool IsInterdicted()
@@ -232,27 +232,27 @@ public partial class InteractVScript : Script
 	/// The interdiction check runs before TryBeginRestraint, so no restraint is begun while the
 	/// bribe registry is active. This also requires interactionGate to be set.
 	/// </summary>
-	private bool CanInteractWith(Ped ba, Ped bb)
+	private bool CanInteractWith(Ped attacker, Ped target)
 	{
 		if (IsInterdicted())
 		{
 			return false;
 		}
-		return interactionGate.TryBeginRestraint(ba, bb);
+		return interactionGate.TryBeginRestraint(attacker, target);
 	}
 
 	/// <summary>
-	/// When interdicted, bc carries a message localized to the configured language and the gate is
+	/// When interdicted, reason carries a message localized to the configured language and the gate is
 	/// not consulted. A null config passes a null language to Pick.
 	/// </summary>
-	private bool TryConquestInteract(Ped ba, Ped bb, out string bc)
+	private bool TryConquestInteract(Ped attacker, Ped target, out string reason)
 	{
 		if (IsInterdicted())
 		{
-			bc = LocalizationUtils.Pick(StringTable.qH(), StringTable.qh(), config?.Language);
+			reason = LocalizationUtils.Pick(StringTable.qH(), StringTable.qh(), config?.Language);
 			return false;
 		}
-		return interactionGate.ValidateInteraction(ba, bb, out bc);
+		return interactionGate.ValidateInteraction(attacker, target, out reason);
 	}
 
 	private bool IsInteractionGateOpen()
@@ -267,14 +267,14 @@ public partial class InteractVScript : Script
 	/// <summary>
 	/// Assumes bribeRegistry is set; it is not null-checked here as it is in IsInterdicted.
 	/// </summary>
-	private bool TryCombatInteract(Ped ba, Ped bb, Step bc)
+	private bool TryCombatInteract(Ped dragger, Ped target, Step mode)
 	{
-		return bribeRegistry.Start(ba, bb, bc);
+		return bribeRegistry.Start(dragger, target, mode);
 	}
 
-	private bool TryCombatInteractWithReason(Ped ba, Ped bb, out string bc)
+	private bool TryCombatInteractWithReason(Ped dragger, Ped target, out string failureReason)
 	{
-		return bribeRegistry.CanStart(ba, bb, out bc);
+		return bribeRegistry.CanStart(dragger, target, out failureReason);
 	}
 
 	/// <summary>
@@ -295,237 +295,237 @@ public partial class InteractVScript : Script
 		return true;
 	}
 
-	private bool IsConquestParticipant(Ped ba)
+	private bool IsConquestParticipant(Ped ped)
 	{
-		return ambientDirector2?.TryEnlistBystander(ba) == true;
+		return ambientDirector2?.TryEnlistBystander(ped) == true;
 	}
 
-	private bool IsHostileGang(GangId ba)
+	private bool IsHostileGang(GangId gangId)
 	{
 		GangProfile value;
 		// A gang is hostile only when it is neither None nor Civil, has a non-null loadout in
 		// config, and that loadout's GroupType matches the table value case-insensitively. A
 		// config entry for None or Civil is never consulted.
-		return ba != GangId.None && ba != GangId.Civil && config.GangLoadouts.TryGetValue(ba, out value) && value != null && string.Equals(value.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
+		return gangId != GangId.None && gangId != GangId.Civil && config.GangLoadouts.TryGetValue(gangId, out value) && value != null && string.Equals(value.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
 	}
 
 	/// <summary>
 	/// GroupType is compared case-insensitively. A matching type still fails when the gang has no
-	/// model hashes. ba must be non-null here; only the IsNonNull and IsNamed variants accept null.
+	/// model hashes. profile must be non-null here; only the IsNonNull and IsNamed variants accept null.
 	/// </summary>
-	private bool IsSecondaryGangWithModels(GangProfile ba)
+	private bool IsSecondaryGangWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsGangWithModels(GangProfile ba)
+	private bool IsGangWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsSignatureGangWithModels(GangProfile ba)
+	private bool IsSignatureGangWithModels(GangProfile profile)
 	{
 		// A null Aptitude makes the signature compare against null, which fails.
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase) && string.Equals(ba.Aptitude?.Signature, StringTable.qI(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase) && string.Equals(profile.Aptitude?.Signature, StringTable.qI(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsAltSignatureGangWithModels(GangProfile ba)
+	private bool IsAltSignatureGangWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase) && string.Equals(ba.Aptitude?.Signature, StringTable.qi(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase) && string.Equals(profile.Aptitude?.Signature, StringTable.qi(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsSecondaryGroupWithModels(GangProfile ba)
+	private bool IsSecondaryGroupWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsGroupWithModels(GangProfile ba)
+	private bool IsGroupWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsTertiaryGroupWithModels(GangProfile ba)
+	private bool IsTertiaryGroupWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsTertiaryGangWithModels(GangProfile ba)
+	private bool IsTertiaryGangWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsQuaternaryGroupWithModels(GangProfile ba)
+	private bool IsQuaternaryGroupWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsQuaternaryGangWithModels(GangProfile ba)
+	private bool IsQuaternaryGangWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsQuinaryGroupWithModels(GangProfile ba)
+	private bool IsQuinaryGroupWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsQuinaryGangWithModels(GangProfile ba)
+	private bool IsQuinaryGangWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsSenaryGroupWithModels(GangProfile ba)
+	private bool IsSenaryGroupWithModels(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsNonReferenceGroupWithModels(GangProfile ba)
+	private bool IsNonReferenceGroupWithModels(GangProfile profile)
 	{
 		// One RefName is excluded even when the group type matches.
-		if (string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase) && !string.Equals(ba.RefName, StringTable.qJ(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase) && !string.Equals(profile.RefName, StringTable.qJ(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsGangWithModelsAlt(GangProfile ba)
+	private bool IsGangWithModelsAlt(GangProfile profile)
 	{
-		if (string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsNonNullSecondaryGang(GangProfile ba)
+	private bool IsNonNullSecondaryGang(GangProfile profile)
 	{
-		if (ba != null && string.Equals(ba.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
+		if (profile != null && string.Equals(profile.GroupType, StringTable.Ij(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsNonNullGang(GangProfile ba)
+	private bool IsNonNullGang(GangProfile profile)
 	{
-		if (ba != null && string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (profile != null && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsNamedGangWithModels(GangProfile ba)
+	private bool IsNamedGangWithModels(GangProfile profile)
 	{
 		// Both RefName and GroupType must match before models are checked.
-		if (ba != null && string.Equals(ba.RefName, StringTable.qj(), StringComparison.OrdinalIgnoreCase) && string.Equals(ba.GroupType, StringTable.Hi(), StringComparison.OrdinalIgnoreCase))
+		if (profile != null && string.Equals(profile.RefName, StringTable.qj(), StringComparison.OrdinalIgnoreCase) && string.Equals(profile.GroupType, StringTable.Hi(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool IsNonNullGangWithModels(GangProfile ba)
+	private bool IsNonNullGangWithModels(GangProfile profile)
 	{
-		if (ba != null && string.Equals(ba.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
+		if (profile != null && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
 		{
-			return PedUtils.GetModelHashesForGang(config, ba.GangId).Count > 0;
+			return PedUtils.GetModelHashesForGang(config, profile.GangId).Count > 0;
 		}
 		return false;
 	}
 
-	private bool LogPedHandleState(string ba, ref InteractVScript.OwnerPed bb)
+	private bool LogPedHandleState(string reason, ref InteractVScript.OwnerPed speaker)
 	{
 		// Handles are read through ?. so a null ped formats as blank rather than throwing.
-		DebugUtils.LogState(config, string.Format(StringTable.qK(), bb.Ped?.Handle), string.Format(StringTable.qk(), bb.Ped?.Handle, ba));
+		DebugUtils.LogState(config, string.Format(StringTable.qK(), speaker.Ped?.Handle), string.Format(StringTable.qk(), speaker.Ped?.Handle, reason));
 		// Always returns false, whatever was logged.
 		return false;
 	}
 
-	private static void ReleasePedHandle(Ped ba, ref InteractVScript.IndexHolder bb)
+	private static void ReleasePedHandle(Ped ped, ref InteractVScript.IndexHolder holder)
 	{
 		// Only existing, living peds are passed on; others are silently skipped.
-		if (ba != null && ba.Exists() && !ba.IsDead)
+		if (ped != null && ped.Exists() && !ped.IsDead)
 		{
-			PedQuery.A(ba.Handle, bb.Index);
+			PedQuery.A(ped.Handle, holder.Index);
 		}
 	}
 
-	private void ApplyPoliceReaction(Ped ba, int bb, ref InteractVScript.AllyScheduleContext bc)
+	private void ApplyPoliceReaction(Ped ped, int delay, ref InteractVScript.AllyScheduleContext context)
 	{
 		// Missing or dead peds get no reaction.
-		if (ba == null || !ba.Exists() || ba.IsDead)
+		if (ped == null || !ped.Exists() || ped.IsDead)
 		{
 			return;
 		}
 		// Falls back to defaultPoliceReaction when the ped has no gang profile or its profile has no
 		// PoliceReaction.
-		PoliceReactionProfile bd = PedQuery.A(config, ba)?.PoliceReaction ?? defaultPoliceReaction;
-		StartPoliceReaction(ba, bc.Ped, bd, bb);
+		PoliceReactionProfile profile = PedQuery.A(config, ped)?.PoliceReaction ?? defaultPoliceReaction;
+		StartPoliceReaction(ped, context.Ped, profile, delay);
 	}
 
-	internal static bool IsArmed(Ped ba)
+	internal static bool IsArmed(Ped ped)
 	{
-		if (ba == null || !ba.Exists() || ba.IsDead)
+		if (ped == null || !ped.Exists() || ped.IsDead)
 		{
 			return false;
 		}
 		// A stun gun counts as unarmed here. Every other weapon, including melee and thrown,
 		// counts as armed; see IsUsableWeapon for the stricter rule.
-		WeaponHash hash = ba.Weapons.Current.Hash;
+		WeaponHash hash = ped.Weapons.Current.Hash;
 		if (hash != WeaponHash.Unarmed)
 		{
 			return hash != WeaponHash.StunGun;
@@ -538,70 +538,70 @@ public partial class InteractVScript : Script
 	/// ped replaces the candidate. For example, with Distance 10, a ped at 7 becomes the candidate
 	/// and Distance becomes 7; a later ped also at 7 is ignored, so ties keep the first seen.
 	/// </summary>
-	private static void TrackNearestPed(Ped ba, ref InteractVScript.InteractionCandidate bb)
+	private static void TrackNearestPed(Ped ped, ref InteractVScript.InteractionCandidate search)
 	{
 		// Players, dead peds and handles already in ExitedActors are never picked, whatever their
 		// distance.
-		if (ba == null || !ba.Exists() || ba.IsDead || ba.IsPlayer || bb.Interaction.ExitedActors.Contains(ba.Handle))
+		if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || search.Interaction.ExitedActors.Contains(ped.Handle))
 		{
 			return;
 		}
-		float num = bb.Target.Position.DistanceTo(ba.Position);
-		if (num < bb.Distance)
+		float distance = search.Target.Position.DistanceTo(ped.Position);
+		if (distance < search.Distance)
 		{
-			bb.Distance = num;
-			bb.Candidate = ba;
+			search.Distance = distance;
+			search.Candidate = ped;
 		}
 	}
 
-	private static void CountOccupant(Ped ba, ref InteractVScript.CountHolder bb)
+	private static void CountOccupant(Ped ped, ref InteractVScript.CountHolder counter)
 	{
 		// Only living, non-player peds are counted. PedQuery.A runs for each of them before the
 		// count rises.
-		if (ba != null && ba.Exists() && !ba.IsDead && !ba.IsPlayer)
+		if (ped != null && ped.Exists() && !ped.IsDead && !ped.IsPlayer)
 		{
-			PedQuery.A(ba, null, VehicleSeat.None);
-			bb.Count++;
+			PedQuery.A(ped, null, VehicleSeat.None);
+			counter.Count++;
 		}
 	}
 
-	private bool IsCopPed(Ped ba)
+	private bool IsCopPed(Ped ped)
 	{
-		if (ba != null && ba.Exists() && !ba.IsDead)
+		if (ped != null && ped.Exists() && !ped.IsDead)
 		{
-			return PedQuery.B(config, ba) == GangId.Cop;
+			return PedQuery.B(config, ped) == GangId.Cop;
 		}
 		return false;
 	}
 
-	private bool IsCopPedAlive(Ped ba)
+	private bool IsCopPedAlive(Ped ped)
 	{
-		if (ba != null && ba.Exists() && !ba.IsDead)
+		if (ped != null && ped.Exists() && !ped.IsDead)
 		{
-			return PedQuery.B(config, ba) == GangId.Cop;
+			return PedQuery.B(config, ped) == GangId.Cop;
 		}
 		return false;
 	}
 
 	private void SetPlayerBlocked()
 	{
-		A(true, null);
+		LeaveDownState(true, null);
 	}
 
-	private void SetPedBlocked(Ped ba)
+	private void SetPedBlocked(Ped ped)
 	{
-		A(false, ba);
+		LeaveDownState(false, ped);
 	}
 
-	private bool IsInteractionAllowed(Interaction ba)
+	private bool IsInteractionAllowed(Interaction interaction)
 	{
 		// An interaction is allowed unless it is in blockedInteractions.
-		return !blockedInteractions.Contains(ba);
+		return !blockedInteractions.Contains(interaction);
 	}
 
-	private void LogMessage(string ba)
+	private void LogMessage(string message)
 	{
-		DebugUtils.Log(config, ba);
+		DebugUtils.Log(config, message);
 	}
 
 	private class PedSpawnState
@@ -914,107 +914,107 @@ public partial class InteractVScript : Script
 
 		public static readonly InteractVScript.PredicateCache Instance = new InteractVScript.PredicateCache();
 
-		internal bool PedExistsAndValid(Ped ba)
+		internal bool PedExistsAndValid(Ped ped)
 		{
-			if (ba != null)
+			if (ped != null)
 			{
-				return ba.Exists();
+				return ped.Exists();
 			}
 			return false;
 		}
 
-		internal bool PedIsAlive(Ped ba)
+		internal bool PedIsAlive(Ped ped)
 		{
-			if (ba != null && ba.Exists())
+			if (ped != null && ped.Exists())
 			{
-				return !ba.IsDead;
+				return !ped.IsDead;
 			}
 			return false;
 		}
 
-		internal string GetRadialEntryId(RadialMenuUI.RadialEntryDef ba)
+		internal string GetRadialEntryId(RadialMenuUI.RadialEntryDef entry)
 		{
-			return ba.Id;
+			return entry.Id;
 		}
 
-		internal bool HasStrategy(StrategySpec ba)
+		internal bool HasStrategy(StrategySpec strategy)
 		{
-			return ba != null;
+			return strategy != null;
 		}
 
-		internal bool HasArrivalTg(StrategySpec ba)
+		internal bool HasArrivalTg(StrategySpec strategy)
 		{
-			return string.Equals(ba.Arrival, StringTable.TG(), StringComparison.OrdinalIgnoreCase);
+			return string.Equals(strategy.Arrival, StringTable.TG(), StringComparison.OrdinalIgnoreCase);
 		}
 
 		/// <summary>
 		/// A dg arrival counts only when Firing is not the firing value. For dg strategies, this
 		/// and HasFiring never both return true.
 		/// </summary>
-		internal bool HasArrivalDgNotFiring(StrategySpec ba)
+		internal bool HasArrivalDgNotFiring(StrategySpec strategy)
 		{
-			if (string.Equals(ba.Arrival, StringTable.dg(), StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(strategy.Arrival, StringTable.dg(), StringComparison.OrdinalIgnoreCase))
 			{
-				return !string.Equals(ba.Firing, StringTable.bdg(), StringComparison.OrdinalIgnoreCase);
+				return !string.Equals(strategy.Firing, StringTable.bdg(), StringComparison.OrdinalIgnoreCase);
 			}
 			return false;
 		}
 
-		internal bool HasFiring(StrategySpec ba)
+		internal bool HasFiring(StrategySpec strategy)
 		{
-			return string.Equals(ba.Firing, StringTable.bdg(), StringComparison.OrdinalIgnoreCase);
+			return string.Equals(strategy.Firing, StringTable.bdg(), StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal bool HasArrivalDh(StrategySpec ba)
+		internal bool HasArrivalDh(StrategySpec strategy)
 		{
-			return string.Equals(ba.Arrival, StringTable.dh(), StringComparison.OrdinalIgnoreCase);
+			return string.Equals(strategy.Arrival, StringTable.dh(), StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal bool HasArrivalDi(StrategySpec ba)
+		internal bool HasArrivalDi(StrategySpec strategy)
 		{
-			return string.Equals(ba.Arrival, StringTable.di(), StringComparison.OrdinalIgnoreCase);
+			return string.Equals(strategy.Arrival, StringTable.di(), StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal int GetStrategyCost(StrategySpec ba)
+		internal int GetStrategyCost(StrategySpec strategy)
 		{
 			// Negative costs clamp to 0. For example, Cost -5 gives 0 and Cost 12 gives 12.
-			return Math.Max(0, ba.Cost);
+			return Math.Max(0, strategy.Cost);
 		}
 
-		internal bool IsNotBlank(string ba)
+		internal bool IsNotBlank(string value)
 		{
-			return !string.IsNullOrWhiteSpace(ba);
+			return !string.IsNullOrWhiteSpace(value);
 		}
 
-		internal string TrimInput(string ba)
+		internal string TrimInput(string value)
 		{
 			// A null input throws NullReferenceException.
-			return ba.Trim();
+			return value.Trim();
 		}
 
-		internal bool HasMultipleMatches(string ba)
+		internal bool HasMultipleMatches(string modelName)
 		{
 			// True when the model has at least 2 seats; a single-seat model gives false.
-			return ReinforcementPlanner.GetModelSeats(ba) >= 2;
+			return ReinforcementPlanner.GetModelSeats(modelName) >= 2;
 		}
 
-		internal bool PedIsNonPlayerExisting(Ped ba)
+		internal bool PedIsNonPlayerExisting(Ped ped)
 		{
-			if (ba != null && ba.Exists())
+			if (ped != null && ped.Exists())
 			{
-				return !ba.IsPlayer;
+				return !ped.IsPlayer;
 			}
 			return false;
 		}
 
-		internal void HoldBattleGetaway(IReadOnlyCollection<int> ba)
+		internal void HoldBattleGetaway(IReadOnlyCollection<int> handles)
 		{
 			// PedQuery.A runs on the handles before the combat hold is applied.
-			PedQuery.A(ba);
-			CombatRelationshipUtils.HoldBattleGetawayActors(ba);
+			PedQuery.A(handles);
+			CombatRelationshipUtils.HoldBattleGetawayActors(handles);
 		}
 
-		internal bool PedIsNeverTarget(Ped ba)
+		internal bool PedIsNeverTarget(Ped ped)
 		{
 			return false;
 		}
@@ -1024,138 +1024,138 @@ public partial class InteractVScript : Script
 			return null;
 		}
 
-		internal bool IsNotBlankInput(string ba)
+		internal bool IsNotBlankInput(string value)
 		{
-			return !string.IsNullOrWhiteSpace(ba);
+			return !string.IsNullOrWhiteSpace(value);
 		}
 
-		internal bool IsNotBlankValue(string ba)
+		internal bool IsNotBlankValue(string value)
 		{
-			return !string.IsNullOrWhiteSpace(ba);
+			return !string.IsNullOrWhiteSpace(value);
 		}
 
-		internal bool IsNotBlankText(string ba)
+		internal bool IsNotBlankText(string value)
 		{
-			return !string.IsNullOrWhiteSpace(ba);
+			return !string.IsNullOrWhiteSpace(value);
 		}
 
-		internal bool IsNotBlankEntry(string ba)
+		internal bool IsNotBlankEntry(string value)
 		{
-			return !string.IsNullOrWhiteSpace(ba);
+			return !string.IsNullOrWhiteSpace(value);
 		}
 
-		internal bool IsPlayerGangRef(GangProfile ba)
+		internal bool IsPlayerGangRef(GangProfile profile)
 		{
-			return string.Equals(ba.RefName, StringTable.TextSlot330(), StringComparison.OrdinalIgnoreCase);
+			return string.Equals(profile.RefName, StringTable.TextSlot330(), StringComparison.OrdinalIgnoreCase);
 		}
 
-		internal bool IsSpawnStep(StepDefinition ba)
+		internal bool IsSpawnStep(StepDefinition step)
 		{
-			if (ba != null)
+			if (step != null)
 			{
-				return string.Equals(ba.Type, StringTable.auF(), StringComparison.OrdinalIgnoreCase);
+				return string.Equals(step.Type, StringTable.auF(), StringComparison.OrdinalIgnoreCase);
 			}
 			return false;
 		}
 
-		internal bool StepHasSpawnActor(StepDefinition ba)
+		internal bool StepHasSpawnActor(StepDefinition step)
 		{
-			if (ba?.ActorActions != null)
+			if (step?.ActorActions != null)
 			{
 				// The delegate is built from Instance on first use and stored in the static field,
 				// so later calls reuse it.
-				return ba.ActorActions.Values.Any(ActorActionIsSpawn ?? (ActorActionIsSpawn = Instance.IsSpawnAction));
+				return step.ActorActions.Values.Any(ActorActionIsSpawn ?? (ActorActionIsSpawn = Instance.IsSpawnAction));
 			}
 			return false;
 		}
 
-		internal bool IsSpawnAction(ActorAction ba)
+		internal bool IsSpawnAction(ActorAction action)
 		{
-			if (ba != null)
+			if (action != null)
 			{
-				return string.Equals(ba.Type, StringTable.bCn(), StringComparison.OrdinalIgnoreCase);
+				return string.Equals(action.Type, StringTable.bCn(), StringComparison.OrdinalIgnoreCase);
 			}
 			return false;
 		}
 
-		internal bool IsNotExcludedKey(string ba)
+		internal bool IsNotExcludedKey(string key)
 		{
 			// Rejects two keys case-insensitively. A null key passes.
-			if (!string.Equals(ba, StringTable.ip(), StringComparison.OrdinalIgnoreCase))
+			if (!string.Equals(key, StringTable.ip(), StringComparison.OrdinalIgnoreCase))
 			{
-				return !string.Equals(ba, StringTable.iQ(), StringComparison.OrdinalIgnoreCase);
+				return !string.Equals(key, StringTable.iQ(), StringComparison.OrdinalIgnoreCase);
 			}
 			return false;
 		}
 
-		internal bool StepHasMoveActor(StepDefinition ba)
+		internal bool StepHasMoveActor(StepDefinition step)
 		{
-			if (ba?.ActorActions != null)
+			if (step?.ActorActions != null)
 			{
-				return ba.ActorActions.Values.Any(ActorActionIsMove ?? (ActorActionIsMove = Instance.IsMoveAction));
+				return step.ActorActions.Values.Any(ActorActionIsMove ?? (ActorActionIsMove = Instance.IsMoveAction));
 			}
 			return false;
 		}
 
-		internal bool IsMoveAction(ActorAction ba)
+		internal bool IsMoveAction(ActorAction action)
 		{
-			if (ba != null)
+			if (action != null)
 			{
 				// Prefix match, case-insensitive. A null Type gives false.
-				return ba.Type?.StartsWith(StringTable.bQH(), StringComparison.OrdinalIgnoreCase) ?? false;
+				return action.Type?.StartsWith(StringTable.bQH(), StringComparison.OrdinalIgnoreCase) ?? false;
 			}
 			return false;
 		}
 
-		internal bool IsNotBlankEnd(string ba)
+		internal bool IsNotBlankEnd(string value)
 		{
-			return !string.IsNullOrWhiteSpace(ba);
+			return !string.IsNullOrWhiteSpace(value);
 		}
 
-		internal bool IsUsableWeapon(Weapon ba)
+		internal bool IsUsableWeapon(Weapon weapon)
 		{
 			// Stricter than IsArmed: the weapon must be present and outside the Unarmed, Melee and
 			// Thrown groups.
-			if (ba != null && ba.IsPresent && ba.Hash != WeaponHash.Unarmed && ba.Group != WeaponGroup.Unarmed && ba.Group != WeaponGroup.Melee)
+			if (weapon != null && weapon.IsPresent && weapon.Hash != WeaponHash.Unarmed && weapon.Group != WeaponGroup.Unarmed && weapon.Group != WeaponGroup.Melee)
 			{
-				return ba.Group != WeaponGroup.Thrown;
+				return weapon.Group != WeaponGroup.Thrown;
 			}
 			return false;
 		}
 
 		/// <summary>True for a handle whose entity no longer exists.</summary>
-		internal bool IsPedHandleGone(int ba)
+		internal bool IsPedHandleGone(int handle)
 		{
-			return !GTA.Native.Function.Call<bool>(GTA.Native.Hash.DOES_ENTITY_EXIST, ba);
+			return !GTA.Native.Function.Call<bool>(GTA.Native.Hash.DOES_ENTITY_EXIST, handle);
 		}
 
-		internal bool IsReactiveAIState(StateBase ba)
+		internal bool IsReactiveAIState(StateBase state)
 		{
-			return ba is StateReactiveAI;
+			return state is StateReactiveAI;
 		}
 
 		/// <summary>None and Civil are not gangs a player can belong to.</summary>
-		internal bool IsRealGang(GangId ba)
+		internal bool IsRealGang(GangId gangId)
 		{
-			if (ba != GangId.None)
+			if (gangId != GangId.None)
 			{
-				return ba != GangId.Civil;
+				return gangId != GangId.Civil;
 			}
 			return false;
 		}
 
-		internal bool IsLivePedE(Ped ba)
+		internal bool IsLivePedE(Ped ped)
 		{
-			if (ba != null && ba.Exists())
+			if (ped != null && ped.Exists())
 			{
-				return !ba.IsDead;
+				return !ped.IsDead;
 			}
 			return false;
 		}
 
-		internal bool IsArrestActive(Interaction ba)
+		internal bool IsArrestActive(Interaction interaction)
 		{
-			return ba?.IsGangArrestActive ?? false;
+			return interaction?.IsGangArrestActive ?? false;
 		}
 	}
 
@@ -1163,7 +1163,7 @@ public partial class InteractVScript : Script
 	/// The help entry of the faction menu: shows the open menu's title again with the control
 	/// hints, even when the same prompt is already up.
 	/// </summary>
-	private void BH()
+	private void ShowFactionMenuHelp()
 	{
 		currentFactionKey = null;
 		ShowPrompt(string.Concat(GetMenuLabel(currentLocation), StringTable.TextSlot63(), BuildHelpText()));
@@ -1176,7 +1176,7 @@ public partial class InteractVScript : Script
 	/// outside the down state, during the hospital transport, or for a target that is gone or
 	/// dead.
 	/// </summary>
-	private void A(bool standUp, Ped target)
+	private void LeaveDownState(bool standUp, Ped target)
 	{
 		if (!isDownActive || dst != null)
 		{
