@@ -21,13 +21,13 @@ namespace InteractV
 {
     public partial class InteractVScript : Script
     {
-        private bool ProcessLeaderInteraction(Interaction ia)
+        private bool ProcessLeaderInteraction(Interaction interaction)
         {
-            var selector = new CandidateSelector { Exclude = ia, Owner = this };
-            if (ia == null) return false;
-            if (!IsFriendlyPed(ia.LeaderA)) return false;
-            selector.Center = ia.LeaderA != null && ia.LeaderA.Exists() ? ia.LeaderA.Position
-                : (ia.LeaderB != null && ia.LeaderB.Exists() ? ia.LeaderB.Position : Vector3.Zero);
+            var selector = new CandidateSelector { Exclude = interaction, Owner = this };
+            if (interaction == null) return false;
+            if (!IsFriendlyPed(interaction.LeaderA)) return false;
+            selector.Center = interaction.LeaderA != null && interaction.LeaderA.Exists() ? interaction.LeaderA.Position
+                : (interaction.LeaderB != null && interaction.LeaderB.Exists() ? interaction.LeaderB.Position : Vector3.Zero);
             // Candidates are sorted by distance before the range test, so this yields the closest
             // partner that is in range, not merely the closest.
             selector.Target = PedQuery.gyi.Where(selector.IsRunningScenePartner).OrderBy(selector.GetLeaderDistance).FirstOrDefault(selector.IsWithinRange);
@@ -36,46 +36,46 @@ namespace InteractV
             selector.Handles = new HashSet<int>();
             selector.Count = 0;
 
-            if (ia.LeaderA != null && ia.LeaderA.Exists() && !ia.LeaderA.IsDead)
+            if (interaction.LeaderA != null && interaction.LeaderA.Exists() && !interaction.LeaderA.IsDead)
             {
                 // A leader accepted by TryAddAlly is detached from the interaction.
-                if (selector.TryAddAlly(ia.LeaderA)) ia.LeaderA = null;
+                if (selector.TryAddAlly(interaction.LeaderA)) interaction.LeaderA = null;
             }
             // Iterates a snapshot; the matching allies are removed from AlliesA only after the
             // loop.
-            foreach (var ally in ia.AlliesA.ToList())
+            foreach (var ally in interaction.AlliesA.ToList())
             {
                 if (ally?.Ped == null || !ally.Ped.Exists() || ally.Ped.IsDead) continue;
                 selector.TryAddAlly(ally.Ped);
             }
             if (selector.Handles.Count > 0)
             {
-                ia.AlliesA.RemoveAll(x => x != null && x.Ped != null && selector.Handles.Contains(x.Ped.Handle));
-                if (ia.TransportDriver != null && selector.Handles.Contains(ia.TransportDriver.Handle)) ia.TransportDriver = null;
+                interaction.AlliesA.RemoveAll(x => x != null && x.Ped != null && selector.Handles.Contains(x.Ped.Handle));
+                if (interaction.TransportDriver != null && selector.Handles.Contains(interaction.TransportDriver.Handle)) interaction.TransportDriver = null;
                 DebugUtils.Log(config, $"SURRENDER -> {selector.Count} participant(s) raise their hands; fight aborted");
             }
             return selector.Count > 0;
         }
 
-        private bool TryFindNearestPed(Interaction ia, out Ped bestGang, out float bestDist)
+        private bool TryFindNearestPed(Interaction interaction, out Ped bestGang, out float bestDist)
         {
             bestGang = null; bestDist = float.MaxValue;
             // LeaderA is required even though LeaderB is used for distances below.
-            if (ia == null || ia.LeaderA == null || !ia.LeaderA.Exists()) return false;
+            if (interaction == null || interaction.LeaderA == null || !interaction.LeaderA.Exists()) return false;
 
-            var peds = PedQuery.A(ia.LeaderA.Position, 80f)
+            var peds = PedQuery.A(interaction.LeaderA.Position, 80f)
                 .Where(p => p != null && p.Exists() && !p.IsPlayer);
             // Only the first InteractionDetected condition is read; without one, the entrance
             // radius is 20.
-            var cancelDef = ia.RuleDef?.CancelConditions?.FirstOrDefault(c =>
+            var cancelDef = interaction.RuleDef?.CancelConditions?.FirstOrDefault(c =>
                 c != null && string.Equals(c.Type, "InteractionDetected", StringComparison.OrdinalIgnoreCase));
             var nearRange = cancelDef?.GetFloat("FirstEntranceDistance", 20f) ?? 20f;
             foreach (var p in peds)
             {
                 if (!IsFriendlyPed(p)) continue;
 
-                float dA = ia.LeaderA != null && ia.LeaderA.Exists() ? ia.LeaderA.Position.DistanceTo(p.Position) : float.MaxValue;
-                float dB = ia.LeaderB != null && ia.LeaderB.Exists() ? ia.LeaderB.Position.DistanceTo(p.Position) : float.MaxValue;
+                float dA = interaction.LeaderA != null && interaction.LeaderA.Exists() ? interaction.LeaderA.Position.DistanceTo(p.Position) : float.MaxValue;
+                float dB = interaction.LeaderB != null && interaction.LeaderB.Exists() ? interaction.LeaderB.Position.DistanceTo(p.Position) : float.MaxValue;
                 // Distance counts to whichever leader is nearer, but the search is centred on
                 // LeaderA with an 80 m radius. A larger FirstEntranceDistance therefore cannot
                 // reach peds farther out.
@@ -103,14 +103,14 @@ namespace InteractV
             return bestGang != null && bestGang.Exists();
         }
 
-        private InteractionDefinition ResolveDefinition(Interaction ia, InteractionDefinition def)
+        private InteractionDefinition ResolveDefinition(Interaction interaction, InteractionDefinition def)
         {
             return def;
         }
 
-        private int RunInteraction(Interaction ia, string actionType = "cop_patrol")
+        private int RunInteraction(Interaction interaction, string actionType = "cop_patrol")
         {
-            if (ia == null) return 0;
+            if (interaction == null) return 0;
 
             var def = config.Interactions.FirstOrDefault(d =>
                 d.ActionDefs != null && d.ActionDefs.Any(a =>
@@ -118,29 +118,29 @@ namespace InteractV
 
             if (def == null) { DebugUtils.Log(config, $"COP/TA skipped: no configured ActionDef type {actionType}."); return 0; }
 
-            def = ResolveDefinition(ia, def);
+            def = ResolveDefinition(interaction, def);
 
             var processed = new HashSet<int>();
             int formed = 0;
 
             // Both claims share one processed set and run before either pairing, so the two
             // leaders can never be handed the same helper.
-            var picked = ClaimNearbyPed(ia.LeaderA, processed);
-            var backupInteractionDefinition = ClaimNearbyPed(ia.LeaderB, processed);
+            var picked = ClaimNearbyPed(interaction.LeaderA, processed);
+            var backupInteractionDefinition = ClaimNearbyPed(interaction.LeaderB, processed);
 
-            bool copApplied = TryPairPeds(ia.LeaderA, picked, processed, def, out var copInteraction);
-            bool taApplied = TryPairPeds(ia.LeaderB, backupInteractionDefinition, processed, def, out var taInteraction);
+            bool copApplied = TryPairPeds(interaction.LeaderA, picked, processed, def, out var copInteraction);
+            bool taApplied = TryPairPeds(interaction.LeaderB, backupInteractionDefinition, processed, def, out var taInteraction);
 
             // For NormalCop_Cop and OpCop_Cop only the leaders below react; participants of the
             // new interactions get no order.
-            bool useOutInteraction = !IsExcludedInteractionName(ia.InteractionName);
-            if (copApplied) { formed++; if (useOutInteraction) OrderAlliesToFollow(copInteraction, ia.LeaderA); }
-            if (taApplied) { formed++; if (useOutInteraction) OrderAlliesToFollow(taInteraction, ia.LeaderB); }
+            bool useOutInteraction = !IsExcludedInteractionName(interaction.InteractionName);
+            if (copApplied) { formed++; if (useOutInteraction) OrderAlliesToFollow(copInteraction, interaction.LeaderA); }
+            if (taApplied) { formed++; if (useOutInteraction) OrderAlliesToFollow(taInteraction, interaction.LeaderB); }
 
             // These run after the ally orders and clear tasks again, so the leaders always end on
             // their own stand-and-taunt order, even when no pairing formed.
-            OrderPedToFollow(ia.LeaderA, FindClosestPed(ia.LeaderA));
-            OrderPedToFollow(ia.LeaderB, FindClosestPed(ia.LeaderB));
+            OrderPedToFollow(interaction.LeaderA, FindClosestPed(interaction.LeaderA));
+            OrderPedToFollow(interaction.LeaderB, FindClosestPed(interaction.LeaderB));
 
             DebugUtils.Log(config, $"COP/TA counter: {formed}x");
             DebugUtils.Log(config, $"COP/TA extra action applied: {def.Name}");
@@ -339,15 +339,15 @@ namespace InteractV
             return candidates[random.Next(candidates.Count)];
         }
 
-        private bool IsInteractionBusy(Interaction ia)
+        private bool IsInteractionBusy(Interaction interaction)
         {
-            if (ia == null) return false;
-            if (IsArmed(ia.LeaderA) || IsArmed(ia.LeaderB)) return true;
+            if (interaction == null) return false;
+            if (IsArmed(interaction.LeaderA) || IsArmed(interaction.LeaderB)) return true;
 
             var scenarioStep = "NONE";
-            if (ia.UseXmlScenario && ia.SceneExecutor != null && ia.SceneExecutor.IsRunning)
+            if (interaction.UseXmlScenario && interaction.SceneExecutor != null && interaction.SceneExecutor.IsRunning)
             {
-                var ctx = ia.SceneExecutor.Context;
+                var ctx = interaction.SceneExecutor.Context;
                 // Bounds check keeps a stale or finished step index from throwing.
                 if (ctx != null && ctx.Definition != null && ctx.CurrentStepIndex >= 0 && ctx.CurrentStepIndex < ctx.Definition.Steps.Count)
                     scenarioStep = (ctx.Definition.Steps[ctx.CurrentStepIndex]?.Type ?? "NONE").ToUpperInvariant();
@@ -355,17 +355,17 @@ namespace InteractV
             if (scenarioStep == "CONFRONT" || scenarioStep == "AIM" || scenarioStep == "STRUGGLE" || scenarioStep == "WRESTLE" || scenarioStep == "COVER" || scenarioStep == "SHOOT")
                 return true;
 
-            if (ia.Phase == Phase.Menace ||
-                ia.Phase == Phase.Aiming ||
-                ia.Phase == Phase.Combat)
+            if (interaction.Phase == Phase.Menace ||
+                interaction.Phase == Phase.Aiming ||
+                interaction.Phase == Phase.Combat)
                 return true;
 
             return false;
         }
 
-        private static bool IsValidInteraction(Interaction ia)
+        private static bool IsValidInteraction(Interaction interaction)
         {
-            return PedQuery.a(ia);
+            return PedQuery.a(interaction);
         }
 
         private static bool IsSpecialInteractionName(string name)
@@ -377,24 +377,24 @@ namespace InteractV
                 || string.Equals(name, "OpCop_Cop", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool IsScenarioInteraction(Interaction ia)
+        private static bool IsScenarioInteraction(Interaction interaction)
         {
-            if (ia == null) return false;
-            if (IsSpecialInteractionName(ia.InteractionName)) return true;
-            var sf = ia.RuleDef?.ScenarioFile;
+            if (interaction == null) return false;
+            if (IsSpecialInteractionName(interaction.InteractionName)) return true;
+            var sf = interaction.RuleDef?.ScenarioFile;
             // Any folder or extension matches as long as the file name is cop_patrol.
             return !string.IsNullOrWhiteSpace(sf)
                 && string.Equals(Path.GetFileNameWithoutExtension(sf), "cop_patrol", StringComparison.OrdinalIgnoreCase);
         }
 
-        private string GetConditionString(Interaction ia, string conditionType, ConditionDef cancelDef = null)
+        private string GetConditionString(Interaction interaction, string conditionType, ConditionDef cancelDef = null)
         {
             // A value on the passed condition wins over the rule's own conditions.
             string raw = cancelDef?.GetString(StringTable.kj(), StringTable.IQ());
             if (!string.IsNullOrEmpty(raw)) return raw;
             // Returns null when neither source yields a non-empty value.
-            if (ia?.RuleDef?.CancelConditions == null || string.IsNullOrEmpty(conditionType)) return null;
-            foreach (var c in ia.RuleDef.CancelConditions)
+            if (interaction?.RuleDef?.CancelConditions == null || string.IsNullOrEmpty(conditionType)) return null;
+            foreach (var c in interaction.RuleDef.CancelConditions)
             {
                 if (c == null || !string.Equals(c.Type, conditionType, StringComparison.OrdinalIgnoreCase)) continue;
                 var r = c.GetString(StringTable.kj(), StringTable.IQ());
@@ -403,9 +403,9 @@ namespace InteractV
             return null;
         }
 
-        private bool TryStartInteraction(Interaction ia, string actionType, ConditionDef cancelDef = null)
+        private bool TryStartInteraction(Interaction interaction, string actionType, ConditionDef cancelDef = null)
         {
-            if (ia == null || string.IsNullOrWhiteSpace(actionType)) return false;
+            if (interaction == null || string.IsNullOrWhiteSpace(actionType)) return false;
 
             var def = config.Interactions.FirstOrDefault(d =>
                 d.ActionDefs != null && d.ActionDefs.Any(a => string.Equals(a.Type, actionType, StringComparison.OrdinalIgnoreCase)));
@@ -415,20 +415,20 @@ namespace InteractV
             // An explicit source reference or position hands the whole start-up to
             // StartPairedInteraction.
             if (!string.IsNullOrWhiteSpace(sourceRef) || !string.IsNullOrWhiteSpace(sourcePos))
-                return StartPairedInteraction(ia, def, cancelDef, sourceRef, sourcePos);
+                return StartPairedInteraction(interaction, def, cancelDef, sourceRef, sourcePos);
 
             // Leader preference is LeaderA, then LeaderB, then the first friendly ally of side A.
-            var leader = IsFriendlyPed(ia.LeaderA) ? ia.LeaderA
-                : (IsFriendlyPed(ia.LeaderB) ? ia.LeaderB
-                    : ia.AlliesA.Select(a => a.Ped).FirstOrDefault(IsFriendlyPed));
+            var leader = IsFriendlyPed(interaction.LeaderA) ? interaction.LeaderA
+                : (IsFriendlyPed(interaction.LeaderB) ? interaction.LeaderB
+                    : interaction.AlliesA.Select(a => a.Ped).FirstOrDefault(IsFriendlyPed));
             if (leader == null || !leader.Exists() || leader.IsDead) return false;
 
             // Everyone already in the interaction is excluded as a target.
             var processed = new HashSet<int>();
-            if (ia.LeaderA != null && ia.LeaderA.Exists()) processed.Add(ia.LeaderA.Handle);
-            if (ia.LeaderB != null && ia.LeaderB.Exists()) processed.Add(ia.LeaderB.Handle);
-            foreach (var a in ia.AlliesA) if (a.Ped != null && a.Ped.Exists()) processed.Add(a.Ped.Handle);
-            foreach (var a in ia.AlliesB) if (a.Ped != null && a.Ped.Exists()) processed.Add(a.Ped.Handle);
+            if (interaction.LeaderA != null && interaction.LeaderA.Exists()) processed.Add(interaction.LeaderA.Handle);
+            if (interaction.LeaderB != null && interaction.LeaderB.Exists()) processed.Add(interaction.LeaderB.Handle);
+            foreach (var a in interaction.AlliesA) if (a.Ped != null && a.Ped.Exists()) processed.Add(a.Ped.Handle);
+            foreach (var a in interaction.AlliesB) if (a.Ped != null && a.Ped.Exists()) processed.Add(a.Ped.Handle);
 
             Ped best = null;
             float bestD = float.MaxValue;

@@ -21,18 +21,18 @@ namespace InteractV
 {
     public partial class InteractVScript : Script
     {
-        private string BuildMessage(GangLimit ci)
+        private string BuildMessage(GangLimit limit)
         {
             // The first line is the message subject. With no lines, a fallback text in the SMS
             // language is used.
-            string info = ci.Lines.Count > 0 ? ci.Lines[0] : GetFallbackText();
+            string info = limit.Lines.Count > 0 ? limit.Lines[0] : GetFallbackText();
 
             // With Retries of 0 or 1, the Suffix template is filled by placeholder replacement.
             // Null Body, Caption and Note fall back to a default text, the subject, or the default
             // sender.
-            if (ci.Retries <= 1)
+            if (limit.Retries <= 1)
             {
-                return ci.Suffix.Replace(StringTable.TextSlot1152(), ci.Body ?? StringTable.TextSlot1151()).Replace(StringTable.TextSlot1153(), info).Replace(StringTable.TextSlot1154(), ci.Caption ?? info).Replace(StringTable.TextSlot1155(), ci.Note ?? GetDefaultSmsSender());
+                return limit.Suffix.Replace(StringTable.TextSlot1152(), limit.Body ?? StringTable.TextSlot1151()).Replace(StringTable.TextSlot1153(), info).Replace(StringTable.TextSlot1154(), limit.Caption ?? info).Replace(StringTable.TextSlot1155(), limit.Note ?? GetDefaultSmsSender());
             }
 
             // Later retries use random variants. One SMS language gets its own variant sets, and
@@ -40,7 +40,7 @@ namespace InteractV
             // unlocked, then locked.
             if (InteractV.Helpers.LocalizationUtils.Normalize(config?.EffectiveFactionSmsLanguage) == StringTable.TextSlot1158())
             {
-                if (string.Equals(ci.Name, StringTable.TextSlot1157(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(limit.Name, StringTable.TextSlot1157(), StringComparison.OrdinalIgnoreCase))
                 {
                     // Each branch passes its own key, which PickVariant uses along with the option
                     // list.
@@ -52,7 +52,7 @@ namespace InteractV
                     });
                 }
 
-                if (!ci.IsLocked)
+                if (!limit.IsLocked)
                 {
                     return PickVariant(StringTable.TextSlot1170(), new[]
                     {
@@ -64,13 +64,13 @@ namespace InteractV
 
                 return PickVariant(StringTable.TextSlot1177(), new[]
                 {
-                    StringTable.TextSlot1178() + info + StringTable.TextSlot1179() + (ci.Body ?? StringTable.TextSlot1180()) + StringTable.TextSlot1181(),
-                    StringTable.TextSlot1182() + info + StringTable.TextSlot1183() + (ci.Body ?? StringTable.TextSlot1184()) + StringTable.TextSlot816(),
+                    StringTable.TextSlot1178() + info + StringTable.TextSlot1179() + (limit.Body ?? StringTable.TextSlot1180()) + StringTable.TextSlot1181(),
+                    StringTable.TextSlot1182() + info + StringTable.TextSlot1183() + (limit.Body ?? StringTable.TextSlot1184()) + StringTable.TextSlot816(),
                     StringTable.TextSlot1185() + info + StringTable.TextSlot1186()
                 });
             }
 
-            if (string.Equals(ci.Name, StringTable.TextSlot1157(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(limit.Name, StringTable.TextSlot1157(), StringComparison.OrdinalIgnoreCase))
             {
                 return PickVariant(StringTable.TextSlot1187(), new[]
                 {
@@ -80,7 +80,7 @@ namespace InteractV
                 });
             }
 
-            if (!ci.IsLocked)
+            if (!limit.IsLocked)
             {
                 return PickVariant(StringTable.TextSlot1194(), new[]
                 {
@@ -92,8 +92,8 @@ namespace InteractV
 
             return PickVariant(StringTable.TextSlot1200(), new[]
             {
-                StringTable.TextSlot1201() + info + StringTable.TextSlot1179() + (ci.Body ?? StringTable.TextSlot1202()) + StringTable.TextSlot1203(),
-                (ci.Body ?? StringTable.TextSlot1202()) + StringTable.TextSlot1204() + info + StringTable.TextSlot1205(),
+                StringTable.TextSlot1201() + info + StringTable.TextSlot1179() + (limit.Body ?? StringTable.TextSlot1202()) + StringTable.TextSlot1203(),
+                (limit.Body ?? StringTable.TextSlot1202()) + StringTable.TextSlot1204() + info + StringTable.TextSlot1205(),
                 StringTable.TextSlot1206() + info + StringTable.TextSlot1207()
             });
         }
