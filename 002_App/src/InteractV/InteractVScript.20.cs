@@ -36,7 +36,7 @@ namespace InteractV
             downSequencer?.Hide();
             StopTrackingPed();
 
-            dst = null;
+            hospitalSpawn = null;
             hospitalPatientCount = 0;
             hospitalBedIndex = 0;
             PedQuery.gxn = false;
@@ -319,7 +319,7 @@ namespace InteractV
 
             if (isDownActive)
             {
-                if (dst != null)
+                if (hospitalSpawn != null)
                 {
                     RunHospitalTransport(player);
                     return;
@@ -476,12 +476,12 @@ namespace InteractV
         {
             // The call is ignored when not down, with no spawn, or while a transport is already
             // running, so a second menu pick cannot restart the fades.
-            if (!isDownActive || spawn == null || dst != null)
+            if (!isDownActive || spawn == null || hospitalSpawn != null)
                 return;
 
             StopCombatTask();
             downSequencer?.Hide();
-            dst = spawn;
+            hospitalSpawn = spawn;
             hospitalPatientCount = 1;
             // The fade-out must complete by this time, or RunHospitalTransport abandons the
             // transport.
@@ -499,7 +499,7 @@ namespace InteractV
         /// </summary>
         private void RunHospitalTransport(Ped player)
         {
-            HospitalSpawnDefinition spawn = dst;
+            HospitalSpawnDefinition spawn = hospitalSpawn;
             if (spawn == null) return;
             SetDownProtection(player, true);
 
@@ -565,7 +565,7 @@ namespace InteractV
             hospitalDoctorPed = null;
             handledActorHandles.Clear();
             pendingInteractions.Clear();
-            dst = null;
+            hospitalSpawn = null;
             hospitalPatientCount = 0;
             hospitalBedIndex = 0;
 
@@ -577,13 +577,13 @@ namespace InteractV
         /// </summary>
         private void EndDownWithReason(string reason)
         {
-            HospitalSpawnDefinition spawn = dst;
+            HospitalSpawnDefinition spawn = hospitalSpawn;
             Ped p = Game.Player?.Character;
 
             if (p != null && p.Exists())
                 Function.Call(Hash.FREEZE_ENTITY_POSITION, p.Handle, false);
 
-            dst = null;
+            hospitalSpawn = null;
             hospitalPatientCount = 0;
             hospitalBedIndex = 0;
 

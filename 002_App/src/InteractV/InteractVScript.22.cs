@@ -1178,7 +1178,7 @@ public partial class InteractVScript : Script
 	/// </summary>
 	private void LeaveDownState(bool standUp, Ped target)
 	{
-		if (!isDownActive || dst != null)
+		if (!isDownActive || hospitalSpawn != null)
 		{
 			return;
 		}

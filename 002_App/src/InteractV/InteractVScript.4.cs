@@ -65,7 +65,7 @@ namespace InteractV
         private readonly Dictionary<int, int> disarmCooldowns = new Dictionary<int, int>();
         private readonly Dictionary<int, int> claimCooldowns = new Dictionary<int, int>();
         private readonly HashSet<int> flaggedPeds = new HashSet<int>();
-        private readonly Dictionary<int, WeaponHash> dpi = new Dictionary<int, WeaponHash>();
+        private readonly Dictionary<int, WeaponHash> intendedWeapons = new Dictionary<int, WeaponHash>();
         private int activeSceneHandle = -1;
         private readonly Dictionary<int, DebugTextEntry> debugTexts = new Dictionary<int, DebugTextEntry>();
         private readonly Dictionary<int, int> cooldownUntil = new Dictionary<int, int>();

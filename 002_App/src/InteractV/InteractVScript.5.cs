@@ -535,11 +535,11 @@ namespace InteractV
 
             if (config != null && config.DisableDuringMissions)
             {
-                // The mission pause applies only while controls are blocked, dst is null
+                // The mission pause applies only while controls are blocked, hospitalSpawn is null
                 // and there is no active combat session. isConquestRunning records that
                 // ShutdownWorld has already run, so shutdown and its ticker fire once per pause
                 // and every later blocked tick just returns.
-                if (dst == null && !(combatState?.HasActiveSession() ?? false) && IsControlBlocked())
+                if (hospitalSpawn == null && !(combatState?.HasActiveSession() ?? false) && IsControlBlocked())
                 {
                     missionPauseStart = 0;
                     if (!isConquestRunning)

@@ -270,11 +270,11 @@ namespace InteractV
         {
             if (gangId == InteractV.Enums.GangId.None) return StringRes.Debug_GangNone;
             if (gangId == InteractV.Enums.GangId.Civil) return StringRes.Debug_Civil;
-            GangProfile gp;
+            GangProfile profile;
             // Falls back to the enum name when there is no profile for the gang or its RefName is
             // blank.
-            if (config == null || config.GangLoadouts == null || !config.GangLoadouts.TryGetValue(gangId, out gp) || string.IsNullOrWhiteSpace(gp.RefName)) return gangId.ToString();
-            return gp.RefName;
+            if (config == null || config.GangLoadouts == null || !config.GangLoadouts.TryGetValue(gangId, out profile) || string.IsNullOrWhiteSpace(profile.RefName)) return gangId.ToString();
+            return profile.RefName;
         }
 
         private static Color GetGangColor(InteractV.Enums.GangId gangId)
@@ -359,7 +359,7 @@ namespace InteractV
                 return;
             }
 
-            dns = new InteractV.Models.Interaction
+            sceneInteraction = new InteractV.Models.Interaction
             {
                 InteractionName = StringRes.Interaction_SceneTest_Prefix + key,
                 LeaderA = leaderA,
@@ -378,7 +378,7 @@ namespace InteractV
                 TransportVehicle = transportVehicle
             };
 
-            SpawnSceneAllies(scene, dns, gangIdA, gangIdB, sceneParams);
+            SpawnSceneAllies(scene, sceneInteraction, gangIdA, gangIdB, sceneParams);
 
             var actorById = new Dictionary<string, Ped>
             {
@@ -387,7 +387,7 @@ namespace InteractV
             };
 
             sceneExecutor = new SceneExecutor(config);
-            sceneExecutor.Start(scene, actorById, dns);
+            sceneExecutor.Start(scene, actorById, sceneInteraction);
             // The context is read only after Start, because the executor provides it.
             sceneContext = sceneExecutor.Context;
             ResetPending = true;
@@ -423,7 +423,7 @@ namespace InteractV
                 return;
             }
 
-            dns = new InteractV.Models.Interaction
+            sceneInteraction = new InteractV.Models.Interaction
             {
                 InteractionName = StringRes.Interaction_SceneTest_Prefix + sceneName,
                 LeaderA = leaderA,
@@ -440,8 +440,8 @@ namespace InteractV
 
             // Allies from the crowd spawn are added here; StartScene uses SpawnSceneAllies
             // instead.
-            foreach (Ped alliedPed in alliesA) dns.AlliesA.Add(new Ally(alliedPed));
-            foreach (Ped alliedPed in alliesB) dns.AlliesB.Add(new Ally(alliedPed));
+            foreach (Ped alliedPed in alliesA) sceneInteraction.AlliesA.Add(new Ally(alliedPed));
+            foreach (Ped alliedPed in alliesB) sceneInteraction.AlliesB.Add(new Ally(alliedPed));
 
             var actorById = new Dictionary<string, Ped>
             {
@@ -450,7 +450,7 @@ namespace InteractV
             };
 
             sceneExecutor = new SceneExecutor(config);
-            sceneExecutor.Start(scene, actorById, dns);
+            sceneExecutor.Start(scene, actorById, sceneInteraction);
             sceneContext = sceneExecutor.Context;
             ResetPending = true;
 

@@ -498,7 +498,7 @@ namespace InteractV
             // Starts the 5 s quiet window. With no fighting ped at this point, the scene was
             // already cleared above.
             gangMemberCount = GTA.Game.GameTime;
-            DebugUtils.Log(config, "Scene '" + (dns?.ScenarioName ?? "unknown") + "' finished; settling around peds for up to 5s.");
+            DebugUtils.Log(config, "Scene '" + (sceneInteraction?.ScenarioName ?? "unknown") + "' finished; settling around peds for up to 5s.");
             return true;
         }
 
@@ -576,25 +576,25 @@ namespace InteractV
 
         private void ClearCurrentScene(string reason)
         {
-            string sceneName = dns?.ScenarioName ?? "unknown";
+            string sceneName = sceneInteraction?.ScenarioName ?? "unknown";
             if (sceneExecutor != null && sceneExecutor.IsRunning)
             {
                 sceneExecutor.End();
             }
 
-            WeaponDropRegistry.CleanupSceneDrops(dns);
+            WeaponDropRegistry.CleanupSceneDrops(sceneInteraction);
             VehiclePropAttacher.DestroyAllProps();
             PedStateRegistry.ClearStatesForOwner(sceneContext);
 
             CleanupSceneSpawns();
             isGangSpawned = false;
             gangMemberCount = 0;
-            // Both this call and CleanupSceneDrops need dns, so they must stay ahead of the reset
-            // of dns below. sceneName is read first for the same reason.
-            CombatRelationshipUtils.HandoffCombatHateToAutoRevert(dns);
+            // Both this call and CleanupSceneDrops need sceneInteraction, so they must stay ahead of the reset
+            // of sceneInteraction below. sceneName is read first for the same reason.
+            CombatRelationshipUtils.HandoffCombatHateToAutoRevert(sceneInteraction);
             sceneExecutor = null;
             sceneContext = null;
-            dns = null;
+            sceneInteraction = null;
             ClearTasksOfAll();
             DebugUtils.Log(config, "Scene '" + sceneName + "' " + reason + "; temporary scene peds deleted and weather freed.");
         }

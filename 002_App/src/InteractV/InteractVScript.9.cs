@@ -1123,7 +1123,7 @@ namespace InteractV
             {
                 return false;
             }
-            return PedQuery.ActiveInteractions.Any(interaction => interaction != null && interaction != dns && CombatantList.Contains(interaction, player.Handle));
+            return PedQuery.ActiveInteractions.Any(interaction => interaction != null && interaction != sceneInteraction && CombatantList.Contains(interaction, player.Handle));
         }
     }
 }

@@ -248,7 +248,7 @@ namespace InteractV
             {
                 return false;
             }
-            if (isDownActive || dst != null)
+            if (isDownActive || hospitalSpawn != null)
             {
                 return false;
             }

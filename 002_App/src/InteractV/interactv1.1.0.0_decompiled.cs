@@ -148,7 +148,7 @@ namespace InteractV
         private const float FleeAngle = 45f;
         private InteractV.Runtime.SceneExecutor sceneExecutor;
         private InteractV.Runtime.SceneContext sceneContext;
-        private InteractV.Models.Interaction dns;
+        private InteractV.Models.Interaction sceneInteraction;
         private const int GangSpawnTimeoutMs = 5000;
         private bool isGangSpawned;
         private int gangMemberCount;
@@ -240,7 +240,7 @@ namespace InteractV
         private const int HospitalRecoveryMs = 2000;
         private Animations.PlayerDownMenu downSequencer;
         private bool isDownActive;
-        private InteractV.Models.HospitalSpawnDefinition dst;
+        private InteractV.Models.HospitalSpawnDefinition hospitalSpawn;
         private int hospitalPatientCount;
         private int hospitalBedIndex;
         private bool downHandled;
