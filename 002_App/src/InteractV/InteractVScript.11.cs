@@ -125,11 +125,11 @@ namespace InteractV
 
             // Both claims share one processed set and run before either pairing, so the two
             // leaders can never be handed the same helper.
-            var picked = ClaimNearbyPed(interaction.LeaderA, processed);
-            var backupInteractionDefinition = ClaimNearbyPed(interaction.LeaderB, processed);
+            var helperA = ClaimNearbyPed(interaction.LeaderA, processed);
+            var helperB = ClaimNearbyPed(interaction.LeaderB, processed);
 
-            bool copApplied = TryPairPeds(interaction.LeaderA, picked, processed, def, out var copInteraction);
-            bool taApplied = TryPairPeds(interaction.LeaderB, backupInteractionDefinition, processed, def, out var taInteraction);
+            bool copApplied = TryPairPeds(interaction.LeaderA, helperA, processed, def, out var copInteraction);
+            bool taApplied = TryPairPeds(interaction.LeaderB, helperB, processed, def, out var taInteraction);
 
             // For NormalCop_Cop and OpCop_Cop only the leaders below react; participants of the
             // new interactions get no order.
@@ -381,10 +381,10 @@ namespace InteractV
         {
             if (interaction == null) return false;
             if (IsSpecialInteractionName(interaction.InteractionName)) return true;
-            var sf = interaction.RuleDef?.ScenarioFile;
+            var scenarioFile = interaction.RuleDef?.ScenarioFile;
             // Any folder or extension matches as long as the file name is cop_patrol.
-            return !string.IsNullOrWhiteSpace(sf)
-                && string.Equals(Path.GetFileNameWithoutExtension(sf), "cop_patrol", StringComparison.OrdinalIgnoreCase);
+            return !string.IsNullOrWhiteSpace(scenarioFile)
+                && string.Equals(Path.GetFileNameWithoutExtension(scenarioFile), "cop_patrol", StringComparison.OrdinalIgnoreCase);
         }
 
         private string GetConditionString(Interaction interaction, string conditionType, ConditionDef cancelDef = null)

@@ -237,16 +237,16 @@ namespace InteractV
             string      currentWeapon   = GetWeaponName(GetPedWeapon(pickupActor));
             float       distance        = pickupActor.Position.DistanceTo(pickupPosition);
 
-            PedStateMachine withWhom = new PedStateMachine(pickupActor, null, StringTable.kU());
-            withWhom.SetState(new GroundWeaponPickupState(pickupActor, 15000, disarmedGangActor, pickupPosition, weaponHash, pickupProp, config));
+            PedStateMachine stateMachine = new PedStateMachine(pickupActor, null, StringTable.kU());
+            stateMachine.SetState(new GroundWeaponPickupState(pickupActor, 15000, disarmedGangActor, pickupPosition, weaponHash, pickupProp, config));
 
             // There is one context per handle, so a new recovery for the same ped replaces the old
             // one.
-            activeTasks[pickupActor.Handle] = new PedOwnerContext { Ped = pickupActor, StateMachine = withWhom };
+            activeTasks[pickupActor.Handle] = new PedOwnerContext { Ped = pickupActor, StateMachine = stateMachine };
 
-            // dpi holds the weapon the ped is meant to end up with. UpdateActiveTasks and
+            // intendedWeapons holds the weapon the ped is meant to end up with. UpdateActiveTasks and
             // CheckTrackedWeapons compare against it.
-            dpi[pickupActor.Handle] = weaponHash;
+            intendedWeapons[pickupActor.Handle] = weaponHash;
             DebugUtils.Log(config, string.Format(StringTable.ku(), (object)pickupActor.Handle, (object)currentWeapon, (object)disarmedGangActor.Handle) + string.Format(StringTable.kV(), (object)GetWeaponName(weaponHash), (object)distance));
 
         }
@@ -265,42 +265,42 @@ namespace InteractV
             var keys = activeTasks.Keys.ToList();
             foreach (int handle in keys)
             {
-                var st = activeTasks[handle];
-                // A vanished ped's dpi entry is left in place here. CheckTrackedWeapons removes it
+                var task = activeTasks[handle];
+                // A vanished ped's intendedWeapons entry is left in place here. CheckTrackedWeapons removes it
                 // once the handle no longer resolves to a living ped.
-                if (st.Ped == null || !st.Ped.Exists()) { activeTasks.Remove(handle); continue; }
+                if (task.Ped == null || !task.Ped.Exists()) { activeTasks.Remove(handle); continue; }
 
                 // Actor cannot take weapon pickups if dead
-                if (st.Ped.IsDead)
+                if (task.Ped.IsDead)
                 {
-                    dpi.Remove(handle);
-                    st.StateMachine?.SetState(null);
+                    intendedWeapons.Remove(handle);
+                    task.StateMachine?.SetState(null);
                     activeTasks.Remove(handle); continue;
                 }
                 var effectiveDebug = DebugUtils.IsActive;
-                st.StateMachine.Update(effectiveDebug);
+                task.StateMachine.Update(effectiveDebug);
 
-                if (st.StateMachine.IsStateDone())
+                if (task.StateMachine.IsStateDone())
                 {
-                    if (dpi.TryGetValue(handle, out WeaponHash spawnedWeaponHash))
+                    if (intendedWeapons.TryGetValue(handle, out WeaponHash intendedWeaponHash))
                     {
-                        WeaponHash finalWeaponHash = GetPedWeapon(st.Ped);
+                        WeaponHash finalWeaponHash = GetPedWeapon(task.Ped);
                         // A mismatch is only logged, and the entry is removed either way.
-                        if (finalWeaponHash != spawnedWeaponHash)
+                        if (finalWeaponHash != intendedWeaponHash)
                         {
                             DebugUtils.Log(config,
                                 string.Format(StringTable.kv(), (object)handle, (object)GetWeaponName(finalWeaponHash))
                                 + StringTable.kW()
-                                + GetWeaponName(spawnedWeaponHash)
+                                + GetWeaponName(intendedWeaponHash)
                                 + StringTable.kw()
                             );
                         }
 
-                        dpi.Remove(handle);
+                        intendedWeapons.Remove(handle);
                     }
 
-                    st.StateMachine.SetState(null);
-                    PedStateRegistry.UnregisterState(st.Ped, st.StateMachine);
+                    task.StateMachine.SetState(null);
+                    PedStateRegistry.UnregisterState(task.Ped, task.StateMachine);
 
                     activeTasks.Remove(handle);
                     // Stored as an end time. IsValidRivalTarget skips this ped until that time has
@@ -316,15 +316,15 @@ namespace InteractV
         { 
             if (activeTasks.Count == 0) return;
             
-            // Uses the same key copy as UpdateActiveTasks. dpi and both cooldown maps are left
+            // Uses the same key copy as UpdateActiveTasks. intendedWeapons and both cooldown maps are left
             // unchanged.
             var keys = activeTasks.Keys.ToList();
             foreach (int handle in keys)
             {
-                var st = activeTasks[handle];
-                st.StateMachine?.SetState(null);
+                var task = activeTasks[handle];
+                task.StateMachine?.SetState(null);
 
-                PedStateRegistry.UnregisterState(st.Ped, st.StateMachine);
+                PedStateRegistry.UnregisterState(task.Ped, task.StateMachine);
                 activeTasks.Remove(handle);
             }
         }
@@ -336,9 +336,9 @@ namespace InteractV
         /// </summary>
         private void CheckTrackedWeapons()
         { 
-            if (dpi.Count == 0) return;
+            if (intendedWeapons.Count == 0) return;
             
-            var keys = dpi.Keys.ToList();
+            var keys = intendedWeapons.Keys.ToList();
             foreach (int handle in keys)
             {
                 // Peds still running a pickup are handled by UpdateActiveTasks instead.
@@ -348,23 +348,23 @@ namespace InteractV
                 Ped ped = Entity.FromHandle(handle) as Ped;
                 if (ped == null || !ped.Exists() || ped.IsDead)
                 {
-                    dpi.Remove(handle);
+                    intendedWeapons.Remove(handle);
                     continue;
                 }
                         
                 WeaponHash weaponHash = GetPedWeapon(ped);
-                if (dpi.TryGetValue(handle, out WeaponHash sawnedWeaponHash))
+                if (intendedWeapons.TryGetValue(handle, out WeaponHash intendedWeaponHash))
                 { 
-                    if(weaponHash != sawnedWeaponHash)
+                    if(weaponHash != intendedWeaponHash)
                     { 
                         DebugUtils.Log(config, 
-                            string.Format(StringTable.kX(), (object)handle, (object)GetWeaponName(sawnedWeaponHash)) 
+                            string.Format(StringTable.kX(), (object)handle, (object)GetWeaponName(intendedWeaponHash)) 
                             + StringTable.kx() 
                             + GetWeaponName(weaponHash) 
                             + StringTable.kY());
 
                         // Remove the handle since this weapon has been changed
-                        dpi.Remove(handle);
+                        intendedWeapons.Remove(handle);
                     }
                 }
             }

@@ -411,17 +411,17 @@ namespace InteractV
                 if (triggeredCancel != null) {
                     // The step name is only used for the log, so it is range checked and falls
                     // back to a localized "unknown".
-                    string en = I18n.Get("runtime.end_from_step_unknown");
+                    string stepName = I18n.Get("runtime.end_from_step_unknown");
                     if (interaction.UseXmlScenario && interaction.SceneExecutor != null && interaction.SceneExecutor.IsRunning) {
                         var ctx = interaction.SceneExecutor.Context;
                         if (ctx?.Definition != null && ctx.CurrentStepIndex >= 0
                             && ctx.CurrentStepIndex < ctx.Definition.Steps.Count) {
-                            en = ctx.Definition.Steps[ctx.CurrentStepIndex]?.Name ?? I18n.Get("runtime.unknown");
+                            stepName = ctx.Definition.Steps[ctx.CurrentStepIndex]?.Name ?? I18n.Get("runtime.unknown");
                         }
                     }
                     DebugUtils.Log(config, I18n.Get("runtime.cancel_") + interaction.InteractionName + I18n.Get("runtime.cancellation_trigger")
                         + triggeredCancel + I18n.Get("runtime.stage_scenepre_step")
-                        + en + I18n.Get("runtime.d"));
+                        + stepName + I18n.Get("runtime.d"));
                     string replacement = GetConditionString(interaction, triggeredCancel, triggeredCancelDef);
                     if (!string.IsNullOrEmpty(replacement)) {
                         DebugUtils.Log(config, I18n.Get("runtime.opcancel_repla") + interaction.InteractionName + I18n.Get("runtime.with_within_the")

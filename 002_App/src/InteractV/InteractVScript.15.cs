@@ -115,17 +115,17 @@ namespace InteractV
                 Vector3 leaderPos = leader.Position;
                 Ped[] nearbyPeds = PedQuery.GetCachedPeds(leaderPos, 30f);
 
-                foreach (var ap in nearbyPeds)
+                foreach (var candidate in nearbyPeds)
                 {
                     // The cap of 4 is checked again per ped because allies are added inside this
                     // loop.
                     if (interaction.AlliesA.Count >= 4) break;
-                    if (!CanRecruitPed(ap, interaction)) continue;
+                    if (!CanRecruitPed(candidate, interaction)) continue;
 
-                    var newAlly = new Ally(ap);
-                    if (ap.IsInVehicle())
+                    var newAlly = new Ally(candidate);
+                    if (candidate.IsInVehicle())
                     {
-                        var veh = ap.CurrentVehicle;
+                        var veh = candidate.CurrentVehicle;
                         newAlly.Vehicle = veh;
                         veh.IsEngineRunning = true;
                         // Turning the siren on also makes CanRecruitPed reject this car, so no
@@ -135,14 +135,14 @@ namespace InteractV
                         // Marking the car as a mission entity keeps the game from despawning it
                         // while it is an ally's vehicle.
                         Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, veh.Handle, true, true);
-                        Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, ap.Handle, veh.Handle,
+                        Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, candidate.Handle, veh.Handle,
                             leaderPos.X, leaderPos.Y, leaderPos.Z, 15.0f, 0, veh.Model.Hash, 786603, 3.0f, true);
                     }
 
-                    PedQuery.SetRelationshipGroup(ap, StringTable.TextSlot1278());
+                    PedQuery.SetRelationshipGroup(candidate, StringTable.TextSlot1278());
                     interaction.AlliesA.Add(newAlly);
                     GangBlips.UpdateAllyBlip(newAlly, true, config);
-                    DebugUtils.Log(config, string.Format(StringTable.TextSlot1279(), ap.Handle, ap.IsInVehicle()));
+                    DebugUtils.Log(config, string.Format(StringTable.TextSlot1279(), candidate.Handle, candidate.IsInVehicle()));
                 }
             }
         }

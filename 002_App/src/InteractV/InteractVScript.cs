@@ -27,8 +27,8 @@ namespace InteractV
             GangId    gangId  = PedQuery.DetermineGangForTurf(config, target);
             string    display = gangId == GangId.None || gangId == GangId.Civil
                 ? Localize(StringTable.TextSlot281(), StringTable.TextSlot282())
-                : (config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(gangId, out var gp) && !string.IsNullOrWhiteSpace(gp.RefName)
-                    ? gp.RefName
+                : (config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(gangId, out var profile) && !string.IsNullOrWhiteSpace(profile.RefName)
+                    ? profile.RefName
                     : gangId.ToString());
             Ped player = Game.Player?.Character;
             if (player == null || !player.Exists()) { return display; }
