@@ -389,7 +389,7 @@ namespace InteractV
                 return;
             }
 
-            if (cleanupService.HasHostilesNear(engagedPed.Position, 60f))
+            if (gangRegistry.HasHostilesNear(engagedPed.Position, 60f))
             {
                 return;
             }
@@ -475,7 +475,7 @@ namespace InteractV
                 return;
             }
 
-            if (cleanupService.HasHostilesNear(player.Position, 60f))
+            if (gangRegistry.HasHostilesNear(player.Position, 60f))
             {
                 return;
             }

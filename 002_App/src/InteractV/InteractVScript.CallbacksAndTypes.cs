@@ -106,7 +106,7 @@ public partial class InteractVScript : Script
 
 	private void HandleDismissRadialOption(RadialMenuUI.RadialMenuResult result)
 	{
-		SpawnController?.RequestClose();
+		radialMenuManager?.RequestClose();
 	}
 
 	private void LogDebugMessage(string message)
@@ -137,12 +137,12 @@ public partial class InteractVScript : Script
 
 	private void RegisterGangEncounter(GangId attacker, GangId defender, Vector3 position, IReadOnlyCollection<int> pedHandles, IReadOnlyCollection<int> vehicleHandles)
 	{
-		cleanupService.RegisterConvoy(attacker, defender, position, pedHandles, vehicleHandles);
+		gangRegistry.RegisterConvoy(attacker, defender, position, pedHandles, vehicleHandles);
 	}
 
 	private bool TryStartPedTask(string eventName, Vector3 position, string responderGroupRef, Ped target)
 	{
-		return cleanupService.StartEventAtWithResponder(eventName, position, responderGroupRef, target);
+		return gangRegistry.StartEventAtWithResponder(eventName, position, responderGroupRef, target);
 	}
 
 	private void RefreshTerritoryBlips()
@@ -159,17 +159,17 @@ public partial class InteractVScript : Script
 	{
 		// Returns a fresh empty list when the service is missing, so callers can iterate without a
 		// null check.
-		return cleanupService?.ListActiveMissions() ?? new List<(int, string)>();
+		return gangRegistry?.ListActiveMissions() ?? new List<(int, string)>();
 	}
 
 	private void RemoveGangMember(int handle)
 	{
-		cleanupService?.AbortMissionByHandle(handle);
+		gangRegistry?.AbortMissionByHandle(handle);
 	}
 
 	private void ClearGangRoster()
 	{
-		cleanupService?.ResetAll();
+		gangRegistry?.ResetAll();
 	}
 
 	private IReadOnlyList<Ped> GetNearbyPeds()
@@ -179,8 +179,8 @@ public partial class InteractVScript : Script
 
 	private int GetGangMemberCount()
 	{
-		// Returns 0 when cleanupService is missing.
-		return cleanupService?.CleanupAreaNow() ?? 0;
+		// Returns 0 when gangRegistry is missing.
+		return gangRegistry?.CleanupAreaNow() ?? 0;
 	}
 
 	private IReadOnlyList<Ped> GetPedsWithinRange()
@@ -221,16 +221,16 @@ public partial class InteractVScript : Script
 
 	private bool IsInterdicted()
 	{
-		if (bribeRegistry != null)
+		if (dragController != null)
 		{
-			return bribeRegistry.IsActive();
+			return dragController.IsActive();
 		}
 		return false;
 	}
 
 	/// <summary>
 	/// The interdiction check runs before TryBeginRestraint, so no restraint is begun while the
-	/// bribe registry is active. This also requires interactionGate to be set.
+	/// drag controller is active. This also requires hostageController to be set.
 	/// </summary>
 	private bool CanInteractWith(Ped attacker, Ped target)
 	{
@@ -238,7 +238,7 @@ public partial class InteractVScript : Script
 		{
 			return false;
 		}
-		return interactionGate.TryBeginRestraint(attacker, target);
+		return hostageController.TryBeginRestraint(attacker, target);
 	}
 
 	/// <summary>
@@ -252,43 +252,43 @@ public partial class InteractVScript : Script
 			reason = LocalizationUtils.Pick(StringTable.qH(), StringTable.qh(), config?.Language);
 			return false;
 		}
-		return interactionGate.ValidateInteraction(attacker, target, out reason);
+		return hostageController.ValidateInteraction(attacker, target, out reason);
 	}
 
 	private bool IsInteractionGateOpen()
 	{
-		if (interactionGate != null)
+		if (hostageController != null)
 		{
-			return interactionGate.IsActive;
+			return hostageController.IsActive;
 		}
 		return false;
 	}
 
 	/// <summary>
-	/// Assumes bribeRegistry is set; it is not null-checked here as it is in IsInterdicted.
+	/// Assumes dragController is set; it is not null-checked here as it is in IsInterdicted.
 	/// </summary>
 	private bool TryCombatInteract(Ped dragger, Ped target, Step mode)
 	{
-		return bribeRegistry.Start(dragger, target, mode);
+		return dragController.Start(dragger, target, mode);
 	}
 
 	private bool TryCombatInteractWithReason(Ped dragger, Ped target, out string failureReason)
 	{
-		return bribeRegistry.CanStart(dragger, target, out failureReason);
+		return dragController.CanStart(dragger, target, out failureReason);
 	}
 
 	/// <summary>
-	/// The interaction gate is checked first and wins when active. Otherwise the bribe registry
-	/// decides. A missing gate or registry counts as not blocking, so with both null this returns
+	/// The hostage controller is checked first and wins when active. Otherwise the drag controller
+	/// decides. A missing controller counts as not blocking, so with both null this returns
 	/// false.
 	/// </summary>
 	private bool IsAnyGateBlocking()
 	{
-		if (interactionGate == null || !interactionGate.IsActive)
+		if (hostageController == null || !hostageController.IsActive)
 		{
-			if (bribeRegistry != null)
+			if (dragController != null)
 			{
-				return bribeRegistry.IsActive();
+				return dragController.IsActive();
 			}
 			return false;
 		}

@@ -364,7 +364,7 @@ namespace InteractV
                     interaction.SceneExecutor.End();
                 }
                 Support.PedQuery.ReleaseInteraction(config, interaction);
-                cleanupService.OnFightEnded(interaction);
+                gangRegistry.OnFightEnded(interaction);
                 InteractV.Helpers.DebugUtils.Log(config, StringTable.TextSlot1219() + interaction.InteractionName + StringTable.TextSlot1220());
             }
             else

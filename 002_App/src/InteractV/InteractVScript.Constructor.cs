@@ -115,7 +115,7 @@ namespace InteractV
             Aborted += OnAborted;
             KeyDown += InternalOnKeyDown;
             config = ConfigPersistence.LoadConfig();
-            factionEventLog = new PedVehicleScanner(LogDebugMessage);
+            pedVehicleScanner = new PedVehicleScanner(LogDebugMessage);
             // When no config loads, isInitialized stays false and only this block is skipped. The
             // services below are still built with the same config reference.
             if (config != null)
@@ -158,12 +158,12 @@ namespace InteractV
             LoadScenes();
             factionBrain = new FactionBrain(config, territory, this);
             PlayerWalletUtils.LogConfig = config;
-            ambientSystem = new StreetCashHud(config);
+            streetCashHud = new StreetCashHud(config);
             economyService = new FactionEconomyService(config, territory);
             crowdSpawner = new MilitaryPatrolManager(config, random);
-            blipTracker = new RaidSpawner(config, random);
+            raidSpawner = new RaidSpawner(config, random);
             ambientDirector = new MilitaryPatrolManager2(config, random);
-            blipTracker.RaidStarted = ReportPlayerPosition;
+            raidSpawner.RaidStarted = ReportPlayerPosition;
             combatTracker = new InteractionDispatcher(config);
             if (territory != null)
             {
@@ -176,15 +176,15 @@ namespace InteractV
                 territory.SetPedContestHandler(new Func<Ped, Ped, GangId, GangId, bool>(TryBeginInteraction));
             }
             streetCrowd = new StreetCrowdTracker(config, economyService, TryStartInteraction);
-            cleanupService = new GangRegistry(config, random, territory, factionBrain, economyService, streetCrowd, TryStartInteraction, GetActiveConquestCount);
+            gangRegistry = new GangRegistry(config, random, territory, factionBrain, economyService, streetCrowd, TryStartInteraction, GetActiveConquestCount);
             if (territory != null)
             {
                 territory.SetOnPedsContested(new Action<IReadOnlyCollection<int>>(PredicateCache.Instance.HoldBattleGetaway));
                 territory.SetOnBattleFought(new Action<GangId, GangId, GTA.Math.Vector3, IReadOnlyCollection<int>, IReadOnlyCollection<int>>(RegisterGangEncounter));
             }
-            // This must come after cleanupService is constructed, since its method is bound here.
-            SceneArrivalHandoff.Handler = cleanupService.StartInteraction;
-            courierRouter = new BystanderCallManager(config, TryStartPedTask);
+            // This must come after gangRegistry is constructed, since its method is bound here.
+            SceneArrivalHandoff.Handler = gangRegistry.StartInteraction;
+            bystanderCalls = new BystanderCallManager(config, TryStartPedTask);
             // A model that is none of the story protagonists resolves its gang from the loadout
             // models. It falls back to the default group when nothing matches.
             Ped playerPed = Game.Player?.Character;
@@ -279,42 +279,42 @@ namespace InteractV
             ambientDirector2 = new ConvoyController(config, PredicateCache.Instance.PedIsNonPlayerExisting, IsPlayerBusy);
             ambientScene = new AmbientScene(config);
             ambientDirector2.SetStateListener(ambientScene);
-            animationPlayer = new CombatDirector(config);
-            ambientDirector2.AssignTaskRunner(animationPlayer);
+            combatDirector = new CombatDirector(config);
+            ambientDirector2.AssignTaskRunner(combatDirector);
             // This is the first of three SetAllyPedCollector calls. Each passes a different
             // delegate type, so each sets a separate collector rather than replacing the last.
-            cleanupService?.SetAllyPedCollector(new Func<List<Ped>, Interaction, HashSet<int>>(ambientDirector2.A));
-            if (cleanupService != null)
+            gangRegistry?.SetAllyPedCollector(new Func<List<Ped>, Interaction, HashSet<int>>(ambientDirector2.A));
+            if (gangRegistry != null)
             {
-                ambientDirector2.A(new GangSearchCallback(cleanupService.A));
+                ambientDirector2.A(new GangSearchCallback(gangRegistry.A));
             }
             ambientDirector2.A(new VehicleSeatCallback(StartVehicleInteraction));
             ambientDirector2.A(new PedGangCallback(StartPairInteraction));
-            ambientDirector2.A(new PedCheckCallback(cleanupService.TryTriggerPedEvent));
+            ambientDirector2.A(new PedCheckCallback(gangRegistry.TryTriggerPedEvent));
             ambientDirector2.A(new PedGroupCallback(StartGroupInteraction));
             if (territory != null)
             {
-                // Without cleanupService, the second callback is passed as null.
-                ambientDirector2.A(new PedTargetCallback(territory.TryGetNearestRivalConquestSpot), cleanupService == null ? null : new GangSearchCallback(cleanupService.a));
+                // Without gangRegistry, the second callback is passed as null.
+                ambientDirector2.A(new PedTargetCallback(territory.TryGetNearestRivalConquestSpot), gangRegistry == null ? null : new GangSearchCallback(gangRegistry.a));
             }
             phoneHandler = new PhoneHandler(config);
             ambientDirector2.A(phoneHandler, new Func<string>(PredicateCache.Instance.GetNullString));
             Initialize();
             leadershipMenu = new ConquestLeadershipMenuController(config);
-            cleanupService?.SetLeadershipMenu(leadershipMenu);
-            cleanupService?.SetCompletionCallback(ClearConquestState);
-            cleanupService?.SetAllyPedCollector(new Func<ConquestVehicleConvoyContext, bool>(TryStartConvoy));
-            actorCoordinator = new PedActionMenu(config);
-            ambientDirector2.Initialize(actorCoordinator, TryStartAmbientInteraction, IsHostileGangPed, IsPedEligibleForInteraction, economyService, streetCrowd,
+            gangRegistry?.SetLeadershipMenu(leadershipMenu);
+            gangRegistry?.SetCompletionCallback(ClearConquestState);
+            gangRegistry?.SetAllyPedCollector(new Func<ConquestVehicleConvoyContext, bool>(TryStartConvoy));
+            pedActionMenu = new PedActionMenu(config);
+            ambientDirector2.Initialize(pedActionMenu, TryStartAmbientInteraction, IsHostileGangPed, IsPedEligibleForInteraction, economyService, streetCrowd,
                                         TryAssignCopInteraction, IsRivalGangPed, CallRespondersOnPed);
-            interactionGate = new App.MilitaryPatrols.HostageController(config);
+            hostageController = new App.MilitaryPatrols.HostageController(config);
             ambientDirector2.SetConversationCheck(CanInteractWith, new ConvoyController.PedPairMatcher(TryConquestInteract));
-            bribeRegistry = new PedDragController(config, IsInteractionGateOpen);
+            dragController = new PedDragController(config, IsInteractionGateOpen);
             ambientDirector2.SetConversationFilter(TryCombatInteract, new ConvoyController.PedPairValidator(TryCombatInteractWithReason));
             missionTracker = new MissionTracker(config);
-            dispatcher = new PedDiveAssist(config, null, IsAnyGateBlocking, null);
+            diveAssist = new PedDiveAssist(config, null, IsAnyGateBlocking, null);
             PedQuery.gxx = IsPlayerHeldByScript;
-            cleanupService?.SetAllyPedCollector(new Func<Ped, bool>(IsConquestParticipant));
+            gangRegistry?.SetAllyPedCollector(new Func<Ped, bool>(IsConquestParticipant));
         }
         /// <summary>
         /// Returns true if any menu, scene, session, negotiation or bodyguard prompt is active.
@@ -335,7 +335,7 @@ namespace InteractV
             {
                 return true;
             }
-            if (animationPlayer != null && animationPlayer.B())
+            if (combatDirector != null && combatDirector.B())
             {
                 return true;
             }
@@ -343,7 +343,7 @@ namespace InteractV
             {
                 return true;
             }
-            if (negotiations != null && negotiations.IsEngaged())
+            if (conquestProposals != null && conquestProposals.IsEngaged())
             {
                 return true;
             }
@@ -355,13 +355,13 @@ namespace InteractV
             {
                 return true;
             }
-            if (SpawnController != null && SpawnController.IsMenuOpen())
+            if (radialMenuManager != null && radialMenuManager.IsMenuOpen())
             {
                 return true;
             }
-            if (bodyguards != null)
+            if (phoneOperations != null)
             {
-                if (bodyguards.IsCallActive() || bodyguards.IsProposalActive())
+                if (phoneOperations.IsCallActive() || phoneOperations.IsProposalActive())
                 {
                     return true;
                 }

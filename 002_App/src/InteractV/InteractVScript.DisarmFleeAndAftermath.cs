@@ -534,15 +534,15 @@ namespace InteractV
         }
         private void UpdateRandomEvents()
         {
-            if (eventDirector == null)
+            if (statusReporter == null)
             {
-                eventDirector = new StatusReporter(new Action<string>(LogMessage));
+                statusReporter = new StatusReporter(new Action<string>(LogMessage));
             }
 
             // The reporter is created on first use with LogMessage as its sink, then refreshed
             // every call with the suppression flag, the active interaction count and the cleanup
             // busy state.
-            eventDirector.Refresh(config?.SuppressRandomEventsDuringActivity == true, PedQuery.ActiveInteractions.Count, cleanupService?.IsBusy() == true);
+            statusReporter.Refresh(config?.SuppressRandomEventsDuringActivity == true, PedQuery.ActiveInteractions.Count, gangRegistry?.IsBusy() == true);
         }
         private void ClearRuntimeState()
         {
@@ -656,7 +656,7 @@ namespace InteractV
         }
         private string GetLabelText()
         {
-            return greetingSource?.GetHornLabel();
+            return controlBindings?.GetHornLabel();
         }
         private void OnRadialVariantSelected(RadialMenuUI.RadialMenuResult result)
         {
@@ -664,7 +664,7 @@ namespace InteractV
         }
         private void OnRadialMenuAction(RadialMenuUI.RadialMenuResult _)
         {
-            SpawnController?.GoBack();
+            radialMenuManager?.GoBack();
         }
     }
 }

@@ -9,8 +9,8 @@ namespace InteractV
 {
     public partial class InteractVScript : Script
     {
-        private Animations.RadialMenuManager SpawnController;
-        private App.PhoneSettings.ControlBindings greetingSource;
+        private Animations.RadialMenuManager radialMenuManager;
+        private App.PhoneSettings.ControlBindings controlBindings;
         private RadialMenuUI.RadialMenuTheme menuTheme;
         private bool greetingPending;
         private bool animationActive;
@@ -29,7 +29,7 @@ namespace InteractV
         private string currentFactionKey;
         private string customLabel;
         private App.PhoneSettings.Seat activation;
-        private App.PhoneSettings.WeaponTracker interactionTracker;
+        private App.PhoneSettings.WeaponTracker weaponTracker;
         private ActionDispatch.PlayerInvolvementController vehicleSync;
         private int nextStateCheckTime;
         private bool isPromptShown;
@@ -81,25 +81,25 @@ namespace InteractV
         private InteractV.Runtime.FactionBrain factionBrain;
         private InteractV.Runtime.Economy.FactionEconomyService economyService;
         private App.MilitaryPatrols.MilitaryPatrolManager crowdSpawner;
-        private App.MilitaryPatrols.RaidSpawner blipTracker;
+        private App.MilitaryPatrols.RaidSpawner raidSpawner;
         private App.MilitaryPatrols.MilitaryPatrolManager2 ambientDirector;
         private ActionDispatch.InteractionDispatcher combatTracker;
         private App.Reporting.DevProfiler devProfiler;
         private InteractV.Runtime.Economy.StreetCrowdTracker streetCrowd;
-        private Animations.StreetCashHud ambientSystem;
-        private Support.BystanderCallManager courierRouter;
-        private Support.PhoneOperationController bodyguards;
-        private Support.ConquestProposalController negotiations;
+        private Animations.StreetCashHud streetCashHud;
+        private Support.BystanderCallManager bystanderCalls;
+        private Support.PhoneOperationController phoneOperations;
+        private Support.ConquestProposalController conquestProposals;
         private InteractV.Runtime.DogAllyManager dogAllies;
         private Animations.InteractionMenu combatTracker2;
         private Animations.AmbientScene ambientScene;
-        private Animations.CombatDirector animationPlayer;
+        private Animations.CombatDirector combatDirector;
         private Animations.PhoneHandler phoneHandler;
         private InteractV.UI.ConquestLeadershipMenuController leadershipMenu;
-        private Animations.PedActionMenu actorCoordinator;
-        private App.MilitaryPatrols.HostageController interactionGate;
-        private App.MilitaryPatrols.PedDragController bribeRegistry;
-        private ActionDispatch.PedDiveAssist dispatcher;
+        private Animations.PedActionMenu pedActionMenu;
+        private App.MilitaryPatrols.HostageController hostageController;
+        private App.MilitaryPatrols.PedDragController dragController;
+        private ActionDispatch.PedDiveAssist diveAssist;
         private App.Reporting.MissionTracker missionTracker;
         private int lastRecruitTime;
         private int nextPedScanTime;
@@ -132,8 +132,8 @@ namespace InteractV
         private GTA.Ped leaderA;
         private InteractV.Runtime.PedStateMachine stateMachine;
         private InteractV.Runtime.TerritoryEngine territory;
-        private App.Reporting.GangRegistry cleanupService;
-        private ActionDispatch.PedVehicleScanner factionEventLog;
+        private App.Reporting.GangRegistry gangRegistry;
+        private ActionDispatch.PedVehicleScanner pedVehicleScanner;
         private const int ModeTwoAlt = 2;
         private const int ModeOneAlt = 1;
         private const float ReachDistance = 6f;
@@ -228,7 +228,7 @@ namespace InteractV
         private const float PoliceSpreadDistance = 30f;
         private const int PoliceDespawnMs = 6000;
         private const float PoliceTrackDistance = 30f;
-        private App.Reporting.ArrestController combatState;
+        private App.Reporting.ArrestController arrestController;
         private const int HospitalTimeoutMs = 3000;
         private const int HospitalMinMs = 100;
         private const int HospitalMaxPeds = 150;
@@ -238,7 +238,7 @@ namespace InteractV
         private const float HospitalDoorAngle = 90f;
         private const int HospitalTransportMs = 1500;
         private const int HospitalRecoveryMs = 2000;
-        private Animations.PlayerDownMenu downSequencer;
+        private Animations.PlayerDownMenu downMenu;
         private bool isDownActive;
         private InteractV.Models.HospitalSpawnDefinition hospitalSpawn;
         private int hospitalPatientCount;
@@ -272,33 +272,33 @@ namespace InteractV
         private int factionMemberCount;
         private const float FactionRespawnDelay = 6f;
         private const int FactionSpawnTimeoutMs = 7000;
-        private ActionDispatch.StatusReporter eventDirector;
+        private ActionDispatch.StatusReporter statusReporter;
         private App.Reporting.ConvoyController ambientDirector2;
 
         void Initialize()
         {
-            greetingSource = App.PhoneSettings.ControlBindings.Load(config);
+            controlBindings = App.PhoneSettings.ControlBindings.Load(config);
             // Set before the enabled check, so it is true even when the feature is disabled and
             // nothing below is created.
             isInitialized2 = true;
-            if (!greetingSource.GetEnabled())
+            if (!controlBindings.GetEnabled())
             {
                 Helpers.DebugUtils.Log(config, global::Localization.StringTable.TextSlot118());
                 return;
             }
             activation = App.PhoneSettings.ModeResolver.GetDefaultMode(config);
-            interactionTracker = new App.PhoneSettings.WeaponTracker();
+            weaponTracker = new App.PhoneSettings.WeaponTracker();
 
-            vehicleSync = new ActionDispatch.PlayerInvolvementController(greetingSource.GetHornControl(), new System.Action<string>(this.LogMessage2));
+            vehicleSync = new ActionDispatch.PlayerInvolvementController(controlBindings.GetHornControl(), new System.Action<string>(this.LogMessage2));
 
             // With no ambientDirector2, the flow callbacks are not set.
             ambientDirector2?.SetFlowCallbacks(new System.Func<bool>(this.IsFlowRunning), new System.Func<string>(this.GetLabelText));
             menuTheme = CreateRadialTheme(0.06f);
-            SpawnController = new Animations.RadialMenuManager(config, menuTheme, greetingSource);
+            radialMenuManager = new Animations.RadialMenuManager(config, menuTheme, controlBindings);
             // Two overloads are registered: one receives the chosen result, the other the menu
             // being opened.
-            SpawnController.AddMenuChangedHandler(new System.Action<RadialMenuUI.RadialMenuResult?>(this.HandleMenuResult));
-            SpawnController.AddMenuChangedHandler(new System.Action<RadialMenuUI.RadialMenuDef>(this.OpenMenu));
+            radialMenuManager.AddMenuChangedHandler(new System.Action<RadialMenuUI.RadialMenuResult?>(this.HandleMenuResult));
+            radialMenuManager.AddMenuChangedHandler(new System.Action<RadialMenuUI.RadialMenuDef>(this.OpenMenu));
             Helpers.DebugUtils.Log(config, string.Format(global::Localization.StringTable.TextSlot119(), activation));
         }
 
@@ -307,7 +307,7 @@ namespace InteractV
         {
             // Nothing runs when the bindings are missing or disabled, which also covers an
             // Initialize that returned early.
-            if (greetingSource?.GetEnabled() != true) return;
+            if (controlBindings?.GetEnabled() != true) return;
 
             TryGreeting();
 
@@ -322,13 +322,13 @@ namespace InteractV
             ValidateFocus();
             SyncVehicleLink();
 
-            if (HasVehicleLink() && (ambientDirector2?.HasSessionTarget() ?? false) && greetingSource != null)
+            if (HasVehicleLink() && (ambientDirector2?.HasSessionTarget() ?? false) && controlBindings != null)
             {
                 // Both checks are needed, because IS_CONTROL_JUST_PRESSED does not report a
                 // control that is disabled this frame, while IS_DISABLED_CONTROL_JUST_PRESSED
                 // does.
-                if (GTA.Game.IsControlJustPressed(greetingSource.GetPrimaryControl())
-                    || Function.Call<bool>(Hash.IS_DISABLED_CONTROL_JUST_PRESSED, 0, (int)greetingSource.GetPrimaryControl()))
+                if (GTA.Game.IsControlJustPressed(controlBindings.GetPrimaryControl())
+                    || Function.Call<bool>(Hash.IS_DISABLED_CONTROL_JUST_PRESSED, 0, (int)controlBindings.GetPrimaryControl()))
                 {
                     // Returning here stops the same press from also reaching the menu in
                     // ProcessFrame below.
@@ -341,13 +341,13 @@ namespace InteractV
             // Weapon tracking runs only in strict mode and is told whether the menu is open.
             if (App.PhoneSettings.ModeResolver.IsStrictMode(activation))
             {
-                interactionTracker?.UpdateWeaponTracking(player, SpawnController?.IsMenuOpen() ?? false);
+                weaponTracker?.UpdateWeaponTracking(player, radialMenuManager?.IsMenuOpen() ?? false);
             }
 
             UpdatePrompt(player);
 
             // The last argument is true only in active mode while the player is fighting.
-            SpawnController?.ProcessFrame(CanOpenMenu, BuildMainMenu, ToggleRadialMenu,
+            radialMenuManager?.ProcessFrame(CanOpenMenu, BuildMainMenu, ToggleRadialMenu,
                      App.PhoneSettings.ModeResolver.IsActiveMode(activation) && IsPedInCombat(player));
         }
 
@@ -380,9 +380,9 @@ namespace InteractV
 
         void UpdatePrompt(GTA.Ped player)
         {
-            var menu = SpawnController;
+            var menu = radialMenuManager;
             // Only runs in hold mode and when the menu manager exists.
-            if (menu == null || greetingSource?.GetHoldMode() != true) return;
+            if (menu == null || controlBindings?.GetHoldMode() != true) return;
 
             int now = GTA.Game.GameTime;
             // Runs at most every 500 ms of game time.
@@ -415,20 +415,20 @@ namespace InteractV
             string reason = inCombat ? global::Localization.StringTable.TextSlot121() : global::Localization.StringTable.TextSlot120();
             if (!menu.CloseWithMessage(reason)) return;
             ambientDirector2?.SetCommandMode(false);
-            string keyLabel = greetingSource?.GetPrimaryLabel() ?? string.Empty;
+            string keyLabel = controlBindings?.GetPrimaryLabel() ?? string.Empty;
             ShowHelpText(Localize(global::Localization.StringTable.TextSlot122() + keyLabel + global::Localization.StringTable.TextSlot123(), global::Localization.StringTable.TextSlot124() + keyLabel + global::Localization.StringTable.TextSlot125()));
         }
 
         /// <summary>
         /// The menu stays shut while the mod is off, the player is busy or lacks control,
-        /// combatState is active, or a vehicle session has a target. That last case is the one
+        /// arrestController is active, or a vehicle session has a target. That last case is the one
         /// where Tick2 uses the primary control to cancel the session.
         /// </summary>
         bool CanOpenMenu()
         {
             if (!isInitialized || config == null || !config.ModEnabled) return false;
             if (IsPlayerBusy()) return false;
-            if (combatState?.IsActive() ?? false) return false;
+            if (arrestController?.IsActive() ?? false) return false;
             if (HasVehicleLink() && (ambientDirector2?.HasSessionTarget() ?? false)) return false;
             GTA.Ped player = GTA.Game.Player?.Character;
             return
@@ -509,13 +509,13 @@ namespace InteractV
 
 
             // The faction menu takes precedence. The lieutenant entry is tried only when the
-            // faction menu is off or cleanupService is missing, and both use slot 2.
-            if (ShouldUseFactionMenu() && cleanupService != null)
+            // faction menu is off or gangRegistry is missing, and both use slot 2.
+            if (ShouldUseFactionMenu() && gangRegistry != null)
             {
                 menu.AddEntry(BuildMainMenu2().AtSlot(ModeTwo));
                 entryCount++; entryLog.Add(string.Format(global::Localization.StringTable.TextSlot133(), ModeTwo));
             }
-            else if (HasGangLoadout() && bodyguards != null)
+            else if (HasGangLoadout() && phoneOperations != null)
             {
                 RadialMenuUI.RadialEntryDef? lieutenantEntry = BuildLieutenantMenu();
                 if (lieutenantEntry != null)
@@ -756,7 +756,7 @@ namespace InteractV
             var menu = BuildCrowdMenu(player, ped);
             if (menu != null)
             {
-                SpawnController?.ReplaceMenu(menu);
+                radialMenuManager?.ReplaceMenu(menu);
             }
         }
 

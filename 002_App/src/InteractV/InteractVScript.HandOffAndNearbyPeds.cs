@@ -205,11 +205,11 @@ namespace InteractV
             // Dispatch is tried only when free law matches or outnumbers the nearby criminals. Law
             // participants also need more than one free. For example, with freeLaw 1, crimsNearB 0
             // and a law participant, nothing is dispatched. With freeLaw 2 and crimsNearB 2,
-            // dispatch is tried. A null cleanupService counts as not forced.
+            // dispatch is tried. A null gangRegistry counts as not forced.
             if (freeLaw > 0 && freeLaw >= crimsNearB)
             {
                 if (freeLaw > 1 || !isLawB)
-                    forcedImportantLawMinimum = cleanupService?.TryDispatchInteraction(executedInteraction, freeLaw, crimsNearB) ?? false;
+                    forcedImportantLawMinimum = gangRegistry?.TryDispatchInteraction(executedInteraction, freeLaw, crimsNearB) ?? false;
             }
 
             // Both peds are stamped with the start time. ProcessNearbyPeds compares the player's
@@ -298,7 +298,7 @@ namespace InteractV
                 }
             }
 
-            int released = cleanupService?.GetRelationship(initiator, participant) ?? 0;
+            int released = gangRegistry?.GetRelationship(initiator, participant) ?? 0;
 
             // overlapping is a ToList copy, so removing each interaction from
             // PedQuery.ActiveInteractions inside this loop does not disturb the enumeration.
@@ -478,7 +478,7 @@ namespace InteractV
 
         private bool IsEligibleForInteraction(Ped ped)
         {
-            return cleanupService.IsPedInEncounter(ped) && !cleanupService.IsPedAllied(ped);
+            return gangRegistry.IsPedInEncounter(ped) && !gangRegistry.IsPedAllied(ped);
         }
 
         private void ReportNearbyGangEvent(
@@ -696,7 +696,7 @@ namespace InteractV
                     }
                 }
 
-                if (cleanupService.TryFindNearbyEvent(ped.Position, out string eventName, out float _))
+                if (gangRegistry.TryFindNearbyEvent(ped.Position, out string eventName, out float _))
                 {
                     PedQuery.MarkPedChecked(ped.Handle);
                     SetLastPedGroup(StringTable.TextSlot748() + definition.Name + StringTable.TextSlot1364()

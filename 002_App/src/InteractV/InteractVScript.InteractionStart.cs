@@ -168,7 +168,7 @@ private Interaction StartInteraction(Ped leaderA, Ped leaderB, GangId gangA, Gan
                 string gangBText = gangB.ToString();
                 DebugUtils.Log(config, string.Format(StringTable.TextSlot1503(), rule.Name, leaderA.Handle, leaderB.Handle, groupTypeB, gangBText));
             }
-            interaction.IsTerritoryEvent = cleanupService.IsOffensivePed(leaderA.Handle) || cleanupService.IsOffensivePed(leaderB.Handle);
+            interaction.IsTerritoryEvent = gangRegistry.IsOffensivePed(leaderA.Handle) || gangRegistry.IsOffensivePed(leaderB.Handle);
             interaction.PosA = interaction.LeaderA.Position;
             interaction.PosB = interaction.LeaderB.Position;
             interaction.ScenA = Function.Call<bool>(Hash.IS_PED_USING_ANY_SCENARIO, leaderA.Handle);
@@ -250,7 +250,7 @@ private Interaction StartInteraction(Ped leaderA, Ped leaderB, GangId gangA, Gan
             {
                 ambientDirector2?.DispatchInteraction(interaction);
             }
-            cleanupService.ReinforceLeaders(interaction);
+            gangRegistry.ReinforceLeaders(interaction);
             if (config != null && config.EnableLogs)
             {
                 string labelA = interaction.GetPedLabel(interaction.LeaderA.Handle);
@@ -490,7 +490,7 @@ private void CheckCopWeaponOffence() {
         if (suspectProfile != null && string.Equals(suspectProfile.GroupType, StringTable.TextSlot851(), StringComparison.OrdinalIgnoreCase)) {
             continue;
         }
-        if (PedQuery.IsPlayerSquadMember(suspect) || PedQuery.IsInAnyInteraction(suspect, PedQuery.ActiveInteractions) || cleanupService.IsPedInEncounter(suspect) || IsAlreadyArresting(suspect) || pedBehaviors.ContainsKey(suspect.Handle)) {
+        if (PedQuery.IsPlayerSquadMember(suspect) || PedQuery.IsInAnyInteraction(suspect, PedQuery.ActiveInteractions) || gangRegistry.IsPedInEncounter(suspect) || IsAlreadyArresting(suspect) || pedBehaviors.ContainsKey(suspect.Handle)) {
             continue;
         }
         int lastCheck;
@@ -530,12 +530,12 @@ private bool RunPedScan() {
     if (config == null) {
         return false;
     }
-    if (combatState == null) {
-        combatState = new ArrestController(config);
+    if (arrestController == null) {
+        arrestController = new ArrestController(config);
     }
-    PedFilter.SetPredicate(combatState.IsPedEngaged);
-    bool handled = combatState.Tick();
-    PedQuery.IsArrestSessionActive = combatState.IsActive();
+    PedFilter.SetPredicate(arrestController.IsPedEngaged);
+    bool handled = arrestController.Tick();
+    PedQuery.IsArrestSessionActive = arrestController.IsActive();
     ArrestController.TickCombatMonitor(config);
     return handled;
 }
@@ -545,8 +545,8 @@ private bool RunPedScan() {
 /// disposed instance.
 /// </summary>
 private void ShutdownPedScanner() {
-    combatState?.Dispose();
-    combatState = null;
+    arrestController?.Dispose();
+    arrestController = null;
     PedFilter.SetPredicate(null);
     PedQuery.IsArrestSessionActive = false;
 }

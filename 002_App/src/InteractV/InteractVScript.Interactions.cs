@@ -20,7 +20,7 @@ namespace InteractV
     {
         /// <summary>
         /// Returns true only when a scene started and its XML executor could be forced into step
-        /// "AttackPenalMan". Nearby cops are searched only when cleanupService is set; otherwise a
+        /// "AttackPenalMan". Nearby cops are searched only when gangRegistry is set; otherwise a
         /// cop is always spawned.
         /// </summary>
         private bool TryAssignCopInteraction(Ped target)
@@ -31,7 +31,7 @@ namespace InteractV
             }
 
             Ped[] nearbyPeds = PedQuery.GetAmbientPedsInRange(target.Position, 80f);
-            Ped copPed = cleanupService != null
+            Ped copPed = gangRegistry != null
                 ? FindNearestCop(target, nearbyPeds, 80f, false)
                 : null;
 
@@ -236,7 +236,7 @@ namespace InteractV
             {
                 return false;
             }
-            if ((ambientScene?.IsActive() ?? false) || (animationPlayer?.IsActive() ?? false))
+            if ((ambientScene?.IsActive() ?? false) || (combatDirector?.IsActive() ?? false))
             {
                 return false;
             }

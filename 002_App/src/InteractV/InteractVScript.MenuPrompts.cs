@@ -29,7 +29,7 @@ namespace InteractV
                 Label = Localize(StringTable.Eg(), StringTable.EH())
             }.WithIcon(StringTable.EI());
 
-            var weaponSlots = interactionTracker?.GetWeaponSlots(ped);
+            var weaponSlots = weaponTracker?.GetWeaponSlots(ped);
             if (weaponSlots != null)
                 foreach (var slot in weaponSlots)
                 {
@@ -63,7 +63,7 @@ namespace InteractV
                 return;
 
             // A missing tracker counts as a failed give, so the player sees the failure ticker.
-            if (interactionTracker?.TryGiveWeapon(ped, (WeaponHash)weaponHashValue) ?? false)
+            if (weaponTracker?.TryGiveWeapon(ped, (WeaponHash)weaponHashValue) ?? false)
             {
                 DebugUtils.Log(config, string.Format(StringTable.Em(), weaponHashValue));
                 return;
@@ -81,7 +81,7 @@ namespace InteractV
 
                 // A null result means the menu was dismissed. If the spawn menu is still open,
                 // only the location prompt is restored. Otherwise all per-menu state is reset.
-                if (SpawnController == null || !SpawnController.IsMenuOpen())
+                if (radialMenuManager == null || !radialMenuManager.IsMenuOpen())
                 {
                     ambientDirector2?.t();
                     trackedPeds.Clear();
@@ -416,7 +416,7 @@ namespace InteractV
             // A fallback label is set before any return, so callers always get a readable vehicle
             // label, even when null is returned.
             vehicleLabel = Localize(StringTable.GA(), StringTable.Ga());
-            var gang = bodyguards?.GetPlayerGang() ?? GangId.None;
+            var gang = phoneOperations?.GetPlayerGang() ?? GangId.None;
             if (gang == GangId.None || gang == GangId.Civil)
                 return null;
 
@@ -455,7 +455,7 @@ namespace InteractV
 
         private GangLoadout CreateOperation(LieutenantOperation operation, bool isSpecial, int memberCount, string spawnKey = null, int? vehicleCount = null, Mood mood = Mood.Secondary)
         {
-            var gang = bodyguards?.GetPlayerGang() ?? GangId.None;
+            var gang = phoneOperations?.GetPlayerGang() ?? GangId.None;
             if (gang == GangId.None || gang == GangId.Civil)
                 return null;
 
@@ -557,7 +557,7 @@ namespace InteractV
 
         private void RunOperation(LieutenantOperation operation, bool isSpecial, GangLoadout loadout)
         {
-            var controller = bodyguards;
+            var controller = phoneOperations;
             if (controller == null)
                 return;
 
@@ -568,7 +568,7 @@ namespace InteractV
         {
             // With the faction economy off or a non-positive cost, the fixed label is shown
             // instead of a price.
-            if (!(bodyguards?.IsFactionEconomyEnabled ?? false) || cost <= 0)
+            if (!(phoneOperations?.IsFactionEconomyEnabled ?? false) || cost <= 0)
                 return Localize(StringTable.GD(), StringTable.Gd());
 
             return FormatCountdown(cost);
@@ -616,7 +616,7 @@ namespace InteractV
         private void TryGreeting()
         {
             // Once pending, no further greeting is attempted until the flag is cleared.
-            if (greetingPending || !isInitialized || config == null || greetingSource == null)
+            if (greetingPending || !isInitialized || config == null || controlBindings == null)
                 return;
 
             var now = Game.GameTime;
@@ -627,8 +627,8 @@ namespace InteractV
 
             greetingPending = true;
             ShowNotice(LocalizationUtils.Pick(
-                greetingSource.GetPrimaryLabel() + StringTable.GI() + greetingSource.GetSecondaryLabel() + StringTable.Gi(),
-                greetingSource.GetPrimaryLabel() + StringTable.GJ() + greetingSource.GetSecondaryLabel() + StringTable.Gj(),
+                controlBindings.GetPrimaryLabel() + StringTable.GI() + controlBindings.GetSecondaryLabel() + StringTable.Gi(),
+                controlBindings.GetPrimaryLabel() + StringTable.GJ() + controlBindings.GetSecondaryLabel() + StringTable.Gj(),
                 config.Language));
             RecordGreetingTime(now);
         }

@@ -135,8 +135,8 @@ namespace InteractV
             }
 
             // Missions near both peds are ended before StartInteraction runs, so they stay ended
-            // even if the start fails. A null cleanupService counts as zero ended missions.
-            int endedMissions = cleanupService?.EndMissionsNearPeds(StringTable.TextSlot1056(), new Ped[] { context.Ped, listener }) ?? 0;
+            // even if the start fails. A null gangRegistry counts as zero ended missions.
+            int endedMissions = gangRegistry?.EndMissionsNearPeds(StringTable.TextSlot1056(), new Ped[] { context.Ped, listener }) ?? 0;
             if (StartInteraction(context.Ped, listener, gangA, gangB, definition) == null)
             {
                 return LogPedHandleState(string.Format(StringTable.TextSlot1057(), gangA, gangB), ref context);

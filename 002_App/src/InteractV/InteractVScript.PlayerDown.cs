@@ -31,9 +31,9 @@ namespace InteractV
         {
             DebugUtils.Log(config, StringTable.on());
 
-            combatState?.Reset();
+            arrestController?.Reset();
             StopCombatTask();
-            downSequencer?.Hide();
+            downMenu?.Hide();
             StopTrackingPed();
 
             hospitalSpawn = null;
@@ -353,7 +353,7 @@ namespace InteractV
                 Game.DisableControlThisFrame(GTA.Control.CharacterWheel);
                 Game.DisableControlThisFrame(GTA.Control.SelectCharacterMultiplayer);
 
-                downSequencer?.Tick();
+                downMenu?.Tick();
                 return;
             }
 
@@ -447,9 +447,9 @@ namespace InteractV
 
             // The menu is built once and reused across down sequences. The last delegate accepts
             // only peds that exist and do not belong to this script.
-            if (downSequencer == null)
+            if (downMenu == null)
             {
-                downSequencer = new PlayerDownMenu(
+                downMenu = new PlayerDownMenu(
                     config,
                     SetPlayerBlocked,
                     StartHospitalTransport,
@@ -459,12 +459,12 @@ namespace InteractV
                     ped => ped != null && ped.Exists() && !Function.Call<bool>(Hash.DOES_ENTITY_BELONG_TO_THIS_SCRIPT, ped.Handle, false));
             }
 
-            bodyguards?.RefreshProposal();
-            actorCoordinator?.Hide();
+            phoneOperations?.RefreshProposal();
+            pedActionMenu?.Hide();
             combatTracker2?.CloseAllMenus();
-            downSequencer.Show();
+            downMenu.Show();
 
-            Ped target = downSequencer.GetSelectedTarget();
+            Ped target = downMenu.GetSelectedTarget();
             DebugUtils.Log(config,
                 StringTable.oZ() +
                 string.Format(StringTable.oz(), Function.Call<int>(Hash.GET_ENTITY_HEALTH, player.Handle)) +
@@ -480,7 +480,7 @@ namespace InteractV
                 return;
 
             StopCombatTask();
-            downSequencer?.Hide();
+            downMenu?.Hide();
             hospitalSpawn = spawn;
             hospitalPatientCount = 1;
             // The fade-out must complete by this time, or RunHospitalTransport abandons the
@@ -588,8 +588,8 @@ namespace InteractV
             hospitalBedIndex = 0;
 
             Function.Call(Hash.DO_SCREEN_FADE_IN, 200);
-            downSequencer?.Show();
-            Ped target = downSequencer?.GetSelectedTarget();
+            downMenu?.Show();
+            Ped target = downMenu?.GetSelectedTarget();
             Notification.PostTicker(
                 LocalizationUtils.Pick(StringTable.Pe(), StringTable.PF(), config?.Language),
                 false,

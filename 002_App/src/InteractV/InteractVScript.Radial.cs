@@ -122,7 +122,7 @@ namespace InteractV
             internal void CancelAction(RadialMenuResult result)
             {
                 Owner.onMenuClosed = null;
-                Owner.SpawnController?.GoBack();
+                Owner.radialMenuManager?.GoBack();
             }
         }
 
@@ -164,7 +164,7 @@ namespace InteractV
             /// <summary>Calls the lieutenant for the assignment.</summary>
             internal void InvokeToken()
             {
-                Context.Owner.bodyguards?.TryStartPendingConquest(Token);
+                Context.Owner.phoneOperations?.TryStartPendingConquest(Token);
             }
         }
 

@@ -858,7 +858,7 @@ namespace InteractV
                     {
                         continue;
                     }
-                    if (PedQuery.HasDecorator(ped, PedQuery.ManagedDecorator) || cleanupService.IsPedInEncounter(ped) || PedQuery.IsHandleReserved(ped.Handle) || PedQuery.GetDecoratorFlag(ped, PedQuery.ManagedDecorator) || IsInSuitableVehicle(ped))
+                    if (PedQuery.HasDecorator(ped, PedQuery.ManagedDecorator) || gangRegistry.IsPedInEncounter(ped) || PedQuery.IsHandleReserved(ped.Handle) || PedQuery.GetDecoratorFlag(ped, PedQuery.ManagedDecorator) || IsInSuitableVehicle(ped))
                     {
                         continue;
                     }

@@ -717,7 +717,7 @@ namespace InteractV
 
         private void TriggerWeather(string weather, string variant)
         {
-            if (cleanupService == null || config == null || string.IsNullOrWhiteSpace(weather))
+            if (gangRegistry == null || config == null || string.IsNullOrWhiteSpace(weather))
             {
                 return;
             }
@@ -737,12 +737,12 @@ namespace InteractV
                 return;
             }
 
-            Notification.PostTicker(cleanupService.SpawnEventForPed(weather, variant, trigger) ? string.Format("Triggered weather '{0}' ({1}) from nearby ped {2}", weather, variant, trigger.Handle) : "Failed to trigger weather '" + weather + "'.", true, true);
+            Notification.PostTicker(gangRegistry.SpawnEventForPed(weather, variant, trigger) ? string.Format("Triggered weather '{0}' ({1}) from nearby ped {2}", weather, variant, trigger.Handle) : "Failed to trigger weather '" + weather + "'.", true, true);
         }
 
         private void TriggerEvent(string eventName, string weatherOverride)
         {
-            if (cleanupService == null || config == null || string.IsNullOrWhiteSpace(eventName))
+            if (gangRegistry == null || config == null || string.IsNullOrWhiteSpace(eventName))
             {
                 return;
             }
@@ -757,7 +757,7 @@ namespace InteractV
             // Operation "3" selects approach mode. It searches 140 m instead of 100 m, skips the
             // fallback to other gang peds, and requires a live trigger.
             bool approachMode = events != null && string.Equals(events.Operation, "3", StringComparison.OrdinalIgnoreCase);
-            Ped trigger = cleanupService.FindEventTarget(eventName, victim.Position, approachMode ? 140f : 100f);
+            Ped trigger = gangRegistry.FindEventTarget(eventName, victim.Position, approachMode ? 140f : 100f);
             if (trigger == null && !approachMode)
             {
                 trigger = FindNearestImportantPed(victim.Position, 80f);
@@ -771,7 +771,7 @@ namespace InteractV
 
             // Without a trigger, the event is placed 12 m ahead of the player.
             Vector3 eventPosition = trigger != null && trigger.Exists() ? trigger.Position : victim.Position + victim.ForwardVector * 12f;
-            Notification.PostTicker(cleanupService.StartEventWithOptions(eventName, eventPosition, weatherOverride, trigger, true, null, null) ? "Triggered event '" + eventName + "' with weather '" + weatherOverride + "'." : "Failed to trigger event '" + eventName + "'.", true, true);
+            Notification.PostTicker(gangRegistry.StartEventWithOptions(eventName, eventPosition, weatherOverride, trigger, true, null, null) ? "Triggered event '" + eventName + "' with weather '" + weatherOverride + "'." : "Failed to trigger event '" + eventName + "'.", true, true);
         }
 
         private void RefreshTerritoriesAndRivalries()

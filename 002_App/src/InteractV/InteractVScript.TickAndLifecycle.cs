@@ -94,25 +94,25 @@ namespace InteractV
 
         private void RebuildPhoneReinforcement()
         {
-            // The existing controller is always disposed. negotiations is kept across rebuilds and
+            // The existing controller is always disposed. conquestProposals is kept across rebuilds and
             // attached to each new controller.
-            bodyguards?.Dispose();
-            bodyguards = null;
+            phoneOperations?.Dispose();
+            phoneOperations = null;
 
-            if (config != null && config.PhoneReinforceEnabled && cleanupService != null && HasGangLoadout())
+            if (config != null && config.PhoneReinforceEnabled && gangRegistry != null && HasGangLoadout())
             {
-                bodyguards = new PhoneOperationController(config, cleanupService);
-                if (negotiations == null)
-                    negotiations = new ConquestProposalController(config, cleanupService);
+                phoneOperations = new PhoneOperationController(config, gangRegistry);
+                if (conquestProposals == null)
+                    conquestProposals = new ConquestProposalController(config, gangRegistry);
 
-                negotiations.AttachSession(bodyguards);
-                bodyguards.SetConquestHandler(negotiations);
+                conquestProposals.AttachSession(phoneOperations);
+                phoneOperations.SetConquestHandler(conquestProposals);
                 return;
             }
 
             // When reinforcement cannot be built, the negotiation session is released but the
             // controller object stays for a later rebuild.
-            negotiations?.ReleaseSession();
+            conquestProposals?.ReleaseSession();
         }
 
         private static List<PedSpawnState> CaptureWeapons(Ped ped)
@@ -498,9 +498,9 @@ namespace InteractV
 
             InteractV.Helpers.TickProfiler.BeginTick(config);
 
-            interactionGate?.Tick();
-            bribeRegistry?.Update();
-            dispatcher?.Tick();
+            hostageController?.Tick();
+            dragController?.Update();
+            diveAssist?.Tick();
             missionTracker?.Update();
 
             WorldReactionHost.Instance.Update(config);
@@ -539,7 +539,7 @@ namespace InteractV
                 // and there is no active combat session. isConquestRunning records that
                 // ShutdownWorld has already run, so shutdown and its ticker fire once per pause
                 // and every later blocked tick just returns.
-                if (hospitalSpawn == null && !(combatState?.HasActiveSession() ?? false) && IsControlBlocked())
+                if (hospitalSpawn == null && !(arrestController?.HasActiveSession() ?? false) && IsControlBlocked())
                 {
                     missionPauseStart = 0;
                     if (!isConquestRunning)
@@ -578,11 +578,11 @@ namespace InteractV
                 HandleControlHold();
                 combatTracker2?.UpdateMenus();
                 ambientScene?.Update();
-                animationPlayer?.Update();
+                combatDirector?.Update();
                 leadershipMenu?.Process();
                 ambientDirector2?.EndSession();
                 ambientDirector2?.CloseMenu();
-                ambientSystem?.Update();
+                streetCashHud?.Update();
 
                 // The menus and ambient updates above still run while the mod is disabled.
                 // ShutdownWorld runs once on disable, and resuming rebuilds phone reinforcement.
@@ -642,14 +642,14 @@ namespace InteractV
                 PedQuery.ProcessPending();
 
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot784());
-                factionEventLog.Scan();
+                pedVehicleScanner.Scan();
 
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot785());
                 UpdateGangSystems();
                 // Runs after UpdateGangSystems so that losing every gang loadout this tick
                 // disposes the phone controller on the same tick. RebuildPhoneReinforcement does
                 // not recreate it while HasGangLoadout is false.
-                if (bodyguards != null && !HasGangLoadout())
+                if (phoneOperations != null && !HasGangLoadout())
                     RebuildPhoneReinforcement();
                 UpdateOrders();
                 ProcessTick();
@@ -707,18 +707,18 @@ namespace InteractV
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot798());
                 crowdSpawner?.Update();
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot799());
-                blipTracker?.Update();
+                raidSpawner?.Update();
                 ambientDirector?.RefreshPatrols();
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot800());
                 streetCrowd?.Tick();
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot801());
-                courierRouter?.Tick();
+                bystanderCalls?.Tick();
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot802());
-                bodyguards?.TickCallFrame();
-                // While a convoy is active, negotiations tick only if a negotiation is already
+                phoneOperations?.TickCallFrame();
+                // While a convoy is active, conquestProposals ticks only if a negotiation is already
                 // busy.
-                if (!convoyActive || (negotiations?.IsBusy() ?? false))
-                    negotiations?.Tick();
+                if (!convoyActive || (conquestProposals?.IsBusy() ?? false))
+                    conquestProposals?.Tick();
 
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot803());
                 dogAllies?.Tick();
@@ -752,7 +752,7 @@ namespace InteractV
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot808());
                 // The cleanup pass gets true only when the speeding state holds and no convoy is
                 // active.
-                cleanupService.Tick(speedingState && !convoyActive);
+                gangRegistry.Tick(speedingState && !convoyActive);
 
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot809());
                 ProcessLlmActions();
@@ -911,7 +911,7 @@ namespace InteractV
 
             // Counts are logged before ShutdownWorld clears the active interactions and releases
             // the encounters.
-            DebugUtils.Log(config, string.Format(StringTable.TextSlot825(), PedQuery.ActiveInteractions.Count, cleanupService.LiveEncounterCount));
+            DebugUtils.Log(config, string.Format(StringTable.TextSlot825(), PedQuery.ActiveInteractions.Count, gangRegistry.LiveEncounterCount));
             // PersistSessionState runs before ShutdownWorld ends interactions and releases peds.
             PersistSessionState();
             ShutdownWorld();
@@ -922,7 +922,7 @@ namespace InteractV
             economyService?.Shutdown();
             PedQuery.Shutdown();
             ambientDirector2?.Shutdown();
-            dispatcher?.Dispose();
+            diveAssist?.Dispose();
         }
 
         private void ShutdownWorld()
@@ -930,7 +930,7 @@ namespace InteractV
             if (StepRunner.TakedownActive)
                 StepRunner.ResetPlayerState();
 
-            SpawnController?.CloseMenu();
+            radialMenuManager?.CloseMenu();
             combatTracker2?.CloseMenusAndCancelAnimTest();
 
             // Every interaction is ended before the list is cleared.
@@ -943,14 +943,14 @@ namespace InteractV
             if (released > 0)
                 DebugUtils.Log(config, string.Format(StringTable.TextSlot826(), released));
 
-            // bodyguards is nulled so that the next resume, which calls RebuildPhoneReinforcement,
+            // phoneOperations is nulled so that the next resume, which calls RebuildPhoneReinforcement,
             // builds a fresh controller. ShutdownWorld serves the mission pause, the disable path
             // and abort.
-            bodyguards?.Dispose();
-            bodyguards = null;
-            cleanupService.ResetAll();
+            phoneOperations?.Dispose();
+            phoneOperations = null;
+            gangRegistry.ResetAll();
             crowdSpawner?.Reset();
-            blipTracker?.Stop();
+            raidSpawner?.Stop();
             ambientDirector?.StopPatrols();
             PedQuery.ClearCooldowns();
             PedQuery.ClearTracked();

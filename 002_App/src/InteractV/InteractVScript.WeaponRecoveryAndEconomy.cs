@@ -723,7 +723,7 @@ namespace InteractV
         private void NotifyDefenderNearby(GangId from, GangId to, string territory)
         {
             // A flip with no new owner starts no event.
-            if (cleanupService == null || to == GangId.None) return;
+            if (gangRegistry == null || to == GangId.None) return;
             var spot = GangSpotStore.GetSpot(territory);
             if (spot == null)   return;
 
@@ -735,7 +735,7 @@ namespace InteractV
                 .FirstOrDefault(p => GetPedGang(p) == from);
             if (lead == null) return;
 
-            cleanupService.StartEventWithOptions(StringTable.dF(), center, null, lead, false, StringTable.Li(), null);
+            gangRegistry.StartEventWithOptions(StringTable.dF(), center, null, lead, false, StringTable.Li(), null);
         }
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace InteractV
             RefreshCenterIcon();
             if (focusedHandle == -1) { return; }
             Ped previewPed;
-            if (SpawnController != null && SpawnController.IsMenuOpen() && TryGetTrackedPed(focusedHandle, out previewPed)
+            if (radialMenuManager != null && radialMenuManager.IsMenuOpen() && TryGetTrackedPed(focusedHandle, out previewPed)
                 && previewPed != null && previewPed.Exists() && !previewPed.IsDead)
             {
                 return;
@@ -144,7 +144,7 @@ namespace InteractV
         }
         private void RefreshCenterIcon()
         {
-            if (SpawnController == null || !SpawnController.IsMenuOpen() || activeMenu == null || currentPed == null
+            if (radialMenuManager == null || !radialMenuManager.IsMenuOpen() || activeMenu == null || currentPed == null
                 || !currentPed.Exists() || currentPed.IsDead || ambientDirector2 == null)
             {
                 return;
@@ -194,7 +194,7 @@ namespace InteractV
             return mainEntry;
         }
         /// <summary>
-        /// Returns null when there is no cleanup service or no live player. Candidates skip slot 4:
+        /// Returns null when there is no gang registry or no live player. Candidates skip slot 4:
         /// six candidates take slots 0–3, 5 and 6, which leaves 7 for the start-scene entry.
         /// </summary>
         private RadialEntryDef BuildOperationEntry(string entryKey, int slot, string label, string leafIcon, string sceneName = null)
@@ -202,10 +202,10 @@ namespace InteractV
             var sceneContext = new PoolEntryContext();
             sceneContext.Owner = this;
             sceneContext.SceneName = sceneName;
-            if (cleanupService == null) { return null; }
+            if (gangRegistry == null) { return null; }
             var player = Game.Player?.Character;
             if (player == null || !player.Exists()) { return null; }
-            var candidates = cleanupService.FindEventTargets(StringTable.TextSlot338(), player.Position, 6);
+            var candidates = gangRegistry.FindEventTargets(StringTable.TextSlot338(), player.Position, 6);
             ambientDirector2?.ApplyAttributesToPeds(candidates);
             // ambientPeds is only added to here, never cleared, so candidates from earlier builds
             // stay resolvable.
@@ -365,7 +365,7 @@ namespace InteractV
         {
             var lieOps = new Dictionary<string, GangLoadout>(StringComparer.Ordinal);
             var lieStrategies = new Dictionary<string, GangAssignment>(StringComparer.Ordinal);
-            var activeGangId = bodyguards?.GetPlayerGang() ?? GangId.None;
+            var activeGangId = phoneOperations?.GetPlayerGang() ?? GangId.None;
             GangProfile gp = null;
             // None and Civil never map to a profile. They get no specs, so only the reinforce
             // operation can be offered.
