@@ -61,27 +61,27 @@ namespace InteractV
         private readonly Dictionary<int, PedBehaviorState> pedBehaviors = new Dictionary<int, PedBehaviorState>();
         private readonly Dictionary<int, int> pedCooldowns = new Dictionary<int, int>();
         private readonly Dictionary<int, PedOwnerContext> activeTasks = new Dictionary<int, PedOwnerContext>();
-        private readonly Dictionary<int, int> pedDistances = new Dictionary<int, int>();
+        private readonly Dictionary<int, int> fallMarkers = new Dictionary<int, int>();
         private readonly Dictionary<int, int> disarmCooldowns = new Dictionary<int, int>();
         private readonly Dictionary<int, int> claimCooldowns = new Dictionary<int, int>();
         private readonly HashSet<int> flaggedPeds = new HashSet<int>();
         private readonly Dictionary<int, WeaponHash> intendedWeapons = new Dictionary<int, WeaponHash>();
-        private int activeSceneHandle = -1;
+        private int slowdownStartTime = -1;
         private readonly Dictionary<int, DebugTextEntry> debugTexts = new Dictionary<int, DebugTextEntry>();
         private readonly Dictionary<int, int> cooldownUntil = new Dictionary<int, int>();
         private readonly Dictionary<int, int> combatStartTimes = new Dictionary<int, int>();
         private readonly Dictionary<int, string> pedDialogueKeys = new Dictionary<int, string>();
         private readonly Dictionary<int, MovementContext> pedMoodStates = new Dictionary<int, MovementContext>();
         /// <summary>
-        /// The tuning tables match keys regardless of case.
+        /// The range tables match keys regardless of case.
         /// </summary>
-        private readonly Dictionary<string, float> moneyRewards = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, float> reputationDeltas = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, float> anyGroupRanges = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, float> sameGroupRanges = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, float> differentGroupRanges = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, float> payoutMultipliers = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, float> fearWeights = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, float> openSideARanges = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, float> openSideBRanges = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> involvedTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private int lastFocusedPedHandle = -1;
+        private int ruleCacheInteractionCount = -1;
         private readonly HashSet<int> activeTargetIds = new HashSet<int>();
         private readonly HashSet<int> lockedPedIds = new HashSet<int>();
         private readonly Dictionary<int, int> lastInteractionTime = new Dictionary<int, int>();
@@ -405,13 +405,13 @@ namespace InteractV
                 return;
             }
             int modelHash = protagonistPed.Model.Hash;
-            // hostileCount holds the last model hash handled here. The rest of the method runs
+            // lastProtagonistModelHash holds the last model hash handled here. The rest of the method runs
             // once per model change, not on every call.
-            if (modelHash == hostileCount)
+            if (modelHash == lastProtagonistModelHash)
             {
                 return;
             }
-            hostileCount = modelHash;
+            lastProtagonistModelHash = modelHash;
             Protagonist protagonist = ProtagonistUtils.Resolve(modelHash);
             if (protagonist == Protagonist.Other)
             {

@@ -464,9 +464,9 @@ namespace InteractV
 
             UpdateActiveTasks();
             var now = Game.GameTime;
-            // crowdSizeTarget holds the next due time, throttling the sweep to once per 700 ms.
-            if (now < crowdSizeTarget) return;
-            crowdSizeTarget = now + 700;
+            // nextWeaponSwapTime holds the next due time, throttling the sweep to once per 700 ms.
+            if (now < nextWeaponSwapTime) return;
+            nextWeaponSwapTime = now + 700;
             SwapGangWeapons();
         }
 
@@ -484,7 +484,7 @@ namespace InteractV
                 // A standing ped is dropped from both sets, so a later fall is handled afresh.
                 if (!IsPedIncapacitated(ped))
                 {
-                    if (pedDistances.Remove(ped.Handle)) DebugUtils.Log(config, $"minigun {ped.Handle}");
+                    if (fallMarkers.Remove(ped.Handle)) DebugUtils.Log(config, $"minigun {ped.Handle}");
                     flaggedPeds.Remove(ped.Handle);
                     continue;
                 }
@@ -499,11 +499,11 @@ namespace InteractV
                 }
 
                 flaggedPeds.Remove(ped.Handle);
-                // pedDistances is used as a once-per-fall marker; the stored 1 carries no
-                // distance. HandleDeadPedWeapon runs once until the ped is seen standing again.
-                if (!pedDistances.ContainsKey(ped.Handle))
+                // fallMarkers is a once-per-fall marker; the stored 1 carries no
+                // value. HandleDeadPedWeapon runs once until the ped is seen standing again.
+                if (!fallMarkers.ContainsKey(ped.Handle))
                 {
-                    pedDistances[ped.Handle] = 1;
+                    fallMarkers[ped.Handle] = 1;
                     HandleDeadPedWeapon(ped);
                 }
             }
@@ -512,15 +512,15 @@ namespace InteractV
         private void PruneTrackedPeds()
         {
             // Skips the handle lookups when nothing is tracked.
-            if (pedDistances.Count == 0 && disarmCooldowns.Count == 0 &&
+            if (fallMarkers.Count == 0 && disarmCooldowns.Count == 0 &&
                 claimCooldowns.Count == 0 && flaggedPeds.Count == 0) return;
             int now = Game.GameTime;
             // Keys are copied so entries can be removed while looping.
-            foreach (var h in pedDistances.Keys.ToList())
+            foreach (var h in fallMarkers.Keys.ToList())
             {
                 var p = Entity.FromHandle(h) as Ped;
                 if (p == null || !p.Exists())
-                    pedDistances.Remove(h);
+                    fallMarkers.Remove(h);
             }
             foreach (var h in disarmCooldowns.Keys.ToList())
             {

@@ -127,11 +127,11 @@ namespace InteractV
             UpdateFleeingPeds();
 
             int now = Game.GameTime;
-            // factionMemberCount holds the game time of the next allowed scan. With a 500 ms
+            // nextDisarmScanTime holds the game time of the next allowed scan. With a 500 ms
             // interval at time 10000, the next scan runs at 10500 or later. Fleeing peds above are
             // still updated every tick regardless of this gate.
-            if (now < factionMemberCount) return;
-            factionMemberCount = now + config.PoliceCombatDisarmScanIntervalMs;
+            if (now < nextDisarmScanTime) return;
+            nextDisarmScanTime = now + config.PoliceCombatDisarmScanIntervalMs;
 
             UpdateInteractionTracking();
 

@@ -101,14 +101,14 @@ namespace InteractV
         private App.MilitaryPatrols.PedDragController dragController;
         private ActionDispatch.PedDiveAssist diveAssist;
         private App.Reporting.MissionTracker missionTracker;
-        private int lastRecruitTime;
+        private int nextTerritoryScanTime;
         private int nextPedScanTime;
         private int nextScanTick;
         private int nextGangRefreshTime;
         private const int SpawnTimeoutMs = 5000;
         private int lastGreetingTime;
         private bool isSpawnPending;
-        private int hostileCount;
+        private int lastProtagonistModelHash;
         private bool affiliationPrompted;
         private bool explicitAffiliation;
         private bool audioPaused;
@@ -163,7 +163,7 @@ namespace InteractV
         private const int GangPatrolRadius = 700;
         internal const int GangAlertRadius = 9000;
         private const int GangDespawnMs = 45000;
-        private int gangKillCount;
+        private int nextPickupScanTime;
         private const float GangFleeDistance = 12f;
         private const int GangReturnMs = 60000;
         private const int GangChaseMaxRange = 700;
@@ -172,11 +172,11 @@ namespace InteractV
         private const float GangMinDistance = 5f;
         private const int CrowdSpawnMaxMs = 10000;
         private const int CrowdDespawnMs = 10000;
-        private int crowdSizeTarget;
+        private int nextWeaponSwapTime;
         private const float CrowdRadius = 25f;
         private const float CrowdMinDistance = 15f;
         private const int CrowdTimeoutMs = 3000;
-        private bool isCrowdAware;
+        private bool isPlayerSpeeding;
         private const float CrowdAlertDistance = 35f;
         private const int CrowdMaxCount = 3;
         private const float CrowdMaxRange = 80f;
@@ -206,7 +206,7 @@ namespace InteractV
         private string lastPlayerGroup;
         private string lastPedGroup;
         private bool hasUnrestrictedRule;
-        private float policeHeat;
+        private float unrestrictedRange;
         private int policeUnitCount;
         private int policeWaveIndex;
         private int policeKillCount;
@@ -269,7 +269,7 @@ namespace InteractV
         private int streetControlStage;
         private bool hasCheckedTrack;
         private const int MaxFactionMembers = 6;
-        private int factionMemberCount;
+        private int nextDisarmScanTime;
         private const float FactionRespawnDelay = 6f;
         private const int FactionSpawnTimeoutMs = 7000;
         private ActionDispatch.StatusReporter statusReporter;

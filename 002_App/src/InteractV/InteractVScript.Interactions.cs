@@ -618,7 +618,7 @@ namespace InteractV
             }
             config.PlayerAffiliationExplicit = true;
             config.PlayerAffiliationChosenInGame = true;
-            hostileCount = newPlayer.Model.Hash;
+            lastProtagonistModelHash = newPlayer.Model.Hash;
             EnsureAffiliationSet();
             RebuildPhoneReinforcement();
             if (wasFollower && !playerFightFight)

@@ -165,14 +165,14 @@ namespace InteractV
             UpdateActivePickupStates();
 
             int now = Game.GameTime;
-            // gangKillCount holds the game time of the next allowed scan, so scans run at most
+            // nextPickupScanTime holds the game time of the next allowed scan, so scans run at most
             // once every 700 ms.
-            if (now < gangKillCount)
+            if (now < nextPickupScanTime)
             {
                 return;
             }
 
-            gangKillCount = now + 700;
+            nextPickupScanTime = now + 700;
             Ped[] peds = World.GetAllPeds();
             if (peds == null)
             {

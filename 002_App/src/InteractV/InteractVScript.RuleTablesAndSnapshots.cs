@@ -217,18 +217,18 @@ namespace InteractV
             List<string> sameGroupEntries;
             List<string> differentGroupEntries;
 
-            // The cache is keyed only on the number of interactions. lastFocusedPedHandle holds
+            // The cache is keyed only on the number of interactions. ruleCacheInteractionCount holds
             // the count from the last rebuild, so edits that keep the count the same keep the old
             // tables.
-            if (lastFocusedPedHandle == (interactionCount = config?.Interactions?.Count ?? 0)) return;
-            moneyRewards.Clear();
-            reputationDeltas.Clear();
+            if (ruleCacheInteractionCount == (interactionCount = config?.Interactions?.Count ?? 0)) return;
+            anyGroupRanges.Clear();
+            sameGroupRanges.Clear();
             differentGroupRanges.Clear();
-            payoutMultipliers.Clear();
-            fearWeights.Clear();
+            openSideARanges.Clear();
+            openSideBRanges.Clear();
             involvedTypes.Clear();
             hasUnrestrictedRule = false;
-            policeHeat = 0f;
+            unrestrictedRange = 0f;
             if (config?.Interactions != null)
             {
                 foreach (InteractionDefinition interactionDefinition in config.Interactions)
@@ -280,37 +280,37 @@ namespace InteractV
                         if ((!anyA && typeA == null) || (!anyB && typeB == null))
                         {
                             hasUnrestrictedRule = true;
-                            // policeHeat keeps the largest squared range among rules that apply to
+                            // unrestrictedRange keeps the largest squared range among rules that apply to
                             // every pair.
-                            policeHeat = Math.Max(policeHeat, rangeSquared);
+                            unrestrictedRange = Math.Max(unrestrictedRange, rangeSquared);
                             continue;
                         }
                         if (anyA && anyB)
                         {
                             hasUnrestrictedRule = true;
-                            policeHeat = Math.Max(policeHeat, rangeSquared);
+                            unrestrictedRange = Math.Max(unrestrictedRange, rangeSquared);
                             continue;
                         }
                         // With side A open, the entry is keyed by the single B type, and
                         // HasRuleForGroup then accepts every group.
                         if (anyA)
                         {
-                            AddMaxRange(payoutMultipliers, typeB, rangeSquared);
+                            AddMaxRange(openSideARanges, typeB, rangeSquared);
                             involvedTypes.Add(typeB);
                             continue;
                         }
                         if (anyB)
                         {
-                            AddMaxRange(fearWeights, typeA, rangeSquared);
+                            AddMaxRange(openSideBRanges, typeA, rangeSquared);
                             involvedTypes.Add(typeA);
                             continue;
                         }
                         string pairKey = MakePairKey(typeA, typeB);
                         // SameGroup wins when both flags are set. A rule with neither flag goes to
-                        // moneyRewards, which GetMaxRange consults for every pair.
+                        // anyGroupRanges, which GetMaxRange consults for every pair.
                         if (matchRule.SameGroup)
                         {
-                            AddMaxRange(reputationDeltas, pairKey, rangeSquared);
+                            AddMaxRange(sameGroupRanges, pairKey, rangeSquared);
                         }
                         else if (matchRule.DifferentGroup)
                         {
@@ -318,16 +318,16 @@ namespace InteractV
                         }
                         else
                         {
-                            AddMaxRange(moneyRewards, pairKey, rangeSquared);
+                            AddMaxRange(anyGroupRanges, pairKey, rangeSquared);
                         }
                         involvedTypes.Add(typeA);
                         involvedTypes.Add(typeB);
                     }
                 }
             }
-            lastFocusedPedHandle = interactionCount;
+            ruleCacheInteractionCount = interactionCount;
             anyGroupEntries = new List<string>();
-            using (Dictionary<string, float>.Enumerator enumerator = moneyRewards.GetEnumerator())
+            using (Dictionary<string, float>.Enumerator enumerator = anyGroupRanges.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
@@ -338,7 +338,7 @@ namespace InteractV
                 }
             }
             sameGroupEntries = new List<string>();
-            using (Dictionary<string, float>.Enumerator enumerator = reputationDeltas.GetEnumerator())
+            using (Dictionary<string, float>.Enumerator enumerator = sameGroupRanges.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
@@ -355,7 +355,7 @@ namespace InteractV
                     differentGroupEntries.Add(string.Format(StringTable.TextSlot1385(), entry.Key, (float)Math.Sqrt((double)entry.Value)));
                 }
             }
-            DebugUtils.Log(config, StringTable.TextSlot1386() + string.Join(StringTable.TextSlot153(), anyGroupEntries) + StringTable.TextSlot1387() + string.Join(StringTable.TextSlot153(), sameGroupEntries) + StringTable.TextSlot1388() + string.Join(StringTable.TextSlot153(), differentGroupEntries) + StringTable.TextSlot1389() + string.Join(StringTable.TextSlot153(), payoutMultipliers.Keys) + StringTable.TextSlot1390() + string.Join(StringTable.TextSlot153(), fearWeights.Keys) + StringTable.TextSlot1391() + string.Format(StringTable.TextSlot1392(), hasUnrestrictedRule, interactionCount));
+            DebugUtils.Log(config, StringTable.TextSlot1386() + string.Join(StringTable.TextSlot153(), anyGroupEntries) + StringTable.TextSlot1387() + string.Join(StringTable.TextSlot153(), sameGroupEntries) + StringTable.TextSlot1388() + string.Join(StringTable.TextSlot153(), differentGroupEntries) + StringTable.TextSlot1389() + string.Join(StringTable.TextSlot153(), openSideARanges.Keys) + StringTable.TextSlot1390() + string.Join(StringTable.TextSlot153(), openSideBRanges.Keys) + StringTable.TextSlot1391() + string.Format(StringTable.TextSlot1392(), hasUnrestrictedRule, interactionCount));
         }
         /// <summary>
         /// Keeps the largest value per key, so duplicate rules widen a range and never narrow it.
@@ -424,7 +424,7 @@ namespace InteractV
         private bool HasRuleForGroup(string groupType)
         {
             RebuildRules();
-            return hasUnrestrictedRule || payoutMultipliers.Count > 0 || involvedTypes.Contains(NormalizeKey(groupType));
+            return hasUnrestrictedRule || openSideARanges.Count > 0 || involvedTypes.Contains(NormalizeKey(groupType));
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace InteractV
             RebuildRules();
             if (hasUnrestrictedRule)
             {
-                return policeHeat;
+                return unrestrictedRange;
             }
             string keyA = NormalizeKey(typeA);
             string keyB = NormalizeKey(typeB);
@@ -446,23 +446,23 @@ namespace InteractV
             string reverseKey = keyB + StringTable.TextSlot2() + keyA;
             float maxRange = 0f;
             float value;
-            if (moneyRewards.TryGetValue(forwardKey, out value))
+            if (anyGroupRanges.TryGetValue(forwardKey, out value))
             {
                 maxRange = Math.Max(maxRange, value);
             }
-            if (moneyRewards.TryGetValue(reverseKey, out value))
+            if (anyGroupRanges.TryGetValue(reverseKey, out value))
             {
                 maxRange = Math.Max(maxRange, value);
             }
             // Same-group and different-group ranges count only when the caller says the pair fits;
-            // moneyRewards applies either way.
+            // anyGroupRanges applies either way.
             if (sameGroup)
             {
-                if (reputationDeltas.TryGetValue(forwardKey, out value))
+                if (sameGroupRanges.TryGetValue(forwardKey, out value))
                 {
                     maxRange = Math.Max(maxRange, value);
                 }
-                if (reputationDeltas.TryGetValue(reverseKey, out value))
+                if (sameGroupRanges.TryGetValue(reverseKey, out value))
                 {
                     maxRange = Math.Max(maxRange, value);
                 }
@@ -480,19 +480,19 @@ namespace InteractV
             }
             // Single-type entries are matched against both types, whichever side the rule left
             // open.
-            if (payoutMultipliers.TryGetValue(keyA, out value))
+            if (openSideARanges.TryGetValue(keyA, out value))
             {
                 maxRange = Math.Max(maxRange, value);
             }
-            if (payoutMultipliers.TryGetValue(keyB, out value))
+            if (openSideARanges.TryGetValue(keyB, out value))
             {
                 maxRange = Math.Max(maxRange, value);
             }
-            if (fearWeights.TryGetValue(keyA, out value))
+            if (openSideBRanges.TryGetValue(keyA, out value))
             {
                 maxRange = Math.Max(maxRange, value);
             }
-            if (fearWeights.TryGetValue(keyB, out value))
+            if (openSideBRanges.TryGetValue(keyB, out value))
             {
                 maxRange = Math.Max(maxRange, value);
             }

@@ -660,7 +660,7 @@ namespace InteractV
 
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot786());
                 ScanNearbyPeds();
-                bool speedingState = UpdateSpeedingState();
+                bool notSpeeding = UpdateSpeedingState();
                 bool convoyActive = ambientDirector2?.IsActive2() ?? false;
                 if (convoyActive)
                     DebugUtils.LogState(config, StringTable.TextSlot787(), StringTable.TextSlot788());
@@ -668,11 +668,11 @@ namespace InteractV
                 int now = Game.GameTime;
                 // Each of these blocks runs at most about once per 1000 ms. The due time is set
                 // after the work, so a slow block pushes back its own next run.
-                if (now > lastRecruitTime)
+                if (now > nextTerritoryScanTime)
                 {
                     InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot789());
                     territory?.TryScan();
-                    lastRecruitTime = now + 1000;
+                    nextTerritoryScanTime = now + 1000;
                 }
                 if (now > nextSlowScanTime)
                 {
@@ -752,7 +752,7 @@ namespace InteractV
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot808());
                 // The cleanup pass gets true only when the speeding state holds and no convoy is
                 // active.
-                gangRegistry.Tick(speedingState && !convoyActive);
+                gangRegistry.Tick(notSpeeding && !convoyActive);
 
                 InteractV.Helpers.TickProfiler.Phase(StringTable.TextSlot809());
                 ProcessLlmActions();

@@ -425,41 +425,41 @@ namespace InteractV
                 : 0f;
 
             // Vehicle speed uses hysteresis, in m/s as the ×3.6 in the log shows. The player
-            // becomes aware above 25 m/s (90 km/h) and is cleared only after staying below 15 m/s
+            // counts as speeding above 25 m/s (90 km/h) and is cleared only after staying below 15 m/s
             // (54 km/h) for 3000 ms.
-            if (!isCrowdAware && playerSpeed > 25f)
+            if (!isPlayerSpeeding && playerSpeed > 25f)
             {
-                isCrowdAware = true;
-                activeSceneHandle = -1;
+                isPlayerSpeeding = true;
+                slowdownStartTime = -1;
                 DebugUtils.Log(config, string.Format(StringTable.ky(), playerSpeed * 3.6f));
             }
-            else if (isCrowdAware)
+            else if (isPlayerSpeeding)
             {
                 if (playerSpeed < 15f)
                 {
-                    // activeSceneHandle holds the game time at which the slowdown began, and -1
+                    // slowdownStartTime holds the game time at which the slowdown began, and -1
                     // while no timer is running.
-                    if (activeSceneHandle < 0)
+                    if (slowdownStartTime < 0)
                     {
-                        activeSceneHandle = Game.GameTime;
+                        slowdownStartTime = Game.GameTime;
                     }
 
-                    if (Game.GameTime - activeSceneHandle >= 3000)
+                    if (Game.GameTime - slowdownStartTime >= 3000)
                     {
-                        isCrowdAware = false;
-                        activeSceneHandle = -1;
+                        isPlayerSpeeding = false;
+                        slowdownStartTime = -1;
                         DebugUtils.Log(config, StringTable.kZ());
                     }
                 }
                 else
                 {
                     // Any speed of 15 m/s or more restarts the slowdown timer.
-                    activeSceneHandle = -1;
+                    slowdownStartTime = -1;
                 }
             }
 
             // True means the player is not moving fast.
-            return !isCrowdAware;
+            return !isPlayerSpeeding;
         }
 
         private void EndInteraction(Interaction interaction, bool wait = false, bool endedInCombat = false)
