@@ -574,17 +574,17 @@ namespace InteractV
                     continue;
 
                 float distance = ped.Position.DistanceTo(player.Position);
-                bool fleeing = snapshot.IsEligible;
+                bool isEligible = snapshot.IsEligible;
 
                 // Pair tracking happens before the combat, flee and free checks, so fighting or
                 // fleeing peds in range are still updated.
                 if (distance <= config.PlayerInvolvementDist)
                 {
                     trackedHandles.Add(ped.Handle);
-                    UpdatePedPairInteraction(ped, player, gang, distance, fleeing);
+                    UpdatePedPairInteraction(ped, player, gang, distance, isEligible);
                 }
 
-                if (snapshot.IsInSuitableVehicle || fleeing)
+                if (snapshot.IsInSuitableVehicle || isEligible)
                     continue;
 
                 // In flaggedOnly mode, the snapshot flag replaces the CanPedInteract check.
