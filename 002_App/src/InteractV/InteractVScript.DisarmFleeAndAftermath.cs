@@ -127,11 +127,11 @@ namespace InteractV
             UpdateFleeingPeds();
 
             int now = Game.GameTime;
-            // factionMemberCount holds the game time of the next allowed scan. With a 500 ms
+            // nextDisarmScanTime holds the game time of the next allowed scan. With a 500 ms
             // interval at time 10000, the next scan runs at 10500 or later. Fleeing peds above are
             // still updated every tick regardless of this gate.
-            if (now < factionMemberCount) return;
-            factionMemberCount = now + config.PoliceCombatDisarmScanIntervalMs;
+            if (now < nextDisarmScanTime) return;
+            nextDisarmScanTime = now + config.PoliceCombatDisarmScanIntervalMs;
 
             UpdateInteractionTracking();
 
@@ -534,15 +534,15 @@ namespace InteractV
         }
         private void UpdateRandomEvents()
         {
-            if (eventDirector == null)
+            if (statusReporter == null)
             {
-                eventDirector = new StatusReporter(new Action<string>(LogMessage));
+                statusReporter = new StatusReporter(new Action<string>(LogMessage));
             }
 
             // The reporter is created on first use with LogMessage as its sink, then refreshed
             // every call with the suppression flag, the active interaction count and the cleanup
             // busy state.
-            eventDirector.Refresh(config?.SuppressRandomEventsDuringActivity == true, PedQuery.ActiveInteractions.Count, cleanupService?.IsBusy() == true);
+            statusReporter.Refresh(config?.SuppressRandomEventsDuringActivity == true, PedQuery.ActiveInteractions.Count, gangRegistry?.IsBusy() == true);
         }
         private void ClearRuntimeState()
         {
@@ -656,7 +656,7 @@ namespace InteractV
         }
         private string GetLabelText()
         {
-            return greetingSource?.GetHornLabel();
+            return controlBindings?.GetHornLabel();
         }
         private void OnRadialVariantSelected(RadialMenuUI.RadialMenuResult result)
         {
@@ -664,7 +664,7 @@ namespace InteractV
         }
         private void OnRadialMenuAction(RadialMenuUI.RadialMenuResult _)
         {
-            SpawnController?.GoBack();
+            radialMenuManager?.GoBack();
         }
     }
 }

@@ -227,8 +227,8 @@ namespace InteractV
                     return false;
                 }
             }
-            // The weapon match decides the result. Every earlier check can only reject.
-            return IsWeaponMatch(GetPedWeapon(pickupActor), weaponHash);
+            // The upgrade check decides the result. Every earlier check can only reject.
+            return IsWeaponUpgrade(GetPedWeapon(pickupActor), weaponHash);
         }
 
 
@@ -237,16 +237,16 @@ namespace InteractV
             string      currentWeapon   = GetWeaponName(GetPedWeapon(pickupActor));
             float       distance        = pickupActor.Position.DistanceTo(pickupPosition);
 
-            PedStateMachine withWhom = new PedStateMachine(pickupActor, null, StringTable.kU());
-            withWhom.SetState(new GroundWeaponPickupState(pickupActor, 15000, disarmedGangActor, pickupPosition, weaponHash, pickupProp, config));
+            PedStateMachine stateMachine = new PedStateMachine(pickupActor, null, StringTable.kU());
+            stateMachine.SetState(new GroundWeaponPickupState(pickupActor, 15000, disarmedGangActor, pickupPosition, weaponHash, pickupProp, config));
 
             // There is one context per handle, so a new recovery for the same ped replaces the old
             // one.
-            activeTasks[pickupActor.Handle] = new PedOwnerContext { Ped = pickupActor, StateMachine = withWhom };
+            activeTasks[pickupActor.Handle] = new PedOwnerContext { Ped = pickupActor, StateMachine = stateMachine };
 
-            // dpi holds the weapon the ped is meant to end up with. UpdateActiveTasks and
+            // intendedWeapons holds the weapon the ped is meant to end up with. UpdateActiveTasks and
             // CheckTrackedWeapons compare against it.
-            dpi[pickupActor.Handle] = weaponHash;
+            intendedWeapons[pickupActor.Handle] = weaponHash;
             DebugUtils.Log(config, string.Format(StringTable.ku(), (object)pickupActor.Handle, (object)currentWeapon, (object)disarmedGangActor.Handle) + string.Format(StringTable.kV(), (object)GetWeaponName(weaponHash), (object)distance));
 
         }
@@ -265,42 +265,42 @@ namespace InteractV
             var keys = activeTasks.Keys.ToList();
             foreach (int handle in keys)
             {
-                var st = activeTasks[handle];
-                // A vanished ped's dpi entry is left in place here. CheckTrackedWeapons removes it
+                var task = activeTasks[handle];
+                // A vanished ped's intendedWeapons entry is left in place here. CheckTrackedWeapons removes it
                 // once the handle no longer resolves to a living ped.
-                if (st.Ped == null || !st.Ped.Exists()) { activeTasks.Remove(handle); continue; }
+                if (task.Ped == null || !task.Ped.Exists()) { activeTasks.Remove(handle); continue; }
 
                 // Actor cannot take weapon pickups if dead
-                if (st.Ped.IsDead)
+                if (task.Ped.IsDead)
                 {
-                    dpi.Remove(handle);
-                    st.StateMachine?.SetState(null);
+                    intendedWeapons.Remove(handle);
+                    task.StateMachine?.SetState(null);
                     activeTasks.Remove(handle); continue;
                 }
                 var effectiveDebug = DebugUtils.IsActive;
-                st.StateMachine.Update(effectiveDebug);
+                task.StateMachine.Update(effectiveDebug);
 
-                if (st.StateMachine.IsStateDone())
+                if (task.StateMachine.IsStateDone())
                 {
-                    if (dpi.TryGetValue(handle, out WeaponHash spawnedWeaponHash))
+                    if (intendedWeapons.TryGetValue(handle, out WeaponHash intendedWeaponHash))
                     {
-                        WeaponHash finalWeaponHash = GetPedWeapon(st.Ped);
+                        WeaponHash finalWeaponHash = GetPedWeapon(task.Ped);
                         // A mismatch is only logged, and the entry is removed either way.
-                        if (finalWeaponHash != spawnedWeaponHash)
+                        if (finalWeaponHash != intendedWeaponHash)
                         {
                             DebugUtils.Log(config,
                                 string.Format(StringTable.kv(), (object)handle, (object)GetWeaponName(finalWeaponHash))
                                 + StringTable.kW()
-                                + GetWeaponName(spawnedWeaponHash)
+                                + GetWeaponName(intendedWeaponHash)
                                 + StringTable.kw()
                             );
                         }
 
-                        dpi.Remove(handle);
+                        intendedWeapons.Remove(handle);
                     }
 
-                    st.StateMachine.SetState(null);
-                    PedStateRegistry.UnregisterState(st.Ped, st.StateMachine);
+                    task.StateMachine.SetState(null);
+                    PedStateRegistry.UnregisterState(task.Ped, task.StateMachine);
 
                     activeTasks.Remove(handle);
                     // Stored as an end time. IsValidRivalTarget skips this ped until that time has
@@ -316,15 +316,15 @@ namespace InteractV
         { 
             if (activeTasks.Count == 0) return;
             
-            // Uses the same key copy as UpdateActiveTasks. dpi and both cooldown maps are left
+            // Uses the same key copy as UpdateActiveTasks. intendedWeapons and both cooldown maps are left
             // unchanged.
             var keys = activeTasks.Keys.ToList();
             foreach (int handle in keys)
             {
-                var st = activeTasks[handle];
-                st.StateMachine?.SetState(null);
+                var task = activeTasks[handle];
+                task.StateMachine?.SetState(null);
 
-                PedStateRegistry.UnregisterState(st.Ped, st.StateMachine);
+                PedStateRegistry.UnregisterState(task.Ped, task.StateMachine);
                 activeTasks.Remove(handle);
             }
         }
@@ -336,9 +336,9 @@ namespace InteractV
         /// </summary>
         private void CheckTrackedWeapons()
         { 
-            if (dpi.Count == 0) return;
+            if (intendedWeapons.Count == 0) return;
             
-            var keys = dpi.Keys.ToList();
+            var keys = intendedWeapons.Keys.ToList();
             foreach (int handle in keys)
             {
                 // Peds still running a pickup are handled by UpdateActiveTasks instead.
@@ -348,23 +348,23 @@ namespace InteractV
                 Ped ped = Entity.FromHandle(handle) as Ped;
                 if (ped == null || !ped.Exists() || ped.IsDead)
                 {
-                    dpi.Remove(handle);
+                    intendedWeapons.Remove(handle);
                     continue;
                 }
                         
                 WeaponHash weaponHash = GetPedWeapon(ped);
-                if (dpi.TryGetValue(handle, out WeaponHash sawnedWeaponHash))
+                if (intendedWeapons.TryGetValue(handle, out WeaponHash intendedWeaponHash))
                 { 
-                    if(weaponHash != sawnedWeaponHash)
+                    if(weaponHash != intendedWeaponHash)
                     { 
                         DebugUtils.Log(config, 
-                            string.Format(StringTable.kX(), (object)handle, (object)GetWeaponName(sawnedWeaponHash)) 
+                            string.Format(StringTable.kX(), (object)handle, (object)GetWeaponName(intendedWeaponHash)) 
                             + StringTable.kx() 
                             + GetWeaponName(weaponHash) 
                             + StringTable.kY());
 
                         // Remove the handle since this weapon has been changed
-                        dpi.Remove(handle);
+                        intendedWeapons.Remove(handle);
                     }
                 }
             }
@@ -372,38 +372,38 @@ namespace InteractV
         }
 
 
-        private GangId GetPedGang(Ped ba)
+        private GangId GetPedGang(Ped ped)
         {
-            if (ba != null && ba.Exists())
-                return PedQuery.GetGangId(config, ba);
+            if (ped != null && ped.Exists())
+                return PedQuery.GetGangId(config, ped);
             return GangId.None;
         }
-        private bool IsHostileGangPed2(Ped ba)
+        private bool IsHostileGangPed2(Ped ped)
         {
-            var gangId = GetPedGang(ba);
+            var gangId = GetPedGang(ped);
             return gangId != GangId.None && gangId != GangId.Civil && HasGangGroupType(gangId);
         }
 
-        private bool HasGangGroupType(GangId ba)
+        private bool HasGangGroupType(GangId gangId)
         {
             // A missing config, loadout map or profile gives false. The group type comparison
             // ignores case.
-            return config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(ba, out var profile) && profile != null && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
+            return config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(gangId, out var profile) && profile != null && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase);
         }
 
         private static int ToWeaponScore(WeaponHash weaponHash)
         {
-            return WeaponHashUtil.A(weaponHash);
+            return WeaponHashUtil.GetWeaponScore(weaponHash);
         }
 
-        internal static bool IsWeaponMatch(WeaponHash a, WeaponHash b)
+        internal static bool IsWeaponUpgrade(WeaponHash held, WeaponHash offered)
         {
-            return WeaponHashUtil.A(a, b);
+            return WeaponHashUtil.IsBetterWeapon(held, offered);
         }
 
         internal static WeaponHash GetPedWeapon(Ped ped)
         {
-            return WeaponHashUtil.A(ped);
+            return WeaponHashUtil.GetCurrentWeapon(ped);
         }
 
         /// <summary>Same as GetPedWeapon.</summary>
@@ -412,9 +412,9 @@ namespace InteractV
             return GetPedWeapon(ped);
         }
 
-        private static string GetWeaponName(WeaponHash h)
+        private static string GetWeaponName(WeaponHash weapon)
         {
-            return WeaponHashUtil.a(h);
+            return WeaponHashUtil.GetWeaponName(weapon);
         }
 
         private bool UpdateSpeedingState()
@@ -425,100 +425,100 @@ namespace InteractV
                 : 0f;
 
             // Vehicle speed uses hysteresis, in m/s as the ×3.6 in the log shows. The player
-            // becomes aware above 25 m/s (90 km/h) and is cleared only after staying below 15 m/s
+            // counts as speeding above 25 m/s (90 km/h) and is cleared only after staying below 15 m/s
             // (54 km/h) for 3000 ms.
-            if (!isCrowdAware && playerSpeed > 25f)
+            if (!isPlayerSpeeding && playerSpeed > 25f)
             {
-                isCrowdAware = true;
-                activeSceneHandle = -1;
+                isPlayerSpeeding = true;
+                slowdownStartTime = -1;
                 DebugUtils.Log(config, string.Format(StringTable.ky(), playerSpeed * 3.6f));
             }
-            else if (isCrowdAware)
+            else if (isPlayerSpeeding)
             {
                 if (playerSpeed < 15f)
                 {
-                    // activeSceneHandle holds the game time at which the slowdown began, and -1
+                    // slowdownStartTime holds the game time at which the slowdown began, and -1
                     // while no timer is running.
-                    if (activeSceneHandle < 0)
+                    if (slowdownStartTime < 0)
                     {
-                        activeSceneHandle = Game.GameTime;
+                        slowdownStartTime = Game.GameTime;
                     }
 
-                    if (Game.GameTime - activeSceneHandle >= 3000)
+                    if (Game.GameTime - slowdownStartTime >= 3000)
                     {
-                        isCrowdAware = false;
-                        activeSceneHandle = -1;
+                        isPlayerSpeeding = false;
+                        slowdownStartTime = -1;
                         DebugUtils.Log(config, StringTable.kZ());
                     }
                 }
                 else
                 {
                     // Any speed of 15 m/s or more restarts the slowdown timer.
-                    activeSceneHandle = -1;
+                    slowdownStartTime = -1;
                 }
             }
 
             // True means the player is not moving fast.
-            return !isCrowdAware;
+            return !isPlayerSpeeding;
         }
 
-        private void EndInteraction(Interaction at, bool wait = false, bool endedInCombat = false)
+        private void EndInteraction(Interaction interaction, bool wait = false, bool endedInCombat = false)
         {
             // wait skips economy settlement, but the aftermath still runs with the same flag.
             if (!wait)
-                this.ApplyInteractionEconomy(at);
+                this.ApplyInteractionEconomy(interaction);
             
             if (!endedInCombat)
-                territory?.OnInteractionEnded(at);
+                territory?.OnInteractionEnded(interaction);
             else
-                territory?.CancelTemporaryConquestRivalry(at);
+                territory?.CancelTemporaryConquestRivalry(interaction);
 
             int now = Game.GameTime;
             // Every non-player participant, plus every actor that left, is stamped with the end
             // time itself, not an expiry. Exited handles are stamped without an existence check.
-            if (at.LeaderA != null && at.LeaderA.Exists() && !at.LeaderA.IsPlayer)
-                beefCooldowns[at.LeaderA.Handle] = now;
-            if (at.LeaderB != null && at.LeaderB.Exists() && !at.LeaderB.IsPlayer)
-                beefCooldowns[at.LeaderB.Handle] = now;
-            foreach (var a in at.AlliesA)
+            if (interaction.LeaderA != null && interaction.LeaderA.Exists() && !interaction.LeaderA.IsPlayer)
+                beefCooldowns[interaction.LeaderA.Handle] = now;
+            if (interaction.LeaderB != null && interaction.LeaderB.Exists() && !interaction.LeaderB.IsPlayer)
+                beefCooldowns[interaction.LeaderB.Handle] = now;
+            foreach (var a in interaction.AlliesA)
                 if (a?.Ped != null && a.Ped.Exists() && !a.Ped.IsPlayer)
                     beefCooldowns[a.Ped.Handle] = now;
-            foreach (var a in at.AlliesB)
+            foreach (var a in interaction.AlliesB)
                 if (a?.Ped != null && a.Ped.Exists() && !a.Ped.IsPlayer)
                     beefCooldowns[a.Ped.Handle] = now;
-            foreach (int exitedHandle in at.ExitedActors)
+            foreach (int exitedHandle in interaction.ExitedActors)
                 beefCooldowns[exitedHandle] = now;
 
-            if (at.UseXmlScenario && at.SceneExecutor != null && at.SceneExecutor.IsRunning)
+            if (interaction.UseXmlScenario && interaction.SceneExecutor != null && interaction.SceneExecutor.IsRunning)
             {
-                DebugUtils.Log(config, StringTable.kz() + (at.InteractionName ?? StringTable.Jl()));
-                at.SceneExecutor.End();
+                DebugUtils.Log(config, StringTable.kz() + (interaction.InteractionName ?? StringTable.Jl()));
+                interaction.SceneExecutor.End();
             }
 
-            this.ResolveAftermath(at, wait);
-            PedQuery.EndInteraction(at, wait, config);
+            this.ResolveAftermath(interaction, wait);
+            PedQuery.EndInteraction(interaction, wait, config);
         }
 
 
         /// <summary>
         /// Settles the economy for an ended interaction: player standing, dealer sales and supply deliveries.
         /// </summary>
-        private void ApplyInteractionEconomy(Interaction at)
+        private void ApplyInteractionEconomy(Interaction interaction)
         {
-            if (economyService == null || !economyService.IsEnabled || at == null) return;
+            if (economyService == null || !economyService.IsEnabled || interaction == null) return;
             // Standing is applied before the name checks, so it counts for every interaction type.
-            this.ApplyStandingChange(at);
-            string interactionName = at.InteractionName ?? StringTable.IQ();
+            this.ApplyStandingChange(interaction);
+            string interactionName = interaction.InteractionName ?? StringTable.IQ();
 
             // Dealer interactions: record a sale for the dealer's gang at the dealer's position
             if (interactionName.IndexOf(StringTable.LA(), StringComparison.OrdinalIgnoreCase) >= 0 || interactionName.IndexOf(StringTable.kA(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 // Side A is the dealer when it can hold territory, otherwise side B if it can. If
                 // neither can, no sale is recorded.
-                bool dealerIsSideA = CanGangHoldTerritory(at.GangA);
+                bool dealerIsSideA = CanGangHoldTerritory(interaction.GangA);
 
-                var dealerGang  = dealerIsSideA ? at.GangA : (CanGangHoldTerritory(at.GangB) ? at.GangB : GangId.None);
-                var dealerActor = dealerIsSideA ? at.LeaderA : at.LeaderB;
+                var dealerGang  = dealerIsSideA ? interaction.GangA : (CanGangHoldTerritory(interaction.GangB) ? interaction.GangB : GangId.None);
+                var dealerActor = dealerIsSideA ? interaction.LeaderA : interaction.LeaderB;
 
                 if (dealerGang != GangId.None && dealerActor != null && dealerActor.Exists())
                     economyService.RecordDealerSale(dealerGang.Ref, dealerActor.Position);
@@ -529,20 +529,20 @@ namespace InteractV
             // Supply: the receiver pays the giver for the units delivered and gains reserve
             if (interactionName.IndexOf(StringTable.La(), StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                if (at.SupplyDeliveryUnits <= 0) return;
+                if (interaction.SupplyDeliveryUnits <= 0) return;
 
                 // Both sides must be territory gangs
-                if (!CanGangHoldTerritory(at.GangA) || !CanGangHoldTerritory(at.GangB)) return;
+                if (!CanGangHoldTerritory(interaction.GangA) || !CanGangHoldTerritory(interaction.GangB)) return;
 
-                int units       = at.SupplyDeliveryUnits;
+                int units       = interaction.SupplyDeliveryUnits;
                 // For example, 3 units at a price of 50 cost 150.
                 int totalCost   = units * economyService.Tuning.SupplyUnitPrice;
                 // GangB receives and pays, and GangA is the giver. If GangB cannot cover the whole
                 // cost, nothing is transferred and no reserve is added.
-                if (economyService.TrySpend(at.GangB.Ref, totalCost))
+                if (economyService.TrySpend(interaction.GangB.Ref, totalCost))
                 {
-                    economyService.Credit(at.GangA.Ref, totalCost);
-                    economyService.CreditReserve(at.GangB.Ref, units * economyService.Tuning.SupplyReservePerUnit);
+                    economyService.Credit(interaction.GangA.Ref, totalCost);
+                    economyService.CreditReserve(interaction.GangB.Ref, units * economyService.Tuning.SupplyReservePerUnit);
                 }
             }
 
@@ -553,7 +553,7 @@ namespace InteractV
         /// Adjusts the player's standing with their gang: a loss of standing when the player backed down,
         /// a gain when the player led a fight and the rival side was wiped out.
         /// </summary>
-        private void ApplyStandingChange(Interaction at)
+        private void ApplyStandingChange(Interaction interaction)
         {
             GangId pSideId = PedQuery.GetPlayerGang(config);
 
@@ -562,23 +562,23 @@ namespace InteractV
 
             // Backing down costs 4 and returns at once, so no gain can follow in the same
             // interaction.
-            if (at.PlayerBackedDown)
+            if (interaction.PlayerBackedDown)
             {
                 economyService.AdjustCurrentPlayerStanding(pSideId.Ref, -4f, StringTable.LB());
                 return;
             }
 
-            bool playerLeadsSideA = at.LeaderA != null && at.LeaderA.Exists() && at.LeaderA.IsPlayer;
-            bool playerLeadsSideB = at.LeaderB != null && at.LeaderB.Exists() && at.LeaderB.IsPlayer;
+            bool playerLeadsSideA = interaction.LeaderA != null && interaction.LeaderA.Exists() && interaction.LeaderA.IsPlayer;
+            bool playerLeadsSideB = interaction.LeaderB != null && interaction.LeaderB.Exists() && interaction.LeaderB.IsPlayer;
 
             // A gain requires that combat happened and that the player led one side.
-            if (!at.EverInCombat || (!playerLeadsSideA && !playerLeadsSideB))
+            if (!interaction.EverInCombat || (!playerLeadsSideA && !playerLeadsSideB))
                 return;
             
             // Side B is checked when the player leads A, and side A otherwise.
             bool rivalAlive = playerLeadsSideA
-                ? HasLiveGangMember(at.LeaderB, at.AlliesB)
-                : HasLiveGangMember(at.LeaderA, at.AlliesA);
+                ? HasLiveGangMember(interaction.LeaderB, interaction.AlliesB)
+                : HasLiveGangMember(interaction.LeaderA, interaction.AlliesA);
 
             if (!rivalAlive)
                 economyService.AdjustCurrentPlayerStanding(pSideId.Ref, 2f, StringTable.Lb());
@@ -597,16 +597,16 @@ namespace InteractV
         /// <summary>
         /// True when this gang has the territory group type and the territory engine lets it own territory.
         /// </summary>
-        private bool CanGangHoldTerritory(GangId a)
+        private bool CanGangHoldTerritory(GangId gangId)
         {
             // A missing territory engine counts as allowing ownership. GangId.None never
             // qualifies.
-            return a != GangId.None
+            return gangId != GangId.None
                 && config?.GangLoadouts != null
-                && config.GangLoadouts.TryGetValue(a, out var p)
-                && p != null
-                && string.Equals(p.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase)
-                && (territory?.CanOwnTerritory(a) ?? true);
+                && config.GangLoadouts.TryGetValue(gangId, out var profile)
+                && profile != null
+                && string.Equals(profile.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase)
+                && (territory?.CanOwnTerritory(gangId) ?? true);
         }
 
         private void NotifySpotFlipped(GangId from, GangId to, string territory)
@@ -723,7 +723,7 @@ namespace InteractV
         private void NotifyDefenderNearby(GangId from, GangId to, string territory)
         {
             // A flip with no new owner starts no event.
-            if (cleanupService == null || to == GangId.None) return;
+            if (gangRegistry == null || to == GangId.None) return;
             var spot = GangSpotStore.GetSpot(territory);
             if (spot == null)   return;
 
@@ -735,7 +735,7 @@ namespace InteractV
                 .FirstOrDefault(p => GetPedGang(p) == from);
             if (lead == null) return;
 
-            cleanupService.StartEventWithOptions(StringTable.dF(), center, null, lead, false, StringTable.Li(), null);
+            gangRegistry.StartEventWithOptions(StringTable.dF(), center, null, lead, false, StringTable.Li(), null);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace InteractV
                 Label = Localize(StringTable.Eg(), StringTable.EH())
             }.WithIcon(StringTable.EI());
 
-            var weaponSlots = interactionTracker?.GetWeaponSlots(ped);
+            var weaponSlots = weaponTracker?.GetWeaponSlots(ped);
             if (weaponSlots != null)
                 foreach (var slot in weaponSlots)
                 {
@@ -63,7 +63,7 @@ namespace InteractV
                 return;
 
             // A missing tracker counts as a failed give, so the player sees the failure ticker.
-            if (interactionTracker?.TryGiveWeapon(ped, (WeaponHash)weaponHashValue) ?? false)
+            if (weaponTracker?.TryGiveWeapon(ped, (WeaponHash)weaponHashValue) ?? false)
             {
                 DebugUtils.Log(config, string.Format(StringTable.Em(), weaponHashValue));
                 return;
@@ -81,7 +81,7 @@ namespace InteractV
 
                 // A null result means the menu was dismissed. If the spawn menu is still open,
                 // only the location prompt is restored. Otherwise all per-menu state is reset.
-                if (SpawnController == null || !SpawnController.IsMenuOpen())
+                if (radialMenuManager == null || !radialMenuManager.IsMenuOpen())
                 {
                     ambientDirector2?.t();
                     trackedPeds.Clear();
@@ -148,14 +148,14 @@ namespace InteractV
                 return;
 
             currentFactionKey = message;
-            A(message, -1, false);
+            DisplayHelpText(message, -1, false);
         }
 
         /// <summary>
         /// Shows text as help at the top left. A duration of -1 keeps it up until it is replaced
         /// or cleared; any other duration is in milliseconds. beep plays the help sound.
         /// </summary>
-        private void A(string text, int duration, bool beep)
+        private void DisplayHelpText(string text, int duration, bool beep)
         {
             if (string.IsNullOrWhiteSpace(text))
                 return;
@@ -170,11 +170,11 @@ namespace InteractV
         /// </summary>
         private void ShowHelpText(string text)
         {
-            A(text, 4000, true);
+            DisplayHelpText(text, 4000, true);
         }
 
         /// <summary>Same as ShowHelpText.</summary>
-        private void P(string text)
+        private void ShowNotice(string text)
         {
             ShowHelpText(text);
         }
@@ -183,7 +183,7 @@ namespace InteractV
         /// Records when the greeting was shown. The starting recruits are offered 3500 ms after
         /// this time.
         /// </summary>
-        private void D(int now)
+        private void RecordGreetingTime(int now)
         {
             lastGreetingTime = now;
         }
@@ -416,7 +416,7 @@ namespace InteractV
             // A fallback label is set before any return, so callers always get a readable vehicle
             // label, even when null is returned.
             vehicleLabel = Localize(StringTable.GA(), StringTable.Ga());
-            var gang = bodyguards?.GetPlayerGang() ?? GangId.None;
+            var gang = phoneOperations?.GetPlayerGang() ?? GangId.None;
             if (gang == GangId.None || gang == GangId.Civil)
                 return null;
 
@@ -455,7 +455,7 @@ namespace InteractV
 
         private GangLoadout CreateOperation(LieutenantOperation operation, bool isSpecial, int memberCount, string spawnKey = null, int? vehicleCount = null, Mood mood = Mood.Secondary)
         {
-            var gang = bodyguards?.GetPlayerGang() ?? GangId.None;
+            var gang = phoneOperations?.GetPlayerGang() ?? GangId.None;
             if (gang == GangId.None || gang == GangId.Civil)
                 return null;
 
@@ -484,7 +484,7 @@ namespace InteractV
 
             isSceneActive = true;
             hasTarget = RaycastFromCamera(player, out anchorPosition);
-            A(Localize(StringTable.GB(), StringTable.Gb()), -1, false);
+            DisplayHelpText(Localize(StringTable.GB(), StringTable.Gb()), -1, false);
             DebugUtils.Log(config, StringTable.GC());
         }
 
@@ -557,7 +557,7 @@ namespace InteractV
 
         private void RunOperation(LieutenantOperation operation, bool isSpecial, GangLoadout loadout)
         {
-            var controller = bodyguards;
+            var controller = phoneOperations;
             if (controller == null)
                 return;
 
@@ -568,7 +568,7 @@ namespace InteractV
         {
             // With the faction economy off or a non-positive cost, the fixed label is shown
             // instead of a price.
-            if (!(bodyguards?.IsFactionEconomyEnabled ?? false) || cost <= 0)
+            if (!(phoneOperations?.IsFactionEconomyEnabled ?? false) || cost <= 0)
                 return Localize(StringTable.GD(), StringTable.Gd());
 
             return FormatCountdown(cost);
@@ -610,13 +610,13 @@ namespace InteractV
         private void ToggleRadialMenu(bool enabled)
         {
             ambientDirector2?.C(enabled);
-            P(enabled ? Localize(StringTable.GH(), StringTable.Gh()) : Localize(StringTable.GG(), StringTable.Gg()));
+            ShowNotice(enabled ? Localize(StringTable.GH(), StringTable.Gh()) : Localize(StringTable.GG(), StringTable.Gg()));
         }
 
         private void TryGreeting()
         {
             // Once pending, no further greeting is attempted until the flag is cleared.
-            if (greetingPending || !isInitialized || config == null || greetingSource == null)
+            if (greetingPending || !isInitialized || config == null || controlBindings == null)
                 return;
 
             var now = Game.GameTime;
@@ -626,11 +626,11 @@ namespace InteractV
                 return;
 
             greetingPending = true;
-            P(LocalizationUtils.Pick(
-                greetingSource.GetPrimaryLabel() + StringTable.GI() + greetingSource.GetSecondaryLabel() + StringTable.Gi(),
-                greetingSource.GetPrimaryLabel() + StringTable.GJ() + greetingSource.GetSecondaryLabel() + StringTable.Gj(),
+            ShowNotice(LocalizationUtils.Pick(
+                controlBindings.GetPrimaryLabel() + StringTable.GI() + controlBindings.GetSecondaryLabel() + StringTable.Gi(),
+                controlBindings.GetPrimaryLabel() + StringTable.GJ() + controlBindings.GetSecondaryLabel() + StringTable.Gj(),
                 config.Language));
-            D(now);
+            RecordGreetingTime(now);
         }
 
         private RadialMenuUI.RadialEntryDef CreateEntry(string id, int order, string label, string icon)
