@@ -54,32 +54,32 @@ namespace InteractV.Configuration
             }
 
             Vector3 position = Position;
-            float num = float.MaxValue;
+            float closestSpotDistance = float.MaxValue;
             // First pass finds the distance from the shop to its closest parking spot.
             foreach (Vector3 parkingPosition in ParkingPositions)
             {
-                float num2 = parkingPosition.DistanceTo(position);
-                if (num2 < num)
+                float spotDistance = parkingPosition.DistanceTo(position);
+                if (spotDistance < closestSpotDistance)
                 {
-                    num = num2;
+                    closestSpotDistance = spotDistance;
                 }
             }
 
             Vector3 result = ParkingPositions[0];
-            float num3 = float.MaxValue;
-            foreach (Vector3 parkingPosition3 in ParkingPositions)
+            float bestDistanceFromCaller = float.MaxValue;
+            foreach (Vector3 candidate in ParkingPositions)
             {
                 // Spots farther from the shop than closest plus 8 qualify no longer. Example:
                 // closest at 5 keeps spots up to 13; one at 14 is skipped.
-                if (!(parkingPosition3.DistanceTo(position) > num + 8.0f))
+                if (!(candidate.DistanceTo(position) > closestSpotDistance + FarMarginOfError))
                 {
-                    float num4 = parkingPosition3.DistanceTo(from);
+                    float distanceFromCaller = candidate.DistanceTo(from);
                     // Strict less-than, so on equal distance to from the earlier spot in the list
                     // stays chosen.
-                    if (!(num4 >= num3))
+                    if (!(distanceFromCaller >= bestDistanceFromCaller))
                     {
-                        result = parkingPosition3;
-                        num3 = num4;
+                        result = candidate;
+                        bestDistanceFromCaller = distanceFromCaller;
                     }
                 }
             }
@@ -101,14 +101,14 @@ namespace InteractV.Configuration
         public static RobberyShop FindNearest(Vector3 pos, float maxDistance = 45f)
         {
             RobberyShop result = null;
-            float num = maxDistance * maxDistance;
+            float bestDistanceSquared = maxDistance * maxDistance;
             for (int i = 0; i < Shops.Count; i++)
             {
                 RobberyShop robberyShop = Shops[i];
-                float num2 = pos.DistanceToSquared(robberyShop.Position);
-                if (num2 < num)
+                float distanceSquared = pos.DistanceToSquared(robberyShop.Position);
+                if (distanceSquared < bestDistanceSquared)
                 {
-                    num = num2;
+                    bestDistanceSquared = distanceSquared;
                     result = robberyShop;
                 }
             }
@@ -124,7 +124,7 @@ namespace InteractV.Configuration
             string[] paths = (File.Exists(robberyShopsPath) ? new[] { robberyShopsPath } : null);
             try
             {
-                foreach (KeyValuePair<string, XmlDocument> mergedXml in ResourceLoader.GetMergedXmls(StringTable.bQa(), paths, (Config)null))
+                foreach (KeyValuePair<string, XmlDocument> mergedXml in ResourceLoader.GetMergedXmls(StringTable.bQa(), paths, null))
                 {
                     XmlNodeList xmlNodeList = mergedXml.Value.SelectNodes(StringTable.bQB());
                     if (xmlNodeList == null)
@@ -132,36 +132,36 @@ namespace InteractV.Configuration
                         continue;
                     }
 
-                    foreach (XmlNode item in xmlNodeList)
+                    foreach (XmlNode shopNode in xmlNodeList)
                     {
-                        float num = ReadFloat(item, StringTable.aWH());
-                        float num2 = ReadFloat(item, StringTable.BeX());
-                        float num3 = ReadFloat(item, StringTable.Bex());
+                        float x = ReadFloat(shopNode, StringTable.aWH());
+                        float y = ReadFloat(shopNode, StringTable.BeX());
+                        float z = ReadFloat(shopNode, StringTable.Bex());
                         // A node whose three coordinates all read as 0 (missing or unparsable) is
                         // skipped as having no position.
-                        if (!(num == 0f) || !(num2 == 0f) || !(num3 == 0f))
+                        if (!(x == 0f) || !(y == 0f) || !(z == 0f))
                         {
                             RobberyShop robberyShop = new RobberyShop
                             {
-                                Name = ReadString(item, StringTable.agG()) ?? string.Format(StringTable.bQb(), Shops.Count + 1),
-                                X = num,
-                                Y = num2,
-                                Z = num3,
-                                SearchRadius = Math.Max(10f, ReadFloat(item, StringTable.bdc(), 35f)),
-                                EntryRadius = Math.Max(3f, ReadFloat(item, StringTable.BEy(), 12f)),
-                                ShopkeeperDefenseChance = Math.Max(0, Math.Min(100, ReadInt(item, StringTable.bQC(), 20)))
+                                Name = ReadString(shopNode, StringTable.agG()) ?? string.Format(StringTable.bQb(), Shops.Count + 1),
+                                X = x,
+                                Y = y,
+                                Z = z,
+                                SearchRadius = Math.Max(10f, ReadFloat(shopNode, StringTable.bdc(), 35f)),
+                                EntryRadius = Math.Max(3f, ReadFloat(shopNode, StringTable.BEy(), 12f)),
+                                ShopkeeperDefenseChance = Math.Max(0, Math.Min(100, ReadInt(shopNode, StringTable.bQC(), 20)))
                             };
 
-                            foreach (XmlNode item2 in item.SelectNodes(StringTable.bBi()))
+                            foreach (XmlNode parkingNode in shopNode.SelectNodes(StringTable.bBi()))
                             {
                                 // NaN fallback lets a spot with any missing or invalid coordinate
                                 // be dropped, while a real 0 is kept.
-                                float num4 = ReadFloat(item2, StringTable.aWH(), float.NaN);
-                                float num5 = ReadFloat(item2, StringTable.BeX(), float.NaN);
-                                float num6 = ReadFloat(item2, StringTable.Bex(), float.NaN);
-                                if (!float.IsNaN(num4) && !float.IsNaN(num5) && !float.IsNaN(num6))
+                                float parkingX = ReadFloat(parkingNode, StringTable.aWH(), float.NaN);
+                                float parkingY = ReadFloat(parkingNode, StringTable.BeX(), float.NaN);
+                                float parkingZ = ReadFloat(parkingNode, StringTable.Bex(), float.NaN);
+                                if (!float.IsNaN(parkingX) && !float.IsNaN(parkingY) && !float.IsNaN(parkingZ))
                                 {
-                                    robberyShop.ParkingPositions.Add(new Vector3(num4, num5, num6));
+                                    robberyShop.ParkingPositions.Add(new Vector3(parkingX, parkingY, parkingZ));
                                 }
                             }
 

@@ -61,16 +61,16 @@ namespace InteractV.Configuration
                     return;
                 }
 
-                foreach (XmlNode item in xmlNodeList)
+                foreach (XmlNode positionNode in xmlNodeList)
                 {
                     ScenarioPosition scenarioPosition = new ScenarioPosition
                     {
-                        X = ScenePositionStore.ReadFloat(item, StringTable.aWH()),
-                        Y = ScenePositionStore.ReadFloat(item, StringTable.BeX()),
-                        Z = ScenePositionStore.ReadFloat(item, StringTable.Bex()),
-                        Heading = ScenePositionStore.ReadFloat(item, StringTable.avK()),
-                        Zone = ScenePositionStore.ReadString(item, StringTable.BsW()),
-                        GangRefName = ScenePositionStore.ReadString(item, StringTable.gr())
+                        X = ScenePositionStore.ReadFloat(positionNode, StringTable.aWH()),
+                        Y = ScenePositionStore.ReadFloat(positionNode, StringTable.BeX()),
+                        Z = ScenePositionStore.ReadFloat(positionNode, StringTable.Bex()),
+                        Heading = ScenePositionStore.ReadFloat(positionNode, StringTable.avK()),
+                        Zone = ScenePositionStore.ReadString(positionNode, StringTable.BsW()),
+                        GangRefName = ScenePositionStore.ReadString(positionNode, StringTable.gr())
                     };
                     // Entries without a zone attribute are dropped, since zone lookups could never
                     // match them.
@@ -144,12 +144,12 @@ namespace InteractV.Configuration
         {
             List<ScenarioPosition> list = new List<ScenarioPosition>();
             // Compare squared XY distance against squared radius.
-            float num = radius * radius;
+            float radiusSquared = radius * radius;
             foreach (ScenarioPosition item in All)
             {
-                float num2 = item.X - center.X;
-                float num3 = item.Y - center.Y;
-                if (num2 * num2 + num3 * num3 <= num)
+                float dx = item.X - center.X;
+                float dy = item.Y - center.Y;
+                if (dx * dx + dy * dy <= radiusSquared)
                 {
                     list.Add(item);
                 }
@@ -170,10 +170,10 @@ namespace InteractV.Configuration
                 {
                     // The gang attribute text is written only when a gang is set, otherwise a
                     // different string table fragment takes its place.
-                    string value = ((!string.IsNullOrEmpty(item.GangRefName)) ? StringTable.bQe() + item.GangRefName + StringTable.agw() : StringTable.IQ());
+                    string gangAttribute = ((!string.IsNullOrEmpty(item.GangRefName)) ? StringTable.bQe() + item.GangRefName + StringTable.agw() : StringTable.IQ());
                     // Invariant culture keeps decimal points in the written numbers so Load parses
                     // them back in any locale.
-                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), item.X, item.Y, item.Z, item.Heading, item.Zone, value, Environment.NewLine);
+                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), item.X, item.Y, item.Z, item.Heading, item.Zone, gangAttribute, Environment.NewLine);
                 }
 
                 stringBuilder.AppendLine(StringTable.bQf());
