@@ -251,18 +251,18 @@ namespace InteractV.Configuration
                     Solo = GetAttr(targetNode, StringTable.boe(), false),
                     Radius = GetAttr(targetNode, StringTable.jw(), 15f)
                 };
-                string text = GetAttr(targetNode, StringTable.apY());
-                if (!string.IsNullOrEmpty(text))
+                string groupsText = GetAttr(targetNode, StringTable.apY());
+                if (!string.IsNullOrEmpty(groupsText))
                 {
-                    string[] array = text.Split(new char[]
+                    string[] groupNames = groupsText.Split(new char[]
                     {
                         ','
                     });
-                    foreach (string text2 in array)
+                    foreach (string groupName in groupNames)
                     {
-                        if (!string.IsNullOrWhiteSpace(text2))
+                        if (!string.IsNullOrWhiteSpace(groupName))
                         {
-                            targetSpec.Groups.Add(text2.Trim());
+                            targetSpec.Groups.Add(groupName.Trim());
                         }
                     }
                 }
@@ -322,7 +322,7 @@ namespace InteractV.Configuration
             }
 
             // Inherited cancel conditions come before the event's own, as with start conditions.
-            if (cancelPack != null) foreach (ConditionDef conditionDef2 in cancelPack) eventDefinition.CancelConditions.Add(Clone(conditionDef2));
+            if (cancelPack != null) foreach (ConditionDef conditionDef in cancelPack) eventDefinition.CancelConditions.Add(Clone(conditionDef));
             XmlNode cancelNode = node.SelectSingleNode(StringTable.aJC());
             if (cancelNode != null)
             {
