@@ -126,23 +126,23 @@ namespace InteractV.Runtime
 
             inter.NextPoliceCheckTime = Game.GameTime + 1000;
             bool isPolice = string.Equals(groupType, StringTable.GroupTypePolice(), StringComparison.OrdinalIgnoreCase);
-            foreach (Ped item in PedQuery.GetNearbyPeds(inter.LeaderA.Position, radius))
+            foreach (Ped nearbyPed in PedQuery.GetNearbyPeds(inter.LeaderA.Position, radius))
             {
-                if (item == null || !item.Exists() || item.IsDead || !item.IsAlive || item.IsPlayer || IsInteractionPed(inter, item))
+                if (nearbyPed == null || !nearbyPed.Exists() || nearbyPed.IsDead || !nearbyPed.IsAlive || nearbyPed.IsPlayer || IsInteractionPed(inter, nearbyPed))
                 {
                     continue;
                 }
 
                 // A ped with a gang profile is judged only by its group type. The native ped-type
                 // check below runs only for peds with no profile, and only for the police group.
-                GangProfile gangProfile = PedQuery.GetGangProfile(config, item);
+                GangProfile gangProfile = PedQuery.GetGangProfile(config, nearbyPed);
                 if (gangProfile != null)
                 {
                     if (string.Equals(gangProfile.GroupType, groupType, StringComparison.OrdinalIgnoreCase))
                     {
                         if (isPolice)
                         {
-                            DebugUtils.Log(config, $"[CancelEvaluator][WATCH_COP] Match! {inter.InteractionName} cancelled by {gangProfile.GroupType} group ped {item.Handle} at {inter.LeaderA.Position.DistanceTo(item.Position)}m");
+                            DebugUtils.Log(config, $"[CancelEvaluator][WATCH_COP] Match! {inter.InteractionName} cancelled by {gangProfile.GroupType} group ped {nearbyPed.Handle} at {inter.LeaderA.Position.DistanceTo(nearbyPed.Position)}m");
                         }
 
                         return true;
@@ -156,11 +156,11 @@ namespace InteractV.Runtime
                     continue;
                 }
 
-                int pedType = Function.Call<int>(unchecked((Hash)(-70476366192974276L)), item.Handle);
+                int pedType = Function.Call<int>(unchecked((Hash)(-70476366192974276L)), nearbyPed.Handle);
                 // Only these two ped-type values count as a match. Any other value is ignored.
                 if (pedType == 6 || pedType == 27)
                 {
-                    DebugUtils.Log(config, $"[CancelEvaluator][WATCH_COP] Match! {inter.InteractionName} cancelled by {pedType} LE ped {item.Handle} at {inter.LeaderA.Position.DistanceTo(item.Position)}m");
+                    DebugUtils.Log(config, $"[CancelEvaluator][WATCH_COP] Match! {inter.InteractionName} cancelled by {pedType} LE ped {nearbyPed.Handle} at {inter.LeaderA.Position.DistanceTo(nearbyPed.Position)}m");
                     return true;
                 }
             }
@@ -188,11 +188,11 @@ namespace InteractV.Runtime
 
             if (inter.AlliesA != null)
             {
-                foreach (Ally item in inter.AlliesA)
+                foreach (Ally ally in inter.AlliesA)
                 {
                     // Null ally entries and allies with no ped are skipped, so sparse ally lists
                     // are allowed here.
-                    if (((item != null) ? item.Ped : null) != null && item.Ped.Exists() && item.Ped.Handle == handle)
+                    if (((ally != null) ? ally.Ped : null) != null && ally.Ped.Exists() && ally.Ped.Handle == handle)
                     {
                         return true;
                     }
@@ -201,9 +201,9 @@ namespace InteractV.Runtime
 
             if (inter.AlliesB != null)
             {
-                foreach (Ally item2 in inter.AlliesB)
+                foreach (Ally ally in inter.AlliesB)
                 {
-                    if (((item2 != null) ? item2.Ped : null) != null && item2.Ped.Exists() && item2.Ped.Handle == handle)
+                    if (((ally != null) ? ally.Ped : null) != null && ally.Ped.Exists() && ally.Ped.Handle == handle)
                     {
                         return true;
                     }
@@ -228,15 +228,15 @@ namespace InteractV.Runtime
             bool shooting = false;
             if (bulletsInArea)
             {
-                foreach (Ped item in PedQuery.GetNearbyPeds(position, radius))
+                foreach (Ped nearbyPed in PedQuery.GetNearbyPeds(position, radius))
                 {
-                    if (item == null || !item.Exists() || item.IsDead || item.IsPlayer || IsInteractionPed(inter, item))
+                    if (nearbyPed == null || !nearbyPed.Exists() || nearbyPed.IsDead || nearbyPed.IsPlayer || IsInteractionPed(inter, nearbyPed))
                     {
                         continue;
                     }
 
                     // Stun gun fire does not count as shooting.
-                    if (item.IsShooting && item.Weapons.Current.Hash != WeaponHash.StunGun)
+                    if (nearbyPed.IsShooting && nearbyPed.Weapons.Current.Hash != WeaponHash.StunGun)
                     {
                         shooting = true;
                         break;
@@ -277,17 +277,17 @@ namespace InteractV.Runtime
         {
             // Unlike IsInteractionPed, this loop has no null checks on the ally lists or entries.
             // The lists must be non-null and contain no null entries.
-            foreach (Ally item in inter.AlliesA)
+            foreach (Ally ally in inter.AlliesA)
             {
-                if (item.Ped != null && item.Ped.Exists() && item.Ped.IsDead)
+                if (ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsDead)
                 {
                     return true;
                 }
             }
 
-            foreach (Ally item2 in inter.AlliesB)
+            foreach (Ally ally in inter.AlliesB)
             {
-                if (item2.Ped != null && item2.Ped.Exists() && item2.Ped.IsDead)
+                if (ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsDead)
                 {
                     return true;
                 }
@@ -316,19 +316,19 @@ namespace InteractV.Runtime
                 handles.Add(inter.LeaderB.Handle);
             }
 
-            foreach (Ally item3 in inter.AlliesA)
+            foreach (Ally ally in inter.AlliesA)
             {
-                if (item3.Ped != null && item3.Ped.Exists())
+                if (ally.Ped != null && ally.Ped.Exists())
                 {
-                    handles.Add(item3.Ped.Handle);
+                    handles.Add(ally.Ped.Handle);
                 }
             }
 
-            foreach (Ally item4 in inter.AlliesB)
+            foreach (Ally ally in inter.AlliesB)
             {
-                if (item4.Ped != null && item4.Ped.Exists())
+                if (ally.Ped != null && ally.Ped.Exists())
                 {
-                    handles.Add(item4.Ped.Handle);
+                    handles.Add(ally.Ped.Handle);
                 }
             }
 
@@ -343,19 +343,19 @@ namespace InteractV.Runtime
                 alivePeds.Add(inter.LeaderB);
             }
 
-            foreach (Ally item5 in inter.AlliesA)
+            foreach (Ally ally in inter.AlliesA)
             {
-                if (item5.Ped != null && item5.Ped.Exists() && !item5.Ped.IsDead)
+                if (ally.Ped != null && ally.Ped.Exists() && !ally.Ped.IsDead)
                 {
-                    alivePeds.Add(item5.Ped);
+                    alivePeds.Add(ally.Ped);
                 }
             }
 
-            foreach (Ally item6 in inter.AlliesB)
+            foreach (Ally ally in inter.AlliesB)
             {
-                if (item6.Ped != null && item6.Ped.Exists() && !item6.Ped.IsDead)
+                if (ally.Ped != null && ally.Ped.Exists() && !ally.Ped.IsDead)
                 {
-                    alivePeds.Add(item6.Ped);
+                    alivePeds.Add(ally.Ped);
                 }
             }
 
@@ -365,17 +365,17 @@ namespace InteractV.Runtime
                 return true;
             }
 
-            foreach (Ped item7 in alivePeds)
+            foreach (Ped ped in alivePeds)
             {
-                if (!Function.Call<bool>((Hash)6944368192628204689UL, item7.Handle))
+                if (!Function.Call<bool>((Hash)6944368192628204689UL, ped.Handle))
                 {
                     continue;
                 }
 
                 bool engagedWithMember = false;
-                foreach (int item8 in handles)
+                foreach (int memberHandle in handles)
                 {
-                    if (item8 != item7.Handle && Function.Call<bool>(unchecked((Hash)(-4004430328424792840L)), item7.Handle, item8, true))
+                    if (memberHandle != ped.Handle && Function.Call<bool>(unchecked((Hash)(-4004430328424792840L)), ped.Handle, memberHandle, true))
                     {
                         engagedWithMember = true;
                         break;
@@ -384,7 +384,7 @@ namespace InteractV.Runtime
 
                 // This native is called for every ped that passed the first check, whether or not
                 // an engagement was found.
-                Function.Call(unchecked((Hash)(-6400501506836665158L)), item7.Handle);
+                Function.Call(unchecked((Hash)(-6400501506836665158L)), ped.Handle);
                 // The first live ped that passes the first check but is not engaged with any
                 // member makes this fire.
                 if (!engagedWithMember)
@@ -423,15 +423,15 @@ namespace InteractV.Runtime
                 return false;
             }
 
-            foreach (Ped item in PedQuery.GetNearbyPeds(inter.LeaderA.Position, radius))
+            foreach (Ped nearbyPed in PedQuery.GetNearbyPeds(inter.LeaderA.Position, radius))
             {
-                if (item == null || !item.Exists() || item.IsDead || item.IsPlayer || IsInteractionPed(inter, item))
+                if (nearbyPed == null || !nearbyPed.Exists() || nearbyPed.IsDead || nearbyPed.IsPlayer || IsInteractionPed(inter, nearbyPed))
                 {
                     continue;
                 }
 
                 // Any current weapon other than unarmed or the stun gun counts.
-                if (item.Weapons.Current.Hash != WeaponHash.Unarmed && item.Weapons.Current.Hash != WeaponHash.StunGun)
+                if (nearbyPed.Weapons.Current.Hash != WeaponHash.Unarmed && nearbyPed.Weapons.Current.Hash != WeaponHash.StunGun)
                 {
                     return true;
                 }
@@ -464,17 +464,17 @@ namespace InteractV.Runtime
                 return true;
             }
 
-            foreach (Ally item in inter.AlliesA)
+            foreach (Ally ally in inter.AlliesA)
             {
-                if (item.Ped != null && item.Ped.Exists() && !item.Ped.IsDead && PlayerAggressionWith(item.Ped, player))
+                if (ally.Ped != null && ally.Ped.Exists() && !ally.Ped.IsDead && PlayerAggressionWith(ally.Ped, player))
                 {
                     return true;
                 }
             }
 
-            foreach (Ally item2 in inter.AlliesB)
+            foreach (Ally ally in inter.AlliesB)
             {
-                if (item2.Ped != null && item2.Ped.Exists() && !item2.Ped.IsDead && PlayerAggressionWith(item2.Ped, player))
+                if (ally.Ped != null && ally.Ped.Exists() && !ally.Ped.IsDead && PlayerAggressionWith(ally.Ped, player))
                 {
                     return true;
                 }
