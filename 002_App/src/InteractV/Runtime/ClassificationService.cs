@@ -15,7 +15,7 @@ namespace InteractV.Runtime
         /// <summary>
         /// Static mapping of native trigger → (classification option, confidence).
         /// </summary>
-        private static readonly Dictionary<string, ValueTuple<string, float>> A = new Dictionary<string, ValueTuple<string, float>>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, ValueTuple<string, float>> TriggerClassifications = new Dictionary<string, ValueTuple<string, float>>(StringComparer.OrdinalIgnoreCase)
         {
             // Aggression — gunfire / violence indicators
             { StringTable.AggressionTrigger1(), new ValueTuple<string, float>(StringTable.AggressionLabel(), 0.9f) },
@@ -71,7 +71,7 @@ namespace InteractV.Runtime
 
             ValueTuple<string, float> result;
             // An exact table hit takes priority over the keyword scan.
-            if (A.TryGetValue(nativeTrigger, out result))
+            if (TriggerClassifications.TryGetValue(nativeTrigger, out result))
                 return result;
 
             // Fallback categorization by keyword
