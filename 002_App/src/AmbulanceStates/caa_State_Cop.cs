@@ -409,7 +409,7 @@ namespace AmbulanceStates
             // The hand-off is skipped while a scene executor reports busy or more than one ally is
             // involved. The ground pickup fallback then applies.
             if (pickupHandedOff || interaction == null || suspect == null || !suspect.Exists()) return;
-            if ((interaction.SceneExecutor != null && interaction.SceneExecutor.A())
+            if ((interaction.SceneExecutor != null && interaction.SceneExecutor.IsBusyWithLivePeds())
                 || (interaction.AlliesB != null && interaction.AlliesB.Count > 1))
             {
                 DebugUtils.Log(config, string.Format(StringTable.bwD(), Ped.Handle));

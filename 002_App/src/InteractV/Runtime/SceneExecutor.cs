@@ -714,7 +714,7 @@ namespace InteractV.Runtime
         }
 
         /// <summary>Same as DrivesAnyLivePed: the scene is busy with live peds of its own.</summary>
-        public bool A()
+        public bool IsBusyWithLivePeds()
         {
             return DrivesAnyLivePed();
         }
