@@ -209,7 +209,7 @@ namespace InteractV.Helpers
                     {
                         Vector3 retreatDir = me.Position - target.Position;
                         retreatDir.Normalize();
-                        Vector3 defendingPos = me.Position + retreatDir * tactical.DefenderRetreatDistance2;
+                        Vector3 defendingPos = me.Position + retreatDir * tactical.DefenderRetreatStepDistance;
                         float defendingZ = defendingPos.Z;
                         OutputArgument defenderRetDefOut = new OutputArgument();
                         if (Function.Call<bool>(Hash.GET_GROUND_Z_FOR_3D_COORD, defendingPos.X, defendingPos.Y, defendingPos.Z + 50f, defenderRetDefOut, false))

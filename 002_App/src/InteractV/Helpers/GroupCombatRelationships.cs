@@ -569,7 +569,7 @@ namespace InteractV.Helpers
         public int AimCooldown = 4000;
         public int SpacingCooldown = 1500;
         public float PanicRetreatDistance = 4.0f;
-        public float DefenderRetreatDistance2 = 15.0f;
+        public float DefenderRetreatStepDistance = 15.0f;
         public float StaticAdjustDistance = 3.0f;
 
         public static TacticalConfig Default => new TacticalConfig();
@@ -591,7 +591,7 @@ namespace InteractV.Helpers
             PanicSpeed = 3.0f,
             SpacingSpeed = 2.0f,
             PanicRetreatDistance = 2f,
-            DefenderRetreatDistance2 = 5.0f,
+            DefenderRetreatStepDistance = 5.0f,
             StaticAdjustDistance = 3.0f
         };
 
@@ -612,7 +612,7 @@ namespace InteractV.Helpers
             PanicSpeed = 3.0f,
             SpacingSpeed = 1.5f,
             PanicRetreatDistance = 2f,
-            DefenderRetreatDistance2 = 5.0f,
+            DefenderRetreatStepDistance = 5.0f,
             StaticAdjustDistance = 1.5f
         };
     }
