@@ -416,13 +416,13 @@ namespace InteractV.Runtime
             if (inter.LeaderA != null && inter.LeaderA.Exists()) set.Add(inter.LeaderA.Handle);
             if (inter.LeaderB != null && inter.LeaderB.Exists()) set.Add(inter.LeaderB.Handle);
 
-            foreach (var aA in inter.AlliesA)
+            foreach (var allyA in inter.AlliesA)
             {
-                if (aA.Ped != null && aA.Ped.Exists()) set.Add(aA.Ped.Handle);
+                if (allyA.Ped != null && allyA.Ped.Exists()) set.Add(allyA.Ped.Handle);
             }
-            foreach (var aB in inter.AlliesB)
+            foreach (var allyB in inter.AlliesB)
             {
-                if (aB.Ped != null && aB.Ped.Exists()) set.Add(aB.Ped.Handle);
+                if (allyB.Ped != null && allyB.Ped.Exists()) set.Add(allyB.Ped.Handle);
             }
             return set;
         }
