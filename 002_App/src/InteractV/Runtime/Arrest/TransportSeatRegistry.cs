@@ -29,10 +29,10 @@ public static class TransportSeatRegistry
         {
             return 0;
         }
-        VehicleHash h = (VehicleHash)(uint)vehicle.Model.Hash;
+        VehicleHash model = (VehicleHash)(uint)vehicle.Model.Hash;
         // These models take one suspect and any other model takes two, although only two rear
         // seats are ever offered.
-        if (h == VehicleHash.FBI || h == VehicleHash.Police3 || h == VehicleHash.Sheriff2 || h == VehicleHash.Police || h == VehicleHash.Police4 || h == VehicleHash.PoliceOld2 || h == VehicleHash.Sheriff || h == VehicleHash.FBI2 || h == VehicleHash.Police2 || h == VehicleHash.PoliceOld1)
+        if (model == VehicleHash.FBI || model == VehicleHash.Police3 || model == VehicleHash.Sheriff2 || model == VehicleHash.Police || model == VehicleHash.Police4 || model == VehicleHash.PoliceOld2 || model == VehicleHash.Sheriff || model == VehicleHash.FBI2 || model == VehicleHash.Police2 || model == VehicleHash.PoliceOld1)
         {
             return 1;
         }
@@ -48,7 +48,7 @@ public static class TransportSeatRegistry
         PruneStale();
         // A suspect holds at most one claim. A claim on a different vehicle is dropped before a
         // new seat is sought.
-        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim h) => h.SuspectHandle == suspect.Handle);
+        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim entry) => entry.SuspectHandle == suspect.Handle);
         if (claim != null)
         {
             if (claim.VehicleHandle == vehicle.Handle)
@@ -62,13 +62,12 @@ public static class TransportSeatRegistry
         }
         // The cap counts claims, not occupants, so peds already sitting without a claim do not use
         // up a slot.
-        if (Enumerable.Count(claims, (SeatClaim h) => h.VehicleHandle == vehicle.Handle) >= MaxSuspects(vehicle))
+        if (Enumerable.Count(claims, (SeatClaim entry) => entry.VehicleHandle == vehicle.Handle) >= MaxSuspects(vehicle))
         {
             DebugUtils.Log(config, string.Format(Localization.StringTable.BZH(), suspect.Handle, vehicle.Handle) + string.Format(Localization.StringTable.BZh(), MaxSuspects(vehicle)));
             return VehicleSeat.None;
         }
-        VehicleSeat[] seats = rearSeats;
-        foreach (VehicleSeat seat in seats)
+        foreach (VehicleSeat seat in rearSeats)
         {
             if (IsClaimedByAnother(vehicle.Handle, seat, suspect.Handle))
             {
@@ -109,7 +108,7 @@ public static class TransportSeatRegistry
             return false;
         }
         PruneStale();
-        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim h) => h.SuspectHandle == suspect.Handle && h.VehicleHandle == vehicle.Handle);
+        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim entry) => entry.SuspectHandle == suspect.Handle && entry.VehicleHandle == vehicle.Handle);
         // Fails if the suspect has no claim on this vehicle, or already holds that seat.
         if (claim == null || claim.Seat == seat)
         {
@@ -154,7 +153,7 @@ public static class TransportSeatRegistry
         }
         // Unlike Reserve, this does not prune first, so it can refresh a claim that is already
         // past timeout.
-        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim h) => h.SuspectHandle == suspect.Handle);
+        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim entry) => entry.SuspectHandle == suspect.Handle);
         if (claim != null)
         {
             claim.ClaimedAt = Game.GameTime;
@@ -167,7 +166,7 @@ public static class TransportSeatRegistry
         {
             return;
         }
-        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim h) => h.SuspectHandle == suspect.Handle);
+        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim entry) => entry.SuspectHandle == suspect.Handle);
         if (claim != null)
         {
             // Once seated, the claim no longer holds departure and is exempt from the timeout.
@@ -181,7 +180,7 @@ public static class TransportSeatRegistry
     {
         if (suspect != null)
         {
-            claims.RemoveAll((SeatClaim h) => h.SuspectHandle == suspect.Handle);
+            claims.RemoveAll((SeatClaim entry) => entry.SuspectHandle == suspect.Handle);
         }
     }
 
@@ -194,7 +193,7 @@ public static class TransportSeatRegistry
         PruneStale();
         // Waits while any other suspect claimed this vehicle but is not yet seated. Example: two
         // claims, one seated, so it holds until the second is seated or expires.
-        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim h) => h.VehicleHandle == vehicle.Handle && !h.Seated && (seatedSuspect == null || h.SuspectHandle != seatedSuspect.Handle));
+        SeatClaim claim = Enumerable.FirstOrDefault(claims, (SeatClaim entry) => entry.VehicleHandle == vehicle.Handle && !entry.Seated && (seatedSuspect == null || entry.SuspectHandle != seatedSuspect.Handle));
         if (claim == null)
         {
             return false;
@@ -211,8 +210,8 @@ public static class TransportSeatRegistry
         }
         PruneStale();
         // Passing 0 as the exception means any claim blocks the seat.
-        int freeSeats = Enumerable.Count(rearSeats, (VehicleSeat h) => vehicle.IsSeatFree(h) && !IsClaimedByAnother(vehicle.Handle, h, 0));
-        int remainingSlots = MaxSuspects(vehicle) - Enumerable.Count(claims, (SeatClaim h) => h.VehicleHandle == vehicle.Handle);
+        int freeSeats = Enumerable.Count(rearSeats, (VehicleSeat rearSeat) => vehicle.IsSeatFree(rearSeat) && !IsClaimedByAnother(vehicle.Handle, rearSeat, 0));
+        int remainingSlots = MaxSuspects(vehicle) - Enumerable.Count(claims, (SeatClaim entry) => entry.VehicleHandle == vehicle.Handle);
         // Example: both seats free, cap 2, one claim gives min(1, 1) = 1, since the claimed seat
         // is not counted as free. Max stops a negative count when claims exceed the cap.
         return Math.Min(freeSeats, Math.Max(0, remainingSlots));
@@ -231,14 +230,14 @@ public static class TransportSeatRegistry
         {
             return false;
         }
-        return Enumerable.Count(claims, (SeatClaim h) => h.VehicleHandle == vehicle.Handle && h.SuspectHandle != exceptSuspectHandle) < MaxSuspects(vehicle);
+        return Enumerable.Count(claims, (SeatClaim entry) => entry.VehicleHandle == vehicle.Handle && entry.SuspectHandle != exceptSuspectHandle) < MaxSuspects(vehicle);
     }
 
     public static void ReleaseVehicle(Vehicle vehicle)
     {
         if (vehicle != null)
         {
-            claims.RemoveAll((SeatClaim h) => h.VehicleHandle == vehicle.Handle);
+            claims.RemoveAll((SeatClaim entry) => entry.VehicleHandle == vehicle.Handle);
         }
     }
 
@@ -249,18 +248,18 @@ public static class TransportSeatRegistry
 
     private static bool IsClaimedByAnother(int vehicleHandle, VehicleSeat seat, int exceptSuspectHandle)
     {
-        return Enumerable.Any(claims, (SeatClaim h) => h.VehicleHandle == vehicleHandle && h.Seat == seat && h.SuspectHandle != exceptSuspectHandle);
+        return Enumerable.Any(claims, (SeatClaim entry) => entry.VehicleHandle == vehicleHandle && entry.Seat == seat && entry.SuspectHandle != exceptSuspectHandle);
     }
 
     internal static void PruneStale()
     {
         int now = Game.GameTime;
-        claims.RemoveAll(delegate(SeatClaim h)
+        claims.RemoveAll(delegate(SeatClaim entry)
         {
             // A claim is dropped when its ped no longer resolves, exists, or is alive, whatever
             // its seated state.
-            Ped ped = (Ped)Entity.FromHandle(h.SuspectHandle);
-            return ped == null || !ped.Exists() || ped.IsDead || (!h.Seated && now - h.ClaimedAt > ClaimTimeoutMs);
+            Ped ped = (Ped)Entity.FromHandle(entry.SuspectHandle);
+            return ped == null || !ped.Exists() || ped.IsDead || (!entry.Seated && now - entry.ClaimedAt > ClaimTimeoutMs);
         });
     }
 
