@@ -105,8 +105,8 @@ namespace InteractV.Data
                             {
                                 // Variation names are hashed as written, while model names below
                                 // are lowercased first.
-                                int var = (int)GTA.AtHashValue.FromString(varName);
-                                _byVariation[var] = info;
+                                int variationHash = (int)GTA.AtHashValue.FromString(varName);
+                                _byVariation[variationHash] = info;
                             }
                         }
                     }
@@ -120,15 +120,15 @@ namespace InteractV.Data
                             string modName = mods[j].Trim().ToLower();
                             if (!string.IsNullOrEmpty(modName))
                             {
-                                int mod = (int)GTA.AtHashValue.FromString(modName);
+                                int modelHash = (int)GTA.AtHashValue.FromString(modName);
                                 // A voice that lists variations claims its models only for name
                                 // lookup, not for voice fallback, so those models get a voice only
                                 // through a matching variation.
                                 if (!hasVariations)
                                 {
-                                    _byModel[mod] = info;
+                                    _byModel[modelHash] = info;
                                 }
-                                _byModelHashToName[mod] = modName;
+                                _byModelHashToName[modelHash] = modName;
                             }
                         }
                     }
