@@ -711,8 +711,7 @@ namespace InteractV.Runtime
                     continue;
                 if (filterModelHash != 0)
                 {
-                    Model m = p.Model;
-                    if (m.Hash != unchecked((int)filterModelHash))
+                    if (p.Model.Hash != unchecked((int)filterModelHash))
                         continue;
                 }
                 // Pickups claimed by another ped are skipped, so two companions never aim at the
