@@ -139,17 +139,17 @@ namespace InteractV.Helpers
             // 每 1800ms 在周围 8m 内广播一次
             {
                 Vector3 thinkPos = me.Position;
-                int thothotDialogueType = 116;
-                int th_now = Game.GameTime;
-                int th_key = me.Handle;
+                int broadcastEventType = 116;
+                int now = Game.GameTime;
+                int pedHandle = me.Handle;
                 // A missing entry counts as ready. The stored value is the next allowed time, not
-                // the last broadcast time, so th_lastTime is compared directly against now.
-                if (!_taskCooldowns.TryGetValue(th_key, out int th_lastTime) || th_now >= th_lastTime)
+                // the last broadcast time, so nextBroadcastTime is compared directly against now.
+                if (!_taskCooldowns.TryGetValue(pedHandle, out int nextBroadcastTime) || now >= nextBroadcastTime)
                 {
-                    Support.PedQuery.A(thothotDialogueType, thinkPos, 8.0f);
+                    Support.PedQuery.A(broadcastEventType, thinkPos, 8.0f);
                     // Entries are keyed by handle and are never removed, so this dictionary keeps
                     // one entry per character that has ever broadcast.
-                    _taskCooldowns[th_key] = th_now + THINK_INTERVAL;
+                    _taskCooldowns[pedHandle] = now + THINK_INTERVAL;
                 }
             }
 
