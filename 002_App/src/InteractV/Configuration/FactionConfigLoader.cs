@@ -26,10 +26,10 @@ namespace InteractV.Configuration
                 XmlNode root = doc.SelectSingleNode(StringTable.boV());
                 if (root == null) return profile;
 
-                int ti;
+                int tickInterval;
                 // A non-integer tick interval leaves the default.
-                if (root.Attributes[StringTable.bov()] != null && int.TryParse(root.Attributes[StringTable.bov()].Value, out ti))
-                                    profile.TickInterval = ti;
+                if (root.Attributes[StringTable.bov()] != null && int.TryParse(root.Attributes[StringTable.bov()].Value, out tickInterval))
+                                    profile.TickInterval = tickInterval;
 
                 XmlNode eventModifiers = root.SelectSingleNode(StringTable.boW());
                 if (eventModifiers != null)

@@ -54,24 +54,24 @@ namespace InteractV.Runtime
 
             // Each call returns either zero or the profile's HomeTurfSpotBonus, never a partial
             // value.
-            float tA = GetTerritoryScore(interaction.GangA, zone);
-            float tB = GetTerritoryScore(interaction.GangB, zone);
+            float territoryA = GetTerritoryScore(interaction.GangA, zone);
+            float territoryB = GetTerritoryScore(interaction.GangB, zone);
 
             // Flag which sides control the zone
-            interaction.SetScore(ScoreKey.EventTerritoryControlledA, tA > 0 ? 1f : 0f);
-            interaction.SetScore(ScoreKey.EventTerritoryControlledB, tB > 0 ? 1f : 0f);
+            interaction.SetScore(ScoreKey.EventTerritoryControlledA, territoryA > 0 ? 1f : 0f);
+            interaction.SetScore(ScoreKey.EventTerritoryControlledB, territoryB > 0 ? 1f : 0f);
 
-            if (tA > 0)
+            if (territoryA > 0)
             {
                 float currentA = interaction.GetScore(ScoreKey.ScoreATerritory);
                 // The bonus piles up on each pass and is capped at 100: with a bonus of 15, seven
                 // passes give 100, not 105.
-                interaction.SetScore(ScoreKey.ScoreATerritory, Math.Min(currentA + tA, 100f));
+                interaction.SetScore(ScoreKey.ScoreATerritory, Math.Min(currentA + territoryA, 100f));
             }
-            if (tB > 0)
+            if (territoryB > 0)
             {
                 float currentB = interaction.GetScore(ScoreKey.ScoreBTerritory);
-                interaction.SetScore(ScoreKey.ScoreBTerritory, Math.Min(currentB + tB, 100f));
+                interaction.SetScore(ScoreKey.ScoreBTerritory, Math.Min(currentB + territoryB, 100f));
             }
         }
 

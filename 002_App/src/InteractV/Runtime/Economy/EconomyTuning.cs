@@ -223,17 +223,17 @@ namespace InteractV.Runtime.Economy
             {
                 // The weapon price section below is read whether or not the name section is
                 // present.
-                foreach (XmlNode wn in weaponNameRoot.SelectNodes(StringTable.wt()))
+                foreach (XmlNode weaponNameNode in weaponNameRoot.SelectNodes(StringTable.wt()))
                 {
-                    string n = Read(wn, StringTable.TextSlot87(), StringTable.IQ()).Trim();
-                    if (n.Length == 0)
+                    string weaponKey = Read(weaponNameNode, StringTable.TextSlot87(), StringTable.IQ()).Trim();
+                    if (weaponKey.Length == 0)
                     {
                         continue;
                     }
-                    weaponNames[n] = new EconomyWeaponName
+                    weaponNames[weaponKey] = new EconomyWeaponName
                     {
-                        En = Read(wn, StringTable.lH(), StringTable.IQ()).Trim(),
-                        Fr = Read(wn, StringTable.LH(), StringTable.IQ()).Trim()
+                        En = Read(weaponNameNode, StringTable.lH(), StringTable.IQ()).Trim(),
+                        Fr = Read(weaponNameNode, StringTable.LH(), StringTable.IQ()).Trim()
                     };
                 }
             }
