@@ -87,6 +87,6 @@ namespace InteractV.Runtime
         /// Local base so handler classes in this namespace derive from the engine state with the
         /// same ped and int arguments.
         /// </summary>
-        protected StateBase(Ped p, int d) : base(p, d) { }
+        protected StateBase(Ped ped, int duration) : base(ped, duration) { }
     }
 }
