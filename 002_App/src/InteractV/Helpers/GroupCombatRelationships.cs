@@ -51,9 +51,9 @@ namespace InteractV.Helpers
         /// Logs through whichever config was last set in BeginInteractionCombatHate; until then
         /// logConfig is null.
         /// </summary>
-        private static readonly RelationshipWriter relationshipWriter = new RelationshipWriter(delegate (string d)
+        private static readonly RelationshipWriter relationshipWriter = new RelationshipWriter(delegate (string message)
         {
-            DebugUtils.Log(logConfig, d);
+            DebugUtils.Log(logConfig, message);
         });
 
         private static readonly Dictionary<int, ActorRecord> activeEntries = new Dictionary<int, ActorRecord>();
