@@ -501,8 +501,7 @@ namespace InteractV.Helpers
 
             var centerPos = centerPlayer.Position;
             var nearbyPeds = PedQuery.A(centerPos, 45f);
-            // Duplicates HateSpreadRadius; change both together.
-            float maxDistForSpread = 40f;
+            float maxDistForSpread = HateSpreadRadius;
 
             foreach (var otherPed in nearbyPeds)
             {
