@@ -126,13 +126,13 @@ namespace InteractV.Configuration
             {
                 foreach (KeyValuePair<string, XmlDocument> mergedXml in ResourceLoader.GetMergedXmls(StringTable.bQa(), paths, null))
                 {
-                    XmlNodeList xmlNodeList = mergedXml.Value.SelectNodes(StringTable.bQB());
-                    if (xmlNodeList == null)
+                    XmlNodeList shopNodes = mergedXml.Value.SelectNodes(StringTable.bQB());
+                    if (shopNodes == null)
                     {
                         continue;
                     }
 
-                    foreach (XmlNode shopNode in xmlNodeList)
+                    foreach (XmlNode shopNode in shopNodes)
                     {
                         float x = ReadFloat(shopNode, StringTable.aWH());
                         float y = ReadFloat(shopNode, StringTable.BeX());

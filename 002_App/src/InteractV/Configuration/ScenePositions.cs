@@ -53,15 +53,15 @@ namespace InteractV.Configuration
 
             try
             {
-                XmlDocument xmlDocument = new XmlDocument();
-                xmlDocument.Load(scenePositionsPath);
-                XmlNodeList xmlNodeList = xmlDocument.SelectNodes(StringTable.bQD());
-                if (xmlNodeList == null)
+                XmlDocument document = new XmlDocument();
+                document.Load(scenePositionsPath);
+                XmlNodeList positionNodes = document.SelectNodes(StringTable.bQD());
+                if (positionNodes == null)
                 {
                     return;
                 }
 
-                foreach (XmlNode positionNode in xmlNodeList)
+                foreach (XmlNode positionNode in positionNodes)
                 {
                     ScenarioPosition scenarioPosition = new ScenarioPosition
                     {
