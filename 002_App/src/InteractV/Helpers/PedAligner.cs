@@ -254,11 +254,11 @@ namespace InteractV.Helpers
             // Distance and heading progress are tracked separately, so turning in place still
             // counts as progress and resets the give-up timer.
             bool closer = dist < closestDistToSpot - ProgressMetres;
-            bool morePointedHead = headingErrorDeg < closestHeadingError - HeadingProgress;
-            if (closer || morePointedHead)
+            bool headingImproved = headingErrorDeg < closestHeadingError - HeadingProgress;
+            if (closer || headingImproved)
             {
                 if (closer)       closestDistToSpot = dist;
-                if (morePointedHead) closestHeadingError = headingErrorDeg;
+                if (headingImproved) closestHeadingError = headingErrorDeg;
                 lastProgressTime = Game.GameTime;
             }
             else

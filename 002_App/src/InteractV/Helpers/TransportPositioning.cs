@@ -33,7 +33,7 @@ namespace InteractV.Helpers
             out Vector3 node)
         {
             // The failure reason from the spot search is not used.
-            string shadedFailure;
+            string ignoredFailureReason;
 
             if (ParkingSpotFinder.FindParkingSpot(
                 suspectPos,
@@ -41,7 +41,7 @@ namespace InteractV.Helpers
                 vehicle,
                 ActiveConfig,
                 out node,
-                out shadedFailure))
+                out ignoredFailureReason))
             {
                 return true;
             }
