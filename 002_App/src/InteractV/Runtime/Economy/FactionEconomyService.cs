@@ -487,13 +487,13 @@ namespace InteractV.Runtime.Economy
                     autoApprovePlayerOperations = doc.AutoApprovePlayerOperations;
 
                     int defaultReserve = Math.Max(0, tuning?.SupplyStartingReserve ?? 0);
-                    foreach (FactionEconomyEntry item in doc.Factions ?? new List<FactionEconomyEntry>())
+                    foreach (FactionEconomyEntry faction in doc.Factions ?? new List<FactionEconomyEntry>())
                     {
-                        if (string.IsNullOrWhiteSpace(item?.GangRef)) continue;
+                        if (string.IsNullOrWhiteSpace(faction?.GangRef)) continue;
                         // The saved reserve is ignored. Every loaded faction restarts at the
                         // configured starting reserve.
-                        item.Reserve = defaultReserve;
-                        factions[item.GangRef] = item;
+                        faction.Reserve = defaultReserve;
+                        factions[faction.GangRef] = faction;
                     }
 
                     if (doc.Version < 9)
@@ -507,19 +507,19 @@ namespace InteractV.Runtime.Economy
                             $"cleared {oldSpots} old spot(s)");
                     }
                     else
-                        foreach (SpotEconomyEntry item in doc.Spots ?? new List<SpotEconomyEntry>())
+                        foreach (SpotEconomyEntry spot in doc.Spots ?? new List<SpotEconomyEntry>())
                         {
-                            if (string.IsNullOrWhiteSpace(item?.SpotId)) continue;
-                            spots[item.SpotId] = item;
+                            if (string.IsNullOrWhiteSpace(spot?.SpotId)) continue;
+                            spots[spot.SpotId] = spot;
                         }
 
-                    foreach (PlayerStandingEntry item in doc.Standings ?? new List<PlayerStandingEntry>())
+                    foreach (PlayerStandingEntry standing in doc.Standings ?? new List<PlayerStandingEntry>())
                     {
-                        if (string.IsNullOrWhiteSpace(item?.PlayerId) ||
-                            string.IsNullOrWhiteSpace(item.GangRef)) continue;
+                        if (string.IsNullOrWhiteSpace(standing?.PlayerId) ||
+                            string.IsNullOrWhiteSpace(standing.GangRef)) continue;
                         // Entries are keyed by player and gang, so a duplicate pair in the file
                         // keeps the last one read.
-                        standings[StandingKey(item.PlayerId, item.GangRef)] = item;
+                        standings[StandingKey(standing.PlayerId, standing.GangRef)] = standing;
                     }
                 }
             }
