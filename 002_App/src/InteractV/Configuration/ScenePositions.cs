@@ -104,11 +104,11 @@ namespace InteractV.Configuration
                 return list;
             }
 
-            foreach (ScenarioPosition item in All)
+            foreach (ScenarioPosition position in All)
             {
-                if (string.Equals(item.Zone, zone, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(position.Zone, zone, StringComparison.OrdinalIgnoreCase))
                 {
-                    list.Add(item);
+                    list.Add(position);
                 }
             }
 
@@ -123,13 +123,13 @@ namespace InteractV.Configuration
                 return list;
             }
 
-            foreach (ScenarioPosition item in All)
+            foreach (ScenarioPosition position in All)
             {
                 // Zone and gang compare case-insensitively; a spot with no gang matches any gang,
                 // including a null gangRefName.
-                if (string.Equals(item.Zone, zone, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(item.GangRefName) || string.Equals(item.GangRefName, gangRefName, StringComparison.OrdinalIgnoreCase)))
+                if (string.Equals(position.Zone, zone, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(position.GangRefName) || string.Equals(position.GangRefName, gangRefName, StringComparison.OrdinalIgnoreCase)))
                 {
-                    list.Add(item);
+                    list.Add(position);
                 }
             }
 
@@ -145,13 +145,13 @@ namespace InteractV.Configuration
             List<ScenarioPosition> list = new List<ScenarioPosition>();
             // Compare squared XY distance against squared radius.
             float radiusSquared = radius * radius;
-            foreach (ScenarioPosition item in All)
+            foreach (ScenarioPosition position in All)
             {
-                float dx = item.X - center.X;
-                float dy = item.Y - center.Y;
+                float dx = position.X - center.X;
+                float dy = position.Y - center.Y;
                 if (dx * dx + dy * dy <= radiusSquared)
                 {
-                    list.Add(item);
+                    list.Add(position);
                 }
             }
 
@@ -166,14 +166,14 @@ namespace InteractV.Configuration
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.AppendLine(StringTable.bPD());
                 stringBuilder.AppendLine(StringTable.bQE());
-                foreach (ScenarioPosition item in All)
+                foreach (ScenarioPosition position in All)
                 {
                     // The gang attribute text is written only when a gang is set, otherwise a
                     // different string table fragment takes its place.
-                    string gangAttribute = ((!string.IsNullOrEmpty(item.GangRefName)) ? StringTable.bQe() + item.GangRefName + StringTable.agw() : StringTable.IQ());
+                    string gangAttribute = ((!string.IsNullOrEmpty(position.GangRefName)) ? StringTable.bQe() + position.GangRefName + StringTable.agw() : StringTable.IQ());
                     // Invariant culture keeps decimal points in the written numbers so Load parses
                     // them back in any locale.
-                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), item.X, item.Y, item.Z, item.Heading, item.Zone, gangAttribute, Environment.NewLine);
+                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), position.X, position.Y, position.Z, position.Heading, position.Zone, gangAttribute, Environment.NewLine);
                 }
 
                 stringBuilder.AppendLine(StringTable.bQf());
