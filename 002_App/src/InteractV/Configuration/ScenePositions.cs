@@ -53,24 +53,24 @@ namespace InteractV.Configuration
 
             try
             {
-                XmlDocument xmlDocument = new XmlDocument();
-                xmlDocument.Load(scenePositionsPath);
-                XmlNodeList xmlNodeList = xmlDocument.SelectNodes(StringTable.bQD());
-                if (xmlNodeList == null)
+                XmlDocument document = new XmlDocument();
+                document.Load(scenePositionsPath);
+                XmlNodeList positionNodes = document.SelectNodes(StringTable.bQD());
+                if (positionNodes == null)
                 {
                     return;
                 }
 
-                foreach (XmlNode item in xmlNodeList)
+                foreach (XmlNode positionNode in positionNodes)
                 {
                     ScenarioPosition scenarioPosition = new ScenarioPosition
                     {
-                        X = ScenePositionStore.ReadFloat(item, StringTable.aWH()),
-                        Y = ScenePositionStore.ReadFloat(item, StringTable.BeX()),
-                        Z = ScenePositionStore.ReadFloat(item, StringTable.Bex()),
-                        Heading = ScenePositionStore.ReadFloat(item, StringTable.avK()),
-                        Zone = ScenePositionStore.ReadString(item, StringTable.BsW()),
-                        GangRefName = ScenePositionStore.ReadString(item, StringTable.gr())
+                        X = ScenePositionStore.ReadFloat(positionNode, StringTable.aWH()),
+                        Y = ScenePositionStore.ReadFloat(positionNode, StringTable.BeX()),
+                        Z = ScenePositionStore.ReadFloat(positionNode, StringTable.Bex()),
+                        Heading = ScenePositionStore.ReadFloat(positionNode, StringTable.avK()),
+                        Zone = ScenePositionStore.ReadString(positionNode, StringTable.BsW()),
+                        GangRefName = ScenePositionStore.ReadString(positionNode, StringTable.gr())
                     };
                     // Entries without a zone attribute are dropped, since zone lookups could never
                     // match them.
@@ -104,11 +104,11 @@ namespace InteractV.Configuration
                 return list;
             }
 
-            foreach (ScenarioPosition item in All)
+            foreach (ScenarioPosition position in All)
             {
-                if (string.Equals(item.Zone, zone, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(position.Zone, zone, StringComparison.OrdinalIgnoreCase))
                 {
-                    list.Add(item);
+                    list.Add(position);
                 }
             }
 
@@ -123,13 +123,13 @@ namespace InteractV.Configuration
                 return list;
             }
 
-            foreach (ScenarioPosition item in All)
+            foreach (ScenarioPosition position in All)
             {
                 // Zone and gang compare case-insensitively; a spot with no gang matches any gang,
                 // including a null gangRefName.
-                if (string.Equals(item.Zone, zone, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(item.GangRefName) || string.Equals(item.GangRefName, gangRefName, StringComparison.OrdinalIgnoreCase)))
+                if (string.Equals(position.Zone, zone, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(position.GangRefName) || string.Equals(position.GangRefName, gangRefName, StringComparison.OrdinalIgnoreCase)))
                 {
-                    list.Add(item);
+                    list.Add(position);
                 }
             }
 
@@ -144,14 +144,14 @@ namespace InteractV.Configuration
         {
             List<ScenarioPosition> list = new List<ScenarioPosition>();
             // Compare squared XY distance against squared radius.
-            float num = radius * radius;
-            foreach (ScenarioPosition item in All)
+            float radiusSquared = radius * radius;
+            foreach (ScenarioPosition position in All)
             {
-                float num2 = item.X - center.X;
-                float num3 = item.Y - center.Y;
-                if (num2 * num2 + num3 * num3 <= num)
+                float dx = position.X - center.X;
+                float dy = position.Y - center.Y;
+                if (dx * dx + dy * dy <= radiusSquared)
                 {
-                    list.Add(item);
+                    list.Add(position);
                 }
             }
 
@@ -166,14 +166,14 @@ namespace InteractV.Configuration
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.AppendLine(StringTable.bPD());
                 stringBuilder.AppendLine(StringTable.bQE());
-                foreach (ScenarioPosition item in All)
+                foreach (ScenarioPosition position in All)
                 {
                     // The gang attribute text is written only when a gang is set, otherwise a
                     // different string table fragment takes its place.
-                    string value = ((!string.IsNullOrEmpty(item.GangRefName)) ? StringTable.bQe() + item.GangRefName + StringTable.agw() : StringTable.IQ());
+                    string gangAttribute = ((!string.IsNullOrEmpty(position.GangRefName)) ? StringTable.bQe() + position.GangRefName + StringTable.agw() : StringTable.IQ());
                     // Invariant culture keeps decimal points in the written numbers so Load parses
                     // them back in any locale.
-                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), item.X, item.Y, item.Z, item.Heading, item.Zone, value, Environment.NewLine);
+                    stringBuilder.AppendFormat(CultureInfo.InvariantCulture, StringTable.bQF(), position.X, position.Y, position.Z, position.Heading, position.Zone, gangAttribute, Environment.NewLine);
                 }
 
                 stringBuilder.AppendLine(StringTable.bQf());

@@ -51,9 +51,9 @@ namespace InteractV.Helpers
         /// Logs through whichever config was last set in BeginInteractionCombatHate; until then
         /// logConfig is null.
         /// </summary>
-        private static readonly RelationshipWriter relationshipWriter = new RelationshipWriter(delegate (string d)
+        private static readonly RelationshipWriter relationshipWriter = new RelationshipWriter(delegate (string message)
         {
-            DebugUtils.Log(logConfig, d);
+            DebugUtils.Log(logConfig, message);
         });
 
         private static readonly Dictionary<int, ActorRecord> activeEntries = new Dictionary<int, ActorRecord>();
@@ -501,8 +501,7 @@ namespace InteractV.Helpers
 
             var centerPos = centerPlayer.Position;
             var nearbyPeds = PedQuery.GetNearbyPeds(centerPos, 45f);
-            // Duplicates HateSpreadRadius; change both together.
-            float maxDistForSpread = 40f;
+            float maxDistForSpread = HateSpreadRadius;
 
             foreach (var otherPed in nearbyPeds)
             {
@@ -569,7 +568,7 @@ namespace InteractV.Helpers
         public int AimCooldown = 4000;
         public int SpacingCooldown = 1500;
         public float PanicRetreatDistance = 4.0f;
-        public float DefenderRetreatDistance2 = 15.0f;
+        public float DefenderRetreatStepDistance = 15.0f;
         public float StaticAdjustDistance = 3.0f;
 
         public static TacticalConfig Default => new TacticalConfig();
@@ -591,7 +590,7 @@ namespace InteractV.Helpers
             PanicSpeed = 3.0f,
             SpacingSpeed = 2.0f,
             PanicRetreatDistance = 2f,
-            DefenderRetreatDistance2 = 5.0f,
+            DefenderRetreatStepDistance = 5.0f,
             StaticAdjustDistance = 3.0f
         };
 
@@ -612,7 +611,7 @@ namespace InteractV.Helpers
             PanicSpeed = 3.0f,
             SpacingSpeed = 1.5f,
             PanicRetreatDistance = 2f,
-            DefenderRetreatDistance2 = 5.0f,
+            DefenderRetreatStepDistance = 5.0f,
             StaticAdjustDistance = 1.5f
         };
     }
