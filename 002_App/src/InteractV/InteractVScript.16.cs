@@ -298,7 +298,7 @@ namespace InteractV
                 }
             }
 
-            int released = cleanupService?.GetRelationship(initiator, participant) ?? 0;
+            int released = cleanupService?.EndMissionsAroundPeds(initiator, participant) ?? 0;
 
             // overlapping is a ToList copy, so removing each interaction from
             // PedQuery.ActiveInteractions inside this loop does not disturb the enumeration.

@@ -960,7 +960,7 @@ namespace App.Reporting
             DebugUtils.Log(config, "E_DEACT: deactivated event " + (mission.Event?.Name ?? "unknown") + ".");
         }
 
-        public int GetRelationship(Ped first, Ped second)
+        public int EndMissionsAroundPeds(Ped first, Ped second)
         {
             return EndMissionsNearPeds("DECOR_SET_INT", new Ped[2] { first, second });
         }
