@@ -96,7 +96,7 @@ namespace Support
             }
 
             // 优先级 2：其次查找附近可拾取的武器
-            if (App.Reporting.k.a(enemy, out string modelName, out int handle))
+            if (App.Reporting.PickupLocator.TryFindPickupNear(enemy, out string modelName, out int handle))
             {
                 PedSpeech.PlaySpeech(ped, Localization.StringTable.alO(), Localization.StringTable.kF());
 

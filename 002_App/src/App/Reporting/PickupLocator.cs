@@ -6,7 +6,7 @@ namespace App.Reporting
     /// <summary>
     /// Weapon pickups lying near a ped, for a ped that looks for a gun to grab.
     /// </summary>
-    internal static class k
+    internal static class PickupLocator
     {
         private const float SearchRadius = 15f;
 
@@ -14,7 +14,7 @@ namespace App.Reporting
         /// Finds the pickup nearest the ped within 15 m. Gives its model name and handle, or null
         /// and 0 with false when none lies there.
         /// </summary>
-        public static bool a(Ped ped, out string modelName, out int handle)
+        public static bool TryFindPickupNear(Ped ped, out string modelName, out int handle)
         {
             modelName = null;
             handle = 0;
