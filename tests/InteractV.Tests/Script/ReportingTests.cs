@@ -245,7 +245,7 @@ namespace InteractV.Tests.Script
             Assert.Equal("Rally 1 (1/1 in place, 3s)", ring.B(first));
             Assert.Equal(string.Empty, ring.B(second));
 
-            ring.A();
+            ring.ClearSlots();
             Assert.Equal(string.Empty, ring.B(first));
         }
 
@@ -266,8 +266,8 @@ namespace InteractV.Tests.Script
             Assert.False(table.IsAssigned(officer));
 
             table.Assign(officer, Mode2.Rank0, 0);
-            table.A();
-            Assert.False(table.A(officer));
+            table.Clear();
+            Assert.False(table.IsAssigned(officer));
         }
 
         // ---- the crew's weapons and names ----

@@ -111,7 +111,7 @@ namespace App.Reporting
         }
 
         /// <summary>Forgets every slot, when the runner releases its peds.</summary>
-        public void A()
+        public void ClearSlots()
         {
             slotByHandle.Clear();
             holdingHandles.Clear();

@@ -121,7 +121,7 @@ namespace App.Reporting
         /// <summary>
         /// Stops the formation and releases the stance animation, when the step is disposed.
         /// </summary>
-        public void A()
+        public void Shutdown()
         {
             Stop();
             if (!string.IsNullOrEmpty(animDictionary))

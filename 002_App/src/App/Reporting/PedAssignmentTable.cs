@@ -42,14 +42,6 @@ namespace App.Reporting
         }
 
         /// <summary>
-        /// Same as Assign.
-        /// </summary>
-        public void A(Ped ped, Mode2 rank, int targetHandle)
-        {
-            Assign(ped, rank, targetHandle);
-        }
-
-        /// <summary>
         /// Drops the ped's hold at the rank; a null rank drops every hold of the ped.
         /// </summary>
         public void SetMode(Ped ped, Mode2? rank)
@@ -75,14 +67,6 @@ namespace App.Reporting
         }
 
         /// <summary>
-        /// Same as SetMode.
-        /// </summary>
-        public void A(Ped ped, Mode2? rank)
-        {
-            SetMode(ped, rank);
-        }
-
-        /// <summary>
         /// Drops the ped's hold at the rank.
         /// </summary>
         public void Release(Ped ped, Mode2 rank)
@@ -96,17 +80,9 @@ namespace App.Reporting
         }
 
         /// <summary>
-        /// Same as IsAssigned.
-        /// </summary>
-        public bool A(Ped ped)
-        {
-            return IsAssigned(ped);
-        }
-
-        /// <summary>
         /// Drops every hold, when the step ends.
         /// </summary>
-        public void A()
+        public void Clear()
         {
             holds.Clear();
         }

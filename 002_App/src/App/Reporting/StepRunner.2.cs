@@ -519,11 +519,11 @@ namespace App.Reporting
                 foreach (PedTask task in suspects.Where((PedTask xcs) => xcs.primaryPed == null))
                 {
                     task.primaryPed = task.owner;
-                    pedAssignments.A(task.primaryPed, Mode2.Rank1, task.targetPed?.Handle ?? 0);
+                    pedAssignments.Assign(task.primaryPed, Mode2.Rank1, task.targetPed?.Handle ?? 0);
                 }
                 if (primaryPed != null)
                 {
-                    pedAssignments.A(primaryPed, Mode2.Rank0Alt, 0);
+                    pedAssignments.Assign(primaryPed, Mode2.Rank0Alt, 0);
                 }
                 InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.TextSlot6828(), num) + string.Format(StringTable.TextSlot6829(), num2, list.Count) + string.Format(StringTable.TextSlot6830(), primaryPed?.Handle ?? 0));
                 return;
@@ -549,14 +549,14 @@ namespace App.Reporting
                     hasBackup = true;
                     break;
             }
-            pedAssignments.A(anchorPed2, Mode2.Rank1, act.targetPed?.Handle ?? 0);
+            pedAssignments.Assign(anchorPed2, Mode2.Rank1, act.targetPed?.Handle ?? 0);
             if (primaryPed != null)
             {
-                pedAssignments.A(primaryPed, Mode2.Rank0Alt, 0);
+                pedAssignments.Assign(primaryPed, Mode2.Rank0Alt, 0);
             }
             if (bystanderPed != null)
             {
-                pedAssignments.A(bystanderPed, Mode2.Rank1Alt, 0);
+                pedAssignments.Assign(bystanderPed, Mode2.Rank1Alt, 0);
             }
             InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.TextSlot6831(), anchorPed2.Handle) + string.Format(StringTable.TextSlot6832(), primaryPed?.Handle ?? 0) + string.Format(StringTable.TextSlot6833(), bystanderPed?.Handle ?? 0) + string.Format(StringTable.TextSlot6834(), list2.Count, hasBackup));
         }

@@ -245,7 +245,7 @@ namespace App.Reporting
                             this.StartEngagement(squadPed, this.FindNearestCandidate(squadPed));
                         }
                     }
-                    else if (!this.pedAssignments.A(squadPed))
+                    else if (!this.pedAssignments.IsAssigned(squadPed))
                     {
                         this.StartPursuit(squadPed);
                     }
@@ -640,7 +640,7 @@ namespace App.Reporting
                         task.secondaryPed = task.primaryPed;
                     }
 
-                    this.pedAssignments.A(task.secondaryPed, Mode2.Rank2Alt, task.targetPed.Handle);
+                    this.pedAssignments.Assign(task.secondaryPed, Mode2.Rank2Alt, task.targetPed.Handle);
                     this.SetPedState(task.targetPed, null);
                     PedStateMachine pedStateMachine = this.GetStateMachine(task.GetActivePed());
                     if (pedStateMachine != null)
@@ -659,12 +659,12 @@ namespace App.Reporting
         private void ReleasePair(PedTask cp)
         {
             cp.state = AllyStance.Waiting;
-            this.pedAssignments.A(cp.secondaryPed, new Mode2?(Mode2.Rank2Alt));
+            this.pedAssignments.SetMode(cp.secondaryPed, new Mode2?(Mode2.Rank2Alt));
             // The owner is cleared separately only when it is not the secondary ped, so the
             // assignment just made is not wiped.
             if (cp.owner != null && cp.owner != cp.secondaryPed)
             {
-                this.pedAssignments.A(cp.owner, (Mode2?)null);
+                this.pedAssignments.SetMode(cp.owner, (Mode2?)null);
             }
 
             this.SetPedState(cp.targetPed, null);
@@ -738,7 +738,7 @@ namespace App.Reporting
                 return;
             }
 
-            this.pedAssignments.A(task.companionPed, Mode2.Rank1Alt, task.targetPed.Handle);
+            this.pedAssignments.Assign(task.companionPed, Mode2.Rank1Alt, task.targetPed.Handle);
             task.stepBehavior = new ConfrontPedState(task.companionPed, 0, task.targetPed, this.config, 0.35f);
             targetSm.SetState(task.stepBehavior);
             DebugUtils.Log(this.config, string.Format("Sweep-2 \u2192 \u5411 {0} \u65ad\u70b9ed \u2192 ({1})", task.companionPed.Handle, task.targetPed.Handle) + string.Format(" \u552fa {0}", (task.primaryPed != null) ? task.primaryPed.Handle : 0) + (this.isFinalPhase ? " (phase2)" : ((task.primaryPed != null && task.companionPed.Handle == task.primaryPed.Handle) ? " (\u62bd\u8089\u626b\u5c04)" : " (\u62bd5pedscreened\u30ffpurge)")));

@@ -25,7 +25,7 @@ namespace App.Reporting
             Ped companion = task.companionPed;
             if ((Entity)companion != (Entity)null)
             {
-                pedAssignments.A(companion, new Mode2?(Mode2.Rank1Alt));
+                pedAssignments.SetMode(companion, new Mode2?(Mode2.Rank1Alt));
             }
 
             task.companionPed = null;
@@ -48,19 +48,19 @@ namespace App.Reporting
             // locked.
             if (isFinalPhase && (Entity)task.owner != (Entity)null && ((PoolObject)task.owner).Handle == ((PoolObject)companion).Handle)
             {
-                pedAssignments.A(companion, Mode2.Rank0, ((PoolObject)task.targetPed)?.Handle ?? 0);
+                pedAssignments.Assign(companion, Mode2.Rank0, ((PoolObject)task.targetPed)?.Handle ?? 0);
                 return;
             }
 
             if (!hasBackup && (Entity)anchorPed2 != (Entity)null && ((PoolObject)companion).Handle == ((PoolObject)anchorPed2).Handle)
             {
-                pedAssignments.A(companion, Mode2.Rank1, 0);
+                pedAssignments.Assign(companion, Mode2.Rank1, 0);
                 return;
             }
 
             if (!HasLockedEntry())
             {
-                pedAssignments.A(companion, new Mode2?(Mode2.Rank1Alt));
+                pedAssignments.SetMode(companion, new Mode2?(Mode2.Rank1Alt));
             }
         }
 
@@ -452,8 +452,8 @@ namespace App.Reporting
             // The arrest area is ended before peds are released, and player control is restored
             // last.
             ReleaseAll();
-            formation?.A();
-            pedAssignments.A();
+            formation?.Shutdown();
+            pedAssignments.Clear();
             attackerTracker.Hide();
             completionHandle.Hide();
             RestorePlayerControl();
@@ -638,7 +638,7 @@ namespace App.Reporting
                 if (!activeSequence.IsDone && (object)stateMachine?.CurrentState != (object)activeSequence)
                 {
                     excludedHandles.Add(((PoolObject)currentPed)?.Handle ?? 0);
-                    pedAssignments.A(currentPed, new Mode2?(Mode2.Rank2));
+                    pedAssignments.SetMode(currentPed, new Mode2?(Mode2.Rank2));
                     DebugUtils.Log(config, string.Format(Localization.StringTable.Bob(), (object)(((PoolObject)currentPed)?.Handle ?? 0)) + Localization.StringTable.BoC() + (stateMachine?.CurrentState?.DisplayName ?? Localization.StringTable.TextSlot104()) + Localization.StringTable.Boc());
                     currentPed = null;
                     activeSequence = null;
@@ -652,7 +652,7 @@ namespace App.Reporting
 
                 bool finished = activeSequence.IsFinished();
                 Ped investigator = currentPed;
-                pedAssignments.A(investigator, new Mode2?(Mode2.Rank2));
+                pedAssignments.SetMode(investigator, new Mode2?(Mode2.Rank2));
                 currentPed = null;
                 activeSequence = null;
                 // A finished sequence leaves isSpawned false, so this investigator is excluded and
@@ -685,7 +685,7 @@ namespace App.Reporting
 
             currentPed = candidate;
             activeSequence = new InvestigateState(candidate, config);
-            pedAssignments.A(candidate, Mode2.Rank2, 0);
+            pedAssignments.Assign(candidate, Mode2.Rank2, 0);
             GetOrCreateStateMachine(candidate)?.SetState(activeSequence);
             DebugUtils.Log(config, string.Format(Localization.StringTable.Bod(), (object)((PoolObject)candidate).Handle));
         }

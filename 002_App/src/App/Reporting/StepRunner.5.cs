@@ -340,7 +340,7 @@ namespace App.Reporting
                         {
                             DebugUtils.Log(config, string.Format(StringTable.Bov(), task.targetPed.Handle) + string.Format(StringTable.BoW(), replacement.Handle));
                             task.secondaryPed = replacement;
-                            pedAssignments.A(replacement, Mode2.Rank2Alt, task.targetPed.Handle);
+                            pedAssignments.Assign(replacement, Mode2.Rank2Alt, task.targetPed.Handle);
                         }
                     }
 

@@ -234,7 +234,7 @@ namespace App.Reporting
             // clean state.
             driverPed = null;
             spawnedVehicle = null;
-            crowdSpawner?.A();
+            crowdSpawner?.ClearSlots();
             crowdSpawner = null;
             orderedHandles.Clear();
             hasVehicle = false;
@@ -735,7 +735,7 @@ namespace App.Reporting
             task.condition = ApplySurrenderState(player, player.Position, false, true, false);
             suspects.Add(task);
 
-            pedAssignments.A(leadPed, Mode2.Rank0, player.Handle);
+            pedAssignments.Assign(leadPed, Mode2.Rank0, player.Handle);
             DebugUtils.Log(config, string.Format(StringTable.BPV(), leadPed.Handle, player.Handle));
         }
 
