@@ -83,7 +83,7 @@ namespace InteractV
                 // only the location prompt is restored. Otherwise all per-menu state is reset.
                 if (SpawnController == null || !SpawnController.IsMenuOpen())
                 {
-                    ambientDirector2?.t();
+                    ambientDirector2?.ClearTrackedPeds();
                     trackedPeds.Clear();
                     ambushPeds.Clear();
                     ambientPeds.Clear();
@@ -609,7 +609,7 @@ namespace InteractV
 
         private void ToggleRadialMenu(bool enabled)
         {
-            ambientDirector2?.C(enabled);
+            ambientDirector2?.SetCommandHudVisible(enabled);
             P(enabled ? Localize(StringTable.GH(), StringTable.Gh()) : Localize(StringTable.GG(), StringTable.Gg()));
         }
 

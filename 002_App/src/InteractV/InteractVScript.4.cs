@@ -283,22 +283,22 @@ namespace InteractV
             ambientDirector2.AssignTaskRunner(animationPlayer);
             // This is the first of three SetAllyPedCollector calls. Each passes a different
             // delegate type, so each sets a separate collector rather than replacing the last.
-            cleanupService?.SetAllyPedCollector(new Func<List<Ped>, Interaction, HashSet<int>>(ambientDirector2.A));
+            cleanupService?.SetAllyPedCollector(new Func<List<Ped>, Interaction, HashSet<int>>(ambientDirector2.RecruitGroup));
             if (cleanupService != null)
             {
-                ambientDirector2.A(new GangSearchCallback(cleanupService.A));
+                ambientDirector2.SetGangSearchCallback(new GangSearchCallback(cleanupService.TryFindTarget));
             }
-            ambientDirector2.A(new VehicleSeatCallback(StartVehicleInteraction));
-            ambientDirector2.A(new PedGangCallback(StartPairInteraction));
-            ambientDirector2.A(new PedCheckCallback(cleanupService.TryTriggerPedEvent));
-            ambientDirector2.A(new PedGroupCallback(StartGroupInteraction));
+            ambientDirector2.SetVehicleSeatCallback(new VehicleSeatCallback(StartVehicleInteraction));
+            ambientDirector2.SetPedGangCallback(new PedGangCallback(StartPairInteraction));
+            ambientDirector2.SetPedCheckCallback(new PedCheckCallback(cleanupService.TryTriggerPedEvent));
+            ambientDirector2.SetPedGroupCallback(new PedGroupCallback(StartGroupInteraction));
             if (territory != null)
             {
                 // Without cleanupService, the second callback is passed as null.
-                ambientDirector2.A(new PedTargetCallback(territory.TryGetNearestRivalConquestSpot), cleanupService == null ? null : new GangSearchCallback(cleanupService.a));
+                ambientDirector2.SetTargetCallbacks(new PedTargetCallback(territory.TryGetNearestRivalConquestSpot), cleanupService == null ? null : new GangSearchCallback(cleanupService.TryFindDriveByTarget));
             }
             phoneHandler = new PhoneHandler(config);
-            ambientDirector2.A(phoneHandler, new Func<string>(PredicateCache.Instance.GetNullString));
+            ambientDirector2.AttachPhoneHandler(phoneHandler, new Func<string>(PredicateCache.Instance.GetNullString));
             Initialize();
             leadershipMenu = new ConquestLeadershipMenuController(config);
             cleanupService?.SetLeadershipMenu(leadershipMenu);

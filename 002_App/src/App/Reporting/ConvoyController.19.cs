@@ -273,30 +273,6 @@ namespace App.Reporting
         /// <summary>Same as TryFindSeatInVehicles: the first of the vehicles with a free passenger seat, in list order.</summary>
         private static bool TryFindFreeSeat(List<Vehicle> vehicles, out Vehicle vehicle, out VehicleSeat seat) => TryFindSeatInVehicles(vehicles, out vehicle, out seat);
 
-        /// <summary>Same as RecruitGroup; the script's cleanup service collects allies through it.</summary>
-        public HashSet<int> A(List<Ped> peds, Interaction interaction) => RecruitGroup(peds, interaction);
-
-        /// <summary>Same as SetGangSearchCallback.</summary>
-        public void A(GangSearchCallback callback) => SetGangSearchCallback(callback);
-
-        /// <summary>Same as SetVehicleSeatCallback.</summary>
-        public void A(VehicleSeatCallback callback) => SetVehicleSeatCallback(callback);
-
-        /// <summary>Same as SetPedGangCallback.</summary>
-        public void A(PedGangCallback callback) => SetPedGangCallback(callback);
-
-        /// <summary>Same as SetPedCheckCallback.</summary>
-        public void A(PedCheckCallback callback) => SetPedCheckCallback(callback);
-
-        /// <summary>Same as SetPedGroupCallback.</summary>
-        public void A(PedGroupCallback callback) => SetPedGroupCallback(callback);
-
-        /// <summary>Same as SetTargetCallbacks.</summary>
-        public void A(PedTargetCallback observer, GangSearchCallback dispatcher) => SetTargetCallbacks(observer, dispatcher);
-
-        /// <summary>Same as AttachPhoneHandler.</summary>
-        public void A(PhoneHandler handler, Func<string> getLine) => AttachPhoneHandler(handler, getLine);
-
         /// <summary>Same as SetAvailabilityCheck.</summary>
         public void SetFlowCallbacks(Func<bool> isAvailable, Func<string> getStatus) => SetAvailabilityCheck(isAvailable, getStatus);
 
@@ -314,12 +290,6 @@ namespace App.Reporting
 
         /// <summary>Same as SetCommandHudVisible.</summary>
         public void SetCommandMode(bool visible) => SetCommandHudVisible(visible);
-
-        /// <summary>Same as SetCommandHudVisible; the radial menu shows the HUD while it is open.</summary>
-        public void C(bool visible) => SetCommandHudVisible(visible);
-
-        /// <summary>Same as ClearTrackedPeds, when the radial menu is dismissed.</summary>
-        public void t() => ClearTrackedPeds();
 
         /// <summary>Drops followers that died or vanished.</summary>
         public void CleanupFollowers() => PruneDeadFollowers();

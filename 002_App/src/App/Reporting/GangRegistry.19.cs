@@ -61,12 +61,6 @@ namespace App.Reporting
         /// <summary>Same as EndPhoneProposal: closes the claim and starts the cooldown.</summary>
         public void ReleaseProposal(string reason) => EndPhoneProposal(reason);
 
-        /// <summary>Same as TryFindTarget; the convoy's ambush target search.</summary>
-        public bool A(GangId gang, Vector3 position, out Ped targetPed, out GangId targetGang) => TryFindTarget(gang, position, out targetPed, out targetGang);
-
-        /// <summary>Same as TryFindDriveByTarget; the convoy's fallback target search.</summary>
-        public bool a(GangId gang, Vector3 position, out Ped targetPed, out GangId targetGang) => TryFindDriveByTarget(gang, position, out targetPed, out targetGang);
-
         /// <summary>Same as TryStartEvent.</summary>
         internal bool TryStartAssignment(GangAssignment assignment, out Priority result) => TryStartEvent(assignment, out result);
 
