@@ -119,7 +119,7 @@ namespace GTA.Native
 
         // Raw native numbers the tree casts to Hash for control and pause-menu queries, answered like the named
         // entries they stand for. Each is read from the tree's own use: DisableControl and DisabledControlJustPressed
-        // are the raw calls of ConvoyController.15's TryEnterPlayerVehicle where ConvoyController.14's twin
+        // are the raw calls of ConvoyController.ConvoySeating's TryEnterPlayerVehicle where ConvoyController.Dealing's twin
         // TryStealVehicle names DISABLE_CONTROL_ACTION and IS_DISABLED_CONTROL_JUST_PRESSED; ControlJustPressed
         // pairs with it as Game.IsControlJustPressed does with IS_DISABLED_CONTROL_JUST_PRESSED (InteractVScript.Tick2);
         // RadialMenuManager reads a control it disabled itself (its hold key) through DisabledControlPressed and
