@@ -25,105 +25,105 @@ namespace App.Reporting
         /// two-wheeled vehicle or by abandoning it. Returns false when there is no usable bike, no
         /// live leader, or the leader is already riding.
         /// </summary>
-        private bool UpdateVehicleApproach(ConquestMission ao, int ap, Vector3 aq)
+        private bool UpdateVehicleApproach(ConquestMission mission, int now, Vector3 destination)
         {
-            Vehicle ar = ao.GroupVehicle;
-            Ped @as = ao.Leader;
+            Vehicle vehicle = mission.GroupVehicle;
+            Ped leader = mission.Leader;
 
-            if (ar == null || !ar.Exists())
+            if (vehicle == null || !vehicle.Exists())
             {
                 return false;
             }
 
-            if (!PedVehicleActions.IsTwoWheeled(ar))
+            if (!PedVehicleActions.IsTwoWheeled(vehicle))
             {
                 return false;
             }
 
-            if (@as == null || !@as.Exists() || @as.IsDead)
+            if (leader == null || !leader.Exists() || leader.IsDead)
             {
                 return false;
             }
 
-            if (@as.IsInVehicle(ar))
+            if (leader.IsInVehicle(vehicle))
             {
                 // Clearing the timer here lets a later dismount start a fresh 12 s window.
                 // Returning false hands control back to the caller while the leader is aboard.
-                ao.Slot = 0;
+                mission.Slot = 0;
                 return false;
             }
 
             // Slot holds the game time the leader was first found off the vehicle, and 0 means no
             // timer is running. It is set only on the first such tick, so the 12 s window is not
             // restarted.
-            if (ao.Slot == 0)
+            if (mission.Slot == 0)
             {
-                ao.Slot = ap;
+                mission.Slot = now;
             }
 
             // Elapsed ms since the leader was first seen off the vehicle. For example, Slot 50000
-            // and ap 62500 give 12500, which is over the 12000 limit, so the squad gives up on the
+            // and now 62500 give 12500, which is over the 12000 limit, so the squad gives up on the
             // vehicle.
-            int at = ap - ao.Slot;
-            bool au = !ar.IsDead && ar.IsDriveable && ar.Position.DistanceTo(@as.Position) <= 15f;
+            int elapsed = now - mission.Slot;
+            bool vehicleReady = !vehicle.IsDead && vehicle.IsDriveable && vehicle.Position.DistanceTo(leader.Position) <= 15f;
 
             // After 12 s off the bike, or once the bike is dead, undriveable or more than 15 m
-            // from the leader, the squad goes on foot to aq. This returns true because the tick
+            // from the leader, the squad goes on foot to destination. This returns true because the tick
             // was handled here.
-            if (at > 12000 || !au)
+            if (elapsed > 12000 || !vehicleReady)
             {
-                DebugUtils.Log(config, $"Leader {ao.Event.Name} left with their vehicle timeout={at}ms vehicleReady={au}");
-                SendPedsToPoint(ao, aq);
-                ao.CombatTask = Slot.Step1;
+                DebugUtils.Log(config, $"Leader {mission.Event.Name} left with their vehicle timeout={elapsed}ms vehicleReady={vehicleReady}");
+                SendPedsToPoint(mission, destination);
+                mission.CombatTask = Slot.Step1;
                 return true;
             }
 
-            bool ax = PedVehicleActions.IsPedRagdolling(@as);
+            bool isRagdolling = PedVehicleActions.IsPedRagdolling(leader);
             // Anchor and Stage track the bike on every tick, even while the leader is ragdolling.
-            ao.Anchor = ar.Position;
-            ao.Stage = ap;
+            mission.Anchor = vehicle.Position;
+            mission.Stage = now;
 
             // A ragdolling ped cannot take a seating task, so this waits for a later tick.
-            if (ax)
+            if (isRagdolling)
             {
                 return true;
             }
 
-            if (!PedVehicleActions.IsPedSeated(@as))
+            if (!PedVehicleActions.IsPedSeated(leader))
             {
-                @as.Task.ClearAll();
-                PedVehicleActions.SeatPedInVehicle(@as, ar, VehicleSeat.Driver, 10000, 1f);
-                DebugUtils.Log(config, $"Leader {ao.Event.Name} is walking back to their vehicle timeout={at}ms");
+                leader.Task.ClearAll();
+                PedVehicleActions.SeatPedInVehicle(leader, vehicle, VehicleSeat.Driver, 10000, 1f);
+                DebugUtils.Log(config, $"Leader {mission.Event.Name} is walking back to their vehicle timeout={elapsed}ms");
             }
 
             return true;
         }
 
-        private void SendPedsToPoint(ConquestMission ao, Vector3 ap)
+        private void SendPedsToPoint(ConquestMission mission, Vector3 destination)
         {
-            foreach (Ped ar in ao.EnumeratePeds())
+            foreach (Ped ped in mission.EnumeratePeds())
             {
-                if (ar == null || !ar.Exists() || ar.IsDead)
+                if (ped == null || !ped.Exists() || ped.IsDead)
                 {
                     continue;
                 }
 
                 // Blocking permanent events keeps ambient reactions from overriding the nav task.
-                ar.BlockPermanentEvents = true;
+                ped.BlockPermanentEvents = true;
 
                 // The ped leaves the vehicle before the nav task is issued, so it walks on foot.
-                if (ar.IsInVehicle())
+                if (ped.IsInVehicle())
                 {
-                    PedUtils.TaskLeaveVehicle(config, ar, ar.CurrentVehicle, 0, "Leave for raid driver");
+                    PedUtils.TaskLeaveVehicle(config, ped, ped.CurrentVehicle, 0, "Leave for raid driver");
                 }
 
                 // Move blend ratio 2 is a run, -1 sets no time limit, and 1.5 is the arrival
                 // radius in metres.
                 Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD,
-                    ar.Handle,
-                    ap.X,
-                    ap.Y,
-                    ap.Z,
+                    ped.Handle,
+                    destination.X,
+                    destination.Y,
+                    destination.Z,
                     2f,
                     -1,
                     1.5f,
@@ -132,141 +132,141 @@ namespace App.Reporting
             }
         }
 
-        private void UpdateStateMachines(ConquestMission ao, int ap)
+        private void UpdateStateMachines(ConquestMission mission, int now)
         {
             // While the mission is not completed, the rally point tracks the live target every
             // tick.
-            if (!ao.IsCompleted && ao.Driver != null && ao.Driver.Exists())
+            if (!mission.IsCompleted && mission.Driver != null && mission.Driver.Exists())
             {
-                ao.RallyPoint = ao.Driver.Position;
+                mission.RallyPoint = mission.Driver.Position;
             }
-            else if (ao.FollowTarget.HasValue && ap >= ao.Priority)
+            else if (mission.FollowTarget.HasValue && now >= mission.Priority)
             {
-                ao.RallyPoint = ResolveTargetPosition(ao);
-                ao.Priority = ap + 2000;
+                mission.RallyPoint = ResolveTargetPosition(mission);
+                mission.Priority = now + 2000;
             }
 
-            TryAcquireTarget(ao, ap);
+            TryAcquireTarget(mission, now);
 
-            bool aq = false;
-            foreach (PedStateMachine ct in ao.Machines)
+            bool anyDone = false;
+            foreach (PedStateMachine machine in mission.Machines)
             {
                 // Only an ApproachState receives the refreshed rally point. Other states keep their own
                 // destinations.
-                if (ct.CurrentState is ApproachState moveState)
+                if (machine.CurrentState is ApproachState moveState)
                 {
-                    moveState.Destination = ao.RallyPoint;
+                    moveState.Destination = mission.RallyPoint;
                 }
 
-                ct.Update(DebugUtils.IsActive);
+                machine.Update(DebugUtils.IsActive);
 
                 // A single finished machine is enough to move the whole mission to Step1.
-                if (ct.CurrentState?.IsDone == true)
+                if (machine.CurrentState?.IsDone == true)
                 {
-                    aq = true;
+                    anyDone = true;
                 }
             }
 
-            if (aq)
+            if (anyDone)
             {
-                ao.CombatTask = Slot.Step1;
+                mission.CombatTask = Slot.Step1;
             }
         }
 
-        private Vector3 ResolveTargetPosition(ConquestMission ao)
+        private Vector3 ResolveTargetPosition(ConquestMission mission)
         {
-            Ped ap = Game.Player.Character;
-            if (ap == null || !ap.Exists() || ap.IsDead)
+            Ped player = Game.Player.Character;
+            if (player == null || !player.Exists() || player.IsDead)
             {
                 // With no live player the current rally point is kept unchanged.
-                return ao.RallyPoint;
+                return mission.RallyPoint;
             }
 
-            GangId aq = ao.Profile?.GangId ?? GangId.None;
-            float ar = GetDetectRadius(ao);
-            if (aq != GangId.None)
+            GangId gang = mission.Profile?.GangId ?? GangId.None;
+            float radius = GetDetectRadius(mission);
+            if (gang != GangId.None)
             {
                 bool injured;
-                Interaction @as = FindNearestInteraction(aq, ap.Position, ar, out injured);
+                Interaction interaction = FindNearestInteraction(gang, player.Position, radius, out injured);
                 // The injured flag selects which leader of the interaction to follow: LeaderA when
                 // set, LeaderB otherwise.
-                Ped au = @as == null ? null : (injured ? @as.LeaderA : @as.LeaderB);
-                if (au != null && au.Exists() && !au.IsDead)
+                Ped leader = interaction == null ? null : (injured ? interaction.LeaderA : interaction.LeaderB);
+                if (leader != null && leader.Exists() && !leader.IsDead)
                 {
-                    return au.Position;
+                    return leader.Position;
                 }
             }
 
-            return ap.Position;
+            return player.Position;
         }
 
-        private static float GetDetectRadius(ConquestMission ao)
+        private static float GetDetectRadius(ConquestMission mission)
         {
             // The negated comparison also sends NaN to the 60 m default. Set radii are raised to
             // at least 30, so 20 becomes 30 and 80 stays 80.
-            if (ao.Event == null || !(ao.Event.DetectRadius > 0f))
+            if (mission.Event == null || !(mission.Event.DetectRadius > 0f))
             {
                 return 60f;
             }
 
-            return Math.Max(30f, ao.Event.DetectRadius);
+            return Math.Max(30f, mission.Event.DetectRadius);
         }
 
-        private void HandleFleeCheck(ConquestMission ao)
+        private void HandleFleeCheck(ConquestMission mission)
         {
             // A null pedFilter counts as failure. Both branches end in Step8Alt, and only success
             // sets IsRunning.
-            if (pedFilter != null && pedFilter(ao.Leader))
+            if (pedFilter != null && pedFilter(mission.Leader))
             {
-                DebugUtils.Log(config, $"Ambush approach complete: {ao.Event.Name} ped={ao.Leader.Handle} - spawning ambusher mission ped");
-                ao.IsRunning = true;
-                ao.CombatTask = Slot.Step8Alt;
+                DebugUtils.Log(config, $"Ambush approach complete: {mission.Event.Name} ped={mission.Leader.Handle} - spawning ambusher mission ped");
+                mission.IsRunning = true;
+                mission.CombatTask = Slot.Step8Alt;
             }
             else
             {
-                DebugUtils.Log(config, $"Ambush approach failed for {ao.Event.Name}: ped={ao.Leader.Handle} - setting BlockPermanentEvents and dropping approach state");
-                ManagePedBehaviour(ao.Leader, false, true, false);
-                ao.CombatTask = Slot.Step8Alt;
+                DebugUtils.Log(config, $"Ambush approach failed for {mission.Event.Name}: ped={mission.Leader.Handle} - setting BlockPermanentEvents and dropping approach state");
+                ManagePedBehaviour(mission.Leader, false, true, false);
+                mission.CombatTask = Slot.Step8Alt;
             }
         }
 
-        private Ped FindNearestEligiblePed(ConquestMission ao)
+        private Ped FindNearestEligiblePed(ConquestMission mission)
         {
-            TargetSpec ap = ao.Event.Target;
+            TargetSpec targetSpec = mission.Event.Target;
             // A positive target-spec radius wins. Otherwise the radius is DetectRadius with a 15 m
             // floor.
-            float aq = ap != null && ap.Radius > 0f ? ap.Radius : Math.Max(15f, ao.Event.DetectRadius);
-            Vector3 ar = ao.RallyPoint;
-            GangId @as = string.IsNullOrEmpty(ao.Event.InitiatorGangRef) ? GangId.None : new GangId(ao.Event.InitiatorGangRef);
+            float radius = targetSpec != null && targetSpec.Radius > 0f ? targetSpec.Radius : Math.Max(15f, mission.Event.DetectRadius);
+            Vector3 center = mission.RallyPoint;
+            GangId initiatorGang = string.IsNullOrEmpty(mission.Event.InitiatorGangRef) ? GangId.None : new GangId(mission.Event.InitiatorGangRef);
 
             // Handles of the mission's own peds, so none of them can be picked as the target.
-            HashSet<int> at = new HashSet<int>();
-            foreach (Ped ax in ao.EnumeratePeds())
+            HashSet<int> ownHandles = new HashSet<int>();
+            foreach (Ped ped in mission.EnumeratePeds())
             {
-                if (ax != null && ax.Exists())
+                if (ped != null && ped.Exists())
                 {
-                    at.Add(ax.Handle);
+                    ownHandles.Add(ped.Handle);
                 }
             }
 
-            Ped au = null;
-            float av = float.MaxValue;
+            Ped nearest = null;
+            float nearestDistance = float.MaxValue;
 
-            foreach (Ped ba in PedQuery.GetNearbyPeds(ar, aq))
+            foreach (Ped candidate in PedQuery.GetNearbyPeds(center, radius))
             {
-                if (ba == null || !ba.Exists() || ba.IsDead || ba.IsPlayer || at.Contains(ba.Handle) || !PedQuery.IsEligiblePed(ba, config, false, false) || PedQuery.HasDecorator(ba, PedQuery.ExcludeDecorator))
+                if (candidate == null || !candidate.Exists() || candidate.IsDead || candidate.IsPlayer || ownHandles.Contains(candidate.Handle) || !PedQuery.IsEligiblePed(candidate, config, false, false) || PedQuery.HasDecorator(candidate, PedQuery.ExcludeDecorator))
                 {
                     continue;
                 }
 
-                if (ap != null)
+                if (targetSpec != null)
                 {
-                    if (!IsTargetEligible(ba, ap, @as))
+                    if (!IsTargetEligible(candidate, targetSpec, initiatorGang))
                     {
                         continue;
                     }
                     // Solo targets must also pass the 12 m IsPedWithinRange check.
-                    if (ap.Solo && !IsPedWithinRange(ba, 12f))
+                    if (targetSpec.Solo && !IsPedWithinRange(candidate, 12f))
                     {
                         continue;
                     }
@@ -274,246 +274,246 @@ namespace App.Reporting
                 else
                 {
                     // With no target spec, candidates must instead match the event's ped group.
-                    if (!MatchesPedGroup(ao.Event, ba))
+                    if (!MatchesPedGroup(mission.Event, candidate))
                     {
                         continue;
                     }
                 }
 
-                float bb = ba.Position.DistanceTo(ar);
-                if (bb < av)
+                float distance = candidate.Position.DistanceTo(center);
+                if (distance < nearestDistance)
                 {
-                    av = bb;
-                    au = ba;
+                    nearestDistance = distance;
+                    nearest = candidate;
                 }
             }
 
-            return au;
+            return nearest;
         }
 
-        private void UpdateInteraction(ConquestMission ao)
+        private void UpdateInteraction(ConquestMission mission)
         {
-            string ap = GetArrivalMode(ao);
-            bool aq;
-            bool ar;
-            bool @as;
-            bool at;
+            string arrivalMode = GetArrivalMode(mission);
+            bool needsEnemyTarget;
+            bool deadTargetCounts;
+            bool hasTarget;
+            bool isApproach;
             bool harvestDone = false;
 
-            if (!ao.IsStarted)
+            if (!mission.IsStarted)
             {
-                RemoveBlip(ao, ref ao.MapBlip);
+                RemoveBlip(mission, ref mission.MapBlip);
 
-                string au = !string.IsNullOrWhiteSpace(ao.ProfileName)
-                    ? (ao.Strategy != null
-                        ? $"{ao.Strategy.Arrival} window {ao.Strategy.HourStart}:00-{ao.Strategy.HourEnd}:00"
+                string scheduleText = !string.IsNullOrWhiteSpace(mission.ProfileName)
+                    ? (mission.Strategy != null
+                        ? $"{mission.Strategy.Arrival} window {mission.Strategy.HourStart}:00-{mission.Strategy.HourEnd}:00"
                         : "schedule present")
-                    : "unscheduled (" + (ao.Event?.ArrivalMode ?? "no arrival mode") + ")";
+                    : "unscheduled (" + (mission.Event?.ArrivalMode ?? "no arrival mode") + ")";
 
-                DebugUtils.Log(config, $"Territory event {ao.Event.Name}: type={ap} scheduled={au} now={Function.Call<int>(Hash.GET_CLOCK_HOURS)}");
-                TriggerBystanderReaction(ao);
-                ao.IsStarted = true;
+                DebugUtils.Log(config, $"Territory event {mission.Event.Name}: type={arrivalMode} scheduled={scheduleText} now={Function.Call<int>(Hash.GET_CLOCK_HOURS)}");
+                TriggerBystanderReaction(mission);
+                mission.IsStarted = true;
             }
 
-            if (ao.IsEngaged)
+            if (mission.IsEngaged)
             {
-                StartDriveByVehicle(ao);
+                StartDriveByVehicle(mission);
                 return;
             }
 
-            if (string.Equals(ap, "None", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "None", StringComparison.OrdinalIgnoreCase))
             {
-                ao.CombatTask = Slot.Step6Alt;
-                ProcessSpawnedEvent(ao, Game.GameTime);
+                mission.CombatTask = Slot.Step6Alt;
+                ProcessSpawnedEvent(mission, Game.GameTime);
                 return;
             }
 
             // Pending or aborted interactions wait in Step4Alt until every member is ready, then
             // start the group interaction.
-            if (ao.PendingInteraction != null || ao.IsAborted)
+            if (mission.PendingInteraction != null || mission.IsAborted)
             {
-                if (!AllGroupMembersReady(ao))
+                if (!AllGroupMembersReady(mission))
                 {
-                    ao.CombatTask = Slot.Step4Alt;
+                    mission.CombatTask = Slot.Step4Alt;
                     return;
                 }
 
-                StartGroupInteraction(ao);
+                StartGroupInteraction(mission);
                 return;
             }
 
-            aq = string.Equals(ap, "Escape", StringComparison.OrdinalIgnoreCase) || string.Equals(ap, "Attack", StringComparison.OrdinalIgnoreCase);
-            ar = string.Equals(ap, "Approach", StringComparison.OrdinalIgnoreCase) && string.Equals(ao.Event.TriggerMode, "CombatProximity", StringComparison.OrdinalIgnoreCase);
+            needsEnemyTarget = string.Equals(arrivalMode, "Escape", StringComparison.OrdinalIgnoreCase) || string.Equals(arrivalMode, "Attack", StringComparison.OrdinalIgnoreCase);
+            deadTargetCounts = string.Equals(arrivalMode, "Approach", StringComparison.OrdinalIgnoreCase) && string.Equals(mission.Event.TriggerMode, "CombatProximity", StringComparison.OrdinalIgnoreCase);
             // In CombatProximity approach mode a dead target still counts as held, so no new one
             // is searched for.
-            @as = ao.Driver != null && ao.Driver.Exists() && (!ao.Driver.IsDead || ar);
+            hasTarget = mission.Driver != null && mission.Driver.Exists() && (!mission.Driver.IsDead || deadTargetCounts);
 
             // If this event has no specific target, try to find one now (escape, attack or approach)
-            if (ao.IsCompleted && (aq || string.Equals(ap, "Approach", StringComparison.OrdinalIgnoreCase)))
+            if (mission.IsCompleted && (needsEnemyTarget || string.Equals(arrivalMode, "Approach", StringComparison.OrdinalIgnoreCase)))
             {
-                if (!@as)
+                if (!hasTarget)
                 {
                     // A pickup ped is preferred over the nearest eligible ped.
-                    ao.Driver = GetPickupPed(ao) ?? FindNearestEligiblePed(ao);
+                    mission.Driver = GetPickupPed(mission) ?? FindNearestEligiblePed(mission);
 
-                    if (ao.Driver != null)
+                    if (mission.Driver != null)
                     {
-                        DebugUtils.Log(config, $"Territory event {ao.Event.Name} acquired target {ao.Driver.Handle}");
+                        DebugUtils.Log(config, $"Territory event {mission.Event.Name} acquired target {mission.Driver.Handle}");
                     }
-                    else if (aq)
+                    else if (needsEnemyTarget)
                     {
-                        DebugUtils.Log(config, $"Territory event {ao.Event.Name}: no enemy found within range for {ao.RivalGang}");
+                        DebugUtils.Log(config, $"Territory event {mission.Event.Name}: no enemy found within range for {mission.RivalGang}");
                     }
                 }
             }
 
-            if (string.Equals(ap, "Flee", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Flee", StringComparison.OrdinalIgnoreCase))
             {
-                ProcessEncounterSpawn(ao);
+                ProcessEncounterSpawn(mission);
                 return;
             }
-            if (string.Equals(ap, "Attack", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Attack", StringComparison.OrdinalIgnoreCase))
             {
-                RunDriveTask(ao);
+                RunDriveTask(mission);
                 return;
             }
-            if (string.Equals(ap, "Escape", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Escape", StringComparison.OrdinalIgnoreCase))
             {
-                RunFollowTask(ao, false);
+                RunFollowTask(mission, false);
                 return;
             }
-            if (string.Equals(ap, "Shoot", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Shoot", StringComparison.OrdinalIgnoreCase))
             {
-                StartAttack(ao);
+                StartAttack(mission);
                 return;
             }
-            if (string.Equals(ap, "Talk", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Talk", StringComparison.OrdinalIgnoreCase))
             {
-                ResetEncounter(ao);
+                ResetEncounter(mission);
                 return;
             }
-            if (string.Equals(ap, "Gather", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Gather", StringComparison.OrdinalIgnoreCase))
             {
-                ExecuteCombatOrder(ao);
+                ExecuteCombatOrder(mission);
                 return;
             }
-            if (string.Equals(ap, "Sniper", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Sniper", StringComparison.OrdinalIgnoreCase))
             {
-                ExecuteCombatHold(ao);
+                ExecuteCombatHold(mission);
                 return;
             }
-            if (string.Equals(ap, "Stationary", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Stationary", StringComparison.OrdinalIgnoreCase))
             {
-                ExecuteCombatFlank(ao);
+                ExecuteCombatFlank(mission);
                 return;
             }
-            if (string.Equals(ap, "Mounted", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(ap, "Mobile", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Mounted", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(arrivalMode, "Mobile", StringComparison.OrdinalIgnoreCase))
             {
-                RunFollowTask(ao, true);
+                RunFollowTask(mission, true);
                 return;
             }
-            if (string.Equals(ap, "Announce", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Announce", StringComparison.OrdinalIgnoreCase))
             {
-                RunFleeTask(ao);
+                RunFleeTask(mission);
                 return;
             }
-            if (string.Equals(ap, "Investigate", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Investigate", StringComparison.OrdinalIgnoreCase))
             {
-                HandleArrival(ao);
+                HandleArrival(mission);
                 return;
             }
             // Approach does not return here. It falls through to the raid block and the shared
             // cleanup below.
-            if (string.Equals(ap, "Approach", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(arrivalMode, "Approach", StringComparison.OrdinalIgnoreCase))
             {
-                AcquireGroupTarget(ao);
+                AcquireGroupTarget(mission);
             }
 
             // The raid needs a scenario file, a live leader and an existing target.
             // GetStatusReason reports which of these failed.
-            if (string.Equals(ap, "Approach", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(GetScenarioFile(ao)) && ao.Leader != null && ao.Leader.Exists() && !ao.Leader.IsDead && ao.Driver != null && ao.Driver.Exists())
+            if (string.Equals(arrivalMode, "Approach", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(GetScenarioFile(mission)) && mission.Leader != null && mission.Leader.Exists() && !mission.Leader.IsDead && mission.Driver != null && mission.Driver.Exists())
             {
-                if (!ao.Driver.IsDead || string.Equals(ao.Event.TriggerMode, "CombatProximity", StringComparison.OrdinalIgnoreCase))
+                if (!mission.Driver.IsDead || string.Equals(mission.Event.TriggerMode, "CombatProximity", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (ao.IsFleeing)
+                    if (mission.IsFleeing)
                     {
-                        HandleFleeCheck(ao);
+                        HandleFleeCheck(mission);
                         return;
                     }
 
-                    if (IsPickupDue(ao))
+                    if (IsPickupDue(mission))
                     {
-                        DebugUtils.Log(config, $"Harvest event {ao.Event.Name}: target {ao.Driver.Handle} is no longer DriveAll-reachable - ending raid");
-                        foreach (Ped ovs in ao.EnumeratePeds())
+                        DebugUtils.Log(config, $"Harvest event {mission.Event.Name}: target {mission.Driver.Handle} is no longer DriveAll-reachable - ending raid");
+                        foreach (Ped ovs in mission.EnumeratePeds())
                         {
                             ManagePedBehaviour(ovs, false, false, false);
                         }
-                        ao.CombatTask = Slot.Step1;
+                        mission.CombatTask = Slot.Step1;
                         return;
                     }
 
                     // ExitVehicle brakes first while the vehicle moves faster than 1 m/s. The
                     // leader is asked to exit only once it has slowed, and at most every 2500 ms.
-                    if (ao.Event.ExitVehicle && ao.Leader.IsInVehicle())
+                    if (mission.Event.ExitVehicle && mission.Leader.IsInVehicle())
                     {
-                        Vehicle ax = ao.Leader.CurrentVehicle;
-                        if (ax != null && ax.Exists())
+                        Vehicle leaderVehicle = mission.Leader.CurrentVehicle;
+                        if (leaderVehicle != null && leaderVehicle.Exists())
                         {
-                            if (ax.Speed > 1f)
+                            if (leaderVehicle.Speed > 1f)
                             {
                                 Function.Call(Hash.TASK_VEHICLE_TEMP_ACTION, 
-                                    ao.Leader.Handle, 
-                                    ax.Handle, 
+                                    mission.Leader.Handle, 
+                                    leaderVehicle.Handle, 
                                     27, 
                                     1200);
                             }
-                            else if (ao.Wave == 0 || Game.GameTime - ao.Wave > 2500)
+                            else if (mission.Wave == 0 || Game.GameTime - mission.Wave > 2500)
                             {
                                 // Wave is 0 only before the first exit request, so the arrival
                                 // speech plays once.
-                                if (ao.Wave == 0 && ao.Event.AnnounceArrival)
+                                if (mission.Wave == 0 && mission.Event.AnnounceArrival)
                                 {
-                                    CopArrivalSpeech.ArriveWithSiren(ao.Leader, ax, config);
+                                    CopArrivalSpeech.ArriveWithSiren(mission.Leader, leaderVehicle, config);
                                 }
 
-                                ao.Leader.Task.LeaveVehicle(ax, LeaveVehicleFlags.None);
-                                ao.Wave = Game.GameTime;
-                                DebugUtils.Log(config, $"Territory event {ao.Event.Name} asking leader to exit vehicle before attacking.");
+                                mission.Leader.Task.LeaveVehicle(leaderVehicle, LeaveVehicleFlags.None);
+                                mission.Wave = Game.GameTime;
+                                DebugUtils.Log(config, $"Territory event {mission.Event.Name} asking leader to exit vehicle before attacking.");
                             }
                         }
 
                         // Step1Alt marks waiting to dismount. The next tick with the leader on
                         // foot sees it below and plays the group speech once.
-                        ao.CombatTask = Slot.Step1Alt;
+                        mission.CombatTask = Slot.Step1Alt;
                         return;
                     }
 
-                    if (ao.CombatTask == Slot.Step1Alt)
+                    if (mission.CombatTask == Slot.Step1Alt)
                     {
-                        ao.CombatTask = Slot.Step1;
-                        if (ao.Event.AnnounceArrival)
+                        mission.CombatTask = Slot.Step1;
+                        if (mission.Event.AnnounceArrival)
                         {
-                            CopArrivalSpeech.PlayGroupSpeech(ao.EnumeratePeds(), config);
+                            CopArrivalSpeech.PlayGroupSpeech(mission.EnumeratePeds(), config);
                         }
                     }
 
-                    if (TryCreateInteraction(ao, GetScenarioFile(ao)))
+                    if (TryCreateInteraction(mission, GetScenarioFile(mission)))
                     {
                         // Step3Alt means the interaction took over this tick, so the shared
                         // cleanup is skipped.
-                        if (ao.CombatTask == Slot.Step3Alt) return; 
+                        if (mission.CombatTask == Slot.Step3Alt) return; 
                     }
                     else
                     {
                         // A failed interaction releases members and every squad's peds.
                         // harvestDone still becomes true, so the ready check below is skipped.
-                        DebugUtils.Log(config, $"Territory event {ao.Event.Name} ended: squad failed to reach target.");
-                        foreach (Ped ovs in ao.Members)
+                        DebugUtils.Log(config, $"Territory event {mission.Event.Name} ended: squad failed to reach target.");
+                        foreach (Ped ovs in mission.Members)
                         {
                             ManagePedBehaviour(ovs, false, false, false);
                         }
-                        foreach (P ovr in ao.Squads)
+                        foreach (P ovr in mission.Squads)
                         {
                             foreach (Ped ovs in ovr.EnumeratePeds())
                             {
@@ -530,35 +530,35 @@ namespace App.Reporting
             // readiness check.
             if (!harvestDone)
             {
-                bool ovt = AllGroupMembersReady(ao);
-                if (string.Equals(ap, "Approach", StringComparison.OrdinalIgnoreCase))
+                bool ovt = AllGroupMembersReady(mission);
+                if (string.Equals(arrivalMode, "Approach", StringComparison.OrdinalIgnoreCase))
                 {
-                    DebugUtils.Log(config, $"Territory event {ao.Event.Name}: skipping attack logic because {GetStatusReason(ao)} or canReachPlayer={(ovt ? "true" : "false")}");
+                    DebugUtils.Log(config, $"Territory event {mission.Event.Name}: skipping attack logic because {GetStatusReason(mission)} or canReachPlayer={(ovt ? "true" : "false")}");
                 }
 
                 if (!ovt)
                 {
                     // Not all members are ready yet, so this waits in Step4 and vehicles keep
                     // their state.
-                    ao.CombatTask = Slot.Step4;
+                    mission.CombatTask = Slot.Step4;
                     return;
                 }
 
-                foreach (Ped oui in ao.EnumeratePeds())
+                foreach (Ped oui in mission.EnumeratePeds())
                 {
                     ManagePedBehaviour(oui, false, false, false);
                 }
-                ao.CombatTask = Slot.Step1;
+                mission.CombatTask = Slot.Step1;
             }
 
             // Sirens are switched off and vehicles reset in every mode except Approach.
-            at = string.Equals(ap, "Approach", StringComparison.OrdinalIgnoreCase);
-            foreach (Vehicle ouk in ao.EnumerateVehicles())
+            isApproach = string.Equals(arrivalMode, "Approach", StringComparison.OrdinalIgnoreCase);
+            foreach (Vehicle vehicle in mission.EnumerateVehicles())
             {
-                if (ouk != null && ouk.Exists() && !at)
+                if (vehicle != null && vehicle.Exists() && !isApproach)
                 {
-                    ouk.IsSirenActive = false;
-                    PedQuery.ResetVehicle(ouk, null, null, false);
+                    vehicle.IsSirenActive = false;
+                    PedQuery.ResetVehicle(vehicle, null, null, false);
                 }
             }
         }
@@ -567,34 +567,34 @@ namespace App.Reporting
         /// Checks run in the same order as the raid-block condition, so the first failing
         /// requirement is the one reported.
         /// </summary>
-        private static string GetStatusReason(ConquestMission ao)
+        private static string GetStatusReason(ConquestMission mission)
         {
-            if (string.IsNullOrEmpty(GetScenarioFile(ao)))
+            if (string.IsNullOrEmpty(GetScenarioFile(mission)))
             {
                 return "missing initiator gang";
             }
 
-            if (ao.Leader == null || !ao.Leader.Exists())
+            if (mission.Leader == null || !mission.Leader.Exists())
             {
                 return "missing leader";
             }
 
-            if (ao.Leader.IsDead)
+            if (mission.Leader.IsDead)
             {
                 return "leader is dead";
             }
 
-            if (ao.Driver == null)
+            if (mission.Driver == null)
             {
                 return "missing target";
             }
 
-            if (!ao.Driver.Exists())
+            if (!mission.Driver.Exists())
             {
                 return "target missing";
             }
 
-            if (ao.Driver.IsDead)
+            if (mission.Driver.IsDead)
             {
                 return "target is dead";
             }
@@ -602,30 +602,30 @@ namespace App.Reporting
             return "unknown";
         }
 
-        private void AcquireGroupTarget(ConquestMission ao)
+        private void AcquireGroupTarget(ConquestMission mission)
         {
-            if (ao?.Event == null)
+            if (mission?.Event == null)
             {
                 return;
             }
 
-            bool combatProximity = string.Equals(ao.Event.TriggerMode, "CombatProximity", StringComparison.OrdinalIgnoreCase);
+            bool combatProximity = string.Equals(mission.Event.TriggerMode, "CombatProximity", StringComparison.OrdinalIgnoreCase);
             // An existing target is kept. A dead one is kept as well in CombatProximity mode.
-            if (ao.Driver != null && ao.Driver.Exists() && (!ao.Driver.IsDead || combatProximity))
+            if (mission.Driver != null && mission.Driver.Exists() && (!mission.Driver.IsDead || combatProximity))
             {
                 return;
             }
 
             // With neither a group ref nor a group type there is nothing to match, so no search is
             // made.
-            if (string.IsNullOrEmpty(ao.Event.DetectGroupType) && string.IsNullOrEmpty(ao.Event.DetectGroupRef))
+            if (string.IsNullOrEmpty(mission.Event.DetectGroupType) && string.IsNullOrEmpty(mission.Event.DetectGroupRef))
             {
                 return;
             }
 
-            Vector3 searchCenter = ao.GroupVehicle != null && ao.GroupVehicle.Exists() ? ao.GroupVehicle.Position : ao.RallyPoint;
+            Vector3 searchCenter = mission.GroupVehicle != null && mission.GroupVehicle.Exists() ? mission.GroupVehicle.Position : mission.RallyPoint;
             // Search radius has a 20 m floor and is centred on the group vehicle when present.
-            float searchRadius = Math.Max(20f, ao.Event.DetectRadius);
+            float searchRadius = Math.Max(20f, mission.Event.DetectRadius);
             Ped best = null;
             float bestDistance = float.MaxValue;
 
@@ -642,7 +642,7 @@ namespace App.Reporting
                 }
 
                 // Peds for which CanJoinPickup returns true are never chosen as group targets.
-                if (CanJoinPickup(ao, candidate))
+                if (CanJoinPickup(mission, candidate))
                 {
                     continue;
                 }
@@ -655,12 +655,12 @@ namespace App.Reporting
 
                 // When both ref and type are set, a candidate must match both, compared
                 // case-insensitively.
-                if (!string.IsNullOrEmpty(ao.Event.DetectGroupRef) && !string.Equals(profile.RefName, ao.Event.DetectGroupRef, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(mission.Event.DetectGroupRef) && !string.Equals(profile.RefName, mission.Event.DetectGroupRef, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                if (!string.IsNullOrEmpty(ao.Event.DetectGroupType) && !string.Equals(profile.GroupType, ao.Event.DetectGroupType, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(mission.Event.DetectGroupType) && !string.Equals(profile.GroupType, mission.Event.DetectGroupType, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -678,81 +678,81 @@ namespace App.Reporting
                 return;
             }
 
-            ao.Driver = best;
-            DebugUtils.Log(config, $"Territory event {ao.Event.Name} locked onto group target {best.Handle} at distance {bestDistance}");
+            mission.Driver = best;
+            DebugUtils.Log(config, $"Territory event {mission.Event.Name} locked onto group target {best.Handle} at distance {bestDistance}");
         }
 
-        private void TriggerBystanderReaction(ConquestMission ao)
+        private void TriggerBystanderReaction(ConquestMission mission)
         {
-            if (ao == null || ao.Event == null || !ao.Event.BystanderReactionEnabled)
+            if (mission == null || mission.Event == null || !mission.Event.BystanderReactionEnabled)
             {
                 return;
             }
 
             // Radius floor of 1 m. The filter is applied only for reacting missions; otherwise
             // null is passed.
-            float reactionRadius = Math.Max(1f, ao.Event.BystanderReactionRadius);
-            Vector3 reactionCenter = ao.GroupVehicle != null && ao.GroupVehicle.Exists() ? ao.GroupVehicle.Position : ao.RallyPoint;
-            Ped reactionSource = ao.Leader != null && ao.Leader.Exists() ? ao.Leader : null;
+            float reactionRadius = Math.Max(1f, mission.Event.BystanderReactionRadius);
+            Vector3 reactionCenter = mission.GroupVehicle != null && mission.GroupVehicle.Exists() ? mission.GroupVehicle.Position : mission.RallyPoint;
+            Ped reactionSource = mission.Leader != null && mission.Leader.Exists() ? mission.Leader : null;
 
-            if (ao.Bystanders == null)
+            if (mission.Bystanders == null)
             {
-                ao.Bystanders = new BystanderReactionHelper();
+                mission.Bystanders = new BystanderReactionHelper();
             }
 
             HashSet<int> excludeHandles = new HashSet<int>();
-            Func<Ped, bool> reactionFilter = ao.IsReacting ? new Func<Ped, bool>(ped => IsPedRelevant(ao, ped)) : null;
+            Func<Ped, bool> reactionFilter = mission.IsReacting ? new Func<Ped, bool>(ped => IsPedRelevant(mission, ped)) : null;
 
-            ao.Bystanders.TriggerReactionAt(reactionCenter, reactionSource, ao.Event.BystanderReactionEventType, reactionRadius, excludeHandles, reactionFilter);
+            mission.Bystanders.TriggerReactionAt(reactionCenter, reactionSource, mission.Event.BystanderReactionEventType, reactionRadius, excludeHandles, reactionFilter);
 
             // Optional secondary reaction around the raided gang member if they are still around.
-            if (ao.IsReacting && ao.Driver != null && ao.Driver.Exists() && !ao.Driver.IsDead)
+            if (mission.IsReacting && mission.Driver != null && mission.Driver.Exists() && !mission.Driver.IsDead)
             {
-                ao.Bystanders.TriggerReactionAt(ao.Driver.Position, reactionSource, ao.Event.BystanderReactionEventType, reactionRadius, excludeHandles, reactionFilter);
+                mission.Bystanders.TriggerReactionAt(mission.Driver.Position, reactionSource, mission.Event.BystanderReactionEventType, reactionRadius, excludeHandles, reactionFilter);
             }
 
-            DebugUtils.Log(config, $"Territory event {ao.Event.Name} alerted nearby bystanders with eventType={ao.Event.BystanderReactionEventType} radius={reactionRadius}");
+            DebugUtils.Log(config, $"Territory event {mission.Event.Name} alerted nearby bystanders with eventType={mission.Event.BystanderReactionEventType} radius={reactionRadius}");
         }
 
-        private bool IsPedRelevant(ConquestMission ao, GTA.Ped ap)
+        private bool IsPedRelevant(ConquestMission mission, GTA.Ped ped)
         {
-            if (ao == null || ap == null || !ap.Exists())
+            if (mission == null || ped == null || !ped.Exists())
             {
                 return false;
             }
 
-            if (ao.Driver != null && ao.Driver.Exists() && ap.Handle == ao.Driver.Handle)
+            if (mission.Driver != null && mission.Driver.Exists() && ped.Handle == mission.Driver.Handle)
             {
                 return true;
             }
 
             // Also accept members of the target gang.
-            return ao.RivalGang != GangId.None
-                && PedQuery.GetPedGang(config, ap) == ao.RivalGang;
+            return mission.RivalGang != GangId.None
+                && PedQuery.GetPedGang(config, ped) == mission.RivalGang;
         }
 
         /// <summary>
         /// External entry point: creates an attack event without a territory scan.
         /// Returns true if the event was created.
         /// </summary>
-        public bool StartInteraction(string ao, Ped ap, IReadOnlyList<Ped> aq, Ped ar, GangId @as)
+        public bool StartInteraction(string mode, Ped initiator, IReadOnlyList<Ped> members, Ped target, GangId targetGang)
         {
             // The initiator must be alive and in a driveable vehicle. The target may be null, in
             // which case the rally point falls back to the initiator's position.
-            if (ap == null || !ap.Exists() || ap.IsDead)
+            if (initiator == null || !initiator.Exists() || initiator.IsDead)
             {
-                DebugUtils.Log(config, $"TriggerGangEngagement: {ao}: initiator invalid — aborting");
+                DebugUtils.Log(config, $"TriggerGangEngagement: {mode}: initiator invalid — aborting");
                 return false;
             }
 
-            Vehicle at = ap.CurrentVehicle;
-            if (at == null || !at.Exists() || at.IsDead || !at.IsDriveable)
+            Vehicle vehicle = initiator.CurrentVehicle;
+            if (vehicle == null || !vehicle.Exists() || vehicle.IsDead || !vehicle.IsDriveable)
             {
-                DebugUtils.Log(config, $"TriggerGangEngagement: {ao} initiator {ap.Handle} has no usable vehicle ({(at != null && at.Exists() ? at.Handle.ToString() : "none")}) — aborting");
+                DebugUtils.Log(config, $"TriggerGangEngagement: {mode} initiator {initiator.Handle} has no usable vehicle ({(vehicle != null && vehicle.Exists() ? vehicle.Handle.ToString() : "none")}) — aborting");
                 return false;
             }
 
-            ConquestMission au = new ConquestMission
+            ConquestMission mission = new ConquestMission
             {
                 Event = new EventDefinition
                 {
@@ -761,122 +761,122 @@ namespace App.Reporting
                     BystanderReactionEventType = 116,
                     BystanderReactionRadius = 25f
                 },
-                Leader = ap,
-                GroupVehicle = at,
-                Driver = ar,
-                RivalGang = @as,
-                RallyPoint = (ar != null && ar.Exists()) ? ar.Position : ap.Position,
-                LastPosition = ap.Position,
-                ProfileName = ao,
-                IsReacting = string.Equals(ao, "Attack", StringComparison.OrdinalIgnoreCase) || string.Equals(ao, "Escape", StringComparison.OrdinalIgnoreCase),
+                Leader = initiator,
+                GroupVehicle = vehicle,
+                Driver = target,
+                RivalGang = targetGang,
+                RallyPoint = (target != null && target.Exists()) ? target.Position : initiator.Position,
+                LastPosition = initiator.Position,
+                ProfileName = mode,
+                IsReacting = string.Equals(mode, "Attack", StringComparison.OrdinalIgnoreCase) || string.Equals(mode, "Escape", StringComparison.OrdinalIgnoreCase),
                 CombatTask = Slot.Step1,
                 Cooldown = Game.GameTime
             };
 
-            if (aq != null)
+            if (members != null)
             {
-                foreach (Ped her in aq)
+                foreach (Ped member in members)
                 {
                     // Members exclude the initiator, the player and dead peds, so Members.Count
                     // never includes the leader.
-                    if (her != null && her.Exists()
-                        && !her.IsDead && !her.IsPlayer
-                        && her.Handle != ap.Handle)
+                    if (member != null && member.Exists()
+                        && !member.IsDead && !member.IsPlayer
+                        && member.Handle != initiator.Handle)
                     {
-                        au.Members.Add(her);
+                        mission.Members.Add(member);
                     }
                 }
             }
 
-            if (string.Equals(ao, "Attack", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(mode, "Attack", StringComparison.OrdinalIgnoreCase))
             {
-                RunDriveTask(au);
+                RunDriveTask(mission);
             }
             else
             {
-                RunFollowTask(au, false);
+                RunFollowTask(mission, false);
             }
 
             // A mission whose task setup produced no state machine is dropped before it is
             // registered.
-            if (au.Machines.Count == 0)
+            if (mission.Machines.Count == 0)
             {
                 // The +1 counts the leader alongside the members.
-                DebugUtils.Log(config, $"TriggerGangEngagement: {ao} squad position resolution failed ({au.Members.Count + 1} peds) — aborting");
+                DebugUtils.Log(config, $"TriggerGangEngagement: {mode} squad position resolution failed ({mission.Members.Count + 1} peds) — aborting");
                 return false;
             }
 
-            TriggerBystanderReaction(au);
-            au.IsStarted = true;
+            TriggerBystanderReaction(mission);
+            mission.IsStarted = true;
             // The mission is added to activeEvents only after setup and bystander alerts have
             // succeeded.
-            activeEvents.Add(au);
-            DebugUtils.Log(config, $"TriggerGangEngagement: {ao} by {ap.Handle} with {au.Members.Count} member(s) targeting {(ar != null && ar.Exists() ? ar.Handle.ToString() : "none")}");
+            activeEvents.Add(mission);
+            DebugUtils.Log(config, $"TriggerGangEngagement: {mode} by {initiator.Handle} with {mission.Members.Count} member(s) targeting {(target != null && target.Exists() ? target.Handle.ToString() : "none")}");
             return true;
         }
 
-        private static Ped PickClosestPed(Ped ao, List<Ped> ap)
+        private static Ped PickClosestPed(Ped fallback, List<Ped> peds)
         {
-            return PedListUtils.FirstAliveOrFallback(ao, ap);
+            return PedListUtils.FirstAliveOrFallback(fallback, peds);
         }
 
-        private static List<Ped> FilterPedsAround(Ped ao, List<Ped> ap, Ped aq)
+        private static List<Ped> FilterPedsAround(Ped leader, List<Ped> others, Ped first)
         {
-            return PedListUtils.BuildPedList(ao, ap, aq);
+            return PedListUtils.BuildPedList(leader, others, first);
         }
 
-        private static void TrackPedInList(List<Ped> ao, Ped ap)
+        private static void TrackPedInList(List<Ped> peds, Ped ped)
         {
-            PedListUtils.AddUniquePed(ao, ap);
+            PedListUtils.AddUniquePed(peds, ped);
         }
 
-        private void ExecuteCombatOrder(ConquestMission ao)
+        private void ExecuteCombatOrder(ConquestMission mission)
         {
-            combatTasks.AssignGroundTasks(ao);
+            combatTasks.AssignGroundTasks(mission);
         }
-        private void ExecuteCombatHold(ConquestMission ao)
+        private void ExecuteCombatHold(ConquestMission mission)
         {
-            combatTasks.AssignMountedTasks(ao);
+            combatTasks.AssignMountedTasks(mission);
         }
-        private void ExecuteCombatFlank(ConquestMission ao)
+        private void ExecuteCombatFlank(ConquestMission mission)
         {
-            combatTasks.AssignVehicleTasks(ao);
+            combatTasks.AssignVehicleTasks(mission);
         }
       
-        private void TryAddBlip(ConquestMission ao)
+        private void TryAddBlip(ConquestMission mission)
         {
-            if (ao == null || ao.Event == null || !ao.Event.BlipEnabled)
+            if (mission == null || mission.Event == null || !mission.Event.BlipEnabled)
             {
                 return;
             }
 
-            if (!IsSpecialMission(ao))
+            if (!IsSpecialMission(mission))
             {
                 return;
             }
 
-            if (ao.Driver == null || !ao.Driver.Exists())
+            if (mission.Driver == null || !mission.Driver.Exists())
             {
                 return;
             }
 
-            Blip ap = CreateBlip(ao.Driver, ao.Event);
-            if (ap != null)
+            Blip blip = CreateBlip(mission.Driver, mission.Event);
+            if (blip != null)
             {
-                ao.Blips.Add(ap);
-                DebugUtils.Log(config, $"Added event blip for {ao.Event.Name} on target {ao.Driver.Handle} because current event state is BloodyWalk.");
+                mission.Blips.Add(blip);
+                DebugUtils.Log(config, $"Added event blip for {mission.Event.Name} on target {mission.Driver.Handle} because current event state is BloodyWalk.");
             }
         }
 
-        private Vector3 ChooseEscapeDestination(ConquestMission ao)
+        private Vector3 ChooseEscapeDestination(ConquestMission mission)
         {
-            if (ao != null && ao.Event?.EscapeDestinations != null && ao.Event.EscapeDestinations.Count > 0)
+            if (mission != null && mission.Event?.EscapeDestinations != null && mission.Event.EscapeDestinations.Count > 0)
             {
                 // Weighted pick. With weights 3 and 1 the sum is 4 and rand is 0..3: values 0-2
                 // pick the first entry and 3 picks the second.
-                int weight = ao.Event.EscapeDestinations.Sum(ep => ep.Weight);
+                int weight = mission.Event.EscapeDestinations.Sum(ep => ep.Weight);
                 int rand = random.Next(weight);
-                foreach (EscapeDestinationSpec destination in ao.Event.EscapeDestinations)
+                foreach (EscapeDestinationSpec destination in mission.Event.EscapeDestinations)
                 {
                     rand -= Math.Max(1, destination.Weight);
                     if (rand < 0)
@@ -885,103 +885,103 @@ namespace App.Reporting
                     }
                 }
                 // Fallback to the first entry if the loop returns nothing.
-                return SnapToGround(ao.Event.EscapeDestinations[0].Position);
+                return SnapToGround(mission.Event.EscapeDestinations[0].Position);
             }
 
             // Without configured destinations, the point is 150 m from origin on the side away
             // from the player, flattened to the horizontal plane.
-            Vector3 origin = ao?.RallyPoint ?? Game.Player.Character.Position;
-            Vector3 vector30 = origin - Game.Player.Character.Position;
-            vector30.Z = 0f;
+            Vector3 origin = mission?.RallyPoint ?? Game.Player.Character.Position;
+            Vector3 awayFromPlayer = origin - Game.Player.Character.Position;
+            awayFromPlayer.Z = 0f;
             // When origin and player are within 0.1 m there is no usable direction, so a random
             // horizontal one is used instead.
-            if (vector30.Length() > 0.1f)
+            if (awayFromPlayer.Length() > 0.1f)
             {
-                vector30 = vector30.Normalized;
+                awayFromPlayer = awayFromPlayer.Normalized;
             }
             else
             {
-                vector30 = Vector3.RandomXY();
+                awayFromPlayer = Vector3.RandomXY();
             }
 
-            return SnapToGround(origin + vector30 * 150f);
+            return SnapToGround(origin + awayFromPlayer * 150f);
         }
 
-        private void RunDriveTask(ConquestMission ao)
+        private void RunDriveTask(ConquestMission mission)
         {
-            driveTasks.AttackAll(ao);
+            driveTasks.AttackAll(mission);
         }
 
-        private void RunFollowTask(ConquestMission ao, bool ap = false)
+        private void RunFollowTask(ConquestMission mission, bool forceDismount = false)
         {
-            driveTasks.StartAttack(ao, ap);
+            driveTasks.StartAttack(mission, forceDismount);
         }
 
-        private void StartAttack(ConquestMission ao)
+        private void StartAttack(ConquestMission mission)
         {
-            if (ao == null || ao.Leader == null || !ao.Leader.Exists())
+            if (mission == null || mission.Leader == null || !mission.Leader.Exists())
             {
                 return;
             }
 
-            Ped ap = ao.Driver;
-            if (ap == null || !ap.Exists() || ap.IsDead)
+            Ped target = mission.Driver;
+            if (target == null || !target.Exists() || target.IsDead)
             {
                 // A missing or dead target is replaced locally. If none is found, the mission is
                 // cleaned up and moved to Step8Alt.
-                ap = FindNearestGangPed(ao);
-                if (ap == null)
+                target = FindNearestGangPed(mission);
+                if (target == null)
                 {
-                    DebugUtils.Log(config, $"Territory event {ao.Event.Name} could not find an ambush target locally.");
-                    CleanUpMission(ao);
-                    ao.CombatTask = Slot.Step8Alt;
+                    DebugUtils.Log(config, $"Territory event {mission.Event.Name} could not find an ambush target locally.");
+                    CleanUpMission(mission);
+                    mission.CombatTask = Slot.Step8Alt;
                     return;
                 }
             }
 
             // Attackers: leader plus members
-            List<Ped> aq = new List<Ped> { ao.Leader };
-            if (ao.Members != null)
+            List<Ped> attackers = new List<Ped> { mission.Leader };
+            if (mission.Members != null)
             {
-                aq.AddRange(ao.Members);
+                attackers.AddRange(mission.Members);
             }
 
-            Vector3 ar = ChooseEscapeDestination(ao);
-            float @as = ao.Strategy?.DriveSpeed ?? ao.Event.DismountDriveSpeed;
-            float at = ao.Strategy?.EscapeSpeed ?? ao.Event.DismountEscapeSpeed;
-            float au = ao.Strategy?.ShootDistance ?? 10.0f; // Aggressive standoff distance
+            Vector3 escapePoint = ChooseEscapeDestination(mission);
+            float driveSpeed = mission.Strategy?.DriveSpeed ?? mission.Event.DismountDriveSpeed;
+            float escapeSpeed = mission.Strategy?.EscapeSpeed ?? mission.Event.DismountEscapeSpeed;
+            float shootDistance = mission.Strategy?.ShootDistance ?? 10.0f; // Aggressive standoff distance
 
-            int av = 120000; // 2 minute escape window
+            int escapeWindowMs = 120000; // 2 minute escape window
 
-            PedStateMachine aw = new PedStateMachine(ao.Leader, null, "GangEngage");
-            aw.SetState(new GangKidnappingState(
-                ao.Leader,
-                av,
-                aq,
-                ap,
-                ao.GroupVehicle,
-                ar,
+            PedStateMachine machine = new PedStateMachine(mission.Leader, null, "GangEngage");
+            machine.SetState(new GangKidnappingState(
+                mission.Leader,
+                escapeWindowMs,
+                attackers,
+                target,
+                mission.GroupVehicle,
+                escapePoint,
                 config,
-                @as,
-                at,
-                au
+                driveSpeed,
+                escapeSpeed,
+                shootDistance
             ));
 
             // Any earlier machines are replaced by this single kidnapping machine.
-            ao.Machines.Clear();
-            ao.Machines.Add(aw);
-            ao.CombatTask = Slot.Step3;
-            ao.Cooldown = Game.GameTime;
+            mission.Machines.Clear();
+            mission.Machines.Add(machine);
+            mission.CombatTask = Slot.Step3;
+            mission.Cooldown = Game.GameTime;
 
             // The attack context lasts 150000 ms, which is 30 s past the 120 s escape window.
-            territory?.RegisterActiveAttackContext(ao.Profile?.GangId ?? GangId.None, ao.RivalGang, ao.RallyPoint, av + 30000, ao.Event.Name);
+            territory?.RegisterActiveAttackContext(mission.Profile?.GangId ?? GangId.None, mission.RivalGang, mission.RallyPoint, escapeWindowMs + 30000, mission.Event.Name);
 
-            DebugUtils.Log(config, $"Territory event {ao.Event.Name} started mobile shooting fallback with {aq.Count} attackers vs {ap.Handle} (leader {ao.GroupVehicle?.Handle}).");
+            DebugUtils.Log(config, $"Territory event {mission.Event.Name} started mobile shooting fallback with {attackers.Count} attackers vs {target.Handle} (leader {mission.GroupVehicle?.Handle}).");
         }
 
-        private void RunFleeTask(ConquestMission ao)
+        private void RunFleeTask(ConquestMission mission)
         {
-            encounterRunner.StartSearch(ao);
+            encounterRunner.StartSearch(mission);
         }
 
 
@@ -989,15 +989,15 @@ namespace App.Reporting
         /// Moves the point to the closest vehicle node, not to terrain height. The input is
         /// returned unchanged when the native finds no node.
         /// </summary>
-        private static Vector3 SnapToGround(Vector3 ao)
+        private static Vector3 SnapToGround(Vector3 point)
         {
             OutputArgument oScrRefPosition = new OutputArgument();
-            if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, ao.X, ao.Y, ao.Z, oScrRefPosition, 1, 3f, 0))
+            if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE, point.X, point.Y, point.Z, oScrRefPosition, 1, 3f, 0))
             {
                 return oScrRefPosition.GetResult<Vector3>();
             }
 
-            return ao;
+            return point;
         }
     }
 }
