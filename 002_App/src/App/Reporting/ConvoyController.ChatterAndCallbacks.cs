@@ -33,250 +33,250 @@ namespace App.Reporting
         /// Runs each tick. Detects a teleport from the player's jump since the last tick, and
         /// dismisses followers who stay more than 600 m away for 10 s.
         /// </summary>
-        private void TrackPedestrians(Ped ba)
+        private void TrackPedestrians(Ped player)
         {
-            int bb = Game.GameTime;
-            Vector3 bc = ba.Position;
-            // A negative lastAttackerHandle means there is no earlier sample, so no jump can be
+            int now = Game.GameTime;
+            Vector3 playerPosition = player.Position;
+            // A negative lastPlayerSampleTime means there is no earlier sample, so no jump can be
             // measured on the first call.
-            if (lastAttackerHandle >= 0)
+            if (lastPlayerSampleTime >= 0)
             {
-                int bd = bb - lastAttackerHandle;
-                float be = bc.DistanceTo(ChatterPosition);
+                int sinceLastSample = now - lastPlayerSampleTime;
+                float jumpDistance = playerPosition.DistanceTo(LastPlayerPosition);
                 // A jump counts as a teleport only if the samples are at most 1500 ms apart and
                 // the player moved at least 75 m. A slow tick or ordinary driving therefore does
                 // not trigger recovery.
-                if (bd >= 0 && bd <= 1500 && be >= 75f)
+                if (sinceLastSample >= 0 && sinceLastSample <= 1500 && jumpDistance >= 75f)
                 {
-                    this.RecoverFollowersAfterTeleport(ba, be);
+                    this.RecoverFollowersAfterTeleport(player, jumpDistance);
                 }
             }
             // The sample is stored after the check so that the next tick compares against this
             // one.
-            ChatterPosition = bc;
-            lastAttackerHandle = bb;
+            LastPlayerPosition = playerPosition;
+            lastPlayerSampleTime = now;
 
             // Iterates backwards because DismissPed ends in RemoveFollower, which removes the ped
             // from nearbyPeds during the loop.
-            for (int bf = nearbyPeds.Count - 1; bf >= 0; bf--)
+            for (int i = nearbyPeds.Count - 1; i >= 0; i--)
             {
-                Ped bg = nearbyPeds[bf];
-                if (bg == null || !bg.Exists() || bg.IsDead)
+                Ped follower = nearbyPeds[i];
+                if (follower == null || !follower.Exists() || follower.IsDead)
                 {
                     continue;
                 }
-                float bh = bg.Position.DistanceTo(bc);
+                float distance = follower.Position.DistanceTo(playerPosition);
                 // Coming back within 600 m clears the timer, so the 10 s must be spent
                 // continuously out of range.
-                if (bh <= 600f)
+                if (distance <= 600f)
                 {
-                    distantSince.Remove(bg.Handle);
+                    distantSince.Remove(follower.Handle);
                     continue;
                 }
                 // The first tick out of range only starts the timer. Dismissal happens on a later
                 // tick once 10000 ms have passed.
-                if (!distantSince.TryGetValue(bg.Handle, out int bi))
+                if (!distantSince.TryGetValue(follower.Handle, out int outOfRangeSince))
                 {
-                    distantSince[bg.Handle] = bb;
+                    distantSince[follower.Handle] = now;
                 }
-                else if (bb - bi >= 10000)
+                else if (now - outOfRangeSince >= 10000)
                 {
-                    this.DismissPed(bg, bh);
+                    this.DismissPed(follower, distance);
                 }
             }
         }
 
         /// <summary>
         /// Moves every live follower who is not already in the player's vehicle next to the player.
-        /// bb is the jump distance and is used only for the log.
+        /// jumpDistance is the jump distance and is used only for the log.
         /// </summary>
-        private void RecoverFollowersAfterTeleport(Ped ba, float bb)
+        private void RecoverFollowersAfterTeleport(Ped player, float jumpDistance)
         {
             // Holds vehicle handles that have already been moved. A car shared by several
             // followers is teleported once, to the slot of the first of them reached.
-            HashSet<int> bc = new HashSet<int>();
-            int bd = 0;
-            for (int be = 0; be < nearbyPeds.Count; be++)
+            HashSet<int> movedVehicles = new HashSet<int>();
+            int recovered = 0;
+            for (int index = 0; index < nearbyPeds.Count; index++)
             {
-                Ped bf = nearbyPeds[be];
-                if (bf == null || !bf.Exists() || bf.IsDead)
+                Ped follower = nearbyPeds[index];
+                if (follower == null || !follower.Exists() || follower.IsDead)
                 {
                     continue;
                 }
-                Vehicle bg = bf.CurrentVehicle;
-                Vehicle bh = ba.CurrentVehicle;
+                Vehicle followerVehicle = follower.CurrentVehicle;
+                Vehicle playerVehicle = player.CurrentVehicle;
                 // A follower riding with the player came along in the teleport, so only the
                 // distance timer is cleared.
-                if (bg != null && bg.Exists() && bh != null && bh.Exists() && bg.Handle == bh.Handle)
+                if (followerVehicle != null && followerVehicle.Exists() && playerVehicle != null && playerVehicle.Exists() && followerVehicle.Handle == playerVehicle.Handle)
                 {
-                    distantSince.Remove(bf.Handle);
+                    distantSince.Remove(follower.Handle);
                     continue;
                 }
                 // Slots alternate left and right and widen every two followers. Index 0 gets -2.5,
                 // 1 gets +2.5, 2 gets -4.0, 3 gets +4.0.
-                float bi = ((be % 2 == 0) ? (-1f) : 1f) * (2.5f + (float)(be / 2) * 1.5f);
+                float sideOffset = ((index % 2 == 0) ? (-1f) : 1f) * (2.5f + (float)(index / 2) * 1.5f);
                 // The offsets are in world X/Y, not relative to the player's heading. Each index
                 // sits 1 m further back, so index 3 lands at (+4.0, -3 - 3 = -6, +1).
-                Vector3 bj = ba.Position + new Vector3(bi, -3f - (float)be, 1f);
-                if (bg != null && bg.Exists())
+                Vector3 slot = player.Position + new Vector3(sideOffset, -3f - (float)index, 1f);
+                if (followerVehicle != null && followerVehicle.Exists())
                 {
-                    if (bc.Add(bg.Handle))
+                    if (movedVehicles.Add(followerVehicle.Handle))
                     {
-                        Vector3 bk = World.GetNextPositionOnStreet(bj, true);
+                        Vector3 streetPoint = World.GetNextPositionOnStreet(slot, true);
                         // A zero vector means no street position was found, and the raw slot is
                         // kept. A found street point is lifted 0.5 m so the car does not spawn
                         // into the road.
-                        if (bk != Vector3.Zero)
+                        if (streetPoint != Vector3.Zero)
                         {
-                            bj = bk + new Vector3(0f, 0f, 0.5f);
+                            slot = streetPoint + new Vector3(0f, 0f, 0.5f);
                         }
-                        Function.Call(Hash.SET_ENTITY_COORDS, bg.Handle, bj.X, bj.Y, bj.Z, false, false, false, false);
-                        bg.Heading = ba.Heading;
+                        Function.Call(Hash.SET_ENTITY_COORDS, followerVehicle.Handle, slot.X, slot.Y, slot.Z, false, false, false, false);
+                        followerVehicle.Heading = player.Heading;
                     }
                 }
                 else
                 {
                     // A running state would re-task the ped after teleport, so it is ended before
                     // the tasks are cleared.
-                    if (stateMachines.TryGetValue(bf.Handle, out PedStateMachine bl) && bl.CurrentState != null)
+                    if (stateMachines.TryGetValue(follower.Handle, out PedStateMachine machine) && machine.CurrentState != null)
                     {
-                        bl.CurrentState.IsDone = true;
-                        bl.SetState(null);
+                        machine.CurrentState.IsDone = true;
+                        machine.SetState(null);
                     }
-                    bf.Task.ClearAll();
-                    Function.Call(Hash.SET_ENTITY_COORDS, bf.Handle, bj.X, bj.Y, bj.Z, false, false, false, false);
-                    bf.Heading = ba.Heading;
+                    follower.Task.ClearAll();
+                    Function.Call(Hash.SET_ENTITY_COORDS, follower.Handle, slot.X, slot.Y, slot.Z, false, false, false, false);
+                    follower.Heading = player.Heading;
                     // Tracking is cleared and the follower marked inactive before
                     // ReattachFollower, so the reattach starts from a not-following state.
-                    TrackedHandles.Remove(bf.Handle);
-                    FollowerActive[bf.Handle] = false;
-                    this.StartFollowing(bf, ba);
+                    TrackedHandles.Remove(follower.Handle);
+                    FollowerActive[follower.Handle] = false;
+                    this.StartFollowing(follower, player);
                 }
-                distantSince.Remove(bf.Handle);
+                distantSince.Remove(follower.Handle);
                 // Counts every follower handled, including passengers whose car had already been
                 // moved by an earlier follower.
-                bd++;
+                recovered++;
             }
-            DebugUtils.Log(config, string.Format("[GangBribe] POST-SYNC RESYNC at {0}: forcibly recovered {1} missing/dropped bribed NPCs.", bb, bd));
+            DebugUtils.Log(config, string.Format("[GangBribe] POST-SYNC RESYNC at {0}: forcibly recovered {1} missing/dropped bribed NPCs.", jumpDistance, recovered));
         }
 
-        private void DismissPed(Ped ba, float bb)
+        private void DismissPed(Ped ped, float distance)
         {
-            this.RemoveFollower(ba, "Player fired on bribed NPC", bb, true);
+            this.RemoveFollower(ped, "Player fired on bribed NPC", distance, true);
         }
 
         /// <summary>
-        /// Returns false when the ped is null or not a follower, and then changes nothing. bc is
-        /// logged only, and bd posts the "disbanded" notice.
+        /// Returns false when the ped is null or not a follower, and then changes nothing. distance is
+        /// logged only, and notify posts the "disbanded" notice.
         /// </summary>
-        private bool RemoveFollower(Ped ba, string bb, float bc = 0f, bool bd = false)
+        private bool RemoveFollower(Ped ped, string reason, float distance = 0f, bool notify = false)
         {
-            HandleMatcher be = new HandleMatcher();
-            if (ba == null || !this.IsFollower(ba))
+            HandleMatcher matcher = new HandleMatcher();
+            if (ped == null || !this.IsFollower(ped))
             {
                 return false;
             }
             // The handle is captured in the matcher so that RemoveAll and the dictionary removals
             // work by handle rather than by Ped instance.
-            be.Handle = ba.Handle;
-            if (convoyDriver != null && convoyDriver.Exists() && convoyDriver.Handle == be.Handle)
+            matcher.Handle = ped.Handle;
+            if (convoyDriver != null && convoyDriver.Exists() && convoyDriver.Handle == matcher.Handle)
             {
                 // Removing the convoy driver ends the convoy first, so it cannot keep steering
                 // with a ped that is no longer tracked.
                 this.EndConvoy(false);
             }
-            if (stateMachines.TryGetValue(be.Handle, out PedStateMachine bf) && bf.CurrentState != null)
+            if (stateMachines.TryGetValue(matcher.Handle, out PedStateMachine machine) && machine.CurrentState != null)
             {
-                bf.CurrentState.IsDone = true;
-                bf.SetState(null);
+                machine.CurrentState.IsDone = true;
+                machine.SetState(null);
             }
-            GroupFormationUtils.SetNeverLeavesGroup(ba, false);
-            GroupFormationUtils.RemoveMember(Group, ba);
-            this.KeepPedTask(ba);
-            nearbyPeds.RemoveAll(be.HasHandle);
-            stateMachines.Remove(be.Handle);
-            FollowerActive.Remove(be.Handle);
-            followerData.Remove(be.Handle);
-            lastSeenTimes.Remove(be.Handle);
-            lastHitTimes.Remove(be.Handle);
-            combatPedHandles.Remove(be.Handle);
-            distantSince.Remove(be.Handle);
+            GroupFormationUtils.SetNeverLeavesGroup(ped, false);
+            GroupFormationUtils.RemoveMember(Group, ped);
+            this.KeepPedTask(ped);
+            nearbyPeds.RemoveAll(matcher.HasHandle);
+            stateMachines.Remove(matcher.Handle);
+            FollowerActive.Remove(matcher.Handle);
+            followerData.Remove(matcher.Handle);
+            lastSeenTimes.Remove(matcher.Handle);
+            lastHitTimes.Remove(matcher.Handle);
+            combatPedHandles.Remove(matcher.Handle);
+            distantSince.Remove(matcher.Handle);
 
-            RemovePlayerBlip(be.Handle);
-            this.ClearHandleState(be.Handle);
+            RemovePlayerBlip(matcher.Handle);
+            this.ClearHandleState(matcher.Handle);
 
             // A ped held by an active interaction is left to that interaction and is not released
             // to the game here.
-            bool bg = ba.Exists() && PedQuery.GetActiveInteraction(ba) != null;
+            bool heldByInteraction = ped.Exists() && PedQuery.GetActiveInteraction(ped) != null;
             // Only an existing, living ped is given back to the game. Dead or deleted peds get
             // bookkeeping cleanup only.
-            if (ba.Exists() && !ba.IsDead && !bg)
+            if (ped.Exists() && !ped.IsDead && !heldByInteraction)
             {
-                ba.BlockPermanentEvents = false;
-                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, be.Handle, false);
-                Function.Call(Hash.SET_PED_CONFIG_FLAG, be.Handle, 128, true);
-                ba.KeepTaskWhenMarkedAsNoLongerNeeded = true;
-                ba.IsPersistent = false;
-                ba.MarkAsNoLongerNeeded();
-                PedQuery.ReleasePed(ba);
+                ped.BlockPermanentEvents = false;
+                Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, matcher.Handle, false);
+                Function.Call(Hash.SET_PED_CONFIG_FLAG, matcher.Handle, 128, true);
+                ped.KeepTaskWhenMarkedAsNoLongerNeeded = true;
+                ped.IsPersistent = false;
+                ped.MarkAsNoLongerNeeded();
+                PedQuery.ReleasePed(ped);
             }
-            if (bd)
+            if (notify)
             {
                 Notification.PostTicker(LocalizationUtils.Pick("A member of the gang has been disbanded.", "Un membre du gang a été disbanded.", config?.Language), false, true);
             }
-            DebugUtils.Log(config, $"[GangBribeRuntime] Soft yeet: handle={be.Handle} | reason={bb ?? "Unknown"}, dist={bc:F1}");
+            DebugUtils.Log(config, $"[GangBribeRuntime] Soft yeet: handle={matcher.Handle} | reason={reason ?? "Unknown"}, dist={distance:F1}");
             return true;
         }
 
         /// <summary>
-        /// Shows the service menu for ba with bb as partner. With no menu, or if either ped is
-        /// missing, it falls straight back to the first callback (be) and shows nothing.
+        /// Shows the service menu for ped with partner as partner. With no menu, or if either ped is
+        /// missing, it falls straight back to the first callback (onFirst) and shows nothing.
         /// </summary>
-        public void OfferServiceChoice(Ped ba, Ped bb, int bc, Action<int> bd, Action be, Action bf)
+        public void OfferServiceChoice(Ped ped, Ped partner, int count, Action<int> onCount, Action onFirst, Action onSecond)
         {
-            ChoiceMenuAction bg = new ChoiceMenuAction();
-            bg.Manager = this;
-            bg.Ped = ba;
-            bg.Partner = bb;
-            bg.Count = bc;
-            bg.OnCount = bd;
-            bg.OnFirst = be;
-            bg.OnSecond = bf;
-            if (menu == null || bg.Ped == null || !bg.Ped.Exists() || bg.Partner == null || !bg.Partner.Exists())
+            ChoiceMenuAction action = new ChoiceMenuAction();
+            action.Manager = this;
+            action.Ped = ped;
+            action.Partner = partner;
+            action.Count = count;
+            action.OnCount = onCount;
+            action.OnFirst = onFirst;
+            action.OnSecond = onSecond;
+            if (menu == null || action.Ped == null || !action.Ped.Exists() || action.Partner == null || !action.Partner.Exists())
             {
-                bg.OnFirst?.Invoke();
+                action.OnFirst?.Invoke();
                 return;
             }
-            string bh = GetGangName(bg.Ped);
+            string gangName = GetGangName(action.Ped);
             // Count at or below 1 picks the first title and spoken line. Any higher count picks
             // the second.
-            menu.SetPendingTitle((bg.Count <= 1) ? LocalizationUtils.Pick(bh + " is only willing to act as a hitman, but they don't have enough blood on their hands to guy anyone else. They won't travel to any associates.", bh + " ne peut s'occuper que d'éliminations, mais ne veut pas se risquer à trouver et interroger les témoins d'un meurtre, de peur des représailles.", config?.Language) : LocalizationUtils.Pick(bh + " is willing to act as a bodyguard, but they don't have enough blood on their hands to take out a hitman. They won't travel to eliminate targets.", bh + " peut s'occuper de protection rapprochée, mais ne veut pas se risquer à trouver et éliminer des cibles.", config?.Language));
-            if (bg.Count <= 1)
+            menu.SetPendingTitle((action.Count <= 1) ? LocalizationUtils.Pick(gangName + " is only willing to act as a hitman, but they don't have enough blood on their hands to guy anyone else. They won't travel to any associates.", gangName + " ne peut s'occuper que d'éliminations, mais ne veut pas se risquer à trouver et interroger les témoins d'un meurtre, de peur des représailles.", config?.Language) : LocalizationUtils.Pick(gangName + " is willing to act as a bodyguard, but they don't have enough blood on their hands to take out a hitman. They won't travel to eliminate targets.", gangName + " peut s'occuper de protection rapprochée, mais ne veut pas se risquer à trouver et éliminer des cibles.", config?.Language));
+            if (action.Count <= 1)
             {
-                this.SayLine(bg.Ped, "Babysit the (wannabe) Bodyguard", "Like an idiot, you invite them to do whatever their mind comes up with inside your own current vehicle.", "Call them a lunatic.", "Maybe I'm on a TV show.");
+                this.SayLine(action.Ped, "Babysit the (wannabe) Bodyguard", "Like an idiot, you invite them to do whatever their mind comes up with inside your own current vehicle.", "Call them a lunatic.", "Maybe I'm on a TV show.");
             }
             else
             {
-                this.SayLine(bg.Ped, "Babysit the (wannabe) Hitman", "Like an idiot, you invite them to do whatever their mind comes up with inside your own current vehicle.", "Call them a lunatic.", "Maybe I'm on a TV show.");
+                this.SayLine(action.Ped, "Babysit the (wannabe) Hitman", "Like an idiot, you invite them to do whatever their mind comes up with inside your own current vehicle.", "Call them a lunatic.", "Maybe I'm on a TV show.");
             }
-            bg.Choices = new List<(string, string, Ped, Action)> { (LocalizationUtils.Pick("Let them roam your car", "Laisser fouiller votre voiture", config?.Language), LocalizationUtils.Pick("No paintjob but functional hot wheels makes me sleep better.", "On ne repeint pas la caisse mais à l'intérieur ça roule toujours siv", config?.Language), bg.Ped, new Action(bg.RunChoiceMenu)), (LocalizationUtils.Pick("Do some drive bys", "Aller faire des drive by", config?.Language), LocalizationUtils.Pick("Swinging your lunatic actions from a rolling vehicle.", "Envoyer les lunettes à l'asile d'alien depuis la banquette passager", config?.Language), bg.Ped, new Action(bg.ShowFirstChoice)), (LocalizationUtils.Pick("Send the babysitter to work", "Les engager pour du travail", config?.Language), LocalizationUtils.Pick("You'll only accompany them there while they work, and then they're all yours for a while.", "Vous les accompagnerez là où sont les contrats, et ensuite ils sont à vous quelques temps.", config?.Language), bg.Ped, new Action(bg.ShowSecondChoice)) };
+            action.Choices = new List<(string, string, Ped, Action)> { (LocalizationUtils.Pick("Let them roam your car", "Laisser fouiller votre voiture", config?.Language), LocalizationUtils.Pick("No paintjob but functional hot wheels makes me sleep better.", "On ne repeint pas la caisse mais à l'intérieur ça roule toujours siv", config?.Language), action.Ped, new Action(action.RunChoiceMenu)), (LocalizationUtils.Pick("Do some drive bys", "Aller faire des drive by", config?.Language), LocalizationUtils.Pick("Swinging your lunatic actions from a rolling vehicle.", "Envoyer les lunettes à l'asile d'alien depuis la banquette passager", config?.Language), action.Ped, new Action(action.ShowFirstChoice)), (LocalizationUtils.Pick("Send the babysitter to work", "Les engager pour du travail", config?.Language), LocalizationUtils.Pick("You'll only accompany them there while they work, and then they're all yours for a while.", "Vous les accompagnerez là où sont les contrats, et ensuite ils sont à vous quelques temps.", config?.Language), action.Ped, new Action(action.ShowSecondChoice)) };
             // The list is not shown here. It is queued as the pending action and runs when the
             // menu calls it.
-            this.SetPendingAction(new Action(bg.ShowChoiceList));
+            this.SetPendingAction(new Action(action.ShowChoiceList));
         }
 
         /// <summary>
-        /// A null ba resets whatever ped the menu holds. A different ped than the one on the menu
+        /// A null ped resets whatever ped the menu holds. A different ped than the one on the menu
         /// is left untouched.
         /// </summary>
-        public void ResetInteraction(Ped ba)
+        public void ResetInteraction(Ped ped)
         {
             if (menu == null)
             {
                 return;
             }
-            Ped bb = menu.GetCurrentPed;
-            if (ba != null && bb != null && bb.Exists() && bb.Handle != ba.Handle)
+            Ped menuPed = menu.GetCurrentPed;
+            if (ped != null && menuPed != null && menuPed.Exists() && menuPed.Handle != ped.Handle)
             {
                 return;
             }
@@ -289,185 +289,183 @@ namespace App.Reporting
             menu.Hide();
         }
 
-        private void ShowBribeAmountMenu(Ped ba, Ped bb, int bc, Action<int> bd, Action be, Action bf)
+        private void ShowBribeAmountMenu(Ped ped, Ped partner, int amount, Action<int> onValue, Action onA, Action onB)
         {
-            CountPromptAction bg = new CountPromptAction();
-            bg.Manager = this;
-            bg.Ped = ba;
-            bg.OnValue = bd;
-            bg.Partner = bb;
-            bg.Amount = bc;
-            bg.OnA = be;
-            bg.OnB = bf;
-            bg.Count = PlayerWalletUtils.GetMoney();
-            List<PedActionMenu.MenuOption> bh = new List<PedActionMenu.MenuOption>();
+            CountPromptAction action = new CountPromptAction();
+            action.Manager = this;
+            action.Ped = ped;
+            action.OnValue = onValue;
+            action.Partner = partner;
+            action.Amount = amount;
+            action.OnA = onA;
+            action.OnB = onB;
+            action.Count = PlayerWalletUtils.GetMoney();
+            List<PedActionMenu.MenuOption> options = new List<PedActionMenu.MenuOption>();
             // Below 20 in the wallet, only a zero-value notice is offered. 20 is also the smallest
             // amount ComputeBribeAmount returns.
-            if (bg.Count < 20)
+            if (action.Count < 20)
             {
-                List<PedActionMenu.MenuOption> bi = bh;
-                PedActionMenu.MenuOption bj = new PedActionMenu.MenuOption();
-                bj.Text = LocalizationUtils.Pick("You don't have enough money to run this bribe menu.", "Vous n'avez pas assez d'argent pour accéder à ce menu de pot-de-vin.", config?.Language);
-                bj.ValueCount = 0;
-                bj.Description = LocalizationUtils.Pick("Too broke for this...", "Trop fauché pour ça...", config?.Language);
-                bi.Add(bj);
+                PedActionMenu.MenuOption notice = new PedActionMenu.MenuOption();
+                notice.Text = LocalizationUtils.Pick("You don't have enough money to run this bribe menu.", "Vous n'avez pas assez d'argent pour accéder à ce menu de pot-de-vin.", config?.Language);
+                notice.ValueCount = 0;
+                notice.Description = LocalizationUtils.Pick("Too broke for this...", "Trop fauché pour ça...", config?.Language);
+                options.Add(notice);
             }
             else
             {
-                List<PedActionMenu.MenuOption> bu = bh;
-                PedActionMenu.MenuOption bv = new PedActionMenu.MenuOption();
-                bv.Text = LocalizationUtils.Pick("Adjust bribe amount (5% to 20%):", "Ajuster le montant du pot-de-vin (5% à 20%):", config?.Language);
-                bv.ValueCount = priceSteps.Length;
+                PedActionMenu.MenuOption slider = new PedActionMenu.MenuOption();
+                slider.Text = LocalizationUtils.Pick("Adjust bribe amount (5% to 20%):", "Ajuster le montant du pot-de-vin (5% à 20%):", config?.Language);
+                slider.ValueCount = priceSteps.Length;
                 // The slider opens on the third price step.
-                bv.StartIndex = 2;
-                bv.Target = bg.Ped;
-                bv.GetDescription = new Func<int, string>(bg.FormatCount);
-                bv.OnValueChanged = new Action<int>(bg.ShowCountMessage);
-                bu.Add(bv);
+                slider.StartIndex = 2;
+                slider.Target = action.Ped;
+                slider.GetDescription = new Func<int, string>(action.FormatCount);
+                slider.OnValueChanged = new Action<int>(action.ShowCountMessage);
+                options.Add(slider);
             }
             menu.SetPendingTitle(LocalizationUtils.Pick("Pay me your way or leave me out of it", "Arrangez-vous ou ne me mêlez pas à ça", config?.Language));
-            menu.ShowOptionsWithLists(LocalizationUtils.Pick("As you wish.", "Comme vous le désirez", config?.Language), bh, new Action(bg.RunCountPrompt));
+            menu.ShowOptionsWithLists(LocalizationUtils.Pick("As you wish.", "Comme vous le désirez", config?.Language), options, new Action(action.RunCountPrompt));
         }
 
         /// <summary>
-        /// ba is a 1-based step index clamped to the priceSteps range, and bb is the wallet. The
-        /// result is rounded down to tens and kept between 20 and bb.
+        /// step is a 1-based step index clamped to the priceSteps range, and wallet is the wallet. The
+        /// result is rounded down to tens and kept between 20 and wallet.
         /// </summary>
-        private static int ComputeBribeAmount(int ba, int bb)
+        private static int ComputeBribeAmount(int step, int wallet)
         {
-            int bc = Math.Max(1, Math.Min(priceSteps.Length, ba)) - 1;
-            int bd = bb * priceSteps[bc] / 100;
+            int stepIndex = Math.Max(1, Math.Min(priceSteps.Length, step)) - 1;
+            int amount = wallet * priceSteps[stepIndex] / 100;
             // For a step of 10 and a wallet of 1234, 1234 * 10 / 100 = 123, which rounds down to
             // 120. With a wallet under 20 the result is still 20, which the menu avoids by not
             // offering steps.
-            return Math.Max(20, Math.Min(bb, bd / 10 * 10));
+            return Math.Max(20, Math.Min(wallet, amount / 10 * 10));
         }
 
-        private string GetGangName(Ped ba)
+        private string GetGangName(Ped ped)
         {
-            GangId bb = PedQuery.GetGangId(config, ba);
+            GangId gang = PedQuery.GetGangId(config, ped);
             // Gang-less and civilian peds get a generic label rather than an enum name.
-            if (bb == GangId.None || bb == GangId.Civil)
+            if (gang == GangId.None || gang == GangId.Civil)
             {
                 return LocalizationUtils.Pick("This pedestrian", "Ce piéton", config?.Language);
             }
             // With no loadout or a blank RefName, the enum name is used as the display name.
-            if (config?.GangLoadouts == null || !config.GangLoadouts.TryGetValue(bb, out GangProfile bc) || string.IsNullOrWhiteSpace(bc.RefName))
+            if (config?.GangLoadouts == null || !config.GangLoadouts.TryGetValue(gang, out GangProfile profile) || string.IsNullOrWhiteSpace(profile.RefName))
             {
-                return bb.ToString();
+                return gang.ToString();
             }
-            return bc.RefName;
+            return profile.RefName;
         }
 
         /// <summary>
-        /// Drives the passenger conversation in bb. Any invalid state resets the sequence and
+        /// Drives the passenger conversation in vehicle. Any invalid state resets the sequence and
         /// starts a cooldown.
         /// </summary>
-        private void UpdateVehicleChatter(Ped ba, Vehicle bb)
+        private void UpdateVehicleChatter(Ped player, Vehicle vehicle)
         {
             // A ped on foot passes this check, but CollectChatterParticipants then leaves them
             // out.
-            if (ba == null || !ba.Exists() || ba.IsDead || bb == null || !bb.Exists()
-                || (ba.IsInVehicle() && ba.CurrentVehicle?.Handle != bb.Handle)
-                || ba.SeatIndex == VehicleSeat.Driver)
+            if (player == null || !player.Exists() || player.IsDead || vehicle == null || !vehicle.Exists()
+                || (player.IsInVehicle() && player.CurrentVehicle?.Handle != vehicle.Handle)
+                || player.SeatIndex == VehicleSeat.Driver)
             {
                 ResetSeatSequence();
                 return;
             }
-            List<Ped> bc = this.CollectChatterParticipants(ba, bb);
+            List<Ped> participants = this.CollectChatterParticipants(player, vehicle);
             // A conversation needs at least two occupants, and any combat or shooting cancels it.
-            if (bc.Count < 2 || ba.IsInCombat || ba.IsShooting || bc.Any(PredicateCache.Instance.IsInCombatOrShooting))
+            if (participants.Count < 2 || player.IsInCombat || player.IsShooting || participants.Any(PredicateCache.Instance.IsInCombatOrShooting))
             {
                 ResetSeatSequence();
                 return;
             }
             // A sequence already in progress continues even if the cooldown in ChatterTurn has not
             // passed.
-            if (releaseOrder.Count > 0)
+            if (chatterSpeakers.Count > 0)
             {
-                this.AdvanceChatter(bc);
+                this.AdvanceChatter(participants);
                 return;
             }
-            if (Game.GameTime < ChatterTurn || bc.Any(PredicateCache.Instance.IsNativeHashTrue))
+            if (Game.GameTime < ChatterTurn || participants.Any(PredicateCache.Instance.IsNativeHashTrue))
             {
                 return;
             }
-            this.StartChatter(bc, ba);
+            this.StartChatter(participants, player);
         }
 
         /// <summary>
-        /// ba comes first if seated in bb. Followers are added at most once each, matched by
+        /// player comes first if seated in vehicle. Followers are added at most once each, matched by
         /// handle.
         /// </summary>
-        private List<Ped> CollectChatterParticipants(Ped ba, Vehicle bb)
+        private List<Ped> CollectChatterParticipants(Ped player, Vehicle vehicle)
         {
-            List<Ped> bc = new List<Ped>();
-            if (ba.IsInVehicle(bb))
+            List<Ped> participants = new List<Ped>();
+            if (player.IsInVehicle(vehicle))
             {
-                bc.Add(ba);
+                participants.Add(player);
             }
-            using (List<Ped>.Enumerator bd = nearbyPeds.GetEnumerator())
+            using (List<Ped>.Enumerator enumerator = nearbyPeds.GetEnumerator())
             {
-                while (bd.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    PedHandleMatcher be = new PedHandleMatcher();
-                    be.Reference = bd.Current;
-                    if (be.Reference != null && be.Reference.Exists() && !be.Reference.IsDead && be.Reference.IsInVehicle(bb) && !bc.Any(be.MatchesReferenceHandle))
+                    PedHandleMatcher matcher = new PedHandleMatcher();
+                    matcher.Reference = enumerator.Current;
+                    if (matcher.Reference != null && matcher.Reference.Exists() && !matcher.Reference.IsDead && matcher.Reference.IsInVehicle(vehicle) && !participants.Any(matcher.MatchesReferenceHandle))
                     {
-                        bc.Add(be.Reference);
+                        participants.Add(matcher.Reference);
                     }
                 }
             }
-            return bc;
+            return participants;
         }
 
         /// <summary>
-        /// Picks a random speaker, with a 35% chance of using bb instead when bb is one of the
+        /// Picks a random speaker, with a 35% chance of using player instead when player is one of the
         /// participants.
         /// </summary>
-        private void StartChatter(IReadOnlyList<Ped> ba, Ped bb)
+        private void StartChatter(IReadOnlyList<Ped> participants, Ped player)
         {
-            PedHandlePair bc = new PedHandlePair();
-            bc.Reference = bb;
-            bc.Other = ba[random.Next(ba.Count)];
-            if (random.NextDouble() < 0.35 && bc.Reference != null && bc.Reference.Exists() && ba.Any(bc.HandleEquals))
+            PedHandlePair pair = new PedHandlePair();
+            pair.Reference = player;
+            pair.Other = participants[random.Next(participants.Count)];
+            if (random.NextDouble() < 0.35 && pair.Reference != null && pair.Reference.Exists() && participants.Any(pair.HandleEquals))
             {
-                bc.Other = bc.Reference;
+                pair.Other = pair.Reference;
             }
             // The partner is the first participant with a different handle. With no such
             // participant, nothing starts.
-            Ped bd = ba.FirstOrDefault(bc.HandleNotEquals);
-            if (bd == null)
+            Ped partner = participants.FirstOrDefault(pair.HandleNotEquals);
+            if (partner == null)
             {
                 return;
             }
             // The order is A, B, B, A: four lines, each alternating exchange answered by the other
             // ped.
-            releaseOrder.Clear();
-            releaseOrder.Add(bc.Other.Handle);
-            releaseOrder.Add(bd.Handle);
-            releaseOrder.Add(bd.Handle);
-            releaseOrder.Add(bc.Other.Handle);
+            chatterSpeakers.Clear();
+            chatterSpeakers.Add(pair.Other.Handle);
+            chatterSpeakers.Add(partner.Handle);
+            chatterSpeakers.Add(partner.Handle);
+            chatterSpeakers.Add(pair.Other.Handle);
             ChatterCount = 0;
             ChatterTurn = 0;
             ChatterIndex = 0;
             IsChattering = false;
-            this.SpeakNextChatterLine(ba);
+            this.SpeakNextChatterLine(participants);
         }
 
         /// <summary>
         /// Advances only after speech has been seen playing and then stopped. A line that has not
         /// started yet is not skipped.
         /// </summary>
-        private void AdvanceChatter(IReadOnlyList<Ped> ba)
+        private void AdvanceChatter(IReadOnlyList<Ped> participants)
         {
-            Ped bb = ba.FirstOrDefault(IsFocusPed);
-            if (bb == null)
+            Ped speaker = participants.FirstOrDefault(IsFocusPed);
+            if (speaker == null)
             {
                 ResetSeatSequence();
                 return;
             }
-            if (Function.Call<bool>(Hash.IS_ANY_SPEECH_PLAYING, bb.Handle))
+            if (Function.Call<bool>(Hash.IS_ANY_SPEECH_PLAYING, speaker.Handle))
             {
                 IsChattering = true;
                 return;
@@ -478,37 +476,37 @@ namespace App.Reporting
             }
             ChatterCount++;
             // After the last of the four lines, the next conversation waits 10 to 22 s.
-            if (ChatterCount >= releaseOrder.Count)
+            if (ChatterCount >= chatterSpeakers.Count)
             {
-                releaseOrder.Clear();
+                chatterSpeakers.Clear();
                 ChatterIndex = 0;
                 ChatterTurn = Game.GameTime + random.Next(10000, 22000);
                 return;
             }
-            this.SpeakNextChatterLine(ba);
+            this.SpeakNextChatterLine(participants);
         }
 
-        private void SpeakNextChatterLine(IReadOnlyList<Ped> ba)
+        private void SpeakNextChatterLine(IReadOnlyList<Ped> participants)
         {
-            IntHandleMatcher bb = new IntHandleMatcher();
-            bb.Handle = releaseOrder[ChatterCount];
-            Ped bc = ba.FirstOrDefault(bb.HandleMatches);
-            if (bc == null)
+            IntHandleMatcher speakerMatcher = new IntHandleMatcher();
+            speakerMatcher.Handle = chatterSpeakers[ChatterCount];
+            Ped speaker = participants.FirstOrDefault(speakerMatcher.HandleMatches);
+            if (speaker == null)
             {
                 ResetSeatSequence();
                 return;
             }
-            ChatterIndex = bb.Handle;
+            ChatterIndex = speakerMatcher.Handle;
             IsChattering = false;
             // The speech key cycles through messageKeysPrimary by step number.
-            string bd = messageKeysPrimary[ChatterCount % messageKeysPrimary.Length];
-            PedSpeech.PlaySpeech(bc, bd, StringTable.SpeechParams());
-            DebugUtils.LogDetailed(config, $"[GangBribe] Executing bribe-induced duel between {bc.Handle} and {bd} (Step {ChatterCount + 1})");
+            string speechKey = messageKeysPrimary[ChatterCount % messageKeysPrimary.Length];
+            PedSpeech.PlaySpeech(speaker, speechKey, StringTable.SpeechParams());
+            DebugUtils.LogDetailed(config, $"[GangBribe] Executing bribe-induced duel between {speaker.Handle} and {speechKey} (Step {ChatterCount + 1})");
         }
 
         private void ResetSeatSequence()
         {
-            releaseOrder.Clear();
+            chatterSpeakers.Clear();
             ChatterCount = 0;
             ChatterIndex = 0;
             IsChattering = false;
@@ -539,25 +537,25 @@ namespace App.Reporting
 
         public Vehicle GetPlayerDriverVehicle()
         {
-            ExistingPedMatcher ba = new ExistingPedMatcher();
-            Ped bb = Game.Player?.Character;
-            if (bb == null || !bb.Exists() || bb.IsDead || !bb.IsInVehicle())
+            ExistingPedMatcher driverMatcher = new ExistingPedMatcher();
+            Ped player = Game.Player?.Character;
+            if (player == null || !player.Exists() || player.IsDead || !player.IsInVehicle())
             {
                 return null;
             }
-            Vehicle bc = bb.CurrentVehicle;
-            if (bc == null || !bc.Exists())
+            Vehicle vehicle = player.CurrentVehicle;
+            if (vehicle == null || !vehicle.Exists())
             {
                 return null;
             }
-            ba.Reference = bc.Driver;
+            driverMatcher.Reference = vehicle.Driver;
             // The vehicle counts only if its driver exists, is not the player, and is one of
             // nearbyPeds.
-            if (!(ba.Reference != null && ba.Reference.Exists() && ba.Reference.Handle != bb.Handle && nearbyPeds.Any(ba.IsExistingMatch)))
+            if (!(driverMatcher.Reference != null && driverMatcher.Reference.Exists() && driverMatcher.Reference.Handle != player.Handle && nearbyPeds.Any(driverMatcher.IsExistingMatch)))
             {
                 return null;
             }
-            return bc;
+            return vehicle;
         }
 
         public void CancelSession()
@@ -570,23 +568,23 @@ namespace App.Reporting
             DebugUtils.Log(config, "[GangBribeRuntime] Vehicle Financial buy-out option invoked.");
         }
 
-        public void AttachPhoneHandler(PhoneHandler ba, Func<string> bb)
+        public void AttachPhoneHandler(PhoneHandler handler, Func<string> getLine)
         {
-            ChatterSource = ba;
-            GetLine = bb;
+            ChatterSource = handler;
+            GetLine = getLine;
             // The options are listed in this order. Two is added only when both the target and
             // group callbacks are registered.
-            List<ApproachMode> bc = new List<ApproachMode> { ApproachMode.Zero, ApproachMode.TwoAlt, ApproachMode.ZeroAlt, ApproachMode.One, ApproachMode.Three, ApproachMode.ThreeAlt, ApproachMode.OneAlt };
+            List<ApproachMode> modes = new List<ApproachMode> { ApproachMode.Zero, ApproachMode.TwoAlt, ApproachMode.ZeroAlt, ApproachMode.One, ApproachMode.Three, ApproachMode.ThreeAlt, ApproachMode.OneAlt };
             if (HasRegisteredAssets())
             {
-                bc.Add(ApproachMode.Two);
+                modes.Add(ApproachMode.Two);
             }
-            List<(int Id, string En, string Fr, string SubEn, string SubFr)> bd = new List<(int Id, string En, string Fr, string SubEn, string SubFr)>();
-            foreach (ApproachMode bf in bc)
+            List<(int Id, string En, string Fr, string SubEn, string SubFr)> options = new List<(int Id, string En, string Fr, string SubEn, string SubFr)>();
+            foreach (ApproachMode mode in modes)
             {
-                bd.Add(((int)bf, GetModeTitle(bf, true), GetModeTitle(bf, false), GetModeDescription(bf, true), GetModeDescription(bf, false)));
+                options.Add(((int)mode, GetModeTitle(mode, true), GetModeTitle(mode, false), GetModeDescription(mode, true), GetModeDescription(mode, false)));
             }
-            ChatterSource.SetOptions(bd, new Action<int>(this.OnModeSelected));
+            ChatterSource.SetOptions(options, new Action<int>(this.OnModeSelected));
         }
 
         private string GetTitle()
@@ -594,10 +592,10 @@ namespace App.Reporting
             return GetLine?.Invoke() ?? "Details:";
         }
 
-        public void SetAvailabilityCheck(Func<bool> ba, Func<string> bb)
+        public void SetAvailabilityCheck(Func<bool> isAvailable, Func<string> getStatus)
         {
-            CanChatter = ba;
-            GetFallbackLine = bb;
+            CanChatter = isAvailable;
+            GetFallbackLine = getStatus;
         }
 
         public bool IsAvailable()
@@ -610,12 +608,9 @@ namespace App.Reporting
             return GetFallbackLine?.Invoke() ?? "Unknown";
         }
 
-        private void OnModeSelected(int ba)
+        private void OnModeSelected(int modeId)
         {
-            Ped bb = Game.Player.Character;
-            Vehicle bc = convoyVehicle;
-            Ped bd = convoyDriver;
-            this.StartMode((ApproachMode)ba, bb, bc, bd);
+            this.StartMode((ApproachMode)modeId, Game.Player.Character, convoyVehicle, convoyDriver);
         }
 
         public bool IsThreatActive()
@@ -626,9 +621,9 @@ namespace App.Reporting
         /// <summary>
         /// Zero and TwoAlt are the only modes not treated as extended.
         /// </summary>
-        private static bool IsExtendedMode(ApproachMode ba)
+        private static bool IsExtendedMode(ApproachMode mode)
         {
-            return ba == ApproachMode.ZeroAlt || ba == ApproachMode.One || ba == ApproachMode.OneAlt || ba == ApproachMode.Two || ba == ApproachMode.Three || ba == ApproachMode.ThreeAlt;
+            return mode == ApproachMode.ZeroAlt || mode == ApproachMode.One || mode == ApproachMode.OneAlt || mode == ApproachMode.Two || mode == ApproachMode.Three || mode == ApproachMode.ThreeAlt;
         }
 
         private bool HasRegisteredAssets()
@@ -636,35 +631,35 @@ namespace App.Reporting
             return Observer != null && SelectionPolicy != null;
         }
 
-        public void SetGangSearchCallback(GangSearchCallback ba)
+        public void SetGangSearchCallback(GangSearchCallback callback)
         {
-            Sequencer = ba;
+            Sequencer = callback;
         }
 
-        public void SetVehicleSeatCallback(VehicleSeatCallback ba)
+        public void SetVehicleSeatCallback(VehicleSeatCallback callback)
         {
-            Tracker = ba;
+            Tracker = callback;
         }
 
-        public void SetPedGangCallback(PedGangCallback ba)
+        public void SetPedGangCallback(PedGangCallback callback)
         {
-            Pathing = ba;
+            Pathing = callback;
         }
 
-        public void SetPedCheckCallback(PedCheckCallback ba)
+        public void SetPedCheckCallback(PedCheckCallback callback)
         {
-            Roster = ba;
+            Roster = callback;
         }
 
-        public void SetPedGroupCallback(PedGroupCallback ba)
+        public void SetPedGroupCallback(PedGroupCallback callback)
         {
-            SelectionPolicy = ba;
+            SelectionPolicy = callback;
         }
 
-        public void SetTargetCallbacks(PedTargetCallback ba, GangSearchCallback bb)
+        public void SetTargetCallbacks(PedTargetCallback observer, GangSearchCallback dispatcher)
         {
-            Observer = ba;
-            Dispatcher = bb;
+            Observer = observer;
+            Dispatcher = dispatcher;
         }
 
         public void ExtendDeadline()
@@ -677,74 +672,74 @@ namespace App.Reporting
             BoardCount = Game.GameTime + 90000;
         }
 
-        private void StartMode(ApproachMode ba, Ped bb, Vehicle bc, Ped bd)
+        private void StartMode(ApproachMode mode, Ped player, Vehicle vehicle, Ped driver)
         {
-            if (bd == null || !bd.Exists() || bc == null || !bc.Exists())
+            if (driver == null || !driver.Exists() || vehicle == null || !vehicle.Exists())
             {
                 return;
             }
             // ThreeAlt is refused outside the night hours given by config, and also whenever
             // config is null.
-            if (ba == ApproachMode.ThreeAlt && (config == null || !config.IsNightHour(Function.Call<int>(Hash.GET_CLOCK_HOURS))))
+            if (mode == ApproachMode.ThreeAlt && (config == null || !config.IsNightHour(Function.Call<int>(Hash.GET_CLOCK_HOURS))))
             {
                 Notification.PostTicker(LocalizationUtils.Pick("You can only stage a stealth car hit at night between 21:00 and 04:59. Wait for the cover of darkness.", "Vous ne pouvez organiser une opération de l’ombre qu’entre 21h00 et 4h59. Attendez la nuit tombée.", config?.Language), false, true);
                 return;
             }
             // Capability level by mode: TwoAlt 1, ZeroAlt 2, One and Two 3, all others 0, which
             // means no standing check.
-            int bn;
-            switch (ba)
+            int capabilityLevel;
+            switch (mode)
             {
             case ApproachMode.TwoAlt:
-                bn = 1;
+                capabilityLevel = 1;
                 break;
             case ApproachMode.ZeroAlt:
-                bn = 2;
+                capabilityLevel = 2;
                 break;
             case ApproachMode.One:
             case ApproachMode.Two:
-                bn = 3;
+                capabilityLevel = 3;
                 break;
             default:
-                bn = 0;
+                capabilityLevel = 0;
                 break;
             }
-            int be = bn;
-            GangId bf = PedQuery.GetPlayerGang(config);
+            int requiredCapability = capabilityLevel;
+            GangId playerGang = PedQuery.GetPlayerGang(config);
             // The check is skipped when the player has no gang or there is no economy.
-            if (be > 0 && bf != GangId.None && economy != null && !economy.CanUsePlayerCapability(bf.Ref, be))
+            if (requiredCapability > 0 && playerGang != GangId.None && economy != null && !economy.CanUsePlayerCapability(playerGang.Ref, requiredCapability))
             {
-                int bh = (int)Math.Round(economy.GetCurrentPlayerStanding(bf.Ref));
-                int bo;
-                switch (be)
+                int standing = (int)Math.Round(economy.GetCurrentPlayerStanding(playerGang.Ref));
+                int requiredStanding;
+                switch (requiredCapability)
                 {
                 // The level shown (10, 25 or 45) is fixed per capability level here and is not
                 // read from economy.
                 case 2:
-                    bo = 25;
+                    requiredStanding = 25;
                     break;
                 case 1:
-                    bo = 10;
+                    requiredStanding = 10;
                     break;
                 default:
-                    bo = 45;
+                    requiredStanding = 45;
                     break;
                 }
-                int bi = bo;
-                Notification.PostTicker(LocalizationUtils.Pick($"Your standing ({bh}) is below the required level ({bi}). Work for the gang to unlock this capability.", $"Votre réputation ({bh}) est inférieure au niveau requis ({bi}). Travaillez pour le gang pour débloquer cette capacité.", config?.Language), false, true);
+                int shownRequiredStanding = requiredStanding;
+                Notification.PostTicker(LocalizationUtils.Pick($"Your standing ({standing}) is below the required level ({shownRequiredStanding}). Work for the gang to unlock this capability.", $"Votre réputation ({standing}) est inférieure au niveau requis ({shownRequiredStanding}). Travaillez pour le gang pour débloquer cette capacité.", config?.Language), false, true);
                 return;
             }
-            if (ba == ApproachMode.TwoAlt && !TrySetWaypointFromMarker())
+            if (mode == ApproachMode.TwoAlt && !TrySetWaypointFromMarker())
             {
                 Notification.PostTicker(LocalizationUtils.Pick("The Gang Sprint operation is currently on cooldown. Please wait.", "Le lancement de sprint de gang est en recharge. Veuillez patienter.", config?.Language), false, true);
                 return;
             }
             // A mission state still running on the driver is ended before a new mode starts.
-            StateBase bg = this.GetOrCreateStateMachine(bd).CurrentState;
-            if (bg is DriveByState || bg is DismountAssaultState || bg is BoardAndCruiseState || bg is ShopRobbery)
+            StateBase currentState = this.GetOrCreateStateMachine(driver).CurrentState;
+            if (currentState is DriveByState || currentState is DismountAssaultState || currentState is BoardAndCruiseState || currentState is ShopRobbery)
             {
-                bg.IsDone = true;
-                this.GetOrCreateStateMachine(bd).SetState(null);
+                currentState.IsDone = true;
+                this.GetOrCreateStateMachine(driver).SetState(null);
             }
             // Ambush and encounter cleanup use the previous PendingCommand, so it must run before
             // PendingCommand is overwritten.
@@ -756,110 +751,110 @@ namespace App.Reporting
             {
                 this.ResetState(true);
             }
-            this.Stop(bb, true);
-            PendingCommand = ba;
+            this.Stop(player, true);
+            PendingCommand = mode;
             CommandIndex = 0;
             CommandCount = 0;
             // If no target vehicle is found, ThreeAlt falls back to Zero after the old state was
             // already stopped.
-            if (ba == ApproachMode.ThreeAlt && !this.StartEncounter(bc))
+            if (mode == ApproachMode.ThreeAlt && !this.StartEncounter(vehicle))
             {
                 PendingCommand = ApproachMode.Zero;
                 Notification.PostTicker(LocalizationUtils.Pick("There are no gang or civil vehicles nearby to hit and impound. Stand ready at an intersection to catch one coming.", "Aucun véhicule de gang ou civil à proximité à heurter et saisir. Restez à un carrefour pour en intercepter un.", config?.Language), false, true);
                 return;
             }
-            if (ba == ApproachMode.Zero)
+            if (mode == ApproachMode.Zero)
             {
                 IsWaitingDriver = false;
             }
-            if (ba == ApproachMode.Zero || ba == ApproachMode.TwoAlt)
+            if (mode == ApproachMode.Zero || mode == ApproachMode.TwoAlt)
             {
                 IsDriving = false;
             }
-            this.ApplyDrivingTask(bd, bc);
-            Notification.PostTicker(LocalizationUtils.Pick("Initiating Action : " + GetModeTitle(ba, true), "Initiation de l'Action : " + GetModeTitle(ba, false), config?.Language), false, true);
+            this.ApplyDrivingTask(driver, vehicle);
+            Notification.PostTicker(LocalizationUtils.Pick("Initiating Action : " + GetModeTitle(mode, true), "Initiation de l'Action : " + GetModeTitle(mode, false), config?.Language), false, true);
         }
 
         /// <summary>
         /// Per-tick progress of the current mode. A missing driver or vehicle ends the convoy.
         /// </summary>
-        private void UpdateModeProgress(Ped ba, Vehicle bb, Ped bc)
+        private void UpdateModeProgress(Ped player, Vehicle vehicle, Ped driver)
         {
-            if (bc == null || !bc.Exists() || bc.IsDead || bb == null || !bb.Exists())
+            if (driver == null || !driver.Exists() || driver.IsDead || vehicle == null || !vehicle.Exists())
             {
-                DebugUtils.Log(config, string.Format("[GangBribe] Mega-sync completion timeout at Stage {0} (Step {1})", PendingCommand, convoyPhase) + " | Subject exists: " + ((bc == null) ? "Null" : (!bc.Exists() ? string.Format("missing (handle {0})", bc.Handle) : (bc.IsDead ? string.Format("dead (handle {0})", bc.Handle) : "True"))) + ", Driver exists: " + ((bb == null) ? "Null" : (!bb.Exists() ? "missing" : "True")));
+                DebugUtils.Log(config, string.Format("[GangBribe] Mega-sync completion timeout at Stage {0} (Step {1})", PendingCommand, convoyPhase) + " | Subject exists: " + ((driver == null) ? "Null" : (!driver.Exists() ? string.Format("missing (handle {0})", driver.Handle) : (driver.IsDead ? string.Format("dead (handle {0})", driver.Handle) : "True"))) + ", Driver exists: " + ((vehicle == null) ? "Null" : (!vehicle.Exists() ? "missing" : "True")));
                 this.EndConvoy(false);
                 return;
             }
             if (PendingCommand == ApproachMode.Two)
             {
-                this.UpdateAmbush(ba, bb, bc);
+                this.UpdateAmbush(player, vehicle, driver);
                 return;
             }
             if (PendingCommand == ApproachMode.ThreeAlt)
             {
-                this.UpdateEncounter(ba, bb, bc);
+                this.UpdateEncounter(player, vehicle, driver);
                 return;
             }
-            StateBase bg = this.GetOrCreateStateMachine(bc).CurrentState;
-            bool bh = bg is DriveByState || bg is DismountAssaultState || bg is BoardAndCruiseState || bg is ShopRobbery;
-            ShopRobbery bi = bg as ShopRobbery;
+            StateBase currentState = this.GetOrCreateStateMachine(driver).CurrentState;
+            bool isConvoyTask = currentState is DriveByState || currentState is DismountAssaultState || currentState is BoardAndCruiseState || currentState is ShopRobbery;
+            ShopRobbery robbery = currentState as ShopRobbery;
             // After a successful robbery, its target and radii go to Start, and the convoy returns
             // to Zero with IsDriving set.
-            if (bi != null && bi.IsDone && bi.IsSucceeded)
+            if (robbery != null && robbery.IsDone && robbery.IsSucceeded)
             {
-                this.GetOrCreateStateMachine(bc).SetState(null);
-                this.Start(bi.GetShopPosition, bi.GetSearchRadius, bi.GetEntryRadius, bi.GetDefenseChance);
+                this.GetOrCreateStateMachine(driver).SetState(null);
+                this.Start(robbery.GetShopPosition, robbery.GetSearchRadius, robbery.GetEntryRadius, robbery.GetDefenseChance);
                 PendingCommand = ApproachMode.Zero;
                 IsDriving = true;
-                this.ApplyDrivingTask(bc, bb);
+                this.ApplyDrivingTask(driver, vehicle);
                 GTA.UI.Screen.ShowSubtitle(LocalizationUtils.Pick("Action success. Resuming standard menu...", "Succès de l'action. Reprise du menu standard...", config?.Language), 3500);
-                DebugUtils.Log(config, $"[GangBribe] Sprint successfully completed and state queued for Now={bi.GetTargetPed}. Resuming main bribe loop.");
+                DebugUtils.Log(config, $"[GangBribe] Sprint successfully completed and state queued for Now={robbery.GetTargetPed}. Resuming main bribe loop.");
             }
-            else if (bi != null && bi.IsReadyToFinish)
+            else if (robbery != null && robbery.IsReadyToFinish)
             {
-                if (!this.TryExecuteRobbery(bi, bc))
+                if (!this.TryExecuteRobbery(robbery, driver))
                 {
-                    bi.AbandonWithReason("Sync failed in completion loop.");
+                    robbery.AbandonWithReason("Sync failed in completion loop.");
                     // The crew is captured before EndConvoy so they can be reattached to the
                     // player afterwards.
-                    List<Ped> bz = bi.GetCrewPeds.Where(PredicateCache.Instance.IsAliveNonPlayerPlain).ToList();
+                    List<Ped> crew = robbery.GetCrewPeds.Where(PredicateCache.Instance.IsAliveNonPlayerPlain).ToList();
                     this.EndConvoy(false);
-                    foreach (Ped bj in bz)
+                    foreach (Ped member in crew)
                     {
-                        this.StartFollowing(bj, ba);
+                        this.StartFollowing(member, player);
                     }
                     GTA.UI.Notification.PostTicker(LocalizationUtils.Pick("Co-driver sync failed during completion phase. Bribe aborted.", "Échec de la synchronisation du copilote lors de la phase de finition. Pot-de-vin abandonné.", config?.Language), false, true);
                 }
             }
-            else if (bh)
+            else if (isConvoyTask)
             {
                 // A mission state still running is left alone this tick.
-                if (!bg.IsDone)
+                if (!currentState.IsDone)
                 {
                     return;
                 }
-                this.GetOrCreateStateMachine(bc).SetState(null);
-                ShopRobbery bk = bg as ShopRobbery;
-                if (bk != null && !bk.IsCancelled)
+                this.GetOrCreateStateMachine(driver).SetState(null);
+                ShopRobbery finishedRobbery = currentState as ShopRobbery;
+                if (finishedRobbery != null && !finishedRobbery.IsCancelled)
                 {
                     // An escape during Three keeps the mode, and the next attempt waits 2.5 s.
-                    if (bk.IsEscaped && PendingCommand == ApproachMode.Three)
+                    if (finishedRobbery.IsEscaped && PendingCommand == ApproachMode.Three)
                     {
-                        this.ApplyDrivingTask(bc, bb);
+                        this.ApplyDrivingTask(driver, vehicle);
                         CommandIndex = Game.GameTime + 2500;
                     }
                     else
                     {
                         PendingCommand = ApproachMode.Zero;
-                        this.ApplyDrivingTask(bc, bb);
+                        this.ApplyDrivingTask(driver, vehicle);
                         GTA.UI.Notification.PostTicker(LocalizationUtils.Pick("Return Trip finished. Resuming standard menu...", "Trajet de Retour terminé. Reprise du menu standard...", config?.Language), false, true);
                     }
                 }
                 else if (PendingCommand != ApproachMode.OneAlt || PendingCommand != ApproachMode.OneAlt)
                 {
                     PendingCommand = ApproachMode.Zero;
-                    this.ApplyDrivingTask(bc, bb);
+                    this.ApplyDrivingTask(driver, vehicle);
                     GTA.UI.Notification.PostTicker(LocalizationUtils.Pick("Stealth Car Hit finished. Resuming standard menu...", "Collision de l’Ombre terminée. Reprise du menu standard...", config?.Language), false, true);
                 }
                 else
@@ -879,7 +874,7 @@ namespace App.Reporting
                 {
                     return;
                 }
-                if (this.TryStartAmbush(ba, bb, bc))
+                if (this.TryStartAmbush(player, vehicle, driver))
                 {
                     return;
                 }

@@ -64,9 +64,9 @@ namespace App.Reporting
         private readonly HashSet<int> blockedPeds = new HashSet<int>();
         private readonly HashSet<Interaction> activeInteractions = new HashSet<Interaction>();
         private int lastEntryAttempt = -100000;
-        private int lastAttackerHandle = -1;
+        private int lastPlayerSampleTime = -1;
         private readonly Dictionary<int, int> followerTimestamps = new Dictionary<int, int>();
-        private readonly List<int> releaseOrder = new List<int>();
+        private readonly List<int> chatterSpeakers = new List<int>();
         private List<Ped> ambushCrew = new List<Ped>();
         private readonly HashSet<int> doneHandles = new HashSet<int>();
         private readonly HashSet<string> doneKeys = new HashSet<string>();
@@ -271,7 +271,7 @@ namespace App.Reporting
             lastHitTimes.Clear();
             combatPedHandles.Clear();
             followerTimestamps.Clear();
-            lastAttackerHandle = -1;
+            lastPlayerSampleTime = -1;
             Stop(null, false);
             GroupFormationUtils.SafeDelete(Group);
             Group = null;

@@ -197,7 +197,7 @@ namespace App.Reporting
         private const int SpeakIntervalMs = 1500;
         private const float ChatterRange = 600f;
         private const int ChatterTimeoutMs = 10000;
-        private Vector3 ChatterPosition;
+        private Vector3 LastPlayerPosition;
         private const int ChatterLimit = 20;
         private int ChatterCount;
         private int ChatterTurn;
