@@ -153,13 +153,13 @@ namespace App.Reporting
                 return;
             }
             AddPedIfMissing(candidatePeds, interaction.LeaderB);
-            foreach (Ally ag in interaction.AlliesB)
+            foreach (Ally ally in interaction.AlliesB)
             {
-                AddPedIfMissing(candidatePeds, ag != null ? ag.Ped : null);
+                AddPedIfMissing(candidatePeds, ally != null ? ally.Ped : null);
             }
             // Dead or vanished candidates are pruned before any pairing, so the slot indices taken
             // with IndexOf later refer to this pruned list.
-            candidatePeds.RemoveAll((Ped am) => !am.Exists() || am.IsDead);
+            candidatePeds.RemoveAll((Ped candidate) => !candidate.Exists() || candidate.IsDead);
             // Uses LeaderB's position when LeaderB exists, otherwise LeaderA's, otherwise the
             // world origin.
             origin = (interaction.LeaderB != null && interaction.LeaderB.Exists()) ? interaction.LeaderB.Position : interaction.LeaderA?.Position ?? Vector3.Zero;
@@ -199,8 +199,7 @@ namespace App.Reporting
             {
                 // Officers that arrive after recruiting ends still get paired with any candidate
                 // left without an officer.
-                List<Ped> af = GetActivePeds().Where(IsNotAssigned).ToList();
-                TryEngageNearby(af);
+                TryEngageNearby(GetActivePeds().Where(IsNotAssigned).ToList());
             }
             UpdateState();
             RunStateMachine();
@@ -233,44 +232,44 @@ namespace App.Reporting
 
         private void UpdateRecruiting()
         {
-            List<Ped> af = GetActivePeds();
-            List<Ped> ag = af.Where(IsFreePed).ToList();
-            int ah = CountEligiblePeds();
+            List<Ped> officers = GetActivePeds();
+            List<Ped> freeOfficers = officers.Where(IsFreePed).ToList();
+            int eligibleCount = CountEligiblePeds();
             // The number of officers wanted is the number of living candidates plus one for the
             // reserved ped. For example, 4 candidates and a reserved ped give 5.
-            int ai = candidatePeds.Count(IsValidLivingPed) + (hasReservedPed ? 1 : 0);
-            bool aj = TryEngageNearby(ag);
+            int wanted = candidatePeds.Count(IsValidLivingPed) + (hasReservedPed ? 1 : 0);
+            bool engaged = TryEngageNearby(freeOfficers);
             // Logs only when the officer count changes, so the log is not repeated every tick.
-            if (af.Count != lastPedCount)
+            if (officers.Count != lastPedCount)
             {
-                lastPedCount = af.Count;
-                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh71_ch, Encoding.en71_ch, config.Language), af.Count, ah) + string.Format(LocalizationUtils.Pick(Encoding.zh73_ch, Encoding.en73_ch, config.Language), hasReservedPed, ai, aj));
+                lastPedCount = officers.Count;
+                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh71_ch, Encoding.en71_ch, config.Language), officers.Count, eligibleCount) + string.Format(LocalizationUtils.Pick(Encoding.zh73_ch, Encoding.en73_ch, config.Language), hasReservedPed, wanted, engaged));
             }
             // Recruiting ends at once when there is nobody to pair or when there are already
             // enough officers.
-            if (ai == 0 || af.Count >= ai)
+            if (wanted == 0 || officers.Count >= wanted)
             {
                 formation?.Stop();
-                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh74_ch, Encoding.en74_ch, config.Language), af.Count, ai) + string.Format(LocalizationUtils.Pick(Encoding.zh76_ch, Encoding.en76_ch, config.Language), suspects.Count, CountEligiblePeds()));
+                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh74_ch, Encoding.en74_ch, config.Language), officers.Count, wanted) + string.Format(LocalizationUtils.Pick(Encoding.zh76_ch, Encoding.en76_ch, config.Language), suspects.Count, CountEligiblePeds()));
                 phase = TaskPhase.UnassignedAlt;
                 UpdateState2();
                 return;
             }
-            AssignFormation(af);
+            AssignFormation(officers);
             // While a spawn is still pending, no retry is used up.
             if (HasActiveGroup())
             {
                 return;
             }
             // The retry limit comes from the step definition, defaults to 3 and is never below 1.
-            int ak = Math.Max(1, StepDefinitionLookup.GetIntParameter(stepDefinition, LocalizationUtils.Pick(Encoding.zh77_ch, Encoding.en77_ch, config.Language), 3));
-            if (retryCount < ak)
+            int retryLimit = Math.Max(1, StepDefinitionLookup.GetIntParameter(stepDefinition, LocalizationUtils.Pick(Encoding.zh77_ch, Encoding.en77_ch, config.Language), 3));
+            if (retryCount < retryLimit)
             {
                 retryCount++;
                 // Requests only the shortfall. For example, 5 wanted and 2 present requests 3.
-                int al = ai - af.Count;
-                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh78_ch, Encoding.en78_ch, config.Language), retryCount, ak) + string.Format(LocalizationUtils.Pick(Encoding.zh80_ch, Encoding.en80_ch, config.Language), al, af.Count, ai));
-                SpawnBackupGroups(al);
+                int shortfall = wanted - officers.Count;
+                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh78_ch, Encoding.en78_ch, config.Language), retryCount, retryLimit) + string.Format(LocalizationUtils.Pick(Encoding.zh80_ch, Encoding.en80_ch, config.Language), shortfall, officers.Count, wanted));
+                SpawnBackupGroups(shortfall);
                 return;
             }
             // The shortage warning is shown once per runner. After that, recruiting ends with
@@ -278,15 +277,15 @@ namespace App.Reporting
             if (!warningShown)
             {
                 warningShown = true;
-                PedSpeech.PlaySpeech(af.FirstOrDefault(), Encoding.zh81_ch, Encoding.zhA8_ch);
+                PedSpeech.PlaySpeech(officers.FirstOrDefault(), Encoding.zh81_ch, Encoding.zhA8_ch);
                 Screen.ShowSubtitle(LocalizationUtils.Pick(Encoding.zh84_ch, Encoding.en84_ch, config.Language), 5000);
-                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh85_ch, Encoding.en85_ch, config.Language), ak) + string.Format(LocalizationUtils.Pick(Encoding.zh87_ch, Encoding.en87_ch, config.Language), af.Count, ai));
+                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh85_ch, Encoding.en85_ch, config.Language), retryLimit) + string.Format(LocalizationUtils.Pick(Encoding.zh87_ch, Encoding.en87_ch, config.Language), officers.Count, wanted));
             }
             formation?.Stop();
             phase = TaskPhase.UnassignedAlt;
             UpdateState2();
         }
-        private void AssignFormation(List<Ped> af)
+        private void AssignFormation(List<Ped> officers)
         {
             // The formation is built once, from two string parameters of the step definition, and
             // is then updated on every recruiting tick.
@@ -294,67 +293,67 @@ namespace App.Reporting
             {
                 formation = new FormationController(config, StepDefinitionLookup.GetStringParameter(stepDefinition, LocalizationUtils.Pick(Encoding.zh88_ch, Encoding.en88_ch, config.Language), Encoding.zhD89_ch), StepDefinitionLookup.GetStringParameter(stepDefinition, LocalizationUtils.Pick(Encoding.zh91_ch, Encoding.zhD92_ch, config.Language), Encoding.zh93_ch));
             }
-            formation.Update(af, candidatePeds.Where(IsAvailablePed));
+            formation.Update(officers, candidatePeds.Where(IsAvailablePed));
         }
 
-        private bool TryEngageNearby(List<Ped> af)
+        private bool TryEngageNearby(List<Ped> officers)
         {
             // Only live officers that are not yet assigned are handed out, in list order, one per
             // candidate.
-            List<Ped> ag = af.Where(IsLiveUnassignedPed).ToList();
-            int ah = 0;
-            bool ai = false;
-            foreach (Ped ak in candidatePeds)
+            List<Ped> freeOfficers = officers.Where(IsLiveUnassignedPed).ToList();
+            int used = 0;
+            bool engagedAny = false;
+            foreach (Ped candidate in candidatePeds)
             {
                 // Pairing stops taking candidates once every free officer is used, so with fewer
                 // officers some candidates stay unpaired.
-                if (!assignedHandles.Contains(ak.Handle) && ah < ag.Count && !IsPedAssigned(ak))
+                if (!assignedHandles.Contains(candidate.Handle) && used < freeOfficers.Count && !IsPedAssigned(candidate))
                 {
                     // Slots are keyed by the candidate's position in candidatePeds, so a candidate
                     // keeps the same slot even when earlier candidates are skipped.
-                    int al = candidatePeds.IndexOf(ak);
-                    PedTask am = new PedTask
+                    int slot = candidatePeds.IndexOf(candidate);
+                    PedTask task = new PedTask
                     {
-                        owner = ag[ah++],
-                        targetPed = ak,
+                        owner = freeOfficers[used++],
+                        targetPed = candidate,
                         state = AllyStance.Idle,
-                        startPosition = GetLineSlot(al),
-                        destination = GetOffsetSlot(al),
+                        startPosition = GetLineSlot(slot),
+                        destination = GetOffsetSlot(slot),
                         timeout = random.NextDouble()
                     };
-                    am.primaryPed = am.owner;
+                    task.primaryPed = task.owner;
                     // The officer is recorded at Rank0 against the target's handle before the
                     // engagement starts. The rank is raised at Patrol and again for the companion
                     // at search.
-                    pedAssignments.Assign(am.owner, Mode2.Rank0, am.targetPed.Handle);
-                    am.condition = ApplySurrenderState(am.targetPed, am.startPosition, false, false, false);
-                    suspects.Add(am);
-                    StartEngagement(am.GetActivePed(), am.targetPed);
-                    ai = true;
-                    DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh95_ch, Encoding.en95_ch, config.Language), am.GetActivePed().Handle, am.targetPed.Handle, suspects.Count - 1));
+                    pedAssignments.Assign(task.owner, Mode2.Rank0, task.targetPed.Handle);
+                    task.condition = ApplySurrenderState(task.targetPed, task.startPosition, false, false, false);
+                    suspects.Add(task);
+                    StartEngagement(task.GetActivePed(), task.targetPed);
+                    engagedAny = true;
+                    DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh95_ch, Encoding.en95_ch, config.Language), task.GetActivePed().Handle, task.targetPed.Handle, suspects.Count - 1));
                 }
             }
-            // After the loop, ah is the number of officers used. The next free officer, if any,
+            // After the loop, used is the number of officers used. The next free officer, if any,
             // becomes leadPed, and it is reassigned on every call.
-            if (hasReservedPed && ah < ag.Count)
+            if (hasReservedPed && used < freeOfficers.Count)
             {
-                leadPed = ag[ah];
+                leadPed = freeOfficers[used];
             }
-            return ai;
+            return engagedAny;
         }
 
         /// <summary>
         /// Unlike IsPedAssigned, this also counts peds held in the assignment table, not only those
         /// active in a pair.
         /// </summary>
-        private bool IsEngaged(Ped af)
+        private bool IsEngaged(Ped ped)
         {
-            return af != null && af.Exists() && (pedAssignments.IsAssigned(af) || suspects.Any(ag => ag.GetActivePed() == af));
+            return ped != null && ped.Exists() && (pedAssignments.IsAssigned(ped) || suspects.Any(task => task.GetActivePed() == ped));
         }
 
-        private bool IsPedAssigned(Ped af)
+        private bool IsPedAssigned(Ped ped)
         {
-            return af != null && suspects.Any(ag => ag.GetActivePed() == af);
+            return ped != null && suspects.Any(task => task.GetActivePed() == ped);
         }
 
         private int CountEligiblePeds()
@@ -365,36 +364,36 @@ namespace App.Reporting
         {
             // Iterates over a copy because ReleaseTask, ReleaseCompanion and ReassignCompanion can remove
             // pairs from suspects during the loop.
-            foreach (PedTask ag in suspects.ToList())
+            foreach (PedTask task in suspects.ToList())
             {
                 // One attachment per pair, so the menu callbacks and the FollowingAlt check refer
                 // to this pair.
-                CandidateAttachment attachment = new CandidateAttachment { Owner = this, Candidate = ag };
+                CandidateAttachment attachment = new CandidateAttachment { Owner = this, Candidate = task };
                 // WanderingAlt, Waiting, Sitting and SittingAlt are end states. Pairs in them are
                 // skipped entirely and are never validated or released here.
-                if (ag.state != AllyStance.WanderingAlt && ag.state != AllyStance.Waiting && ag.state != AllyStance.Sitting && ag.state != AllyStance.SittingAlt)
+                if (task.state != AllyStance.WanderingAlt && task.state != AllyStance.Waiting && task.state != AllyStance.Sitting && task.state != AllyStance.SittingAlt)
                 {
-                    if (!IsPairValid(ag))
+                    if (!IsPairValid(task))
                     {
-                        ReleaseTask(ag, LocalizationUtils.Pick(Encoding.zh97_ch, Encoding.en97_ch, config.Language));
+                        ReleaseTask(task, LocalizationUtils.Pick(Encoding.zh97_ch, Encoding.en97_ch, config.Language));
                         continue;
                     }
-                    Ped ah = ag.GetActivePed();
+                    Ped activePed = task.GetActivePed();
                     // While backup is present and the final phase has not started, the arrest and
                     // search steps are driven through anchorPed2's state machine, falling back to
                     // the pair's own active ped.
-                    if (hasBackup && !isFinalPhase && (ag.state == AllyStance.PatrolAlt || ag.state == AllyStance.Following))
+                    if (hasBackup && !isFinalPhase && (task.state == AllyStance.PatrolAlt || task.state == AllyStance.Following))
                     {
-                        ah = anchorPed2 ?? ag.GetActivePed();
+                        activePed = anchorPed2 ?? task.GetActivePed();
                     }
-                    PedStateMachine ai = GetStateMachine(ah);
+                    PedStateMachine machine = GetStateMachine(activePed);
                     // A pair whose ped has no state machine is left as it is and retried on the
                     // next tick.
-                    if (ai == null)
+                    if (machine == null)
                     {
                         continue;
                     }
-                    switch (ag.state)
+                    switch (task.state)
                     {
                         case AllyStance.Wandering:
                             continue;
@@ -409,12 +408,12 @@ namespace App.Reporting
                         case AllyStance.Idle:
                             // A pair already marked completed skips the hands-up and arrest steps
                             // and goes straight to the search.
-                            if (ag.isCompleted)
+                            if (task.isCompleted)
                             {
-                                ag.searchState = new CopSearchSuspectState(ag.GetActivePed(), 120000, ag.targetPed, config, interaction, false, false, false);
-                                ai.SetState(ag.searchState);
-                                ag.state = AllyStance.PatrolAlt;
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh99_ch, Encoding.en99_ch, config.Language), ag.targetPed.Handle, ag.GetActivePed().Handle));
+                                task.searchState = new CopSearchSuspectState(task.GetActivePed(), 120000, task.targetPed, config, interaction, false, false, false);
+                                machine.SetState(task.searchState);
+                                task.state = AllyStance.PatrolAlt;
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh99_ch, Encoding.en99_ch, config.Language), task.targetPed.Handle, task.GetActivePed().Handle));
                             }
                             else if (AreAllEntriesDone())
                             {
@@ -422,17 +421,17 @@ namespace App.Reporting
                                 if (finisherReady)
                                 {
                                     PrepareSchedule();
-                                    string ak;
+                                    string prompt;
                                     // Without a schedule time the pair stays Idle and is tried
                                     // again on the next tick.
-                                    if (TryGetScheduleTime(ag, out ak))
+                                    if (TryGetScheduleTime(task, out prompt))
                                     {
                                         // Keeps the target's hands up for up to 600000 ms (10
                                         // minutes) while waiting to be arrested.
-                                        ag.behavior = new HandsUpState4(ag.targetPed, 600000, config, ScenarioName(), ScenarioGroup(), ScenarioTag(), ScenarioLabel(), ScenarioNote(), ScenarioKind(), LocalizationUtils.Pick(Encoding.zh103_ch, Encoding.en103_ch, config.Language), ag.GetActivePed());
-                                        GetStateMachine(ag.targetPed)?.SetState(ag.behavior);
-                                        ag.state = AllyStance.IdleAlt;
-                                        DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh104_ch, Encoding.en104_ch, config.Language), ag.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh107_ch, Encoding.zh76_ch, config.Language), ag.GetActivePed().Handle, ak));
+                                        task.behavior = new HandsUpState4(task.targetPed, 600000, config, ScenarioName(), ScenarioGroup(), ScenarioTag(), ScenarioLabel(), ScenarioNote(), ScenarioKind(), LocalizationUtils.Pick(Encoding.zh103_ch, Encoding.en103_ch, config.Language), task.GetActivePed());
+                                        GetStateMachine(task.targetPed)?.SetState(task.behavior);
+                                        task.state = AllyStance.IdleAlt;
+                                        DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh104_ch, Encoding.en104_ch, config.Language), task.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh107_ch, Encoding.zh76_ch, config.Language), task.GetActivePed().Handle, prompt));
                                     }
                                 }
                             }
@@ -440,10 +439,10 @@ namespace App.Reporting
                         case AllyStance.IdleAlt:
                             // The arrest only starts once the hands-up behaviour reports the
                             // target frozen.
-                            if (ag.behavior?.IsFrozen() == true)
+                            if (task.behavior?.IsFrozen() == true)
                             {
-                                ag.state = AllyStance.Patrol;
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh108_ch, Encoding.en108_ch, config.Language), ag.targetPed.Handle));
+                                task.state = AllyStance.Patrol;
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh108_ch, Encoding.en108_ch, config.Language), task.targetPed.Handle));
                             }
                             continue;
                         case AllyStance.Patrol:
@@ -453,84 +452,84 @@ namespace App.Reporting
                             {
                                 continue;
                             }
-                            AssignTeam(ag);
+                            AssignTeam(task);
                             if (!isFinalPhase && anchorPed2 != null && anchorPed2.Exists())
                             {
-                                ag.primaryPed = anchorPed2;
+                                task.primaryPed = anchorPed2;
                             }
-                            pedAssignments.Assign(ag.GetActivePed(), Mode2.Rank1, ag.targetPed.Handle);
+                            pedAssignments.Assign(task.GetActivePed(), Mode2.Rank1, task.targetPed.Handle);
                             // If the target cannot be claimed, the pair stays in Patrol and tries
                             // again on the next tick.
-                            if (!TryClaimTarget(ag))
+                            if (!TryClaimTarget(task))
                             {
                                 continue;
                             }
-                            if (ag.isCompleted)
+                            if (task.isCompleted)
                             {
-                                ag.searchState = new CopSearchSuspectState(ag.GetActivePed(), 120000, ag.targetPed, config, interaction, false, false, false);
-                                ai.SetState(ag.searchState);
-                                ag.state = AllyStance.PatrolAlt;
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh111_ch, Encoding.en111_ch, config.Language), ag.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh113_ch, Encoding.zh13_ch, config.Language), ag.GetActivePed().Handle));
+                                task.searchState = new CopSearchSuspectState(task.GetActivePed(), 120000, task.targetPed, config, interaction, false, false, false);
+                                machine.SetState(task.searchState);
+                                task.state = AllyStance.PatrolAlt;
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh111_ch, Encoding.en111_ch, config.Language), task.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh113_ch, Encoding.zh13_ch, config.Language), task.GetActivePed().Handle));
                                 continue;
                             }
                             // The arrest gets 120000 ms (2 minutes), the same limit as each
                             // search.
-                            ag.directive = new ArrestState2(ag.GetActivePed(), 120000, ag.targetPed, config, null, null, null, interaction);
-                            ai.SetState(ag.directive);
-                            ag.behavior?.ReportStopped();
-                            ag.state = AllyStance.Following;
-                            DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh115_ch, Encoding.en115_ch, config.Language), ag.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh116_ch, Encoding.en116_ch, config.Language), ag.GetActivePed().Handle, ag.GetActivePed().Position.DistanceTo(ag.targetPed.Position)));
+                            task.directive = new ArrestState2(task.GetActivePed(), 120000, task.targetPed, config, null, null, null, interaction);
+                            machine.SetState(task.directive);
+                            task.behavior?.ReportStopped();
+                            task.state = AllyStance.Following;
+                            DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh115_ch, Encoding.en115_ch, config.Language), task.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh116_ch, Encoding.en116_ch, config.Language), task.GetActivePed().Handle, task.GetActivePed().Position.DistanceTo(task.targetPed.Position)));
                             continue;
                         case AllyStance.Following:
-                            if (!ai.IsStateDone())
+                            if (!machine.IsStateDone())
                             {
                                 continue;
                             }
                             // An arrest that ends without the target restrained frees both the
                             // target and the pair.
-                            if (ag.directive?.IsRestrained != true)
+                            if (task.directive?.IsRestrained != true)
                             {
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh118_ch, Encoding.zh19_ch, config.Language), ag.targetPed.Handle, ag.isActive) + string.Format(LocalizationUtils.Pick(Encoding.zh120_ch, Encoding.en120_ch, config.Language), ag.GetActivePed().Handle));
-                                ReleaseTarget(ag);
-                                ReleaseTask(ag, LocalizationUtils.Pick(Encoding.zh21_ch, Encoding.en121_ch, config.Language));
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh118_ch, Encoding.zh19_ch, config.Language), task.targetPed.Handle, task.isActive) + string.Format(LocalizationUtils.Pick(Encoding.zh120_ch, Encoding.en120_ch, config.Language), task.GetActivePed().Handle));
+                                ReleaseTarget(task);
+                                ReleaseTask(task, LocalizationUtils.Pick(Encoding.zh21_ch, Encoding.en121_ch, config.Language));
                                 continue;
                             }
                             // The follower group is rebuilt at the target's current position with
                             // the new flags, and the active peds are given to it as the officers
                             // it watches, so the restrained target is handled as part of the
                             // group.
-                            ag.condition = ApplySurrenderState(ag.targetPed, ag.targetPed.Position, true, true, false);
-                            ag.condition?.SetNearbyPeds(GetActivePeds());
-                            ag.searchState = new CopSearchSuspectState(ag.GetActivePed(), 120000, ag.targetPed, config, interaction, false, true, false);
-                            ai.SetState(ag.searchState);
-                            ag.state = AllyStance.PatrolAlt;
-                            DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh123_ch, Encoding.en123_ch, config.Language), ag.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh125_ch, Encoding.en125_ch, config.Language), ag.GetActivePed().Handle));
+                            task.condition = ApplySurrenderState(task.targetPed, task.targetPed.Position, true, true, false);
+                            task.condition?.SetNearbyPeds(GetActivePeds());
+                            task.searchState = new CopSearchSuspectState(task.GetActivePed(), 120000, task.targetPed, config, interaction, false, true, false);
+                            machine.SetState(task.searchState);
+                            task.state = AllyStance.PatrolAlt;
+                            DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh123_ch, Encoding.en123_ch, config.Language), task.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh125_ch, Encoding.en125_ch, config.Language), task.GetActivePed().Handle));
                             continue;
                         case AllyStance.PatrolAlt:
-                            if (!ai.IsStateDone())
+                            if (!machine.IsStateDone())
                             {
                                 continue;
                             }
-                            if (ag.searchState?.IsSearchRequested != true)
+                            if (task.searchState?.IsSearchRequested != true)
                             {
                                 // Counts search rounds that ended without a search being
                                 // requested. With MaxRepeatAttempts at 3, the first and second
                                 // such rounds restart the search and the third releases the pair.
-                                ag.priority++;
-                                if (ag.priority >= MaxRepeatAttempts)
+                                task.priority++;
+                                if (task.priority >= MaxRepeatAttempts)
                                 {
                                     DebugUtils.Log(config,
                                         string.Format(
                                             LocalizationUtils.Pick(Encoding.zh126_ch, Encoding.en126_ch, config.Language),
-                                            ag.targetPed.Handle,
-                                            ag.GetActivePed().Handle
+                                            task.targetPed.Handle,
+                                            task.GetActivePed().Handle
                                         )
                                         + string.Format(
                                             LocalizationUtils.Pick(Encoding.zh130_ch, Encoding.en130_ch, config.Language),
-                                            ag.priority.ToString()
+                                            task.priority.ToString()
                                         )
                                     );
-                                    this.ReleaseTask(ag, LocalizationUtils.Pick(Encoding.zh32_ch, Encoding.en132_ch, config.Language));
+                                    this.ReleaseTask(task, LocalizationUtils.Pick(Encoding.zh32_ch, Encoding.en132_ch, config.Language));
                                     continue;
                                 }
                                 else
@@ -538,176 +537,176 @@ namespace App.Reporting
                                     DebugUtils.Log(config,
                                         string.Format(
                                             LocalizationUtils.Pick(Encoding.zh133_ch, Encoding.en133_ch, config.Language),
-                                            ag.GetActivePed().Handle,
-                                            ag.targetPed.Handle
+                                            task.GetActivePed().Handle,
+                                            task.targetPed.Handle
                                         )
                                         + string.Format(
                                             LocalizationUtils.Pick(Encoding.zh135_ch, Encoding.en135_ch, config.Language),
-                                            ag.priority.ToString(),
+                                            task.priority.ToString(),
                                             3
                                         )
                                     );
                                     // The restarted search passes true as the second flag only for
                                     // pairs not marked completed.
-                                    ag.searchState = new CopSearchSuspectState(
-                                        ag.GetActivePed(),
+                                    task.searchState = new CopSearchSuspectState(
+                                        task.GetActivePed(),
                                         120000,
-                                        ag.targetPed,
+                                        task.targetPed,
                                         config,
                                         interaction,
                                         false,
-                                        !ag.isCompleted,
+                                        !task.isCompleted,
                                         false
                                     );
-                                    ai.SetState(ag.searchState);
+                                    machine.SetState(task.searchState);
                                     continue;
                                 }
                             }
                             // searchState is never null here, because the IsSearchRequested check
                             // above returned true on it.
-                            ag.isActive = ag.searchState.IsWeaponFound;
-                            if (ag.isActive)
+                            task.isActive = task.searchState.IsWeaponFound;
+                            if (task.isActive)
                             {
-                                RequestArrest(ag);
+                                RequestArrest(task);
                             }
-                            if (ag.isCompleted)
+                            if (task.isCompleted)
                             {
                                 // The officer who searched becomes the companion and is raised to
                                 // Rank1Alt against the target.
-                                ag.companionPed = ag.GetActivePed();
-                                pedAssignments.Assign(ag.companionPed, Mode2.Rank1Alt, ag.targetPed.Handle);
-                                ag.stepBehavior = new ConfrontPedState(ag.companionPed, 0, ag.targetPed, config, 0.35f);
-                                GetStateMachine(ag.companionPed)?.SetState(ag.stepBehavior);
-                                ag.state = AllyStance.Cover;
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh143_ch, Encoding.en143_ch, config.Language), ag.companionPed.Handle));
+                                task.companionPed = task.GetActivePed();
+                                pedAssignments.Assign(task.companionPed, Mode2.Rank1Alt, task.targetPed.Handle);
+                                task.stepBehavior = new ConfrontPedState(task.companionPed, 0, task.targetPed, config, 0.35f);
+                                GetStateMachine(task.companionPed)?.SetState(task.stepBehavior);
+                                task.state = AllyStance.Cover;
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh143_ch, Encoding.en143_ch, config.Language), task.companionPed.Handle));
                             }
                             else if (isFinalPhase)
                             {
-                                StartStepAside(ag);
+                                StartStepAside(task);
                             }
                             else if (hasBackup)
                             {
-                                ReleaseTarget(ag);
-                                if (!HasMatchingPair(ag))
+                                ReleaseTarget(task);
+                                if (!HasMatchingPair(task))
                                 {
-                                    // ah may be anchorPed2 rather than the pair's own officer. It
+                                    // activePed may be anchorPed2 rather than the pair's own officer. It
                                     // is sent to pursue only when no other pair matches this one.
-                                    StartPursuit(ah);
-                                    DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh61_ch, Encoding.zh21_ch, config.Language), ah.Handle));
+                                    StartPursuit(activePed);
+                                    DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh61_ch, Encoding.zh21_ch, config.Language), activePed.Handle));
                                 }
                                 if (IsSecondaryStillValid())
                                 {
-                                    ag.state = AllyStance.FollowingAlt;
-                                    DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh145_ch, Encoding.zh21_ch, config.Language), ag.targetPed.Handle, bystanderPed?.Handle ?? 0));
+                                    task.state = AllyStance.FollowingAlt;
+                                    DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh145_ch, Encoding.zh21_ch, config.Language), task.targetPed.Handle, bystanderPed?.Handle ?? 0));
                                 }
                                 else
                                 {
-                                    StartStepAside(ag);
+                                    StartStepAside(task);
                                 }
                             }
                             else
                             {
-                                StartStepAside(ag);
+                                StartStepAside(task);
                             }
                             continue;
                         case AllyStance.Cover:
                             // A missing or dead companion aborts the pair.
-                            if (ag.companionPed == null || !ag.companionPed.Exists() || ag.companionPed.IsDead)
+                            if (task.companionPed == null || !task.companionPed.Exists() || task.companionPed.IsDead)
                             {
-                                ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh41_ch, Encoding.en149_ch, config.Language));
+                                ReleaseCompanion(task, LocalizationUtils.Pick(Encoding.zh41_ch, Encoding.en149_ch, config.Language));
                                 continue;
                             }
                             else
                             {
-                                PedStateMachine al = GetStateMachine(ag.companionPed);
-                                if (al == null)
+                                PedStateMachine companionMachine = GetStateMachine(task.companionPed);
+                                if (companionMachine == null)
                                 {
-                                    ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh43_ch, Encoding.en151_ch, config.Language));
+                                    ReleaseCompanion(task, LocalizationUtils.Pick(Encoding.zh43_ch, Encoding.en151_ch, config.Language));
                                     continue;
                                 }
-                                else if (ag.stepBehavior != null && !ag.stepBehavior.IsDone && al.CurrentState != ag.stepBehavior)
+                                else if (task.stepBehavior != null && !task.stepBehavior.IsDone && companionMachine.CurrentState != task.stepBehavior)
                                 {
-                                    ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh45_ch, Encoding.en153_ch, config.Language) + (al.CurrentState?.DisplayName ?? LocalizationUtils.Pick(Encoding.zh47_ch, Encoding.en155_ch, config.Language)));
+                                    ReleaseCompanion(task, LocalizationUtils.Pick(Encoding.zh45_ch, Encoding.en153_ch, config.Language) + (companionMachine.CurrentState?.DisplayName ?? LocalizationUtils.Pick(Encoding.zh47_ch, Encoding.en155_ch, config.Language)));
                                     continue;
                                 }
-                                else if (ag.stepBehavior == null || !ag.stepBehavior.IsDone)
+                                else if (task.stepBehavior == null || !task.stepBehavior.IsDone)
                                 {
                                     continue;
                                 }
-                                else if (ag.stepBehavior.GetSuppressed())
+                                else if (task.stepBehavior.GetSuppressed())
                                 {
-                                    ReleaseCompanion(ag, LocalizationUtils.Pick(Encoding.zh49_ch, Encoding.en157_ch, config.Language) + (ag.stepBehavior.GetFailureReason() ?? LocalizationUtils.Pick(Encoding.zh51_ch, Encoding.en159_ch, config.Language)));
+                                    ReleaseCompanion(task, LocalizationUtils.Pick(Encoding.zh49_ch, Encoding.en157_ch, config.Language) + (task.stepBehavior.GetFailureReason() ?? LocalizationUtils.Pick(Encoding.zh51_ch, Encoding.en159_ch, config.Language)));
                                     continue;
                                 }
                                 else
                                 {
-                                    if (ag.isCompleted)
+                                    if (task.isCompleted)
                                     {
                                         // The companion's Rank1Alt hold is dropped before either
                                         // ending of a completed pair.
-                                        pedAssignments.Release(ag.companionPed, Mode2.Rank1Alt);
+                                        pedAssignments.Release(task.companionPed, Mode2.Rank1Alt);
                                         // When a weapon was found, the pair stops at Dead and
                                         // control passes to the confirm menu through the
                                         // attachment's callbacks.
-                                        if (ag.isActive)
+                                        if (task.isActive)
                                         {
-                                            ag.state = AllyStance.Dead;
+                                            task.state = AllyStance.Dead;
                                             completionHandle.Show(attachment.Attach, attachment.Detach);
                                             DebugUtils.Log(config, LocalizationUtils.Pick(Encoding.zh155, Encoding.en8, config.Language));
                                             continue;
                                         }
-                                        if (ag.companionPed != null && ag.companionPed.Exists())
+                                        if (task.companionPed != null && task.companionPed.Exists())
                                         {
-                                            PedSpeech.PlaySpeech(ag.companionPed, Encoding.zhE159_ch, Encoding.zh159_ch);
+                                            PedSpeech.PlaySpeech(task.companionPed, Encoding.zhE159_ch, Encoding.zh159_ch);
                                             NotificationHelper.ShowLocalizedMessage(config, LocalizationUtils.Pick(Encoding.zh160_ch, Encoding.en160_ch, config.Language), LocalizationUtils.Pick(Encoding.zh161_ch, Encoding.en161_ch, config.Language), 3000);
-                                            StartPursuit(ag.companionPed);
+                                            StartPursuit(task.companionPed);
                                         }
                                         // The active ped is sent to pursue only when it is a
                                         // different ped from the companion, so the same ped is not
                                         // given pursuit twice.
-                                        if (ag.GetActivePed() != null && ag.GetActivePed().Exists() && ag.GetActivePed() != ag.companionPed)
+                                        if (task.GetActivePed() != null && task.GetActivePed().Exists() && task.GetActivePed() != task.companionPed)
                                         {
-                                            StartPursuit(ag.GetActivePed());
+                                            StartPursuit(task.GetActivePed());
                                         }
                                         RestorePlayerControl();
                                         // Waiting is an end state, so this pair is not processed
                                         // again.
-                                        ag.state = AllyStance.Waiting;
+                                        task.state = AllyStance.Waiting;
                                         DebugUtils.Log(config, LocalizationUtils.Pick(Encoding.zh120, Encoding.en1, config.Language));
                                     }
                                     else
                                     {
-                                        ag.state = AllyStance.Engaged;
+                                        task.state = AllyStance.Engaged;
                                         // With backup present, the target was already released
                                         // when the search ended.
                                         if (!hasBackup)
                                         {
-                                            ReleaseTarget(ag);
+                                            ReleaseTarget(task);
                                         }
-                                        if (ag.companionPed != null && ag.companionPed.Exists() && (isFinalPhase || !HasLockedEntry()))
+                                        if (task.companionPed != null && task.companionPed.Exists() && (isFinalPhase || !HasLockedEntry()))
                                         {
                                             // The companion engages the nearest candidate only
                                             // when it is the primary ped or at most 2 officers are
                                             // active. Otherwise it goes to pursue.
-                                            if (IsPrimaryPed(ag.companionPed) || GetActivePeds().Count <= 2)
+                                            if (IsPrimaryPed(task.companionPed) || GetActivePeds().Count <= 2)
                                             {
-                                                Ped ao = FindNearestCandidate(ag.companionPed);
-                                                if (ao != null)
+                                                Ped nextCandidate = FindNearestCandidate(task.companionPed);
+                                                if (nextCandidate != null)
                                                 {
-                                                    StartEngagement(ag.companionPed, ao);
+                                                    StartEngagement(task.companionPed, nextCandidate);
                                                 }
                                                 else
                                                 {
-                                                    StartPursuit(ag.companionPed);
+                                                    StartPursuit(task.companionPed);
                                                 }
                                             }
                                             else
                                             {
-                                                StartPursuit(ag.companionPed);
+                                                StartPursuit(task.companionPed);
                                             }
                                         }
-                                        ReassignCompanion(ag);
-                                        DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh121, Encoding.en0, config.Language), ag.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh26, Encoding.zhA27_ch, config.Language), ag.companionPed?.Handle ?? 0));
+                                        ReassignCompanion(task);
+                                        DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh121, Encoding.en0, config.Language), task.targetPed.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh26, Encoding.zhA27_ch, config.Language), task.companionPed?.Handle ?? 0));
                                     }
                                 }
                             }
@@ -718,47 +717,47 @@ namespace App.Reporting
                             // attachment. The other is when there is no bystander, backup is
                             // present and no partner ped is found. In every other case the officer
                             // steps aside.
-                            if (bystanderPed != null && bystanderPed.Exists() && suspects.Any(attachment.IsCandidate) || bystanderPed == null && hasBackup && FindFreeCandidate(ag) == null)
+                            if (bystanderPed != null && bystanderPed.Exists() && suspects.Any(attachment.IsCandidate) || bystanderPed == null && hasBackup && FindFreeCandidate(task) == null)
                             {
                                 continue;
                             }
-                            StartStepAside(ag);
+                            StartStepAside(task);
                             continue;
                         case AllyStance.EngagedAlt:
-                            if (!ai.IsStateDone())
+                            if (!machine.IsStateDone())
                             {
                                 continue;
                             }
-                            ReleasePair(ag);
+                            ReleasePair(task);
                             continue;
                         case AllyStance.Fleeing:
-                            if (!ai.IsStateDone())
+                            if (!machine.IsStateDone())
                             {
                                 continue;
                             }
                             // Prefers the pair's own transport vehicle and falls back to the
                             // scene's.
-                            Vehicle cc = ag.taskInteraction?.TransportVehicle ?? interaction?.TransportVehicle;
-                            if (cc != null && cc.Exists())
+                            Vehicle transportVehicle = task.taskInteraction?.TransportVehicle ?? interaction?.TransportVehicle;
+                            if (transportVehicle != null && transportVehicle.Exists())
                             {
                                 // Keeps the seat the target already holds in this vehicle,
                                 // otherwise uses the sequence's seat. With neither, the seat stays
                                 // VehicleSeat.None.
-                                VehicleSeat ap = ag.targetPed.IsInVehicle(cc) ? ag.targetPed.SeatIndex : VehicleSeat.None;
-                                if (ap == VehicleSeat.None && ag.sequence != null)
+                                VehicleSeat seat = task.targetPed.IsInVehicle(transportVehicle) ? task.targetPed.SeatIndex : VehicleSeat.None;
+                                if (seat == VehicleSeat.None && task.sequence != null)
                                 {
-                                    ap = ag.sequence.GetAssignedSeat();
+                                    seat = task.sequence.GetAssignedSeat();
                                 }
-                                SetPedState(ag.targetPed, new PlaceInVehicleState(ag.targetPed, 600000, cc, ap, config));
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh167, Encoding.zh2, config.Language), ag.targetPed.Handle, cc.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh58, Encoding.en9, config.Language), ag.GetActivePed().Handle, ap) + LocalizationUtils.Pick(Encoding.zh170, Encoding.zh3, config.Language));
+                                SetPedState(task.targetPed, new PlaceInVehicleState(task.targetPed, 600000, transportVehicle, seat, config));
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh167, Encoding.zh2, config.Language), task.targetPed.Handle, transportVehicle.Handle) + string.Format(LocalizationUtils.Pick(Encoding.zh58, Encoding.en9, config.Language), task.GetActivePed().Handle, seat) + LocalizationUtils.Pick(Encoding.zh170, Encoding.zh3, config.Language));
                             }
                             else
                             {
-                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh60, Encoding.en155_ch, config.Language), ag.targetPed.Handle));
+                                DebugUtils.Log(config, string.Format(LocalizationUtils.Pick(Encoding.zh60, Encoding.en155_ch, config.Language), task.targetPed.Handle));
                             }
                             // The pair ends whether or not a vehicle was found, since WanderingAlt
                             // is an end state.
-                            ag.state = AllyStance.WanderingAlt;
+                            task.state = AllyStance.WanderingAlt;
                             continue;
                     }
                 }
