@@ -256,8 +256,8 @@ namespace Animations
                                     string operation = XmlAttributeReader.ReadString(strategyNode, "operation", "").Trim();
                                     string arrival = XmlAttributeReader.ReadString(strategyNode, "arrival", "").Trim();
                                     // A strategy needs both operation and arrival, and
-                                    // CanRunInteraction must return false, before it is built.
-                                    if (!string.IsNullOrEmpty(operation) && !string.IsNullOrEmpty(arrival) && !ConfigPersistence.CanRunInteraction(config, strategyNode, debug, "gangloadout", gangProfile.RefName + ":" + operation))
+                                    // ShouldSkipExperimentalEntry must return false, before it is built.
+                                    if (!string.IsNullOrEmpty(operation) && !string.IsNullOrEmpty(arrival) && !ConfigPersistence.ShouldSkipExperimentalEntry(config, strategyNode, debug, "gangloadout", gangProfile.RefName + ":" + operation))
                                     {
                                         StrategySpec strategySpec = new StrategySpec
                                         {

@@ -78,14 +78,14 @@ namespace Animations
                         }
                         else
                         {
-                            // The root's debug flag goes to CanRunInteraction for every rule in
+                            // The root's debug flag goes to ShouldSkipExperimentalEntry for every rule in
                             // this document.
                             bool debug = XmlAttributeReader.ReadBool(rootNode, "debug", false);
                             foreach (XmlNode ruleNode in ruleNodes)
                             {
-                                // A rule is built only when CanRunInteraction returns false, and
+                                // A rule is built only when ShouldSkipExperimentalEntry returns false, and
                                 // the name given here is only used for that check.
-                                if (ruleNode.NodeType == XmlNodeType.Element && !ConfigPersistence.CanRunInteraction(config, ruleNode, debug, "interaction", XmlAttributeReader.ReadString(ruleNode, "name", "(unnamed)")))
+                                if (ruleNode.NodeType == XmlNodeType.Element && !ConfigPersistence.ShouldSkipExperimentalEntry(config, ruleNode, debug, "interaction", XmlAttributeReader.ReadString(ruleNode, "name", "(unnamed)")))
                                 {
                                     InteractionDefinition interactionDefinition = new InteractionDefinition();
                                     interactionDefinition.Name = XmlAttributeReader.ReadString(ruleNode, "name", "(unnamed)");

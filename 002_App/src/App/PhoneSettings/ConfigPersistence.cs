@@ -306,7 +306,7 @@ namespace App.PhoneSettings
         /// Otherwise the entry needs the placement flag or the node attribute, which defaults to
         /// false.
         /// </summary>
-        internal static bool CanRunInteraction(
+        internal static bool ShouldSkipExperimentalEntry(
             Config cfg,
             XmlNode node,
             bool placementExperimentalXml,

@@ -43,7 +43,7 @@ namespace InteractV.Configuration
                         string eventName = GetAttr(node, StringTable.agG(), StringTable.aiN());
                         // A true result skips the event, and the parent's flag is passed to the
                         // check.
-                        if (ConfigPersistence.CanRunInteraction(config, node, GetAttr(parent, StringTable.aIi(), false), StringTable.bnx(), eventName))
+                        if (ConfigPersistence.ShouldSkipExperimentalEntry(config, node, GetAttr(parent, StringTable.aIi(), false), StringTable.bnx(), eventName))
                             continue;
                         // The condition packs on the parent are parsed once per event node and
                         // copied into each event, so events never share a ConditionDef.
@@ -352,7 +352,7 @@ namespace InteractV.Configuration
             }
             XmlNode leadNode = node.SelectSingleNode(StringTable.boO());
             // The lead proposal block is read only when this check returns false.
-            if (leadNode != null && !ConfigPersistence.CanRunInteraction(config, leadNode, false, StringTable.boo(), eventDefinition.Name))
+            if (leadNode != null && !ConfigPersistence.ShouldSkipExperimentalEntry(config, leadNode, false, StringTable.boo(), eventDefinition.Name))
             {
                 eventDefinition.PlayerLeadProposalEnabled = GetAttr(leadNode, StringTable.VE(), false);
                 eventDefinition.PlayerLeadProposalRadius = GetAttr(leadNode, StringTable.jw(), 20f);
