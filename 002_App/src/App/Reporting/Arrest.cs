@@ -179,7 +179,7 @@ namespace App.Reporting
         private InteractionController _interaction;
         private bool _holding;
         private Vehicle _releasedVehicle;
-        private readonly App.PhoneSettings.c _gangRoster;
+        private readonly App.PhoneSettings.PlayerCrewInfo _gangRoster;
         private readonly ThreatScanner _threatScanner;
         private readonly PlayerControlState _playerControl;
         private readonly Random _random;
@@ -194,7 +194,7 @@ namespace App.Reporting
 
             _pedPool = new PedPool(config);
 
-            _gangRoster = new App.PhoneSettings.c(config);
+            _gangRoster = new App.PhoneSettings.PlayerCrewInfo(config);
             _threatScanner = new ThreatScanner(
                 (position, dist) => PedQuery.A(position, dist),
                 handle => _pedPool.Contains(handle),
@@ -436,7 +436,7 @@ namespace App.Reporting
 
         private GangId ResolveGang()
         {
-            return _gangRoster.B();
+            return _gangRoster.GetPlayerGang();
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace App.Reporting
 
         private int RescueCost()
         {
-            return _gangRoster.C();
+            return _gangRoster.GetRescueCost();
         }
 
         internal bool TryArrestPed(Ped ped)

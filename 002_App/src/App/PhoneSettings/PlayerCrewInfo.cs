@@ -6,11 +6,11 @@ namespace App.PhoneSettings
     /// <summary>
     /// The player's crew as seen by the arrest rescue: which gang answers and what a rescue costs.
     /// </summary>
-    internal sealed class c
+    internal sealed class PlayerCrewInfo
     {
         private readonly Config config;
 
-        public c(Config config)
+        public PlayerCrewInfo(Config config)
         {
             this.config = config;
         }
@@ -18,7 +18,7 @@ namespace App.PhoneSettings
         /// <summary>
         /// The first of the player's affiliations that is neither None nor Civil, or None.
         /// </summary>
-        public GangId B()
+        public GangId GetPlayerGang()
         {
             if (config?.PlayerGangAffiliations == null)
             {
@@ -37,10 +37,10 @@ namespace App.PhoneSettings
         }
 
         /// <summary>
-        /// Price of a rescue crew: the same phone assault price, for the same gang as B. It is 0
+        /// Price of a rescue crew: the same phone assault price, for the same gang as GetPlayerGang. It is 0
         /// without a config or while the economy is off.
         /// </summary>
-        public int C()
+        public int GetRescueCost()
         {
             return config?.PhoneOpAssaultCost ?? 0;
         }
