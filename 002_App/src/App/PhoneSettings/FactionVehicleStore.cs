@@ -152,7 +152,7 @@ namespace App.PhoneSettings
 
         private static List<string> CopyList(IEnumerable<string> values)
         {
-            return w.A(values);
+            return NameListUtils.CopyTrimmedNonBlank(values);
         }
 
         private static Dictionary<string, FactionVehicleEntry> LoadEntries(Config config)

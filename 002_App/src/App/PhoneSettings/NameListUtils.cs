@@ -6,12 +6,12 @@ namespace App.PhoneSettings
     /// <summary>
     /// Small list helpers of the phone settings.
     /// </summary>
-    internal static class w
+    internal static class NameListUtils
     {
         /// <summary>
         /// A new list of the trimmed, non-blank names, in their order; null gives an empty list.
         /// </summary>
-        public static List<string> A(IEnumerable<string> values)
+        public static List<string> CopyTrimmedNonBlank(IEnumerable<string> values)
         {
             if (values == null)
             {
