@@ -417,7 +417,7 @@ namespace InteractV.Tests.Script
             Assert.False(car.IsPersistent);
             Assert.DoesNotContain(interaction.AlliesA, ally => ally.Ped == driver);
             // The route keeps the vehicle, so the job's next search passes it over.
-            Assert.Contains(car.Handle, route.c());
+            Assert.Contains(car.Handle, route.GetVehicleHandles());
             runner.Dispose();
         }
 

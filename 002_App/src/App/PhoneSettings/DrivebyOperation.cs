@@ -118,30 +118,6 @@ namespace App.PhoneSettings
             secondaryPoints.Clear();
         }
 
-        /// <summary>Same as GetPhase.</summary>
-        public Lane A() => GetPhase();
-
-        /// <summary>Same as GetStepCount.</summary>
-        public int a() => GetStepCount();
-
-        /// <summary>Same as GetCycleCount.</summary>
-        public int B() => GetCycleCount();
-
-        /// <summary>Same as GetVehicleHandles.</summary>
-        public ISet<int> c() => GetVehicleHandles();
-
-        /// <summary>Same as GetPrimaryPoints.</summary>
-        public IReadOnlyList<Vector3> D() => GetPrimaryPoints();
-
-        /// <summary>Same as GetSecondaryPoints.</summary>
-        public IReadOnlyList<Vector3> d() => GetSecondaryPoints();
-
-        /// <summary>Same as Complete.</summary>
-        public void E() => Complete();
-
-        /// <summary>Same as Record.</summary>
-        public void A(Vehicle vehicle, Vector3 position, string name) => Record(vehicle, position, name);
-
         /// <summary>
         /// A point is skipped if it lies within the radius of any stored point. Distance equal to
         /// the radius also counts as a duplicate.

@@ -10,25 +10,14 @@ namespace App.PhoneSettings
     internal sealed class GangProfile2
     {
         public string GroupName;
+        /// <summary>The street-spawned transport's models.</summary>
         public VehicleHash[] PreferredVehicles;
+        /// <summary>The models cycled for a transport spawned at a free spot.</summary>
         public VehicleHash[] BackupVehicles;
+        /// <summary>The driver of a preferred vehicle.</summary>
         public PedHash PrimaryPedModel;
+        /// <summary>The driver of a backup vehicle.</summary>
         public PedHash SecondaryPedModel;
-
-        /// <summary>Same as GroupName.</summary>
-        public string A => GroupName;
-
-        /// <summary>Same as PreferredVehicles, the street-spawned transport's models.</summary>
-        public VehicleHash[] pga => PreferredVehicles;
-
-        /// <summary>Same as PrimaryPedModel, the driver of a preferred vehicle.</summary>
-        public PedHash pgb => PrimaryPedModel;
-
-        /// <summary>Same as BackupVehicles, the models cycled for a transport spawned at a free spot.</summary>
-        public VehicleHash[] a => BackupVehicles;
-
-        /// <summary>Same as SecondaryPedModel, the driver of a backup vehicle.</summary>
-        public PedHash pgc => SecondaryPedModel;
     }
 
     /// <summary>

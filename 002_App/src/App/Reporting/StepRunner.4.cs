@@ -761,7 +761,7 @@ namespace App.Reporting
             // The passenger is added before ProcessJob runs on this transport.
             AddPassenger(transport, task);
             ProcessJob(transport);
-            DebugUtils.Log(config, string.Format(Localization.StringTable.BoH(), (object)transport.capacity, (object)transport.formation.A) + string.Format(Localization.StringTable.Boh(), (object)(((PoolObject)task.targetPed)?.Handle ?? 0)));
+            DebugUtils.Log(config, string.Format(Localization.StringTable.BoH(), (object)transport.capacity, (object)transport.formation.GroupName) + string.Format(Localization.StringTable.Boh(), (object)(((PoolObject)task.targetPed)?.Handle ?? 0)));
             return transport;
         }
 

@@ -32,7 +32,7 @@ namespace App.Reporting
             if (job == null || job.controller != null || job.isHolding) { return; }
             // Vehicles used by other jobs, by the interaction's transport or by allies are
             // excluded, so the search skips cars already taken.
-            HashSet<int> excludedHandles = new HashSet<int>(job.route.c());
+            HashSet<int> excludedHandles = new HashSet<int>(job.route.GetVehicleHandles());
 
             foreach (VehicleGroup other in jobs)
             {
@@ -55,7 +55,7 @@ namespace App.Reporting
             Ped driver = null;
             Vector3 spawnPoint = Vector3.Zero;
             string status = null;
-            Lane lane = job.route.A();
+            Lane lane = job.route.GetPhase();
 
             if (lane == Lane.Lane0)
             {
@@ -65,8 +65,8 @@ namespace App.Reporting
             }
             else if (lane == Lane.Lane0Alt)
             {
-                VehicleHash model = PickVehicleModel(job.formation.pga, job.Members.Count, job.capacity + job.route.a());
-                vehicle = StreetVehicleSpawner.SpawnVehicleOnStreet(job.interaction, job.Members[0].targetPed, model, job.formation.pgb, job.route.D(), out spawnPoint);
+                VehicleHash model = PickVehicleModel(job.formation.PreferredVehicles, job.Members.Count, job.capacity + job.route.GetStepCount());
+                vehicle = StreetVehicleSpawner.SpawnVehicleOnStreet(job.interaction, job.Members[0].targetPed, model, job.formation.PrimaryPedModel, job.route.GetPrimaryPoints(), out spawnPoint);
                 driver = job.interaction.TransportDriver;
                 if (vehicle == null || !vehicle.Exists() || driver == null || !driver.Exists())
                 {
@@ -80,15 +80,15 @@ namespace App.Reporting
                 if (jobs.Any(other => other != job && other.controller != null && !other.controller.IsCrewReleased()))
                 { job.seats = Game.GameTime + 500; return; }
 
-                if (!SpotFinder.FindSpotWithExclusions(origin, config, job.route.d(), null, out Vector3 spot, out float spotHeading))
+                if (!SpotFinder.FindSpotWithExclusions(origin, config, job.route.GetSecondaryPoints(), null, out Vector3 spot, out float spotHeading))
                 { status = StringTable.Bok(); }
                 else
                 {
                     spawnPoint = spot;
                     // Models are cycled by the route index. With three models, index 4 picks the
                     // second one. An empty array throws here, as integer modulo by zero does.
-                    VehicleHash model = job.formation.a[job.route.a() % job.formation.a.Length];
-                    vehicle = TransportVehicleSpawner.SpawnTransport(job.interaction, job.Members.Select(t => t.targetPed).ToList(), model, job.formation.pgc, spot, config, null, out driver, out Vector3 transportSpawn, out status);
+                    VehicleHash model = job.formation.BackupVehicles[job.route.GetStepCount() % job.formation.BackupVehicles.Length];
+                    vehicle = TransportVehicleSpawner.SpawnTransport(job.interaction, job.Members.Select(t => t.targetPed).ToList(), model, job.formation.SecondaryPedModel, spot, config, null, out driver, out Vector3 transportSpawn, out status);
 
                     // The spawned path attaches with a VehicleStopState and returns before the
                     // seat check that the other two lanes must pass.
@@ -116,14 +116,14 @@ namespace App.Reporting
 
             // The route is told the outcome before the seats, driver and vehicle are released. The
             // 500 ms delay keeps a failing job from retrying every tick.
-            job.route.A(vehicle, spawnPoint, status);
+            job.route.Record(vehicle, spawnPoint, status);
             TransportSeatRegistry.ReleaseVehicle(vehicle);
             ReleasePed(driver);
             ReleaseVehicle(vehicle);
             job.interaction.TransportVehicle = null;
             job.interaction.TransportDriver = null;
             job.seats = Game.GameTime + 500;
-            DebugUtils.Log(config, string.Format(StringTable.Bom(), job.capacity, lane) + string.Format(StringTable.BoN(), job.route.a(), job.route.B(), status));
+            DebugUtils.Log(config, string.Format(StringTable.Bom(), job.capacity, lane) + string.Format(StringTable.BoN(), job.route.GetStepCount(), job.route.GetCycleCount(), status));
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace App.Reporting
             // If the state is not a StateBase, the cast yields null and the driver's machine is
             // given no state.
             this.GetOrCreateStateMachine(driver)?.SetState(state as InteractV.Runtime.StateBase);
-            DebugUtils.Log(config, string.Format(StringTable.Bon(), job.capacity, job.route.A()) + string.Format(StringTable.BoO(), job.route.a() + 1, 2) + string.Format(StringTable.Boo(), job.route.B(), job.formation.A, vehicle.Handle) + string.Format(StringTable.BoP(), (VehicleHash)vehicle.Model.Hash, driver.Handle));
+            DebugUtils.Log(config, string.Format(StringTable.Bon(), job.capacity, job.route.GetPhase()) + string.Format(StringTable.BoO(), job.route.GetStepCount() + 1, 2) + string.Format(StringTable.Boo(), job.route.GetCycleCount(), job.formation.GroupName, vehicle.Handle) + string.Format(StringTable.BoP(), (VehicleHash)vehicle.Model.Hash, driver.Handle));
         }
 
         private static bool CanCarrySuspects(Vehicle vehicle, int suspectCount)
@@ -392,7 +392,7 @@ namespace App.Reporting
                 if (!job.Members.All(t => t.isCompleted || t.isRequested)) { continue; }
                 // A crew is released only while no other job still holds an unreleased one.
                 if (jobs.Any(other => other != job && other.controller != null && !other.controller.IsCrewReleased())) { continue; }
-                job.route.E();
+                job.route.Complete();
                 job.controller.SetCrewReleased(true);
                 DebugUtils.Log(config, string.Format(StringTable.BoX(), job.vehicle?.Handle ?? 0) + StringTable.Box() + string.Join(StringTable.TextSlot153(), job.Members.Select(t => t.targetPed?.Handle ?? 0)) + StringTable.BoY());
             }
@@ -450,7 +450,7 @@ namespace App.Reporting
                 this.ResetSuspect(task);
             }
 
-            DebugUtils.Log(config, string.Format(StringTable.BPA(), job.capacity, job.route.A()) + string.Format(StringTable.BPa(), job.vehicle?.Handle ?? 0, status));
+            DebugUtils.Log(config, string.Format(StringTable.BPA(), job.capacity, job.route.GetPhase()) + string.Format(StringTable.BPa(), job.vehicle?.Handle ?? 0, status));
             this.CompleteTransport(job);
         }
 
@@ -472,10 +472,10 @@ namespace App.Reporting
             Vehicle vehicle = job.vehicle;
             Ped driver = job.interaction?.TransportDriver;
             string status = job.controller?.GetLastStatus() ?? StringTable.Boz();
-            Lane previousLane = job.route.A();
+            Lane previousLane = job.route.GetPhase();
 
             // The route gets the vehicle and status before the vehicle is released.
-            job.route.A(vehicle, job.destination, status);
+            job.route.Record(vehicle, job.destination, status);
             activeStates.Remove(job.controller);
             TransportSeatRegistry.ReleaseVehicle(vehicle);
             ParkingSpotFinder.ForgetVehicle(vehicle);
@@ -496,7 +496,7 @@ namespace App.Reporting
             // ms back-off used after a failure.
             job.seats = Game.GameTime;
 
-            DebugUtils.Log(config, string.Format(StringTable.BPB(), job.capacity, previousLane) + string.Format(StringTable.BPb(), job.route.A(), job.route.a() + 1) + string.Format(StringTable.BPC(), job.route.B(), status));
+            DebugUtils.Log(config, string.Format(StringTable.BPB(), job.capacity, previousLane) + string.Format(StringTable.BPb(), job.route.GetPhase(), job.route.GetStepCount() + 1) + string.Format(StringTable.BPC(), job.route.GetCycleCount(), status));
         }
 
         private void ResetSuspect(PedTask task)
