@@ -421,7 +421,7 @@ namespace InteractV.Features.Economy
 
         private string GetFactionName(GangId gang)
         {
-            return GangDebugMapper.A(_config, gang);
+            return GangDebugMapper.GetGangRefName(_config, gang);
         }
 
         /// <summary>

@@ -57,9 +57,9 @@ namespace App.MilitaryPatrols
             smsGateway.SendFactionSms(message, priority);
         }
 
-        private static string Join(string text, string prefix)
+        private static string EnsurePrefix(string text, string prefix)
         {
-            return StringJoiner.A(text, prefix);
+            return StringJoiner.EnsurePrefix(text, prefix);
         }
         public CarjackTarget GetEntry(ConquestMission mission)
         {
@@ -301,7 +301,7 @@ namespace App.MilitaryPatrols
             // This names the owner gang, whose members were killed, with "the gang" when the owner
             // is None.
             string conquererName = NL.OwnerGang == GangId.None ? "the gang" : NL.OwnerGang.ToString();
-            string conquererEs = Join(conquererName, "a los ");
+            string conquererEs = EnsurePrefix(conquererName, "a los ");
             // Both non-blank branches give the same text. Only a blank place drops the "conquered
             // spot" clause.
             string en = hasStreetName ? $"You defeated {killed} members of {conquererName} and conquered spot {spotPlace}." : string.IsNullOrWhiteSpace(spotPlace) ? $"You defeated {killed} members of {conquererName}." : $"You defeated {killed} members of {conquererName} and conquered spot {spotPlace}.";

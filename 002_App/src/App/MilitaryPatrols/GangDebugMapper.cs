@@ -13,7 +13,7 @@ namespace App.MilitaryPatrols
         /// The gang profile's reference name, or the gang's own reference when the config lists
         /// no profile (or one without a name) for it.
         /// </summary>
-        public static string A(Config config, GangId gang)
+        public static string GetGangRefName(Config config, GangId gang)
         {
             GangProfile profile = null;
             if (config?.GangLoadouts != null && config.GangLoadouts.TryGetValue(gang, out profile)
