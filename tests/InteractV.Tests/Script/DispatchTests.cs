@@ -248,19 +248,19 @@ namespace InteractV.Tests.Script
         public void EventCooldown_AnswersThroughItsInterfaceOnlyWhileTheUnpaidCooldownRuns()
         {
             var tracker = new EventCooldownTracker(_ => { });
-            p cooldowns = tracker;
+            IEventCooldownCheck cooldowns = tracker;
             var definition = new EventDefinition { Name = "raid", Cooldown = 1000 };
             var strategy = new StrategySpec { Cost = 1000 };
 
-            Assert.False(cooldowns.A(definition, GangId.Ballas, 0, out int none));
+            Assert.False(cooldowns.TryGetRemainingCooldown(definition, GangId.Ballas, 0, out int none));
             Assert.Equal(0, none);
 
             // A quarter paid leaves three quarters of 4000 ms extra: 1000 + 3000.
             tracker.ApplyCooldown(definition, GangId.Ballas, strategy, 0, 250, 4000);
-            Assert.True(cooldowns.A(definition, GangId.Ballas, 1500, out int remaining));
+            Assert.True(cooldowns.TryGetRemainingCooldown(definition, GangId.Ballas, 1500, out int remaining));
             Assert.Equal(2500, remaining);
-            Assert.False(cooldowns.A(definition, GangId.Vagos, 1500, out _));
-            Assert.False(cooldowns.A(definition, GangId.Ballas, 4000, out _));
+            Assert.False(cooldowns.TryGetRemainingCooldown(definition, GangId.Vagos, 1500, out _));
+            Assert.False(cooldowns.TryGetRemainingCooldown(definition, GangId.Ballas, 4000, out _));
         }
 
         // ---- pricing, phone and naming helpers ----

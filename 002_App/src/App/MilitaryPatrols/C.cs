@@ -437,7 +437,7 @@ namespace App.MilitaryPatrols
 
         public CarjackTracker Director;
 
-        public List<P> Squads = new List<P>();
+        public List<ConquestSquad> Squads = new List<ConquestSquad>();
 
         public int Strength = 1;
 
@@ -667,9 +667,9 @@ namespace App.MilitaryPatrols
             {
                 yield return member;
             }
-            foreach (P squad in Squads)
+            foreach (ConquestSquad squad in Squads)
             {
-                foreach (Ped ped in squad.A())
+                foreach (Ped ped in squad.EnumeratePeds())
                 {
                     yield return ped;
                 }
@@ -686,11 +686,11 @@ namespace App.MilitaryPatrols
             {
                 yield return GroupVehicle;
             }
-            foreach (P squad in Squads)
+            foreach (ConquestSquad squad in Squads)
             {
-                if (squad.osl != null)
+                if (squad.Vehicle != null)
                 {
-                    yield return squad.osl;
+                    yield return squad.Vehicle;
                 }
             }
             if (ConvoyContext != null)

@@ -62,7 +62,7 @@ namespace App.MilitaryPatrols
 			// The main group and each squad get one bomber each. The rest of the group follows as
 			// escorts.
 			AssignBomber(mission, mission.Leader, mission.Members, target, destination, weapon, detonateDistance, timeout, deadline);
-			foreach (P squad in mission.Squads)
+			foreach (ConquestSquad squad in mission.Squads)
 			{
 				AssignBomber(mission, squad.Leader, squad.Members, target, destination, weapon, detonateDistance, timeout, deadline);
 			}
@@ -148,7 +148,7 @@ namespace App.MilitaryPatrols
 			int deadline = System.Math.Max(timeout + 5000, 40000);
 			System.Collections.Generic.List<DriverCandidate> candidates = new System.Collections.Generic.List<DriverCandidate>();
 			AddCandidate(candidates, mission.GroupVehicle, mission.Leader, mission.Members);
-			foreach (P squad in mission.Squads)
+			foreach (ConquestSquad squad in mission.Squads)
 			{
 				AddCandidate(candidates, squad.Vehicle, squad.Leader, squad.Members);
 			}

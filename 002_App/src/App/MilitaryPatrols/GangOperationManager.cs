@@ -12,7 +12,7 @@ using InteractV.Models;
 using InteractV.Runtime;
 using Localization;
 using Support;
-using GangSpawnResult = App.MilitaryPatrols.P;
+using GangSpawnResult = App.MilitaryPatrols.ConquestSquad;
 
 namespace App.MilitaryPatrols
 {

@@ -29,10 +29,10 @@ namespace App.MilitaryPatrols
         private readonly TerritoryEngine _territoryEngine;
         private readonly FactionEconomyService _factionEconomyService;
         private readonly FactionBrain _factionBrain;
-        private readonly p _crewWorldSnapshotService;
+        private readonly IEventCooldownCheck _eventCooldowns;
         private readonly Func<EventDefinition, Ped, int> _estimateDetectedPedsNearby;
         private readonly StrategySelector _resolveAttackStrategy;
-        private readonly V _responderResolver;
+        private readonly IResponderResolver _responderResolver;
 
         public GangResponseController(
             Config config,
@@ -40,18 +40,18 @@ namespace App.MilitaryPatrols
             TerritoryEngine territoryEngine,
             FactionEconomyService factionEconomyService,
             FactionBrain factionBrain,
-            p crewWorldSnapshotService,
+            IEventCooldownCheck eventCooldowns,
             Func<EventDefinition, Ped, int> estimateDetectedPedsNearby,
             StrategySelector resolveAttackStrategy,
-            V responderResolver)
+            IResponderResolver responderResolver)
         {
             _config = config;
             _random = random;
             _territoryEngine = territoryEngine;
             _factionEconomyService = factionEconomyService;
             _factionBrain = factionBrain;
-            _crewWorldSnapshotService = crewWorldSnapshotService
-                ?? throw new ArgumentNullException("crewWorldSnapshotService");
+            _eventCooldowns = eventCooldowns
+                ?? throw new ArgumentNullException("eventCooldowns");
             _estimateDetectedPedsNearby = estimateDetectedPedsNearby
                 ?? throw new ArgumentNullException("estimateDetectedPedsNearby");
             _resolveAttackStrategy = resolveAttackStrategy
@@ -67,10 +67,10 @@ namespace App.MilitaryPatrols
         private StrategySpec ResolveStrategy(GangProfile responder, EventDefinition eventLogic, out bool suppressed) { return _resolveAttackStrategy(responder, eventLogic, out suppressed); }
 
         /// <summary>Resolves a responder source to its GangProfile.</summary>
-        private GangProfile ResolveResponder(EventDefinition eventLogic, Ped player, string refName, bool autofillReference = true) { return _responderResolver.A(eventLogic, player, refName, autofillReference); }
+        private GangProfile ResolveResponder(EventDefinition eventLogic, Ped player, string refName, bool autofillReference = true) { return _responderResolver.ResolveResponder(eventLogic, player, refName, autofillReference); }
 
         /// <summary>Resolves a responder GangId to its GangProfile.</summary>
-        private GangProfile ResolveResponder(EventDefinition eventLogic, GangId responderGangId, bool autofillReference) { return _responderResolver.A(eventLogic, responderGangId, autofillReference); }
+        private GangProfile ResolveResponder(EventDefinition eventLogic, GangId responderGangId, bool autofillReference) { return _responderResolver.ResolveResponder(eventLogic, responderGangId, autofillReference); }
 
         /// <summary>
         /// Runs the responder selection for an event: cluster events take the cluster crew, events without responder
@@ -425,7 +425,7 @@ namespace App.MilitaryPatrols
             int now,
             out int remainingMs)
         {
-            return _crewWorldSnapshotService.A(eventLogic, responderGangId, now, out remainingMs);
+            return _eventCooldowns.TryGetRemainingCooldown(eventLogic, responderGangId, now, out remainingMs);
         }
 
         /// <summary>Picks the strategy for a responder gang + event definition combo (or null when nothing qualifies).</summary>
@@ -676,9 +676,9 @@ namespace App.MilitaryPatrols
             // leader, no machines remain and the mission task is set to Slot.i.
             context.Machines.Clear();
             this.AddDriveByMachine(context, context.Leader, context.Members, target, anchor, 60000, context.RivalGang);
-            foreach (P squad in context.Squads)
+            foreach (ConquestSquad squad in context.Squads)
             {
-                this.AddDriveByMachine(context, squad.osm, squad.osn, target, anchor, 60000, context.RivalGang);
+                this.AddDriveByMachine(context, squad.Driver, squad.Passengers, target, anchor, 60000, context.RivalGang);
             }
 
             // Machines are only added for living leaders, so a count of zero means every crew's
@@ -760,9 +760,9 @@ namespace App.MilitaryPatrols
             }
 
             this.AddAssaultMachine(context, context.Leader, context.Members, target, anchor, timeoutMs, context.RivalGang, dismount);
-            foreach (P squad in context.Squads)
+            foreach (ConquestSquad squad in context.Squads)
             {
-                this.AddAssaultMachine(context, squad.osm, squad.osn, target, anchor, timeoutMs, context.RivalGang, dismount);
+                this.AddAssaultMachine(context, squad.Driver, squad.Passengers, target, anchor, timeoutMs, context.RivalGang, dismount);
             }
 
             if (context.Machines.Count == 0)

@@ -306,7 +306,7 @@ namespace App.MilitaryPatrols
             {
                 return;
             }
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 if (squad != null)
                 {

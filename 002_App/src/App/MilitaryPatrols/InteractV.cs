@@ -223,7 +223,7 @@ namespace App.MilitaryPatrols
             }
         }
     }
-    internal sealed class EventCooldownTracker : p
+    internal sealed class EventCooldownTracker : IEventCooldownCheck
     {
         private readonly System.Action<string> log;
         private readonly Dictionary<string, int> cooldownUntil = new Dictionary<string, int>();
@@ -260,8 +260,6 @@ namespace App.MilitaryPatrols
             remaining = until - now;
             return true;
         }
-        /// <summary>Same as TryGetRemainingCooldown.</summary>
-        public bool A(InteractV.Models.EventDefinition definition, InteractV.Enums.GangId gang, int now, out int remaining) => TryGetRemainingCooldown(definition, gang, now, out remaining);
         public void ApplyCooldown(InteractV.Models.EventDefinition definition, InteractV.Enums.GangId gang, InteractV.Models.StrategySpec strategy, int now, int paid, int maxExtra)
         {
             if (definition == null || gang == InteractV.Enums.GangId.None)
@@ -475,7 +473,7 @@ namespace App.MilitaryPatrols
         /// Puts the prefix in front of the trimmed text, unless the text already starts with it
         /// (ignoring case); a blank text gives the text unchanged.
         /// </summary>
-        public static string A(string text, string prefix)
+        public static string EnsurePrefix(string text, string prefix)
         {
             if (string.IsNullOrWhiteSpace(text) || string.IsNullOrEmpty(prefix))
             {

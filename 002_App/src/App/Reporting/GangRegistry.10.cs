@@ -104,7 +104,7 @@ namespace App.Reporting
             // behaviour and the mission ends. Arrived squads were already recruited.
             if (interaction == null || !PedQuery.ActiveInteractions.Contains(interaction))
             {
-                foreach (P squad in mission.Squads)
+                foreach (ConquestSquad squad in mission.Squads)
                 {
                     if (!squad.IsArrived)
                     {
@@ -134,7 +134,7 @@ namespace App.Reporting
             // 6999 skips and a tick at 7000 re-drives.
             bool refresh = gameTime - mission.GroupSize >= 2000;
             bool allArrived = true;
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 if (squad.IsArrived)
                 {
@@ -195,7 +195,7 @@ namespace App.Reporting
             {
                 target = roadNode;
             }
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 if (squad.Vehicle == null || !squad.Vehicle.Exists() || squad.Vehicle.IsDead || squad.Driver == null || !squad.Driver.Exists() || squad.Driver.IsDead)
                 {
@@ -218,7 +218,7 @@ namespace App.Reporting
             }
             bool refresh = gameTime - mission.GroupSize >= 2000;
             bool allArrived = true;
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 // Lost squads are skipped without blocking arrival. If every squad is lost,
                 // allArrived stays true and everyone is released.
@@ -271,7 +271,7 @@ namespace App.Reporting
             }
             bool refresh = gameTime - mission.GroupSize >= 2000;
             bool allArrived = true;
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 if (squad.Vehicle == null || !squad.Vehicle.Exists() || squad.Vehicle.IsDead || squad.Driver == null || !squad.Driver.Exists() || squad.Driver.IsDead)
                 {
@@ -766,7 +766,7 @@ namespace App.Reporting
             }
             this.RecruitPedsIntoInteraction(interaction, mission.Members, leaderGang, true, true);
             bool hasDriver = false;
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 // Arrival flags are reset so DriveGroupToTarget re-checks every squad for this
                 // interaction.

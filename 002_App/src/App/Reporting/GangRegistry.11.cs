@@ -569,7 +569,7 @@ namespace App.Reporting
             // The speed never drops below 45: a DriveSpeed of 30 gives 45, and 60 stays 60.
             float speed = Math.Max(mission.Event.DriveSpeed, 45f);
             DriveTo(mission.Leader, mission.GroupVehicle, mission.RallyPoint, mission.Event.StopDistance, speed, 786484, 0f, false);
-            foreach (P member in mission.Squads)
+            foreach (ConquestSquad member in mission.Squads)
             {
                 // The last value passed to DriveTo grows by 8 for each squad: index 0 gets 8,
                 // index 2 gets 24.

@@ -607,7 +607,7 @@ namespace App.Reporting
 					// The point is recorded before spawning, so later vehicles avoid it even if
 					// this spawn fails.
 					RecordSpawnPoint(list2, vector2);
-					P pedVehicleBundle = SpawnGangVehicle(item, spawnGang, modelHashesForGang, vector2, GetSpawnPriority(item, definition), false, false, (LoadoutCursor)null);
+					ConquestSquad pedVehicleBundle = SpawnGangVehicle(item, spawnGang, modelHashesForGang, vector2, GetSpawnPriority(item, definition), false, false, (LoadoutCursor)null);
 					if (pedVehicleBundle == null)
 					{
 						num++;
@@ -640,7 +640,7 @@ namespace App.Reporting
 				return null;
 			}
 			DriveTo(queuedEvent.Leader, queuedEvent.GroupVehicle, GetEventPosition(queuedEvent), definition.StopDistance, definition.DriveSpeed, definition.DrivingStyle, 0f, HasExplicitPosition(queuedEvent));
-			foreach (P squad in queuedEvent.Squads)
+			foreach (ConquestSquad squad in queuedEvent.Squads)
 			{
 				// The leader passes 0 here and each squad passes (Index + 1) * 8, so squad 0 gets
 				// 8 and squad 1 gets 16.

@@ -29,7 +29,7 @@ namespace App.Reporting
             StringTable.ScenarioName5(), StringTable.ScenarioName6(), StringTable.ScenarioName7(), StringTable.ScenarioName8()
         };
 
-        private P SpawnGangVehicle(SpawnVehicleSpec spec, GangProfile profile, List<int> pedModels, Vector3 position,
+        private ConquestSquad SpawnGangVehicle(SpawnVehicleSpec spec, GangProfile profile, List<int> pedModels, Vector3 position,
             int crewSize, bool keepExactPosition = false, bool forDriveBy = false, LoadoutCursor loadout = null)
         {
             // A zero vector counts as "no position", so nothing is spawned for it.
@@ -194,7 +194,7 @@ namespace App.Reporting
                     Function.Call(Hash.SET_VEHICLE_COLOURS, vehicle.Handle, color, color);
             }
 
-            P crew = new P { Vehicle = vehicle };
+            ConquestSquad crew = new ConquestSquad { Vehicle = vehicle };
             int seatCount = Function.Call<int>(Hash.GET_VEHICLE_MODEL_NUMBER_OF_SEATS, vehicle.Model.Hash);
             // A seat count of zero or less is treated as four seats.
             if (seatCount <= 0)
@@ -459,7 +459,7 @@ namespace App.Reporting
         /// only once. A failed delete is logged and the loop carries on, so the remaining peds and
         /// the vehicle are still removed.
         /// </summary>
-        private void DeleteCrew(P crew, Vehicle vehicle)
+        private void DeleteCrew(ConquestSquad crew, Vehicle vehicle)
         {
             List<Ped> peds = new List<Ped>();
             if (crew?.Driver != null)

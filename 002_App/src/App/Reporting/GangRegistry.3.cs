@@ -292,7 +292,7 @@ namespace App.Reporting
             // passengers.
             enemiesInEvent = evt.Leader != null ? 1 : 0;
             enemiesInEvent += evt.Members.Count;
-            foreach (P squad in evt.Squads)
+            foreach (ConquestSquad squad in evt.Squads)
             {
                 if (squad.Driver != null)
                 {

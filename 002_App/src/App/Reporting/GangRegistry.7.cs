@@ -388,7 +388,7 @@ namespace App.Reporting
                     mission.MapBlip = blip;
                 }
             }
-            foreach (P candidate in mission.Squads)
+            foreach (ConquestSquad candidate in mission.Squads)
             {
                 if (candidate.Vehicle != null && candidate.Vehicle.Exists())
                 {
@@ -416,7 +416,7 @@ namespace App.Reporting
             }
             mission.Blips.Clear();
             mission.MapBlip = null;
-            foreach (P candidate in mission.Squads)
+            foreach (ConquestSquad candidate in mission.Squads)
             {
                 candidate.Blip = null;
             }
@@ -470,7 +470,7 @@ namespace App.Reporting
             RemoveBlip(mission, ref mission.MapBlip);
             for (int index = 0; index < mission.Squads.Count; index++)
             {
-                P candidate = mission.Squads[index];
+                ConquestSquad candidate = mission.Squads[index];
                 if (candidate.Vehicle != null && candidate.Vehicle.Exists() && !candidate.Vehicle.IsDead && candidate.Driver != null && candidate.Driver.Exists() && !candidate.Driver.IsDead)
                 {
                     // The loop returns right after RemoveAt, so the index shift never skips an
@@ -496,9 +496,9 @@ namespace App.Reporting
         /// next becomes current. The snapshot is taken before the mission fields are overwritten.
         /// Next is removed from Squads before the old set is added back.
         /// </summary>
-        private void SwitchToSpawn(ConquestMission mission, P next)
+        private void SwitchToSpawn(ConquestMission mission, ConquestSquad next)
         {
-            var candidate = new P
+            var candidate = new ConquestSquad
             {
                 Vehicle = mission.GroupVehicle,
                 Driver = mission.Leader,

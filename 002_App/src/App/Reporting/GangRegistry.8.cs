@@ -619,7 +619,7 @@ namespace App.Reporting
                 ConquestPlan plan = mission.PendingActions.Dequeue();
                 if (plan.Profile == null || plan.SpotIds == null || plan.SpotIds.Count == 0) continue;
 
-                P squad = SpawnGangVehicle(plan.Spec, plan.Profile, plan.SpotIds, plan.Origin, plan.Priority, false, false, mission.Formation);
+                ConquestSquad squad = SpawnGangVehicle(plan.Spec, plan.Profile, plan.SpotIds, plan.Origin, plan.Priority, false, false, mission.Formation);
                 if (squad == null) continue;
 
                 AddGroupMember(mission, squad);
@@ -712,7 +712,7 @@ namespace App.Reporting
             // below uses the new lead.
             if (!IsVehicleNearTarget(mission.GroupVehicle, target, stopDistance, mobile, requiredZ))
             {
-                foreach (P squad in mission.Squads)
+                foreach (ConquestSquad squad in mission.Squads)
                 {
                     if (squad.Vehicle == null || !squad.Vehicle.Exists()) continue;
                     Vector3 squadTarget = GetCachedTarget(squad.Vehicle, destination);
@@ -827,7 +827,7 @@ namespace App.Reporting
                 PedVehicleActions.SeatPedInVehicle(mission.Leader, mission.GroupVehicle, VehicleSeat.Driver, 10000, 1f);
 
             // Squads without a usable vehicle or driver are skipped for this tick.
-            foreach (P squad in mission.Squads)
+            foreach (ConquestSquad squad in mission.Squads)
             {
                 if (squad.Vehicle == null || !squad.Vehicle.Exists()) continue;
                 if (!AssignVehicleDriver(mission, squad.Vehicle, ref squad.Driver, squad.Passengers)) continue;

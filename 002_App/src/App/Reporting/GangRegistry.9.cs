@@ -513,7 +513,7 @@ namespace App.Reporting
                         {
                             ManagePedBehaviour(ovs, false, false, false);
                         }
-                        foreach (P ovr in ao.Squads)
+                        foreach (ConquestSquad ovr in ao.Squads)
                         {
                             foreach (Ped ovs in ovr.EnumeratePeds())
                             {

@@ -213,7 +213,7 @@ namespace App.Reporting
 			// exists, otherwise the rally point.
 			float radius = (mission.Event.DetectRadius > 0f) ? mission.Event.DetectRadius : 80f;
 			Vector3 center = (mission.Driver != null && mission.Driver.Exists()) ? mission.Driver.Position : mission.RallyPoint;
-			foreach (P squad in mission.Squads)
+			foreach (ConquestSquad squad in mission.Squads)
 			{
 				// A squad still counts as travelling while its vehicle is beyond the radius or
 				// moving at 2.5 or faster. Squads with a missing or dead vehicle or driver are
@@ -242,7 +242,7 @@ namespace App.Reporting
 			{
 				target = roadNode;
 			}
-			foreach (P squad in mission.Squads)
+			foreach (ConquestSquad squad in mission.Squads)
 			{
 				if (!(squad?.Vehicle == null) && squad.Vehicle.Exists() && !squad.Vehicle.IsDead && !(squad.Driver == null) && squad.Driver.Exists() && !squad.Driver.IsDead && squad.Driver.IsInVehicle())
 				{

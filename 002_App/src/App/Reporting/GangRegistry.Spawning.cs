@@ -533,7 +533,7 @@ namespace App.Reporting
             return mission;
         }
 
-        private void AddGroupMember(ConquestMission mission, P spawned)
+        private void AddGroupMember(ConquestMission mission, ConquestSquad spawned)
         {
             // Takes the current Strength and then increments it, so members get consecutive queue
             // indices.

@@ -17,7 +17,7 @@ namespace App.Reporting
     /// type), by the gang holding the player's zone, or by an explicit gang id. It is built with
     /// the registry's group spawn routine for the responders it resolves.
     /// </summary>
-    internal sealed class LieutenantDispatcher : App.MilitaryPatrols.V
+    internal sealed class LieutenantDispatcher : App.MilitaryPatrols.IResponderResolver
     {
         /// <summary>The registry's group spawn, called with the resolved responder.</summary>
         internal delegate bool SpawnGroupHandler(EventDefinition definition, GangProfile gang, Ped target, int now, List<SpawnVehicleSpec> spawnSpecs, StrategySpec strategy, int committed, Interaction interaction, LieutenantPayer payer);
@@ -44,7 +44,7 @@ namespace App.Reporting
         /// player's own gang never answers. With autofillReference the event's responder ref and
         /// type are tried last.
         /// </summary>
-        public GangProfile A(EventDefinition definition, Ped player, string source, bool autofillReference)
+        public GangProfile ResolveResponder(EventDefinition definition, Ped player, string source, bool autofillReference)
         {
             if (config?.GangLoadouts == null)
             {
@@ -88,7 +88,7 @@ namespace App.Reporting
         /// The loadout profile of the given gang; with autofillReference the event's fallback ref
         /// is tried when the gang has none.
         /// </summary>
-        public GangProfile A(EventDefinition definition, GangId responderGang, bool autofillReference)
+        public GangProfile ResolveResponder(EventDefinition definition, GangId responderGang, bool autofillReference)
         {
             if (config?.GangLoadouts == null)
             {

@@ -9,7 +9,7 @@ namespace App.MilitaryPatrols
     /// uses for these (Leader, SpawnedPed, Members, SpawnedVehicle, SquadIndex, ...) read and write
     /// the same values.
     /// </summary>
-    internal sealed class P
+    internal sealed class ConquestSquad
     {
         public Vehicle Vehicle;
 
@@ -44,8 +44,6 @@ namespace App.MilitaryPatrols
             set { Driver = value; }
         }
 
-        public Ped osm => Driver;
-
         /// <summary>
         /// The passengers. Setting it replaces the list itself, so the squad then shares it with
         /// whoever handed it over.
@@ -56,15 +54,11 @@ namespace App.MilitaryPatrols
             set { Passengers = value ?? new List<Ped>(); }
         }
 
-        public List<Ped> osn => Passengers;
-
         public Vehicle SpawnedVehicle
         {
             get { return Vehicle; }
             set { Vehicle = value; }
         }
-
-        public Vehicle osl => Vehicle;
 
         public int Index => QueueIndex;
 
@@ -86,8 +80,5 @@ namespace App.MilitaryPatrols
                 yield return passenger;
             }
         }
-
-        /// <summary>Same as EnumeratePeds.</summary>
-        public IEnumerable<Ped> A() => EnumeratePeds();
     }
 }

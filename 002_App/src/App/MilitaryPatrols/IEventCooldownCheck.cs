@@ -7,12 +7,12 @@ namespace App.MilitaryPatrols
     /// Answers whether an event is still cooling down for a gang (implemented by the event
     /// cooldown tracker).
     /// </summary>
-    internal interface p
+    internal interface IEventCooldownCheck
     {
         /// <summary>
         /// True while the event's cooldown for the gang runs; remaining then holds the
         /// milliseconds left, otherwise 0.
         /// </summary>
-        bool A(EventDefinition definition, GangId gang, int now, out int remaining);
+        bool TryGetRemainingCooldown(EventDefinition definition, GangId gang, int now, out int remaining);
     }
 }
