@@ -87,8 +87,8 @@ namespace App.Hostage
         {
             // An already armed ped starts taunting after 3 to 6 s. An unarmed one waits 0.2 to 2.5
             // s before equipping, and meanwhile turns to face its target.
-            bool flag = !(this.Ped.Weapons.Current.Hash == WeaponHash.Unarmed);
-            if (flag)
+            bool alreadyArmed = !(this.Ped.Weapons.Current.Hash == WeaponHash.Unarmed);
+            if (alreadyArmed)
             {
                 this.armed = true;
                 this.nextTauntTime = GTA.Game.GameTime + this.random.Next(3000, 6000);
@@ -101,7 +101,7 @@ namespace App.Hostage
             }
 
             this.SelectTarget();
-            if (!flag && this.target != null && this.target.Exists())
+            if (!alreadyArmed && this.target != null && this.target.Exists())
             {
                 this.Ped.Task.TurnTo(this.target, -1);
             }
@@ -110,17 +110,17 @@ namespace App.Hostage
         private void EquipCombatWeapon()
         {
             this.Ped.Task.ClearAll();
-            string text = "WEAPON_KNIFE";
+            string weaponName = "WEAPON_KNIFE";
             if (this.action != null)
             {
-                text = this.action.GetParam("strEmptyWeapon", "WEAPON_KNIFE");
+                weaponName = this.action.GetParam("strEmptyWeapon", "WEAPON_KNIFE");
             }
 
-            if (!string.IsNullOrEmpty(text))
+            if (!string.IsNullOrEmpty(weaponName))
             {
                 // The name is turned into a weapon hash via GET_HASH_KEY. An empty name uses the
                 // configured loadout instead.
-                WeaponHash weaponHash = (WeaponHash)(uint)Function.Call<int>(Hash.GET_HASH_KEY, text);
+                WeaponHash weaponHash = (WeaponHash)(uint)Function.Call<int>(Hash.GET_HASH_KEY, weaponName);
                 this.Ped.Weapons.Give(weaponHash, 9999, true, true);
             }
             else
@@ -129,11 +129,10 @@ namespace App.Hostage
             }
 
             Weapon current = this.Ped.Weapons.Current;
-            bool flag = current.Group != WeaponGroup.Unarmed && current.Group != WeaponGroup.Melee && current.Group != WeaponGroup.Thrown;
+            bool hasFirearm = current.Group != WeaponGroup.Unarmed && current.Group != WeaponGroup.Melee && current.Group != WeaponGroup.Thrown;
             // Only a 1% chance, only with a firearm, and never in adv mode. The start is delayed
             // by up to 1.5 s.
-            bool flag2 = !this.advMode && flag && this.random.Next(0, 100) < 1;
-            if (flag2)
+            if (!this.advMode && hasFirearm && this.random.Next(0, 100) < 1)
             {
                 this.wantsInspect = true;
                 this.inspectStartTime = GTA.Game.GameTime + this.random.Next(0, 1500);
@@ -160,11 +159,9 @@ namespace App.Hostage
                 }
             }
 
-            bool flag = !this.armed;
-            if (flag)
+            if (!this.armed)
             {
-                bool flag2 = GTA.Game.GameTime >= this.armTime;
-                if (flag2)
+                if (GTA.Game.GameTime >= this.armTime)
                 {
                     this.EquipCombatWeapon();
                 }
@@ -173,8 +170,7 @@ namespace App.Hostage
             {
                 // A missing or invalid target forces a new pick, and the task ends when no hostile
                 // remains.
-                bool flag3 = this.target == null || !this.IsValidTarget(this.target);
-                if (flag3)
+                if (this.target == null || !this.IsValidTarget(this.target))
                 {
                     this.SelectTarget();
                     if (this.target == null)
@@ -186,8 +182,7 @@ namespace App.Hostage
 
                 // Distant non-player targets that are out of sight or fleeing are let go. Another
                 // target is sought, and the task ends if none is found.
-                bool flag4 = this.ShouldDisengage(this.target);
-                if (flag4)
+                if (this.ShouldDisengage(this.target))
                 {
                     this.target = null;
                     base.CurrentTarget = null;
@@ -211,8 +206,7 @@ namespace App.Hostage
 
                 if (isPlayerThreat)
                 {
-                    bool flag5 = this.IsCombatNearby();
-                    if (flag5)
+                    if (this.IsCombatNearby())
                     {
                         // While fighting is going on nearby, events stay unblocked and the
                         // re-block is pushed at least 1.5 s into the future. This keeps the ped
@@ -227,8 +221,7 @@ namespace App.Hostage
 
                     // The target is switched to the player only once. Resetting moveTimer to 0
                     // makes the next positioning call run at once against the new target.
-                    bool flag6 = this.target == null || this.target.Handle != p.Handle;
-                    if (flag6)
+                    if (this.target == null || this.target.Handle != p.Handle)
                     {
                         this.target = p;
                         base.CurrentTarget = p;
@@ -239,13 +232,11 @@ namespace App.Hostage
                     this.isAiming = false;
                     this.inspectDone = true;
                     this.wantsInspect = false;
-                    string text = "ApproachTargetPlayer";
-                    CombatUtils.ApplyTacticalPositioning(this.config, this.Ped, p, true, false, ref this.moveTimer, text, this.tactics);
+                    CombatUtils.ApplyTacticalPositioning(this.config, this.Ped, p, true, false, ref this.moveTimer, "ApproachTargetPlayer", this.tactics);
                     this.Status = "Угроза игрока";
                     // A Duration of zero or less means the task has no time limit and ends only
                     // when no target is left.
-                    bool flag7 = this.Duration > 0 && GTA.Game.GameTime - this.StartTime > this.Duration;
-                    if (flag7)
+                    if (this.Duration > 0 && GTA.Game.GameTime - this.StartTime > this.Duration)
                     {
                         this.IsDone = true;
                     }
@@ -253,18 +244,14 @@ namespace App.Hostage
                 else
                 {
                     this.UnblockEvents();
-                    bool flag8 = this.wantsInspect && !this.inspectDone;
-                    if (flag8)
+                    if (this.wantsInspect && !this.inspectDone)
                     {
-                        bool flag9 = GTA.Game.GameTime < this.inspectStartTime;
-                        if (!flag9)
+                        if (!(GTA.Game.GameTime < this.inspectStartTime))
                         {
-                            bool flag10 = !this.isAiming;
-                            if (flag10)
+                            if (!this.isAiming)
                             {
                                 Weapon current = this.Ped.Weapons.Current;
-                                bool flag11 = current.Group != WeaponGroup.Unarmed && current.Group != WeaponGroup.Melee && current.Group != WeaponGroup.Thrown;
-                                if (flag11)
+                                if (current.Group != WeaponGroup.Unarmed && current.Group != WeaponGroup.Melee && current.Group != WeaponGroup.Thrown)
                                 {
                                     this.Ped.Task.ClearAll();
                                     // The clip is set to one round before the reload so the reload
@@ -282,8 +269,7 @@ namespace App.Hostage
                             }
                             else
                             {
-                                bool flag12 = GTA.Game.GameTime > this.aimEndTime;
-                                if (flag12)
+                                if (GTA.Game.GameTime > this.aimEndTime)
                                 {
                                     this.isAiming = false;
                                     this.inspectDone = true;
@@ -294,14 +280,12 @@ namespace App.Hostage
                     }
                     else
                     {
-                        bool flag13 = this.target != null && this.target.Exists() && this.target.IsPlayer;
-                        if (flag13)
+                        if (this.target != null && this.target.Exists() && this.target.IsPlayer)
                         {
                             // Player targets are let go beyond PlayerInvolvementDist, which is
                             // never less than 3 m. Without a config the limit is 30 m.
-                            float num = (this.config != null) ? Math.Max(3f, this.config.PlayerInvolvementDist) : 30f;
-                            bool flag14 = this.Ped.Position.DistanceTo(this.target.Position) > num;
-                            if (flag14)
+                            float maxPlayerDistance = (this.config != null) ? Math.Max(3f, this.config.PlayerInvolvementDist) : 30f;
+                            if (this.Ped.Position.DistanceTo(this.target.Position) > maxPlayerDistance)
                             {
                                 this.target = null;
                                 base.CurrentTarget = null;
@@ -314,16 +298,14 @@ namespace App.Hostage
                             }
                         }
 
-                        bool flag15 = GTA.Game.GameTime > this.nextRetargetTime;
-                        if (flag15)
+                        if (GTA.Game.GameTime > this.nextRetargetTime)
                         {
                             GTA.Ped oldTarget = this.target;
                             this.SelectTarget();
                             // Targets are re-evaluated every 2 to 4 s, not every tick, so the
                             // weighted random pick does not flicker.
                             this.nextRetargetTime = GTA.Game.GameTime + this.random.Next(2000, 4000);
-                            bool flag16 = this.target != null && oldTarget != null && this.target.Handle != oldTarget.Handle;
-                            if (flag16)
+                            if (this.target != null && oldTarget != null && this.target.Handle != oldTarget.Handle)
                             {
                                 this.moveTimer = 0;
                             }
@@ -331,19 +313,15 @@ namespace App.Hostage
 
                         // A moveTimer of 0 forces an immediate move. The target-change paths set
                         // it to 0 for this reason.
-                        bool flag17 = GTA.Game.GameTime > this.moveTimer || this.moveTimer == 0;
-                        if (flag17)
+                        if (GTA.Game.GameTime > this.moveTimer || this.moveTimer == 0)
                         {
-                            bool flag18 = this.target != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, this.target.Handle) && !this.target.IsDead;
-                            if (flag18)
+                            if (this.target != null && Function.Call<bool>(Hash.DOES_ENTITY_EXIST, this.target.Handle) && !this.target.IsDead)
                             {
-                                string text = "ExecuteCombatMovement" + this.target.Handle.ToString() + "Зовиар пZ";
-                                CombatUtils.ApplyTacticalPositioning(this.config, this.Ped, this.target, true, false, ref this.moveTimer, text, this.tactics);
+                                CombatUtils.ApplyTacticalPositioning(this.config, this.Ped, this.target, true, false, ref this.moveTimer, "ExecuteCombatMovement" + this.target.Handle.ToString() + "Зовиар пZ", this.tactics);
                             }
                         }
 
-                        bool flag19 = GTA.Game.GameTime > this.nextTauntTime;
-                        if (flag19)
+                        if (GTA.Game.GameTime > this.nextTauntTime)
                         {
                             PedSpeech.SpeakBank(this.Ped, this.config, "TauntHumor");
                             // After the first taunt, taunts repeat every 1 to 2 s.
@@ -351,23 +329,20 @@ namespace App.Hostage
                         }
 
                         // This line is spoken at most once per task, on the first shot.
-                        bool flag20 = !this.disarmSpoken && this.Ped.IsShooting;
-                        if (flag20)
+                        if (!this.disarmSpoken && this.Ped.IsShooting)
                         {
                             this.disarmSpoken = true;
                             PedSpeech.SpeakBank(this.Ped, this.config, "DisarmBlocked");
                         }
 
-                        string text2 = "без цели";
-                        bool flag21 = this.target != null;
-                        if (flag21)
+                        string targetLabel = "без цели";
+                        if (this.target != null)
                         {
-                            text2 = this.target.Handle.ToString();
+                            targetLabel = this.target.Handle.ToString();
                         }
 
-                        this.Status = "Морда ПЕР " + text2;
-                        bool flag22 = this.Duration > 0 && GTA.Game.GameTime - this.StartTime > this.Duration;
-                        if (flag22)
+                        this.Status = "Морда ПЕР " + targetLabel;
+                        if (this.Duration > 0 && GTA.Game.GameTime - this.StartTime > this.Duration)
                         {
                             this.IsDone = true;
                         }
@@ -381,8 +356,7 @@ namespace App.Hostage
             this.UnblockEvents();
             // Tasks are cleared on exit only when no target is left, so a ped leaving with a
             // target keeps its current activity.
-            bool flag = this.target == null && this.Ped != null && this.Ped.Exists() && !this.Ped.IsDead;
-            if (flag)
+            if (this.target == null && this.Ped != null && this.Ped.Exists() && !this.Ped.IsDead)
             {
                 this.Ped.Task.ClearAll();
             }
@@ -390,323 +364,287 @@ namespace App.Hostage
 
         private void SelectTarget()
         {
-            List<GTA.Ped> list = this.GetHostilePeds();
-            bool flag = list.Count == 0;
-            if (flag)
+            List<GTA.Ped> hostiles = this.GetHostilePeds();
+            if (hostiles.Count == 0)
             {
                 this.target = null;
             }
             else
             {
-                GTA.Ped ped = null;
-                bool flag2 = false;
+                GTA.Ped chosen = null;
+                bool isLeader = false;
                 GTA.Ped oppLeader = null;
-                bool flag3 = this.interaction != null;
-                if (flag3)
+                if (this.interaction != null)
                 {
-                    bool flag4 = this.interaction.LeaderA != null && this.interaction.LeaderA.Handle == this.Ped.Handle;
-                    if (flag4)
+                    if (this.interaction.LeaderA != null && this.interaction.LeaderA.Handle == this.Ped.Handle)
                     {
-                        flag2 = true;
+                        isLeader = true;
                         oppLeader = (this.IsValidTarget(this.interaction.LeaderB) ? this.interaction.LeaderB : null);
                     }
                     else
                     {
-                        bool flag5 = this.interaction.LeaderB != null && this.interaction.LeaderB.Handle == this.Ped.Handle;
-                        if (flag5)
+                        if (this.interaction.LeaderB != null && this.interaction.LeaderB.Handle == this.Ped.Handle)
                         {
-                            flag2 = true;
+                            isLeader = true;
                             oppLeader = (this.IsValidTarget(this.interaction.LeaderA) ? this.interaction.LeaderA : null);
                         }
                     }
                 }
 
-                bool flag6 = flag2 && oppLeader != null;
-                if (flag6)
+                if (isLeader && oppLeader != null)
                 {
                     // A leader whose rival leader is still valid goes after that leader 99% of the
                     // time. In the other 1% it takes the nearest hostile closer than 7 m, and it
                     // falls back to the rival leader when none is that close.
-                    bool flag7 = this.random.Next(0, 100) < 99;
-                    if (flag7)
+                    if (this.random.Next(0, 100) < 99)
                     {
-                        ped = oppLeader;
+                        chosen = oppLeader;
                     }
                     else
                     {
-                        GTA.Ped ped2 = null;
-                        float num = 7f;
-                        foreach (GTA.Ped ped3 in list)
+                        GTA.Ped nearest = null;
+                        float nearestDistance = 7f;
+                        foreach (GTA.Ped hostile in hostiles)
                         {
-                            float num2 = this.Ped.Position.DistanceTo(ped3.Position);
-                            bool flag8 = num2 < num;
-                            if (flag8)
+                            float distance = this.Ped.Position.DistanceTo(hostile.Position);
+                            if (distance < nearestDistance)
                             {
-                                num = num2;
-                                ped2 = ped3;
+                                nearestDistance = distance;
+                                nearest = hostile;
                             }
                         }
 
-                        ped = (ped2 ?? oppLeader);
+                        chosen = (nearest ?? oppLeader);
                     }
                 }
                 else
                 {
-                    List<Candidate> list2 = new List<Candidate>();
-                    foreach (GTA.Ped ped4 in list)
+                    List<Candidate> candidates = new List<Candidate>();
+                    foreach (GTA.Ped hostile in hostiles)
                     {
-                        float num3 = this.Ped.Position.DistanceTo(ped4.Position);
-                        float num4 = 0f;
+                        float distance = this.Ped.Position.DistanceTo(hostile.Position);
+                        float score = 0f;
                         // The distance score falls in steps at 5, 10 and 20 m, and it is not
                         // continuous. Under 5 m it is a flat 100, while 5 m gives 60. At 8 m it is
                         // 80 - 32 = 48, 9.9 m gives about 40, and 10 m gives 20. At 15 m it is 40
                         // - 30 = 10, and from 20 m onward it is 20 - d, which goes negative past
                         // 20 m, so far candidates can end up below zero overall.
-                        bool flag9 = num3 < 5f;
-                        if (flag9)
+                        if (distance < 5f)
                         {
-                            num4 += 100f;
+                            score += 100f;
                         }
                         else
                         {
-                            bool flag10 = num3 < 10f;
-                            if (flag10)
+                            if (distance < 10f)
                             {
-                                num4 += 80f - num3 * 4f;
+                                score += 80f - distance * 4f;
                             }
                             else
                             {
-                                bool flag11 = num3 < 20f;
-                                if (flag11)
+                                if (distance < 20f)
                                 {
-                                    num4 += 40f - num3 * 2f;
+                                    score += 40f - distance * 2f;
                                 }
                                 else
                                 {
-                                    num4 += 20f - num3;
+                                    score += 20f - distance;
                                 }
                             }
                         }
 
-                        bool flag12 = Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, this.Ped.Handle, ped4.Handle, 17);
-                        if (flag12)
+                        if (Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, this.Ped.Handle, hostile.Handle, 17))
                         {
-                            num4 += 30f;
+                            score += 30f;
                         }
 
-                        bool flag13 = Function.Call<bool>(Hash.IS_PED_IN_COMBAT, ped4.Handle, this.Ped.Handle);
-                        if (flag13)
+                        if (Function.Call<bool>(Hash.IS_PED_IN_COMBAT, hostile.Handle, this.Ped.Handle))
                         {
-                            num4 += 50f;
+                            score += 50f;
                         }
 
-                        bool flag14 = Function.Call<bool>(Hash.IS_PED_ARMED, ped4.Handle, 7);
-                        if (flag14)
+                        if (Function.Call<bool>(Hash.IS_PED_ARMED, hostile.Handle, 7))
                         {
-                            num4 += 20f;
+                            score += 20f;
                         }
 
-                        int num5 = Function.Call<int>(Hash.GET_ENTITY_HEALTH, ped4.Handle);
-                        int num6 = Function.Call<int>(Hash.GET_ENTITY_MAX_HEALTH, ped4.Handle);
+                        int health = Function.Call<int>(Hash.GET_ENTITY_HEALTH, hostile.Handle);
+                        int maxHealth = Function.Call<int>(Hash.GET_ENTITY_MAX_HEALTH, hostile.Handle);
                         // The health ratio adds more weight the weaker the candidate is. For
                         // example, 50 of 200 is 0.25 and adds 30, 90 of 200 is 0.45 and adds 20,
                         // 130 of 200 is 0.65 and adds 10, and 0.7 or more adds nothing. Each
                         // boundary is strict, so exactly 0.3 falls into the +20 band.
-                        float num7 = (float)num5 / (float)num6;
-                        bool flag15 = num7 < 0.3f;
-                        if (flag15)
+                        float healthRatio = (float)health / (float)maxHealth;
+                        if (healthRatio < 0.3f)
                         {
-                            num4 += 30f;
+                            score += 30f;
                         }
                         else
                         {
-                            bool flag16 = num7 < 0.5f;
-                            if (flag16)
+                            if (healthRatio < 0.5f)
                             {
-                                num4 += 20f;
+                                score += 20f;
                             }
                             else
                             {
-                                bool flag17 = num7 < 0.7f;
-                                if (flag17)
+                                if (healthRatio < 0.7f)
                                 {
-                                    num4 += 10f;
+                                    score += 10f;
                                 }
                             }
                         }
 
                         // The current target gets a +20 bonus so the ped tends to stay on it.
-                        bool flag18 = this.target != null && ped4.Handle == this.target.Handle;
-                        if (flag18)
+                        if (this.target != null && hostile.Handle == this.target.Handle)
                         {
-                            num4 += 20f;
+                            score += 20f;
                         }
 
-                        list2.Add(new Candidate
+                        candidates.Add(new Candidate
                         {
-                            Ped = ped4,
-                            Score = num4,
-                            Distance = num3
+                            Ped = hostile,
+                            Score = score,
+                            Distance = distance
                         });
                     }
 
-                    list2 = list2.OrderByDescending((Candidate h) => h.Score).ToList<Candidate>();
-                    bool flag19 = list2.Count > 0;
-                    if (flag19)
+                    candidates = candidates.OrderByDescending((Candidate h) => h.Score).ToList<Candidate>();
+                    if (candidates.Count > 0)
                     {
                         // A weighted pick, so the choice is not always the top score. The top
                         // candidate is taken 70% of the time. The second is taken in 66% of the
                         // remaining 30%, about 19.8%, when it exists. Otherwise the third is
                         // taken, or the top again when there are only one or two candidates.
-                        bool flag20 = this.random.Next(0, 100) < 70;
-                        if (flag20)
+                        if (this.random.Next(0, 100) < 70)
                         {
-                            ped = list2[0].Ped;
+                            chosen = candidates[0].Ped;
                         }
                         else
                         {
-                            bool flag21 = list2.Count > 1 && this.random.Next(0, 100) < 66;
-                            if (flag21)
+                            if (candidates.Count > 1 && this.random.Next(0, 100) < 66)
                             {
-                                ped = list2[1].Ped;
+                                chosen = candidates[1].Ped;
                             }
                             else
                             {
-                                bool flag22 = list2.Count > 2;
-                                if (flag22)
+                                if (candidates.Count > 2)
                                 {
-                                    ped = list2[2].Ped;
+                                    chosen = candidates[2].Ped;
                                 }
                                 else
                                 {
-                                    ped = list2[0].Ped;
+                                    chosen = candidates[0].Ped;
                                 }
                             }
                         }
                     }
                     else
                     {
-                        ped = list[this.random.Next(0, list.Count)];
+                        chosen = hostiles[this.random.Next(0, hostiles.Count)];
                     }
                 }
 
-                bool flag23 = ped != null;
-                if (flag23)
+                if (chosen != null)
                 {
-                    this.target = ped;
-                    base.CurrentTarget = ped;
-                    this.FocusPed = ped;
+                    this.target = chosen;
+                    base.CurrentTarget = chosen;
+                    this.FocusPed = chosen;
                 }
             }
         }
 
         private List<GTA.Ped> GetHostilePeds()
         {
-            List<GTA.Ped> list = new List<GTA.Ped>();
-            bool flag = this.interaction != null;
+            List<GTA.Ped> hostiles = new List<GTA.Ped>();
+            bool hasInteraction = this.interaction != null;
             // With an interaction, the hostiles are the other side's leader and allies. A ped that
             // is neither LeaderA nor in AlliesA is treated as side B.
-            if (flag)
+            if (hasInteraction)
             {
-                bool flag2 = false;
-                bool flag3 = this.interaction.LeaderA != null && this.interaction.LeaderA.Handle == this.Ped.Handle;
-                if (flag3)
+                bool isSideA = false;
+                if (this.interaction.LeaderA != null && this.interaction.LeaderA.Handle == this.Ped.Handle)
                 {
-                    flag2 = true;
+                    isSideA = true;
                 }
                 else
                 {
-                    bool flag4 = this.interaction.AlliesA.Any(new Func<Ally, bool>(this.IsSelf));
-                    if (flag4)
+                    if (this.interaction.AlliesA.Any(new Func<Ally, bool>(this.IsSelf)))
                     {
-                        flag2 = true;
+                        isSideA = true;
                     }
                 }
 
-                bool flag5 = flag2;
-                if (flag5)
+                if (isSideA)
                 {
-                    bool flag6 = this.IsValidTarget(this.interaction.LeaderB);
-                    if (flag6)
+                    if (this.IsValidTarget(this.interaction.LeaderB))
                     {
-                        list.Add(this.interaction.LeaderB);
+                        hostiles.Add(this.interaction.LeaderB);
                     }
 
                     foreach (Ally ally in this.interaction.AlliesB)
                     {
-                        bool flag7 = this.IsValidTarget(ally.Ped);
-                        if (flag7)
+                        if (this.IsValidTarget(ally.Ped))
                         {
-                            list.Add(ally.Ped);
+                            hostiles.Add(ally.Ped);
                         }
                     }
                 }
                 else
                 {
-                    bool flag8 = this.IsValidTarget(this.interaction.LeaderA);
-                    if (flag8)
+                    if (this.IsValidTarget(this.interaction.LeaderA))
                     {
-                        list.Add(this.interaction.LeaderA);
+                        hostiles.Add(this.interaction.LeaderA);
                     }
 
-                    foreach (Ally ally2 in this.interaction.AlliesA)
+                    foreach (Ally allyA in this.interaction.AlliesA)
                     {
-                        bool flag9 = this.IsValidTarget(ally2.Ped);
-                        if (flag9)
+                        if (this.IsValidTarget(allyA.Ped))
                         {
-                            list.Add(ally2.Ped);
+                            hostiles.Add(allyA.Ped);
                         }
                     }
                 }
 
-                bool flag10 = this.config != null && this.config.EffectivePlayerInvolvement;
-                if (flag10)
+                if (this.config != null && this.config.EffectivePlayerInvolvement)
                 {
-                    GTA.Ped ped = Game.Player.Character;
-                    bool flag11 = ped != null && ped.Exists() && !ped.IsDead && ped.Handle != this.Ped.Handle;
-                    if (flag11)
+                    GTA.Ped player = Game.Player.Character;
+                    if (player != null && player.Exists() && !player.IsDead && player.Handle != this.Ped.Handle)
                     {
-                        int num = PedQuery.a(this.config, this.interaction);
+                        int playerSide = PedQuery.a(this.config, this.interaction);
                         // Depending on the value PedQuery.a returns for this side, the player is
                         // either left out entirely, added whenever within PlayerInvolvementDist,
                         // or, in any other case, judged by the gang profile below.
-                        bool flag12 = flag2 && num == 1 || (!flag2 && num == 2);
-                        if (flag12)
+                        if (isSideA && playerSide == 1 || (!isSideA && playerSide == 2))
                         {
-                            return list;
+                            return hostiles;
                         }
 
-                        bool flag13 = (flag2 && num == 2) || (!flag2 && num == 1);
-                        if (!flag13)
+                        if (!((isSideA && playerSide == 2) || (!isSideA && playerSide == 1)))
                         {
                             GangId gangId = PedQuery.B(this.config, this.Ped);
                             // Gangs without a loadout entry are treated as hostile to the player
                             // by default.
-                            bool flag14 = true;
-                            bool flag15 = this.config.GangLoadouts.TryGetValue(gangId, out GangProfile gangProfile);
-                            if (flag15)
+                            bool hostileToPlayer = true;
+                            if (this.config.GangLoadouts.TryGetValue(gangId, out GangProfile gangProfile))
                             {
-                                flag14 = gangProfile.PlayerHostile;
+                                hostileToPlayer = gangProfile.PlayerHostile;
                             }
 
-                            bool flag16 = flag14;
-                            if (flag16)
+                            if (hostileToPlayer)
                             {
-                                bool flag17 = this.Ped.Position.DistanceTo(ped.Position) < this.config.PlayerInvolvementDist;
-                                bool flag18 = Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player.Handle, this.Ped.Handle);
-                                bool isShooting = ped.IsShooting;
+                                bool isPlayerClose = this.Ped.Position.DistanceTo(player.Position) < this.config.PlayerInvolvementDist;
+                                bool isPlayerAiming = Function.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player.Handle, this.Ped.Handle);
+                                bool isShooting = player.IsShooting;
                                 // In that last case the player is added only when close and either
                                 // aiming at this ped or shooting.
-                                bool flag19 = (flag17 && (flag18 || isShooting));
-                                if (flag19)
+                                if ((isPlayerClose && (isPlayerAiming || isShooting)))
                                 {
-                                    list.Add(ped);
+                                    hostiles.Add(player);
                                 }
                             }
                         }
-                        else if (this.Ped.Position.DistanceTo(ped.Position) < this.config.PlayerInvolvementDist)
+                        else if (this.Ped.Position.DistanceTo(player.Position) < this.config.PlayerInvolvementDist)
                         {
-                            list.Add(ped);
+                            hostiles.Add(player);
                         }
                     }
                 }
@@ -714,50 +652,45 @@ namespace App.Hostage
             else
             {
                 // Without an interaction, the opponent passed in is the only possible hostile.
-                bool flag20 = this.IsValidTarget(this.initialTarget);
-                if (flag20)
+                if (this.IsValidTarget(this.initialTarget))
                 {
-                    list.Add(this.initialTarget);
+                    hostiles.Add(this.initialTarget);
                 }
             }
 
-            return list;
+            return hostiles;
         }
 
         private bool IsValidTarget(GTA.Ped candidate)
         {
-            bool flag = candidate == null;
+            bool noCandidate = candidate == null;
             bool result;
-            if (flag)
+            if (noCandidate)
             {
                 result = false;
             }
             else
             {
-                bool flag2 = !Function.Call<bool>(Hash.DOES_ENTITY_EXIST, candidate.Handle);
-                if (flag2)
+                if (!Function.Call<bool>(Hash.DOES_ENTITY_EXIST, candidate.Handle))
                 {
                     result = false;
                 }
                 else
                 {
-                    bool flag3 = candidate.Handle == this.Ped.Handle;
-                    if (flag3)
+                    if (candidate.Handle == this.Ped.Handle)
                     {
                         result = false;
                     }
                     else
                     {
                         // Peds for which PedQuery.A is true are never targets.
-                        bool flag4 = PedQuery.A(candidate, this.interaction);
-                        if (flag4)
+                        if (PedQuery.A(candidate, this.interaction))
                         {
                             result = false;
                         }
                         else
                         {
-                            bool flag5 = this.ShouldDisengage(candidate);
-                            if (flag5)
+                            if (this.ShouldDisengage(candidate))
                             {
                                 result = false;
                             }
@@ -776,21 +709,19 @@ namespace App.Hostage
         {
             // Players are never disengaged by distance. Other peds are dropped only beyond 45 m,
             // and only when there is no clear line of sight or they are fleeing.
-            bool flag = candidate == null || !candidate.Exists() || candidate.IsPlayer;
-            return !flag && this.Ped.Position.DistanceTo(candidate.Position) > 45f && (!Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, this.Ped.Handle, candidate.Handle, 17) || Function.Call<bool>(Hash.IS_PED_FLEEING, candidate.Handle));
+            bool neverDisengaged = candidate == null || !candidate.Exists() || candidate.IsPlayer;
+            return !neverDisengaged && this.Ped.Position.DistanceTo(candidate.Position) > DisengageDistance && (!Function.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, this.Ped.Handle, candidate.Handle, 17) || Function.Call<bool>(Hash.IS_PED_FLEEING, candidate.Handle));
         }
 
         private void BlockEvents()
         {
             // The flag makes blocking idempotent, so the native is called only on a change.
-            bool getPermanentEvents = this.eventsBlocked;
-            if (getPermanentEvents)
+            if (this.eventsBlocked)
             {
                 return;
             }
 
-            bool flag = this.Ped == null || !this.Ped.Exists() || this.Ped.IsDead;
-            if (flag)
+            if (this.Ped == null || !this.Ped.Exists() || this.Ped.IsDead)
             {
                 return;
             }
@@ -802,14 +733,12 @@ namespace App.Hostage
 
         private void UnblockEvents()
         {
-            bool flag = !this.eventsBlocked;
-            if (flag)
+            if (!this.eventsBlocked)
             {
                 return;
             }
 
-            bool flag2 = this.Ped != null && this.Ped.Exists() && !this.Ped.IsDead;
-            if (flag2)
+            if (this.Ped != null && this.Ped.Exists() && !this.Ped.IsDead)
             {
                 this.Ped.BlockPermanentEvents = false;
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, this.Ped.Handle, false);
@@ -874,9 +803,9 @@ namespace App.Hostage
             TacticalConfig tacticalConfig = TacticalConfig.Default;
             // With no parameters the defaults are used unchanged. Each override below is clamped
             // to a minimum.
-            bool flag = act == null || act.Parameters == null || act.Parameters.Count == 0;
+            bool noParameters = act == null || act.Parameters == null || act.Parameters.Count == 0;
             TacticalConfig result;
-            if (flag)
+            if (noParameters)
             {
                 result = tacticalConfig;
             }
@@ -933,20 +862,18 @@ namespace App.Hostage
 
         private void ApplyParam(ActorAction act, string key, Action<float> apply)
         {
-            bool flag = act == null || act.Parameters == null || string.IsNullOrWhiteSpace(key) || apply == null;
-            if (!flag)
+            if (!(act == null || act.Parameters == null || string.IsNullOrWhiteSpace(key) || apply == null))
             {
                 foreach (KeyValuePair<string, string> keyValuePair in act.Parameters)
                 {
-                    bool flag2 = string.Equals(keyValuePair.Key, key, StringComparison.OrdinalIgnoreCase);
-                    if (flag2)
+                    if (string.Equals(keyValuePair.Key, key, StringComparison.OrdinalIgnoreCase))
                     {
-                        bool flag3;
-                        float num;
-                        flag3 = float.TryParse(keyValuePair.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out num);
-                        if (flag3)
+                        bool parsed;
+                        float value;
+                        parsed = float.TryParse(keyValuePair.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+                        if (parsed)
                         {
-                            apply(num);
+                            apply(value);
                         }
                         // Only the first key that matches, ignoring case, is used. A value that
                         // does not parse leaves the default in place.
@@ -958,22 +885,20 @@ namespace App.Hostage
 
         private void ApplyParam(ActorAction act, string key, Action<int> apply)
         {
-            bool flag = act == null || act.Parameters == null || string.IsNullOrWhiteSpace(key) || apply == null;
-            if (!flag)
+            if (!(act == null || act.Parameters == null || string.IsNullOrWhiteSpace(key) || apply == null))
             {
                 foreach (KeyValuePair<string, string> keyValuePair in act.Parameters)
                 {
-                    bool flag2 = string.Equals(keyValuePair.Key, key, StringComparison.OrdinalIgnoreCase);
-                    if (flag2)
+                    if (string.Equals(keyValuePair.Key, key, StringComparison.OrdinalIgnoreCase))
                     {
-                        bool flag3;
-                        int num;
+                        bool parsed;
+                        int value;
                         // Values are parsed with the invariant culture, so decimal and sign
                         // formats do not depend on the system locale.
-                        flag3 = int.TryParse(keyValuePair.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out num);
-                        if (flag3)
+                        parsed = int.TryParse(keyValuePair.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+                        if (parsed)
                         {
-                            apply(num);
+                            apply(value);
                         }
                         return;
                     }
