@@ -126,15 +126,15 @@ namespace App.Hostage
             {
                 // Keeps the strictly closest valid ped; on equal distances the earlier entry in
                 // the list wins.
-                float num = float.MaxValue;  // Melhor distância inicial infinita
+                float bestDistance = float.MaxValue;  // Melhor distância inicial infinita
                 foreach (Ped item in fallbackPeds)  // Loop em todos os NPCs
                 {
                     if (this.IsValidTarget(item))  // Se válido
                     {
-                        float num2 = Ped.Position.DistanceTo(item.Position);  // Distância
-                        if (num2 < num)  // Se mais perto
+                        float distance = Ped.Position.DistanceTo(item.Position);  // Distância
+                        if (distance < bestDistance)  // Se mais perto
                         {
-                            num = num2;  // Atualiza
+                            bestDistance = distance;  // Atualiza
                             target = item;  // Escolhe este alvo
                         }
                     }

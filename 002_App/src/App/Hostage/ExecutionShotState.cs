@@ -555,10 +555,10 @@ internal sealed partial class ExecutionShotState : StateBase
 		Vector3 offset = spotOffset;
 		// A nonzero tuned offset vector replaces the profile's spot offset. All-zero means the
 		// profile value is kept.
-		Vector3 vector = new Vector3(StateTuning.Get(StringTable.aXl()), StateTuning.Get(StringTable.aXN()), StateTuning.Get(StringTable.aXo()));
-		if (vector != Vector3.Zero)
+		Vector3 tunedOffset = new Vector3(StateTuning.Get(StringTable.aXl()), StateTuning.Get(StringTable.aXN()), StateTuning.Get(StringTable.aXo()));
+		if (tunedOffset != Vector3.Zero)
 		{
-			offset = vector;
+			offset = tunedOffset;
 		}
 		float offsetDistanceBehind = StateTuning.Get(StringTable.aXQ());
 		float groundSearchRange = StateTuning.Get(StringTable.aXr());
@@ -583,7 +583,7 @@ internal sealed partial class ExecutionShotState : StateBase
 		Function.Call((Hash)2902427857584726153L, 28, target.X, target.Y, target.Z, 0f, 0f, 0f, 0f, 0f, 0f, 0.015f, 0.015f, 0.015f, 255, 0, 0, 255, false, false, 2, false, 0, 0, false);
 		PositionHelper.PlacementMode mode = (PositionHelper.PlacementMode)StateTuning.GetInt(StringTable.Uj());
 		int profileIndex = (int)Math.Round(StateTuning.Get(StringTable.Uf()));
-		string text = ((profileIndex >= 0 && profileIndex < GetStatusTexts().Length) ? GetStatusTexts()[profileIndex] : StringTable.abt());
+		string statusText = ((profileIndex >= 0 && profileIndex < GetStatusTexts().Length) ? GetStatusTexts()[profileIndex] : StringTable.abt());
 		string arg;
 		if (mode == PositionHelper.PlacementMode.Raycast)
 		{
@@ -601,7 +601,7 @@ internal sealed partial class ExecutionShotState : StateBase
 			Vector3 shown = ((tuned != Vector3.Zero) ? tuned : spotOffset);
 			arg = string.Format(StringTable.beh(), shown.X, shown.Y, shown.Z);
 		}
-		Screen.ShowSubtitle(StringTable.CFl() + arg + StringTable.CFM() + text, 1);
+		Screen.ShowSubtitle(StringTable.CFl() + arg + StringTable.CFM() + statusText, 1);
 		if (StateTuning.Get(StringTable.aXT()) >= 0.5f)
 		{
 			Vector3 head = PositionHelper.GetHeadPosition(victim);

@@ -218,7 +218,7 @@ internal sealed class ConquestSpawner
 			where ped != null && ped.Exists() && !ped.IsDead
 			orderby RandomOrder(ped)
 			select ped).Take(count).ToList();
-		int num = 0;
+		int spawned = 0;
 		foreach (Ped owner in owners)
 		{
 			string pickModel = gang.Dogs.PickModel(random);
@@ -246,16 +246,16 @@ internal sealed class ConquestSpawner
 				Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, dog.Handle, true, true);
 				dog.IsPersistent = true;
 				PedUtils.ApplyGangRelationship(dog, gang);
-				PedStateMachine value = new PedStateMachine(dog, null, StringTable.Bpj());
-				value.SetState(new DogFollowState(dog, owner, random));
+				PedStateMachine machine = new PedStateMachine(dog, null, StringTable.Bpj());
+				machine.SetState(new DogFollowState(dog, owner, random));
 				// Escorts and Automata are appended together and must stay index-aligned.
 				// UpdateMarchSquad pairs them by index.
 				mission.Escorts.Add(dog);
-				mission.Automata.Add(value);
-				num++;
+				mission.Automata.Add(machine);
+				spawned++;
 			}
 		}
-		return num;
+		return spawned;
 	}
 
 	public void UpdateMarchSquad(ConquestMission mission)
@@ -266,15 +266,15 @@ internal sealed class ConquestSpawner
 		}
 		// The loop iterates backwards so RemoveAt does not shift entries that are still to be
 		// visited.
-		for (int num = mission.Automata.Count - 1; num >= 0; num--)
+		for (int i = mission.Automata.Count - 1; i >= 0; i--)
 		{
-			PedStateMachine machine = mission.Automata[num];
-			Ped dog = mission.Escorts[num];
+			PedStateMachine machine = mission.Automata[i];
+			Ped dog = mission.Escorts[i];
 			if (dog == null || !dog.Exists() || dog.IsDead)
 			{
 				ReleaseEscort(dog);
-				mission.Automata.RemoveAt(num);
-				mission.Escorts.RemoveAt(num);
+				mission.Automata.RemoveAt(i);
+				mission.Escorts.RemoveAt(i);
 				continue;
 			}
 			PedQuery.A(dog.Handle, 4000);
@@ -290,29 +290,29 @@ internal sealed class ConquestSpawner
 			if (newLeader == null)
 			{
 				ReleaseEscort(dog);
-				mission.Automata.RemoveAt(num);
-				mission.Escorts.RemoveAt(num);
+				mission.Automata.RemoveAt(i);
+				mission.Escorts.RemoveAt(i);
 				continue;
 			}
 			DogFollowState state = new DogFollowState(dog, newLeader, random);
 			PedStateMachine replacement = new PedStateMachine(dog, null, StringTable.Bpj());
 			replacement.SetState(state);
-			mission.Automata[num] = replacement;
+			mission.Automata[i] = replacement;
 		}
 	}
 
 	public void DisbandMarchSquad(ConquestMission mission)
 	{
-		foreach (PedStateMachine item in mission.Automata)
+		foreach (PedStateMachine machine in mission.Automata)
 		{
-			(item.CurrentState as DogFollowState)?.ReleaseGroup();
+			(machine.CurrentState as DogFollowState)?.ReleaseGroup();
 			// Clearing the state stops the machines from issuing further tasks to dogs that are
 			// about to be released.
-			item.SetState(null);
+			machine.SetState(null);
 		}
-		foreach (Ped item2 in mission.Escorts)
+		foreach (Ped escort in mission.Escorts)
 		{
-			ReleaseEscort(item2);
+			ReleaseEscort(escort);
 		}
 		mission.Escorts.Clear();
 		mission.Automata.Clear();

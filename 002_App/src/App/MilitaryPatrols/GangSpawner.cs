@@ -46,9 +46,9 @@ namespace App.MilitaryPatrols
             return VehicleSpawnUtils.ModelHashAtLeast(model, seats);
         }
 
-        private ConquestMission CreateMission(InteractV.Models.EventDefinition definition, InteractV.Models.GangProfile profile, GTA.Math.Vector3 position, InteractV.Enums.GangId gang, int startTime, System.Collections.Generic.List<InteractV.Models.SpawnVehicleSpec> vehicles = null, GTA.Ped driver = null, bool flag = false, global::App.Reporting.GangLoadout loadout = null)
+        private ConquestMission CreateMission(InteractV.Models.EventDefinition definition, InteractV.Models.GangProfile profile, GTA.Math.Vector3 position, InteractV.Enums.GangId gang, int startTime, System.Collections.Generic.List<InteractV.Models.SpawnVehicleSpec> vehicles = null, GTA.Ped driver = null, bool mobileResponders = false, global::App.Reporting.GangLoadout loadout = null)
         {
-            return factory.Invoke(definition, profile, position, gang, startTime, vehicles, driver, flag, loadout);
+            return factory.Invoke(definition, profile, position, gang, startTime, vehicles, driver, mobileResponders, loadout);
         }
 
         /// <summary>
@@ -343,6 +343,6 @@ namespace App.MilitaryPatrols
             return copy;
         }
 
-        internal delegate ConquestMission SpawnEventFactory(InteractV.Models.EventDefinition definition, InteractV.Models.GangProfile profile, GTA.Math.Vector3 position, InteractV.Enums.GangId gang, int startTime, System.Collections.Generic.List<InteractV.Models.SpawnVehicleSpec> vehicles, GTA.Ped driver, bool flag, global::App.Reporting.GangLoadout loadout);
+        internal delegate ConquestMission SpawnEventFactory(InteractV.Models.EventDefinition definition, InteractV.Models.GangProfile profile, GTA.Math.Vector3 position, InteractV.Enums.GangId gang, int startTime, System.Collections.Generic.List<InteractV.Models.SpawnVehicleSpec> vehicles, GTA.Ped driver, bool mobileResponders, global::App.Reporting.GangLoadout loadout);
     }
 }

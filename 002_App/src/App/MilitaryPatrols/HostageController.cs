@@ -146,11 +146,11 @@ namespace App.MilitaryPatrols
 
         public bool TryBeginRestraint(Ped attacker, Ped target)
         {
-            string text;
-            if (!this.ValidateInteraction(attacker, target, out text))
+            string reason;
+            if (!this.ValidateInteraction(attacker, target, out reason))
             {
-                if (!string.IsNullOrEmpty(text))
-                    ShowHelp(text);
+                if (!string.IsNullOrEmpty(reason))
+                    ShowHelp(reason);
                 return false;
             }
             // This switches to the pistol before recording weaponHash below, so the shots later
@@ -539,10 +539,10 @@ namespace App.MilitaryPatrols
             {
                 return;
             }
-            string item;
-            this.scene.SendVictimAway(this.weaponHash, 1000, out item);
+            string sendAwayDebug;
+            this.scene.SendVictimAway(this.weaponHash, 1000, out sendAwayDebug);
             this.burstCount++;
-            DebugUtils.Log(this.config, string.Format(StringTable.bFZ(), this.victim.Handle, this.burstCount, item));
+            DebugUtils.Log(this.config, string.Format(StringTable.bFZ(), this.victim.Handle, this.burstCount, sendAwayDebug));
             // After each burst the next one is scheduled no sooner than 100 ms later, whatever the
             // tuning value.
             this.nextShotTime = Game.GameTime + System.Math.Max(100, (int)StateTuning.Get(StringTable.aYV()));

@@ -190,8 +190,8 @@ namespace App.MilitaryPatrols
                 InteractV.Models.GangProfile profile;
                 // A gang with no loadout entry falls back to a fixed group-type string instead of
                 // failing the match.
-                string text = config.GangLoadouts.TryGetValue(gangOfPed, out profile) ? profile.GroupType : Localization.StringTable.Hi();
-                if (!string.Equals(text, spec.GroupType, System.StringComparison.OrdinalIgnoreCase))
+                string groupType = config.GangLoadouts.TryGetValue(gangOfPed, out profile) ? profile.GroupType : Localization.StringTable.Hi();
+                if (!string.Equals(groupType, spec.GroupType, System.StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }

@@ -309,7 +309,7 @@ namespace App.MilitaryPatrols
 
         private List<Vector3> BuildWaypoints(Vector3 origin, bool snapToRoad)
         {
-            List<Vector3> list = new List<Vector3>(4) { origin };
+            List<Vector3> waypoints = new List<Vector3>(4) { origin };
             for (int i = 0; i < 3; i++)
             {
                 // The three waypoints are spread about 120 degrees apart, each jittered by ±0.4
@@ -318,20 +318,20 @@ namespace App.MilitaryPatrols
                 // always the first entry.
                 float angle = (float)(6.2831853071795862 * i / 3.0) + (float)(this.random.NextDouble() * 0.80000001192092896 - 0.40000000596046448);
                 float distance = 40f + (float)this.random.NextDouble() * Math.Max(0f, this.tuning.AttackRange - 40f);
-                Vector3 item = origin + new Vector3((float)Math.Sin((double)angle), (float)Math.Cos((double)angle), 0f) * distance;
+                Vector3 point = origin + new Vector3((float)Math.Sin((double)angle), (float)Math.Cos((double)angle), 0f) * distance;
                 if (snapToRoad)
                 {
-                    Vector3 vector = global::Support.RoadPositioning.SnapToRoad(item, false);
+                    Vector3 snapped = global::Support.RoadPositioning.SnapToRoad(point, false);
                     // SnapToRoad returning Vector3.Zero is treated as "no road found", and the
                     // unsnapped point is kept.
-                    if (vector != Vector3.Zero)
+                    if (snapped != Vector3.Zero)
                     {
-                        item = vector;
+                        point = snapped;
                     }
                 }
-                list.Add(item);
+                waypoints.Add(point);
             }
-            return list;
+            return waypoints;
         }
 
         private Blip CreateBlip(Entity entity, string kind)

@@ -69,10 +69,10 @@ internal static class SpawnGeometry
 	/// </summary>
 	public static Vector3 RotateAroundOrigin(Vector3 vector, float degrees)
 	{
-		double num = (double)degrees * Math.PI / 180.0;
-		float num2 = (float)Math.Cos(num);
-		float num3 = (float)Math.Sin(num);
-		return new Vector3(vector.X * num2 - vector.Y * num3, vector.X * num3 + vector.Y * num2, 0f);
+		double radians = (double)degrees * Math.PI / 180.0;
+		float cos = (float)Math.Cos(radians);
+		float sin = (float)Math.Sin(radians);
+		return new Vector3(vector.X * cos - vector.Y * sin, vector.X * sin + vector.Y * cos, 0f);
 	}
 
 	public static bool TryFindGroundPosition(Vector3 position, out Vector3 result)
@@ -91,11 +91,11 @@ internal static class SpawnGeometry
 			return true;
 		}
 		onRoad = false;
-		OutputArgument outputArgument = new OutputArgument();
-		OutputArgument outputArgument2 = new OutputArgument();
-		if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, position.X, position.Y, position.Z, outputArgument, outputArgument2, 1, 3f, 0))
+		OutputArgument nodePosition = new OutputArgument();
+		OutputArgument nodeHeading = new OutputArgument();
+		if (Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, position.X, position.Y, position.Z, nodePosition, nodeHeading, 1, 3f, 0))
 		{
-			result = outputArgument.GetResult<Vector3>();
+			result = nodePosition.GetResult<Vector3>();
 			return true;
 		}
 		result = Vector3.Zero;

@@ -32,20 +32,20 @@ namespace App.PhoneSettings
             // case-insensitive because both sides are lowercased.
             string gangA = (interaction != null ? interaction.GangA.Ref : null)?.ToLowerInvariant() ?? Strings.DefaultGangReference();
             string text = StepDefinitionLookup.ResolveText(step, Strings.TextSlot356(), gangA).ToLowerInvariant();
-            bool flag = text.Contains(Strings.SheriffKeyword()) || gangA.Contains(Strings.SheriffKeyword());
-            bool flag2 = text.Contains(Strings.MilitaryKeyword()) || text.Contains(Strings.MilitaryAltKeyword()) || gangA.Contains(Strings.MilitaryKeyword());
+            bool isSheriff = text.Contains(Strings.SheriffKeyword()) || gangA.Contains(Strings.SheriffKeyword());
+            bool isMilitary = text.Contains(Strings.MilitaryKeyword()) || text.Contains(Strings.MilitaryAltKeyword()) || gangA.Contains(Strings.MilitaryKeyword());
             // The leader's model is checked only when neither keyword matched. That check can mark
             // the crew as sheriff but never as military.
-            if (!flag2 && (!flag && interaction?.LeaderA != null && interaction.LeaderA.Exists()))
+            if (!isMilitary && (!isSheriff && interaction?.LeaderA != null && interaction.LeaderA.Exists()))
             {
                 uint leaderModel = (uint)interaction.LeaderA.Model.Hash;
                 // These two model hashes are treated as sheriff models.
-                flag = leaderModel == 2974087609u || leaderModel == 1096929346u;
+                isSheriff = leaderModel == 2974087609u || leaderModel == 1096929346u;
             }
 
             GangProfile2 vehicleClassification;
             // Military takes precedence over sheriff when both keywords appear.
-            if (flag2)
+            if (isMilitary)
             {
                 vehicleClassification = new GangProfile2
                 {
@@ -64,7 +64,7 @@ namespace App.PhoneSettings
                     SecondaryPedModel = PedHash.Armymech01SMY
                 };
             }
-            else if (flag)
+            else if (isSheriff)
             {
                 vehicleClassification = new GangProfile2
                 {
