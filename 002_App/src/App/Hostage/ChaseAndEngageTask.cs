@@ -148,13 +148,13 @@ namespace App.Hostage
                 Function.Call(Hash.TASK_GUARD_CURRENT_POSITION, Ped.Handle, 5f, 10f, true);  // Faz NPC guardar a posição atual
                 // Even a failed search waits 2500 ms, so Process does not run a full search every
                 // frame.
-                nextRetargetTime = Game.GameTime + 2500;  // Cooldown para spam
+                nextRetargetTime = Game.GameTime + RetargetDelayMs;  // Cooldown para spam
             }
             else  // Senão
             {
                 currentTarget = target;  // Define alvo
                 Ped.Task.Combat(target);  // Inicia combate com o alvo
-                nextRetargetTime = Game.GameTime + 2500;  // Cooldown para variação
+                nextRetargetTime = Game.GameTime + RetargetDelayMs;  // Cooldown para variação
             }
         }
     }

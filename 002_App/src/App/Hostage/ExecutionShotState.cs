@@ -374,7 +374,7 @@ internal sealed partial class ExecutionShotState : StateBase
 			float drift = (float)Math.Sqrt(dx * dx + dy * dy);
 			// Planar distance only. For example, moves of 0.3 and 0.2 give about 0.36, which
 			// exceeds 0.35 and aborts.
-			if (isRagdoll || drift > 0.35f)
+			if (isRagdoll || drift > MaxVictimDrift)
 			{
 				Abort(string.Format(StringTable.CFc(), isRagdoll, drift));
 				return;
@@ -426,7 +426,7 @@ internal sealed partial class ExecutionShotState : StateBase
 		Ped.Heading = victim.Heading + headingOffset;
 		Function.Call(unchecked((Hash)(-5911376166256149492L)), Ped.Handle, weaponHash, true);
 		Function.Call((Hash)514998932744280688L, Ped.Handle, true, false, false, false);
-		Function.Call(unchecked((Hash)(-1565002832890405996L)), Ped.Handle, animDictionary, animName, 8f, -8f, -1, 48, 0f, false, false, false);
+		Function.Call(unchecked((Hash)(-1565002832890405996L)), Ped.Handle, animDictionary, animName, 8f, -8f, -1, AnimFlags, 0f, false, false, false);
 		animStarted = true;
 		base.Status = StringTable.CFF();
 		PlayRandomLine(victim, VictimLines);

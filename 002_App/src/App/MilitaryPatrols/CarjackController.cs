@@ -343,7 +343,7 @@ namespace App.MilitaryPatrols
             driver.BlockPermanentEvents = true;
             Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, driver.Handle, true);
             Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, driver.Handle, 0f);
-            Function.Call(Hash.SET_DRIVE_TASK_DRIVING_STYLE, driver.Handle, 262275);
+            Function.Call(Hash.SET_DRIVE_TASK_DRIVING_STYLE, driver.Handle, DrivingStyle);
             // RouteIndex works as a not-before time here, so the halt order repeats at most once
             // every 1600 ms.
             if (gameTime < mission.RouteIndex)

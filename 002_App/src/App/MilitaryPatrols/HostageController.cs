@@ -94,7 +94,7 @@ namespace App.MilitaryPatrols
                 return false;
             }
             Vector3 attackerPosition = attacker.Position;
-            if (attackerPosition.DistanceTo(target.Position) > 4.0f)
+            if (attackerPosition.DistanceTo(target.Position) > MaxStartDistance)
             {
                 reason = LocalizationUtils.Pick(StringTable.bey(), StringTable.beZ(), this.config?.Language);
                 return false;
@@ -638,7 +638,7 @@ namespace App.MilitaryPatrols
             // approach was cancelled. For one second afterwards Tick keeps fire and aim disabled,
             // so the button press that ended the scene does not also fire the weapon.
             if (this.state != HostageState.Approach && this.state != HostageState.Inactive)
-                this.controlBlockUntil = Game.GameTime + 1000;
+                this.controlBlockUntil = Game.GameTime + ControlBlockDurationMs;
             this.state = HostageState.Inactive;
             Ped player = Game.Player.Character;
             if (player != null && player.Exists())

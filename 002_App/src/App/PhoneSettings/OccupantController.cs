@@ -146,7 +146,7 @@ namespace App.PhoneSettings
                 }
 
                 // Only partners on foot at least 25 m from the anchor are dropped.
-                if (part.Position.DistanceTo(anchor.Position) < 25f)
+                if (part.Position.DistanceTo(anchor.Position) < PartnerDropDistance)
                 {
                     continue;
                 }

@@ -21,9 +21,9 @@ namespace App.PhoneSettings
         {
             if (!model.IsValid)
                 return false;
-            if (model.Request(3000))
+            if (model.Request(ModelRequestTimeoutMs))
                 return true;
-            return model.Request(3000);
+            return model.Request(ModelRequestTimeoutMs);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace App.PhoneSettings
             GTA.Ped player = GTA.Game.Player?.Character;
             // The minimum distance is never below 60 m. Example: a config of 25 gives 60, and a
             // config of 90 gives 90.
-            float minDistance = System.Math.Max(config != null ? config.EventMinDistFromPlayer : 25f, 60f);
+            float minDistance = System.Math.Max(config != null ? config.EventMinDistFromPlayer : 25f, MinSpawnDistance);
             GTA.Math.Vector3 chosen = GTA.Math.Vector3.Zero;
             float heading = 0f;
             GTA.Math.Vector3 awayDirection = GTA.Math.Vector3.Zero;
