@@ -126,15 +126,15 @@ namespace App.Hostage
             {
                 // Keeps the strictly closest valid ped; on equal distances the earlier entry in
                 // the list wins.
-                float num = float.MaxValue;  // Melhor distância inicial infinita
+                float bestDistance = float.MaxValue;  // Melhor distância inicial infinita
                 foreach (Ped item in fallbackPeds)  // Loop em todos os NPCs
                 {
                     if (this.IsValidTarget(item))  // Se válido
                     {
-                        float num2 = Ped.Position.DistanceTo(item.Position);  // Distância
-                        if (num2 < num)  // Se mais perto
+                        float distance = Ped.Position.DistanceTo(item.Position);  // Distância
+                        if (distance < bestDistance)  // Se mais perto
                         {
-                            num = num2;  // Atualiza
+                            bestDistance = distance;  // Atualiza
                             target = item;  // Escolhe este alvo
                         }
                     }
@@ -148,13 +148,13 @@ namespace App.Hostage
                 Function.Call(Hash.TASK_GUARD_CURRENT_POSITION, Ped.Handle, 5f, 10f, true);  // Faz NPC guardar a posição atual
                 // Even a failed search waits 2500 ms, so Process does not run a full search every
                 // frame.
-                nextRetargetTime = Game.GameTime + 2500;  // Cooldown para spam
+                nextRetargetTime = Game.GameTime + RetargetDelayMs;  // Cooldown para spam
             }
             else  // Senão
             {
                 currentTarget = target;  // Define alvo
                 Ped.Task.Combat(target);  // Inicia combate com o alvo
-                nextRetargetTime = Game.GameTime + 2500;  // Cooldown para variação
+                nextRetargetTime = Game.GameTime + RetargetDelayMs;  // Cooldown para variação
             }
         }
     }

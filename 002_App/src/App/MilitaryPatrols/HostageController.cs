@@ -94,7 +94,7 @@ namespace App.MilitaryPatrols
                 return false;
             }
             Vector3 attackerPosition = attacker.Position;
-            if (attackerPosition.DistanceTo(target.Position) > 4.0f)
+            if (attackerPosition.DistanceTo(target.Position) > MaxStartDistance)
             {
                 reason = LocalizationUtils.Pick(StringTable.bey(), StringTable.beZ(), this.config?.Language);
                 return false;
@@ -146,11 +146,11 @@ namespace App.MilitaryPatrols
 
         public bool TryBeginRestraint(Ped attacker, Ped target)
         {
-            string text;
-            if (!this.ValidateInteraction(attacker, target, out text))
+            string reason;
+            if (!this.ValidateInteraction(attacker, target, out reason))
             {
-                if (!string.IsNullOrEmpty(text))
-                    ShowHelp(text);
+                if (!string.IsNullOrEmpty(reason))
+                    ShowHelp(reason);
                 return false;
             }
             // This switches to the pistol before recording weaponHash below, so the shots later
@@ -539,10 +539,10 @@ namespace App.MilitaryPatrols
             {
                 return;
             }
-            string item;
-            this.scene.SendVictimAway(this.weaponHash, 1000, out item);
+            string sendAwayDebug;
+            this.scene.SendVictimAway(this.weaponHash, 1000, out sendAwayDebug);
             this.burstCount++;
-            DebugUtils.Log(this.config, string.Format(StringTable.bFZ(), this.victim.Handle, this.burstCount, item));
+            DebugUtils.Log(this.config, string.Format(StringTable.bFZ(), this.victim.Handle, this.burstCount, sendAwayDebug));
             // After each burst the next one is scheduled no sooner than 100 ms later, whatever the
             // tuning value.
             this.nextShotTime = Game.GameTime + System.Math.Max(100, (int)StateTuning.Get(StringTable.aYV()));
@@ -638,7 +638,7 @@ namespace App.MilitaryPatrols
             // approach was cancelled. For one second afterwards Tick keeps fire and aim disabled,
             // so the button press that ended the scene does not also fire the weapon.
             if (this.state != HostageState.Approach && this.state != HostageState.Inactive)
-                this.controlBlockUntil = Game.GameTime + 1000;
+                this.controlBlockUntil = Game.GameTime + ControlBlockDurationMs;
             this.state = HostageState.Inactive;
             Ped player = Game.Player.Character;
             if (player != null && player.Exists())

@@ -10,25 +10,14 @@ namespace App.PhoneSettings
     internal sealed class GangProfile2
     {
         public string GroupName;
+        /// <summary>The street-spawned transport's models.</summary>
         public VehicleHash[] PreferredVehicles;
+        /// <summary>The models cycled for a transport spawned at a free spot.</summary>
         public VehicleHash[] BackupVehicles;
+        /// <summary>The driver of a preferred vehicle.</summary>
         public PedHash PrimaryPedModel;
+        /// <summary>The driver of a backup vehicle.</summary>
         public PedHash SecondaryPedModel;
-
-        /// <summary>Same as GroupName.</summary>
-        public string A => GroupName;
-
-        /// <summary>Same as PreferredVehicles, the street-spawned transport's models.</summary>
-        public VehicleHash[] pga => PreferredVehicles;
-
-        /// <summary>Same as PrimaryPedModel, the driver of a preferred vehicle.</summary>
-        public PedHash pgb => PrimaryPedModel;
-
-        /// <summary>Same as BackupVehicles, the models cycled for a transport spawned at a free spot.</summary>
-        public VehicleHash[] a => BackupVehicles;
-
-        /// <summary>Same as SecondaryPedModel, the driver of a backup vehicle.</summary>
-        public PedHash pgc => SecondaryPedModel;
     }
 
     /// <summary>
@@ -43,20 +32,20 @@ namespace App.PhoneSettings
             // case-insensitive because both sides are lowercased.
             string gangA = (interaction != null ? interaction.GangA.Ref : null)?.ToLowerInvariant() ?? Strings.DefaultGangReference();
             string text = StepDefinitionLookup.ResolveText(step, Strings.TextSlot356(), gangA).ToLowerInvariant();
-            bool flag = text.Contains(Strings.SheriffKeyword()) || gangA.Contains(Strings.SheriffKeyword());
-            bool flag2 = text.Contains(Strings.MilitaryKeyword()) || text.Contains(Strings.MilitaryAltKeyword()) || gangA.Contains(Strings.MilitaryKeyword());
+            bool isSheriff = text.Contains(Strings.SheriffKeyword()) || gangA.Contains(Strings.SheriffKeyword());
+            bool isMilitary = text.Contains(Strings.MilitaryKeyword()) || text.Contains(Strings.MilitaryAltKeyword()) || gangA.Contains(Strings.MilitaryKeyword());
             // The leader's model is checked only when neither keyword matched. That check can mark
             // the crew as sheriff but never as military.
-            if (!flag2 && (!flag && interaction?.LeaderA != null && interaction.LeaderA.Exists()))
+            if (!isMilitary && (!isSheriff && interaction?.LeaderA != null && interaction.LeaderA.Exists()))
             {
                 uint leaderModel = (uint)interaction.LeaderA.Model.Hash;
                 // These two model hashes are treated as sheriff models.
-                flag = leaderModel == 2974087609u || leaderModel == 1096929346u;
+                isSheriff = leaderModel == 2974087609u || leaderModel == 1096929346u;
             }
 
             GangProfile2 vehicleClassification;
             // Military takes precedence over sheriff when both keywords appear.
-            if (flag2)
+            if (isMilitary)
             {
                 vehicleClassification = new GangProfile2
                 {
@@ -75,7 +64,7 @@ namespace App.PhoneSettings
                     SecondaryPedModel = PedHash.Armymech01SMY
                 };
             }
-            else if (flag)
+            else if (isSheriff)
             {
                 vehicleClassification = new GangProfile2
                 {
