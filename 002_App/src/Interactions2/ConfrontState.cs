@@ -79,7 +79,7 @@ namespace Interactions2
             if (Game.GameTime > _nextRangeCheck)
             {
                 _nextRangeCheck = Game.GameTime + 1000;
-                if (Y.A(Ped, _target, MaxConfrontDistance))
+                if (PedPairRange.IsApart(Ped, _target, MaxConfrontDistance))
                 {
                     IsDone = true;
                     return;

@@ -5,13 +5,13 @@ namespace Interactions2
     /// <summary>
     /// Range test of a ped pair.
     /// </summary>
-    internal static class Y
+    internal static class PedPairRange
     {
         /// <summary>
         /// True when the pair has come apart: either ped is missing or dead, or they stand more
         /// than maxDistance apart.
         /// </summary>
-        public static bool A(Ped ped, Ped other, float maxDistance)
+        public static bool IsApart(Ped ped, Ped other, float maxDistance)
         {
             if (ped == null || !ped.Exists() || ped.IsDead || other == null || !other.Exists() || other.IsDead)
             {
