@@ -301,11 +301,11 @@ namespace InteractV.Tests.Script
             var pairs = new List<Tuple<Ped, Vehicle>> { Tuple.Create(leader, lead), Tuple.Create(driver2, second) };
             var waypoints = new List<Vector3> { new Vector3(0f, 200f, 0f), new Vector3(200f, 200f, 0f) };
 
-            var patrol = new Interactions2.b(leader, pairs, new[] { leader, driver2, passenger }, waypoints, 12f, 15f, 15f);
+            var patrol = new Interactions2.VehiclePatrolState(leader, pairs, new[] { leader, driver2, passenger }, waypoints, 12f, 15f, 15f);
             var machine = new PedStateMachine(leader);
             machine.SetState(patrol);
 
-            Assert.False(patrol.f());
+            Assert.False(patrol.IsFinished());
             Assert.True(WasTasked(leader, "TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE"));
             Assert.True(WasTasked(driver2, "TASK_VEHICLE_ESCORT"));
             Assert.Equal(new[] { driver2.Handle, passenger.Handle }.OrderBy(h => h), patrol.OwnedCrewHandles.OrderBy(h => h));
@@ -317,7 +317,7 @@ namespace InteractV.Tests.Script
 
             passenger.Task.Combat(NewPed(50f));
             Tick(machine, 600);
-            Assert.True(patrol.f());
+            Assert.True(patrol.IsFinished());
             Assert.True(patrol.IsDone);
         }
 
@@ -346,13 +346,13 @@ namespace InteractV.Tests.Script
         {
             Vehicle lead = World.CreateVehicle(new Model("crusader"), Vector3.Zero);
             Ped leader = lead.CreatePedOnSeat(VehicleSeat.Driver, new Model("s_m_y_marine_01"));
-            var patrol = new Interactions2.b(leader, new[] { Tuple.Create(leader, lead) }, Enumerable.Empty<Ped>(), new[] { new Vector3(0f, 100f, 0f) }, 12f, 15f, 15f);
+            var patrol = new Interactions2.VehiclePatrolState(leader, new[] { Tuple.Create(leader, lead) }, Enumerable.Empty<Ped>(), new[] { new Vector3(0f, 100f, 0f) }, 12f, 15f, 15f);
             var machine = new PedStateMachine(leader);
             machine.SetState(patrol);
 
             lead.Delete();
             Tick(machine, 100);
-            Assert.True(patrol.f());
+            Assert.True(patrol.IsFinished());
         }
 
         [Fact]

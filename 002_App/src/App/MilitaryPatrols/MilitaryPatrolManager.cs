@@ -93,11 +93,11 @@ namespace App.MilitaryPatrols
                 else
                 {
                     vehiclePatrol.StateMachine.Update(DebugUtils.IsActive);
-                    global::Interactions2.b vehicleState = vehiclePatrol.StateMachine.CurrentState as global::Interactions2.b;
+                    global::Interactions2.VehiclePatrolState vehicleState = vehiclePatrol.StateMachine.CurrentState as global::Interactions2.VehiclePatrolState;
                     // A patrol ends when its state reports finished or when its leader has
                     // wandered past RetreatDistance. Only the leader's position is checked, not
                     // the followers'.
-                    bool vehicleDone = vehicleState != null && vehicleState.f();
+                    bool vehicleDone = vehicleState != null && vehicleState.IsFinished();
                     if (!vehicleDone && this.IsFarFromPlayer(vehiclePatrol.StateMachine.Ped.Position))
                     {
                         vehicleDone = true;
@@ -516,7 +516,7 @@ namespace App.MilitaryPatrols
             // handles against Leader, so Leader must be set before the Where result is enumerated.
             leaderFilter.Leader = patrol.PedVehiclePairs[0].Item1;
             List<Vector3> waypoints = this.BuildWaypoints(spawnPosition, true);
-            global::Interactions2.b newState = new global::Interactions2.b(leaderFilter.Leader, patrol.PedVehiclePairs, patrol.Peds.Where(leaderFilter.IsNotLeader), waypoints, this.tuning.MinReactDelay, this.tuning.MaxReactDelay, this.tuning.MaxReactDelay);
+            global::Interactions2.VehiclePatrolState newState = new global::Interactions2.VehiclePatrolState(leaderFilter.Leader, patrol.PedVehiclePairs, patrol.Peds.Where(leaderFilter.IsNotLeader), waypoints, this.tuning.MinReactDelay, this.tuning.MaxReactDelay, this.tuning.MaxReactDelay);
             patrol.StateMachine = new PedStateMachine(leaderFilter.Leader, this, StringTable.bgN());
             patrol.StateMachine.SetState(newState);
             patrol.Blip = this.CreateBlip(patrol.PedVehiclePairs[0].Item2, StringTable.bgn());

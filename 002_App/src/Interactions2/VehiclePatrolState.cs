@@ -13,10 +13,10 @@ namespace Interactions2
     /// A patrol of vehicles in a column: the leader drives its vehicle from waypoint to waypoint,
     /// back to the first after the last, at the cruise speed; every other driver escorts the
     /// vehicle ahead of it at the follow speed, keeping the follow distance. The patrol has
-    /// finished (see <see cref="f"/>) once the leader or its vehicle is lost or a member starts
+    /// finished (see <see cref="IsFinished"/>) once the leader or its vehicle is lost or a member starts
     /// fighting; its owner then releases the crews.
     /// </summary>
-    internal sealed class b : StateBase
+    internal sealed class VehiclePatrolState : StateBase
     {
         private const float ArrivalRadius = 15f;
         private const int DrivingStyle = 786603;
@@ -38,7 +38,7 @@ namespace Interactions2
         private int nextCombatCheck;
         private Vector3 lastPosition;
 
-        public b(Ped leader, IEnumerable<Tuple<Ped, Vehicle>> crews, IEnumerable<Ped> members, IEnumerable<Vector3> waypoints,
+        public VehiclePatrolState(Ped leader, IEnumerable<Tuple<Ped, Vehicle>> crews, IEnumerable<Ped> members, IEnumerable<Vector3> waypoints,
             float cruiseSpeed, float followSpeed, float followDistance)
             : base(leader, 0)
         {
@@ -62,7 +62,7 @@ namespace Interactions2
         public override IReadOnlyCollection<int> OwnedCrewHandles => InteractEngine.GTA.Fsm.StateBase.LiveHandles(members);
 
         /// <summary>True once the patrol has finished: leader or its vehicle lost, or a member fighting.</summary>
-        public bool f()
+        public bool IsFinished()
         {
             return finished;
         }
