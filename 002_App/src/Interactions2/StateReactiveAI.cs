@@ -64,7 +64,7 @@ namespace InteractV.Runtime
         /// True while the ped holds off fighting (talking, or running a non-fight intent), so it
         /// is kept out of the fight groups.
         /// </summary>
-        public bool H()
+        public bool IsHoldingOffFight()
         {
             return !IsDone && !fighting;
         }

@@ -207,12 +207,12 @@ namespace InteractV.Tests.Script
             var machine = new PedStateMachine(ally);
             machine.SetState(ai);
             Tick(machine, 100);
-            Assert.True(ai.H());
+            Assert.True(ai.IsHoldingOffFight());
             Assert.False(ai.RequestHostageReflexExecute());
 
             ally.Health -= 20;
             Tick(machine, 100);
-            Assert.False(ai.H());
+            Assert.False(ai.IsHoldingOffFight());
             Assert.True(ally.IsInCombatAgainst(leaderB));
 
             // The ped's target gone ends the reaction.

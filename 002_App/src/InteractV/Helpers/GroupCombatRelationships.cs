@@ -417,7 +417,7 @@ namespace InteractV.Helpers
             // groups.
             if (PedStateRegistry.MatchesState(ped, (StateBase state) =>
             {
-                return state is DisarmState || state is IdleAnimationState || state is StateReactiveAI ai && ai.H();
+                return state is DisarmState || state is IdleAnimationState || state is StateReactiveAI ai && ai.IsHoldingOffFight();
             }))
             {
                 return;
