@@ -44,13 +44,13 @@ namespace Interactions2
         }
 
         /// <summary>
-        /// Modes of a gang response crew: a snipes with the strategy's weapon (no target gang), A
+        /// Modes of a gang response crew: Sniper snipes with the strategy's weapon (no target gang), Assault
         /// assaults the rival gang.
         /// </summary>
-        public static class cnj
+        public static class GangResponseStance
         {
-            public const DismountMode a = DismountMode.Sniper;
-            public const DismountMode A = DismountMode.Assault;
+            public const DismountMode Sniper = DismountMode.Sniper;
+            public const DismountMode Assault = DismountMode.Assault;
         }
         private enum Phase { Driving, Dismounting, Combat, Remounting, Departing }
 

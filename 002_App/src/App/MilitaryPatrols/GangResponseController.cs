@@ -815,7 +815,7 @@ namespace App.MilitaryPatrols
                 // the rival gang or the strategy speeds. The declaration's remaining seconds go in
                 // the slot that the driving branch uses for shoot distance.
                 machine.SetState(new DismountAssaultState(leader, timeoutMs, crew, target, anchor, _config, GangId.None, 25f, 55f,
-                    DismountAssaultState.cnj.a, weapon, this.GetDeclarationRemainingSeconds(context), null, null));
+                    DismountAssaultState.GangResponseStance.Sniper, weapon, this.GetDeclarationRemainingSeconds(context), null, null));
             }
             else
             {
@@ -825,7 +825,7 @@ namespace App.MilitaryPatrols
                 float escapeSpeed = context.Strategy?.EscapeSpeed ?? context.Event.DismountEscapeSpeed;
                 float shootDistance = context.Strategy?.ShootDistance ?? 0f;
                 machine.SetState(new DismountAssaultState(leader, timeoutMs, crew, target, anchor, _config, gang, driveSpeed, escapeSpeed,
-                    DismountAssaultState.cnj.A, StringTable.BKt(), shootDistance, null, null));
+                    DismountAssaultState.GangResponseStance.Assault, StringTable.BKt(), shootDistance, null, null));
             }
             context.Machines.Add(machine);
         }
