@@ -43,7 +43,7 @@ namespace Interactions2
         private readonly float leaveRepairRadius;
         private readonly float pointingRadius;
         private readonly float triggerRadius;
-        private Ped k0, k1, k2;       // Ped1, Ped2, Ped3 (mapped at init)
+        private Ped driver, frontPassenger, captor;       // Ped1, Ped2, Ped3 (mapped at init)
         private KidnapStage phase;
         private CombatTask primaryCombat;
         private CombatTask secondaryCombat;
@@ -112,7 +112,7 @@ namespace Interactions2
             : base(ped, pedIndex)
         {
             // A null list becomes empty so later loops need no null checks; role mapping then
-            // falls back to k0 alone.
+            // falls back to driver alone.
             this.kidnappers = kidnappers ?? new List<Ped>();
             this.victim = victim;
             this.vehicle = vehicle;
@@ -128,36 +128,37 @@ namespace Interactions2
         }
 
         /// <summary>
-        /// Roles: k0 drives, k1 takes the front passenger seat, k2 guards the victim in the back.
+        /// Roles: driver drives, frontPassenger takes the front passenger seat, captor guards the
+        /// victim in the back.
         /// With fewer than three live peds, roles share one ped, so role checks compare handles to
         /// avoid tasking the same ped twice.
         /// </summary>
         private void MapKidnappersToRoles(Ped ped)
         {
             // ped is the driver.
-            this.k0 = ped;
-            // Excludes k0 by handle so the driver is never counted twice when the passed list also
+            this.driver = ped;
+            // Excludes driver by handle so the driver is never counted twice when the passed list also
             // holds it.
             var alive = this.kidnappers
-                .Where(k => k != null && k.Exists() && !k.IsDead && k.Handle != k0.Handle)
+                .Where(k => k != null && k.Exists() && !k.IsDead && k.Handle != driver.Handle)
                 .ToList();
 
             if (alive.Count >= 2)
             {
-                this.k1 = alive[0];
-                this.k2 = alive[1];
+                this.frontPassenger = alive[0];
+                this.captor = alive[1];
             }
             else if (alive.Count == 1)
             {
                 // Fallback: driver doubles as passenger, single captor.
-                this.k1 = k0;
-                this.k2 = alive[0];
+                this.frontPassenger = driver;
+                this.captor = alive[0];
             }
             else
             {
                 // Last resort: the driver fills every role.
-                this.k1 = k0;
-                this.k2 = k0;
+                this.frontPassenger = driver;
+                this.captor = driver;
             }
         }
 
@@ -287,14 +288,14 @@ namespace Interactions2
 
             // Only when the car is still moving above 1.5 m/s is the driver given a 2000 ms
             // temporary vehicle action before leaving.
-            if (vehicle.Speed > 1.5f && IsValidPed(k0))
+            if (vehicle.Speed > 1.5f && IsValidPed(driver))
             {
-                Function.Call(Hash.TASK_VEHICLE_TEMP_ACTION, k0.Handle, vehicle.Handle, 27, 2000);
+                Function.Call(Hash.TASK_VEHICLE_TEMP_ACTION, driver.Handle, vehicle.Handle, 27, 2000);
             }
 
             BeginApproach();
             InteractV.Helpers.DebugUtils.Log(config,
-                string.Format(StringTable.Cug(), k0?.Handle, k1?.Handle, k2?.Handle) +
+                string.Format(StringTable.Cug(), driver?.Handle, frontPassenger?.Handle, captor?.Handle) +
                 string.Format(StringTable.CuH(), victim?.Handle, vehicle?.Handle));
         }
 
@@ -305,9 +306,9 @@ namespace Interactions2
                 if (!IsValidPed(kidnapper)) continue;
 
                 kidnapper.BlockPermanentEvents = true;
-                // k2 is always given the pistol; other kidnappers only get it when their equipped
+                // captor is always given the pistol; other kidnappers only get it when their equipped
                 // weapon is unarmed or melee.
-                if (kidnapper.Handle == k2?.Handle)
+                if (kidnapper.Handle == captor?.Handle)
                 {
                     uint pistol = 453432689u;
                     Function.Call(Hash.GIVE_WEAPON_TO_PED, kidnapper.Handle, pistol, 99, false, true);
@@ -360,9 +361,9 @@ namespace Interactions2
                 return;
             }
 
-            // TryPromoteDriver only runs when k0 is invalid; if no replacement exists or the
+            // TryPromoteDriver only runs when driver is invalid; if no replacement exists or the
             // vehicle is undriveable, the scene aborts.
-            if (!IsValidPed(k0) && !TryPromoteDriver())
+            if (!IsValidPed(driver) && !TryPromoteDriver())
             {
                 StartAbort(StringTable.CuI());
                 return;
@@ -477,52 +478,52 @@ namespace Interactions2
 
         private void TickApproach()
         {
-            // When k1 is the same ped as k0, k1 is treated as already out so the stage does not
-            // wait on a second exit.
-            bool k1Distinct = IsValidPed(k1) && k1.Handle != k0?.Handle;
-            bool k0Out = !IsValidPed(k0) || !k0.IsInVehicle();
-            bool k1Out = k1Distinct ? !k1.IsInVehicle() : true;
-            bool k2Out = !IsValidPed(k2) || !k2.IsInVehicle();
+            // When frontPassenger is the same ped as driver, frontPassenger is treated as already
+            // out so the stage does not wait on a second exit.
+            bool frontPassengerDistinct = IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle;
+            bool driverOut = !IsValidPed(driver) || !driver.IsInVehicle();
+            bool frontPassengerOut = frontPassengerDistinct ? !frontPassenger.IsInVehicle() : true;
+            bool captorOut = !IsValidPed(captor) || !captor.IsInVehicle();
 
-            if (!k0Out && IsValidPed(k0))
+            if (!driverOut && IsValidPed(driver))
             {
-                InteractV.Helpers.PedUtils.TaskLeaveVehicle(config, k0, vehicle, 0, StringTable.Cuk());
+                InteractV.Helpers.PedUtils.TaskLeaveVehicle(config, driver, vehicle, 0, StringTable.Cuk());
             }
-            if (!k1Out && IsValidPed(k1) && k1.Handle != k0?.Handle)
+            if (!frontPassengerOut && IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle)
             {
-                InteractV.Helpers.PedUtils.TaskLeaveVehicle(config, k1, vehicle, 0, StringTable.Cuk());
+                InteractV.Helpers.PedUtils.TaskLeaveVehicle(config, frontPassenger, vehicle, 0, StringTable.Cuk());
             }
-            if (!k2Out && IsValidPed(k2))
+            if (!captorOut && IsValidPed(captor))
             {
-                InteractV.Helpers.PedUtils.TaskLeaveVehicle(config, k2, vehicle, 0, StringTable.Cuk());
+                InteractV.Helpers.PedUtils.TaskLeaveVehicle(config, captor, vehicle, 0, StringTable.Cuk());
             }
 
-            if (k0Out && IsValidPed(k0))
+            if (driverOut && IsValidPed(driver))
             {
                 if (primaryCombat == null)
                 {
-                    primaryCombat = new CombatTask(k0, -1, victim, config, BuildCombatAction(), null);
+                    primaryCombat = new CombatTask(driver, -1, victim, config, BuildCombatAction(), null);
                     primaryCombat.OnEnter();
                 }
                 primaryCombat.Process();
             }
 
-            if (k1Out && IsValidPed(k1) && k1.Handle != k0?.Handle)
+            if (frontPassengerOut && IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle)
             {
                 if (secondaryCombat == null)
                 {
-                    secondaryCombat = new CombatTask(k1, -1, victim, config, BuildCombatAction(), null);
+                    secondaryCombat = new CombatTask(frontPassenger, -1, victim, config, BuildCombatAction(), null);
                     secondaryCombat.OnEnter();
                 }
                 secondaryCombat.Process();
             }
 
-            // The threat line plays once, only after k0 and k1 are both on foot.
-            if (!threatSpoken && k0Out && k1Out && IsValidPed(k0))
+            // The threat line plays once, only after driver and frontPassenger are both on foot.
+            if (!threatSpoken && driverOut && frontPassengerOut && IsValidPed(driver))
             {
                 threatSpoken = true;
-                PedSpeech.PlaySpeech(k0, StringTable.Bkp(), StringTable.kF());
-                InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuL(), k0.Handle, victim.Handle));
+                PedSpeech.PlaySpeech(driver, StringTable.Bkp(), StringTable.kF());
+                InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuL(), driver.Handle, victim.Handle));
             }
 
             if (IsValidPed(victim))
@@ -530,7 +531,7 @@ namespace Interactions2
                 victim.BlockPermanentEvents = true;
                 Function.Call(Hash.TASK_STAND_STILL, victim.Handle, -1);
 
-                if (k0Out && k1Out && !victimSpoke)
+                if (driverOut && frontPassengerOut && !victimSpoke)
                 {
                     victimSpoke = true;
                     victimSpokeAt = Game.GameTime;
@@ -538,7 +539,7 @@ namespace Interactions2
                     InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.Cul(), victim.Handle));
                 }
 
-                Ped lookTarget = IsValidPed(k1) && k1.Handle != k0?.Handle ? k1 : k0;
+                Ped lookTarget = IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle ? frontPassenger : driver;
                 // The look-at and the plea wait PressureWaveIntervalMs after victimSpokeAt. Before
                 // the victim has spoken victimSpokeAt is 0, so the look-at can start early; the
                 // plea also needs threatSpoken.
@@ -556,9 +557,9 @@ namespace Interactions2
                 }
             }
 
-            // Moving to the hostage stage needs k2 valid, so if k2 is dead the scene stays in
+            // Moving to the hostage stage needs captor valid, so if captor is dead the scene stays in
             // Approach until a defence or abort takes over.
-            if (k0Out && k1Out && k2Out && IsValidPed(k2))
+            if (driverOut && frontPassengerOut && captorOut && IsValidPed(captor))
             {
                 BeginHostage();
             }
@@ -569,7 +570,7 @@ namespace Interactions2
             phase = KidnapStage.Intercept;
             Status = StringTable.Cum();
             hostageState = new HostageState(
-                k2, -1, victim, vehicle, config, null,
+                captor, -1, victim, vehicle, config, null,
                 HostageState.ResolutionKind.Release, StringTable.BfJ(), 25,
                 null, null, null, null, null, null, null, null, null, null, null,
                 2.5f,
@@ -588,7 +589,7 @@ namespace Interactions2
             // Kidnapper handles are excluded so the hostage logic does not react to the gang
             // itself.
             hostageState.SetExcludedHandles(excluded);
-            InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuN(), k2.Handle, victim.Handle));
+            InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuN(), captor.Handle, victim.Handle));
         }
 
         private void TickHostage()
@@ -610,9 +611,9 @@ namespace Interactions2
         {
             phase = KidnapStage.Seating;
             Status = StringTable.Cun();
-            captorReaction = new BystanderReaction(k2, 0, victim, config, true);
+            captorReaction = new BystanderReaction(captor, 0, victim, config, true);
             captorReaction.OnEnter();
-            InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuO(), k2.Handle, victim.Handle));
+            InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuO(), captor.Handle, victim.Handle));
         }
 
         private void TickReaction()
@@ -637,9 +638,9 @@ namespace Interactions2
         {
             phase = KidnapStage.Driving;
             Status = StringTable.Cuo();
-            if (IsValidPed(k2))
+            if (IsValidPed(captor))
             {
-                captorCombat = new CombatTask(k2, -1, victim, config, BuildMeleeAction(), null);
+                captorCombat = new CombatTask(captor, -1, victim, config, BuildMeleeAction(), null);
                 captorCombat.OnEnter();
             }
 
@@ -668,9 +669,9 @@ namespace Interactions2
                 // the gang or being knocked out of the seat.
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, victim.Handle, true);
                 Function.Call(Hash.SET_PED_CAN_RAGDOLL, victim.Handle, false);
-                if (IsValidPed(k2))
+                if (IsValidPed(captor))
                 {
-                    Function.Call(Hash.TASK_LOOK_AT_ENTITY, victim.Handle, k2.Handle, -1, 0, 2);
+                    Function.Call(Hash.TASK_LOOK_AT_ENTITY, victim.Handle, captor.Handle, -1, 0, 2);
                 }
                 InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.Cup(), victim.Handle, vehicle.Handle));
             }
@@ -691,29 +692,29 @@ namespace Interactions2
             captorCombat?.ExitState();
             captorCombat = null;
 
-            if (IsValidPed(k2))
+            if (IsValidPed(captor))
             {
                 // The captor takes the rear seat beside the victim; -1 below is the driver seat.
-                Function.Call(Hash.TASK_ENTER_VEHICLE, k2.Handle, vehicle.Handle, 20000, (int)captorSeat, 2f, 1, 0);
+                Function.Call(Hash.TASK_ENTER_VEHICLE, captor.Handle, vehicle.Handle, 20000, (int)captorSeat, 2f, 1, 0);
             }
-            if (IsValidPed(k1) && k1.Handle != k0?.Handle)
+            if (IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle)
             {
-                Function.Call(Hash.TASK_ENTER_VEHICLE, k1.Handle, vehicle.Handle, 20000, 0, 2f, 1, 0);
+                Function.Call(Hash.TASK_ENTER_VEHICLE, frontPassenger.Handle, vehicle.Handle, 20000, 0, 2f, 1, 0);
             }
-            if (IsValidPed(k0))
+            if (IsValidPed(driver))
             {
-                Function.Call(Hash.TASK_ENTER_VEHICLE, k0.Handle, vehicle.Handle, 20000, -1, 2f, 1, 0);
+                Function.Call(Hash.TASK_ENTER_VEHICLE, driver.Handle, vehicle.Handle, 20000, -1, 2f, 1, 0);
             }
             InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.Cuq(), captorSeat));
         }
 
         private void TickBoarding()
         {
-            bool k0In = !IsValidPed(k0) || k0.IsInVehicle(vehicle);
-            // A k1 that shares k0's handle counts as boarded, matching the approach check.
-            bool k1In = IsValidPed(k1) && k1.Handle != k0?.Handle ? k1.IsInVehicle(vehicle) : true;
-            bool k2In = !IsValidPed(k2) || k2.IsInVehicle(vehicle);
-            if (k0In && k1In && k2In)
+            bool driverIn = !IsValidPed(driver) || driver.IsInVehicle(vehicle);
+            // A frontPassenger that shares driver's handle counts as boarded, matching the approach check.
+            bool frontPassengerIn = IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle ? frontPassenger.IsInVehicle(vehicle) : true;
+            bool captorIn = !IsValidPed(captor) || captor.IsInVehicle(vehicle);
+            if (driverIn && frontPassengerIn && captorIn)
             {
                 BeginDrive();
             }
@@ -723,12 +724,12 @@ namespace Interactions2
         {
             phase = KidnapStage.Releasing;
             Status = StringTable.CuR();
-            if (IsValidPed(k0) && vehicle != null && vehicle.Exists())
+            if (IsValidPed(driver) && vehicle != null && vehicle.Exists())
             {
-                Function.Call(Hash.SET_DRIVER_ABILITY, k0.Handle, 1f);
-                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, k0.Handle, 1f);
+                Function.Call(Hash.SET_DRIVER_ABILITY, driver.Handle, 1f);
+                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, driver.Handle, 1f);
                 vehicle.IsEngineRunning = true;
-                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, k0.Handle, vehicle.Handle,
+                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle,
                     destination.X, destination.Y, destination.Z, pointingRadius, 0,
                     vehicle.Model.Hash, VehicleDrivingFlagsAvoidingCars, 15f, true);
                 InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.Cur(), destination.X, destination.Y, pointingRadius));
@@ -754,14 +755,14 @@ namespace Interactions2
             TickPressure();
 
             // A promoted driver gets the drive order once it sits in the driver seat.
-            if (driveOrderPending && IsValidPed(k0) && IsValidVehicle(vehicle) &&
-                vehicle.Driver == k0)
+            if (driveOrderPending && IsValidPed(driver) && IsValidVehicle(vehicle) &&
+                vehicle.Driver == driver)
             {
                 driveOrderPending = false;
                 vehicle.IsEngineRunning = true;
-                Function.Call(Hash.SET_DRIVER_ABILITY, k0.Handle, 1f);
-                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, k0.Handle, 1f);
-                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, k0.Handle, vehicle.Handle,
+                Function.Call(Hash.SET_DRIVER_ABILITY, driver.Handle, 1f);
+                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, driver.Handle, 1f);
+                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle,
                     destination.X, destination.Y, destination.Z, pointingRadius, 0,
                     vehicle.Model.Hash, VehicleDrivingFlagsAvoidingCars, 15f, true);
             }
@@ -1043,7 +1044,7 @@ namespace Interactions2
             // Reset so TickAbort issues the re-entry and drive orders once each.
             abortReentryIssued = false;
             abortDriveIssued = false;
-            if (!IsValidPed(k0))
+            if (!IsValidPed(driver))
             {
                 TryPromoteDriver();
             }
@@ -1079,34 +1080,34 @@ namespace Interactions2
             if (!abortReentryIssued)
             {
                 abortReentryIssued = true;
-                if (IsValidPed(k0))
+                if (IsValidPed(driver))
                 {
-                    Function.Call(Hash.TASK_ENTER_VEHICLE, k0.Handle, vehicle.Handle, 20000, -1, 2f, 1, 0);
+                    Function.Call(Hash.TASK_ENTER_VEHICLE, driver.Handle, vehicle.Handle, 20000, -1, 2f, 1, 0);
                 }
-                if (IsValidPed(k1) && k1.Handle != k0?.Handle)
+                if (IsValidPed(frontPassenger) && frontPassenger.Handle != driver?.Handle)
                 {
-                    Function.Call(Hash.TASK_ENTER_VEHICLE, k1.Handle, vehicle.Handle, 20000, 0, 2f, 1, 0);
+                    Function.Call(Hash.TASK_ENTER_VEHICLE, frontPassenger.Handle, vehicle.Handle, 20000, 0, 2f, 1, 0);
                 }
-                // k2 is skipped when it shares a handle with k0 or k1 so a shared ped gets only
-                // one seat order.
-                if (IsValidPed(k2) && k2.Handle != k0?.Handle && k2.Handle != k1?.Handle)
+                // captor is skipped when it shares a handle with driver or frontPassenger so a shared
+                // ped gets only one seat order.
+                if (IsValidPed(captor) && captor.Handle != driver?.Handle && captor.Handle != frontPassenger?.Handle)
                 {
-                    Function.Call(Hash.TASK_ENTER_VEHICLE, k2.Handle, vehicle.Handle, 20000, 2, 2f, 1, 0);
+                    Function.Call(Hash.TASK_ENTER_VEHICLE, captor.Handle, vehicle.Handle, 20000, 2, 2f, 1, 0);
                 }
                 InteractV.Helpers.DebugUtils.Log(config, StringTable.CVa());
             }
 
-            // The drive order waits until k0 is actually in the car and is issued only once.
-            if (!abortDriveIssued && IsValidPed(k0) && k0.IsInVehicle(vehicle))
+            // The drive order waits until driver is actually in the car and is issued only once.
+            if (!abortDriveIssued && IsValidPed(driver) && driver.IsInVehicle(vehicle))
             {
                 abortDriveIssued = true;
                 vehicle.IsEngineRunning = true;
-                Function.Call(Hash.SET_DRIVER_ABILITY, k0.Handle, 1f);
-                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, k0.Handle, 1f);
-                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, k0.Handle, vehicle.Handle,
+                Function.Call(Hash.SET_DRIVER_ABILITY, driver.Handle, 1f);
+                Function.Call(Hash.SET_DRIVER_AGGRESSIVENESS, driver.Handle, 1f);
+                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle,
                     destination.X, destination.Y, destination.Z, pointingRadius, 0,
                     vehicle.Model.Hash, VehicleDrivingFlagsAvoidingCars, 15f, true);
-                InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CVB(), k0.Handle));
+                InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CVB(), driver.Handle));
             }
 
             Ped playerNow = Game.Player.Character;
@@ -1130,12 +1131,12 @@ namespace Interactions2
         {
             if (vehicle == null || !vehicle.Exists() || !vehicle.IsDriveable) return false;
 
-            // Picks the first live kidnapper in list order, which may already be k1 or k2, so one
-            // ped can end up holding two roles.
-            Ped replacement = kidnappers.FirstOrDefault(k => k != null && k.Exists() && !k.IsDead && k.Handle != k0?.Handle);
+            // Picks the first live kidnapper in list order, which may already be frontPassenger or
+            // captor, so one ped can end up holding two roles.
+            Ped replacement = kidnappers.FirstOrDefault(k => k != null && k.Exists() && !k.IsDead && k.Handle != driver?.Handle);
             if (replacement == null) return false;
 
-            k0 = replacement;
+            driver = replacement;
             InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CVc(), replacement.Handle));
             // Only the Releasing stage (the drive) re-tasks the new driver into the seat; in
             // earlier stages the next Begin method issues seat orders itself.
