@@ -46,8 +46,8 @@ namespace Interactions {
         private int nextForceStepTime;
         private const int ForceStepInterval = 5000;
         /// <summary>
-        /// This literal matches the value hard-coded in TryForceSceneStep: a 6% chance each time
-        /// the 5000 ms interval comes round.
+        /// The chance TryForceSceneStep rolls against: a 6% chance each time the 5000 ms interval
+        /// comes round.
         /// </summary>
         private const int ForceStepChancePercent = 6;
         private bool signalled;
@@ -63,26 +63,25 @@ namespace Interactions {
         /// Parameters by position: vehicle, pickup distance, anim dictionary, clip, interaction,
         /// wait-for-vehicle, hold-last-frame, passive, config.
         /// </summary>
-        public ArrestTransportState2(Ped aa, int ab, Vehicle ac = null, float ad = 50f, string ae = "mp_bank_heist_1", string af = "prone_r_loop", Interaction ag = null, bool ah = true, bool ai = false, bool aj = false, Config ak = null)
-            : base(aa, ab)
+        public ArrestTransportState2(Ped ped, int id, Vehicle vehicle = null, float pickupDistance = 50f, string animDict = "mp_bank_heist_1", string animName = "prone_r_loop", Interaction interaction = null, bool waitForVehicle = true, bool holdLastFrame = false, bool isPassive = false, Config config = null)
+            : base(ped, id)
         {
-            this.vehicle = ac;
-            this.pickupDistance = ad;
-            this.animDict = ae;
-            this.animName = af;
-            this.interaction = ag;
-            this.waitForVehicle = ah;
-            this.holdLastFrame = ai;
-            this.isPassive = aj;
-            this.config = ak;
+            this.vehicle = vehicle;
+            this.pickupDistance = pickupDistance;
+            this.animDict = animDict;
+            this.animName = animName;
+            this.interaction = interaction;
+            this.waitForVehicle = waitForVehicle;
+            this.holdLastFrame = holdLastFrame;
+            this.isPassive = isPassive;
+            this.config = config;
         }
 
         public override void OnEnter()
         {
             AnimUtils.LoadAnimDict(this.animDict);
             this.Status = Localization.StringTable.GetString12073();
-            bool flag = this.Ped != null && this.Ped.Exists();
-            if (flag)
+            if (this.Ped != null && this.Ped.Exists())
             {
                 BlockPermanentEventsForState();
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, new InputArgument[]
@@ -101,20 +100,14 @@ namespace Interactions {
                 this.Ped.CanBeTargetted = false;
             }
 
-            bool flag2 = !this.isPassive;
-
-            if (flag2)
+            if (!this.isPassive)
             {
-                bool flag3 = this.vehicle == null || !this.vehicle.Exists();
-                if (flag3)
+                if (this.vehicle == null || !this.vehicle.Exists())
                 {
                     this.TryAcquireVehicle();
-                    bool flag4 = this.vehicle != null;
-                    if (flag4)
+                    if (this.vehicle != null)
                     {
-                        bool flag5 = this.interaction != null;
-
-                        if (flag5)
+                        if (this.interaction != null)
                         {
                             // A vehicle acquired on entry is published to the interaction and a
                             // seat is reserved for the suspect. TryAcquireVehicle already reserves
@@ -147,10 +140,9 @@ namespace Interactions {
         /// </summary>
         private bool TryForceSceneStep()
         {
-            bool flag = Game.GameTime < this.nextForceStepTime;
             bool result;
 
-            if (flag)
+            if (Game.GameTime < this.nextForceStepTime)
             {
                 result = false;
             }
@@ -159,34 +151,26 @@ namespace Interactions {
                 // The timer is pushed forward before any early return, so a failed roll or a
                 // missing scene still waits a full interval before the next attempt.
                 this.nextForceStepTime = Game.GameTime + ArrestTransportState2.ForceStepInterval;
-                bool flag2 = this.interaction == null || this.interaction.SceneExecutor == null;
-
-                if (flag2)
+                if (this.interaction == null || this.interaction.SceneExecutor == null)
                 {
                     result = false;
                 }
                 else
                 {
                     Ped leaderB = this.interaction.LeaderB;
-                    bool flag3 = leaderB == null || !leaderB.Exists() || leaderB.IsDead;
-
-                    if (flag3)
+                    if (leaderB == null || !leaderB.Exists() || leaderB.IsDead)
                     {
                         result = false;
                     }
                     else
                     {
-                        bool isPlayer = leaderB.IsPlayer;
-                        if (isPlayer)
+                        if (leaderB.IsPlayer)
                         {
                             result = false;
                         }
                         else
                         {
-                            int num = ArrestTransportState2.random.Next(100);
-                            bool flag4 = num >= 6;
-
-                            if (flag4)
+                            if (ArrestTransportState2.random.Next(100) >= ArrestTransportState2.ForceStepChancePercent)
                             {
                                 result = false;
                             }
@@ -195,9 +179,7 @@ namespace Interactions {
                                 // The suspect's tasks are cleared before the step is requested,
                                 // even if the executor then declines.
                                 this.Ped.Task.ClearAll();
-                                bool flag5 = this.interaction.SceneExecutor.TryForceStep(Localization.StringTable.GetString12076());
-
-                                if (flag5)
+                                if (this.interaction.SceneExecutor.TryForceStep(Localization.StringTable.GetString12076()))
                                 {
                                     this.Status = Localization.StringTable.GetString12077();
                                     this.IsDone = true;
@@ -229,27 +211,19 @@ namespace Interactions {
             collector.candidates = new List<Vehicle>();
             collector.vehicleHandles = new HashSet<int>();
 
-            bool flag = this.interaction != null;
-
-            if (flag)
+            if (this.interaction != null)
             {
                 collector.TryAddVehicle(this.interaction.CopEntryVehicle);
                 collector.TryAddVehicle(this.interaction.BackupPatrolVehicle);
                 collector.TryAddVehicle(this.interaction.TransportVehicle);
-                bool flag2 = this.interaction.LeaderA != null && this.interaction.LeaderA.Exists();
-
-                if (flag2)
+                if (this.interaction.LeaderA != null && this.interaction.LeaderA.Exists())
                 {
-                    bool flag3 = this.interaction.LeaderA.IsInVehicle();
-
-                    if (flag3)
+                    if (this.interaction.LeaderA.IsInVehicle())
                     {
                         collector.TryAddVehicle(this.interaction.LeaderA.CurrentVehicle);
                     }
 
-                    bool flag4 = this.interaction.LeaderA.LastVehicle != null;
-
-                    if (flag4)
+                    if (this.interaction.LeaderA.LastVehicle != null)
                     {
                         collector.TryAddVehicle(this.interaction.LeaderA.LastVehicle);
                     }
@@ -275,12 +249,11 @@ namespace Interactions {
         /// patrol or cop entry vehicle. Its TransportVehicle is not checked. Without an
         /// interaction, nothing counts as claimed.
         /// </summary>
-        private bool IsClaimedByOtherInteraction(Vehicle aa)
+        private bool IsClaimedByOtherInteraction(Vehicle candidate)
         {
-            bool flag = this.interaction == null;
             bool result;
 
-            if (flag)
+            if (this.interaction == null)
             {
                 result = false;
             }
@@ -288,19 +261,15 @@ namespace Interactions {
             {
                 foreach (Interaction other in global::Support.PedQuery.ActiveInteractions)
                 {
-                    bool flag2 = other == null || other == this.interaction;
-                    if (!flag2)
+                    if (!(other == null || other == this.interaction))
                     {
-                        bool flag3 = other.BackupPatrolVehicle != null && other.BackupPatrolVehicle.Exists() && other.BackupPatrolVehicle.Handle == aa.Handle;
-                        if (flag3)
+                        if (other.BackupPatrolVehicle != null && other.BackupPatrolVehicle.Exists() && other.BackupPatrolVehicle.Handle == candidate.Handle)
                         {
                             result = true;
                             return result;
                         }
 
-                        bool flag4 = other.CopEntryVehicle != null && other.CopEntryVehicle.Exists() && other.CopEntryVehicle.Handle == aa.Handle;
-
-                        if (flag4)
+                        if (other.CopEntryVehicle != null && other.CopEntryVehicle.Exists() && other.CopEntryVehicle.Handle == candidate.Handle)
                         {
                             result = true;
                             return result;
@@ -316,15 +285,11 @@ namespace Interactions {
 
         public override void Process()
         {
-            bool flag = !this.isPassive;
-
-            if (flag)
+            if (!this.isPassive)
             {
                 // The timeout ends the state and also requests that the whole sequence end, which
                 // sets it apart from a normal pickup.
-                bool flag2 = Game.GameTime - this.StartTime > this.timeoutMs;
-
-                if (flag2)
+                if (Game.GameTime - this.StartTime > this.timeoutMs)
                 {
                     this.Status = Localization.StringTable.GetString12078();
                     this.IsDone = true;
@@ -332,52 +297,40 @@ namespace Interactions {
                     return;
                 }
 
-                bool flag3 = this.TryForceSceneStep();
-                if (flag3)
+                if (this.TryForceSceneStep())
                 {
                     return;
                 }
             }
 
-            bool flag4 = !this.isPassive;
-
-            if (flag4)
+            if (!this.isPassive)
             {
-                bool flag5 = this.vehicle == null || !this.vehicle.Exists();
-
-                if (flag5)
+                if (this.vehicle == null || !this.vehicle.Exists())
                 {
                     // Searching again is limited to once every 5 s. The one exception is right
                     // after the transport signal window ends, so the fallback search runs without
                     // waiting out the interval.
-                    bool flag6 = (this.signalled && Game.GameTime >= this.signalEndTime) || Game.GameTime >= this.nextSearchTime;
-
-                    if (flag6)
+                    if ((this.signalled && Game.GameTime >= this.signalEndTime) || Game.GameTime >= this.nextSearchTime)
                     {
                         this.nextSearchTime = Game.GameTime + 5000;
                         this.TryAcquireVehicle();
                     }
 
-                    bool flag8 = this.vehicle == null || !this.vehicle.Exists();
-                    if (flag8)
+                    if (this.vehicle == null || !this.vehicle.Exists())
                     {
                         this.Status = Localization.StringTable.GetString12079();
                     }
                 }
             }
 
-            bool flag9 = !this.animStarted;
-
-            if (flag9)
+            if (!this.animStarted)
             {
                 // The prone clip may not be tasked for several ticks while its dictionary streams
                 // in; the vehicle logic below keeps running during that time.
-                bool flag10 = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
+                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
                 {
                     this.animDict
-                });
-
-                if (flag10)
+                }))
                 {
                     Function.Call(Hash.TASK_PLAY_ANIM, new InputArgument[]
                     {
@@ -402,26 +355,20 @@ namespace Interactions {
                 // Without holding the last frame the clip is looped with flag 1, and it is tasked
                 // again whenever something interrupts it. With holdLastFrame the ped is left as it
                 // ends.
-                bool flag11 = !this.holdLastFrame;
-
-                if (flag11)
+                if (!this.holdLastFrame)
                 {
-                    bool flag12 = !Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, new InputArgument[]
+                    if (!Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, new InputArgument[]
                     {
                         this.Ped.Handle,
                         this.animDict,
                         this.animName,
                         3
-                    });
-
-                    if (flag12)
+                    }))
                     {
-                        bool flag13 = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
+                        if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
                         {
                             this.animDict
-                        });
-
-                        if (flag13)
+                        }))
                         {
                             Function.Call(Hash.TASK_PLAY_ANIM, new InputArgument[]
                             {
@@ -442,18 +389,14 @@ namespace Interactions {
                 }
             }
 
-            bool flag14 = this.waitForVehicle && !this.reachedVehicle && this.vehicle != null && this.vehicle.Exists();
-
-            if (flag14)
+            if (this.waitForVehicle && !this.reachedVehicle && this.vehicle != null && this.vehicle.Exists())
             {
                 float distance = this.vehicle.Position.DistanceTo(this.Ped.Position);
                 this.Status = string.Format(Localization.StringTable.GetString12082(), distance, this.pickupDistance);
 
                 // An approach only counts as progress when it is at least 1.2 m closer than the
                 // best seen so far, so jitter does not keep resetting the stall timer.
-                bool flag15 = distance < this.bestDistance - 1.2f;
-
-                if (flag15)
+                if (distance < this.bestDistance - 1.2f)
                 {
                     this.bestDistance = distance;
                     this.lastProgressTime = Game.GameTime;
@@ -463,8 +406,7 @@ namespace Interactions {
                     // The first sample only sets the baseline without counting as progress,
                     // because distance can never be below float.MaxValue minus 1.2 by enough to
                     // matter.
-                    bool flag16 = this.bestDistance == float.MaxValue;
-                    if (flag16)
+                    if (this.bestDistance == float.MaxValue)
                     {
                         this.bestDistance = distance;
                     }
@@ -473,30 +415,23 @@ namespace Interactions {
                 // Drive orders repeat every 2.5 s while the vehicle is farther than
                 // max(pickupDistance + 5, 22). With the default 50 m that is 55 m; with 10 m it is
                 // 22 m.
-                bool flag17 = Game.GameTime >= this.nextDriveOrderTime && distance > Math.Max(this.pickupDistance + 5f, 22f);
-
-                if (flag17)
+                if (Game.GameTime >= this.nextDriveOrderTime && distance > Math.Max(this.pickupDistance + 5f, 22f))
                 {
                     this.nextDriveOrderTime = Game.GameTime + 2500;
                     this.OrderDriveTowardsLeader(this.vehicle);
                 }
 
-                bool flag19 = Game.GameTime >= this.nextReassignCheckTime;
-
-                if (flag19)
+                if (Game.GameTime >= this.nextReassignCheckTime)
                 {
                     this.nextReassignCheckTime = Game.GameTime + 3000;
                     // Every 3 s the vehicle is replaced if it is beyond 120 m, or beyond 85 m with
                     // no 1.2 m gain in the last 7 s.
-                    bool flag20 = Game.GameTime - this.lastProgressTime > 7000;
-                    bool flag21 = distance > 120f;
-                    bool flag22 = distance > 85f && flag20;
-                    bool flag23 = flag21 || flag22;
-
-                    if (flag23)
+                    bool noRecentProgress = Game.GameTime - this.lastProgressTime > 7000;
+                    bool beyondMaxRange = distance > 120f;
+                    bool farAndStalled = distance > 85f && noRecentProgress;
+                    if (beyondMaxRange || farAndStalled)
                     {
-                        bool flag24 = this.TryReassignVehicle();
-                        if (flag24)
+                        if (this.TryReassignVehicle())
                         {
                             this.bestDistance = float.MaxValue;
                             this.lastProgressTime = Game.GameTime;
@@ -509,10 +444,10 @@ namespace Interactions {
 
                 // Arrival means within 10 m whatever the speed, or inside pickupDistance while
                 // moving under 2 m/s.
-                bool flag25 = distance < 10f;
-                bool flag26 = distance < this.pickupDistance && this.vehicle.Speed < 2f;
+                bool withinArrivalRange = distance < 10f;
+                bool slowInsidePickup = distance < this.pickupDistance && this.vehicle.Speed < 2f;
 
-                if (flag25 || flag26)
+                if (withinArrivalRange || slowInsidePickup)
                 {
                     this.reachedVehicle = true;
                     this.IsDone = true;
@@ -521,14 +456,11 @@ namespace Interactions {
                 }
             }
 
-            bool flag27 = this.isPassive;
-
-            if (flag27)
+            if (this.isPassive)
             {
-                bool flag28 = this.animStarted;
                 string status;
 
-                if (flag28)
+                if (this.animStarted)
                 {
                     status = Localization.StringTable.GetString12085();
                 }
@@ -543,9 +475,7 @@ namespace Interactions {
 
             // When not waiting for a vehicle, the state ends after its base Duration. When
             // waiting, only arrival, a forced step or the timeout can end it.
-            bool flag29 = !this.waitForVehicle && Game.GameTime - this.StartTime > this.Duration;
-
-            if (flag29)
+            if (!this.waitForVehicle && Game.GameTime - this.StartTime > this.Duration)
             {
                 this.IsDone = true;
                 this.Status = Localization.StringTable.GetString12086();
@@ -554,8 +484,7 @@ namespace Interactions {
 
         public override void OnExit()
         {
-            bool flag = this.Ped != null && this.Ped.Exists();
-            if (flag)
+            if (this.Ped != null && this.Ped.Exists())
             {
                 this.Ped.CanBeTargetted = true;
             }
@@ -574,10 +503,9 @@ namespace Interactions {
         /// </summary>
         private bool TryAcquireVehicle()
         {
-            bool flag = this.interaction != null && this.interaction.TransportVehicle != null && this.interaction.TransportVehicle.Exists() && this.interaction.TransportVehicle.IsDriveable && global::Support.VehicleClassifier.IsVehicleOperational(this.interaction.TransportVehicle) && this.HasSeatForSuspect(this.interaction.TransportVehicle);
             bool result;
 
-            if (flag)
+            if (this.interaction != null && this.interaction.TransportVehicle != null && this.interaction.TransportVehicle.Exists() && this.interaction.TransportVehicle.IsDriveable && global::Support.VehicleClassifier.IsVehicleOperational(this.interaction.TransportVehicle) && this.HasSeatForSuspect(this.interaction.TransportVehicle))
             {
                 this.vehicle = this.interaction.TransportVehicle;
                 TransportSeatRegistry.Reserve(this.vehicle, this.Ped, null);
@@ -586,22 +514,16 @@ namespace Interactions {
             else
             {
                 Vehicle candidate = this.FindCandidateVehicle();
-                bool flag2 = candidate != null;
-
-                if (flag2)
+                if (candidate != null)
                 {
                     this.vehicle = candidate;
-                    bool flag3 = this.interaction != null;
-
-                    if (flag3)
+                    if (this.interaction != null)
                     {
                         this.interaction.TransportVehicle = candidate;
                         TransportSeatRegistry.Reserve(candidate, this.Ped, null);
                         // An existing NPC driver is reused and sent off at once. Otherwise an idle
                         // ally or LeaderA is sent to get in and drive.
-                        bool flag4 = candidate.Driver != null && candidate.Driver.Exists() && candidate.Driver.IsAlive && !candidate.Driver.IsPlayer;
-
-                        if (flag4)
+                        if (candidate.Driver != null && candidate.Driver.Exists() && candidate.Driver.IsAlive && !candidate.Driver.IsPlayer)
                         {
                             this.interaction.TransportDriver = candidate.Driver;
                             this.PrepareDriver(candidate.Driver);
@@ -617,20 +539,16 @@ namespace Interactions {
                 }
                 else
                 {
-                    bool flag5 = !this.signalled;
-
-                    if (flag5)
+                    if (!this.signalled)
                     {
                         this.SignalForTransport();
                         this.signalled = true;
-                        this.signalEndTime = Game.GameTime + 2200;
+                        this.signalEndTime = Game.GameTime + ArrestTransportState2.SignalDuration;
                         result = false;
                     }
                     else
                     {
-                        bool flag6 = Game.GameTime < this.signalEndTime;
-
-                        if (flag6)
+                        if (Game.GameTime < this.signalEndTime)
                         {
                             result = false;
                         }
@@ -639,9 +557,7 @@ namespace Interactions {
                             // A fallback vehicle is only stored locally. It is not written to the
                             // interaction, its seat is not reserved, and no driver is ordered.
                             Vehicle fallback = this.FindFallbackVehicle();
-                            bool flag7 = fallback != null;
-
-                            if (flag7)
+                            if (fallback != null)
                             {
                                 this.vehicle = fallback;
                                 result = true;
@@ -663,49 +579,43 @@ namespace Interactions {
         /// conditions. That ped becomes the transport driver and is sent to enter the driver's
         /// seat. Returns false when nobody qualifies.
         /// </summary>
-        private bool AssignAllyDriver(Vehicle aa)
+        private bool AssignAllyDriver(Vehicle transport)
         {
-            bool flag = aa == null || !aa.Exists() || this.interaction == null;
             bool result;
 
-            if (flag)
+            if (transport == null || !transport.Exists() || this.interaction == null)
             {
                 result = false;
             }
             else
             {
-                Ped ped = null;
+                Ped driver = null;
                 foreach (Ally ally in this.interaction.AlliesA)
                 {
-                    bool flag3 = ally != null && ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive && !ally.Ped.IsPlayer && !ally.Ped.IsInVehicle();
-                    if (flag3)
+                    if (ally != null && ally.Ped != null && ally.Ped.Exists() && ally.Ped.IsAlive && !ally.Ped.IsPlayer && !ally.Ped.IsInVehicle())
                     {
-                        ped = ally.Ped;
+                        driver = ally.Ped;
                         break;
                     }
                 }
 
-                bool flag4 = ped == null && this.interaction.LeaderA != null && this.interaction.LeaderA.Exists() && this.interaction.LeaderA.IsAlive && !this.interaction.LeaderA.IsPlayer && !this.interaction.LeaderA.IsInVehicle();
-
-                if (flag4)
+                if (driver == null && this.interaction.LeaderA != null && this.interaction.LeaderA.Exists() && this.interaction.LeaderA.IsAlive && !this.interaction.LeaderA.IsPlayer && !this.interaction.LeaderA.IsInVehicle())
                 {
-                    ped = this.interaction.LeaderA;
+                    driver = this.interaction.LeaderA;
                 }
 
-                bool flag5 = ped == null;
-
-                if (flag5)
+                if (driver == null)
                 {
                     result = false;
                 }
                 else
                 {
-                    this.interaction.TransportVehicle = aa;
-                    this.interaction.TransportDriver = ped;
-                    TransportSeatRegistry.Reserve(aa, this.Ped, null);
-                    this.PrepareDriver(ped);
-                    ped.Task.ClearAll();
-                    ped.Task.EnterVehicle(aa, VehicleSeat.Driver, -1, 2f, EnterVehicleFlags.None);
+                    this.interaction.TransportVehicle = transport;
+                    this.interaction.TransportDriver = driver;
+                    TransportSeatRegistry.Reserve(transport, this.Ped, null);
+                    this.PrepareDriver(driver);
+                    driver.Task.ClearAll();
+                    driver.Task.EnterVehicle(transport, VehicleSeat.Driver, -1, 2f, EnterVehicleFlags.None);
                     result = true;
                 }
             }
@@ -719,36 +629,30 @@ namespace Interactions {
         /// </summary>
         private void SignalForTransport()
         {
-            bool flag = this.interaction == null || this.interaction.LeaderA == null;
-
-            if (!flag)
+            if (!(this.interaction == null || this.interaction.LeaderA == null))
             {
                 Ped leaderA = this.interaction.LeaderA;
-                bool flag2 = leaderA == null || !leaderA.Exists() || !leaderA.IsAlive || leaderA.IsPlayer;
-
-                if (!flag2)
+                if (!(leaderA == null || !leaderA.Exists() || !leaderA.IsAlive || leaderA.IsPlayer))
                 {
                     global::Support.PedSpeech.PlaySpeech(leaderA, Localization.StringTable.SignalSpeechName(), Localization.StringTable.SignalSpeechParams());
-                    string text = Localization.StringTable.SignalAnimDict();
+                    string signalAnimDict = Localization.StringTable.SignalAnimDict();
                     Function.Call(Hash.REQUEST_ANIM_DICT, new InputArgument[]
                     {
-                        text
+                        signalAnimDict
                     });
-                    bool flag3 = Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
+                    if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
                     {
-                        text
-                    });
-
-                    if (flag3)
+                        signalAnimDict
+                    }))
                     {
                         Function.Call(Hash.TASK_PLAY_ANIM, new InputArgument[]
                         {
                             leaderA.Handle,
-                            text,
+                            signalAnimDict,
                             Localization.StringTable.SignalAnimName(),
                             8f,
                             -8f,
-                            2200,
+                            ArrestTransportState2.SignalDuration,
                             49,
                             0f,
                             0,
@@ -774,24 +678,19 @@ namespace Interactions {
             Ped driver = this.interaction?.TransportDriver;
 
             Vehicle candidate = this.FindCandidateVehicle();
-            bool flag = candidate != null && candidate.Exists();
-
-            if (flag)
+            if (candidate != null && candidate.Exists())
             {
-                bool flag2 = this.vehicle == null || !this.vehicle.Exists() || candidate.Handle != this.vehicle.Handle;
-
-                if (flag2)
+                if (this.vehicle == null || !this.vehicle.Exists() || candidate.Handle != this.vehicle.Handle)
                 {
                     this.ReleaseVehicle(previousVehicle, driver, candidate);
                     this.vehicle = candidate;
-                    bool flag3 = this.interaction != null;
-                    if (flag3)
+                    if (this.interaction != null)
                     {
                         this.interaction.TransportVehicle = candidate;
                         TransportSeatRegistry.Reserve(candidate, this.Ped, null);
-                        bool flag4 = candidate.Driver != null && candidate.Driver.Exists() && candidate.Driver.IsAlive && !candidate.Driver.IsPlayer;
+                        bool hasNpcDriver = candidate.Driver != null && candidate.Driver.Exists() && candidate.Driver.IsAlive && !candidate.Driver.IsPlayer;
 
-                        if (flag4)
+                        if (hasNpcDriver)
                         {
                             this.interaction.TransportDriver = candidate.Driver;
                         }
@@ -800,7 +699,7 @@ namespace Interactions {
                         // null.
                         this.PrepareDriver(candidate.Driver);
                         this.OrderDriveTowardsLeader(candidate);
-                        if (!flag4)
+                        if (!hasNpcDriver)
                         {
                             this.AssignAllyDriver(candidate);
                         }
@@ -812,9 +711,7 @@ namespace Interactions {
             }
 
             Vehicle fallback = this.FindFallbackVehicle();
-            bool flag5 = fallback != null && fallback.Exists();
-
-            if (flag5)
+            if (fallback != null && fallback.Exists())
             {
                 this.ReleaseVehicle(previousVehicle, driver, fallback);
                 this.vehicle = fallback;
@@ -825,27 +722,26 @@ namespace Interactions {
             return false;
         }
 
-        private void PrepareDriver(Ped aa)
+        private void PrepareDriver(Ped driver)
         {
-            bool flag = aa == null || !aa.Exists() || aa.IsDead || aa.IsPlayer;
-            if (!flag)
+            if (!(driver == null || !driver.Exists() || driver.IsDead || driver.IsPlayer))
             {
-                aa.BlockPermanentEvents = true;
+                driver.BlockPermanentEvents = true;
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, new InputArgument[]
                 {
-                    aa.Handle,
+                    driver.Handle,
                     true
                 });
-                PedUtils.SetupLawPed(aa);
+                PedUtils.SetupLawPed(driver);
                 Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, new InputArgument[]
                 {
-                    aa.Handle,
+                    driver.Handle,
                     5,
                     false
                 });
                 Function.Call(Hash.SET_PED_KEEP_TASK, new InputArgument[]
                 {
-                    aa.Handle,
+                    driver.Handle,
                     true
                 });
             }
@@ -856,26 +752,22 @@ namespace Interactions {
         /// driver who is the player, LeaderA or an ally of A is left alone. Nothing is done when
         /// the old vehicle is missing or is the one being switched to.
         /// </summary>
-        private void ReleaseVehicle(Vehicle aa, Ped ab, Vehicle ac)
+        private void ReleaseVehicle(Vehicle oldVehicle, Ped oldDriver, Vehicle newVehicle)
         {
-            bool flag = aa == null || !aa.Exists();
-            if (!flag)
+            if (!(oldVehicle == null || !oldVehicle.Exists()))
             {
-                bool flag2 = ac != null && ac.Exists() && aa.Handle == ac.Handle;
-                if (!flag2)
+                if (!(newVehicle != null && newVehicle.Exists() && oldVehicle.Handle == newVehicle.Handle))
                 {
-                    bool flag3 = ab != null && ab.Exists() && !ab.IsPlayer && (this.interaction == null || !this.interaction.IsHandleTeamA(ab.Handle));
-
-                    if (flag3)
+                    if (oldDriver != null && oldDriver.Exists() && !oldDriver.IsPlayer && (this.interaction == null || !this.interaction.IsHandleTeamA(oldDriver.Handle)))
                     {
-                        ab.BlockPermanentEvents = false;
-                        ab.IsPersistent = false;
-                        ab.MarkAsNoLongerNeeded();
+                        oldDriver.BlockPermanentEvents = false;
+                        oldDriver.IsPersistent = false;
+                        oldDriver.MarkAsNoLongerNeeded();
                     }
 
-                    aa.IsSirenActive = false;
-                    aa.IsPersistent = false;
-                    aa.MarkAsNoLongerNeeded();
+                    oldVehicle.IsSirenActive = false;
+                    oldVehicle.IsPersistent = false;
+                    oldVehicle.MarkAsNoLongerNeeded();
                 }
             }
         }
@@ -890,23 +782,20 @@ namespace Interactions {
             return global::Support.ReactionStateFactory.FindVehicleForPed(this.interaction, this.interaction.LeaderB, null, null);
         }
 
-        private void OrderDriveTowardsLeader(Vehicle aa)
+        private void OrderDriveTowardsLeader(Vehicle transport)
         {
-            bool flag = this.interaction == null || this.interaction.LeaderB == null || !this.interaction.LeaderB.Exists();
-            if (!flag)
+            if (!(this.interaction == null || this.interaction.LeaderB == null || !this.interaction.LeaderB.Exists()))
             {
-                bool flag2 = aa == null || !aa.Exists();
-                if (!flag2)
+                if (!(transport == null || !transport.Exists()))
                 {
-                    Ped driver = aa.Driver;
-                    bool flag3 = driver == null || !driver.Exists() || !driver.IsAlive || driver.IsPlayer;
+                    Ped driver = transport.Driver;
+                    bool noNpcDriver = driver == null || !driver.Exists() || !driver.IsAlive || driver.IsPlayer;
 
                     // When there is no living NPC driver, LeaderA is only recorded as the driver; no
                     // drive task is issued on this call.
-                    if (flag3)
+                    if (noNpcDriver)
                     {
-                        bool flag4 = this.interaction.LeaderA != null && this.interaction.LeaderA.Exists() && this.interaction.LeaderA.IsAlive;
-                        if (flag4)
+                        if (this.interaction.LeaderA != null && this.interaction.LeaderA.Exists() && this.interaction.LeaderA.IsAlive)
                         {
                             this.interaction.TransportDriver = this.interaction.LeaderA;
                         }
@@ -919,11 +808,10 @@ namespace Interactions {
                         // The target is 9 m from LeaderB on the side the vehicle approaches from,
                         // measured flat. If vehicle and leader overlap within 0.1 m, a random
                         // horizontal direction is used.
-                        Vector3 to = aa.Position - position;
+                        Vector3 to = transport.Position - position;
                         to.Z = 0f;
 
-                        bool flag5 = to.Length() > 0.1f;
-                        if (flag5)
+                        if (to.Length() > 0.1f)
                         {
                             to.Normalize();
                         }
@@ -933,12 +821,12 @@ namespace Interactions {
                         }
 
                         Vector3 pos = position + to * 9f;
-                        Vector3 position2 = pos;
+                        Vector3 driveTarget = pos;
 
                         OutputArgument nodePosition = new OutputArgument();
                         OutputArgument direction = new OutputArgument();
 
-                        bool flag6 = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, new InputArgument[]
+                        bool foundRoadNode = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, new InputArgument[]
                         {
                             pos.X,
                             pos.Y,
@@ -953,9 +841,9 @@ namespace Interactions {
                         // The target snaps to the nearest road node when there is one, so the
                         // drive target is on the road network. Otherwise the raw offset point is
                         // used.
-                        if (flag6)
+                        if (foundRoadNode)
                         {
-                            position2 = nodePosition.GetResult<Vector3>();
+                            driveTarget = nodePosition.GetResult<Vector3>();
                         }
 
                         int drivingStyle = 786484;
@@ -963,13 +851,13 @@ namespace Interactions {
                         Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, new InputArgument[]
                         {
                             driver.Handle,
-                            aa.Handle,
-                            position2.X,
-                            position2.Y,
-                            position2.Z,
+                            transport.Handle,
+                            driveTarget.X,
+                            driveTarget.Y,
+                            driveTarget.Z,
                             20f,
                             0,
-                            aa.Model.Hash,
+                            transport.Model.Hash,
                             drivingStyle,
                             10f,
                             true
@@ -979,9 +867,9 @@ namespace Interactions {
             }
         }
 
-        private bool HasSeatForSuspect(Vehicle aa)
+        private bool HasSeatForSuspect(Vehicle candidate)
         {
-            return TransportSeatRegistry.HasSeatForSuspect(aa, this.Ped.Handle);
+            return TransportSeatRegistry.HasSeatForSuspect(candidate, this.Ped.Handle);
         }
 
         /// <summary>
@@ -999,51 +887,51 @@ namespace Interactions {
             public HashSet<int> vehicleHandles;
             public List<Vehicle> candidates;
 
-            internal void TryAddVehicle(Vehicle aa)
+            internal void TryAddVehicle(Vehicle candidate)
             {
-                if (aa == null || !aa.Exists() || aa.IsDead || !aa.IsDriveable)
+                if (candidate == null || !candidate.Exists() || candidate.IsDead || !candidate.IsDriveable)
                 {
                     return;
                 }
 
-                if (!global::Support.VehicleClassifier.IsVehicleOperational(aa))
+                if (!global::Support.VehicleClassifier.IsVehicleOperational(candidate))
                 {
                     return;
                 }
 
-                if (!global::Support.VehicleClassifier.IsEmergencyVehicle(aa))
+                if (!global::Support.VehicleClassifier.IsEmergencyVehicle(candidate))
                 {
                     return;
                 }
 
-                if (!this.owner.HasSeatForSuspect(aa))
+                if (!this.owner.HasSeatForSuspect(candidate))
                 {
                     return;
                 }
 
                 // The handle is recorded before the claim check, so a claimed vehicle is rejected
                 // once and then skipped without being checked again.
-                if (!this.vehicleHandles.Add(aa.Handle))
+                if (!this.vehicleHandles.Add(candidate.Handle))
                 {
                     return;
                 }
 
-                if (this.owner.IsClaimedByOtherInteraction(aa))
+                if (this.owner.IsClaimedByOtherInteraction(candidate))
                 {
                     return;
                 }
 
-                this.candidates.Add(aa);
+                this.candidates.Add(candidate);
             }
 
-            internal void AddAllyVehicles(IEnumerable<Ally> aa)
+            internal void AddAllyVehicles(IEnumerable<Ally> allies)
             {
-                if (aa == null)
+                if (allies == null)
                 {
                     return;
                 }
 
-                foreach (Ally ally in aa)
+                foreach (Ally ally in allies)
                 {
                     if (ally != null)
                     {
@@ -1064,9 +952,9 @@ namespace Interactions {
                 }
             }
 
-            internal float DistanceToOwner(Vehicle aa)
+            internal float DistanceToOwner(Vehicle candidate)
             {
-                return aa.Position.DistanceTo(this.owner.Ped.Position);
+                return candidate.Position.DistanceTo(this.owner.Ped.Position);
             }
         }
     }
