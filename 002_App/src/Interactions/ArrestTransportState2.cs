@@ -63,8 +63,8 @@ namespace Interactions {
         /// Parameters by position: vehicle, pickup distance, anim dictionary, clip, interaction,
         /// wait-for-vehicle, hold-last-frame, passive, config.
         /// </summary>
-        public ArrestTransportState2(Ped ped, int id, Vehicle vehicle = null, float pickupDistance = 50f, string animDict = "mp_bank_heist_1", string animName = "prone_r_loop", Interaction interaction = null, bool waitForVehicle = true, bool holdLastFrame = false, bool isPassive = false, Config config = null)
-            : base(ped, id)
+        public ArrestTransportState2(Ped ped, int duration, Vehicle vehicle = null, float pickupDistance = 50f, string animDict = "mp_bank_heist_1", string animName = "prone_r_loop", Interaction interaction = null, bool waitForVehicle = true, bool holdLastFrame = false, bool isPassive = false, Config config = null)
+            : base(ped, duration)
         {
             this.vehicle = vehicle;
             this.pickupDistance = pickupDistance;
