@@ -43,15 +43,14 @@ namespace Interactions {
         public override Color DebugColor => System.Drawing.Color.Yellow;
 
         /// <summary>
-        /// The constructor keeps its parameter names as they stand: ab is the clip name and ac the
-        /// dictionary, so the positional order is clip then dictionary.
+        /// The positional order is clip name, then dictionary.
         /// </summary>
-        public HandsUpState(Ped d, int aa, string ab = "idle_2_hands_up", string ac = "busted", InteractV.Configuration.Config ad = null)
-            : base(d, aa)
+        public HandsUpState(Ped ped, int duration, string animName = "idle_2_hands_up", string animDict = "busted", InteractV.Configuration.Config config = null)
+            : base(ped, duration)
         {
-            this.animName = ab;
-            this.animDict = ac;
-            this.config = ad;
+            this.animName = animName;
+            this.animDict = animDict;
+            this.config = config;
         }
 
         public override void OnEnter()
@@ -89,15 +88,14 @@ namespace Interactions {
                 return true;
             }
 
-            bool flag = !Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
-            {
-                this.animDict
-            });
             bool result;
 
             // The dictionary has not finished streaming, so nothing is tasked and the caller tries
             // again on a later tick.
-            if (flag)
+            if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
+            {
+                this.animDict
+            }))
             {
                 result = false;
                 return result;
@@ -124,13 +122,10 @@ namespace Interactions {
 
         public override void Process()
         {
-            bool flag = !this.animStarted;
-
-            if (flag)
+            if (!this.animStarted)
             {
                 // Until the clip is tasked, no progress, drop or completion logic runs.
-                bool flag2 = !this.TryStartAnimation();
-                if (flag2)
+                if (!this.TryStartAnimation())
                 {
                     return;
                 }
@@ -156,65 +151,51 @@ namespace Interactions {
                 // The clip is treated as started either when the engine reports it playing or when
                 // its time has moved past zero. Either signal alone is enough to set animPlaying,
                 // and it is never cleared afterwards.
-                bool flag4 = isPlaying || currentTime > 0f;
-
-                if (flag4)
+                if (isPlaying || currentTime > 0f)
                 {
                     this.animPlaying = true;
                 }
 
-                bool flag5 = this.animPlaying && !this.seekDone;
-
-                if (flag5)
+                if (this.animPlaying && !this.seekDone)
                 {
                     // This skips the opening tenth of the clip by seeking to 0.1. The seek is
                     // repeated every tick until the reported time is at or past 0.1; only then is
                     // seekDone set.
-                    bool flag6 = currentTime < 0.1f;
-                    if (flag6)
+                    if (currentTime < HandsUpState.SeekProgress)
                     {
                         Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, new InputArgument[]
                         {
                             this.Ped.Handle,
                             this.animDict,
                             this.animName,
-                            0.1f
+                            HandsUpState.SeekProgress
                         });
                     }
                     else
                     {
                         this.seekDone = true;
-                        DebugUtils.Log(this.config, string.Format(Localization.StringTable.GetString12065(), this.Ped.Handle) + string.Format(Localization.StringTable.GetString12066(), 0.1f, currentTime));
+                        DebugUtils.Log(this.config, string.Format(Localization.StringTable.GetString12065(), this.Ped.Handle) + string.Format(Localization.StringTable.GetString12066(), HandsUpState.SeekProgress, currentTime));
                     }
                 }
 
                 // Progress only ever moves forward. If the clip reports a lower time later, for
                 // example after it ends and reads back as 0, the drop and completion thresholds do
                 // not go backwards.
-                bool flag7 = currentTime > this.GetProgress();
-
-                if (flag7)
+                if (currentTime > this.GetProgress())
                 {
                     this.SetProgress(currentTime);
                 }
 
                 this.Status = (this.animPlaying ? string.Format(Localization.StringTable.GetString12068(), this.GetProgress()) : Localization.StringTable.GetString12067());
-                // The drop fires once, after the clip has started and progress reaches 0.15. This
-                // literal matches WeaponDropProgress.
-                bool flag8 = !this.weaponDropped && this.animPlaying && this.GetProgress() >= 0.15f;
-
-                if (flag8)
+                // The drop fires once, after the clip has started and progress reaches 0.15.
+                if (!this.weaponDropped && this.animPlaying && this.GetProgress() >= HandsUpState.WeaponDropProgress)
                 {
-                    bool flag9 = this.weaponToDrop != WeaponHash.Unarmed;
-
-                    if (flag9)
+                    if (this.weaponToDrop != WeaponHash.Unarmed)
                     {
                         // The recorded weapon is re-equipped first if the ped switched away from
                         // it, so SET_PED_DROPS_WEAPON releases that weapon and not whatever is in
                         // hand now.
-                        bool flag10 = this.Ped.Weapons.Current.Hash != this.weaponToDrop;
-
-                        if (flag10)
+                        if (this.Ped.Weapons.Current.Hash != this.weaponToDrop)
                         {
                             Function.Call(Hash.SET_CURRENT_PED_WEAPON, new InputArgument[]
                             {
@@ -236,14 +217,12 @@ namespace Interactions {
                     this.weaponDropped = true;
                 }
 
-                bool flag11 = this.animPlaying;
-                if (flag11)
+                if (this.animPlaying)
                 {
                     // Completion comes at progress 0.95 or as soon as the clip stops playing.
                     // Since this only runs once animPlaying is true, a clip that never starts
                     // never completes this way.
-                    bool flag12 = this.GetProgress() >= 0.95f || !isPlaying;
-                    if (flag12)
+                    if (this.GetProgress() >= HandsUpState.CompletionProgress || !isPlaying)
                     {
                         this.IsDone = true;
                         this.Status = Localization.StringTable.GetString12069();
@@ -254,13 +233,13 @@ namespace Interactions {
         }
 
         /// <summary>
-        /// Returns false until the clip has been seen playing, whatever threshold d is. For
+        /// Returns false until the clip has been seen playing, whatever the threshold is. For
         /// example, HasReachedProgress(0.15f) turns true on the same tick the weapon drop becomes
         /// due.
         /// </summary>
-        public bool HasReachedProgress(float d)
+        public bool HasReachedProgress(float threshold)
         {
-            return this.animPlaying && this.GetProgress() >= d;
+            return this.animPlaying && this.GetProgress() >= threshold;
         }
 
         public override bool CheckCompletion()
