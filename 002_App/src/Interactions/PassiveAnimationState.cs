@@ -23,8 +23,8 @@ namespace Interactions {
         private string animName = Localization.StringTable.PassiveAnimName();
         private WeaponHash weaponToDrop = WeaponHash.Unarmed;
 
-        public PassiveAnimationState(Ped d, int aa)
-            : base(d, aa)
+        public PassiveAnimationState(Ped ped, int duration)
+            : base(ped, duration)
         {
         }
 
@@ -47,12 +47,10 @@ namespace Interactions {
 
         public override void Process()
         {
-            bool flag = !this.animStarted && Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
+            if (!this.animStarted && Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, new InputArgument[]
             {
                 this.animDict
-            });
-
-            if (flag)
+            }))
             {
                 Function.Call(Hash.TASK_PLAY_ANIM, new InputArgument[]
                 {
@@ -74,17 +72,13 @@ namespace Interactions {
 
             // Timed from StartTime and not from the clip start, so if the dictionary loads late
             // the drop can follow the clip's start at once.
-            bool flag2 = !this.weaponDropped && this.animStarted && Game.GameTime - this.StartTime > 500;
-
-            if (flag2)
+            if (!this.weaponDropped && this.animStarted && Game.GameTime - this.StartTime > 500)
             {
-                bool flag3 = this.weaponToDrop != WeaponHash.Unarmed;
-                if (flag3)
+                if (this.weaponToDrop != WeaponHash.Unarmed)
                 {
                     // Re-equips the recorded weapon if needed, so the drop releases it and not the
                     // current one.
-                    bool flag4 = this.Ped.Weapons.Current.Hash != this.weaponToDrop;
-                    if (flag4)
+                    if (this.Ped.Weapons.Current.Hash != this.weaponToDrop)
                     {
                         Function.Call(Hash.SET_CURRENT_PED_WEAPON, new InputArgument[]
                         {
@@ -106,8 +100,7 @@ namespace Interactions {
 
             // Duration ends the state even when the dictionary never loaded and the clip never
             // played.
-            bool flag5 = Game.GameTime - this.StartTime > this.Duration;
-            if (flag5)
+            if (Game.GameTime - this.StartTime > this.Duration)
             {
                 this.IsDone = true;
             }
