@@ -96,9 +96,9 @@ namespace Interactions2
             // time runs out, whichever comes first.
             if (pursuing)
             {
-                bool flag = Game.GameTime - pursueStart >= pursueMs;
-                bool flag2 = !TargetAlive() || IsFacingTarget();
-                if (flag2 || flag)
+                bool pursueTimeUp = Game.GameTime - pursueStart >= pursueMs;
+                bool targetLostOrFaced = !TargetAlive() || IsFacingTarget();
+                if (targetLostOrFaced || pursueTimeUp)
                 {
                     StartScenario();
                     return;
