@@ -43,8 +43,8 @@ namespace Interactions
 
         public override Color DebugColor => Color.Orange;
 
-        public ArrestState3(Ped ped, int id, Interaction interaction, Config config, bool backupOnly = false)
-            : base(ped, id)
+        public ArrestState3(Ped ped, int duration, Interaction interaction, Config config, bool backupOnly = false)
+            : base(ped, duration)
         {
             _interaction = interaction;
             _config = config;
@@ -117,8 +117,8 @@ namespace Interactions
                 return;
             }
             Vector3 position = _interaction.LeaderB.Position;
-            List<Vehicle> list = GetCandidateVehicles(position);
-            foreach (Vehicle candidate in list)
+            List<Vehicle> candidates = GetCandidateVehicles(position);
+            foreach (Vehicle candidate in candidates)
             {
                 if (TryUseVehicle(candidate))
                 {
@@ -274,27 +274,27 @@ namespace Interactions
                 // a car 50 m east stops about 15 m east. If the car sits on top of the suspect,
                 // the suspect's facing direction is used instead.
                 Vector3 position = _interaction.LeaderB.Position;
-                Vector3 vector = vehicle.Position - position;
-                vector.Z = 0f;
-                if (vector.Length() > 0.1f)
+                Vector3 direction = vehicle.Position - position;
+                direction.Z = 0f;
+                if (direction.Length() > 0.1f)
                 {
-                    vector.Normalize();
+                    direction.Normalize();
                 }
                 else
                 {
-                    vector = _interaction.LeaderB.ForwardVector;
+                    direction = _interaction.LeaderB.ForwardVector;
                 }
-                Vector3 target = position + vector * 15f;
+                Vector3 target = position + direction * 15f;
                 // If no road node is found, the raw 15 m point is used as the destination.
-                Vector3 outPosition = target;
-                OutputArgument outputArgument = new OutputArgument();
-                OutputArgument outputArgument2 = new OutputArgument();
-                if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, target.X, target.Y, target.Z, outputArgument, outputArgument2, 1, 3f, 0))
+                Vector3 destination = target;
+                OutputArgument nodePosition = new OutputArgument();
+                OutputArgument nodeHeading = new OutputArgument();
+                if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, target.X, target.Y, target.Z, nodePosition, nodeHeading, 1, 3f, 0))
                 {
-                    outPosition = outputArgument.GetResult<Vector3>();
+                    destination = nodePosition.GetResult<Vector3>();
                 }
                 int drivingStyle = 786599;
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle, outPosition.X, outPosition.Y, outPosition.Z, 14f, 0, vehicle.Model.Hash, drivingStyle, 6f, true);
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle, destination.X, destination.Y, destination.Z, 14f, 0, vehicle.Model.Hash, drivingStyle, 6f, true);
             }
         }
 
@@ -346,39 +346,39 @@ namespace Interactions
                 CallBackupOnly(position);
                 return;
             }
-            int num = CountLivingAllies();
+            int livingAllies = CountLivingAllies();
             // Example: a target of 2 with 1 living ally leaves 1 to add; with 2 or more living
             // allies nothing is requested.
-            int num2 = ((_config != null) ? _config.ArrestReinforceCount : 2);
-            int num3 = num2 - num;
-            if (num3 <= 0)
+            int targetCount = ((_config != null) ? _config.ArrestReinforceCount : 2);
+            int missing = targetCount - livingAllies;
+            if (missing <= 0)
             {
-                DebugUtils.Log(_config, string.Format(StringTable.CJa(), num, num2));
+                DebugUtils.Log(_config, string.Format(StringTable.CJa(), livingAllies, targetCount));
                 return;
             }
-            int num4 = 0;
-            while (num3 > 0)
+            int added = 0;
+            while (missing > 0)
             {
-                int num5 = CountLivingAllies();
+                int alliesBefore = CountLivingAllies();
                 // The spawn distance grows 60 m for every ally already added (150 m, 210 m, ...),
                 // so later spawns appear farther out.
-                if (!DispatchNearbyPatrol(position) && !SpawnBackupPatrol(position, 150f + (float)num4 * 60f))
+                if (!DispatchNearbyPatrol(position) && !SpawnBackupPatrol(position, 150f + (float)added * 60f))
                 {
                     break;
                 }
-                int num6 = CountLivingAllies() - num5;
+                int gained = CountLivingAllies() - alliesBefore;
                 // Stops when a dispatch or spawn reported success but added no living ally;
                 // without this the loop could repeat forever.
-                if (num6 <= 0)
+                if (gained <= 0)
                 {
                     break;
                 }
-                num4 += num6;
-                num3 = num2 - num - num4;
+                added += gained;
+                missing = targetCount - livingAllies - added;
             }
-            if (num3 > 0)
+            if (missing > 0)
             {
-                DebugUtils.Log(_config, string.Format(StringTable.CJB(), num4, num2 - num, num3));
+                DebugUtils.Log(_config, string.Format(StringTable.CJB(), added, targetCount - livingAllies, missing));
             }
         }
 
@@ -393,34 +393,34 @@ namespace Interactions
         /// </summary>
         private void CallBackupOnly(Vector3 position)
         {
-            int num = CountNearbyCops(position, 35f);
-            if (num >= 2)
+            int nearbyCops = CountNearbyCops(position, 35f);
+            if (nearbyCops >= 2)
             {
-                DebugUtils.Log(_config, string.Format(StringTable.CJb(), num));
+                DebugUtils.Log(_config, string.Format(StringTable.CJb(), nearbyCops));
                 return;
             }
-            int num2 = GetNeededPatrols(position);
-            if (num2 <= 0)
+            int neededPatrols = GetNeededPatrols(position);
+            if (neededPatrols <= 0)
             {
                 DebugUtils.Log(_config, StringTable.CJC());
                 return;
             }
-            int num3 = Math.Max(2, num2);
-            int num4 = 0;
-            for (int i = 0; i < num3; i++)
+            int attempts = Math.Max(2, neededPatrols);
+            int successes = 0;
+            for (int i = 0; i < attempts; i++)
             {
                 // Gives up only if the very first attempt fails; after one success, later failures
                 // are skipped and the loop keeps trying.
                 if (!DispatchNearbyPatrol(position) && !SpawnBackupPatrol(position, 150f + (float)i * 60f))
                 {
-                    if (num4 == 0)
+                    if (successes == 0)
                     {
                         break;
                     }
                 }
                 else
                 {
-                    num4++;
+                    successes++;
                 }
             }
         }
@@ -431,19 +431,19 @@ namespace Interactions
         /// </summary>
         private int CountNearbyCops(Vector3 position, float radius)
         {
-            int num = 0;
-            foreach (Ped item in World.GetNearbyPeds(position, radius))
+            int count = 0;
+            foreach (Ped ped in World.GetNearbyPeds(position, radius))
             {
-                if (item == null || !item.Exists() || item.IsDead || item.IsPlayer || IsAlly(item))
+                if (ped == null || !ped.Exists() || ped.IsDead || ped.IsPlayer || IsAlly(ped))
                 {
                     continue;
                 }
-                if (item.PedType == PedType.Cop || item.PedType == PedType.Swat)
+                if (ped.PedType == PedType.Cop || ped.PedType == PedType.Swat)
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -454,18 +454,18 @@ namespace Interactions
         /// </summary>
         private int GetNeededPatrols(Vector3 position)
         {
-            int num = 1 + CountLivingAllies();
-            List<Vehicle> list = CollectLawVehicles(position);
-            int num2 = list.Count;
-            bool flag = list.Any(HasSuspectSeat);
-            int num3 = num + 1 - 4 * num2;
-            int num4 = ((num3 > 0) ? ((int)Math.Ceiling((double)num3 / 3.0)) : 0);
-            if (!flag)
+            int officers = 1 + CountLivingAllies();
+            List<Vehicle> lawVehicles = CollectLawVehicles(position);
+            int vehicleCount = lawVehicles.Count;
+            bool anySuspectSeat = lawVehicles.Any(HasSuspectSeat);
+            int seatsShort = officers + 1 - 4 * vehicleCount;
+            int patrols = ((seatsShort > 0) ? ((int)Math.Ceiling((double)seatsShort / 3.0)) : 0);
+            if (!anySuspectSeat)
             {
-                num4 = Math.Max(num4, 1);
+                patrols = Math.Max(patrols, 1);
             }
-            DebugUtils.Log(_config, string.Format(StringTable.CJc(), num, num2, num3, num4, flag));
-            return num4;
+            DebugUtils.Log(_config, string.Format(StringTable.CJc(), officers, vehicleCount, seatsShort, patrols, anySuspectSeat));
+            return patrols;
         }
 
         /// <summary>
@@ -475,33 +475,33 @@ namespace Interactions
         /// </summary>
         private List<Vehicle> CollectLawVehicles(Vector3 position)
         {
-            List<Vehicle> list = new List<Vehicle>();
-            HashSet<int> hashSet = new HashSet<int>();
-            AddLawVehicle(_interaction.TransportVehicle, ref list, ref hashSet);
-            AddLawVehicle(_interaction.BackupPatrolVehicle, ref list, ref hashSet);
+            List<Vehicle> vehicles = new List<Vehicle>();
+            HashSet<int> handles = new HashSet<int>();
+            AddLawVehicle(_interaction.TransportVehicle, ref vehicles, ref handles);
+            AddLawVehicle(_interaction.BackupPatrolVehicle, ref vehicles, ref handles);
             if (_interaction.LeaderA != null && _interaction.LeaderA.Exists() && _interaction.LeaderA.IsInVehicle())
             {
-                AddLawVehicle(_interaction.LeaderA.CurrentVehicle, ref list, ref hashSet);
+                AddLawVehicle(_interaction.LeaderA.CurrentVehicle, ref vehicles, ref handles);
             }
-            foreach (Ally allies in _interaction.AlliesA)
+            foreach (Ally ally in _interaction.AlliesA)
             {
-                if (allies?.Vehicle != null)
+                if (ally?.Vehicle != null)
                 {
-                    AddLawVehicle(allies.Vehicle, ref list, ref hashSet);
+                    AddLawVehicle(ally.Vehicle, ref vehicles, ref handles);
                 }
-                if (allies?.Ped != null && allies.Ped.Exists() && allies.Ped.IsInVehicle())
+                if (ally?.Ped != null && ally.Ped.Exists() && ally.Ped.IsInVehicle())
                 {
-                    AddLawVehicle(allies.Ped.CurrentVehicle, ref list, ref hashSet);
+                    AddLawVehicle(ally.Ped.CurrentVehicle, ref vehicles, ref handles);
                 }
             }
-            foreach (Vehicle item in World.GetNearbyVehicles(position, 45f))
+            foreach (Vehicle nearby in World.GetNearbyVehicles(position, 45f))
             {
-                if (item != null && item.Exists() && IsLawVehicleInScene(item, position))
+                if (nearby != null && nearby.Exists() && IsLawVehicleInScene(nearby, position))
                 {
-                    AddLawVehicle(item, ref list, ref hashSet);
+                    AddLawVehicle(nearby, ref vehicles, ref handles);
                 }
             }
-            return list;
+            return vehicles;
         }
 
         /// <summary>
@@ -555,50 +555,50 @@ namespace Interactions
         /// </summary>
         private bool SpawnBackupPatrol(Vector3 position, float distance = 180f, int crewSize = 2)
         {
-            Model model = new Model(VehicleHash.Police);
-            Model model2 = new Model(PedHash.Cop01SMY);
-            if (!model.Request(3000) || !model2.Request(3000))
+            Model vehicleModel = new Model(VehicleHash.Police);
+            Model copModel = new Model(PedHash.Cop01SMY);
+            if (!vehicleModel.Request(3000) || !copModel.Request(3000))
             {
-                model.MarkAsNoLongerNeeded();
-                model2.MarkAsNoLongerNeeded();
+                vehicleModel.MarkAsNoLongerNeeded();
+                copModel.MarkAsNoLongerNeeded();
                 return false;
             }
-            Vector3 vector = position - GTA.Game.Player.Character.Position;
-            vector.Z = 0f;
+            Vector3 awayFromPlayer = position - GTA.Game.Player.Character.Position;
+            awayFromPlayer.Z = 0f;
             // If the player stands on the scene there is no direction, so a random horizontal one
             // is used.
-            if (vector.Length() < 0.1f)
+            if (awayFromPlayer.Length() < 0.1f)
             {
-                vector = Vector3.RandomXY();
+                awayFromPlayer = Vector3.RandomXY();
             }
             else
             {
-                vector.Normalize();
+                awayFromPlayer.Normalize();
             }
-            Vector3 spawnTarget = position + vector * distance;
-            Vector3 outPosition = Vector3.Zero;
-            OutputArgument outputArgument = new OutputArgument();
-            OutputArgument outputArgument2 = new OutputArgument();
-            if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, spawnTarget.X, spawnTarget.Y, spawnTarget.Z, outputArgument, outputArgument2, 1, 3f, 0))
+            Vector3 spawnTarget = position + awayFromPlayer * distance;
+            Vector3 spawnPosition = Vector3.Zero;
+            OutputArgument nodePosition = new OutputArgument();
+            OutputArgument nodeHeading = new OutputArgument();
+            if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, spawnTarget.X, spawnTarget.Y, spawnTarget.Z, nodePosition, nodeHeading, 1, 3f, 0))
             {
-                outPosition = outputArgument.GetResult<Vector3>();
+                spawnPosition = nodePosition.GetResult<Vector3>();
             }
             else
             {
-                outPosition = World.GetNextPositionOnStreet(spawnTarget, true);
+                spawnPosition = World.GetNextPositionOnStreet(spawnTarget, true);
             }
             // A zero position means neither the node lookup nor the street lookup found a spot.
-            if (outPosition == Vector3.Zero)
+            if (spawnPosition == Vector3.Zero)
             {
-                model.MarkAsNoLongerNeeded();
-                model2.MarkAsNoLongerNeeded();
+                vehicleModel.MarkAsNoLongerNeeded();
+                copModel.MarkAsNoLongerNeeded();
                 return false;
             }
-            Vehicle vehicle = World.CreateVehicle(model, outPosition);
+            Vehicle vehicle = World.CreateVehicle(vehicleModel, spawnPosition);
             if (vehicle == null)
             {
-                model.MarkAsNoLongerNeeded();
-                model2.MarkAsNoLongerNeeded();
+                vehicleModel.MarkAsNoLongerNeeded();
+                copModel.MarkAsNoLongerNeeded();
                 return false;
             }
             vehicle.IsEngineRunning = true;
@@ -607,70 +607,70 @@ namespace Interactions
             // officer takes the seat.
             if (!vehicle.IsSeatFree(VehicleSeat.Driver))
             {
-                Ped pedOnSeat = vehicle.GetPedOnSeat(VehicleSeat.Driver);
-                if (pedOnSeat != null && pedOnSeat.Exists())
+                Ped seatedDriver = vehicle.GetPedOnSeat(VehicleSeat.Driver);
+                if (seatedDriver != null && seatedDriver.Exists())
                 {
-                    pedOnSeat.Delete();
+                    seatedDriver.Delete();
                 }
             }
-            Ped ped = vehicle.CreatePedOnSeat(VehicleSeat.Driver, model2);
-            Ped ped2 = null;
-            if (ped != null && crewSize >= 2)
+            Ped driver = vehicle.CreatePedOnSeat(VehicleSeat.Driver, copModel);
+            Ped passenger = null;
+            if (driver != null && crewSize >= 2)
             {
                 if (!vehicle.IsSeatFree(VehicleSeat.Passenger))
                 {
-                    Ped pedOnSeat2 = vehicle.GetPedOnSeat(VehicleSeat.Passenger);
-                    if (pedOnSeat2 != null && pedOnSeat2.Exists())
+                    Ped seatedPassenger = vehicle.GetPedOnSeat(VehicleSeat.Passenger);
+                    if (seatedPassenger != null && seatedPassenger.Exists())
                     {
-                        pedOnSeat2.Delete();
+                        seatedPassenger.Delete();
                     }
                 }
                 // A failed passenger creation only leaves a one-person crew; it does not abort the
                 // spawn.
                 try
                 {
-                    ped2 = vehicle.CreatePedOnSeat(VehicleSeat.Passenger, model2);
+                    passenger = vehicle.CreatePedOnSeat(VehicleSeat.Passenger, copModel);
                 }
                 catch
                 {
-                    ped2 = null;
+                    passenger = null;
                 }
             }
             // Without a driver the car cannot reach the scene, so the passenger and vehicle are
             // deleted to avoid stranded entities.
-            if (ped == null)
+            if (driver == null)
             {
-                if (ped2 != null)
+                if (passenger != null)
                 {
-                    ped2.Delete();
+                    passenger.Delete();
                 }
                 vehicle.Delete();
-                model.MarkAsNoLongerNeeded();
-                model2.MarkAsNoLongerNeeded();
+                vehicleModel.MarkAsNoLongerNeeded();
+                copModel.MarkAsNoLongerNeeded();
                 return false;
             }
-            Ped[] crew = ((ped2 != null) ? new Ped[2] { ped, ped2 } : new Ped[1] { ped });
-            foreach (Ped ped3 in crew)
+            Ped[] crew = ((passenger != null) ? new Ped[2] { driver, passenger } : new Ped[1] { driver });
+            foreach (Ped officer in crew)
             {
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_ENTITY_AS_MISSION_ENTITY, ped3.Handle, true, true);
-                ped3.BlockPermanentEvents = true;
-                PedUtils.SetupLawPed(ped3);
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES, ped3.Handle, 5, false);
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, ped3.Handle, true);
-                ped3.Weapons.Give(WeaponHash.CombatPistol, 60, equipNow: false, isAmmoLoaded: true);
-                ped3.Weapons.Give(WeaponHash.Flashlight, 1, equipNow: false, isAmmoLoaded: true);
-                ped3.Weapons.Give(WeaponHash.Nightstick, 1, equipNow: false, isAmmoLoaded: true);
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_ENTITY_AS_MISSION_ENTITY, officer.Handle, true, true);
+                officer.BlockPermanentEvents = true;
+                PedUtils.SetupLawPed(officer);
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_PED_COMBAT_ATTRIBUTES, officer.Handle, 5, false);
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, officer.Handle, true);
+                officer.Weapons.Give(WeaponHash.CombatPistol, 60, equipNow: false, isAmmoLoaded: true);
+                officer.Weapons.Give(WeaponHash.Flashlight, 1, equipNow: false, isAmmoLoaded: true);
+                officer.Weapons.Give(WeaponHash.Nightstick, 1, equipNow: false, isAmmoLoaded: true);
                 uint weaponHash = 1593441988u;
                 uint componentHash = global::GTA.Native.Function.Call<uint>(global::GTA.Native.Hash.GET_HASH_KEY, StringTable.aPw());
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.GIVE_WEAPON_COMPONENT_TO_PED, ped3.Handle, weaponHash, componentHash);
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_CURRENT_PED_WEAPON, ped3.Handle, weaponHash, true);
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.GIVE_WEAPON_COMPONENT_TO_PED, officer.Handle, weaponHash, componentHash);
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_CURRENT_PED_WEAPON, officer.Handle, weaponHash, true);
             }
-            foreach (Ped ped4 in crew)
+            foreach (Ped officer in crew)
             {
-                Ally ally = new Ally(ped4);
+                Ally ally = new Ally(officer);
                 ally.Vehicle = vehicle;
                 GangBlips.UpdateAllyBlip(ally, true, _config);
-                PedQuery.A(ped4, StringTable.CJD());
+                PedQuery.A(officer, StringTable.CJD());
                 _interaction.AlliesA.Add(ally);
             }
             // The vehicle is marked mission-owned and persistent so the game does not remove it
@@ -679,7 +679,7 @@ namespace Interactions
             global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_ENTITY_AS_MISSION_ENTITY, vehicle.Handle, true, true);
             vehicle.IsPersistent = true;
             PedQuery.a(vehicle);
-            Vector3 direction = outPosition - position;
+            Vector3 direction = spawnPosition - position;
             direction.Z = 0f;
             if (direction.Length() > 0.1f)
             {
@@ -691,18 +691,18 @@ namespace Interactions
             }
             // Drives to a road node about 4 m from the scene, on the side it spawned, so it stops
             // close to the suspect.
-            Vector3 position2 = position + direction * 4f;
-            Vector3 outPosition2 = position2;
-            OutputArgument outputArgument3 = new OutputArgument();
-            OutputArgument outputArgument4 = new OutputArgument();
-            if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, position2.X, position2.Y, position2.Z, outputArgument3, outputArgument4, 1, 3f, 0))
+            Vector3 approachPoint = position + direction * 4f;
+            Vector3 approachTarget = approachPoint;
+            OutputArgument approachNode = new OutputArgument();
+            OutputArgument approachHeading = new OutputArgument();
+            if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, approachPoint.X, approachPoint.Y, approachPoint.Z, approachNode, approachHeading, 1, 3f, 0))
             {
-                outPosition2 = outputArgument3.GetResult<Vector3>();
+                approachTarget = approachNode.GetResult<Vector3>();
             }
             int drivingStyle = 786599;
-            global::GTA.Native.Function.Call(global::GTA.Native.Hash.TASK_VEHICLE_DRIVE_TO_COORD, ped.Handle, vehicle.Handle, outPosition2.X, outPosition2.Y, outPosition2.Z, 18f, 0, vehicle.Model.Hash, drivingStyle, 3f, true);
-            model.MarkAsNoLongerNeeded();
-            model2.MarkAsNoLongerNeeded();
+            global::GTA.Native.Function.Call(global::GTA.Native.Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle, approachTarget.X, approachTarget.Y, approachTarget.Z, 18f, 0, vehicle.Model.Hash, drivingStyle, 3f, true);
+            vehicleModel.MarkAsNoLongerNeeded();
+            copModel.MarkAsNoLongerNeeded();
             return true;
         }
 
@@ -713,33 +713,33 @@ namespace Interactions
         /// </summary>
         private bool DispatchNearbyPatrol(Vector3 position)
         {
-            foreach (Vehicle item in World.GetNearbyVehicles(position, 80f).Where((Vehicle v) => v != null && v.Exists() && !v.IsDead && v.IsDriveable && VehicleClassifier.IsVehicleOperational(v) && VehicleClassifier.IsEmergencyVehicle(v) && !v.IsSirenActive).OrderBy((Vehicle v) => v.Position.DistanceTo(position)))
+            foreach (Vehicle patrolCar in World.GetNearbyVehicles(position, 80f).Where((Vehicle v) => v != null && v.Exists() && !v.IsDead && v.IsDriveable && VehicleClassifier.IsVehicleOperational(v) && VehicleClassifier.IsEmergencyVehicle(v) && !v.IsSirenActive).OrderBy((Vehicle v) => v.Position.DistanceTo(position)))
             {
-                if (_interaction.TransportVehicle != null && item.Handle == _interaction.TransportVehicle.Handle)
+                if (_interaction.TransportVehicle != null && patrolCar.Handle == _interaction.TransportVehicle.Handle)
                 {
                     continue;
                 }
-                Ped driver = item.Driver;
+                Ped driver = patrolCar.Driver;
                 if (!IsAvailable(driver) || IsAlly(driver))
                 {
                     continue;
                 }
-                Ped pedOnSeat = item.GetPedOnSeat(VehicleSeat.Passenger);
+                Ped passenger = patrolCar.GetPedOnSeat(VehicleSeat.Passenger);
                 // The passenger is recruited only if free and not already an ally; the driver
                 // alone is enough to dispatch.
-                bool hasPassenger = IsAvailable(pedOnSeat) && !IsAlly(pedOnSeat);
-                item.IsEngineRunning = true;
-                item.IsSirenActive = true;
+                bool hasPassenger = IsAvailable(passenger) && !IsAlly(passenger);
+                patrolCar.IsEngineRunning = true;
+                patrolCar.IsSirenActive = true;
                 PrepareLawPed(driver);
-                RecruitAlly(driver, item);
+                RecruitAlly(driver, patrolCar);
                 if (hasPassenger)
                 {
-                    PrepareLawPed(pedOnSeat);
-                    RecruitAlly(pedOnSeat, item);
+                    PrepareLawPed(passenger);
+                    RecruitAlly(passenger, patrolCar);
                 }
-                _interaction.BackupPatrolVehicle = item;
-                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_ENTITY_AS_MISSION_ENTITY, item.Handle, true, true);
-                DriveToScene(driver, item, position);
+                _interaction.BackupPatrolVehicle = patrolCar;
+                global::GTA.Native.Function.Call(global::GTA.Native.Hash.SET_ENTITY_AS_MISSION_ENTITY, patrolCar.Handle, true, true);
+                DriveToScene(driver, patrolCar, position);
                 DebugUtils.Log(_config, hasPassenger ? StringTable.CJE() : StringTable.CJd());
                 return true;
             }
@@ -811,26 +811,26 @@ namespace Interactions
             {
                 return;
             }
-            Vector3 vector = vehicle.Position - scene;
-            vector.Z = 0f;
-            if (vector.Length() > 0.1f)
+            Vector3 direction = vehicle.Position - scene;
+            direction.Z = 0f;
+            if (direction.Length() > 0.1f)
             {
-                vector.Normalize();
+                direction.Normalize();
             }
             else
             {
-                vector = Vector3.RandomXY();
+                direction = Vector3.RandomXY();
             }
-            Vector3 target = scene + vector * 8f;
-            Vector3 outPosition = target;
-            OutputArgument outputArgument = new OutputArgument();
-            OutputArgument outputArgument2 = new OutputArgument();
-            if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, target.X, target.Y, target.Z, outputArgument, outputArgument2, 1, 3f, 0))
+            Vector3 target = scene + direction * 8f;
+            Vector3 destination = target;
+            OutputArgument nodePosition = new OutputArgument();
+            OutputArgument nodeHeading = new OutputArgument();
+            if (global::GTA.Native.Function.Call<bool>(global::GTA.Native.Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, target.X, target.Y, target.Z, nodePosition, nodeHeading, 1, 3f, 0))
             {
-                outPosition = outputArgument.GetResult<Vector3>();
+                destination = nodePosition.GetResult<Vector3>();
             }
             int drivingStyle = 786599;
-            global::GTA.Native.Function.Call(global::GTA.Native.Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle, outPosition.X, outPosition.Y, outPosition.Z, 18f, 0, vehicle.Model.Hash, drivingStyle, 6f, true);
+            global::GTA.Native.Function.Call(global::GTA.Native.Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver.Handle, vehicle.Handle, destination.X, destination.Y, destination.Z, 18f, 0, vehicle.Model.Hash, drivingStyle, 6f, true);
         }
 
         /// <summary>
