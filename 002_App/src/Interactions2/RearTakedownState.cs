@@ -42,12 +42,12 @@ namespace Interactions2
         /// <summary>
         /// CurrentTarget is set in the constructor, so the target is known before OnEnter runs.
         /// </summary>
-        public RearTakedownState(GTA.Ped aa, int ab, GTA.Ped ac, InteractV.Configuration.Config ad)
-            : base(aa, ab)
+        public RearTakedownState(GTA.Ped ped, int duration, GTA.Ped target, InteractV.Configuration.Config config)
+            : base(ped, duration)
         {
-            target = ac;
-            config = ad;
-            CurrentTarget = ac;
+            this.target = target;
+            this.config = config;
+            CurrentTarget = target;
         }
 
         public override void OnEnter()
@@ -160,7 +160,7 @@ namespace Interactions2
             IsDone = true;
         }
 
-        private void MoveToApproachPoint(GTA.Math.Vector3 aa)
+        private void MoveToApproachPoint(GTA.Math.Vector3 approachPoint)
         {
             Status = Localization.StringTable.CachedText12518();
 
@@ -174,9 +174,9 @@ namespace Interactions2
             GTA.Native.Function.Call(
                 (GTA.Native.Hash)1572784988947265811L,
                 (GTA.Native.InputArgument)((GTA.PoolObject)Ped).Handle,
-                (GTA.Native.InputArgument)aa.X,
-                (GTA.Native.InputArgument)aa.Y,
-                (GTA.Native.InputArgument)aa.Z,
+                (GTA.Native.InputArgument)approachPoint.X,
+                (GTA.Native.InputArgument)approachPoint.Y,
+                (GTA.Native.InputArgument)approachPoint.Z,
                 (GTA.Native.InputArgument)1.25f,
                 (GTA.Native.InputArgument)(-1),
                 (GTA.Native.InputArgument)ReachDistance,
@@ -241,16 +241,16 @@ namespace Interactions2
 
             // If the peds overlap, the direction falls back to the target's forward vector. This
             // keeps Normalize from working on a zero-length vector.
-            GTA.Math.Vector3 aa = ((GTA.Entity)target).Position - ((GTA.Entity)Ped).Position;
+            GTA.Math.Vector3 pushDirection = ((GTA.Entity)target).Position - ((GTA.Entity)Ped).Position;
 
-            if (aa.Length() < 0.01f)
+            if (pushDirection.Length() < 0.01f)
             {
-                aa = ((GTA.Entity)target).ForwardVector;
+                pushDirection = ((GTA.Entity)target).ForwardVector;
             }
 
             // Zeroing Z keeps the push horizontal. The vertical part is passed separately as 0.9.
-            aa.Z = 0f;
-            aa.Normalize();
+            pushDirection.Z = 0f;
+            pushDirection.Normalize();
 
             GTA.Native.Function.Call(
                 unchecked((GTA.Native.Hash)(-2925594997685655864L)),
@@ -258,8 +258,8 @@ namespace Interactions2
                 (GTA.Native.InputArgument)1500,
                 (GTA.Native.InputArgument)2300,
                 (GTA.Native.InputArgument)0,
-                (GTA.Native.InputArgument)aa.X,
-                (GTA.Native.InputArgument)aa.Y,
+                (GTA.Native.InputArgument)pushDirection.X,
+                (GTA.Native.InputArgument)pushDirection.Y,
                 (GTA.Native.InputArgument)0.28f,
                 (GTA.Native.InputArgument)3f,
                 (GTA.Native.InputArgument)0f,
@@ -273,8 +273,8 @@ namespace Interactions2
             GTA.Native.Function.Call(
                 (GTA.Native.Hash)unchecked((long)(2060884443309461871uL)),
                 (GTA.Native.InputArgument)((GTA.PoolObject)target).Handle,
-                (GTA.Native.InputArgument)(aa.X * 3.25f),
-                (GTA.Native.InputArgument)(aa.Y * 3.25f),
+                (GTA.Native.InputArgument)(pushDirection.X * 3.25f),
+                (GTA.Native.InputArgument)(pushDirection.Y * 3.25f),
                 (GTA.Native.InputArgument)0.9f
             );
         }
@@ -285,36 +285,36 @@ namespace Interactions2
         /// </summary>
         private GTA.Math.Vector3 GetApproachPoint()
         {
-            GTA.Math.Vector3 aa = ((GTA.Entity)target).Position -
+            GTA.Math.Vector3 point = ((GTA.Entity)target).Position -
                                   ((GTA.Entity)target).ForwardVector * 0.65f;
 
-            aa.Z = ((GTA.Entity)target).Position.Z;
+            point.Z = ((GTA.Entity)target).Position.Z;
 
-            return aa;
+            return point;
         }
 
         private bool IsFacingTarget()
         {
-            GTA.Math.Vector3 aa = ((GTA.Entity)target).Position - ((GTA.Entity)Ped).Position;
-            float ab = GTA.Native.Function.Call<float>(
+            GTA.Math.Vector3 toTarget = ((GTA.Entity)target).Position - ((GTA.Entity)Ped).Position;
+            float headingToTarget = GTA.Native.Function.Call<float>(
                 (GTA.Native.Hash)3457474934040373542L,
-                (GTA.Native.InputArgument)aa.X,
-                (GTA.Native.InputArgument)aa.Y
+                (GTA.Native.InputArgument)toTarget.X,
+                (GTA.Native.InputArgument)toTarget.Y
             );
             // Heading differences wrap, so 350 degrees counts as 10.
-            float ac = System.Math.Abs(((GTA.Entity)Ped).Heading - ab);
+            float headingDelta = System.Math.Abs(((GTA.Entity)Ped).Heading - headingToTarget);
 
-            if (ac > 180f)
+            if (headingDelta > 180f)
             {
-                ac = 360f - ac;
+                headingDelta = 360f - headingDelta;
             }
 
-            return ac < 35f;
+            return headingDelta < 35f;
         }
 
-        private static bool IsAlive(GTA.Ped aa)
+        private static bool IsAlive(GTA.Ped ped)
         {
-            return aa != null && aa.Exists() && ((GTA.Entity)aa).IsAlive;
+            return ped != null && ped.Exists() && ((GTA.Entity)ped).IsAlive;
         }
 
         public override void OnExit()
