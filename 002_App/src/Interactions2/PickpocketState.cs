@@ -74,19 +74,19 @@ namespace Interactions2
         }
 
         /// <summary>
-        /// A null ad is replaced by a default action, so StartFallback always has a non-null action
+        /// A null action is replaced by a default action, so StartFallback always has a non-null action
         /// to pass on.
         /// </summary>
-        public PickpocketState(GTA.Ped aa, int ab, GTA.Ped ac, InteractAI.Models.ActorAction ad, string ae, InteractV.Configuration.Config af)
-            : base(aa, ab)
+        public PickpocketState(GTA.Ped ped, int duration, GTA.Ped target, InteractAI.Models.ActorAction action, string context, InteractV.Configuration.Config config)
+            : base(ped, duration)
         {
-            target = ac;
-            action = ad ?? new InteractAI.Models.ActorAction 
+            this.target = target;
+            this.action = action ?? new InteractAI.Models.ActorAction 
             {
                 Type = Localization.StringTable.DefaultActionText()
             };
-            context = ae;
-            config = af;
+            this.context = context;
+            this.config = config;
         }
 
         public override void OnEnter()
@@ -156,13 +156,13 @@ namespace Interactions2
         /// </summary>
         private void BeginDemand()
         {
-            string aa;
+            string reason;
 
-            if (!global::App.MilitaryPatrols.RacketDemand.TryDemandRacket(config, Ped, target, out aa))
+            if (!global::App.MilitaryPatrols.RacketDemand.TryDemandRacket(config, Ped, target, out reason))
             {
                 InteractV.Helpers.DebugUtils.Log(
                     config,
-                    string.Format(Localization.StringTable.CachedText12498(), (object)((GTA.PoolObject)Ped).Handle, (object)aa)
+                    string.Format(Localization.StringTable.CachedText12498(), (object)((GTA.PoolObject)Ped).Handle, (object)reason)
                 );
 
                 StartFallback();
@@ -235,7 +235,7 @@ namespace Interactions2
         /// Prompt callbacks can arrive late or more than once. Only the first reply that comes
         /// while Waiting is acted on. Anything after the timeout or another reply is ignored.
         /// </summary>
-        private void HandleOffer(int aa)
+        private void HandleOffer(int offeredAmount)
         {
             if (responseReceived || phase != PickpocketPhase.Waiting)
             {
@@ -243,7 +243,7 @@ namespace Interactions2
             }
 
             responseReceived = true;
-            BeginTaking(aa, false);
+            BeginTaking(offeredAmount, false);
         }
 
         private void HandleRefusal()
@@ -310,14 +310,14 @@ namespace Interactions2
         }
 
         /// <summary>
-        /// ab selects a forced grab (Fleeing) rather than a handover (Pursuing). Every field of the
+        /// forced selects a forced grab (Fleeing) rather than a handover (Pursuing). Every field of the
         /// animation sequence is reset here, so a new take starts from the intro clip with no money
         /// taken yet.
         /// </summary>
-        private void BeginTaking(int aa, bool ab)
+        private void BeginTaking(int takenAmount, bool forced)
         {
-            amount = aa;
-            phase = ab
+            amount = takenAmount;
+            phase = forced
                 ? PickpocketPhase.Fleeing
                 : PickpocketPhase.Pursuing;
             phaseStartTime = GTA.Game.GameTime;
@@ -329,7 +329,7 @@ namespace Interactions2
 
             // Only a forced grab issues this extra native before taking. A handover starts the
             // animation straight away.
-            if (ab)
+            if (forced)
             {
                 GTA.Native.Function.Call(
                     (GTA.Native.Hash)7640095384362883202L,
@@ -374,11 +374,11 @@ namespace Interactions2
             ProcessTaking(true);
         }
 
-        private void ProcessTaking(bool aa)
+        private void ProcessTaking(bool forced)
         {
             // A forced grab waits until the ped is within 1.30 units of the target. Clearing tasks
             // there stops the earlier movement before the grab begins.
-            if (aa && !animStarted)
+            if (forced && !animStarted)
             {
                 if (((GTA.Entity)Ped).Position.DistanceTo(((GTA.Entity)target).Position) > 1.30f)
                 {
@@ -457,7 +457,7 @@ namespace Interactions2
                 return;
             }
 
-            float ab = GTA.Native.Function.Call<float>(
+            float clipProgress = GTA.Native.Function.Call<float>(
                 (GTA.Native.Hash)3777817843249745730L,
                 (GTA.Native.InputArgument)((GTA.PoolObject)Ped).Handle,
                 (GTA.Native.InputArgument)Localization.StringTable.GrabAnimDictText(),
@@ -467,7 +467,7 @@ namespace Interactions2
             // Below 0.9 the current clip is not yet 90% through. If it stays that way more than
             // three seconds after it started, the sequence is cut short so the ped cannot hang.
             // The money is still taken.
-            if (ab < 0.9f)
+            if (clipProgress < 0.9f)
             {
                 if (GTA.Game.GameTime - clipStartTime <= ClipStallTimeoutMs)
                 {
@@ -476,7 +476,7 @@ namespace Interactions2
 
                 InteractV.Helpers.DebugUtils.Log(
                     config,
-                    string.Format(Localization.StringTable.CachedText12509(), (object)((GTA.PoolObject)Ped).Handle, (object)currentClip, (object)ab)
+                    string.Format(Localization.StringTable.CachedText12509(), (object)((GTA.PoolObject)Ped).Handle, (object)currentClip, (object)clipProgress)
                 );
 
                 if (!moneyTaken)
@@ -520,7 +520,7 @@ namespace Interactions2
             FinishTaking();
         }
 
-        private void PlayGrabClip(string aa)
+        private void PlayGrabClip(string clip)
         {
             // The stall timeout is measured from the start of the current clip.
             clipStartTime = GTA.Game.GameTime;
@@ -529,7 +529,7 @@ namespace Interactions2
                 unchecked((GTA.Native.Hash)(-1565002832890405996L)),
                 (GTA.Native.InputArgument)((GTA.PoolObject)Ped).Handle,
                 (GTA.Native.InputArgument)Localization.StringTable.GrabAnimDictText(),
-                (GTA.Native.InputArgument)aa,
+                (GTA.Native.InputArgument)clip,
                 (GTA.Native.InputArgument)8f,
                 (GTA.Native.InputArgument)(-8f),
                 (GTA.Native.InputArgument)(-1),
