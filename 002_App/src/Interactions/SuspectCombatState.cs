@@ -44,13 +44,13 @@ namespace Interactions
         // How close the follower must be before it fires.
         private const float EngageDistance = 8.0f;
 
-        public SuspectCombatState(Ped p, int handle, Ped t, Config c, int ac = 0, float csr = 25f) : base(p, handle)
+        public SuspectCombatState(Ped ped, int duration, Ped target, Config config, int aggressionPercent = 0, float crowdSearchRadius = 25f) : base(ped, duration)
         {
-            targetPed = t;
-            cfg = c;
+            targetPed = target;
+            cfg = config;
             // The chance is clamped to 0–100 because it is compared against random.Next(100).
-            aggressionChance = Math.Max(0, Math.Min(100, ac));
-            crowdRadius = csr;
+            aggressionChance = Math.Max(0, Math.Min(100, aggressionPercent));
+            crowdRadius = crowdSearchRadius;
         }
 
         public override void OnEnter()
