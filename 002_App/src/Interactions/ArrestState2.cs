@@ -91,13 +91,13 @@ namespace Interactions
 
         public ArrestState2(
             Ped ped,
-            int stateOrder,
+            int duration,
             Ped targetPed,
             Config config,
             string clipName = null,
             string clipOfficer = null,
             string clipTarget = null,
-            Interaction interaction = null) : base(ped, stateOrder)
+            Interaction interaction = null) : base(ped, duration)
         {
             _targetPed = targetPed;
             _config = config;

@@ -118,11 +118,11 @@ namespace Interactions
         /// </summary>
         public BackupVehicleState(
             Ped ped,
-            int sid,
+            int duration,
             Vehicle assigned,
             Interaction interaction,
             Config config = null,
-            bool arrestDriverOnly = false) : base(ped, sid)
+            bool arrestDriverOnly = false) : base(ped, duration)
         {
             targetVehicle = assigned;
             assignedVehicle = assigned;

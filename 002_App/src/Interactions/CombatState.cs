@@ -46,8 +46,8 @@ namespace Interactions
         override public Color DebugColor => Color.DarkBlue;
         override public bool IsBlocking => true;
 
-        public CombatState(Ped copPed, int handle, Ped targetPed, Config config)
-            : base(copPed, handle)
+        public CombatState(Ped copPed, int duration, Ped targetPed, Config config)
+            : base(copPed, duration)
         {
             // The field copPed holds the target ped; Ped from the base is the one swinging.
             this.copPed = targetPed;
@@ -55,8 +55,8 @@ namespace Interactions
             this._myMaxStrikes = int.MaxValue;
         }
 
-        public CombatState(Ped copPed, int handle, Ped targetPed, Config config, int maxStrikesMin, int maxStrikesMax)
-            : base(copPed, handle)
+        public CombatState(Ped copPed, int duration, Ped targetPed, Config config, int maxStrikesMin, int maxStrikesMax)
+            : base(copPed, duration)
         {
             this.copPed = targetPed;
             this.config = config;

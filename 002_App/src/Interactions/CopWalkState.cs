@@ -63,8 +63,8 @@ namespace Interactions
         bool   _cupEndLogged;
         bool   _cupDoneLogged;
 
-        public CopWalkState(Ped copPed, int handle, Ped targetPed, Config config)
-            : base(copPed, handle)
+        public CopWalkState(Ped copPed, int duration, Ped targetPed, Config config)
+            : base(copPed, duration)
         {
             // From here on the field copPed holds the target ped, while the base class's Ped is
             // the ped passed first; all distance and task calls below follow that.

@@ -53,8 +53,8 @@ namespace Interactions
         /// </summary>
         internal bool IsPickupComplete() => pickupSucceeded && !IsDone;
 
-        public GroundWeaponPickupState(Ped ped, int stateId, Ped target, Vector3 pickupPos, WeaponHash weaponHash, Prop pickupProp, Config config)
-            : base(ped, stateId)
+        public GroundWeaponPickupState(Ped ped, int duration, Ped target, Vector3 pickupPos, WeaponHash weaponHash, Prop pickupProp, Config config)
+            : base(ped, duration)
         {
             this.target = target;
             pickupPosition = pickupPos;

@@ -141,8 +141,8 @@ namespace Interactions
         private const int AnimFlagLoop = 1;
         private bool stopped;
 
-        public HandsUpState4(Ped ped, int stateId, Config config, string immediateServerObjectName, string immediateDirectObjectName, string immediateApproachDir, string immediateServerPed, string immediateServerForce, string immediateServerAnim, string preInteractionAnimation = "freeze", Ped preWalkPartner = null)
-            : base(ped, stateId)
+        public HandsUpState4(Ped ped, int duration, Config config, string immediateServerObjectName, string immediateDirectObjectName, string immediateApproachDir, string immediateServerPed, string immediateServerForce, string immediateServerAnim, string preInteractionAnimation = "freeze", Ped preWalkPartner = null)
+            : base(ped, duration)
         {
             this.config = config;
             customAnimDict = immediateServerObjectName;

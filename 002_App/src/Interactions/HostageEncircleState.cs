@@ -39,7 +39,7 @@ namespace Interactions
         public override string DisplayName => StringTable.GetString12225();
         public override Color DebugColor => Color.Gold;
 
-        public HostageEncircleState(Ped ped, int delay, Ped hostage, Interaction activeInteraction, Config settings) : base(ped, delay)
+        public HostageEncircleState(Ped ped, int duration, Ped hostage, Interaction activeInteraction, Config settings) : base(ped, duration)
         {
             victim = hostage;
             interaction = activeInteraction;

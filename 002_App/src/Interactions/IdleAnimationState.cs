@@ -30,7 +30,7 @@ namespace Interactions
         /// With completeRealAnimation the state skips the start delay and never ends on Duration;
         /// only IsDone set elsewhere finishes it.
         /// </summary>
-        public IdleAnimationState(Ped p, int delay, bool completeRealAnimation = false) : base(p, delay)
+        public IdleAnimationState(Ped ped, int duration, bool completeRealAnimation = false) : base(ped, duration)
         {
             completeRealAnimationWithoutTimeout = completeRealAnimation;
         }

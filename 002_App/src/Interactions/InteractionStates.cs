@@ -29,8 +29,8 @@ namespace Interactions
         public override string DisplayName => StringTable.GetString12096();
         public override Color DebugColor => Color.Cyan;
 
-        public HandsUpState2(Ped ped, int signalId, string introSpeech = null, string answerAnimDict = "busted", string answerAnimName = "hands_up_2_idle", InteractV.Configuration.Config config = null)
-            : base(ped, signalId)
+        public HandsUpState2(Ped ped, int duration, string introSpeech = null, string answerAnimDict = "busted", string answerAnimName = "hands_up_2_idle", InteractV.Configuration.Config config = null)
+            : base(ped, duration)
         {
             this.introSpeech = introSpeech;
             this.answerAnimDict = answerAnimDict;
@@ -132,8 +132,8 @@ namespace Interactions
         public override string DisplayName => StringTable.GetString12091();
         public override Color DebugColor => Color.Orange;
 
-        public WalkToState(Ped ped, int signalId, Vector3 target, InteractV.Configuration.Config config)
-            : base(ped, signalId)
+        public WalkToState(Ped ped, int duration, Vector3 target, InteractV.Configuration.Config config)
+            : base(ped, duration)
         {
             this.targetPos = target;
             this.config = config;
@@ -222,8 +222,8 @@ namespace Interactions
         public override string DisplayName => StringTable.GetString12103();
         public override Color DebugColor => Color.Magenta;
 
-        public FollowVehicleState(Ped ped, int signalId, Vehicle pVehicle, Interaction interaction = null)
-            : base(ped, signalId)
+        public FollowVehicleState(Ped ped, int duration, Vehicle pVehicle, Interaction interaction = null)
+            : base(ped, duration)
         {
             this.patientVehicle = pVehicle;
             this.interaction = interaction;

@@ -22,8 +22,8 @@ namespace Interactions
 
         public override bool IsPassive => true;
 
-        public PassiveAnimationState2(Ped ped, int slot, string voiceGroup = null)
-            : base(ped, slot)
+        public PassiveAnimationState2(Ped ped, int duration, string voiceGroup = null)
+            : base(ped, duration)
         {
             this.voiceGroup = voiceGroup;
         }

@@ -65,7 +65,7 @@ namespace Interactions
         private int lastWaitLogTime;
         public override string DisplayName { get { return Localization.StringTable.GetString12105(); } }
         public override System.Drawing.Color DebugColor { get { return System.Drawing.Color.HotPink; } }
-        public PedAlignmentState(GTA.Ped ped, int id, GTA.Ped otherPed, InteractV.Configuration.Config cfg) : base(ped, id)
+        public PedAlignmentState(GTA.Ped ped, int duration, GTA.Ped otherPed, InteractV.Configuration.Config cfg) : base(ped, duration)
         {
             other = otherPed;
             config = cfg;

@@ -42,7 +42,7 @@ namespace Interactions
 
         public RobberyGiveMoneyState(
             Ped ped,
-            int stateId,
+            int duration,
             Ped robber,
             string animDict = "random@shop_robbery",
             string animName = "robbery_action_f",
@@ -50,7 +50,7 @@ namespace Interactions
             int actionTimeMs = 0,
             float cashImpulse = 9f,
             float cashSettleSpeed = 1.2f,
-            int cashKeepMs = 4_500) : base(ped, stateId)
+            int cashKeepMs = 4_500) : base(ped, duration)
         {
             this.robber = robber;
             this.animDict = animDict;

@@ -64,8 +64,8 @@ namespace Interactions
 
         private float closestDistance = float.MaxValue; // Closest distance to transport vehicle so far
 
-        public VehicleTransportState(Ped ped, int slot, Vehicle transportVehicle, string captorVoiceGroup = null, Interaction interaction = null, Config config = null, string dict = null, string name = null, bool allowLegDefense = false)
-            : base(ped, slot)
+        public VehicleTransportState(Ped ped, int duration, Vehicle transportVehicle, string captorVoiceGroup = null, Interaction interaction = null, Config config = null, string dict = null, string name = null, bool allowLegDefense = false)
+            : base(ped, duration)
         {
             this.transportVehicle = transportVehicle;
             this.captorVoiceGroup = captorVoiceGroup;

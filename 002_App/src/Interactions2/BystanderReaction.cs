@@ -37,8 +37,8 @@ namespace Interactions2
         private InteractV.Configuration.Config config;
         private readonly bool playerInitiating;
 
-        public BystanderReaction(Ped ped, int pedHandle, Ped target, InteractV.Configuration.Config confi, bool IsPlayerInitiating = false)
-            : base(ped, pedHandle)
+        public BystanderReaction(Ped ped, int duration, Ped target, InteractV.Configuration.Config confi, bool IsPlayerInitiating = false)
+            : base(ped, duration)
         {
             this.target = target;
             config = confi;

@@ -27,8 +27,8 @@ namespace Interactions2
 
         public override Color DebugColor => Color.OrangeRed;
 
-        public ConfrontState(Ped self, int endTime, Ped target, bool agitated = false)
-            : base(self, endTime)
+        public ConfrontState(Ped self, int duration, Ped target, bool agitated = false)
+            : base(self, duration)
         {
             _target = target;
             _agitated = agitated;

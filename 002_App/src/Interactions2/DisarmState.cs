@@ -16,7 +16,7 @@ namespace Interactions2
         private Ped target = null;
         private int phase; private int phaseTime;
 
-        public DisarmState(Ped ped, int pedHandle, Ped target) : base(ped, pedHandle)
+        public DisarmState(Ped ped, int duration, Ped target) : base(ped, duration)
         {
             this.target = target;
         }

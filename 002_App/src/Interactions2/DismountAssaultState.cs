@@ -155,11 +155,11 @@ namespace Interactions2
 
         public override IReadOnlyCollection<int> OwnedCrewHandles => InteractEngine.GTA.Fsm.StateBase.LiveHandles(_crew);
 
-        public DismountAssaultState(Ped driver, int vehicleHandle, List<Ped> crew, Entity target,
+        public DismountAssaultState(Ped driver, int duration, List<Ped> crew, Entity target,
             Vector3 escapePoint, Config config, GangId targetGang, float approachSpeed = 25f, float escapeSpeed = 50f,
             DismountMode mode = DismountMode.Assault, string weaponModel = "WEAPON_SNIPERRIFLE", float stopDistance = 0f,
             Func<bool> holdDriving = null, Func<(float Speed, VehicleDrivingFlags DrivingStyle)> speedOverride = null)
-            : base(driver, vehicleHandle)
+            : base(driver, duration)
         {
             _holdDriving = holdDriving;
             _speedOverride = speedOverride;

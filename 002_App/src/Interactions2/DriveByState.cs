@@ -102,7 +102,7 @@ namespace Interactions2
             get { return LiveHandles(_peds); }
         }
 
-        public DriveByState(Ped ped, int actionId, List<Ped> crew, Entity target, Vector3 vehicleDest, Config config, GangId gang, Func<bool> ownershipGuard = null, Func<(float, VehicleDrivingFlags)> speedOverride = null) : base(ped, actionId)
+        public DriveByState(Ped ped, int duration, List<Ped> crew, Entity target, Vector3 vehicleDest, Config config, GangId gang, Func<bool> ownershipGuard = null, Func<(float, VehicleDrivingFlags)> speedOverride = null) : base(ped, duration)
         {
             _peds = crew ?? new List<Ped>();
             _target = target as Ped;

@@ -37,8 +37,8 @@ namespace Interactions2
 
         public override bool IsBlocking => true;
 
-        public FleeState(Ped self, int endTime, Ped threat, Config cfg, Interaction inter = null)
-            : base(self, endTime)
+        public FleeState(Ped self, int duration, Ped threat, Config cfg, Interaction inter = null)
+            : base(self, duration)
         {
             _threat = threat;
             _config = cfg;

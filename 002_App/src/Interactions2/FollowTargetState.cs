@@ -32,8 +32,8 @@ namespace Interactions2
         public override bool IsBlocking => false;
         public override bool IsPassive => true;
 
-        public FollowTargetState(Ped ped, int startTime, Ped followTarget, Ped companionPed, Config cfg)
-          : base(ped, startTime)
+        public FollowTargetState(Ped ped, int duration, Ped followTarget, Ped companionPed, Config cfg)
+          : base(ped, duration)
         {
             target = followTarget;
             companion = companionPed;

@@ -63,7 +63,7 @@ namespace Interactions2
         // Handles of the spawned crew that are still alive.
         public override System.Collections.Generic.IReadOnlyCollection<int> OwnedCrewHandles => InteractEngine.GTA.Fsm.StateBase.LiveHandles(crew);
 
-        public GangDriveByState(GTA.Ped ped, int priority, InteractV.Models.Interaction interaction, InteractV.Configuration.Config config) : base(ped, priority)
+        public GangDriveByState(GTA.Ped ped, int duration, InteractV.Models.Interaction interaction, InteractV.Configuration.Config config) : base(ped, duration)
         {
             this.interaction = interaction;
             this.config = config;

@@ -100,7 +100,7 @@ namespace Interactions2
         };
 
         public GangKidnappingState(
-            Ped ped, int pedIndex,
+            Ped ped, int duration,
             List<Ped> kidnappers,
             Ped victim,
             Vehicle vehicle,
@@ -109,7 +109,7 @@ namespace Interactions2
             float leaveRepairRadius = 16.0f,
             float pointingRadius = 32.0f,
             float triggerRadius = 10.0f)
-            : base(ped, pedIndex)
+            : base(ped, duration)
         {
             // A null list becomes empty so later loops need no null checks; role mapping then
             // falls back to driver alone.

@@ -42,8 +42,8 @@ namespace Interactions2
             get { return StringTable.CachedText12377(); }
         }
 
-        public IdleWanderState(Ped ped, int startTime, int panicLevel = 1)
-          : base(ped, startTime)
+        public IdleWanderState(Ped ped, int duration, int panicLevel = 1)
+          : base(ped, duration)
         {
             // The panic level is clamped to a valid index in Clipsets, so any int passed in is
             // safe to use as an index.

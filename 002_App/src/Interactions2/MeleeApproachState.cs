@@ -140,7 +140,7 @@ namespace Interactions2
 
         private int _targetScene = -1;
 
-        public MeleeApproachState(Ped ped, int priority, Ped target, Config configuration, InteractionKind kind = InteractionKind.Kind00) : base(ped, priority)
+        public MeleeApproachState(Ped ped, int duration, Ped target, Config configuration, InteractionKind kind = InteractionKind.Kind00) : base(ped, duration)
         {
             _target = target;
             _configuration = configuration;

@@ -40,8 +40,8 @@ namespace Interactions2
         private Entity targetEntity;
         private bool stopImmediately;
 
-        public PullOverState(Ped ped, int id, Config config, Entity targetEntity = null, bool stopImmediately = false)
-            : base(ped, id)
+        public PullOverState(Ped ped, int duration, Config config, Entity targetEntity = null, bool stopImmediately = false)
+            : base(ped, duration)
         {
             this.config = config;
             this.targetEntity = targetEntity;

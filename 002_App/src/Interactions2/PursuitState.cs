@@ -136,7 +136,7 @@ namespace Interactions2
             return targetVehicle;
         }
 
-        public PursuitState(Ped owner, int runId, IEnumerable<PursuitTarget> pursuers, Ped suspect, Vehicle targetVehicle, Vector3 destination, Config config, float followSpeed, float followDistance, int legacyTimeoutMs, int jackTimeoutMs, float escortDistance, float driveSpeed, float escapeDistance, int legacyOption, IEnumerable<Ped> opponents = null) : base(owner, runId)
+        public PursuitState(Ped owner, int duration, IEnumerable<PursuitTarget> pursuers, Ped suspect, Vehicle targetVehicle, Vector3 destination, Config config, float followSpeed, float followDistance, int legacyTimeoutMs, int jackTimeoutMs, float escortDistance, float driveSpeed, float escapeDistance, int legacyOption, IEnumerable<Ped> opponents = null) : base(owner, duration)
         {
             // Null pursuers are dropped here, so later loops need no null check on the pursuer
             // itself.

@@ -95,7 +95,7 @@ namespace Interactions2
 
         public ShopRobbery(
             Ped leader,
-            int crewMemberCount,
+            int duration,
             List<Ped> crewMembers,
             RobberyShop preferredShop,
             Vehicle ukamVehicle,
@@ -103,7 +103,7 @@ namespace Interactions2
             Func<Vector3, float, Ped> targetProvider,
             Func<bool> targetProviderActive,
             Func<(float speed, VehicleDrivingFlags flags)> speedOverride = null)
-            : base(leader, crewMemberCount)
+            : base(leader, duration)
         {
             // Duplicate peds, judged by handle, are collapsed so each member gets orders and seat
             // records once.

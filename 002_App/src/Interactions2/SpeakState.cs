@@ -69,8 +69,8 @@ namespace Interactions2
 
         public override System.Drawing.Color DebugColor => Color.Cyan;
 
-        public SpeakState(Ped self, int endTime, Ped target, Config cfg, Interaction inter, BehaviorProfile profile, bool isTeamA)
-            : base(self, endTime)
+        public SpeakState(Ped self, int duration, Ped target, Config cfg, Interaction inter, BehaviorProfile profile, bool isTeamA)
+            : base(self, duration)
         {
             _fallbackTarget = target;
             _config = cfg;

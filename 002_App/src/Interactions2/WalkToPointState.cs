@@ -32,8 +32,8 @@ namespace Interactions2
 
         private int lastMoveOrderTime = 0;
 
-        public WalkToPointState(Ped ped, int startTime, Entity focus, Config cfg)
-          : base(ped, startTime)
+        public WalkToPointState(Ped ped, int duration, Entity focus, Config cfg)
+          : base(ped, duration)
         {
             config = cfg;
             focusEntity = focus;
