@@ -14,7 +14,7 @@ namespace Interactions
     // ============================================================
     sealed class CombatState : StateBase
     {
-        private readonly Ped copPed;
+        private readonly Ped targetPed;
         private readonly Config config;
 
         /// <summary>
@@ -49,8 +49,8 @@ namespace Interactions
         public CombatState(Ped copPed, int duration, Ped targetPed, Config config)
             : base(copPed, duration)
         {
-            // The field copPed holds the target ped; Ped from the base is the one swinging.
-            this.copPed = targetPed;
+            // targetPed is the ped struck; Ped from the base is the one swinging.
+            this.targetPed = targetPed;
             this.config = config;
             this._myMaxStrikes = int.MaxValue;
         }
@@ -58,7 +58,7 @@ namespace Interactions
         public CombatState(Ped copPed, int duration, Ped targetPed, Config config, int maxStrikesMin, int maxStrikesMax)
             : base(copPed, duration)
         {
-            this.copPed = targetPed;
+            this.targetPed = targetPed;
             this.config = config;
             // Range is forced to lo >= 1 and hi >= lo; Next's upper bound is exclusive, hence hi +
             // 1, e.g. (2, 4) picks 2, 3 or 4.
@@ -88,9 +88,9 @@ namespace Interactions
             // and fractions 0.1 and 0.2 give 20 + 40 = 60; with a limit the floor is a flat 25.
             if (_myMaxStrikes == int.MaxValue)
             {
-                lethalBudget    = Math.Max(1, (int)(copPed.MaxHealth * _lethalFrac));
+                lethalBudget    = Math.Max(1, (int)(targetPed.MaxHealth * _lethalFrac));
                 // Non-lethal share never drops below 20.
-                nonLethalBudget = Math.Max(20, (int)(copPed.MaxHealth * _nonlethalFrac));
+                nonLethalBudget = Math.Max(20, (int)(targetPed.MaxHealth * _nonlethalFrac));
             }
             else
             {
@@ -103,10 +103,10 @@ namespace Interactions
 
             Ped.BlockPermanentEvents = true;
             Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, Ped.Handle, true);
-            copPed.BlockPermanentEvents = true;
-            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, copPed.Handle, true);
-            Function.Call((Hash)0xF25DF915FA38C5F3, copPed.Handle, true);
-            Function.Call(Hash.SET_PED_COMBAT_ABILITY, copPed.Handle, 0);
+            targetPed.BlockPermanentEvents = true;
+            Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, targetPed.Handle, true);
+            Function.Call((Hash)0xF25DF915FA38C5F3, targetPed.Handle, true);
+            Function.Call(Hash.SET_PED_COMBAT_ABILITY, targetPed.Handle, 0);
             Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, Ped.Handle, false);
 
             if (!Ped.Weapons.HasWeapon(WeaponHash.Nightstick))
@@ -154,7 +154,7 @@ namespace Interactions
             // Keeps the target ragdolled while approaching so it cannot get up and move off.
             KeepTargetDown();
 
-            float dist = Ped.Position.DistanceTo(copPed.Position);
+            float dist = Ped.Position.DistanceTo(targetPed.Position);
 
             if (dist <= lightStrikeRange)
             {
@@ -168,11 +168,11 @@ namespace Interactions
             {
                 nextCombatTaskMs = Game.GameTime + _repositionRetaskMs;
                 Function.Call(Hash.TASK_GO_TO_ENTITY,
-                    Ped.Handle, copPed.Handle,
+                    Ped.Handle, targetPed.Handle,
                     -1, 1.15f, 1.35f, 0x40000000, 0);
             }
 
-            Status = string.Format(L.ChX(), dist, copPed.Health, totalBudget);
+            Status = string.Format(L.ChX(), dist, targetPed.Health, totalBudget);
         }
 
         void StartSwing()
@@ -194,11 +194,11 @@ namespace Interactions
             inCombo = true;
             // Baseline for detecting a hit: any later health drop below this counts as a landed
             // swing.
-            healthAtSwing = copPed.Health;
+            healthAtSwing = targetPed.Health;
             comboStartMs = Game.GameTime;
-            PedUtils.TaskCombatPed(config, Ped, copPed, 16, null, L.Chx());
+            PedUtils.TaskCombatPed(config, Ped, targetPed, 16, null, L.Chx());
             stage = CombatPhase.Engage;
-            Status = string.Format(L.ChY(), copPed.Health, totalBudget);
+            Status = string.Format(L.ChY(), targetPed.Health, totalBudget);
         }
 
         void UpdateInRange()
@@ -207,7 +207,7 @@ namespace Interactions
 
             if (inCombo)
             {
-                if (copPed.Health < healthAtSwing)
+                if (targetPed.Health < healthAtSwing)
                 {
                     // The swing landed.
                     inCombo = false;
@@ -250,29 +250,29 @@ namespace Interactions
             if (!CopAndTargetAlive()) return true;
             // Because the clamp holds health at totalBudget, reaching the floor always ends the
             // fight.
-            if (copPed.Health <= lethalBudget + nonLethalBudget) return true;
+            if (targetPed.Health <= lethalBudget + nonLethalBudget) return true;
             if (comboStep >= _myMaxStrikes) return true;
             return false;
         }
 
         void KeepTargetDown()
         {
-            if (copPed == null || !copPed.Exists() || copPed.IsDead) return;
-            if (!Function.Call<bool>(Hash.IS_PED_RAGDOLL, copPed.Handle))
-                Function.Call(Hash.SET_PED_TO_RAGDOLL, copPed.Handle, 1400, 1400, 0, true, true, false);
+            if (targetPed == null || !targetPed.Exists() || targetPed.IsDead) return;
+            if (!Function.Call<bool>(Hash.IS_PED_RAGDOLL, targetPed.Handle))
+                Function.Call(Hash.SET_PED_TO_RAGDOLL, targetPed.Handle, 1400, 1400, 0, true, true, false);
         }
 
         void ClampTargetHealth()
         {
-            if (copPed == null || !copPed.Exists() || copPed.IsDead) return;
-            if (copPed.Health < totalBudget)
-                copPed.Health = totalBudget;
+            if (targetPed == null || !targetPed.Exists() || targetPed.IsDead) return;
+            if (targetPed.Health < totalBudget)
+                targetPed.Health = totalBudget;
         }
 
         bool CopAndTargetAlive()
         {
-            if (copPed == null || !copPed.Exists()) return false;
-            if (copPed.IsDead) return false;
+            if (targetPed == null || !targetPed.Exists()) return false;
+            if (targetPed.IsDead) return false;
             if (Ped == null || !Ped.Exists()) return false;
             if (Ped.IsDead) return false;
             return true;
@@ -286,7 +286,7 @@ namespace Interactions
             KeepTargetDown();
             stage = CombatPhase.Finished;
             IsDone = true;
-            Status = string.Format(L.ChZ(), copPed.Health);
+            Status = string.Format(L.ChZ(), targetPed.Health);
         }
 
         public override void OnExit()

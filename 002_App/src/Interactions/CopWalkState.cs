@@ -42,7 +42,7 @@ namespace Interactions
         // ----------------------------------------------------
         // PER-INSTANCE STATE
         // ----------------------------------------------------
-        readonly Ped      copPed;
+        readonly Ped      targetPed;
         readonly Config   config;
         /// <summary>
         /// Seeded from the constructor's first ped's handle, so the same ped always gets the same
@@ -66,9 +66,9 @@ namespace Interactions
         public CopWalkState(Ped copPed, int duration, Ped targetPed, Config config)
             : base(copPed, duration)
         {
-            // From here on the field copPed holds the target ped, while the base class's Ped is
+            // The field targetPed holds the target ped, while the base class's Ped is
             // the ped passed first; all distance and task calls below follow that.
-            this.copPed = targetPed;
+            this.targetPed = targetPed;
             this.config = config;
             // Reads the constructor parameter, not the field assigned just above.
             _teaseFakeArrest  = (copPed != null) && copPed.Exists() && (new Random(copPed.Handle).Next(3) == 0);
@@ -102,7 +102,7 @@ namespace Interactions
                 if (!wasInVehicle && ShouldContinueChase())
                 {
                     BeginSurrenderCuffAnimation();
-                    TaskCupForArrest(Ped.Position.DistanceTo(copPed.Position), L.aPY());
+                    TaskCupForArrest(Ped.Position.DistanceTo(targetPed.Position), L.aPY());
                 }
             }
 
@@ -124,7 +124,7 @@ namespace Interactions
                 return;
             }
 
-            float dist = Ped.Position.DistanceTo(copPed.Position);
+            float dist = Ped.Position.DistanceTo(targetPed.Position);
 
             if (Ped.IsInVehicle()) HandleInVehicle(dist);
             else                   HandleOnFoot(dist);
@@ -159,7 +159,7 @@ namespace Interactions
                     int driving = 262180;
                     Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD,
                         Ped.Handle, pedCar.Handle,
-                        copPed.Position.X, copPed.Position.Y, copPed.Position.Z,
+                        targetPed.Position.X, targetPed.Position.Y, targetPed.Position.Z,
                         10.0f, 0, pedCar.Model.Hash, driving, 5.0f, true);
                     sirenTimer = Game.GameTime + 3000;
                 }
@@ -211,7 +211,7 @@ namespace Interactions
                 Ped.Task.ClearAll();
                 Status  = L.ChP();
                 IsDone  = true;
-                DebugUtils.Log(config, string.Format(L.Chp(), Ped.Handle, copPed.Handle, dist));
+                DebugUtils.Log(config, string.Format(L.Chp(), Ped.Handle, targetPed.Handle, dist));
                 return;
             }
 
@@ -244,14 +244,14 @@ namespace Interactions
                 {
                     _cupEndLogged = true;
                     DebugUtils.Log(config, string.Format(L.ChS(), Ped.Handle, why)
-                        + string.Format(L.Chs(), copPed.Handle, dist, Ped.Velocity.Length()));
+                        + string.Format(L.Chs(), targetPed.Handle, dist, Ped.Velocity.Length()));
                 }
 
                 TaskCupForArrest(dist, why);
             }
         }
 
-        bool ShouldContinueChase()  =>  copPed != null && copPed.Exists() && !copPed.IsDead;
+        bool ShouldContinueChase()  =>  targetPed != null && targetPed.Exists() && !targetPed.IsDead;
 
         void TrackProgress(float dist)
         {
@@ -270,7 +270,7 @@ namespace Interactions
             float speed = dist > 10f ? 1.5f : 1.0f;
 
             Function.Call(Hash.TASK_GO_TO_ENTITY,
-                Ped.Handle, copPed.Handle,
+                Ped.Handle, targetPed.Handle,
                 -1,
                 2.0f, speed, 1.0f, 0);
 
@@ -278,14 +278,14 @@ namespace Interactions
             sirenTimer = Game.GameTime + SirenCooldownMs;
             if (reason == L.aPY() || reason == L.Cho())
                 DebugUtils.Log(config, string.Format(L.ChT(), Ped.Handle, reason)
-                    + string.Format(L.Cht(), copPed.Handle, dist, speed));
+                    + string.Format(L.Cht(), targetPed.Handle, dist, speed));
         }
 
         void BackupCops()
         {
             if (!ShouldContinueChase()) return;
-            if (!copPed.IsInVehicle()) return;
-            Vehicle cruiser = copPed.CurrentVehicle;
+            if (!targetPed.IsInVehicle()) return;
+            Vehicle cruiser = targetPed.CurrentVehicle;
             if ((cruiser == null) || !cruiser.Exists()) return;
             // The driver and passengers are disarmed and prevented from switching weapons; the
             // player is skipped.
@@ -299,9 +299,9 @@ namespace Interactions
                 Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, occupant.Handle, true);
                 occupant.Weapons.RemoveAll();
                 Function.Call(Hash.SET_PED_CAN_SWITCH_WEAPON, occupant.Handle, false);
-                // The ped named copPed in this class is excluded from the temp action; other
+                // The ped named targetPed in this class is excluded from the temp action; other
                 // occupants get it with duration -1.
-                if (occupant != copPed)
+                if (occupant != targetPed)
                     Function.Call(Hash.TASK_VEHICLE_TEMP_ACTION, occupant.Handle, cruiser.Handle, 1, -1);
             }
         }
