@@ -127,11 +127,11 @@ namespace Interactions
                 // anchor and the escape car drives to a point beyond it.
                 Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, Ped.Handle, _vehicle.Handle, escapeAnchor.X, escapeAnchor.Y, escapeAnchor.Z, 22f, 0, _vehicle.Model.Hash, 786468, ArrivalStopRange, true);
             }
-            var driver2 = GetEscapeVehicleDriver();
-            if (driver2 != null && _escapeVehicle != null && _escapeVehicle.Exists())
+            var escapeDriver = GetEscapeVehicleDriver();
+            if (escapeDriver != null && _escapeVehicle != null && _escapeVehicle.Exists())
             {
                 Vector3 otherSide = ComputeEscapePoint(escapeAnchor);
-                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, driver2.Handle, _escapeVehicle.Handle, otherSide.X, otherSide.Y, otherSide.Z, 22f, 0, _escapeVehicle.Model.Hash, 786468, 6.0f, true);
+                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD, escapeDriver.Handle, _escapeVehicle.Handle, otherSide.X, otherSide.Y, otherSide.Z, 22f, 0, _escapeVehicle.Model.Hash, 786468, 6.0f, true);
             }
         }
 
@@ -249,9 +249,9 @@ namespace Interactions
             // With no destination set, the escape car drives to a random point 150 units from the
             // explosion.
             Vector3 destination = _escapeDestination != Vector3.Zero ? _escapeDestination : ResolveExplodePos() + (Vector3.RandomXY() * 150f);
-            var driver2 = GetEscapeVehicleDriver();
-            if (driver2 != null && _escapeVehicle != null && _escapeVehicle.Exists() && driver2.IsInVehicle(_escapeVehicle))
-                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, driver2.Handle, _escapeVehicle.Handle, destination.X, destination.Y, destination.Z, 50f, 786603, 14f);
+            var escapeDriver = GetEscapeVehicleDriver();
+            if (escapeDriver != null && _escapeVehicle != null && _escapeVehicle.Exists() && escapeDriver.IsInVehicle(_escapeVehicle))
+                Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, escapeDriver.Handle, _escapeVehicle.Handle, destination.X, destination.Y, destination.Z, 50f, 786603, 14f);
         }
 
         private GTA.Ped? GetEscapeVehicleDriver()

@@ -152,10 +152,10 @@ namespace Interactions2
                 }
             }
 
-            Vector3 vector = this.CurrentWaypoint();
+            Vector3 waypoint = this.CurrentWaypoint();
             // Advancing depends on the state's own ped being within 15 m. It re-issues orders at
             // once, and that also restarts the 4000 ms repath timer.
-            if (base.Ped.Position.DistanceTo(vector) <= 15f &&
+            if (base.Ped.Position.DistanceTo(waypoint) <= 15f &&
                 this.AdvanceWaypoint())
             {
                 this.IssueDriveOrders();
@@ -246,7 +246,7 @@ namespace Interactions2
         private void IssueDriveOrders()
         {
             lastRepathTime = Game.GameTime;
-            Vector3 vector = CurrentWaypoint();
+            Vector3 waypoint = CurrentWaypoint();
             for (int i = 0; i < escortPairs.Count; i++)
             {
                 EscortPair pair = escortPairs[i];
@@ -265,7 +265,7 @@ namespace Interactions2
                 // when an earlier one drops out. For example, base 5 and step 3 give 5, 8 and 11
                 // for pairs 0, 1 and 2.
                 float spacing = baseSpacing + (i * spacingStep);
-                RoadPositioning.SeatPedAtRoadNode(pair.Ped, pair.Vehicle, vector, spacing, cruiseSpeed, 786475, false);
+                RoadPositioning.SeatPedAtRoadNode(pair.Ped, pair.Vehicle, waypoint, spacing, cruiseSpeed, 786475, false);
             }
         }
 
