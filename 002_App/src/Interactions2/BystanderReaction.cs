@@ -37,12 +37,12 @@ namespace Interactions2
         private InteractV.Configuration.Config config;
         private readonly bool playerInitiating;
 
-        public BystanderReaction(Ped ped, int duration, Ped target, InteractV.Configuration.Config confi, bool IsPlayerInitiating = false)
+        public BystanderReaction(Ped ped, int duration, Ped target, InteractV.Configuration.Config config, bool playerInitiating = false)
             : base(ped, duration)
         {
             this.target = target;
-            config = confi;
-            playerInitiating = IsPlayerInitiating;
+            this.config = config;
+            this.playerInitiating = playerInitiating;
         }
 
         public override void OnEnter()
