@@ -233,8 +233,8 @@ namespace Interactions
                 }
                 return;
             }
-            int r = NextPreset();
-            if (r == 0)
+            int randomPreset = NextPreset();
+            if (randomPreset == 0)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString6817();
@@ -244,7 +244,7 @@ namespace Interactions
                 loopAnim = StringTable.GetString11995();
                 return;
             }
-            if (r == 1)
+            if (randomPreset == 1)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString11996();
@@ -254,7 +254,7 @@ namespace Interactions
                 loopAnim = StringTable.GetString11997();
                 return;
             }
-            if (r == 2)
+            if (randomPreset == 2)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString11998();
@@ -264,7 +264,7 @@ namespace Interactions
                 loopAnim = StringTable.GetString11999();
                 return;
             }
-            if (r == 3)
+            if (randomPreset == 3)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString12000();
