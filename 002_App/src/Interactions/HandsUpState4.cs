@@ -141,8 +141,8 @@ namespace Interactions
         private const int AnimFlagLoop = 1;
         private bool stopped;
 
-        public HandsUpState4(Ped ped, int stateId, Config config, string immediateServerObjectName, string immediateDirectObjectName, string immediateApproachDir, string immediateServerPed, string immediateServerForce, string immediateServerAnim, string preInteractionAnimation = "freeze", Ped preWalkPartner = null)
-            : base(ped, stateId)
+        public HandsUpState4(Ped ped, int duration, Config config, string immediateServerObjectName, string immediateDirectObjectName, string immediateApproachDir, string immediateServerPed, string immediateServerForce, string immediateServerAnim, string preInteractionAnimation = "freeze", Ped preWalkPartner = null)
+            : base(ped, duration)
         {
             this.config = config;
             customAnimDict = immediateServerObjectName;
@@ -233,8 +233,8 @@ namespace Interactions
                 }
                 return;
             }
-            int r = NextPreset();
-            if (r == 0)
+            int randomPreset = NextPreset();
+            if (randomPreset == 0)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString6817();
@@ -244,7 +244,7 @@ namespace Interactions
                 loopAnim = StringTable.GetString11995();
                 return;
             }
-            if (r == 1)
+            if (randomPreset == 1)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString11996();
@@ -254,7 +254,7 @@ namespace Interactions
                 loopAnim = StringTable.GetString11997();
                 return;
             }
-            if (r == 2)
+            if (randomPreset == 2)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString11998();
@@ -264,7 +264,7 @@ namespace Interactions
                 loopAnim = StringTable.GetString11999();
                 return;
             }
-            if (r == 3)
+            if (randomPreset == 3)
             {
                 animDict = StringTable.GetString6815();
                 animName = StringTable.GetString12000();

@@ -27,8 +27,8 @@ namespace Interactions2
 
         public override Color DebugColor => Color.OrangeRed;
 
-        public ConfrontState(Ped self, int endTime, Ped target, bool agitated = false)
-            : base(self, endTime)
+        public ConfrontState(Ped self, int duration, Ped target, bool agitated = false)
+            : base(self, duration)
         {
             _target = target;
             _agitated = agitated;
@@ -79,7 +79,7 @@ namespace Interactions2
             if (Game.GameTime > _nextRangeCheck)
             {
                 _nextRangeCheck = Game.GameTime + 1000;
-                if (Y.A(Ped, _target, MaxConfrontDistance))
+                if (PedPairRange.IsApart(Ped, _target, MaxConfrontDistance))
                 {
                     IsDone = true;
                     return;

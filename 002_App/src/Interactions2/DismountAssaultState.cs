@@ -44,13 +44,13 @@ namespace Interactions2
         }
 
         /// <summary>
-        /// Modes of a gang response crew: a snipes with the strategy's weapon (no target gang), A
+        /// Modes of a gang response crew: Sniper snipes with the strategy's weapon (no target gang), Assault
         /// assaults the rival gang.
         /// </summary>
-        public static class cnj
+        public static class GangResponseStance
         {
-            public const DismountMode a = DismountMode.Sniper;
-            public const DismountMode A = DismountMode.Assault;
+            public const DismountMode Sniper = DismountMode.Sniper;
+            public const DismountMode Assault = DismountMode.Assault;
         }
         private enum Phase { Driving, Dismounting, Combat, Remounting, Departing }
 
@@ -155,11 +155,11 @@ namespace Interactions2
 
         public override IReadOnlyCollection<int> OwnedCrewHandles => InteractEngine.GTA.Fsm.StateBase.LiveHandles(_crew);
 
-        public DismountAssaultState(Ped driver, int vehicleHandle, List<Ped> crew, Entity target,
+        public DismountAssaultState(Ped driver, int duration, List<Ped> crew, Entity target,
             Vector3 escapePoint, Config config, GangId targetGang, float approachSpeed = 25f, float escapeSpeed = 50f,
             DismountMode mode = DismountMode.Assault, string weaponModel = "WEAPON_SNIPERRIFLE", float stopDistance = 0f,
             Func<bool> holdDriving = null, Func<(float Speed, VehicleDrivingFlags DrivingStyle)> speedOverride = null)
-            : base(driver, vehicleHandle)
+            : base(driver, duration)
         {
             _holdDriving = holdDriving;
             _speedOverride = speedOverride;
