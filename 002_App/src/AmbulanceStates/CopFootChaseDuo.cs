@@ -1181,7 +1181,7 @@ namespace AmbulanceStates
             stashedCopWeapons.Clear();
             foreach (WeaponHash weapon in PedWeaponInventory.GetWeapons(cop))
             {
-                if (WeaponClassifier.IsExcludedWeapon(weapon))
+                if (WeaponClassifier.IsFirearm(weapon))
                 {
                     int ammo = PedWeaponInventory.GetAmmo(cop, weapon);
                     stashedCopWeapons.Add((weapon, ammo));

@@ -628,7 +628,7 @@ namespace Animations
         /// Returns true for any weapon whose group is not one of the listed groups. Unarmed returns
         /// false.
         /// </summary>
-        public static bool IsExcludedWeapon(WeaponHash hash)
+        public static bool IsFirearm(WeaponHash hash)
         {
             if (hash == WeaponHash.Unarmed) return false;
             uint group = (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (uint)hash);
@@ -661,21 +661,21 @@ namespace Animations
         public static bool IsSpecificWeapon(WeaponHash hash)
         {
             if (hash == WeaponHash.Unarmed) return false;
-            return (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (uint)hash) == 860033945u;
+            return (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (uint)hash) == PistolGroupHashA;
         }
 
         /// <summary>
-        /// The weapon must pass IsExcludedWeapon and must not belong to the second pistol group,
+        /// The weapon must pass IsFirearm and must not belong to the second pistol group,
         /// the SMG group or the rifle group.
         /// </summary>
         public static bool IsUsableWeapon(WeaponHash hash)
         {
             if (hash == WeaponHash.Unarmed) return false;
-            if (!IsExcludedWeapon(hash)) return false;
+            if (!IsFirearm(hash)) return false;
             uint weaponGroup = (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, (uint)hash);
-            return weaponGroup != 970310034u &&
-                   weaponGroup != 3082541095u &&
-                   weaponGroup != 1159398588u;
+            return weaponGroup != PistolGroupHashB &&
+                   weaponGroup != SmgGroupHash &&
+                   weaponGroup != RifleGroupHash;
         }
     }
 }

@@ -704,7 +704,7 @@ namespace InteractV
 
         internal static bool IsDroppableWeapon(WeaponHash weapon)
         {
-            return WeaponClassifier.IsExcludedWeapon(weapon);
+            return WeaponClassifier.IsFirearm(weapon);
         }
 
         internal static bool HasNearbyWeaponDrop(Ped ped)

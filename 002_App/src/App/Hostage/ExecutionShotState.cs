@@ -311,7 +311,7 @@ internal sealed partial class ExecutionShotState : StateBase
 		}
 		// The weapon is replaced by a pistol unless it is nonzero and excluded, as the shown
 		// condition reads.
-		if (weaponHash == 0 || !WeaponClassifier.IsExcludedWeapon((WeaponHash)weaponHash))
+		if (weaponHash == 0 || !WeaponClassifier.IsFirearm((WeaponHash)weaponHash))
 		{
 			uint previousWeapon = weaponHash;
 			weaponHash = (uint)WeaponHash.Pistol;

@@ -438,7 +438,7 @@ namespace App.Hostage
             // An excluded weapon already in hand is kept instead of the configured model. A model
             // that hashes to 0 falls back to a pistol.
             uint held = (uint)(Ped.Weapons?.Current?.Hash ?? WeaponHash.Unarmed);
-            if (held != (uint)WeaponHash.Unarmed && WeaponClassifier.IsExcludedWeapon((WeaponHash)held))
+            if (held != (uint)WeaponHash.Unarmed && WeaponClassifier.IsFirearm((WeaponHash)held))
             {
                 weaponHash_ = held;
                 DebugUtils.Log(config_, string.Format(StringTable.LogKeepHeldWeapon(), Ped.Handle) + string.Format(StringTable.LogKeepHeldWeaponDetail(), held, weaponModel_));
@@ -1285,7 +1285,7 @@ namespace App.Hostage
             }
             uint held = (uint)(Ped.Weapons?.Current?.Hash ?? WeaponHash.Unarmed);
             // An excluded held weapon is never swapped for a tuned pistol.
-            if (held != (uint)WeaponHash.Unarmed && WeaponClassifier.IsExcludedWeapon((WeaponHash)held))
+            if (held != (uint)WeaponHash.Unarmed && WeaponClassifier.IsFirearm((WeaponHash)held))
             {
                 pistolIndex_ = index;
                 DebugUtils.Log(config_, string.Format(StringTable.LogPistolKeepHeld(), Ped.Handle) + string.Format(StringTable.LogPistolKeepHeldDetail(), held, index));

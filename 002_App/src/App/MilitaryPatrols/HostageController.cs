@@ -102,7 +102,7 @@ namespace App.MilitaryPatrols
             WeaponHash pistol;
             // An excluded weapon already in hand waives the pistol requirement. Otherwise the
             // attacker must own one of the listed pistols.
-            if (!WeaponClassifier.IsExcludedWeapon(attacker.Weapons.Current.Hash) && !TryFindPistol(attacker, out pistol))
+            if (!WeaponClassifier.IsFirearm(attacker.Weapons.Current.Hash) && !TryFindPistol(attacker, out pistol))
             {
                 reason = LocalizationUtils.Pick(StringTable.bFn(), StringTable.bFO(), this.config?.Language);
                 return false;
@@ -155,7 +155,7 @@ namespace App.MilitaryPatrols
             }
             // This switches to the pistol before recording weaponHash below, so the shots later
             // use the pistol.
-            if (!WeaponClassifier.IsExcludedWeapon(attacker.Weapons.Current.Hash))
+            if (!WeaponClassifier.IsFirearm(attacker.Weapons.Current.Hash))
             {
                 WeaponHash weapon;
                 if (TryFindPistol(attacker, out weapon))

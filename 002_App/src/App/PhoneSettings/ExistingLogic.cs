@@ -145,9 +145,9 @@ namespace App.PhoneSettings
                 return;
             }
 
-            if (!WeaponClassifier.IsExcludedWeapon(weapon)) return;
+            if (!WeaponClassifier.IsFirearm(weapon)) return;
 
-            // Reached only when IsExcludedWeapon returns true for this weapon.
+            // Reached only when IsFirearm returns true for this weapon.
             mostRecentPedWeapon = weapon;
             restoredPedWeapon = weapon;
         }
