@@ -84,7 +84,7 @@ namespace Animations
             this.stopTest = stopTest;
             this.realignPeds = realignPeds;
             this.clearNearbyPeds = clearNearbyPeds;
-            root = I.A("Developer", string.Empty);
+            root = MenuFactory.CreateMenu("Developer", string.Empty);
         }
 
         /// <summary>Builds the menus and adds them to <paramref name="menuPool"/>.</summary>
@@ -303,9 +303,9 @@ namespace Animations
 
         private NativeMenu AddSubmenu(NativeMenu parent, string title)
         {
-            NativeMenu submenu = I.A(title, string.Empty);
+            NativeMenu submenu = MenuFactory.CreateMenu(title, string.Empty);
             pool.Add(submenu);
-            I.A(parent, submenu, title);
+            MenuFactory.LinkSubmenu(parent, submenu, title);
             return submenu;
         }
 

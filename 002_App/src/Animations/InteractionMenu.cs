@@ -134,7 +134,7 @@ namespace Animations
             if (_bugReportMenuBuilt || !BugReportFeatureEnabled()) return;
             _bugReportMenuBuilt = true;
 
-            _bugReportMenu = I.A(Pick(StringTable.aAG(), StringTable.aAg()), Pick(StringTable.aAH(), StringTable.aAh()));
+            _bugReportMenu = MenuFactory.CreateMenu(Pick(StringTable.aAG(), StringTable.aAg()), Pick(StringTable.aAH(), StringTable.aAh()));
 
             _bugReportContextItem = new NativeItem(Pick(StringTable.aAI(), StringTable.yu()), StringTable.IQ());
             _bugReportContextItem.Enabled = false;
@@ -153,7 +153,7 @@ namespace Animations
             _bugReportMenu.Add(closeItem);
 
             _pool.Add(_bugReportMenu);
-            I.A(_root, _bugReportMenu, Pick(StringTable.aAG(), StringTable.aAg()));
+            MenuFactory.LinkSubmenu(_root, _bugReportMenu, Pick(StringTable.aAG(), StringTable.aAg()));
             RefreshBugReportContext();
         }
 
@@ -344,14 +344,14 @@ namespace Animations
             _config = config;
             _affiliationManager = new PlayerAffiliationManager(config);
             _pool = new ObjectPool();
-            _root = I.A(StringTable.Gl(), BuildRootSubtitle());
-            _affiliationRoot = I.A(Pick(StringTable.aAm(), StringTable.aAN()), StringTable.IQ());
-            _loadoutMenu = I.A(Pick(StringTable.aAn(), StringTable.aAO()), StringTable.IQ());
+            _root = MenuFactory.CreateMenu(StringTable.Gl(), BuildRootSubtitle());
+            _affiliationRoot = MenuFactory.CreateMenu(Pick(StringTable.aAm(), StringTable.aAN()), StringTable.IQ());
+            _loadoutMenu = MenuFactory.CreateMenu(Pick(StringTable.aAn(), StringTable.aAO()), StringTable.IQ());
             _animTestMenu = new i(_config, _getAnimTestPeds, _animTestPedAction, _animTestReset, _animTestPedFilter, () => _pool?.HideAll());
-            _settingsMenu = I.A(Pick(StringTable.aAo(), StringTable.aAo()), StringTable.IQ());
-            _displayMenu = I.A(Pick(StringTable.aAP(), StringTable.aAp()), Pick(StringTable.aAQ(), StringTable.aAq()));
-            _overviewMenu = I.A(Pick(StringTable.Hb(), StringTable.Tr()), StringTable.IQ());
-            _recruitsMenu = I.A(Pick(StringTable.aAR(), StringTable.aAr()), StringTable.IQ());
+            _settingsMenu = MenuFactory.CreateMenu(Pick(StringTable.aAo(), StringTable.aAo()), StringTable.IQ());
+            _displayMenu = MenuFactory.CreateMenu(Pick(StringTable.aAP(), StringTable.aAp()), Pick(StringTable.aAQ(), StringTable.aAq()));
+            _overviewMenu = MenuFactory.CreateMenu(Pick(StringTable.Hb(), StringTable.Tr()), StringTable.IQ());
+            _recruitsMenu = MenuFactory.CreateMenu(Pick(StringTable.aAR(), StringTable.aAr()), StringTable.IQ());
             _pool.Add(_root);
             _pool.Add(_affiliationRoot);
             _pool.Add(_loadoutMenu);
@@ -360,13 +360,13 @@ namespace Animations
             _pool.Add(_displayMenu);
             _pool.Add(_overviewMenu);
             _pool.Add(_recruitsMenu);
-            I.A(_root, _affiliationRoot, Pick(StringTable.aAm(), StringTable.aAN()));
-            I.A(_root, _loadoutMenu, Pick(StringTable.aAn(), StringTable.aAO()));
-            ((NativeItem)I.A(_root, _animTestMenu.A(), Pick(StringTable.aAS(), StringTable.aAs()))).Description = Pick(StringTable.aAT(), StringTable.aAt());
-            I.A(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
-            I.A(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
-            I.A(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
-            I.A(_root, _recruitsMenu, Pick(StringTable.aAR(), StringTable.aAr()));
+            MenuFactory.LinkSubmenu(_root, _affiliationRoot, Pick(StringTable.aAm(), StringTable.aAN()));
+            MenuFactory.LinkSubmenu(_root, _loadoutMenu, Pick(StringTable.aAn(), StringTable.aAO()));
+            ((NativeItem)MenuFactory.LinkSubmenu(_root, _animTestMenu.A(), Pick(StringTable.aAS(), StringTable.aAs()))).Description = Pick(StringTable.aAT(), StringTable.aAt());
+            MenuFactory.LinkSubmenu(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
+            MenuFactory.LinkSubmenu(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
+            MenuFactory.LinkSubmenu(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
+            MenuFactory.LinkSubmenu(_root, _recruitsMenu, Pick(StringTable.aAR(), StringTable.aAr()));
             _bugReportMenuBuilt = false;
             BuildBugReportMenu();
             BuildAffiliationMenu();
@@ -386,7 +386,7 @@ namespace Animations
                     TeleportToOwnedSpot, _toolsAction, GetReturnHandler(), _profiler, _testAnimation, _gotoSpotAction,
                     _debugSpawnPedsAction, _debugGiveItemAction, _extraAction);
                 _developerMenu.a(_pool);
-                I.A(_root, _developerMenu.B(), Pick(StringTable.TO(), StringTable.To()));
+                MenuFactory.LinkSubmenu(_root, _developerMenu.B(), Pick(StringTable.TO(), StringTable.To()));
             }
         }
 
@@ -405,19 +405,19 @@ namespace Animations
             interactionsToggle.CheckboxChanged += delegate { _config.AllInteractionsDisabled = !interactionsToggle.Checked; };
             _overviewMenu.Add(interactionsToggle);
 
-            _eventsMenu = I.A(Pick(StringTable.Hb(), StringTable.Hb()), Pick(StringTable.aAW(), StringTable.aAw()));
+            _eventsMenu = MenuFactory.CreateMenu(Pick(StringTable.Hb(), StringTable.Hb()), Pick(StringTable.aAW(), StringTable.aAw()));
             _pool.Add(_eventsMenu);
-            I.A(_overviewMenu, _eventsMenu, Pick(StringTable.Hb(), StringTable.Hb()));
+            MenuFactory.LinkSubmenu(_overviewMenu, _eventsMenu, Pick(StringTable.Hb(), StringTable.Hb()));
             RebuildEventsMenu();
 
-            _interactionsMenu = I.A(Pick(StringTable.HB(), StringTable.aAX()), Pick(StringTable.aAx(), StringTable.aAY()));
+            _interactionsMenu = MenuFactory.CreateMenu(Pick(StringTable.HB(), StringTable.aAX()), Pick(StringTable.aAx(), StringTable.aAY()));
             _pool.Add(_interactionsMenu);
-            I.A(_overviewMenu, _interactionsMenu, Pick(StringTable.HB(), StringTable.aAX()));
+            MenuFactory.LinkSubmenu(_overviewMenu, _interactionsMenu, Pick(StringTable.HB(), StringTable.aAX()));
             RebuildInteractionsMenu();
 
-            _interactionControlMenu = I.A(Pick(StringTable.aAy(), StringTable.aAZ()), Pick(StringTable.aAz(), StringTable.aaA()));
+            _interactionControlMenu = MenuFactory.CreateMenu(Pick(StringTable.aAy(), StringTable.aAZ()), Pick(StringTable.aAz(), StringTable.aaA()));
             _pool.Add(_interactionControlMenu);
-            I.A(_overviewMenu, _interactionControlMenu, Pick(StringTable.aAy(), StringTable.aAZ()));
+            MenuFactory.LinkSubmenu(_overviewMenu, _interactionControlMenu, Pick(StringTable.aAy(), StringTable.aAZ()));
             _activeInteractionsSignature = null;
             RebuildInteractionControlMenu();
         }
@@ -729,9 +729,9 @@ namespace Animations
             var gotoSpotItem = new NativeItem(Pick(StringTable.xP(), StringTable.xp()), Pick(StringTable.aBO(), StringTable.aBo()));
             gotoSpotItem.Activated += delegate { TeleportToOwnedSpot(); };
             _settingsMenu.Add(gotoSpotItem);
-            _toolsMenu = I.A(Pick(StringTable.aBP(), StringTable.aBp()), Pick(StringTable.aBQ(), StringTable.aBq()));
+            _toolsMenu = MenuFactory.CreateMenu(Pick(StringTable.aBP(), StringTable.aBp()), Pick(StringTable.aBQ(), StringTable.aBq()));
             _pool.Add(_toolsMenu);
-            I.A(_settingsMenu, _toolsMenu, Pick(StringTable.aBP(), StringTable.aBp()));
+            MenuFactory.LinkSubmenu(_settingsMenu, _toolsMenu, Pick(StringTable.aBP(), StringTable.aBp()));
             BuildToolsMenu();
         }
 

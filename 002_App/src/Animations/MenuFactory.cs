@@ -7,10 +7,10 @@ namespace Animations
     /// Builds the LemonUI menus of the main and player-down menus and links a submenu to the item
     /// that opens it.
     /// </summary>
-    internal static class I
+    internal static class MenuFactory
     {
         /// <summary>Creates a menu with its banner title and the line under the banner.</summary>
-        public static NativeMenu A(string title, string subtitle)
+        public static NativeMenu CreateMenu(string title, string subtitle)
         {
             return new NativeMenu(title ?? string.Empty, subtitle ?? string.Empty);
         }
@@ -19,7 +19,7 @@ namespace Animations
         /// Adds to <paramref name="parent"/> an item that hides the parent and shows
         /// <paramref name="submenu"/>; going back from the submenu shows the parent again.
         /// </summary>
-        public static NativeItem A(NativeMenu parent, NativeMenu submenu, string title)
+        public static NativeItem LinkSubmenu(NativeMenu parent, NativeMenu submenu, string title)
         {
             NativeItem item = new NativeItem(title ?? string.Empty, string.Empty);
             submenu.Parent = parent;

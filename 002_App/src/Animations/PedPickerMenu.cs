@@ -43,7 +43,7 @@ namespace Animations
             this.onClearFocus = onClearFocus;
             this.onConfirm = onConfirm;
             this.onClose = onClose;
-            menu = I.A(Localize("Nearby peds", "Passants proches"), Localize("Pick a ped", "Choisir un passant"));
+            menu = MenuFactory.CreateMenu(Localize("Nearby peds", "Passants proches"), Localize("Pick a ped", "Choisir un passant"));
             pedItem = new NativeListItem<string>(Localize("Ped", "Passant"), string.Empty);
             pedItem.ItemChanged += delegate { FocusSelected(); };
             pedItem.Activated += delegate { ConfirmSelected(); };

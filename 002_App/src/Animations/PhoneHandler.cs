@@ -23,7 +23,7 @@ namespace Animations
         public PhoneHandler(Config config)
         {
             this.config = config;
-            menu = I.A(Localize("Driver", "Chauffeur"), string.Empty);
+            menu = MenuFactory.CreateMenu(Localize("Driver", "Chauffeur"), string.Empty);
             pool.Add(menu);
         }
 

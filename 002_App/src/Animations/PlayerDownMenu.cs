@@ -112,7 +112,7 @@ namespace Animations
         {
             pool = new ObjectPool();
 
-            menu = I.A(Localize(Localization.StringTable.zc(), Localization.StringTable.zD()), Localize(Localization.StringTable.zd(), Localization.StringTable.zE()));
+            menu = MenuFactory.CreateMenu(Localize(Localization.StringTable.zc(), Localization.StringTable.zD()), Localize(Localization.StringTable.zd(), Localization.StringTable.zE()));
             pool.Add(menu);
 
             NativeItem primaryItem = new NativeItem(Localize(Localization.StringTable.ze(), Localization.StringTable.zF()),
