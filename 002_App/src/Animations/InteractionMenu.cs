@@ -362,7 +362,7 @@ namespace Animations
             _pool.Add(_recruitsMenu);
             MenuFactory.LinkSubmenu(_root, _affiliationRoot, Pick(StringTable.aAm(), StringTable.aAN()));
             MenuFactory.LinkSubmenu(_root, _loadoutMenu, Pick(StringTable.aAn(), StringTable.aAO()));
-            ((NativeItem)MenuFactory.LinkSubmenu(_root, _animTestMenu.A(), Pick(StringTable.aAS(), StringTable.aAs()))).Description = Pick(StringTable.aAT(), StringTable.aAt());
+            MenuFactory.LinkSubmenu(_root, _animTestMenu.A(), Pick(StringTable.aAS(), StringTable.aAs())).Description = Pick(StringTable.aAT(), StringTable.aAt());
             MenuFactory.LinkSubmenu(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
             MenuFactory.LinkSubmenu(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
             MenuFactory.LinkSubmenu(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
