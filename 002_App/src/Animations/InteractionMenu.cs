@@ -80,7 +80,7 @@ namespace Animations
         private readonly DevProfiler _profiler;
         private Config _config;
         private NativeListItem<string> _affiliationTypeItem;
-        private i _animTestMenu;
+        private PedPickerMenu _animTestMenu;
         private bool _animTestActive;
         private PlayerAffiliationManager _affiliationManager;
         /// <summary>
@@ -273,16 +273,16 @@ namespace Animations
             RefreshInteractionControlMenuIfChanged();
             RefreshBugReportContextIfVisible();
             _developerMenu?.C();
-            _animTestMenu?.B();
+            _animTestMenu?.Update();
             // When the anim-test menu was opened through OpenAnimTest and is no longer visible,
             // every menu is closed rather than left open on another one.
             if (_animTestActive)
             {
-                if (!(_animTestMenu?.A().Visible ?? false))
+                if (!(_animTestMenu?.GetMenu().Visible ?? false))
                 {
                     _animTestActive = false;
                     _pool?.HideAll();
-                    _animTestMenu?.b();
+                    _animTestMenu?.ClearFocus();
                 }
             }
         }
@@ -302,10 +302,10 @@ namespace Animations
             if (_pool?.AreAnyVisible ?? false)
             {
                 _pool.HideAll();
-                _animTestMenu?.b();
+                _animTestMenu?.ClearFocus();
                 return;
             }
-            _animTestMenu?.a();
+            _animTestMenu?.RefreshPeds();
             _root.Visible = true;
         }
 
@@ -313,18 +313,18 @@ namespace Animations
         {
             if (_pool == null || _animTestMenu == null) return;
             _pool.HideAll();
-            _animTestMenu.b();
-            _animTestMenu.a();
+            _animTestMenu.ClearFocus();
+            _animTestMenu.RefreshPeds();
             // The flag is set before the menu is shown, so UpdateMenus knows to close everything
             // once this menu is left.
             _animTestActive = true;
-            _animTestMenu.A().Visible = true;
+            _animTestMenu.GetMenu().Visible = true;
         }
 
         public void CloseAllMenus()
         {
             _pool?.HideAll();
-            _animTestMenu?.b();
+            _animTestMenu?.ClearFocus();
         }
 
         public void CloseMenusAndCancelAnimTest()
@@ -338,7 +338,7 @@ namespace Animations
         {
             // Everything is replaced, including the pool. Menus of the previous build drop out
             // because only the new pool is processed.
-            _animTestMenu?.b();
+            _animTestMenu?.ClearFocus();
             // The config must be assigned before any menu is built, since Pick reads its language.
             // The pool must exist before the builders add submenus to it.
             _config = config;
@@ -347,7 +347,7 @@ namespace Animations
             _root = MenuFactory.CreateMenu(StringTable.Gl(), BuildRootSubtitle());
             _affiliationRoot = MenuFactory.CreateMenu(Pick(StringTable.aAm(), StringTable.aAN()), StringTable.IQ());
             _loadoutMenu = MenuFactory.CreateMenu(Pick(StringTable.aAn(), StringTable.aAO()), StringTable.IQ());
-            _animTestMenu = new i(_config, _getAnimTestPeds, _animTestPedAction, _animTestReset, _animTestPedFilter, () => _pool?.HideAll());
+            _animTestMenu = new PedPickerMenu(_config, _getAnimTestPeds, _animTestPedAction, _animTestReset, _animTestPedFilter, () => _pool?.HideAll());
             _settingsMenu = MenuFactory.CreateMenu(Pick(StringTable.aAo(), StringTable.aAo()), StringTable.IQ());
             _displayMenu = MenuFactory.CreateMenu(Pick(StringTable.aAP(), StringTable.aAp()), Pick(StringTable.aAQ(), StringTable.aAq()));
             _overviewMenu = MenuFactory.CreateMenu(Pick(StringTable.Hb(), StringTable.Tr()), StringTable.IQ());
@@ -355,14 +355,14 @@ namespace Animations
             _pool.Add(_root);
             _pool.Add(_affiliationRoot);
             _pool.Add(_loadoutMenu);
-            _pool.Add(_animTestMenu.A());
+            _pool.Add(_animTestMenu.GetMenu());
             _pool.Add(_settingsMenu);
             _pool.Add(_displayMenu);
             _pool.Add(_overviewMenu);
             _pool.Add(_recruitsMenu);
             MenuFactory.LinkSubmenu(_root, _affiliationRoot, Pick(StringTable.aAm(), StringTable.aAN()));
             MenuFactory.LinkSubmenu(_root, _loadoutMenu, Pick(StringTable.aAn(), StringTable.aAO()));
-            MenuFactory.LinkSubmenu(_root, _animTestMenu.A(), Pick(StringTable.aAS(), StringTable.aAs())).Description = Pick(StringTable.aAT(), StringTable.aAt());
+            MenuFactory.LinkSubmenu(_root, _animTestMenu.GetMenu(), Pick(StringTable.aAS(), StringTable.aAs())).Description = Pick(StringTable.aAT(), StringTable.aAt());
             MenuFactory.LinkSubmenu(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
             MenuFactory.LinkSubmenu(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
             MenuFactory.LinkSubmenu(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
@@ -371,7 +371,7 @@ namespace Animations
             BuildBugReportMenu();
             BuildAffiliationMenu();
             BuildLoadoutMenu();
-            _animTestMenu.a();
+            _animTestMenu.RefreshPeds();
             BuildDisplayMenu();
             BuildSettingsMenu();
             BuildOverviewMenu();

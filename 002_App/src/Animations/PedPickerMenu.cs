@@ -16,7 +16,7 @@ namespace Animations
     /// focused through the focus callback, and activating the row hands it to the confirm callback;
     /// a confirmed ped closes the menus.
     /// </summary>
-    internal sealed class i
+    internal sealed class PedPickerMenu
     {
         /// <summary>The list is rebuilt at most this often while the menu is shown.</summary>
         private const int RefreshIntervalMs = 500;
@@ -35,7 +35,7 @@ namespace Animations
         private int focusedHandle = -1;
         private int nextRefreshTime;
 
-        public i(Config config, Func<IReadOnlyList<Ped>> pedsProvider, Action<Ped> onFocus, Action onClearFocus, Func<Ped, bool> onConfirm, Action onClose)
+        public PedPickerMenu(Config config, Func<IReadOnlyList<Ped>> pedsProvider, Action<Ped> onFocus, Action onClearFocus, Func<Ped, bool> onConfirm, Action onClose)
         {
             this.config = config;
             this.pedsProvider = pedsProvider;
@@ -51,13 +51,13 @@ namespace Animations
         }
 
         /// <summary>The menu, for the pool and for the item that opens it.</summary>
-        public NativeMenu A()
+        public NativeMenu GetMenu()
         {
             return menu;
         }
 
         /// <summary>Rebuilds the ped list, keeping the cursor on the same ped when it is still listed.</summary>
-        public void a()
+        public void RefreshPeds()
         {
             Ped previous = GetSelected();
             peds = (pedsProvider?.Invoke() ?? new List<Ped>()).Where(IsValid).ToList();
@@ -65,7 +65,7 @@ namespace Animations
             items.Clear();
             foreach (Ped ped in peds)
             {
-                items.Add(A(config, ped));
+                items.Add(GetPedLabel(config, ped));
             }
             pedItem.Enabled = peds.Count > 0;
             nextRefreshTime = Game.GameTime + RefreshIntervalMs;
@@ -78,7 +78,7 @@ namespace Animations
         }
 
         /// <summary>Releases the focused ped, if any.</summary>
-        public void b()
+        public void ClearFocus()
         {
             if (focusedHandle != -1)
             {
@@ -91,22 +91,22 @@ namespace Animations
         /// Call every frame: while the menu is shown it refreshes the list every 500 ms and keeps the
         /// focus on the ped under the cursor; once the menu is hidden the focus is released.
         /// </summary>
-        public void B()
+        public void Update()
         {
             if (!menu.Visible)
             {
-                b();
+                ClearFocus();
                 return;
             }
             if (Game.GameTime >= nextRefreshTime)
             {
-                a();
+                RefreshPeds();
             }
             FocusSelected();
         }
 
         /// <summary>Row label of a ped: its gang's name, its handle and its distance to the player.</summary>
-        public static string A(Config config, Ped ped)
+        public static string GetPedLabel(Config config, Ped ped)
         {
             if (ped == null || !ped.Exists())
             {
@@ -138,7 +138,7 @@ namespace Animations
             Ped ped = menu.Visible ? GetSelected() : null;
             if (ped == null)
             {
-                b();
+                ClearFocus();
                 return;
             }
             if (ped.Handle != focusedHandle)
@@ -154,10 +154,10 @@ namespace Animations
             Ped ped = GetSelected();
             if (ped == null || onConfirm == null || !onConfirm(ped))
             {
-                a();
+                RefreshPeds();
                 return;
             }
-            b();
+            ClearFocus();
             onClose?.Invoke();
         }
 

@@ -185,7 +185,7 @@ namespace Animations
                 .Where(IsValidTarget)
                 .ToList();
 
-            List<string> labels = targets.Select(ped => i.A(config, ped)).ToList();
+            List<string> labels = targets.Select(ped => PedPickerMenu.GetPedLabel(config, ped)).ToList();
             // The list item's own collection is filled in place rather than given a new list.
             List<string> items = targetItem.Items;
             items.Clear();
