@@ -3,25 +3,25 @@ using InteractV.Enums;
 namespace Animations
 {
     /// <summary>One row of the affiliation menu: a gang and the name it is shown under.</summary>
-    internal sealed class h
+    internal sealed class GangEntry
     {
         private readonly GangId gang;
         private readonly string displayName;
 
-        public h(GangId gang, string displayName)
+        public GangEntry(GangId gang, string displayName)
         {
             this.gang = gang;
             this.displayName = displayName ?? string.Empty;
         }
 
         /// <summary>The gang of the row.</summary>
-        public GangId A()
+        public GangId GetGang()
         {
             return gang;
         }
 
         /// <summary>The name the row shows.</summary>
-        public string a()
+        public string GetDisplayName()
         {
             return displayName;
         }

@@ -112,7 +112,7 @@ namespace Animations
         /// ordinally.
         /// </summary>
         private readonly HashSet<string> _visitedSpotIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private List<h> _gangEntries = new List<h>();
+        private List<GangEntry> _gangEntries = new List<GangEntry>();
         private readonly Dictionary<GangId, NativeItem> _affiliationGangRows = new Dictionary<GangId, NativeItem>();
 
         // Display presets, in toggle order: street cash HUD, faction treasury, help text, RP messages,
@@ -606,10 +606,10 @@ namespace Animations
             var randomGangItem = new NativeItem(Pick(StringTable.aaM(), StringTable.aam()), Pick(StringTable.aaN(), StringTable.aan()));
             randomGangItem.Activated += delegate { SelectRandomGang(); };
             _affiliationRoot.Add(randomGangItem);
-            foreach (h entry in _gangEntries)
+            foreach (GangEntry entry in _gangEntries)
             {
-                var gangItem = new NativeItem(entry.a(), Pick(StringTable.aaO(), StringTable.aao()));
-                GangId gang = entry.A();
+                var gangItem = new NativeItem(entry.GetDisplayName(), Pick(StringTable.aaO(), StringTable.aao()));
+                GangId gang = entry.GetGang();
                 gangItem.Activated += delegate { SelectGang(gang); };
                 _affiliationGangRows[gang] = gangItem;
                 _affiliationRoot.Add(gangItem);
@@ -835,7 +835,7 @@ namespace Animations
                 GangId gang = GetPrimaryAffiliationGangId();
                 if (gang == GangId.None)
                 {
-                    gang = _gangEntries.Count > 0 ? _gangEntries[0].A() : GangId.None;
+                    gang = _gangEntries.Count > 0 ? _gangEntries[0].GetGang() : GangId.None;
                 }
                 // No gang exists to switch to. The selector is put back to civilian under the
                 // guard, and the config stays unchanged.
@@ -910,17 +910,17 @@ namespace Animations
             }
             // Only gangs with at least one model are candidates, so the ApplyRandomLoadout call
             // below always finds a model.
-            List<h> candidates = _gangEntries.Where(entry => GetLoadoutModels(entry.A()).Count > 0).ToList();
+            List<GangEntry> candidates = _gangEntries.Where(entry => GetLoadoutModels(entry.GetGang()).Count > 0).ToList();
             if (candidates.Count == 0)
             {
                 Notification.PostTicker(Pick(StringTable.abC(), StringTable.abc()), false, true);
                 return;
             }
-            h picked = candidates[_rng.Next(candidates.Count)];
-            SelectGang(picked.A());
+            GangEntry picked = candidates[_rng.Next(candidates.Count)];
+            SelectGang(picked.GetGang());
             // This runs after SelectGang, so the random model is applied on top of any profile
             // loadout SelectGang put on.
-            ApplyRandomLoadout(picked.A());
+            ApplyRandomLoadout(picked.GetGang());
         }
 
         private void ApplyRandomLoadout(GangId gang)
@@ -1007,10 +1007,10 @@ namespace Animations
         {
             // Lookup order: the gang-entry display name first, then the profile RefName, then the
             // enum name. A gang without a profile that equals None gets the fallback text.
-            h entry = _gangEntries.FirstOrDefault(candidate => candidate.A() == gang);
+            GangEntry entry = _gangEntries.FirstOrDefault(candidate => candidate.GetGang() == gang);
             if (entry != null)
             {
-                return entry.a();
+                return entry.GetDisplayName();
             }
             GangProfile profile;
             if (_config?.GangLoadouts != null && _config.GangLoadouts.TryGetValue(gang, out profile))
@@ -1028,11 +1028,11 @@ namespace Animations
             return Pick(StringTable.abh(), StringTable.abI());
         }
 
-        private List<h> BuildGangEntries()
+        private List<GangEntry> BuildGangEntries()
         {
             if (_config?.GangLoadouts == null)
             {
-                return new List<h>();
+                return new List<GangEntry>();
             }
             // Entries exclude None, Civil and any profile whose GroupType differs from the value
             // SelectGang writes to PlayerGroupType. They are ordered by display name, which sets
@@ -1040,8 +1040,8 @@ namespace Animations
             return _config.GangLoadouts
                 .Where(pair => pair.Key != GangId.None && pair.Key != GangId.Civil)
                 .Where(pair => string.Equals(pair.Value.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
-                .Select(pair => new h(pair.Key, string.IsNullOrWhiteSpace(pair.Value.RefName) ? pair.Key.ToString() : pair.Value.RefName))
-                .OrderBy(entry => entry.a())
+                .Select(pair => new GangEntry(pair.Key, string.IsNullOrWhiteSpace(pair.Value.RefName) ? pair.Key.ToString() : pair.Value.RefName))
+                .OrderBy(entry => entry.GetDisplayName())
                 .ToList();
         }
 
