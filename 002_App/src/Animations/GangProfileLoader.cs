@@ -88,8 +88,8 @@ namespace Animations
                                 BlipColorIndex = blipColorIndex,
                                 VehicleColorIndex = vehicleColorIndex
                             };
-                            X.A(loadoutNode, gangProfile);
-                            X.B(loadoutNode, gangProfile);
+                            GangProfileSections.ReadMessaging(loadoutNode, gangProfile);
+                            GangProfileSections.ReadHomeTurfAndDialogue(loadoutNode, gangProfile);
                             XmlNode recruitmentNode = loadoutNode.SelectSingleNode("Recruitment");
                             if (recruitmentNode != null)
                             {
@@ -522,7 +522,7 @@ namespace Animations
                     Notification.PostTicker("~o~[GangLoadout]~w~ Error reading '" + Path.GetFileName(key) + "': " + ex.Message, true, true);
                 }
             }
-            X.A(mergedXmls, config);
+            GangProfileSections.ReadGreetings(mergedXmls, config);
             PedUtils.PopGroupCache = popGroupCache;
         }
     }

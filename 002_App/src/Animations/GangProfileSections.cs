@@ -9,7 +9,7 @@ namespace Animations
     /// The parts of the gang loadout files GangProfileLoader hands on: a faction's messaging, its
     /// home-turf bonus and dialogue lines, and the greeting settings shared by every faction.
     /// </summary>
-    internal static class X
+    internal static class GangProfileSections
     {
         /// <summary>
         /// Reads the faction's messaging: the notifyIcon and smsSender attributes of the GangLoadout
@@ -18,7 +18,7 @@ namespace Animations
         /// FriendlyLost, FriendlyWon and FriendlyHeld entries under their lang attribute, or in the
         /// plain list when they have none.
         /// </summary>
-        public static void A(XmlNode loadoutNode, GangProfile profile)
+        public static void ReadMessaging(XmlNode loadoutNode, GangProfile profile)
         {
             string icon = XmlAttributeReader.ReadString(loadoutNode, "notifyIcon", string.Empty).Trim();
             if (icon.Length > 0)
@@ -50,7 +50,7 @@ namespace Animations
         /// Reads the HomeTurf element (minSpots, bonus; a missing attribute keeps the profile's
         /// value) and the Line entries of the Dialogue element, filed under their key attribute.
         /// </summary>
-        public static void B(XmlNode loadoutNode, GangProfile profile)
+        public static void ReadHomeTurfAndDialogue(XmlNode loadoutNode, GangProfile profile)
         {
             XmlNode homeTurfNode = loadoutNode.SelectSingleNode("HomeTurf");
             if (homeTurfNode != null)
@@ -70,7 +70,7 @@ namespace Animations
         /// in the merged documents: chance and farewellChance (percent, clamped to 0..100) and the
         /// comma-separated generic greeting pool used for factions without their own lines.
         /// </summary>
-        public static void A(Dictionary<string, XmlDocument> documents, Config config)
+        public static void ReadGreetings(Dictionary<string, XmlDocument> documents, Config config)
         {
             foreach (XmlDocument document in documents.Values)
             {
