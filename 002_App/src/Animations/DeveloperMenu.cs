@@ -18,7 +18,7 @@ namespace Animations
     /// hands over, triggers configured events, and holds the anim-test submenu over the test spec.
     /// An action that was handed over as null gets no item.
     /// </summary>
-    internal sealed class F
+    internal sealed class DeveloperMenu
     {
         private readonly Config config;
         private readonly Action<string, string> triggerEvent;
@@ -52,10 +52,10 @@ namespace Animations
         private NativeMenu animTestMenu;
         private NativeListItem<string> modeItem;
         private NativeListItem<string> anchorItem;
-        /// <summary>Set while C() aligns the spec items, so their change handlers do not write back.</summary>
+        /// <summary>Set while Update() aligns the spec items, so their change handlers do not write back.</summary>
         private bool syncingSpec;
 
-        public F(Config config, Action<string, string> triggerEvent, Action<string, string> triggerEventAtPed, Action<ActionRequest> runRequest,
+        public DeveloperMenu(Config config, Action<string, string> triggerEvent, Action<string, string> triggerEventAtPed, Action<ActionRequest> runRequest,
             Action cancelScene, Func<bool> togglePair, Func<bool> toggleVehicle, Action saveTuning, Action stopScene, Action removeVehicle,
             Action clearWeaponDrops, Func<int> runCleanup, Action resetDownState, Action stopAllInteractions, Action teleportToOwnedSpot,
             Action toolsAction, Action reloadScenes, DevProfiler profiler, AnimTestSpec testSpec, Action startTest, Action stopTest,
@@ -88,7 +88,7 @@ namespace Animations
         }
 
         /// <summary>Builds the menus and adds them to <paramref name="menuPool"/>.</summary>
-        public void a(ObjectPool menuPool)
+        public void Build(ObjectPool menuPool)
         {
             pool = menuPool;
             root.Clear();
@@ -101,13 +101,13 @@ namespace Animations
         }
 
         /// <summary>The developer menu, for the item of the main menu that opens it.</summary>
-        public NativeMenu B()
+        public NativeMenu GetMenu()
         {
             return root;
         }
 
         /// <summary>Call every frame: keeps the anim-test items in step with the spec, which a reload can change.</summary>
-        public void C()
+        public void Update()
         {
             if (animTestMenu == null || !animTestMenu.Visible || testSpec == null)
             {

@@ -72,7 +72,7 @@ namespace Animations
         private NativeMenu _interactionsMenu;
         private NativeMenu _interactionControlMenu;
         private string _activeInteractionsSignature;
-        private F _developerMenu;
+        private DeveloperMenu _developerMenu;
         private readonly AnimTestSpec _testAnimation;
         private readonly Action _gotoSpotAction;
         private readonly Action _debugSpawnPedsAction;
@@ -272,7 +272,7 @@ namespace Animations
             _pool?.Process();
             RefreshInteractionControlMenuIfChanged();
             RefreshBugReportContextIfVisible();
-            _developerMenu?.C();
+            _developerMenu?.Update();
             _animTestMenu?.Update();
             // When the anim-test menu was opened through OpenAnimTest and is no longer visible,
             // every menu is closed rather than left open on another one.
@@ -381,12 +381,12 @@ namespace Animations
                 // The close and return handlers are read now and passed by value. One set later
                 // through SetCloseHandler or SetReturnHandler reaches the developer menu only
                 // after the next ApplyConfig.
-                _developerMenu = new F(_config, _devCommandA, _devCommandB, _devRequestAction, _devAction, _devToggleA, _devToggleB,
+                _developerMenu = new DeveloperMenu(_config, _devCommandA, _devCommandB, _devRequestAction, _devAction, _devToggleA, _devToggleB,
                     _devActionA, _devActionB, _devActionC, _devActionD, _runCleanup, GetCloseHandler(), _onStopAllInteractions,
                     TeleportToOwnedSpot, _toolsAction, GetReturnHandler(), _profiler, _testAnimation, _gotoSpotAction,
                     _debugSpawnPedsAction, _debugGiveItemAction, _extraAction);
-                _developerMenu.a(_pool);
-                MenuFactory.LinkSubmenu(_root, _developerMenu.B(), Pick(StringTable.TO(), StringTable.To()));
+                _developerMenu.Build(_pool);
+                MenuFactory.LinkSubmenu(_root, _developerMenu.GetMenu(), Pick(StringTable.TO(), StringTable.To()));
             }
         }
 
