@@ -14,7 +14,7 @@ namespace Animations
         }
 
         /// <summary>Asks the question; a question already open is kept and the new one dropped.</summary>
-        public void A(Action release, Action keep)
+        public void AskAboutSeatlessCrew(Action release, Action keep)
         {
             Ask("No seat left for your crew", "Plus de place pour l'équipe",
                 "Let them go", "Les laisser partir",

@@ -23,7 +23,7 @@ namespace Animations
         }
 
         /// <summary>True while the question holds the player (the same as IsActive).</summary>
-        public bool B()
+        public bool IsHoldingPlayer()
         {
             return prompt.IsVisible();
         }

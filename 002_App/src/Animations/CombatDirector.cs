@@ -14,7 +14,7 @@ namespace Animations
         }
 
         /// <summary>Asks about <paramref name="count"/> recruits; a question already open is kept and the new one dropped.</summary>
-        public void A(int count, Action join, Action stay)
+        public void AskToSendRecruits(int count, Action join, Action stay)
         {
             Ask(string.Format("Send {0} recruits in?", count), string.Format("Envoyer {0} recrues ?", count),
                 "Send them", "Les envoyer",

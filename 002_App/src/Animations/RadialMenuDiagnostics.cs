@@ -11,7 +11,7 @@ namespace Animations
         public static Action<string> Logger { get; set; }
 
         /// <summary>Hands one message to <see cref="Logger"/>.</summary>
-        public static void A(string message)
+        public static void Log(string message)
         {
             Logger?.Invoke(message);
         }

@@ -91,7 +91,7 @@ namespace Animations
             // earlier theme in place.
             ThemeFileExists = File.Exists(themeFile);
 
-            RadialMenuDiagnostics.A(ThemeFileExists
+            RadialMenuDiagnostics.Log(ThemeFileExists
                 ? StringTable.TextSlot5() + theme.Id + StringTable.TextSlot6() + themeFile + StringTable.TextSlot7()
                 : StringTable.TextSlot3() + theme.Id + StringTable.TextSlot4() + themeFile);
         }
@@ -156,7 +156,7 @@ namespace Animations
                 }
             }
 
-            RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot9(), theme.Id, pendingTextures.Count));
+            RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot9(), theme.Id, pendingTextures.Count));
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace Animations
             }
 
             preloadReported = true;
-            RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot11(), preloadedCount)
+            RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot11(), preloadedCount)
                 + string.Format(StringTable.TextSlot12(), failedTextures.Count, Math.Max(0, Game.GameTime - preloadStartTime)));
         }
 
@@ -361,7 +361,7 @@ namespace Animations
             }
             catch (Exception ex)
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot14() + directory + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
+                RadialMenuDiagnostics.Log(StringTable.TextSlot14() + directory + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
             }
 
             // If nothing was readable or listing failed, falls back to this image's own size, or
@@ -373,7 +373,7 @@ namespace Animations
             }
 
             directoryMaxSizes[directory] = maxSize;
-            RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot15(), directory, maxSize[0], maxSize[1]));
+            RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot15(), directory, maxSize[0], maxSize[1]));
             return maxSize;
         }
 
@@ -458,7 +458,7 @@ namespace Animations
 
             if (!File.Exists(path))
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot16() + path);
+                RadialMenuDiagnostics.Log(StringTable.TextSlot16() + path);
                 failedTextures.Add(path);
                 return false;
             }
@@ -466,7 +466,7 @@ namespace Animations
             int textureId = Codes.CreateTexture(path);
             if (log)
             {
-                RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot17(), path, textureId));
+                RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot17(), path, textureId));
             }
 
             if (textureId >= 0)
@@ -517,7 +517,7 @@ namespace Animations
             }
             catch (Exception ex)
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot18() + path + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
+                RadialMenuDiagnostics.Log(StringTable.TextSlot18() + path + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
                 return false;
             }
         }
@@ -547,7 +547,7 @@ namespace Animations
             }
             catch (Exception ex)
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot19() + ex.GetType().Name + StringTable.TextSlot20());
+                RadialMenuDiagnostics.Log(StringTable.TextSlot19() + ex.GetType().Name + StringTable.TextSlot20());
             }
 
             return defaultDirectory;

@@ -147,7 +147,7 @@ namespace App.Reporting
                 return;
             }
 
-            if (this.ShotSource != null && this.ShotSource.B())
+            if (this.ShotSource != null && this.ShotSource.IsHoldingPlayer())
             {
                 return;
             }
@@ -442,7 +442,7 @@ namespace App.Reporting
 
         /// <summary>
         /// With no ShotSource the peds join at once. Otherwise joining happens only if and when
-        /// ShotSource.A calls the first callback. The second callback does nothing.
+        /// ShotSource.AskToSendRecruits calls the first callback. The second callback does nothing.
         /// </summary>
         private void StartSquadInteraction(List<Ped> peds, Interaction interaction)
         {
@@ -456,7 +456,7 @@ namespace App.Reporting
                 return;
             }
 
-            this.ShotSource.A(peds.Count, delegate ()
+            this.ShotSource.AskToSendRecruits(peds.Count, delegate ()
             {
                 foreach (Ped member in peds)
                 {

@@ -262,8 +262,8 @@ namespace App.Reporting
 
         private void AssignNearbyPedsToSeats(Ped player)
         {
-            // The assignment is skipped entirely while DriveSource.B() holds.
-            if (DriveSource != null && DriveSource.B())
+            // The assignment is skipped entirely while DriveSource.IsHoldingPlayer() holds.
+            if (DriveSource != null && DriveSource.IsHoldingPlayer())
             {
                 return;
             }
@@ -395,7 +395,7 @@ namespace App.Reporting
                 return;
             }
 
-            DriveSource.A(() =>
+            DriveSource.AskAboutSeatlessCrew(() =>
             {
                 foreach (Ped ped in peds)
                 {
