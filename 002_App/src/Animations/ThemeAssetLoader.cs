@@ -86,7 +86,7 @@ namespace Animations
             }
 
             registeredThemes.Add(themeKey);
-            string themeFile = Path.Combine(directory, theme.B());
+            string themeFile = Path.Combine(directory, theme.GetThemeFilePath());
             // Updated only on first registration. A repeated call leaves the value from the
             // earlier theme in place.
             ThemeFileExists = File.Exists(themeFile);
@@ -119,14 +119,14 @@ namespace Animations
             preloadStarted = true;
             preloadReported = false;
 
-            EnqueueTexture(theme.A(8));
-            EnqueueTexture(theme.b());
-            EnqueueTexture(theme.C());
-            EnqueueTexture(theme.c());
-            EnqueueTexture(theme.D());
-            EnqueueTexture(theme.d());
+            EnqueueTexture(theme.GetRingTexture(8));
+            EnqueueTexture(theme.GetCenterTexture());
+            EnqueueTexture(theme.GetPrevArrowTexture());
+            EnqueueTexture(theme.GetNextArrowTexture());
+            EnqueueTexture(theme.GetPageActiveTexture());
+            EnqueueTexture(theme.GetPageInactiveTexture());
 
-            foreach (string texture in theme.A())
+            foreach (string texture in theme.GetWarmupIconFiles())
             {
                 EnqueueTexture(texture);
             }
@@ -135,11 +135,11 @@ namespace Animations
             // queued, so a missing one ends up in failedTextures.
             for (int segment = 0; segment < 8; segment++)
             {
-                EnqueueTexture(theme.A(8, segment));   // default
-                EnqueueOptionalTexture(theme.a(8, segment));   // optional custom
+                EnqueueTexture(theme.GetSegmentTexture(8, segment));   // default
+                EnqueueOptionalTexture(theme.GetCustomHoverTexture(8, segment));   // optional custom
             }
 
-            foreach (string texture in theme.a())
+            foreach (string texture in theme.GetOtherIconFiles())
             {
                 EnqueueTexture(texture);
             }
@@ -148,11 +148,11 @@ namespace Animations
             // queuedTextures check.
             foreach (int segmentCount in new[] { 4, 6, 8, 10, 12 })
             {
-                EnqueueTexture(theme.A(segmentCount));
+                EnqueueTexture(theme.GetRingTexture(segmentCount));
                 for (int segment = 0; segment < segmentCount; segment++)
                 {
-                    EnqueueTexture(theme.A(segmentCount, segment));
-                    EnqueueOptionalTexture(theme.a(segmentCount, segment));
+                    EnqueueTexture(theme.GetSegmentTexture(segmentCount, segment));
+                    EnqueueOptionalTexture(theme.GetCustomHoverTexture(segmentCount, segment));
                 }
             }
 
@@ -540,7 +540,7 @@ namespace Animations
             {
                 string? assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 // The assembly directory is used only if it holds this theme's own file.
-                if (!string.IsNullOrEmpty(assemblyDirectory) && File.Exists(Path.Combine(assemblyDirectory!, theme.B())))
+                if (!string.IsNullOrEmpty(assemblyDirectory) && File.Exists(Path.Combine(assemblyDirectory!, theme.GetThemeFilePath())))
                 {
                     return assemblyDirectory!;
                 }

@@ -116,29 +116,29 @@ namespace RadialMenuUI
         public string GetCenterPageInactiveKey() => Art(PageInactiveArt);
 
         /// <summary>The theme's own file, relative to the theme directory.</summary>
-        public string B() => Path.Combine(AssetRoot ?? string.Empty, ThemeFileName);
+        public string GetThemeFilePath() => Path.Combine(AssetRoot ?? string.Empty, ThemeFileName);
 
         /// <summary>Ring texture for a ring size (see <see cref="GetRingDecorationKey"/>).</summary>
-        public string A(int slotCount) => GetRingDecorationKey(slotCount);
+        public string GetRingTexture(int slotCount) => GetRingDecorationKey(slotCount);
 
         /// <summary>Default segment texture (see <see cref="GetSegmentKey"/>).</summary>
-        public string A(int slotCount, int slot) => GetSegmentKey(slotCount, slot);
+        public string GetSegmentTexture(int slotCount, int slot) => GetSegmentKey(slotCount, slot);
 
         /// <summary>Custom hover texture of a segment, which a theme may leave out (see <see cref="GetHoverBackgroundKey"/>).</summary>
-        public string a(int slotCount, int slot) => GetHoverBackgroundKey(slotCount, slot);
+        public string GetCustomHoverTexture(int slotCount, int slot) => GetHoverBackgroundKey(slotCount, slot);
 
-        public string b() => GetCenterKey();
+        public string GetCenterTexture() => GetCenterKey();
 
-        public string C() => GetPrevArrowKey();
+        public string GetPrevArrowTexture() => GetPrevArrowKey();
 
-        public string c() => GetNextArrowKey();
+        public string GetNextArrowTexture() => GetNextArrowKey();
 
-        public string D() => GetCenterPageActiveKey();
+        public string GetPageActiveTexture() => GetCenterPageActiveKey();
 
-        public string d() => GetCenterPageInactiveKey();
+        public string GetPageInactiveTexture() => GetCenterPageInactiveKey();
 
         /// <summary>Files of the prioritised icons, in the order they were given.</summary>
-        public IEnumerable<string> A()
+        public IEnumerable<string> GetWarmupIconFiles()
         {
             foreach (string key in warmupKeys)
             {
@@ -150,7 +150,7 @@ namespace RadialMenuUI
         }
 
         /// <summary>Files of the other registered icons.</summary>
-        public IEnumerable<string> a()
+        public IEnumerable<string> GetOtherIconFiles()
         {
             foreach (string key in icons.Keys)
             {
