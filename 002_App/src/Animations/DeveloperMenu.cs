@@ -137,27 +137,27 @@ namespace Animations
             var categories = new Dictionary<string, NativeMenu>(StringComparer.OrdinalIgnoreCase);
             foreach (TokenDefinition definition in EndpointRules.Definitions)
             {
-                if (definition.exu.Count == 0)
+                if (definition.Variants.Count == 0)
                 {
                     continue;
                 }
                 NativeMenu categoryMenu;
-                if (!categories.TryGetValue(definition.ext, out categoryMenu))
+                if (!categories.TryGetValue(definition.Category, out categoryMenu))
                 {
-                    categoryMenu = AddSubmenu(scenesMenu, definition.ext);
-                    categories[definition.ext] = categoryMenu;
+                    categoryMenu = AddSubmenu(scenesMenu, definition.Category);
+                    categories[definition.Category] = categoryMenu;
                 }
                 string description = LocalizationUtils.Pick(definition.DescriptionEn, definition.DescriptionFr, config?.Language);
-                if (definition.exu.Count == 1)
+                if (definition.Variants.Count == 1)
                 {
-                    TokenConditional only = definition.exu[0];
-                    var item = new NativeItem(definition.a, string.IsNullOrEmpty(description) ? only.Description : description);
+                    TokenConditional only = definition.Variants[0];
+                    var item = new NativeItem(definition.Name, string.IsNullOrEmpty(description) ? only.Description : description);
                     item.Activated += delegate { Run(only); };
                     categoryMenu.Add(item);
                     continue;
                 }
-                List<TokenConditional> variants = definition.exu;
-                var listItem = new NativeListItem<string>(definition.a, description, variants.Select(variant => variant.a).ToArray());
+                List<TokenConditional> variants = definition.Variants;
+                var listItem = new NativeListItem<string>(definition.Name, description, variants.Select(variant => variant.Name).ToArray());
                 listItem.Activated += delegate
                 {
                     if (listItem.SelectedIndex >= 0)
@@ -174,10 +174,10 @@ namespace Animations
             Dictionary<string, string> parameters = variant.BuildParameters();
             runRequest(new ActionRequest
             {
-                Rule = variant.b,
-                Source = variant.exr,
-                Layer = variant.exs,
-                SpawnCommand = string.IsNullOrEmpty(variant.C) ? null : variant.C,
+                Rule = variant.Rule,
+                Source = variant.Slot,
+                Layer = variant.Layer,
+                SpawnCommand = string.IsNullOrEmpty(variant.SpawnCommand) ? null : variant.SpawnCommand,
                 TimeoutMs = variant.TimeoutMs,
                 // RunAction adds its target key only to parameters the caller supplied, so a
                 // variant without parameters passes none.

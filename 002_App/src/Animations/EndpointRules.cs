@@ -144,7 +144,7 @@ namespace Animations {
         /// Flattens every variant of every definition in catalogue order; it is recomputed on each
         /// enumeration, and a definition with no variants contributes nothing.
         /// </summary>
-        public static IEnumerable<TokenConditional> Operations => Definitions.SelectMany(definition => definition.exu);
+        public static IEnumerable<TokenConditional> Operations => Definitions.SelectMany(definition => definition.Variants);
 
         /// <summary>
         /// Checks the catalogue and only logs what it finds through DebugUtils with the given
@@ -161,7 +161,7 @@ namespace Animations {
             {
                 // A definition with a blank name is logged and skipped whole: no key can be built
                 // for it, so neither the duplicate check nor its variants are examined.
-                if (string.IsNullOrWhiteSpace(definition.a))
+                if (string.IsNullOrWhiteSpace(definition.Name))
                 {
                     DebugUtils.Log(config, StringTable.aDL());
                     continue;
@@ -170,7 +170,7 @@ namespace Animations {
                 // The key joins category and name with a separator so the same name under two
                 // categories is not counted as a duplicate; the set ignores case, so names
                 // differing only in case are.
-                var key = definition.ext + StringTable.gH() + definition.a;
+                var key = definition.Category + StringTable.gH() + definition.Name;
                 // A duplicate is logged but still checked further, so its variant problems are
                 // reported too; only the first occurrence stays in the set.
                 if (!seen.Add(key))
@@ -180,28 +180,28 @@ namespace Animations {
 
                 // With no variants there is nothing to check below, so the loop moves on after
                 // logging; the key is already recorded for the duplicate check.
-                if (definition.exu.Count == 0)
+                if (definition.Variants.Count == 0)
                 {
                     DebugUtils.Log(config, StringTable.aDM() + key + StringTable.aDm());
                     continue;
                 }
 
-                foreach (var conditional in definition.exu)
+                foreach (var conditional in definition.Variants)
                 {
                     // Variants whose slot kind is SlotKind.B may leave this text blank; every
                     // other slot kind must have non-whitespace text or a line is logged naming the
                     // token key and the variant.
-                    if (conditional.exr != SlotKind.B && string.IsNullOrWhiteSpace(conditional.b))
+                    if (conditional.Slot != SlotKind.B && string.IsNullOrWhiteSpace(conditional.Rule))
                     {
-                        DebugUtils.Log(config, StringTable.aDN() + key + StringTable.aDn() + conditional.a + StringTable.aDO());
+                        DebugUtils.Log(config, StringTable.aDN() + key + StringTable.aDn() + conditional.Name + StringTable.aDO());
                     }
 
                     // Only variants on LayerKind.B need this value, and here an all-whitespace
                     // value passes because the test is IsNullOrEmpty rather than
                     // IsNullOrWhiteSpace.
-                    if (conditional.exs == LayerKind.B && string.IsNullOrEmpty(conditional.C))
+                    if (conditional.Layer == LayerKind.B && string.IsNullOrEmpty(conditional.SpawnCommand))
                     {
-                        DebugUtils.Log(config, StringTable.aDN() + key + StringTable.aDn() + conditional.a + StringTable.aDo());
+                        DebugUtils.Log(config, StringTable.aDN() + key + StringTable.aDn() + conditional.Name + StringTable.aDo());
                     }
                 }
             }

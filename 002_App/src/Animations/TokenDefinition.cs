@@ -26,17 +26,17 @@ namespace Animations
     internal sealed class TokenDefinition
     {
         /// <summary>The category the entry is listed under.</summary>
-        public string ext;
+        public string Category;
 
         /// <summary>The entry's name.</summary>
-        public string a;
+        public string Name;
 
         public string DescriptionEn = string.Empty;
 
         public string DescriptionFr = string.Empty;
 
         /// <summary>The variants, in the order they were defined.</summary>
-        public readonly List<TokenConditional> exu = new List<TokenConditional>();
+        public readonly List<TokenConditional> Variants = new List<TokenConditional>();
     }
 
     /// <summary>
@@ -49,19 +49,19 @@ namespace Animations
         public const int DefaultTimeoutMs = 60000;
 
         /// <summary>The variant's name.</summary>
-        public string a;
+        public string Name;
 
         /// <summary>The rule it runs; variants on SlotKind.B may leave it blank.</summary>
-        public string b;
+        public string Rule;
 
         /// <summary>The spawn command; variants on LayerKind.B need it.</summary>
-        public string C;
+        public string SpawnCommand;
 
         /// <summary>How the script runs the rule.</summary>
-        public SlotKind exr = SlotKind.Alpha;
+        public SlotKind Slot = SlotKind.Alpha;
 
         /// <summary>What the scene adds around the pair.</summary>
-        public LayerKind exs = LayerKind.Off;
+        public LayerKind Layer = LayerKind.Off;
 
         public string Description = string.Empty;
 
@@ -99,7 +99,7 @@ namespace Animations
 
         private TokenDefinitionBuilder(string category, string name)
         {
-            definition = new TokenDefinition { ext = category ?? string.Empty, a = name ?? string.Empty };
+            definition = new TokenDefinition { Category = category ?? string.Empty, Name = name ?? string.Empty };
         }
 
         /// <summary>Starts an entry.</summary>
@@ -125,14 +125,14 @@ namespace Animations
         /// <summary>Adds a variant with its own name.</summary>
         public TokenDefinitionBuilder A(string name, string rule, string[] parameters)
         {
-            definition.exu.Add(new TokenConditional { a = name ?? string.Empty, b = rule ?? string.Empty, Parameters = parameters ?? Array.Empty<string>() });
+            definition.Variants.Add(new TokenConditional { Name = name ?? string.Empty, Rule = rule ?? string.Empty, Parameters = parameters ?? Array.Empty<string>() });
             return this;
         }
 
         /// <summary>Adds a variant with a description, run through the given slot.</summary>
         public TokenDefinitionBuilder A(string name, string rule, string description, SlotKind slot)
         {
-            definition.exu.Add(new TokenConditional { a = name ?? string.Empty, b = rule ?? string.Empty, Description = description ?? string.Empty, exr = slot });
+            definition.Variants.Add(new TokenConditional { Name = name ?? string.Empty, Rule = rule ?? string.Empty, Description = description ?? string.Empty, Slot = slot });
             return this;
         }
 
@@ -146,7 +146,7 @@ namespace Animations
         /// <summary>Sets the last variant's spawn command.</summary>
         public TokenDefinitionBuilder A(string spawnCommand)
         {
-            Last().C = spawnCommand;
+            Last().SpawnCommand = spawnCommand;
             return this;
         }
 
@@ -162,14 +162,14 @@ namespace Animations
         /// <summary>Sets the last variant's layer.</summary>
         public TokenDefinitionBuilder A(LayerKind layer)
         {
-            Last().exs = layer;
+            Last().Layer = layer;
             return this;
         }
 
         /// <summary>Sets the last variant's slot.</summary>
         public TokenDefinitionBuilder A(SlotKind slot)
         {
-            Last().exr = slot;
+            Last().Slot = slot;
             return this;
         }
 
@@ -188,11 +188,11 @@ namespace Animations
 
         private TokenConditional Last()
         {
-            if (definition.exu.Count == 0)
+            if (definition.Variants.Count == 0)
             {
-                throw new InvalidOperationException("A variant setting came before the first variant of " + definition.a + ".");
+                throw new InvalidOperationException("A variant setting came before the first variant of " + definition.Name + ".");
             }
-            return definition.exu[definition.exu.Count - 1];
+            return definition.Variants[definition.Variants.Count - 1];
         }
     }
 }

@@ -180,11 +180,11 @@ namespace InteractV.Tests.Script
             Press(Control.FrontendAccept);
             Press(Control.FrontendAccept);
             Press(Control.FrontendAccept);
-            TokenConditional first = EndpointRules.Definitions.First(definition => definition.exu.Count > 0).exu[0];
+            TokenConditional first = EndpointRules.Definitions.First(definition => definition.Variants.Count > 0).Variants[0];
             ActionRequest request = Assert.Single(requests);
-            Assert.Equal(first.b, request.Rule);
-            Assert.Equal(first.exr, request.Source);
-            Assert.Equal(first.exs, request.Layer);
+            Assert.Equal(first.Rule, request.Rule);
+            Assert.Equal(first.Slot, request.Source);
+            Assert.Equal(first.Layer, request.Layer);
             Assert.Equal(first.TimeoutMs, request.TimeoutMs);
         }
 
