@@ -331,11 +331,11 @@ namespace InteractV
             {
                 return true;
             }
-            if (ambientScene != null && ambientScene.B())
+            if (ambientScene != null && ambientScene.IsHoldingPlayer())
             {
                 return true;
             }
-            if (animationPlayer != null && animationPlayer.B())
+            if (animationPlayer != null && animationPlayer.IsHoldingPlayer())
             {
                 return true;
             }
