@@ -91,7 +91,7 @@ namespace Animations
 
     /// <summary>
     /// Fluent builder of one catalogue entry: variants are added in order, and each setting call
-    /// applies to the variant added last; the final A() returns the entry.
+    /// applies to the variant added last; the final Build() returns the entry.
     /// </summary>
     internal sealed class TokenDefinitionBuilder
     {
@@ -103,13 +103,13 @@ namespace Animations
         }
 
         /// <summary>Starts an entry.</summary>
-        public static TokenDefinitionBuilder A(string category, string name)
+        public static TokenDefinitionBuilder Start(string category, string name)
         {
             return new TokenDefinitionBuilder(category, name);
         }
 
         /// <summary>Sets the entry's description in English and French.</summary>
-        public TokenDefinitionBuilder a(string english, string french)
+        public TokenDefinitionBuilder WithDescription(string english, string french)
         {
             definition.DescriptionEn = english ?? string.Empty;
             definition.DescriptionFr = french ?? string.Empty;
@@ -117,41 +117,41 @@ namespace Animations
         }
 
         /// <summary>Adds a variant whose name is also the rule it runs.</summary>
-        public TokenDefinitionBuilder A(string rule, string[] parameters)
+        public TokenDefinitionBuilder AddVariant(string rule, string[] parameters)
         {
-            return A(rule, rule, parameters);
+            return AddVariant(rule, rule, parameters);
         }
 
         /// <summary>Adds a variant with its own name.</summary>
-        public TokenDefinitionBuilder A(string name, string rule, string[] parameters)
+        public TokenDefinitionBuilder AddVariant(string name, string rule, string[] parameters)
         {
             definition.Variants.Add(new TokenConditional { Name = name ?? string.Empty, Rule = rule ?? string.Empty, Parameters = parameters ?? Array.Empty<string>() });
             return this;
         }
 
         /// <summary>Adds a variant with a description, run through the given slot.</summary>
-        public TokenDefinitionBuilder A(string name, string rule, string description, SlotKind slot)
+        public TokenDefinitionBuilder AddVariant(string name, string rule, string description, SlotKind slot)
         {
             definition.Variants.Add(new TokenConditional { Name = name ?? string.Empty, Rule = rule ?? string.Empty, Description = description ?? string.Empty, Slot = slot });
             return this;
         }
 
         /// <summary>Sets the last variant's timeout.</summary>
-        public TokenDefinitionBuilder A(int timeoutMs)
+        public TokenDefinitionBuilder WithTimeout(int timeoutMs)
         {
             Last().TimeoutMs = timeoutMs;
             return this;
         }
 
         /// <summary>Sets the last variant's spawn command.</summary>
-        public TokenDefinitionBuilder A(string spawnCommand)
+        public TokenDefinitionBuilder WithSpawnCommand(string spawnCommand)
         {
             Last().SpawnCommand = spawnCommand;
             return this;
         }
 
         /// <summary>Sets the last variant's cooldown group and length.</summary>
-        public TokenDefinitionBuilder A(CooldownKind kind, int cooldownMs)
+        public TokenDefinitionBuilder WithCooldown(CooldownKind kind, int cooldownMs)
         {
             TokenConditional variant = Last();
             variant.Cooldown = kind;
@@ -160,28 +160,28 @@ namespace Animations
         }
 
         /// <summary>Sets the last variant's layer.</summary>
-        public TokenDefinitionBuilder A(LayerKind layer)
+        public TokenDefinitionBuilder WithLayer(LayerKind layer)
         {
             Last().Layer = layer;
             return this;
         }
 
         /// <summary>Sets the last variant's slot.</summary>
-        public TokenDefinitionBuilder A(SlotKind slot)
+        public TokenDefinitionBuilder WithSlot(SlotKind slot)
         {
             Last().Slot = slot;
             return this;
         }
 
         /// <summary>Sets the last variant's flags.</summary>
-        public TokenDefinitionBuilder A(string[] flags)
+        public TokenDefinitionBuilder WithFlags(string[] flags)
         {
             Last().Flags = flags ?? Array.Empty<string>();
             return this;
         }
 
         /// <summary>Returns the finished entry.</summary>
-        public TokenDefinition A()
+        public TokenDefinition Build()
         {
             return definition;
         }
