@@ -36,13 +36,11 @@ namespace AmbulanceStates
         private readonly Mp3SpeechEngine speechEngine;
 
         /// <summary>
-        /// Used as TASK_PLAY_ANIM flags for the idle loop. PlayIdleAnim passes the literal 49, so
-        /// keep the two in step.
+        /// Used as TASK_PLAY_ANIM flags for the idle loop by PlayIdleAnim.
         /// </summary>
         private const int IdleAnimFlags = 49;
         /// <summary>
-        /// Finish reads this ped config flag with the literal 120, so a change here must be made
-        /// there too.
+        /// The ped config flag Finish reads.
         /// </summary>
         private const int HandcuffedConfigFlag = 120;
         private const int MaxAlignAttempts = 3;
@@ -214,12 +212,12 @@ namespace AmbulanceStates
 
         private void UpdateFacing()
         {
-            Vector3 vector = suspect.Position - Ped.Position;
+            Vector3 copToSuspect = suspect.Position - Ped.Position;
             // The suspect turns toward the cop, offset by the tuned facing angle. The same offset
             // is used again by ComputeAlignTarget and StartScene, so all three agree on the
             // suspect's facing.
-            float num = Function.Call<float>(Hash.GET_HEADING_FROM_VECTOR_2D, new InputArgument[] { vector.X, vector.Y }) + StateTuning.Get(StringTable.awa());
-            Function.Call(Hash.SET_PED_DESIRED_HEADING, suspect.Handle, num);
+            float targetHeading = Function.Call<float>(Hash.GET_HEADING_FROM_VECTOR_2D, new InputArgument[] { copToSuspect.X, copToSuspect.Y }) + StateTuning.Get(StringTable.awa());
+            Function.Call(Hash.SET_PED_DESIRED_HEADING, suspect.Handle, targetHeading);
             int gameTime = Game.GameTime;
             if (gameTime >= nextLookAtTime)
             {
@@ -228,16 +226,16 @@ namespace AmbulanceStates
             }
             // HeadingDelta wraps around, so a suspect at 350° facing a target of 10° counts as 20°
             // off and passes.
-            bool flag = HeadingDelta(suspect.Heading, num) <= 25f;
+            bool isFacing = HeadingDelta(suspect.Heading, targetHeading) <= 25f;
             // After 4 s the state moves on even if the suspect never turned. That case is only
             // logged, not treated as a failure.
-            bool flag2 = gameTime - phaseStartTime > 4000;
-            if (!flag && !flag2)
+            bool timedOut = gameTime - phaseStartTime > 4000;
+            if (!isFacing && !timedOut)
             {
                 Status = StringTable.bsT();
                 return;
             }
-            if (flag2 && !flag) DebugUtils.Log(settings, string.Format(StringTable.bsU(), suspect.Handle));
+            if (timedOut && !isFacing) DebugUtils.Log(settings, string.Format(StringTable.bsU(), suspect.Handle));
             phase = CuffPhase.Align;
             phaseStartTime = gameTime;
         }
@@ -263,8 +261,8 @@ namespace AmbulanceStates
                     Status = StringTable.bsu();
                     return;
                 }
-                ComputeAlignTarget(out float num, out float num2);
-                aligner = new PedAligner(Ped, suspect, num2, !IsAlternate(), num, StateTuning.Get(StringTable.aWx()), true, StateTuning.Get(StringTable.aWY()), 0f, 0f, false, false);
+                ComputeAlignTarget(out float lateralOffset, out float behindOffset);
+                aligner = new PedAligner(Ped, suspect, behindOffset, !IsAlternate(), lateralOffset, StateTuning.Get(StringTable.aWx()), true, StateTuning.Get(StringTable.aWY()), 0f, 0f, false, false);
             }
             PedAligner.Status status = aligner.Update();
             // A status of 0 means the aligner is still running. Any other value that is not Failed
@@ -281,10 +279,10 @@ namespace AmbulanceStates
                         return;
                     }
                     float distanceToSpot = aligner.DistanceToSpot;
-                    float num = HeadingDelta(Ped.Heading, suspect.Heading);
-                    if (distanceToSpot <= AcceptDistance && num <= AcceptHeading)
+                    float headingDelta = HeadingDelta(Ped.Heading, suspect.Heading);
+                    if (distanceToSpot <= AcceptDistance && headingDelta <= AcceptHeading)
                     {
-                        DebugUtils.Log(settings, string.Format(StringTable.bsV(), Ped.Handle, distanceToSpot, num) + string.Format(StringTable.bsv(), suspect.Handle) + StringTable.BtF() + aligner.FailureReason + StringTable.bsW());
+                        DebugUtils.Log(settings, string.Format(StringTable.bsV(), Ped.Handle, distanceToSpot, headingDelta) + string.Format(StringTable.bsv(), suspect.Handle) + StringTable.BtF() + aligner.FailureReason + StringTable.bsW());
                         DebugUtils.Log(settings, string.Format(StringTable.bsw(), Ped.Handle, aligner.PoseReport()));
                         // After an accepted failure the attempt count is reset, and control falls
                         // through to BeginExit.
@@ -366,20 +364,20 @@ namespace AmbulanceStates
             StartScene();
         }
 
-        private void ComputeAlignTarget(out float heading, out float zAngle)
+        private void ComputeAlignTarget(out float lateralOffset, out float behindOffset)
         {
             // Cuffing places peds at the scene's end (factor 1) because the scene is played
             // backwards from there. Uncuffing places them at its start (factor 0).
             float turn = IsAlternate() ? 0f : 1f;
             float face = NormalizeHeading(suspect.Heading + StateTuning.Get(StringTable.awa()));
-            Vector3 vector = ComputeSceneOrigin(face, turn, out float sceneHeading, out _);
-            Vector3 vector2 = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, CopSceneAnim, vector.X, vector.Y, vector.Z, 0f, 0f, sceneHeading, turn, 2);
+            Vector3 sceneOrigin = ComputeSceneOrigin(face, turn, out float sceneHeading, out _);
+            Vector3 copStart = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, CopSceneAnim, sceneOrigin.X, sceneOrigin.Y, sceneOrigin.Z, 0f, 0f, sceneHeading, turn, 2);
             // The cop's scene start point is turned into offsets relative to the suspect, which is
             // the frame PedAligner works in.
-            Vector3 vector3 = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, suspect.Handle, vector2.X, vector2.Y, vector2.Z);
-            zAngle = vector3.Y + StateTuning.Get(StringTable.aWy());
-            heading = vector3.X;
-            DebugUtils.Log(settings, string.Format(StringTable.bTe(), Ped.Handle, suspect.Handle, CopSceneAnim) + string.Format(StringTable.bTF(), heading, zAngle) + string.Format(StringTable.bTf(), Ped.Position.DistanceTo(vector2)));
+            Vector3 copStartOffset = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, suspect.Handle, copStart.X, copStart.Y, copStart.Z);
+            behindOffset = copStartOffset.Y + StateTuning.Get(StringTable.aWy());
+            lateralOffset = copStartOffset.X;
+            DebugUtils.Log(settings, string.Format(StringTable.bTe(), Ped.Handle, suspect.Handle, CopSceneAnim) + string.Format(StringTable.bTF(), lateralOffset, behindOffset) + string.Format(StringTable.bTf(), Ped.Position.DistanceTo(copStart)));
         }
 
         private void BeginReposition()
@@ -392,39 +390,39 @@ namespace AmbulanceStates
             aligner = null;
             // The target is 1.6 m to the cop's right, snapped to the ground when a ground height
             // is found, so the suspect walks to a level spot beside the cop.
-            Vector3 vector = Ped.Position + Ped.RightVector * 1.6f;
-            if (World.GetGroundHeight(vector, out float groundZ)) vector.Z = groundZ;
-            repositionTarget = vector;
-            Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, suspect.Handle, vector.X, vector.Y, vector.Z, 1f, -1, 0.3f, true, 0f);
+            Vector3 target = Ped.Position + Ped.RightVector * 1.6f;
+            if (World.GetGroundHeight(target, out float groundZ)) target.Z = groundZ;
+            repositionTarget = target;
+            Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, suspect.Handle, target.X, target.Y, target.Z, 1f, -1, 0.3f, true, 0f);
             DebugUtils.Log(settings, string.Format(StringTable.bTG(), Ped.Handle, suspect.Handle, heightGap));
             Status = StringTable.bTg();
         }
 
         private void UpdateReposition()
         {
-            float num = Math.Abs(suspect.Position.Z - Ped.Position.Z);
-            float num2 = new Vector2(repositionTarget.X - suspect.Position.X, repositionTarget.Y - suspect.Position.Y).Length();
+            float heightGap = Math.Abs(suspect.Position.Z - Ped.Position.Z);
+            float horizontalDistance = new Vector2(repositionTarget.X - suspect.Position.X, repositionTarget.Y - suspect.Position.Y).Length();
             // Success needs both a height difference of 0.4 m or less and a spot within 0.8 m in
             // XY. The XY check ignores Z, so slopes do not block it.
-            if (num <= 0.4f && num2 <= RepositionTolerance)
+            if (heightGap <= 0.4f && horizontalDistance <= RepositionTolerance)
             {
                 phase = CuffPhase.Align;
                 phaseStartTime = Game.GameTime;
                 Status = StringTable.bTH();
                 return;
             }
-            if (num2 < bestRepositionDistance - RepositionProgressStep)
+            if (horizontalDistance < bestRepositionDistance - RepositionProgressStep)
             {
-                bestRepositionDistance = num2;
+                bestRepositionDistance = horizontalDistance;
                 lastRepositionProgressTime = Game.GameTime;
-                Status = string.Format(StringTable.bTh(), num2);
+                Status = string.Format(StringTable.bTh(), horizontalDistance);
                 return;
             }
             // Even on timeout the state returns to Align, not to failure. repositionTried stops a
             // second reposition, so the next failed align counts as an attempt.
             if (Game.GameTime - lastRepositionProgressTime > repositionTimeoutMs)
             {
-                DebugUtils.Log(settings, string.Format(StringTable.bTI(), Ped.Handle, suspect.Handle, num2, num));
+                DebugUtils.Log(settings, string.Format(StringTable.bTI(), Ped.Handle, suspect.Handle, horizontalDistance, heightGap));
                 phase = CuffPhase.Align;
                 phaseStartTime = Game.GameTime;
             }
@@ -435,13 +433,13 @@ namespace AmbulanceStates
             phase = CuffPhase.Sync;
             phaseStartTime = Game.GameTime;
             Status = IsAlternate() ? StringTable.bTJ() : StringTable.bTi();
-            float num = IsAlternate() ? 0f : 1f;
-            float num2 = NormalizeHeading(suspect.Heading + StateTuning.Get(StringTable.awa()));
-            Vector3 coord = ComputeSceneOrigin(num2, num, out float zRotation, out float offsetDiff);
+            float startPhase = IsAlternate() ? 0f : 1f;
+            float faceHeading = NormalizeHeading(suspect.Heading + StateTuning.Get(StringTable.awa()));
+            Vector3 coord = ComputeSceneOrigin(faceHeading, startPhase, out float zRotation, out float offsetDiff);
             sceneId = SyncSceneUtils.Create(coord, zRotation, true);
-            float num3 = StateTuning.Get(StringTable.awd());
+            float sceneRate = StateTuning.Get(StringTable.awd());
             // A tuned rate at or below 0.01 would stall the scene, so it falls back to 1.
-            if (num3 <= .01f) num3 = 1f;
+            if (sceneRate <= .01f) sceneRate = 1f;
             // The cop's pose just before the scene is saved so the entry log can show how far the
             // scene moved them.
             copSceneStartPosition = Ped.Position;
@@ -453,11 +451,11 @@ namespace AmbulanceStates
             // reverse. Alternate mode runs it forward from 0. The end checks in UpdateScene follow
             // the same direction.
             Function.Call(Hash.SET_SYNCHRONIZED_SCENE_PHASE, sceneId, IsAlternate() ? 0f : 1f);
-            Function.Call(Hash.SET_SYNCHRONIZED_SCENE_RATE, sceneId, IsAlternate() ? num3 : -num3);
-            DebugUtils.Log(settings, string.Format(StringTable.bTj(), Ped.Handle, IsAlternate() ? StringTable.bTk() : StringTable.bTK(), suspect.Handle) + string.Format(StringTable.bTL(), sceneId, CopSceneAnim, SuspectSceneAnim, IsAlternate() ? num3 : -num3));
+            Function.Call(Hash.SET_SYNCHRONIZED_SCENE_RATE, sceneId, IsAlternate() ? sceneRate : -sceneRate);
+            DebugUtils.Log(settings, string.Format(StringTable.bTj(), Ped.Handle, IsAlternate() ? StringTable.bTk() : StringTable.bTK(), suspect.Handle) + string.Format(StringTable.bTL(), sceneId, CopSceneAnim, SuspectSceneAnim, IsAlternate() ? sceneRate : -sceneRate));
             Vector3 position = suspect.Position;
-            bool flag = World.GetGroundHeight(position, out float groundZ);
-            DebugUtils.Log(settings, string.Format(StringTable.bTl(), sceneId, num) + string.Format(StringTable.bTM(), suspect.Handle, position.Z, Ped.Handle, Ped.Position.Z) + string.Format(StringTable.bTm(), coord.Z, coord.DistanceTo(position)) + string.Format(StringTable.bTN(), offsetDiff, flag ? groundZ.ToString(StringTable.bTn()) : StringTable.Jl()) + StringTable.bTO() + (flag ? (position.Z - groundZ).ToString(StringTable.bTn()) : StringTable.Jl()) + StringTable.TextSlot51() + string.Format(StringTable.bTo(), Ped.Position.DistanceTo(position)) + string.Format(StringTable.bTP(), Ped.Position.DistanceTo(Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, CopSceneAnim, coord.X, coord.Y, coord.Z, 0f, 0f, zRotation, num, 2))) + string.Format(StringTable.bTp(), HeadingDelta(Ped.Heading, suspect.Heading)));
+            bool hasGround = World.GetGroundHeight(position, out float groundZ);
+            DebugUtils.Log(settings, string.Format(StringTable.bTl(), sceneId, startPhase) + string.Format(StringTable.bTM(), suspect.Handle, position.Z, Ped.Handle, Ped.Position.Z) + string.Format(StringTable.bTm(), coord.Z, coord.DistanceTo(position)) + string.Format(StringTable.bTN(), offsetDiff, hasGround ? groundZ.ToString(StringTable.bTn()) : StringTable.Jl()) + StringTable.bTO() + (hasGround ? (position.Z - groundZ).ToString(StringTable.bTn()) : StringTable.Jl()) + StringTable.TextSlot51() + string.Format(StringTable.bTo(), Ped.Position.DistanceTo(position)) + string.Format(StringTable.bTP(), Ped.Position.DistanceTo(Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, CopSceneAnim, coord.X, coord.Y, coord.Z, 0f, 0f, zRotation, startPhase, 2))) + string.Format(StringTable.bTp(), HeadingDelta(Ped.Heading, suspect.Heading)));
             DebugUtils.Log(settings, string.Format(StringTable.bTQ(), Ped.Handle, suspect.Handle) + string.Format(StringTable.bTq(), Ped.Position.DistanceTo(suspect.Position)) + string.Format(StringTable.bTR(), suspect.Velocity.Length()) + string.Format(StringTable.bTr(), suspect.IsFleeing, suspect.IsInCombat));
         }
 
@@ -469,17 +467,17 @@ namespace AmbulanceStates
         private Vector3 ComputeSceneOrigin(float heading, float zAngleFactor, out float outHeading, out float offsetDiff)
         {
             Vector3 position = suspect.Position;
-            Vector3 vector = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_ROTATION, SceneDict, SuspectSceneAnim, position.X, position.Y, position.Z, 0f, 0f, heading, zAngleFactor, 2);
+            Vector3 startRotation = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_ROTATION, SceneDict, SuspectSceneAnim, position.X, position.Y, position.Z, 0f, 0f, heading, zAngleFactor, 2);
             // Example: a wanted heading of 90° where the clip begins rotated to 80° gives 90 + (90
             // − 80) = 100°, so the suspect starts the clip facing 90°.
-            outHeading = NormalizeHeading(heading + (heading - vector.Z));
+            outHeading = NormalizeHeading(heading + (heading - startRotation.Z));
             Vector3 worldCoord = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, SuspectSceneAnim, position.X, position.Y, position.Z, 0f, 0f, outHeading, zAngleFactor, 2);
-            Vector3 vector2 = position + (position - worldCoord);
-            Vector3 vector3 = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, SuspectSceneAnim, vector2.X, vector2.Y, vector2.Z, 0f, 0f, outHeading, zAngleFactor, 2);
+            Vector3 origin = position + (position - worldCoord);
+            Vector3 clipStart = Function.Call<Vector3>(Hash.GET_ANIM_INITIAL_OFFSET_POSITION, SceneDict, SuspectSceneAnim, origin.X, origin.Y, origin.Z, 0f, 0f, outHeading, zAngleFactor, 2);
             // This is how far the clip's start still lands from the suspect after the mirror step.
             // It is logged only, and is near 0 when the offset barely depends on position.
-            offsetDiff = vector3.DistanceTo(position);
-            return vector2;
+            offsetDiff = clipStart.DistanceTo(position);
+            return origin;
         }
 
         private void UpdateScene()
@@ -538,12 +536,12 @@ namespace AmbulanceStates
 
         private void UpdateRelease()
         {
-            bool flag = Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, suspect.Handle, IdleDict, IdleAnim, 3);
-            bool flag2 = SyncSceneUtils.IsPedInScene(suspect);
+            bool idlePlaying = Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, suspect.Handle, IdleDict, IdleAnim, 3);
+            bool inScene = SyncSceneUtils.IsPedInScene(suspect);
             // The scene is kept attached until the idle has taken over, so the suspect does not
             // snap out of the cuffed pose. The state also ends if the suspect has already left the
             // scene.
-            if (!flag && flag2)
+            if (!idlePlaying && inScene)
             {
                 if (Game.GameTime >= nextIdleRetryTime)
                 {
@@ -553,9 +551,9 @@ namespace AmbulanceStates
                 Status = StringTable.bsk();
                 return;
             }
-            StopSuspectScene(flag);
+            StopSuspectScene(idlePlaying);
             StopCopSceneAnim();
-            Finish(flag ? StringTable.bTx() : StringTable.bTX());
+            Finish(idlePlaying ? StringTable.bTx() : StringTable.bTX());
         }
 
         private void StopSuspectScene(bool requested)
@@ -596,7 +594,7 @@ namespace AmbulanceStates
         private void PlayIdleAnim()
         {
             if (suspect == null || !suspect.Exists()) return;
-            Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, IdleDict, IdleAnim, 8f, -8f, -1, 49, 0f, false, false, false);
+            Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, IdleDict, IdleAnim, 8f, -8f, -1, IdleAnimFlags, 0f, false, false, false);
         }
 
         private void CaptureScenePhase()
@@ -615,9 +613,9 @@ namespace AmbulanceStates
             Status = StringTable.bsk();
             // A scene that never reached its start phase is logged differently from one that
             // played.
-            bool flag = finalSceneId >= 0 && sceneStarted;
-            bool flag2 = Function.Call<bool>(Hash.GET_PED_CONFIG_FLAG, suspect.Handle, 120, true);
-            DebugUtils.Log(settings, string.Format(StringTable.bTz(), suspect.Handle) + string.Format(StringTable.btA(), flag2) + (!flag ? finalSceneId < 0 ? StringTable.btb() : string.Format(StringTable.btB(), finalSceneId, finalScenePhase) : string.Format(StringTable.bta(), finalSceneId, finalScenePhase)) + suffix + StringTable.TextSlot51() + string.Format(StringTable.btC(), suspect.Velocity.Length(), suspect.IsFleeing));
+            bool scenePlayed = finalSceneId >= 0 && sceneStarted;
+            bool isHandcuffed = Function.Call<bool>(Hash.GET_PED_CONFIG_FLAG, suspect.Handle, HandcuffedConfigFlag, true);
+            DebugUtils.Log(settings, string.Format(StringTable.bTz(), suspect.Handle) + string.Format(StringTable.btA(), isHandcuffed) + (!scenePlayed ? finalSceneId < 0 ? StringTable.btb() : string.Format(StringTable.btB(), finalSceneId, finalScenePhase) : string.Format(StringTable.bta(), finalSceneId, finalScenePhase)) + suffix + StringTable.TextSlot51() + string.Format(StringTable.btC(), suspect.Velocity.Length(), suspect.IsFleeing));
         }
 
         private void ReleaseSuspect()
@@ -655,16 +653,16 @@ namespace AmbulanceStates
                 EndFollowUp(StringTable.btd());
                 return;
             }
-            float num = suspect.Position.DistanceTo(Ped.Position);
+            float distance = suspect.Position.DistanceTo(Ped.Position);
             // The officer watches the suspect until they are 7 m away. A dead or missing suspect
             // ends this early.
-            if (num >= FollowUpMaxDistance)
+            if (distance >= FollowUpMaxDistance)
             {
-                EndFollowUp(string.Format(StringTable.btE(), num));
+                EndFollowUp(string.Format(StringTable.btE(), distance));
                 return;
             }
             if (Game.GameTime >= nextLookAtTime) LookAtSuspect();
-            Status = string.Format(StringTable.bte(), num);
+            Status = string.Format(StringTable.bte(), distance);
         }
 
         private void LookAtSuspect()
@@ -730,8 +728,8 @@ namespace AmbulanceStates
         {
             // Returns the shorter arc in [0, 180]. For example, 10 and 350 give 340, which becomes
             // 20.
-            float num = Math.Abs(first - second) % 360f;
-            return (num > 180f) ? (360f - num) : num;
+            float delta = Math.Abs(first - second) % 360f;
+            return (delta > 180f) ? (360f - delta) : delta;
         }
 
         public override void OnExit()
