@@ -98,11 +98,11 @@ namespace AmbulanceStates
         /// The defaults above only hold until OnEnter forces a tuning load, which overwrites all
         /// six values.
         /// </summary>
-        public CopFootPursuitState(Ped o, int p, Ped q, Config r, bool s = false) : base(o, p)
+        public CopFootPursuitState(Ped ped, int duration, Ped suspect, Config config, bool leaveSuspectAlone = false) : base(ped, duration)
         {
-            this.suspect = q;
-            this.config = r;
-            this.leaveSuspectAlone = s;
+            this.suspect = suspect;
+            this.config = config;
+            this.leaveSuspectAlone = leaveSuspectAlone;
         }
 
         public override void OnEnter()
@@ -157,26 +157,24 @@ namespace AmbulanceStates
             // The override is reapplied every tick, as it is sent again each frame rather than set
             // once.
             this.ApplyMoveRates();
-            // Despite its name this holds the horizontal distance to the suspect in metres, not a
-            // speed.
-            float speedMetersPerSecond = HorizontalDistance(base.Ped.Position, this.suspect.Position);
-            float num = HorizontalSpeed(base.Ped);
-            float num2 = HorizontalSpeed(this.suspect);
+            float distanceToSuspect = HorizontalDistance(base.Ped.Position, this.suspect.Position);
+            float copSpeed = HorizontalSpeed(base.Ped);
+            float suspectSpeed = HorizontalSpeed(this.suspect);
             // Called every tick in every phase so the still timer keeps counting or resets even
             // while arresting.
-            bool flag = this.IsSuspectStill(num2);
+            bool suspectStill = this.IsSuspectStill(suspectSpeed);
             switch (this.phase)
             {
                 case PursuitPhase.Following:
                     // A suspect that has stood still long enough switches to the arrest approach
                     // even when far away.
-                    if (flag)
+                    if (suspectStill)
                     {
                         this.SetPhase(PursuitPhase.Arresting);
                     }
-                    else if (SpawnTable.IsInAnyRange(speedMetersPerSecond, this.profiles))
+                    else if (SpawnTable.IsInAnyRange(distanceToSuspect, this.profiles))
                     {
-                        this.TriggerArrest(speedMetersPerSecond);
+                        this.TriggerArrest(distanceToSuspect);
                     }
                     else
                     {
@@ -192,17 +190,17 @@ namespace AmbulanceStates
                     }
                     // Any movement of the suspect restarts the chase, so a suspect who stops and
                     // runs again is followed once more.
-                    if (!flag)
+                    if (!suspectStill)
                     {
                         this.SetPhase(PursuitPhase.Following);
                     }
-                    else if (speedMetersPerSecond <= this.arrestDistance)
+                    else if (distanceToSuspect <= this.arrestDistance)
                     {
-                        this.TriggerArrest(speedMetersPerSecond);
+                        this.TriggerArrest(distanceToSuspect);
                     }
                     else
                     {
-                        this.RetaskIfStalled(speedMetersPerSecond);
+                        this.RetaskIfStalled(distanceToSuspect);
                         if (Game.GameTime >= this.nextArrestLineTime)
                         {
                             this.ShoutArrestLine();
@@ -219,10 +217,10 @@ namespace AmbulanceStates
             base.Status = string.Format(StringTable.bWa(), new object[]
             {
                 this.phase,
-                speedMetersPerSecond,
-                num,
+                distanceToSuspect,
+                copSpeed,
                 this.copMoveRate,
-                num2,
+                suspectSpeed,
                 this.suspectMoveRate
             }) + (this.ArrestTriggered ? StringTable.bWB() : StringTable.IQ());
         }
@@ -261,10 +259,10 @@ namespace AmbulanceStates
         /// Passing true reloads even when the revision is unchanged. Every reload also rebuilds the
         /// profile list and preloads its dictionaries.
         /// </summary>
-        private void RefreshTuning(bool o = false)
+        private void RefreshTuning(bool forceReload = false)
         {
             int revision = StateTuning.Revision;
-            if (!o && revision == this.tuningRevision)
+            if (!forceReload && revision == this.tuningRevision)
             {
                 return;
             }
@@ -319,9 +317,9 @@ namespace AmbulanceStates
             }
         }
 
-        private void SetPhase(PursuitPhase o)
+        private void SetPhase(PursuitPhase newPhase)
         {
-            if (this.phase == o)
+            if (this.phase == newPhase)
             {
                 return;
             }
@@ -337,7 +335,7 @@ namespace AmbulanceStates
                     2f
                 });
             }
-            this.phase = o;
+            this.phase = newPhase;
             this.lastTaskTime = Game.GameTime;
             // Cleared so that returning to Arresting later plays the animation again.
             this.arrestAnimStarted = false;
@@ -393,7 +391,7 @@ namespace AmbulanceStates
             this.GoToSuspect(0.7f, 3.35f);
         }
 
-        private void RetaskIfStalled(float o)
+        private void RetaskIfStalled(float distanceToSuspect)
         {
             // Waits 1.5 s between checks. A moving officer only has the timer pushed back and is
             // not retasked.
@@ -403,7 +401,7 @@ namespace AmbulanceStates
             }
             // Within half a metre of arrest range, standing still is expected and no new task is
             // given.
-            if (this.phase == PursuitPhase.Arresting && o <= this.arrestDistance + 0.5f)
+            if (this.phase == PursuitPhase.Arresting && distanceToSuspect <= this.arrestDistance + 0.5f)
             {
                 return;
             }
@@ -413,11 +411,11 @@ namespace AmbulanceStates
                 return;
             }
             this.lastTaskTime = Game.GameTime;
-            DebugUtils.Log(this.config, string.Format(StringTable.bWD(), base.Ped.Handle, this.phase, o));
+            DebugUtils.Log(this.config, string.Format(StringTable.bWD(), base.Ped.Handle, this.phase, distanceToSuspect));
             this.StartPhaseTask();
         }
 
-        private void TriggerArrest(float o)
+        private void TriggerArrest(float distanceToSuspect)
         {
             // Guards against a second arrest trigger, which would shout and log again on a later
             // tick.
@@ -427,12 +425,12 @@ namespace AmbulanceStates
             }
             this.ArrestTriggered = true;
             this.IsDone = true;
-            base.Status = string.Format(StringTable.bWd(), o);
+            base.Status = string.Format(StringTable.bWd(), distanceToSuspect);
             this.ShoutArrestLine();
-            DebugUtils.Log(this.config, string.Format(StringTable.bWE(), base.Ped.Handle, o, this.phase));
+            DebugUtils.Log(this.config, string.Format(StringTable.bWE(), base.Ped.Handle, distanceToSuspect, this.phase));
         }
 
-        private void GoToSuspect(float o, float p)
+        private void GoToSuspect(float stopDistance, float moveSpeed)
         {
             // Aims ahead of the suspect along its velocity: at 6 m/s and leadTime 0.18 the target
             // sits 1.08 m in front.
@@ -443,9 +441,9 @@ namespace AmbulanceStates
                 position.X,
                 position.Y,
                 position.Z,
-                p,
+                moveSpeed,
                 -1,
-                o,
+                stopDistance,
                 true,
                 0f
             });
@@ -503,9 +501,9 @@ namespace AmbulanceStates
         /// stillDurationMs. For example, with 0.25 m/s and 450 ms, a suspect stopped at t=1000
         /// counts as still from t=1450.
         /// </summary>
-        private bool IsSuspectStill(float o)
+        private bool IsSuspectStill(float suspectSpeed)
         {
-            if (o <= this.stillSpeedThreshold)
+            if (suspectSpeed <= this.stillSpeedThreshold)
             {
                 if (this.stillSince < 0)
                 {
@@ -575,17 +573,17 @@ namespace AmbulanceStates
             return StringTable.bWG();
         }
 
-        private static float HorizontalSpeed(Ped o)
+        private static float HorizontalSpeed(Ped ped)
         {
-            Vector3 v = o.Velocity;
+            Vector3 v = ped.Velocity;
             return (float)Math.Sqrt((double)(v.X * v.X + v.Y * v.Y));
         }
 
-        private static float HorizontalDistance(Vector3 o, Vector3 p)
+        private static float HorizontalDistance(Vector3 first, Vector3 second)
         {
-            float num = o.X - p.X;
-            float num2 = o.Y - p.Y;
-            return (float)Math.Sqrt((double)(num * num + num2 * num2));
+            float dx = first.X - second.X;
+            float dy = first.Y - second.Y;
+            return (float)Math.Sqrt((double)(dx * dx + dy * dy));
         }
 
         private enum PursuitPhase
