@@ -59,10 +59,10 @@ namespace AmbulanceStates
             }
         }
 
-        public CopRegroupState(Ped o, int p, Config q, float r = 90f) : base(o, p)
+        public CopRegroupState(Ped ped, int duration, Config config, float searchRadius = 90f) : base(ped, duration)
         {
-            this.config = q;
-            this.searchRadius = r;
+            this.config = config;
+            this.searchRadius = searchRadius;
         }
 
         public override void OnEnter()
@@ -142,9 +142,9 @@ namespace AmbulanceStates
                 this.regroupPoint = this.FindRegroupPoint();
                 this.hasRegroupPoint = true;
             }
-            float num = base.Ped.Position.DistanceTo(this.regroupPoint);
+            float distance = base.Ped.Position.DistanceTo(this.regroupPoint);
             // Inside 3 m the officer stands and waits, with no new task given.
-            if (num <= 3f)
+            if (distance <= 3f)
             {
                 base.Status = StringTable.bWJ();
                 return;
@@ -165,7 +165,7 @@ namespace AmbulanceStates
                     0f
                 });
             }
-            base.Status = string.Format(StringTable.bWj(), num);
+            base.Status = string.Format(StringTable.bWj(), distance);
         }
 
         private void ProcessBoarding()
@@ -272,36 +272,36 @@ namespace AmbulanceStates
         {
             // Gathers officers on foot within 40 m. Without any, the officer's own position is
             // returned, so it is already within arrival distance and waits.
-            List<Ped> list = (from o in World.GetNearbyPeds(base.Ped.Position, 40f, new Model[0])
-                              where o != null && o.Exists() && !o.IsDead && !o.IsPlayer && !o.IsInVehicle()
+            List<Ped> officers = (from candidate in World.GetNearbyPeds(base.Ped.Position, 40f, new Model[0])
+                              where candidate != null && candidate.Exists() && !candidate.IsDead && !candidate.IsPlayer && !candidate.IsInVehicle()
                               where Function.Call<int>(Hash.GET_PED_TYPE, new InputArgument[]
                               {
-                                  o.Handle
+                                  candidate.Handle
                               }) == 6
-                              select o).ToList<Ped>();
-            if (list.Count == 0)
+                              select candidate).ToList<Ped>();
+            if (officers.Count == 0)
             {
                 return base.Ped.Position;
             }
-            Vector3 vector = (list.Aggregate(Vector3.Zero, (Vector3 o, Ped p) => o + p.Position) / (float)list.Count);
-            Vector3 nextPositionOnSidewalk = World.GetNextPositionOnSidewalk(vector);
+            Vector3 centroid = (officers.Aggregate(Vector3.Zero, (Vector3 sum, Ped officer) => sum + officer.Position) / (float)officers.Count);
+            Vector3 nextPositionOnSidewalk = World.GetNextPositionOnSidewalk(centroid);
             // A zero vector from the sidewalk search means none was found, so the plain centroid
             // is used.
             if (!(nextPositionOnSidewalk == Vector3.Zero))
             {
                 return nextPositionOnSidewalk;
             }
-            return vector;
+            return centroid;
         }
 
-        private static bool IsEligibleVehicle(Vehicle o)
+        private static bool IsEligibleVehicle(Vehicle vehicle)
         {
-            return VehicleClassifier.IsEmergencyVehicle(o);
+            return VehicleClassifier.IsEmergencyVehicle(vehicle);
         }
 
-        private static string ReservationKey(int o, VehicleSeat p)
+        private static string ReservationKey(int vehicleHandle, VehicleSeat seat)
         {
-            return o.ToString() + StringTable.FA() + ((int)p).ToString();
+            return vehicleHandle.ToString() + StringTable.FA() + ((int)seat).ToString();
         }
 
         private void ReleaseReservation()
@@ -317,9 +317,9 @@ namespace AmbulanceStates
         private static void PruneReservations()
         {
             int now = Game.GameTime;
-            foreach (string item in (from o in CopRegroupState.Reservations
-                                     where IsStale(o.Value, now)
-                                     select o.Key).ToList<string>())
+            foreach (string item in (from entry in CopRegroupState.Reservations
+                                     where IsStale(entry.Value, now)
+                                     select entry.Key).ToList<string>())
             {
                 CopRegroupState.Reservations.Remove(item);
             }
@@ -343,9 +343,9 @@ namespace AmbulanceStates
             this.ReleaseReservation();
         }
 
-        private float DistanceTo(Vehicle o)
+        private float DistanceTo(Vehicle candidate)
         {
-            return o.Position.DistanceTo(base.Ped.Position);
+            return candidate.Position.DistanceTo(base.Ped.Position);
         }
 
         private enum RegroupPhase
