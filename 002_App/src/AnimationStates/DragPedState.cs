@@ -147,10 +147,10 @@ namespace AnimationStates
             {
                 return;
             }
-            Vector3 vector = Ped.Position + Ped.ForwardVector * distanceMultiplier;
+            Vector3 ahead = Ped.Position + Ped.ForwardVector * distanceMultiplier;
             // Lowering Z by 1 m puts the target near ground level instead of at the dragger's
             // origin height.
-            _pedDrag.Position = new Vector3(vector.X, vector.Y, Ped.Position.Z - 1f);
+            _pedDrag.Position = new Vector3(ahead.X, ahead.Y, Ped.Position.Z - 1f);
             _pedDrag.Heading = Ped.Heading;
         }
 
@@ -161,13 +161,13 @@ namespace AnimationStates
                 // A new helper spawns 1.5 m behind the target's facing, using the main ped's
                 // model. _ownsCombatHelper makes sure that only a helper created here is released
                 // at the end.
-                Vector3 vector = _pedDrag.Position - _pedDrag.ForwardVector * CarvPosDistance;
+                Vector3 spawnPosition = _pedDrag.Position - _pedDrag.ForwardVector * CarvPosDistance;
                 Model model = Ped.Model;
                 if (!model.IsLoaded)
                 {
                     model.Request(1000);
                 }
-                _combatHelper = World.CreatePed(model, vector, 0f);
+                _combatHelper = World.CreatePed(model, spawnPosition, 0f);
                 if (_combatHelper != null && _combatHelper.Exists())
                 {
                     _ownsCombatHelper = true;
@@ -266,9 +266,9 @@ namespace AnimationStates
                 _pedDragger = new PedDragger(_config);
                 // Torso mode hands the whole drag to PedDragger and skips the pick-up and put-down
                 // clips. It goes straight to Approaching. A failed start ends the state.
-                bool num = _pedDragger.StartDrag(Ped, _pedDrag, DragLimb.Feet);
-                DebugUtils.Log(_config, string.Format(StringTable.DragPedTorsoResultLog(), Ped.Handle, num));
-                if (!num)
+                bool started = _pedDragger.StartDrag(Ped, _pedDrag, DragLimb.Feet);
+                DebugUtils.Log(_config, string.Format(StringTable.DragPedTorsoResultLog(), Ped.Handle, started));
+                if (!started)
                 {
                     DebugUtils.Log(_config, string.Format(StringTable.DragPedTorsoFailedLog(), Ped.Handle, _pedDrag.Handle));
                     base.IsDone = true;
@@ -397,40 +397,40 @@ namespace AnimationStates
 
         private void SteerAtTarget(Ped pedInSteer, Vector3 targetPosition)
         {
-            Vector3 rhs = targetPosition - pedInSteer.Position;
-            rhs.Z = 0f;
+            Vector3 toTarget = targetPosition - pedInSteer.Position;
+            toTarget.Z = 0f;
             // Below 0.1 m of flat distance the direction is too short to normalize sensibly, so
             // steering is skipped. ProcessDragging normally finishes at 1.5 m, well before this.
-            if (rhs.Length() < 0.1f)
+            if (toTarget.Length() < 0.1f)
             {
                 return;
             }
-            Vector3 normalized = rhs.Normalized;
+            Vector3 normalized = toTarget.Normalized;
             // The heading is the bearing to the target turned by 180 degrees, so the ped faces
             // away from the target and walks backwards toward it. The walk animation is played at
             // speed -1 to match.
-            float num = (VectorMath.BearingBetween(pedInSteer.Position, targetPosition) + 180f) % 360f;
-            float num2 = pedInSteer.Heading;
+            float targetHeading = (VectorMath.BearingBetween(pedInSteer.Position, targetPosition) + 180f) % 360f;
+            float currentHeading = pedInSteer.Heading;
             // Wraps the heading difference into the range -180..180 so the turn takes the short
             // way. For example, a target of 10 and a current heading of 350 gives -340, which
             // becomes +20.
-            float num3 = num - num2;
-            while (num3 > 180f)
+            float turn = targetHeading - currentHeading;
+            while (turn > 180f)
             {
-                num3 -= 360f;
+                turn -= 360f;
             }
-            while (num3 < -180f)
+            while (turn < -180f)
             {
-                num3 += 360f;
+                turn += 360f;
             }
             // Caps turning at 140 degrees per second, scaled by frame time. At 60 fps this is
             // about 2.3 degrees per frame, so the ped turns smoothly instead of snapping.
-            float num4 = 140f * Game.LastFrameTime;
-            if (Math.Abs(num3) > num4)
+            float maxTurn = 140f * Game.LastFrameTime;
+            if (Math.Abs(turn) > maxTurn)
             {
-                num3 = Math.Sign(num3) * num4;
+                turn = Math.Sign(turn) * maxTurn;
             }
-            pedInSteer.Heading = num2 + num3;
+            pedInSteer.Heading = currentHeading + turn;
             if (!Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, pedInSteer.Handle, StringTable.WalkAnimDictionary(), StringTable.WalkAnim(), 3))
             {
                 Function.Call(Hash.TASK_PLAY_ANIM, pedInSteer.Handle, StringTable.WalkAnimDictionary(), StringTable.WalkAnim(), 4f, -4f, -1, 1, 0f, false, false, false);
@@ -444,8 +444,8 @@ namespace AnimationStates
                 // The task goal is a point 1.5 m ahead in the flat direction of travel. Because
                 // the goal keeps moving, the ped never reaches it and stops. The final heading
                 // argument keeps the backwards facing.
-                Vector3 vector = pedInSteer.Position + normalized * 1.5f;
-                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, pedInSteer.Handle, vector.X, vector.Y, vector.Z, 0.95f, -1, num, 0.1f);
+                Vector3 goal = pedInSteer.Position + normalized * 1.5f;
+                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, pedInSteer.Handle, goal.X, goal.Y, goal.Z, 0.95f, -1, targetHeading, 0.1f);
             }
             if (!Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, pedInSteer.Handle, StringTable.DragAnimDictionary(), StringTable.DragPlayerAnim(), 3))
             {
