@@ -466,12 +466,12 @@ namespace AmbulanceStates
                 ResolveApproachPoint();
             }
 
-            Vector3 vector = approachPoint - Ped.Position;
+            Vector3 toApproachPoint = approachPoint - Ped.Position;
             // The vertical gap is only logged. Arrival is judged on horizontal distance and
             // heading alone.
-            float absZDiff = System.Math.Abs(vector.Z);
-            vector.Z = 0f;
-            float distance = vector.Length();
+            float absZDiff = System.Math.Abs(toApproachPoint.Z);
+            toApproachPoint.Z = 0f;
+            float distance = toApproachPoint.Length();
             // NormalizeHeading returns 0–360; anything above 180 is folded to the shorter way
             // round. For example, 350 vs 10 gives 340, which folds to 20.
             float absHdgDiff = System.Math.Abs(NormalizeHeading(Ped.Heading - approachHeading));
