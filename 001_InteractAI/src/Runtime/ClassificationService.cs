@@ -16,20 +16,20 @@ namespace InteractAI.Runtime
                 return ("INTENT_NONE", 0f);
 
             // Exact table hits win over keyword guesses; lookup ignores case.
-            if (_map.TryGetValue(nativeTrigger, out var val))
+            if (_map.TryGetValue(nativeTrigger, out var prediction))
             {
-                return val;
+                return prediction;
             }
 
             // Fallback keyword guesses use lower confidence than most table entries, so ordered
             // checks matter: "SHOUT" wins over "THREAT".
-            var iso = nativeTrigger.ToUpper();
-            if (iso.Contains("SHOUT") || iso.Contains("INSULT"))
+            var upperTrigger = nativeTrigger.ToUpper();
+            if (upperTrigger.Contains("SHOUT") || upperTrigger.Contains("INSULT"))
                 return ("INTENT_AGGRESSIVE", 0.7f);
-            if (iso.Contains("PROVOKE") || iso.Contains("THREAT"))
+            if (upperTrigger.Contains("PROVOKE") || upperTrigger.Contains("THREAT"))
                 return ("INTENT_SUSPICIOUS", 0.5f);
             // Returns the same result as the final default, so it changes nothing.
-            if (iso.Contains("GENERIC"))
+            if (upperTrigger.Contains("GENERIC"))
                 return ("INTENT_NEUTRAL", 0.3f);
 
             return ("INTENT_NEUTRAL", 0.3f);

@@ -23,14 +23,14 @@ namespace Animations
         private static bool ReadMatchFlag(Config config, XmlNode node, string attributeName, bool defaultValue, string interactionName)
         {
             string error;
-            bool flag = XmlAttributeReader.ReadBool(node, attributeName, defaultValue, out error);
-            // A non-null error means the attribute was present but unreadable, so flag already
+            bool value = XmlAttributeReader.ReadBool(node, attributeName, defaultValue, out error);
+            // A non-null error means the attribute was present but unreadable, so value already
             // holds defaultValue.
             if (error != null)
             {
                 DebugUtils.Log(config, "[Interactions] '" + interactionName + "': " + attributeName + " " + error + " - falling back to default " + string.Format("({0})", defaultValue));
             }
-            return flag;
+            return value;
         }
 
         /// <summary>

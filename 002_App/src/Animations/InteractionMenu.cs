@@ -509,19 +509,19 @@ namespace Animations
             _eventsMenu.Clear();
             // Entries with a null or blank name are dropped. Sorting by operation, falling back to
             // the name, then by name groups the events of one operation together.
-            List<EventDefinition> list = (_config.Events ?? new List<EventDefinition>())
+            List<EventDefinition> events = (_config.Events ?? new List<EventDefinition>())
                 .Where(eventDefinition => eventDefinition != null && !string.IsNullOrWhiteSpace(eventDefinition.Name))
                 .OrderBy(eventDefinition => eventDefinition.Operation ?? eventDefinition.Name)
                 .ThenBy(eventDefinition => eventDefinition.Name)
                 .ToList();
-            if (list.Count == 0)
+            if (events.Count == 0)
             {
                 var nativeItem = new NativeItem(Pick(StringTable.aaE(), StringTable.aae()), StringTable.IQ());
                 nativeItem.Enabled = false;
                 _eventsMenu.Add(nativeItem);
                 return;
             }
-            foreach (EventDefinition eventDefinition in list)
+            foreach (EventDefinition eventDefinition in events)
             {
                 string eventName = eventDefinition.Name;
                 var toggle = new NativeCheckboxItem(GetFormattedEventName(eventDefinition), Pick(eventDefinition.Description, eventDefinition.DescriptionFr), !_config.DisabledEventNames.Contains(eventName));
@@ -542,18 +542,18 @@ namespace Animations
         private void RebuildInteractionsMenu()
         {
             _interactionsMenu.Clear();
-            List<InteractionDefinition> list = (_config.Interactions ?? new List<InteractionDefinition>())
+            List<InteractionDefinition> interactions = (_config.Interactions ?? new List<InteractionDefinition>())
                 .Where(interactionDefinition => interactionDefinition != null && !string.IsNullOrWhiteSpace(interactionDefinition.Name))
                 .OrderBy(interactionDefinition => interactionDefinition.Name)
                 .ToList();
-            if (list.Count == 0)
+            if (interactions.Count == 0)
             {
                 var nativeItem = new NativeItem(Pick(StringTable.aaE(), StringTable.aaF()), StringTable.IQ());
                 nativeItem.Enabled = false;
                 _interactionsMenu.Add(nativeItem);
                 return;
             }
-            foreach (InteractionDefinition interactionDefinition in list)
+            foreach (InteractionDefinition interactionDefinition in interactions)
             {
                 string interactionName = interactionDefinition.Name;
                 var toggle = new NativeCheckboxItem(interactionName, Pick(interactionDefinition.Description, interactionDefinition.DescriptionFr), !_config.DisabledInteractionNames.Contains(interactionName));

@@ -110,13 +110,13 @@ namespace Animations
 
         public static System.Collections.Generic.List<DiveProfile> GetSpawnableEntries()
         {
-            System.Collections.Generic.List<DiveProfile> list = new System.Collections.Generic.List<DiveProfile>(entries.Length);
+            System.Collections.Generic.List<DiveProfile> spawnable = new System.Collections.Generic.List<DiveProfile>(entries.Length);
             for (int i = 0; i < entries.Length; i++)
             {
                 DiveProfile entry = CloneEntry(i + 1);
-                if (entry.AllowDive) list.Add(entry);
+                if (entry.AllowDive) spawnable.Add(entry);
             }
-            return list;
+            return spawnable;
         }
 
         /// <summary>
