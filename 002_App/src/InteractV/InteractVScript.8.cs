@@ -54,10 +54,10 @@ namespace InteractV
             // Side A is chosen in this order: the menu gang if it has models; for hijack scenes
             // the first friendly profile with models; otherwise the first profile with models. Any
             // fallback may be null.
-            var defaultProfile = this.FindProfile(mainSelection != null ? mainSelection.SafGang : GangId.None, isHijackScene ? lawProfile : viableScenePresets.FirstOrDefault());
+            var defaultProfile = this.FindProfile(mainSelection != null ? mainSelection.GangA : GangId.None, isHijackScene ? lawProfile : viableScenePresets.FirstOrDefault());
             // Side B prefers a viable profile from a gang other than side A's. Failing that, it
             // takes the first viable one, which can be the same gang.
-            var oppositeProfile = this.FindProfile(mainSelection != null ? mainSelection.EnnsGang : GangId.None, viableScenePresets.FirstOrDefault(profile => profile.GangId != defaultProfile?.GangId) ?? viableScenePresets.FirstOrDefault());
+            var oppositeProfile = this.FindProfile(mainSelection != null ? mainSelection.GangB : GangId.None, viableScenePresets.FirstOrDefault(profile => profile.GangId != defaultProfile?.GangId) ?? viableScenePresets.FirstOrDefault());
 
             Vector3 forward = player.ForwardVector;
             // Cross(WorldUp, forward) gives a horizontal vector pointing to the player's left. The

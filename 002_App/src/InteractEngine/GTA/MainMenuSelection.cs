@@ -9,10 +9,10 @@ namespace InteractEngine.GTA
     public class MainMenuSelection
     {
         /// <summary>Gang of side A.</summary>
-        public GangId SafGang { get; set; }
+        public GangId GangA { get; set; }
 
         /// <summary>Gang of side B.</summary>
-        public GangId EnnsGang { get; set; }
+        public GangId GangB { get; set; }
 
         /// <summary>Peds of side A, leader included.</summary>
         public int GroupCountA { get; set; }
