@@ -168,9 +168,9 @@ namespace AmbulanceStates
 
             // A single roll picks the break count: below ArmourPercent gives 0 breaks, below
             // ArmourPercent + HealthPercent gives 1, and anything else gives 2.
-            int rk = random.Next(100);
-            if (rk < tuning.ArmourPercent) kolBreaksLeft = 0;
-            else if (rk < tuning.ArmourPercent + tuning.HealthPercent) kolBreaksLeft = 1;
+            int roll = random.Next(100);
+            if (roll < tuning.ArmourPercent) kolBreaksLeft = 0;
+            else if (roll < tuning.ArmourPercent + tuning.HealthPercent) kolBreaksLeft = 1;
             else kolBreaksLeft = 2;
 
             PlanKolBreak();

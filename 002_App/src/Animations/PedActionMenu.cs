@@ -150,7 +150,7 @@ namespace Animations
         /// <summary>
         /// Localize a UI string.
         /// </summary>
-        private string Txt(string en, string es) => LocalizationUtils.Pick(en, es, config?.Language);
+        private string Txt(string en, string fr) => LocalizationUtils.Pick(en, fr, config?.Language);
 
         /// <summary>
         /// Override the next popped top-level title.

@@ -202,9 +202,9 @@ namespace Animations
             if (service == null || !service.IsEnabled) { return; }
             // First faction the query yields other than None and Civil; Civil is the no-faction
             // value.
-            GangId pf = PedQuery.a(_config).FirstOrDefault(g => g != GangId.None && g != GangId.Civil);
-            if (pf.IsNone) { return; }
-            int money = service.GetFactionMoney(pf.Ref);
+            GangId playerGang = PedQuery.a(_config).FirstOrDefault(g => g != GangId.None && g != GangId.Civil);
+            if (playerGang.IsNone) { return; }
+            int money = service.GetFactionMoney(playerGang.Ref);
             DrawLine(LocalizationUtils.Pick(StringTable.Rh(), StringTable.abX(), _config?.Language) + StringTable.afs() + money.ToString(StringTable.Gk(), CultureInfo.InvariantCulture), y, 214, 180, 76, 0.46f);
             // The delta line disappears on its own timer even while the readout stays visible.
             if (_factionDelta != 0 && Game.GameTime < _factionDeltaUntil)
@@ -261,8 +261,8 @@ namespace Animations
             FactionEconomyService service = FactionEconomyService.Active;
             if (service == null || !service.IsEnabled) { return -1; }
             // Civil is the no-faction value; only a player-founded faction's own treasury is shown.
-            GangId pf = PedQuery.a(config).FirstOrDefault(g => g != GangId.None && g != GangId.Civil);
-            return pf.IsNone ? -1 : service.GetFactionMoney(pf.Ref);
+            GangId playerGang = PedQuery.a(config).FirstOrDefault(g => g != GangId.None && g != GangId.Civil);
+            return playerGang.IsNone ? -1 : service.GetFactionMoney(playerGang.Ref);
         }
     }
 }
