@@ -302,17 +302,17 @@ namespace AmbulanceStates
 
         float CompletionPhase()
         {
-            float kRate;
-            string kAnim;
+            float earlySeconds;
+            string outcomeAnim;
             if (phase == ResuscitationPhase.Success)
             {
-                kRate = tuning.StuckSeconds;
-                kAnim = StringTable.bZS();
+                earlySeconds = tuning.StuckSeconds;
+                outcomeAnim = StringTable.bZS();
             }
             else if (phase == ResuscitationPhase.Failure)
             {
-                kRate = tuning.TurnRate;
-                kAnim = StringTable.bZs();
+                earlySeconds = tuning.TurnRate;
+                outcomeAnim = StringTable.bZs();
             }
             else
             {
@@ -322,15 +322,15 @@ namespace AmbulanceStates
             }
             // A zero or negative rate, or a clip length the game can't report, falls back to the
             // default threshold and avoids dividing by zero.
-            if (kRate <= 0f) return 0.99f;
+            if (earlySeconds <= 0f) return 0.99f;
 
-            float length = Function.Call<float>(Hash.GET_ANIM_DURATION, StringTable.bZT(), kAnim);
+            float length = Function.Call<float>(Hash.GET_ANIM_DURATION, StringTable.bZT(), outcomeAnim);
             if (length <= 0f) return 0.99f;
 
-            // Ends the success or failure scene early by kRate seconds, expressed as a fraction of
-            // the clip length. For example, a 4 s clip with kRate 0.5 gives 0.99 - 0.125 = 0.865.
+            // Ends the success or failure scene earlySeconds early, expressed as a fraction of
+            // the clip length. For example, a 4 s clip with earlySeconds 0.5 gives 0.99 - 0.125 = 0.865.
             // The result never drops below 0.5.
-            float t = 0.99f - (float)kRate / length;
+            float t = 0.99f - earlySeconds / length;
             return t < 0.5f ? 0.5f : t;
         }
 
