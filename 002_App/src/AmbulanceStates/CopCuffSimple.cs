@@ -206,7 +206,7 @@ namespace AmbulanceStates
             // Retries at most every 250 ms, so a dictionary that won't play does not trigger a
             // task call on every frame.
             if (Game.GameTime < nextIdleRetryTime) return;
-            nextIdleRetryTime = Game.GameTime + 250;
+            nextIdleRetryTime = Game.GameTime + IdleRetryIntervalMs;
             PlayIdleAnim();
         }
 
@@ -222,14 +222,14 @@ namespace AmbulanceStates
             if (gameTime >= nextLookAtTime)
             {
                 Function.Call(Hash.TASK_LOOK_AT_ENTITY, suspect.Handle, Ped.Handle, 2000, 2048, 3);
-                nextLookAtTime = gameTime + 1500;
+                nextLookAtTime = gameTime + LookAtIntervalMs;
             }
             // HeadingDelta wraps around, so a suspect at 350° facing a target of 10° counts as 20°
             // off and passes.
-            bool isFacing = HeadingDelta(suspect.Heading, targetHeading) <= 25f;
+            bool isFacing = HeadingDelta(suspect.Heading, targetHeading) <= FaceToleranceDegrees;
             // After 4 s the state moves on even if the suspect never turned. That case is only
             // logged, not treated as a failure.
-            bool timedOut = gameTime - phaseStartTime > 4000;
+            bool timedOut = gameTime - phaseStartTime > FaceTimeoutMs;
             if (!isFacing && !timedOut)
             {
                 Status = StringTable.bsT();
@@ -244,7 +244,7 @@ namespace AmbulanceStates
         {
             if (suspect == null || !suspect.Exists()) return;
             if (Game.GameTime < nextNeighborFaceTime) return;
-            nextNeighborFaceTime = Game.GameTime + 600;
+            nextNeighborFaceTime = Game.GameTime + NeighborFaceIntervalMs;
             var handler = PedStateRegistry.GetStateMachine(suspect);
             (handler?.CurrentState as SurrenderState)?.TryFaceNeighbor(Ped);
         }
@@ -390,7 +390,7 @@ namespace AmbulanceStates
             aligner = null;
             // The target is 1.6 m to the cop's right, snapped to the ground when a ground height
             // is found, so the suspect walks to a level spot beside the cop.
-            Vector3 target = Ped.Position + Ped.RightVector * 1.6f;
+            Vector3 target = Ped.Position + Ped.RightVector * RepositionOffset;
             if (World.GetGroundHeight(target, out float groundZ)) target.Z = groundZ;
             repositionTarget = target;
             Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, suspect.Handle, target.X, target.Y, target.Z, 1f, -1, 0.3f, true, 0f);
@@ -545,7 +545,7 @@ namespace AmbulanceStates
             {
                 if (Game.GameTime >= nextIdleRetryTime)
                 {
-                    nextIdleRetryTime = Game.GameTime + 250;
+                    nextIdleRetryTime = Game.GameTime + IdleRetryIntervalMs;
                     PlayIdleAnim();
                 }
                 Status = StringTable.bsk();
@@ -669,7 +669,7 @@ namespace AmbulanceStates
         {
             if (Ped == null || !Ped.Exists() || suspect == null || !suspect.Exists()) return;
             Function.Call(Hash.TASK_LOOK_AT_ENTITY, Ped.Handle, suspect.Handle, 2000, 2048, 3);
-            nextLookAtTime = Game.GameTime + 1500;
+            nextLookAtTime = Game.GameTime + LookAtIntervalMs;
         }
 
         private void EndFollowUp(string reason)

@@ -356,7 +356,7 @@ namespace AmbulanceStates
                     });
                     // Following uses a tight 0.7 m stop range at 3.35 speed so the officer closes
                     // fully on the predicted point.
-                    this.GoToSuspect(0.7f, 3.35f);
+                    this.GoToSuspect(FollowTaskRange, FollowTaskSpeed);
                     return;
                 case PursuitPhase.Arresting:
                     Function.Call(Hash.SET_CURRENT_PED_WEAPON, new InputArgument[]
@@ -383,19 +383,19 @@ namespace AmbulanceStates
         {
             // Throttled to 200 ms because the target is re-predicted from the suspect's velocity
             // on each call.
-            if (Game.GameTime - this.lastTaskTime < 200)
+            if (Game.GameTime - this.lastTaskTime < FollowRetaskIntervalMs)
             {
                 return;
             }
             this.lastTaskTime = Game.GameTime;
-            this.GoToSuspect(0.7f, 3.35f);
+            this.GoToSuspect(FollowTaskRange, FollowTaskSpeed);
         }
 
         private void RetaskIfStalled(float distanceToSuspect)
         {
             // Waits 1.5 s between checks. A moving officer only has the timer pushed back and is
             // not retasked.
-            if (Game.GameTime - this.lastTaskTime < 1500)
+            if (Game.GameTime - this.lastTaskTime < RetaskIntervalMs)
             {
                 return;
             }
@@ -405,7 +405,7 @@ namespace AmbulanceStates
             {
                 return;
             }
-            if (HorizontalSpeed(base.Ped) > 0.5f)
+            if (HorizontalSpeed(base.Ped) > StalledSpeed)
             {
                 this.lastTaskTime = Game.GameTime;
                 return;
@@ -470,7 +470,7 @@ namespace AmbulanceStates
                 5f,
                 -2f,
                 -1,
-                50,
+                ArrestAnimFlags,
                 1f,
                 false,
                 false,

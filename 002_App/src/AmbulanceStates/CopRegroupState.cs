@@ -144,14 +144,14 @@ namespace AmbulanceStates
             }
             float distance = base.Ped.Position.DistanceTo(this.regroupPoint);
             // Inside 3 m the officer stands and waits, with no new task given.
-            if (distance <= 3f)
+            if (distance <= ArrivalDistance)
             {
                 base.Status = StringTable.bWJ();
                 return;
             }
             if (Game.GameTime >= this.nextTaskTime)
             {
-                this.nextTaskTime = Game.GameTime + 2000;
+                this.nextTaskTime = Game.GameTime + RetaskIntervalMs;
                 Function.Call(Hash.TASK_GO_TO_COORD_ANY_MEANS, new InputArgument[]
                 {
                     base.Ped.Handle,
@@ -194,7 +194,7 @@ namespace AmbulanceStates
             }
             // After 20 s without boarding, the claim is dropped so another seat or vehicle can be
             // tried.
-            if (Game.GameTime - this.boardingStartTime > 20000)
+            if (Game.GameTime - this.boardingStartTime > BoardingTimeoutMs)
             {
                 DebugUtils.Log(this.config, string.Format(StringTable.bWL(), base.Ped.Handle, this.vehicle.Handle));
                 this.failedSeats.Add(CopRegroupState.ReservationKey(this.vehicle.Handle, this.seat));
@@ -204,7 +204,7 @@ namespace AmbulanceStates
             }
             if (Game.GameTime >= this.nextTaskTime)
             {
-                this.nextTaskTime = Game.GameTime + 2000;
+                this.nextTaskTime = Game.GameTime + RetaskIntervalMs;
                 // Unlocked before every entry attempt so a locked vehicle cannot stall the task.
                 this.vehicle.LockStatus = VehicleLockStatus.Unlocked;
                 Function.Call(Hash.TASK_ENTER_VEHICLE, new InputArgument[]
@@ -335,7 +335,7 @@ namespace AmbulanceStates
             {
                 return true;
             }
-            return now - reservation.ReservedAt > 25000;
+            return now - reservation.ReservedAt > ReservationLifetimeMs;
         }
 
         public override void OnExit()
