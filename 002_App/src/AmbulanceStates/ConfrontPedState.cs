@@ -28,9 +28,8 @@ namespace AmbulanceStates
         }
 
         /// <summary>
-        /// Matches the 1.6 literal in MoveToTarget as the offset of the stand point in front of the
-        /// target; the arrival radius adds the move task's 0.4 stop radius to it. The literals, not
-        /// this constant, are what the code reads.
+        /// MoveToTarget reads it as the offset of the stand point in front of the
+        /// target; the arrival radius adds the move task's 0.4 stop radius to it.
         /// </summary>
         private const float ApproachDistance = 1.6f;
 
@@ -165,19 +164,19 @@ namespace AmbulanceStates
         private void MoveToTarget()
         {
             float distance = Ped.Position.DistanceTo(_target.Position);
-            if (distance > 30f)
+            if (distance > MaxDistance)
             {
                 Fail(string.Format(StringTable.bvO(), distance));
                 return;
             }
-            if (distance > 1.6f + 0.4f)
+            if (distance > ApproachDistance + 0.4f)
             {
                 // Reissues the move task at most every 700 ms so the walk follows a moving target
                 // without restarting the task each tick.
-                if (Game.GameTime - _lastMoveTime > 700)
+                if (Game.GameTime - _lastMoveTime > MoveRetryMs)
                 {
                     _lastMoveTime = Game.GameTime;
-                    Vector3 position = _target.Position + _target.ForwardVector * 1.6f;
+                    Vector3 position = _target.Position + _target.ForwardVector * ApproachDistance;
                     Function.Call((Hash)1572784988947265811L, new InputArgument[9]
                     {
                         Ped.Handle,
@@ -211,11 +210,11 @@ namespace AmbulanceStates
             {
                 headingDelta = 360f - headingDelta;
             }
-            if (headingDelta > 12f)
+            if (headingDelta > HeadingTolerance)
             {
                 // Turn task lasts 1000 ms and is reissued only after 1100 ms, so one turn ends
                 // before the next starts.
-                if (Game.GameTime - _lastTurnTime > 1100)
+                if (Game.GameTime - _lastTurnTime > TurnRetryMs)
                 {
                     _lastTurnTime = Game.GameTime;
                     Function.Call((Hash)6544360553900626860L, new InputArgument[3] { Ped.Handle, _target.Handle, 1000 });

@@ -181,9 +181,9 @@ namespace AmbulanceStates
                 _step = TransportStep.Drive;
                 _stepStartTime = Game.GameTime;
             }
-            else if (Game.GameTime - _stepStartTime > 60000)
+            else if (Game.GameTime - _stepStartTime > VehicleWaitMs)
             {
-                DebugUtils.Log(_config, string.Format(StringTable.bvt(), Ped.Handle, 60000));
+                DebugUtils.Log(_config, string.Format(StringTable.bvt(), Ped.Handle, VehicleWaitMs));
                 IsDone = true;
             }
             else
@@ -204,19 +204,19 @@ namespace AmbulanceStates
             {
                 IsDone = true;
             }
-            else if (_suspect != null && _suspect.Exists() && _vehicle.Position.DistanceTo(_suspect.Position) > 40f)
+            else if (_suspect != null && _suspect.Exists() && _vehicle.Position.DistanceTo(_suspect.Position) > MaxVehicleDistance)
             {
                 Status = StringTable.bUh();
                 if (Game.GameTime >= _nextLogTime)
                 {
-                    _nextLogTime = Game.GameTime + 5000;
-                    DebugUtils.Log(_config, string.Format(StringTable.bvU(), Ped.Handle, _vehicle.Handle, _vehicle.Position.DistanceTo(_suspect.Position), 40f));
+                    _nextLogTime = Game.GameTime + LogIntervalMs;
+                    DebugUtils.Log(_config, string.Format(StringTable.bvU(), Ped.Handle, _vehicle.Handle, _vehicle.Position.DistanceTo(_suspect.Position), MaxVehicleDistance));
                 }
             }
             else
             {
                 float distance = Ped.Position.DistanceTo(_boardPosition);
-                if (distance <= 1.6f)
+                if (distance <= BoardDistance)
                 {
                     Ped.Task.ClearAll();
                     _step = TransportStep.Halt;
@@ -229,7 +229,7 @@ namespace AmbulanceStates
                     {
                         // Seat and door are re-picked every 2 s so the target door follows the car
                         // if it moves or a door becomes unusable.
-                        _nextMoveTime = Game.GameTime + 2000;
+                        _nextMoveTime = Game.GameTime + MoveRetryMs;
                         PickSeat();
                         Function.Call((Hash)1572784988947265811L, new InputArgument[9]
                         {
@@ -259,10 +259,10 @@ namespace AmbulanceStates
                 return;
             }
             bool stopped = _vehicle.Speed < 1f;
-            bool nearby = _suspect != null && _suspect.Exists() && _vehicle.Position.DistanceTo(_suspect.Position) < 15f;
+            bool nearby = _suspect != null && _suspect.Exists() && _vehicle.Position.DistanceTo(_suspect.Position) < NearbyDistance;
             // Suspect readiness is a native check on the suspect with flag 120; a dead or missing
             // suspect is never ready.
-            bool suspectReady = _suspect != null && _suspect.Exists() && !_suspect.IsDead && Function.Call<bool>((Hash)9143768600959694099L, new InputArgument[3] { _suspect.Handle, 120, true });
+            bool suspectReady = _suspect != null && _suspect.Exists() && !_suspect.IsDead && Function.Call<bool>((Hash)9143768600959694099L, new InputArgument[3] { _suspect.Handle, SuspectTaskFlag, true });
             if (suspectReady && (stopped || nearby))
             {
                 _step = TransportStep.Board;
@@ -277,7 +277,7 @@ namespace AmbulanceStates
                 Status = (suspectReady ? StringTable.bUh() : StringTable.bvv());
                 if (Game.GameTime >= _nextLogTime)
                 {
-                    _nextLogTime = Game.GameTime + 5000;
+                    _nextLogTime = Game.GameTime + LogIntervalMs;
                     DebugUtils.Log(_config, string.Format(StringTable.bvW(), Ped.Handle, suspectReady, stopped, nearby, _doorIndex, _seat));
                 }
             }
@@ -293,7 +293,7 @@ namespace AmbulanceStates
             }
             // Once the door's open ratio passes 0.75 the suspect is treated as boarded and the
             // state completes.
-            if (Function.Call<float>(unchecked((Hash)(-126210560479777835L)), new InputArgument[2] { _vehicle.Handle, _doorIndex }) > 0.75f)
+            if (Function.Call<float>(unchecked((Hash)(-126210560479777835L)), new InputArgument[2] { _vehicle.Handle, _doorIndex }) > DoorOpenRatio)
             {
                 Finish();
             }
@@ -301,7 +301,7 @@ namespace AmbulanceStates
             {
                 HoldDoorOpen();
             }
-            else if (_doorIndex != 5 && _seat != VehicleSeat.None)
+            else if (_doorIndex != NoDoor && _seat != VehicleSeat.None)
             {
                 // The entry task is started only from within 2.5 units of the door; farther away
                 // the officer just holds the door.
@@ -320,9 +320,9 @@ namespace AmbulanceStates
                         {
                             Ped.Handle,
                             _vehicle.Handle,
-                            9000,
+                            EntryTimeoutMs,
                             (int)_seat,
-                            1.6f
+                            EntrySpeed
                         });
                         DebugUtils.Log(_config, string.Format(StringTable.bvX(), Ped.Handle, _doorIndex, _seat, _vehicle.Handle));
                     }
@@ -330,14 +330,14 @@ namespace AmbulanceStates
                     // leave-vehicle call so the officer steps back out instead of staying seated.
                     if (Ped.IsInVehicle(_vehicle))
                     {
-                        if (!Function.Call<bool>(unchecked((Hash)(-5731389963444272811L)), new InputArgument[2] { Ped.Handle, 162 }))
+                        if (!Function.Call<bool>(unchecked((Hash)(-5731389963444272811L)), new InputArgument[2] { Ped.Handle, SeatedTaskId }))
                         {
                             Function.Call(unchecked((Hash)(-3180721793039024638L)), new InputArgument[3] { Ped.Handle, _vehicle.Handle, 0 });
                             DebugUtils.Log(_config, string.Format(StringTable.bvx(), Ped.Handle));
                         }
                         Status = StringTable.bvY();
                     }
-                    else if (Game.GameTime - _entryStartTime > 9000)
+                    else if (Game.GameTime - _entryStartTime > EntryTimeoutMs)
                     {
                         DebugUtils.Log(_config, string.Format(StringTable.bvy(), Ped.Handle, _doorIndex));
                         HoldDoorOpen();
@@ -420,27 +420,27 @@ namespace AmbulanceStates
             // left rear is preferred when both pass.
             bool leftRearUsable = Function.Call<bool>((Hash)2498470473267324521L, new InputArgument[2] { _vehicle.Handle, 1 });
             bool rightRearUsable = Function.Call<bool>((Hash)2498470473267324521L, new InputArgument[2] { _vehicle.Handle, 2 });
-            if (leftRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, 2 }))
+            if (leftRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, LeftRearDoor }))
             {
                 _seat = VehicleSeat.LeftRear;
-                _doorIndex = 2;
+                _doorIndex = LeftRearDoor;
             }
-            else if (rightRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, 3 }))
+            else if (rightRearUsable && Function.Call<bool>((Hash)7232582464623474226L, new InputArgument[2] { _vehicle.Handle, RightRearDoor }))
             {
                 _seat = VehicleSeat.RightRear;
-                _doorIndex = 3;
+                _doorIndex = RightRearDoor;
             }
             else
             {
                 _seat = VehicleSeat.None;
-                _doorIndex = 5;
+                _doorIndex = NoDoor;
             }
             _boardPosition = GetBoardPosition();
         }
 
         private Vector3 GetBoardPosition()
         {
-            if (_doorIndex != 5)
+            if (_doorIndex != NoDoor)
             {
                 return Function.Call<Vector3>(DoorPositionHash, new InputArgument[2] { _vehicle.Handle, _doorIndex });
             }

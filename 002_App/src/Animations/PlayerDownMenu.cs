@@ -165,7 +165,7 @@ namespace Animations
             RefreshTargets();
             // Delays the first timed refresh by the same 500 ms as Tick, since targets were just
             // refreshed.
-            nextRefreshTime = Game.GameTime + 500;
+            nextRefreshTime = Game.GameTime + RefreshIntervalMs;
             pool.HideAll();
             menu.Visible = true;
         }
@@ -260,7 +260,7 @@ namespace Animations
             pool?.Process();
             if ((menu?.Visible ?? false) && Game.GameTime >= nextRefreshTime)
             {
-                nextRefreshTime = Game.GameTime + 500;
+                nextRefreshTime = Game.GameTime + RefreshIntervalMs;
                 RefreshTargets();
             }
             // The callback fires only when the focused handle changes, so a steady selection does
