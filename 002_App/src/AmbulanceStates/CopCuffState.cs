@@ -182,7 +182,7 @@ namespace AmbulanceStates
                     {
                         Function.Call(Hash.SET_PED_TO_RAGDOLL, suspect.Handle, 0, 0, 0, false, false, false);
                     }
-                    Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectKneelClip(), 8f, -8f, -1, 0, 0f, false, false, false);
+                    Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectKneelClip(), BlendInSpeed, BlendOutSpeed, -1, DefaultAnimFlags, 0f, false, false, false);
                     arrestStage = ArrestStage.Cuffing;
                     Status = StringTable.StatusSuspectKneeling();
                     DebugUtils.Log(config, string.Format(StringTable.LogSuspectKneelFormat(), suspect.Handle, StringTable.SuspectKneelClip()));
@@ -194,11 +194,11 @@ namespace AmbulanceStates
                     }
                     // The kneel clip must be at least 95% through before the held idle replaces
                     // it.
-                    if (Function.Call<float>(Hash.GET_ENTITY_ANIM_CURRENT_TIME, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectKneelClip()) < 0.95f)
+                    if (Function.Call<float>(Hash.GET_ENTITY_ANIM_CURRENT_TIME, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectKneelClip()) < ClipDonePhase)
                     {
                         break;
                     }
-                    Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectIdleClip(), 8f, -8f, -1, 1, 0f, false, false, false);
+                    Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectIdleClip(), BlendInSpeed, BlendOutSpeed, -1, HoldLastFrameFlags, 0f, false, false, false);
                     arrestStage = ArrestStage.Secured;
                     DebugUtils.Log(config, string.Format(StringTable.LogSuspectIdleFormat(), suspect.Handle, StringTable.SuspectKneelClip(), StringTable.SuspectIdleClip()));
                     break;
@@ -252,11 +252,11 @@ namespace AmbulanceStates
         }
         private void PlayApproachClip()
         {
-            Function.Call(Hash.TASK_PLAY_ANIM, Ped.Handle, StringTable.PairedArrestDict(), copApproachClip, 8f, -8f, -1, 0, 0f, false, false, false);
+            Function.Call(Hash.TASK_PLAY_ANIM, Ped.Handle, StringTable.PairedArrestDict(), copApproachClip, BlendInSpeed, BlendOutSpeed, -1, DefaultAnimFlags, 0f, false, false, false);
             // The started flag is reset on every (re)play so the rate is applied again to the new
             // clip instance.
             approachClipStarted = false;
-            nextApproachRetryTime = Game.GameTime + 500;
+            nextApproachRetryTime = Game.GameTime + RetryDelayMs;
         }
         private void UpdateApproachClip()
         {
@@ -289,7 +289,7 @@ namespace AmbulanceStates
                 DebugUtils.Log(config, string.Format(StringTable.LogClipStartedFormat(), Ped.Handle, copApproachClip) + string.Format(StringTable.LogClipRateFormat(), phase, rate));
             }
             // The paired stage starts when the approach clip is 95% through, not at its very end.
-            if (phase < 0.95f)
+            if (phase < ClipDonePhase)
             {
                 Status = string.Format(StringTable.StatusApproachProgressFormat(), phase);
                 return;
@@ -340,7 +340,7 @@ namespace AmbulanceStates
             float rate = GetAnimRate();
             if (playCop)
             {
-                Function.Call(Hash.TASK_PLAY_ANIM, Ped.Handle, StringTable.PairedArrestDict(), StringTable.CopPairedClip(), 8f, -8f, -1, 2, startPhase, false, false, false);
+                Function.Call(Hash.TASK_PLAY_ANIM, Ped.Handle, StringTable.PairedArrestDict(), StringTable.CopPairedClip(), BlendInSpeed, BlendOutSpeed, -1, PairedAnimFlags, startPhase, false, false, false);
                 if (Math.Abs(rate - 1f) > 0.01f)
                 {
                     Function.Call(Hash.SET_ENTITY_ANIM_SPEED, Ped.Handle, StringTable.PairedArrestDict(), StringTable.CopPairedClip(), rate);
@@ -348,13 +348,13 @@ namespace AmbulanceStates
             }
             if (playSuspect)
             {
-                Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectPairedClip(), 8f, -8f, -1, 2, startPhase, false, false, false);
+                Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectPairedClip(), BlendInSpeed, BlendOutSpeed, -1, PairedAnimFlags, startPhase, false, false, false);
                 if (Math.Abs(rate - 1f) > 0.01f)
                 {
                     Function.Call(Hash.SET_ENTITY_ANIM_SPEED, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectPairedClip(), rate);
                 }
             }
-            nextPairedRetryTime = Game.GameTime + 500;
+            nextPairedRetryTime = Game.GameTime + RetryDelayMs;
         }
         private void UpdatePairedAnims()
         {
@@ -391,7 +391,7 @@ namespace AmbulanceStates
                 // Both clips must sit within 0.05 of the start phase before progress is trusted.
                 // Until then, every tick forces both times and speeds back to the start, so the
                 // pair begins in step.
-                if (Math.Abs(copPhase - startPhase) > 0.05f || Math.Abs(suspectPhase - startPhase) > 0.05f)
+                if (Math.Abs(copPhase - startPhase) > PhaseTolerance || Math.Abs(suspectPhase - startPhase) > PhaseTolerance)
                 {
                     Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, Ped.Handle, StringTable.PairedArrestDict(), StringTable.CopPairedClip(), startPhase);
                     Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, suspect.Handle, StringTable.PairedArrestDict(), StringTable.SuspectPairedClip(), startPhase);
@@ -410,7 +410,7 @@ namespace AmbulanceStates
             }
             // Cuffs go on a little before the paired clip ends. For example, an end phase of 0.99
             // gives 0.92. The result is clamped at 0 when the end phase is tuned below 0.07.
-            float cuffStartPhase = Math.Max(0f, endPhase - 0.07f);
+            float cuffStartPhase = Math.Max(0f, endPhase - CuffPhaseLead);
             // idleStarted makes this fire once. FinishCuffing checks the same flag so the cuffed
             // idle is never restarted.
             if (suspectPhase >= cuffStartPhase && !idleStarted && suspect != null && suspect.Exists())
@@ -419,7 +419,7 @@ namespace AmbulanceStates
                 Function.Call(Hash.SET_ENABLE_HANDCUFFS, suspect.Handle, true);
                 HandcuffService.Restrain(suspect);
                 suspectCuffed = true;
-                Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.CuffedIdleDict(), StringTable.CuffedIdleClip(), 4f, -4f, -1, 49, 0f, false, false, false);
+                Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.CuffedIdleDict(), StringTable.CuffedIdleClip(), IdleBlendInSpeed, IdleBlendOutSpeed, -1, UpperBodyLoopFlags, 0f, false, false, false);
                 DebugUtils.Log(config, string.Format(StringTable.LogCuffAppliedFormat(), suspect.Handle, suspectPhase, cuffStartPhase, endPhase));
             }
             Status = string.Format(StringTable.StatusProgressFormat(), copPhase, suspectPhase, endPhase);
@@ -460,7 +460,7 @@ namespace AmbulanceStates
             if (!idleStarted && suspect != null && suspect.Exists())
             {
                 idleStarted = true;
-                Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.CuffedIdleDict(), StringTable.CuffedIdleClip(), 4f, -4f, -1, 49, 0f, false, false, false);
+                Function.Call(Hash.TASK_PLAY_ANIM, suspect.Handle, StringTable.CuffedIdleDict(), StringTable.CuffedIdleClip(), IdleBlendInSpeed, IdleBlendOutSpeed, -1, UpperBodyLoopFlags, 0f, false, false, false);
             }
             // Only the paired clips are stopped here. The suspect keeps the upper-body cuffed
             // idle.
