@@ -168,9 +168,9 @@ namespace AmbulanceStates
 
             // A single roll picks the break count: below ArmourPercent gives 0 breaks, below
             // ArmourPercent + HealthPercent gives 1, and anything else gives 2.
-            int rk = random.Next(100);
-            if (rk < tuning.ArmourPercent) kolBreaksLeft = 0;
-            else if (rk < tuning.ArmourPercent + tuning.HealthPercent) kolBreaksLeft = 1;
+            int roll = random.Next(100);
+            if (roll < tuning.ArmourPercent) kolBreaksLeft = 0;
+            else if (roll < tuning.ArmourPercent + tuning.HealthPercent) kolBreaksLeft = 1;
             else kolBreaksLeft = 2;
 
             PlanKolBreak();
@@ -302,17 +302,17 @@ namespace AmbulanceStates
 
         float CompletionPhase()
         {
-            float kRate;
-            string kAnim;
+            float earlySeconds;
+            string outcomeAnim;
             if (phase == ResuscitationPhase.Success)
             {
-                kRate = tuning.StuckSeconds;
-                kAnim = StringTable.bZS();
+                earlySeconds = tuning.StuckSeconds;
+                outcomeAnim = StringTable.bZS();
             }
             else if (phase == ResuscitationPhase.Failure)
             {
-                kRate = tuning.TurnRate;
-                kAnim = StringTable.bZs();
+                earlySeconds = tuning.TurnRate;
+                outcomeAnim = StringTable.bZs();
             }
             else
             {
@@ -322,15 +322,15 @@ namespace AmbulanceStates
             }
             // A zero or negative rate, or a clip length the game can't report, falls back to the
             // default threshold and avoids dividing by zero.
-            if (kRate <= 0f) return 0.99f;
+            if (earlySeconds <= 0f) return 0.99f;
 
-            float length = Function.Call<float>(Hash.GET_ANIM_DURATION, StringTable.bZT(), kAnim);
+            float length = Function.Call<float>(Hash.GET_ANIM_DURATION, StringTable.bZT(), outcomeAnim);
             if (length <= 0f) return 0.99f;
 
-            // Ends the success or failure scene early by kRate seconds, expressed as a fraction of
-            // the clip length. For example, a 4 s clip with kRate 0.5 gives 0.99 - 0.125 = 0.865.
+            // Ends the success or failure scene earlySeconds early, expressed as a fraction of
+            // the clip length. For example, a 4 s clip with earlySeconds 0.5 gives 0.99 - 0.125 = 0.865.
             // The result never drops below 0.5.
-            float t = 0.99f - (float)kRate / length;
+            float t = 0.99f - earlySeconds / length;
             return t < 0.5f ? 0.5f : t;
         }
 
@@ -466,12 +466,12 @@ namespace AmbulanceStates
                 ResolveApproachPoint();
             }
 
-            Vector3 vector = approachPoint - Ped.Position;
+            Vector3 toApproachPoint = approachPoint - Ped.Position;
             // The vertical gap is only logged. Arrival is judged on horizontal distance and
             // heading alone.
-            float absZDiff = System.Math.Abs(vector.Z);
-            vector.Z = 0f;
-            float distance = vector.Length();
+            float absZDiff = System.Math.Abs(toApproachPoint.Z);
+            toApproachPoint.Z = 0f;
+            float distance = toApproachPoint.Length();
             // NormalizeHeading returns 0–360; anything above 180 is folded to the shorter way
             // round. For example, 350 vs 10 gives 340, which folds to 20.
             float absHdgDiff = System.Math.Abs(NormalizeHeading(Ped.Heading - approachHeading));

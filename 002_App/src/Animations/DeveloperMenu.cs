@@ -18,7 +18,7 @@ namespace Animations
     /// hands over, triggers configured events, and holds the anim-test submenu over the test spec.
     /// An action that was handed over as null gets no item.
     /// </summary>
-    internal sealed class F
+    internal sealed class DeveloperMenu
     {
         private readonly Config config;
         private readonly Action<string, string> triggerEvent;
@@ -52,10 +52,10 @@ namespace Animations
         private NativeMenu animTestMenu;
         private NativeListItem<string> modeItem;
         private NativeListItem<string> anchorItem;
-        /// <summary>Set while C() aligns the spec items, so their change handlers do not write back.</summary>
+        /// <summary>Set while Update() aligns the spec items, so their change handlers do not write back.</summary>
         private bool syncingSpec;
 
-        public F(Config config, Action<string, string> triggerEvent, Action<string, string> triggerEventAtPed, Action<ActionRequest> runRequest,
+        public DeveloperMenu(Config config, Action<string, string> triggerEvent, Action<string, string> triggerEventAtPed, Action<ActionRequest> runRequest,
             Action cancelScene, Func<bool> togglePair, Func<bool> toggleVehicle, Action saveTuning, Action stopScene, Action removeVehicle,
             Action clearWeaponDrops, Func<int> runCleanup, Action resetDownState, Action stopAllInteractions, Action teleportToOwnedSpot,
             Action toolsAction, Action reloadScenes, DevProfiler profiler, AnimTestSpec testSpec, Action startTest, Action stopTest,
@@ -84,11 +84,11 @@ namespace Animations
             this.stopTest = stopTest;
             this.realignPeds = realignPeds;
             this.clearNearbyPeds = clearNearbyPeds;
-            root = I.A("Developer", string.Empty);
+            root = MenuFactory.CreateMenu("Developer", string.Empty);
         }
 
         /// <summary>Builds the menus and adds them to <paramref name="menuPool"/>.</summary>
-        public void a(ObjectPool menuPool)
+        public void Build(ObjectPool menuPool)
         {
             pool = menuPool;
             root.Clear();
@@ -101,13 +101,13 @@ namespace Animations
         }
 
         /// <summary>The developer menu, for the item of the main menu that opens it.</summary>
-        public NativeMenu B()
+        public NativeMenu GetMenu()
         {
             return root;
         }
 
         /// <summary>Call every frame: keeps the anim-test items in step with the spec, which a reload can change.</summary>
-        public void C()
+        public void Update()
         {
             if (animTestMenu == null || !animTestMenu.Visible || testSpec == null)
             {
@@ -137,27 +137,27 @@ namespace Animations
             var categories = new Dictionary<string, NativeMenu>(StringComparer.OrdinalIgnoreCase);
             foreach (TokenDefinition definition in EndpointRules.Definitions)
             {
-                if (definition.exu.Count == 0)
+                if (definition.Variants.Count == 0)
                 {
                     continue;
                 }
                 NativeMenu categoryMenu;
-                if (!categories.TryGetValue(definition.ext, out categoryMenu))
+                if (!categories.TryGetValue(definition.Category, out categoryMenu))
                 {
-                    categoryMenu = AddSubmenu(scenesMenu, definition.ext);
-                    categories[definition.ext] = categoryMenu;
+                    categoryMenu = AddSubmenu(scenesMenu, definition.Category);
+                    categories[definition.Category] = categoryMenu;
                 }
                 string description = LocalizationUtils.Pick(definition.DescriptionEn, definition.DescriptionFr, config?.Language);
-                if (definition.exu.Count == 1)
+                if (definition.Variants.Count == 1)
                 {
-                    TokenConditional only = definition.exu[0];
-                    var item = new NativeItem(definition.a, string.IsNullOrEmpty(description) ? only.Description : description);
+                    TokenConditional only = definition.Variants[0];
+                    var item = new NativeItem(definition.Name, string.IsNullOrEmpty(description) ? only.Description : description);
                     item.Activated += delegate { Run(only); };
                     categoryMenu.Add(item);
                     continue;
                 }
-                List<TokenConditional> variants = definition.exu;
-                var listItem = new NativeListItem<string>(definition.a, description, variants.Select(variant => variant.a).ToArray());
+                List<TokenConditional> variants = definition.Variants;
+                var listItem = new NativeListItem<string>(definition.Name, description, variants.Select(variant => variant.Name).ToArray());
                 listItem.Activated += delegate
                 {
                     if (listItem.SelectedIndex >= 0)
@@ -174,10 +174,10 @@ namespace Animations
             Dictionary<string, string> parameters = variant.BuildParameters();
             runRequest(new ActionRequest
             {
-                Rule = variant.b,
-                Source = variant.exr,
-                Layer = variant.exs,
-                SpawnCommand = string.IsNullOrEmpty(variant.C) ? null : variant.C,
+                Rule = variant.Rule,
+                Source = variant.Slot,
+                Layer = variant.Layer,
+                SpawnCommand = string.IsNullOrEmpty(variant.SpawnCommand) ? null : variant.SpawnCommand,
                 TimeoutMs = variant.TimeoutMs,
                 // RunAction adds its target key only to parameters the caller supplied, so a
                 // variant without parameters passes none.
@@ -303,9 +303,9 @@ namespace Animations
 
         private NativeMenu AddSubmenu(NativeMenu parent, string title)
         {
-            NativeMenu submenu = I.A(title, string.Empty);
+            NativeMenu submenu = MenuFactory.CreateMenu(title, string.Empty);
             pool.Add(submenu);
-            I.A(parent, submenu, title);
+            MenuFactory.LinkSubmenu(parent, submenu, title);
             return submenu;
         }
 

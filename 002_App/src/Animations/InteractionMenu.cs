@@ -72,7 +72,7 @@ namespace Animations
         private NativeMenu _interactionsMenu;
         private NativeMenu _interactionControlMenu;
         private string _activeInteractionsSignature;
-        private F _developerMenu;
+        private DeveloperMenu _developerMenu;
         private readonly AnimTestSpec _testAnimation;
         private readonly Action _gotoSpotAction;
         private readonly Action _debugSpawnPedsAction;
@@ -80,7 +80,7 @@ namespace Animations
         private readonly DevProfiler _profiler;
         private Config _config;
         private NativeListItem<string> _affiliationTypeItem;
-        private i _animTestMenu;
+        private PedPickerMenu _animTestMenu;
         private bool _animTestActive;
         private PlayerAffiliationManager _affiliationManager;
         /// <summary>
@@ -112,7 +112,7 @@ namespace Animations
         /// ordinally.
         /// </summary>
         private readonly HashSet<string> _visitedSpotIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private List<h> _gangEntries = new List<h>();
+        private List<GangEntry> _gangEntries = new List<GangEntry>();
         private readonly Dictionary<GangId, NativeItem> _affiliationGangRows = new Dictionary<GangId, NativeItem>();
 
         // Display presets, in toggle order: street cash HUD, faction treasury, help text, RP messages,
@@ -134,7 +134,7 @@ namespace Animations
             if (_bugReportMenuBuilt || !BugReportFeatureEnabled()) return;
             _bugReportMenuBuilt = true;
 
-            _bugReportMenu = I.A(Pick(StringTable.aAG(), StringTable.aAg()), Pick(StringTable.aAH(), StringTable.aAh()));
+            _bugReportMenu = MenuFactory.CreateMenu(Pick(StringTable.aAG(), StringTable.aAg()), Pick(StringTable.aAH(), StringTable.aAh()));
 
             _bugReportContextItem = new NativeItem(Pick(StringTable.aAI(), StringTable.yu()), StringTable.IQ());
             _bugReportContextItem.Enabled = false;
@@ -153,7 +153,7 @@ namespace Animations
             _bugReportMenu.Add(closeItem);
 
             _pool.Add(_bugReportMenu);
-            I.A(_root, _bugReportMenu, Pick(StringTable.aAG(), StringTable.aAg()));
+            MenuFactory.LinkSubmenu(_root, _bugReportMenu, Pick(StringTable.aAG(), StringTable.aAg()));
             RefreshBugReportContext();
         }
 
@@ -272,17 +272,17 @@ namespace Animations
             _pool?.Process();
             RefreshInteractionControlMenuIfChanged();
             RefreshBugReportContextIfVisible();
-            _developerMenu?.C();
-            _animTestMenu?.B();
+            _developerMenu?.Update();
+            _animTestMenu?.Update();
             // When the anim-test menu was opened through OpenAnimTest and is no longer visible,
             // every menu is closed rather than left open on another one.
             if (_animTestActive)
             {
-                if (!(_animTestMenu?.A().Visible ?? false))
+                if (!(_animTestMenu?.GetMenu().Visible ?? false))
                 {
                     _animTestActive = false;
                     _pool?.HideAll();
-                    _animTestMenu?.b();
+                    _animTestMenu?.ClearFocus();
                 }
             }
         }
@@ -302,10 +302,10 @@ namespace Animations
             if (_pool?.AreAnyVisible ?? false)
             {
                 _pool.HideAll();
-                _animTestMenu?.b();
+                _animTestMenu?.ClearFocus();
                 return;
             }
-            _animTestMenu?.a();
+            _animTestMenu?.RefreshPeds();
             _root.Visible = true;
         }
 
@@ -313,18 +313,18 @@ namespace Animations
         {
             if (_pool == null || _animTestMenu == null) return;
             _pool.HideAll();
-            _animTestMenu.b();
-            _animTestMenu.a();
+            _animTestMenu.ClearFocus();
+            _animTestMenu.RefreshPeds();
             // The flag is set before the menu is shown, so UpdateMenus knows to close everything
             // once this menu is left.
             _animTestActive = true;
-            _animTestMenu.A().Visible = true;
+            _animTestMenu.GetMenu().Visible = true;
         }
 
         public void CloseAllMenus()
         {
             _pool?.HideAll();
-            _animTestMenu?.b();
+            _animTestMenu?.ClearFocus();
         }
 
         public void CloseMenusAndCancelAnimTest()
@@ -338,40 +338,40 @@ namespace Animations
         {
             // Everything is replaced, including the pool. Menus of the previous build drop out
             // because only the new pool is processed.
-            _animTestMenu?.b();
+            _animTestMenu?.ClearFocus();
             // The config must be assigned before any menu is built, since Pick reads its language.
             // The pool must exist before the builders add submenus to it.
             _config = config;
             _affiliationManager = new PlayerAffiliationManager(config);
             _pool = new ObjectPool();
-            _root = I.A(StringTable.Gl(), BuildRootSubtitle());
-            _affiliationRoot = I.A(Pick(StringTable.aAm(), StringTable.aAN()), StringTable.IQ());
-            _loadoutMenu = I.A(Pick(StringTable.aAn(), StringTable.aAO()), StringTable.IQ());
-            _animTestMenu = new i(_config, _getAnimTestPeds, _animTestPedAction, _animTestReset, _animTestPedFilter, () => _pool?.HideAll());
-            _settingsMenu = I.A(Pick(StringTable.aAo(), StringTable.aAo()), StringTable.IQ());
-            _displayMenu = I.A(Pick(StringTable.aAP(), StringTable.aAp()), Pick(StringTable.aAQ(), StringTable.aAq()));
-            _overviewMenu = I.A(Pick(StringTable.Hb(), StringTable.Tr()), StringTable.IQ());
-            _recruitsMenu = I.A(Pick(StringTable.aAR(), StringTable.aAr()), StringTable.IQ());
+            _root = MenuFactory.CreateMenu(StringTable.Gl(), BuildRootSubtitle());
+            _affiliationRoot = MenuFactory.CreateMenu(Pick(StringTable.aAm(), StringTable.aAN()), StringTable.IQ());
+            _loadoutMenu = MenuFactory.CreateMenu(Pick(StringTable.aAn(), StringTable.aAO()), StringTable.IQ());
+            _animTestMenu = new PedPickerMenu(_config, _getAnimTestPeds, _animTestPedAction, _animTestReset, _animTestPedFilter, () => _pool?.HideAll());
+            _settingsMenu = MenuFactory.CreateMenu(Pick(StringTable.aAo(), StringTable.aAo()), StringTable.IQ());
+            _displayMenu = MenuFactory.CreateMenu(Pick(StringTable.aAP(), StringTable.aAp()), Pick(StringTable.aAQ(), StringTable.aAq()));
+            _overviewMenu = MenuFactory.CreateMenu(Pick(StringTable.Hb(), StringTable.Tr()), StringTable.IQ());
+            _recruitsMenu = MenuFactory.CreateMenu(Pick(StringTable.aAR(), StringTable.aAr()), StringTable.IQ());
             _pool.Add(_root);
             _pool.Add(_affiliationRoot);
             _pool.Add(_loadoutMenu);
-            _pool.Add(_animTestMenu.A());
+            _pool.Add(_animTestMenu.GetMenu());
             _pool.Add(_settingsMenu);
             _pool.Add(_displayMenu);
             _pool.Add(_overviewMenu);
             _pool.Add(_recruitsMenu);
-            I.A(_root, _affiliationRoot, Pick(StringTable.aAm(), StringTable.aAN()));
-            I.A(_root, _loadoutMenu, Pick(StringTable.aAn(), StringTable.aAO()));
-            ((NativeItem)I.A(_root, _animTestMenu.A(), Pick(StringTable.aAS(), StringTable.aAs()))).Description = Pick(StringTable.aAT(), StringTable.aAt());
-            I.A(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
-            I.A(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
-            I.A(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
-            I.A(_root, _recruitsMenu, Pick(StringTable.aAR(), StringTable.aAr()));
+            MenuFactory.LinkSubmenu(_root, _affiliationRoot, Pick(StringTable.aAm(), StringTable.aAN()));
+            MenuFactory.LinkSubmenu(_root, _loadoutMenu, Pick(StringTable.aAn(), StringTable.aAO()));
+            MenuFactory.LinkSubmenu(_root, _animTestMenu.GetMenu(), Pick(StringTable.aAS(), StringTable.aAs())).Description = Pick(StringTable.aAT(), StringTable.aAt());
+            MenuFactory.LinkSubmenu(_root, _overviewMenu, Pick(StringTable.Hb(), StringTable.Tr()));
+            MenuFactory.LinkSubmenu(_root, _displayMenu, Pick(StringTable.aAP(), StringTable.aAp()));
+            MenuFactory.LinkSubmenu(_root, _settingsMenu, Pick(StringTable.aAo(), StringTable.aAo()));
+            MenuFactory.LinkSubmenu(_root, _recruitsMenu, Pick(StringTable.aAR(), StringTable.aAr()));
             _bugReportMenuBuilt = false;
             BuildBugReportMenu();
             BuildAffiliationMenu();
             BuildLoadoutMenu();
-            _animTestMenu.a();
+            _animTestMenu.RefreshPeds();
             BuildDisplayMenu();
             BuildSettingsMenu();
             BuildOverviewMenu();
@@ -381,12 +381,12 @@ namespace Animations
                 // The close and return handlers are read now and passed by value. One set later
                 // through SetCloseHandler or SetReturnHandler reaches the developer menu only
                 // after the next ApplyConfig.
-                _developerMenu = new F(_config, _devCommandA, _devCommandB, _devRequestAction, _devAction, _devToggleA, _devToggleB,
+                _developerMenu = new DeveloperMenu(_config, _devCommandA, _devCommandB, _devRequestAction, _devAction, _devToggleA, _devToggleB,
                     _devActionA, _devActionB, _devActionC, _devActionD, _runCleanup, GetCloseHandler(), _onStopAllInteractions,
                     TeleportToOwnedSpot, _toolsAction, GetReturnHandler(), _profiler, _testAnimation, _gotoSpotAction,
                     _debugSpawnPedsAction, _debugGiveItemAction, _extraAction);
-                _developerMenu.a(_pool);
-                I.A(_root, _developerMenu.B(), Pick(StringTable.TO(), StringTable.To()));
+                _developerMenu.Build(_pool);
+                MenuFactory.LinkSubmenu(_root, _developerMenu.GetMenu(), Pick(StringTable.TO(), StringTable.To()));
             }
         }
 
@@ -405,19 +405,19 @@ namespace Animations
             interactionsToggle.CheckboxChanged += delegate { _config.AllInteractionsDisabled = !interactionsToggle.Checked; };
             _overviewMenu.Add(interactionsToggle);
 
-            _eventsMenu = I.A(Pick(StringTable.Hb(), StringTable.Hb()), Pick(StringTable.aAW(), StringTable.aAw()));
+            _eventsMenu = MenuFactory.CreateMenu(Pick(StringTable.Hb(), StringTable.Hb()), Pick(StringTable.aAW(), StringTable.aAw()));
             _pool.Add(_eventsMenu);
-            I.A(_overviewMenu, _eventsMenu, Pick(StringTable.Hb(), StringTable.Hb()));
+            MenuFactory.LinkSubmenu(_overviewMenu, _eventsMenu, Pick(StringTable.Hb(), StringTable.Hb()));
             RebuildEventsMenu();
 
-            _interactionsMenu = I.A(Pick(StringTable.HB(), StringTable.aAX()), Pick(StringTable.aAx(), StringTable.aAY()));
+            _interactionsMenu = MenuFactory.CreateMenu(Pick(StringTable.HB(), StringTable.aAX()), Pick(StringTable.aAx(), StringTable.aAY()));
             _pool.Add(_interactionsMenu);
-            I.A(_overviewMenu, _interactionsMenu, Pick(StringTable.HB(), StringTable.aAX()));
+            MenuFactory.LinkSubmenu(_overviewMenu, _interactionsMenu, Pick(StringTable.HB(), StringTable.aAX()));
             RebuildInteractionsMenu();
 
-            _interactionControlMenu = I.A(Pick(StringTable.aAy(), StringTable.aAZ()), Pick(StringTable.aAz(), StringTable.aaA()));
+            _interactionControlMenu = MenuFactory.CreateMenu(Pick(StringTable.aAy(), StringTable.aAZ()), Pick(StringTable.aAz(), StringTable.aaA()));
             _pool.Add(_interactionControlMenu);
-            I.A(_overviewMenu, _interactionControlMenu, Pick(StringTable.aAy(), StringTable.aAZ()));
+            MenuFactory.LinkSubmenu(_overviewMenu, _interactionControlMenu, Pick(StringTable.aAy(), StringTable.aAZ()));
             _activeInteractionsSignature = null;
             RebuildInteractionControlMenu();
         }
@@ -509,19 +509,19 @@ namespace Animations
             _eventsMenu.Clear();
             // Entries with a null or blank name are dropped. Sorting by operation, falling back to
             // the name, then by name groups the events of one operation together.
-            List<EventDefinition> list = (_config.Events ?? new List<EventDefinition>())
+            List<EventDefinition> events = (_config.Events ?? new List<EventDefinition>())
                 .Where(eventDefinition => eventDefinition != null && !string.IsNullOrWhiteSpace(eventDefinition.Name))
                 .OrderBy(eventDefinition => eventDefinition.Operation ?? eventDefinition.Name)
                 .ThenBy(eventDefinition => eventDefinition.Name)
                 .ToList();
-            if (list.Count == 0)
+            if (events.Count == 0)
             {
                 var nativeItem = new NativeItem(Pick(StringTable.aaE(), StringTable.aae()), StringTable.IQ());
                 nativeItem.Enabled = false;
                 _eventsMenu.Add(nativeItem);
                 return;
             }
-            foreach (EventDefinition eventDefinition in list)
+            foreach (EventDefinition eventDefinition in events)
             {
                 string eventName = eventDefinition.Name;
                 var toggle = new NativeCheckboxItem(GetFormattedEventName(eventDefinition), Pick(eventDefinition.Description, eventDefinition.DescriptionFr), !_config.DisabledEventNames.Contains(eventName));
@@ -542,18 +542,18 @@ namespace Animations
         private void RebuildInteractionsMenu()
         {
             _interactionsMenu.Clear();
-            List<InteractionDefinition> list = (_config.Interactions ?? new List<InteractionDefinition>())
+            List<InteractionDefinition> interactions = (_config.Interactions ?? new List<InteractionDefinition>())
                 .Where(interactionDefinition => interactionDefinition != null && !string.IsNullOrWhiteSpace(interactionDefinition.Name))
                 .OrderBy(interactionDefinition => interactionDefinition.Name)
                 .ToList();
-            if (list.Count == 0)
+            if (interactions.Count == 0)
             {
                 var nativeItem = new NativeItem(Pick(StringTable.aaE(), StringTable.aaF()), StringTable.IQ());
                 nativeItem.Enabled = false;
                 _interactionsMenu.Add(nativeItem);
                 return;
             }
-            foreach (InteractionDefinition interactionDefinition in list)
+            foreach (InteractionDefinition interactionDefinition in interactions)
             {
                 string interactionName = interactionDefinition.Name;
                 var toggle = new NativeCheckboxItem(interactionName, Pick(interactionDefinition.Description, interactionDefinition.DescriptionFr), !_config.DisabledInteractionNames.Contains(interactionName));
@@ -606,10 +606,10 @@ namespace Animations
             var randomGangItem = new NativeItem(Pick(StringTable.aaM(), StringTable.aam()), Pick(StringTable.aaN(), StringTable.aan()));
             randomGangItem.Activated += delegate { SelectRandomGang(); };
             _affiliationRoot.Add(randomGangItem);
-            foreach (h entry in _gangEntries)
+            foreach (GangEntry entry in _gangEntries)
             {
-                var gangItem = new NativeItem(entry.a(), Pick(StringTable.aaO(), StringTable.aao()));
-                GangId gang = entry.A();
+                var gangItem = new NativeItem(entry.GetDisplayName(), Pick(StringTable.aaO(), StringTable.aao()));
+                GangId gang = entry.GetGang();
                 gangItem.Activated += delegate { SelectGang(gang); };
                 _affiliationGangRows[gang] = gangItem;
                 _affiliationRoot.Add(gangItem);
@@ -729,9 +729,9 @@ namespace Animations
             var gotoSpotItem = new NativeItem(Pick(StringTable.xP(), StringTable.xp()), Pick(StringTable.aBO(), StringTable.aBo()));
             gotoSpotItem.Activated += delegate { TeleportToOwnedSpot(); };
             _settingsMenu.Add(gotoSpotItem);
-            _toolsMenu = I.A(Pick(StringTable.aBP(), StringTable.aBp()), Pick(StringTable.aBQ(), StringTable.aBq()));
+            _toolsMenu = MenuFactory.CreateMenu(Pick(StringTable.aBP(), StringTable.aBp()), Pick(StringTable.aBQ(), StringTable.aBq()));
             _pool.Add(_toolsMenu);
-            I.A(_settingsMenu, _toolsMenu, Pick(StringTable.aBP(), StringTable.aBp()));
+            MenuFactory.LinkSubmenu(_settingsMenu, _toolsMenu, Pick(StringTable.aBP(), StringTable.aBp()));
             BuildToolsMenu();
         }
 
@@ -835,7 +835,7 @@ namespace Animations
                 GangId gang = GetPrimaryAffiliationGangId();
                 if (gang == GangId.None)
                 {
-                    gang = _gangEntries.Count > 0 ? _gangEntries[0].A() : GangId.None;
+                    gang = _gangEntries.Count > 0 ? _gangEntries[0].GetGang() : GangId.None;
                 }
                 // No gang exists to switch to. The selector is put back to civilian under the
                 // guard, and the config stays unchanged.
@@ -910,17 +910,17 @@ namespace Animations
             }
             // Only gangs with at least one model are candidates, so the ApplyRandomLoadout call
             // below always finds a model.
-            List<h> candidates = _gangEntries.Where(entry => GetLoadoutModels(entry.A()).Count > 0).ToList();
+            List<GangEntry> candidates = _gangEntries.Where(entry => GetLoadoutModels(entry.GetGang()).Count > 0).ToList();
             if (candidates.Count == 0)
             {
                 Notification.PostTicker(Pick(StringTable.abC(), StringTable.abc()), false, true);
                 return;
             }
-            h picked = candidates[_rng.Next(candidates.Count)];
-            SelectGang(picked.A());
+            GangEntry picked = candidates[_rng.Next(candidates.Count)];
+            SelectGang(picked.GetGang());
             // This runs after SelectGang, so the random model is applied on top of any profile
             // loadout SelectGang put on.
-            ApplyRandomLoadout(picked.A());
+            ApplyRandomLoadout(picked.GetGang());
         }
 
         private void ApplyRandomLoadout(GangId gang)
@@ -1007,10 +1007,10 @@ namespace Animations
         {
             // Lookup order: the gang-entry display name first, then the profile RefName, then the
             // enum name. A gang without a profile that equals None gets the fallback text.
-            h entry = _gangEntries.FirstOrDefault(candidate => candidate.A() == gang);
+            GangEntry entry = _gangEntries.FirstOrDefault(candidate => candidate.GetGang() == gang);
             if (entry != null)
             {
-                return entry.a();
+                return entry.GetDisplayName();
             }
             GangProfile profile;
             if (_config?.GangLoadouts != null && _config.GangLoadouts.TryGetValue(gang, out profile))
@@ -1028,11 +1028,11 @@ namespace Animations
             return Pick(StringTable.abh(), StringTable.abI());
         }
 
-        private List<h> BuildGangEntries()
+        private List<GangEntry> BuildGangEntries()
         {
             if (_config?.GangLoadouts == null)
             {
-                return new List<h>();
+                return new List<GangEntry>();
             }
             // Entries exclude None, Civil and any profile whose GroupType differs from the value
             // SelectGang writes to PlayerGroupType. They are ordered by display name, which sets
@@ -1040,8 +1040,8 @@ namespace Animations
             return _config.GangLoadouts
                 .Where(pair => pair.Key != GangId.None && pair.Key != GangId.Civil)
                 .Where(pair => string.Equals(pair.Value.GroupType, StringTable.gr(), StringComparison.OrdinalIgnoreCase))
-                .Select(pair => new h(pair.Key, string.IsNullOrWhiteSpace(pair.Value.RefName) ? pair.Key.ToString() : pair.Value.RefName))
-                .OrderBy(entry => entry.a())
+                .Select(pair => new GangEntry(pair.Key, string.IsNullOrWhiteSpace(pair.Value.RefName) ? pair.Key.ToString() : pair.Value.RefName))
+                .OrderBy(entry => entry.GetDisplayName())
                 .ToList();
         }
 

@@ -112,7 +112,7 @@ namespace Animations
         {
             pool = new ObjectPool();
 
-            menu = I.A(Localize(Localization.StringTable.zc(), Localization.StringTable.zD()), Localize(Localization.StringTable.zd(), Localization.StringTable.zE()));
+            menu = MenuFactory.CreateMenu(Localize(Localization.StringTable.zc(), Localization.StringTable.zD()), Localize(Localization.StringTable.zd(), Localization.StringTable.zE()));
             pool.Add(menu);
 
             NativeItem primaryItem = new NativeItem(Localize(Localization.StringTable.ze(), Localization.StringTable.zF()),
@@ -165,7 +165,7 @@ namespace Animations
             RefreshTargets();
             // Delays the first timed refresh by the same 500 ms as Tick, since targets were just
             // refreshed.
-            nextRefreshTime = Game.GameTime + 500;
+            nextRefreshTime = Game.GameTime + RefreshIntervalMs;
             pool.HideAll();
             menu.Visible = true;
         }
@@ -185,7 +185,7 @@ namespace Animations
                 .Where(IsValidTarget)
                 .ToList();
 
-            List<string> labels = targets.Select(ped => i.A(config, ped)).ToList();
+            List<string> labels = targets.Select(ped => PedPickerMenu.GetPedLabel(config, ped)).ToList();
             // The list item's own collection is filled in place rather than given a new list.
             List<string> items = targetItem.Items;
             items.Clear();
@@ -260,7 +260,7 @@ namespace Animations
             pool?.Process();
             if ((menu?.Visible ?? false) && Game.GameTime >= nextRefreshTime)
             {
-                nextRefreshTime = Game.GameTime + 500;
+                nextRefreshTime = Game.GameTime + RefreshIntervalMs;
                 RefreshTargets();
             }
             // The callback fires only when the focused handle changes, so a steady selection does

@@ -86,12 +86,12 @@ namespace Animations
             }
 
             registeredThemes.Add(themeKey);
-            string themeFile = Path.Combine(directory, theme.B());
+            string themeFile = Path.Combine(directory, theme.GetThemeFilePath());
             // Updated only on first registration. A repeated call leaves the value from the
             // earlier theme in place.
             ThemeFileExists = File.Exists(themeFile);
 
-            RadialMenuDiagnostics.A(ThemeFileExists
+            RadialMenuDiagnostics.Log(ThemeFileExists
                 ? StringTable.TextSlot5() + theme.Id + StringTable.TextSlot6() + themeFile + StringTable.TextSlot7()
                 : StringTable.TextSlot3() + theme.Id + StringTable.TextSlot4() + themeFile);
         }
@@ -119,14 +119,14 @@ namespace Animations
             preloadStarted = true;
             preloadReported = false;
 
-            EnqueueTexture(theme.A(8));
-            EnqueueTexture(theme.b());
-            EnqueueTexture(theme.C());
-            EnqueueTexture(theme.c());
-            EnqueueTexture(theme.D());
-            EnqueueTexture(theme.d());
+            EnqueueTexture(theme.GetRingTexture(8));
+            EnqueueTexture(theme.GetCenterTexture());
+            EnqueueTexture(theme.GetPrevArrowTexture());
+            EnqueueTexture(theme.GetNextArrowTexture());
+            EnqueueTexture(theme.GetPageActiveTexture());
+            EnqueueTexture(theme.GetPageInactiveTexture());
 
-            foreach (string texture in theme.A())
+            foreach (string texture in theme.GetWarmupIconFiles())
             {
                 EnqueueTexture(texture);
             }
@@ -135,11 +135,11 @@ namespace Animations
             // queued, so a missing one ends up in failedTextures.
             for (int segment = 0; segment < 8; segment++)
             {
-                EnqueueTexture(theme.A(8, segment));   // default
-                EnqueueOptionalTexture(theme.a(8, segment));   // optional custom
+                EnqueueTexture(theme.GetSegmentTexture(8, segment));   // default
+                EnqueueOptionalTexture(theme.GetCustomHoverTexture(8, segment));   // optional custom
             }
 
-            foreach (string texture in theme.a())
+            foreach (string texture in theme.GetOtherIconFiles())
             {
                 EnqueueTexture(texture);
             }
@@ -148,15 +148,15 @@ namespace Animations
             // queuedTextures check.
             foreach (int segmentCount in new[] { 4, 6, 8, 10, 12 })
             {
-                EnqueueTexture(theme.A(segmentCount));
+                EnqueueTexture(theme.GetRingTexture(segmentCount));
                 for (int segment = 0; segment < segmentCount; segment++)
                 {
-                    EnqueueTexture(theme.A(segmentCount, segment));
-                    EnqueueOptionalTexture(theme.a(segmentCount, segment));
+                    EnqueueTexture(theme.GetSegmentTexture(segmentCount, segment));
+                    EnqueueOptionalTexture(theme.GetCustomHoverTexture(segmentCount, segment));
                 }
             }
 
-            RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot9(), theme.Id, pendingTextures.Count));
+            RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot9(), theme.Id, pendingTextures.Count));
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace Animations
             }
 
             preloadReported = true;
-            RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot11(), preloadedCount)
+            RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot11(), preloadedCount)
                 + string.Format(StringTable.TextSlot12(), failedTextures.Count, Math.Max(0, Game.GameTime - preloadStartTime)));
         }
 
@@ -361,7 +361,7 @@ namespace Animations
             }
             catch (Exception ex)
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot14() + directory + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
+                RadialMenuDiagnostics.Log(StringTable.TextSlot14() + directory + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
             }
 
             // If nothing was readable or listing failed, falls back to this image's own size, or
@@ -373,7 +373,7 @@ namespace Animations
             }
 
             directoryMaxSizes[directory] = maxSize;
-            RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot15(), directory, maxSize[0], maxSize[1]));
+            RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot15(), directory, maxSize[0], maxSize[1]));
             return maxSize;
         }
 
@@ -458,7 +458,7 @@ namespace Animations
 
             if (!File.Exists(path))
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot16() + path);
+                RadialMenuDiagnostics.Log(StringTable.TextSlot16() + path);
                 failedTextures.Add(path);
                 return false;
             }
@@ -466,7 +466,7 @@ namespace Animations
             int textureId = Codes.CreateTexture(path);
             if (log)
             {
-                RadialMenuDiagnostics.A(string.Format(StringTable.TextSlot17(), path, textureId));
+                RadialMenuDiagnostics.Log(string.Format(StringTable.TextSlot17(), path, textureId));
             }
 
             if (textureId >= 0)
@@ -517,7 +517,7 @@ namespace Animations
             }
             catch (Exception ex)
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot18() + path + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
+                RadialMenuDiagnostics.Log(StringTable.TextSlot18() + path + StringTable.TextSlot6() + ex.GetType().Name + StringTable.TextSlot7());
                 return false;
             }
         }
@@ -540,14 +540,14 @@ namespace Animations
             {
                 string? assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 // The assembly directory is used only if it holds this theme's own file.
-                if (!string.IsNullOrEmpty(assemblyDirectory) && File.Exists(Path.Combine(assemblyDirectory!, theme.B())))
+                if (!string.IsNullOrEmpty(assemblyDirectory) && File.Exists(Path.Combine(assemblyDirectory!, theme.GetThemeFilePath())))
                 {
                     return assemblyDirectory!;
                 }
             }
             catch (Exception ex)
             {
-                RadialMenuDiagnostics.A(StringTable.TextSlot19() + ex.GetType().Name + StringTable.TextSlot20());
+                RadialMenuDiagnostics.Log(StringTable.TextSlot19() + ex.GetType().Name + StringTable.TextSlot20());
             }
 
             return defaultDirectory;

@@ -26,17 +26,17 @@ namespace Animations
     internal sealed class TokenDefinition
     {
         /// <summary>The category the entry is listed under.</summary>
-        public string ext;
+        public string Category;
 
         /// <summary>The entry's name.</summary>
-        public string a;
+        public string Name;
 
         public string DescriptionEn = string.Empty;
 
         public string DescriptionFr = string.Empty;
 
         /// <summary>The variants, in the order they were defined.</summary>
-        public readonly List<TokenConditional> exu = new List<TokenConditional>();
+        public readonly List<TokenConditional> Variants = new List<TokenConditional>();
     }
 
     /// <summary>
@@ -49,19 +49,19 @@ namespace Animations
         public const int DefaultTimeoutMs = 60000;
 
         /// <summary>The variant's name.</summary>
-        public string a;
+        public string Name;
 
         /// <summary>The rule it runs; variants on SlotKind.B may leave it blank.</summary>
-        public string b;
+        public string Rule;
 
         /// <summary>The spawn command; variants on LayerKind.B need it.</summary>
-        public string C;
+        public string SpawnCommand;
 
         /// <summary>How the script runs the rule.</summary>
-        public SlotKind exr = SlotKind.Alpha;
+        public SlotKind Slot = SlotKind.Alpha;
 
         /// <summary>What the scene adds around the pair.</summary>
-        public LayerKind exs = LayerKind.Off;
+        public LayerKind Layer = LayerKind.Off;
 
         public string Description = string.Empty;
 
@@ -91,7 +91,7 @@ namespace Animations
 
     /// <summary>
     /// Fluent builder of one catalogue entry: variants are added in order, and each setting call
-    /// applies to the variant added last; the final A() returns the entry.
+    /// applies to the variant added last; the final Build() returns the entry.
     /// </summary>
     internal sealed class TokenDefinitionBuilder
     {
@@ -99,17 +99,17 @@ namespace Animations
 
         private TokenDefinitionBuilder(string category, string name)
         {
-            definition = new TokenDefinition { ext = category ?? string.Empty, a = name ?? string.Empty };
+            definition = new TokenDefinition { Category = category ?? string.Empty, Name = name ?? string.Empty };
         }
 
         /// <summary>Starts an entry.</summary>
-        public static TokenDefinitionBuilder A(string category, string name)
+        public static TokenDefinitionBuilder Start(string category, string name)
         {
             return new TokenDefinitionBuilder(category, name);
         }
 
         /// <summary>Sets the entry's description in English and French.</summary>
-        public TokenDefinitionBuilder a(string english, string french)
+        public TokenDefinitionBuilder WithDescription(string english, string french)
         {
             definition.DescriptionEn = english ?? string.Empty;
             definition.DescriptionFr = french ?? string.Empty;
@@ -117,41 +117,41 @@ namespace Animations
         }
 
         /// <summary>Adds a variant whose name is also the rule it runs.</summary>
-        public TokenDefinitionBuilder A(string rule, string[] parameters)
+        public TokenDefinitionBuilder AddVariant(string rule, string[] parameters)
         {
-            return A(rule, rule, parameters);
+            return AddVariant(rule, rule, parameters);
         }
 
         /// <summary>Adds a variant with its own name.</summary>
-        public TokenDefinitionBuilder A(string name, string rule, string[] parameters)
+        public TokenDefinitionBuilder AddVariant(string name, string rule, string[] parameters)
         {
-            definition.exu.Add(new TokenConditional { a = name ?? string.Empty, b = rule ?? string.Empty, Parameters = parameters ?? Array.Empty<string>() });
+            definition.Variants.Add(new TokenConditional { Name = name ?? string.Empty, Rule = rule ?? string.Empty, Parameters = parameters ?? Array.Empty<string>() });
             return this;
         }
 
         /// <summary>Adds a variant with a description, run through the given slot.</summary>
-        public TokenDefinitionBuilder A(string name, string rule, string description, SlotKind slot)
+        public TokenDefinitionBuilder AddVariant(string name, string rule, string description, SlotKind slot)
         {
-            definition.exu.Add(new TokenConditional { a = name ?? string.Empty, b = rule ?? string.Empty, Description = description ?? string.Empty, exr = slot });
+            definition.Variants.Add(new TokenConditional { Name = name ?? string.Empty, Rule = rule ?? string.Empty, Description = description ?? string.Empty, Slot = slot });
             return this;
         }
 
         /// <summary>Sets the last variant's timeout.</summary>
-        public TokenDefinitionBuilder A(int timeoutMs)
+        public TokenDefinitionBuilder WithTimeout(int timeoutMs)
         {
             Last().TimeoutMs = timeoutMs;
             return this;
         }
 
         /// <summary>Sets the last variant's spawn command.</summary>
-        public TokenDefinitionBuilder A(string spawnCommand)
+        public TokenDefinitionBuilder WithSpawnCommand(string spawnCommand)
         {
-            Last().C = spawnCommand;
+            Last().SpawnCommand = spawnCommand;
             return this;
         }
 
         /// <summary>Sets the last variant's cooldown group and length.</summary>
-        public TokenDefinitionBuilder A(CooldownKind kind, int cooldownMs)
+        public TokenDefinitionBuilder WithCooldown(CooldownKind kind, int cooldownMs)
         {
             TokenConditional variant = Last();
             variant.Cooldown = kind;
@@ -160,39 +160,39 @@ namespace Animations
         }
 
         /// <summary>Sets the last variant's layer.</summary>
-        public TokenDefinitionBuilder A(LayerKind layer)
+        public TokenDefinitionBuilder WithLayer(LayerKind layer)
         {
-            Last().exs = layer;
+            Last().Layer = layer;
             return this;
         }
 
         /// <summary>Sets the last variant's slot.</summary>
-        public TokenDefinitionBuilder A(SlotKind slot)
+        public TokenDefinitionBuilder WithSlot(SlotKind slot)
         {
-            Last().exr = slot;
+            Last().Slot = slot;
             return this;
         }
 
         /// <summary>Sets the last variant's flags.</summary>
-        public TokenDefinitionBuilder A(string[] flags)
+        public TokenDefinitionBuilder WithFlags(string[] flags)
         {
             Last().Flags = flags ?? Array.Empty<string>();
             return this;
         }
 
         /// <summary>Returns the finished entry.</summary>
-        public TokenDefinition A()
+        public TokenDefinition Build()
         {
             return definition;
         }
 
         private TokenConditional Last()
         {
-            if (definition.exu.Count == 0)
+            if (definition.Variants.Count == 0)
             {
-                throw new InvalidOperationException("A variant setting came before the first variant of " + definition.a + ".");
+                throw new InvalidOperationException("A variant setting came before the first variant of " + definition.Name + ".");
             }
-            return definition.exu[definition.exu.Count - 1];
+            return definition.Variants[definition.Variants.Count - 1];
         }
     }
 }

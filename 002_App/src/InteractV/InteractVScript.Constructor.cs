@@ -331,11 +331,11 @@ namespace InteractV
             {
                 return true;
             }
-            if (ambientScene != null && ambientScene.B())
+            if (ambientScene != null && ambientScene.IsHoldingPlayer())
             {
                 return true;
             }
-            if (combatDirector != null && combatDirector.B())
+            if (combatDirector != null && combatDirector.IsHoldingPlayer())
             {
                 return true;
             }
