@@ -89,7 +89,7 @@ namespace App.Reporting
                 return true;
             }
 
-            if (!PedVehicleActions.IsPedSeated(leader))
+            if (!PedVehicleActions.IsEnteringVehicle(leader))
             {
                 leader.Task.ClearAll();
                 PedVehicleActions.SeatPedInVehicle(leader, vehicle, VehicleSeat.Driver, 10000, 1f);
@@ -513,7 +513,7 @@ namespace App.Reporting
                         {
                             ManagePedBehaviour(ovs, false, false, false);
                         }
-                        foreach (P ovr in mission.Squads)
+                        foreach (ConquestSquad ovr in mission.Squads)
                         {
                             foreach (Ped ovs in ovr.EnumeratePeds())
                             {
