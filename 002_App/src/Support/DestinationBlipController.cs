@@ -83,8 +83,8 @@ namespace Support
                 !destinationBlipIsPed
             )
             {
-                // Moves under one meter only update the stored position, so small jitter does not
-                // reset the route.
+                // Moves under one meter from the blip change nothing, so small jitter does not
+                // reset the route, while small steps add up until the blip moves.
                 if (destinationBlipPosition.DistanceTo(destination) >= POSITION_EPSILON_METERS)
                 {
                     // The route is turned off before moving the blip and turned on again
@@ -92,8 +92,8 @@ namespace Support
                     Function.Call(Hash.SET_BLIP_ROUTE, destinationBlip.Handle, false);
                     Function.Call(Hash.SET_BLIP_COORDS, destinationBlip.Handle, destination.X, destination.Y, destination.Z);
                     Function.Call(Hash.SET_BLIP_ROUTE, destinationBlip.Handle, true);
+                    destinationBlipPosition = destination;
                 }
-                destinationBlipPosition = destination;
                 return;
             }
             ClearDestination();

@@ -96,6 +96,19 @@ namespace InteractV.Tests.Script
             Assert.False(ConfigurableBrain.EvaluateCondition("between", 2f, 2f));
         }
 
+        [Fact]
+        public void DestinationBlip_APointMovedInSmallStepsMovesTheBlipOnceTheStepsAddUpToAMeter()
+        {
+            var blips = new DestinationBlipController();
+            blips.ShowPointDestination(new Vector3(10f, 0f, 0f), config, "near", "far");
+            for (int i = 1; i <= 4; i++)
+            {
+                blips.ShowPointDestination(new Vector3(10f + i * 0.5f, 0f, 0f), config, "near", "far");
+            }
+
+            Assert.True(World.GetAllBlips().Single().Position.X >= 11f, "the blip stayed at the first point");
+        }
+
         // ---- states of the reaction factory ----
 
         [Fact]
