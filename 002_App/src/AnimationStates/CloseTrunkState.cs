@@ -305,6 +305,10 @@ namespace AnimationStates
                     if (this.EnsurePropSpawned())
                     {
                         this.AttachPropToBoot();
+                        // Left in the boot: registered for a later take-out, and no longer this
+                        // state's to delete on exit.
+                        global::Support.VehiclePropAttacher.RegisterProp(this.vehicle, this.prop);
+                        this.prop = null;
                     }
                     else
                     {
@@ -502,7 +506,7 @@ namespace AnimationStates
 
         /// <summary>
         /// Removes the weapon unless it was equipped by a completed swap, deletes the
-        /// prop and stops the closing animation.
+        /// prop unless it was left in the boot and stops the closing animation.
         /// </summary>
         public override void OnExit()
         {
