@@ -368,6 +368,27 @@ namespace InteractV.Tests.Script
             Assert.Equal(2, slot.OccupantSeats.Where(seat => seat != VehicleSeat.None).Distinct().Count());
         }
 
+        // ---- the crew's recruit options and vehicle locks ----
+
+        [Fact]
+        public void ConvoyController_TheTwoExtraRecruitOptionsCallRespondersOnTheTarget()
+        {
+            config.PlayerGroupType = StringTable.PrimaryGroupType();
+            var called = new List<Ped>();
+            var crew = new ConvoyController(config, ped => true);
+            crew.Initialize(null, null, null, null, canFire: ped => true, log: (ped, group) => called.Add(ped));
+            Ped target = NewPed(2f);
+            var options = new List<(string, string, Ped, Action)>();
+
+            typeof(ConvoyController).GetMethod("AddRecruitOptions", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(crew, new object[] { Game.Player.Character, target, options });
+
+            Assert.Equal(4, options.Count);
+            options[2].Item4();
+            options[3].Item4();
+            Assert.Equal(new[] { target.Handle, target.Handle }, called.Select(ped => ped.Handle));
+        }
+
         // ---- a step's transport ----
 
         /// <summary>A transport controller that has given up, as a lost driver or vehicle leaves it.</summary>

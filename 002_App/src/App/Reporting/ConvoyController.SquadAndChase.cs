@@ -872,12 +872,14 @@ namespace App.Reporting
             {
                 options.Add(new ValueTuple<string, string, Ped, Action>(LocalizationUtils.Pick(StringTable.BJW(), StringTable.BJw(), (this.config != null) ? this.config.Language : null), LocalizationUtils.Pick(StringTable.BJX(), StringTable.BJx(), (this.config != null) ? this.config.Language : null), target, delegate ()
                 {
-                    this.UpdateActiveChase();
+                    this.log(target, StringTable.TextSlot330());
+                    this.menu?.Hide();
                 }));
 
                 options.Add(new ValueTuple<string, string, Ped, Action>(LocalizationUtils.Pick(StringTable.BJY(), StringTable.BJy(), (this.config != null) ? this.config.Language : null), LocalizationUtils.Pick(StringTable.BJZ(), StringTable.BJz(), (this.config != null) ? this.config.Language : null), target, delegate ()
                 {
-                    this.ApplyGroupOrder(StringTable.cFa());
+                    this.log(target, StringTable.TextSlot334());
+                    this.menu?.Hide();
                 }));
             }
         }
