@@ -389,6 +389,26 @@ namespace InteractV.Tests.Script
             Assert.Equal(new[] { target.Handle, target.Handle }, called.Select(ped => ped.Handle));
         }
 
+        [Fact]
+        public void ConvoyController_ADriverLockedWhileGettingOutHoldsItsLock_AndRegainsItsEventsAfterwards()
+        {
+            var crew = new ConvoyController(config, ped => true);
+            Vehicle car = World.CreateVehicle(new Model("baller"), Game.Player.Character.Position + new Vector3(3f, 0f, 0f));
+            Ped driver = car.CreatePedOnSeat(VehicleSeat.Driver, new Model("g_m_y_famca_01"));
+            ((List<Ped>)typeof(ConvoyController).GetField("nearbyPeds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(crew)).Add(driver);
+            MethodInfo releaseLocks = typeof(ConvoyController).GetMethod("ReleaseExpiredLocks", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            // ReassignPed locks a driver as it starts to get out, so the next pass finds it still seated.
+            typeof(ConvoyController).GetMethod("LockVehicleTemporarily", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(crew, new object[] { driver, car });
+            releaseLocks.Invoke(crew, new object[] { Game.Player.Character });
+            Assert.True((bool)typeof(ConvoyController).GetMethod("IsPedLocked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(crew, new object[] { driver }));
+
+            driver.Task.LeaveVehicle(LeaveVehicleFlags.None);
+            Game.AdvanceFrame(12001);
+            releaseLocks.Invoke(crew, new object[] { Game.Player.Character });
+            Assert.False(driver.BlockPermanentEvents);
+        }
+
         // ---- a step's transport ----
 
         /// <summary>A transport controller that has given up, as a lost driver or vehicle leaves it.</summary>

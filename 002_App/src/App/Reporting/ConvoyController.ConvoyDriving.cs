@@ -661,19 +661,19 @@ namespace App.Reporting
             {
                 Ped ped = nearbyPeds.FirstOrDefault(p => p != null && p.Exists() && p.Handle == lockEntry.Key);
                 Vehicle vehicle = lockEntry.Value.Item1;
-                // A lock ends when the ped is gone, dead or seated, when time runs out, or when
-                // the player is on foot more than 7 m from the locked vehicle.
+                // A lock ends when the ped is gone, dead or seated in another vehicle, when time
+                // runs out, or when the player is on foot more than 7 m from the locked vehicle.
                 if (ped == null
                     || !ped.Exists()
                     || ped.IsDead
-                    || ped.IsInVehicle()
+                    || ped.IsInVehicle() && !ped.IsInVehicle(vehicle)
                     || Game.GameTime >= lockEntry.Value.Item2
                     || player != null && player.Exists() && !player.IsInVehicle() && vehicle != null && vehicle.Exists() && player.Position.DistanceTo(vehicle.Position) > 7f)
                 {
                     (expiredHandles ??= new List<int>()).Add(lockEntry.Key);
-                    // Event blocking is lifted only for a ped still standing. A seated ped keeps
-                    // it.
-                    if (ped != null && ped.Exists() && !ped.IsDead && !ped.IsInVehicle())
+                    // Event blocking is lifted only for a ped standing or still in the locked
+                    // vehicle. A ped seated in another vehicle keeps it.
+                    if (ped != null && ped.Exists() && !ped.IsDead && (!ped.IsInVehicle() || ped.IsInVehicle(vehicle)))
                     {
                         ped.BlockPermanentEvents = false;
                         Function.Call(Hash.SET_BLOCKING_OF_NON_TEMPORARY_EVENTS, ped.Handle, false);
