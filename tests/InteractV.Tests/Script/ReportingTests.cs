@@ -368,6 +368,47 @@ namespace InteractV.Tests.Script
             Assert.Equal(2, slot.OccupantSeats.Where(seat => seat != VehicleSeat.None).Distinct().Count());
         }
 
+        // ---- the crew's recruit options and vehicle locks ----
+
+        [Fact]
+        public void ConvoyController_TheTwoExtraRecruitOptionsCallRespondersOnTheTarget()
+        {
+            config.PlayerGroupType = StringTable.PrimaryGroupType();
+            var called = new List<Ped>();
+            var crew = new ConvoyController(config, ped => true);
+            crew.Initialize(null, null, null, null, canFire: ped => true, log: (ped, group) => called.Add(ped));
+            Ped target = NewPed(2f);
+            var options = new List<(string, string, Ped, Action)>();
+
+            typeof(ConvoyController).GetMethod("AddRecruitOptions", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(crew, new object[] { Game.Player.Character, target, options });
+
+            Assert.Equal(4, options.Count);
+            options[2].Item4();
+            options[3].Item4();
+            Assert.Equal(new[] { target.Handle, target.Handle }, called.Select(ped => ped.Handle));
+        }
+
+        [Fact]
+        public void ConvoyController_ADriverLockedWhileGettingOutHoldsItsLock_AndRegainsItsEventsAfterwards()
+        {
+            var crew = new ConvoyController(config, ped => true);
+            Vehicle car = World.CreateVehicle(new Model("baller"), Game.Player.Character.Position + new Vector3(3f, 0f, 0f));
+            Ped driver = car.CreatePedOnSeat(VehicleSeat.Driver, new Model("g_m_y_famca_01"));
+            ((List<Ped>)typeof(ConvoyController).GetField("nearbyPeds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(crew)).Add(driver);
+            MethodInfo releaseLocks = typeof(ConvoyController).GetMethod("ReleaseExpiredLocks", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            // ReassignPed locks a driver as it starts to get out, so the next pass finds it still seated.
+            typeof(ConvoyController).GetMethod("LockVehicleTemporarily", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(crew, new object[] { driver, car });
+            releaseLocks.Invoke(crew, new object[] { Game.Player.Character });
+            Assert.True((bool)typeof(ConvoyController).GetMethod("IsPedLocked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(crew, new object[] { driver }));
+
+            driver.Task.LeaveVehicle(LeaveVehicleFlags.None);
+            Game.AdvanceFrame(12001);
+            releaseLocks.Invoke(crew, new object[] { Game.Player.Character });
+            Assert.False(driver.BlockPermanentEvents);
+        }
+
         // ---- a step's transport ----
 
         /// <summary>A transport controller that has given up, as a lost driver or vehicle leaves it.</summary>
