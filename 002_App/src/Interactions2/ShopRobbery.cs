@@ -73,8 +73,8 @@ namespace Interactions2
         public override IReadOnlyCollection<int> OwnedCrewHandles => global::InteractEngine.GTA.Fsm.StateBase.LiveHandles(_crewMembers);
 
         /// <summary>
-        /// Finalizing is entered together with IsDone = true in ProcessHandover, so this is true
-        /// only while a caller has not yet finished the state some other way.
+        /// Finalizing is entered by ProcessHandover without finishing the state, so this stays
+        /// true until the caller ends it through CancelRobbery or AbandonWithReason, or it fails.
         /// </summary>
         public bool IsReadyToFinish => !IsDone && _phase == ShopRobberyState.Finalizing;
         public bool IsEngaged => _phase == ShopRobberyState.Fleeing || _phase == ShopRobberyState.GatheringCrew || _phase == ShopRobberyState.Handover || _phase == ShopRobberyState.Finalizing;
@@ -515,7 +515,6 @@ namespace Interactions2
                 _phaseTimer = Game.GameTime;
                 IsSucceeded = true;
                 Status = StringTable.Cwa();
-                IsDone = true;
                 DebugUtils.Log(_config, string.Format(StringTable.CwB(), crew.Count, Ped.Handle)
                     + string.Format(StringTable.Cwb(), _target.Handle, leaderDistance));
                 return;

@@ -410,6 +410,27 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void ShopRobbery_AfterTheHandover_WaitsForTheCallerWhoCancelsIt()
+        {
+            Vehicle car = World.CreateVehicle(new Model("baller"), new Vector3(0f, 0f, 0f));
+            Ped driver = car.CreatePedOnSeat(VehicleSeat.Driver, new Model("a_m_y_skater_01"));
+            Ped mate = car.CreatePedOnSeat(VehicleSeat.Passenger, new Model("a_m_y_skater_01"));
+            Ped target = NewPed(1f, 1f);
+            var shop = new RobberyShop { Name = "shop", X = 1f, Y = 0f };
+            var robbery = new Interactions2.ShopRobbery(driver, 240000, new List<Ped> { driver, mate }, shop, car, config, (at, radius) => target, () => false);
+            var machine = new PedStateMachine(driver);
+            machine.SetState(robbery);
+            for (int i = 0; i < 20 && !robbery.IsReadyToFinish && !robbery.IsDone; i++)
+            {
+                Tick(machine, 1000);
+            }
+
+            Assert.True(robbery.IsReadyToFinish);
+            robbery.CancelRobbery();
+            Assert.True(robbery.IsCancelled && robbery.IsDone);
+        }
+
+        [Fact]
         public void ReactionStateFactory_Pursue_FollowsALeaderWhoLeftTheScene()
         {
             Ped leaderA = NewPed(0f);
