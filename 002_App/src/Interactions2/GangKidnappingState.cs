@@ -54,6 +54,7 @@ namespace Interactions2
         private bool victimSpoke;
         private int victimSpokeAt;
         private int victimPleadedAt;
+        private int seatingStartedAt;
         private bool victimSeated;
         private bool driveOrderPending;
         private const int VehicleDrivingFlagsAvoidingCars = 786478;
@@ -647,6 +648,7 @@ namespace Interactions2
             victimSeat = GTA.VehicleSeat.LeftRear;
             captorSeat = GTA.VehicleSeat.RightRear;
             victim.BlockPermanentEvents = true;
+            seatingStartedAt = Game.GameTime;
             Function.Call(Hash.TASK_ENTER_VEHICLE, victim.Handle, vehicle.Handle, 20000, (int)victimSeat, 1.5f, 1, 0);
             InteractV.Helpers.DebugUtils.Log(config, string.Format(StringTable.CuP(), victim.Handle, victimSeat));
         }
@@ -657,9 +659,13 @@ namespace Interactions2
             secondaryCombat?.Process();
             captorCombat?.Process();
 
-            // Waits every tick until the victim is in this vehicle; the enter task has a 20000 ms
-            // limit and nothing here times out if it fails.
-            if (!victim.IsInVehicle(vehicle)) return;
+            // Waits every tick until the victim is in this vehicle; once the enter task's 20000 ms
+            // limit has passed without it (no free seat, say), the scene aborts as for a lost victim.
+            if (!victim.IsInVehicle(vehicle))
+            {
+                if (Game.GameTime - seatingStartedAt > 20000) StartAbort(StringTable.Cuh() + PickConnectTargetName());
+                return;
+            }
 
             if (!victimSeated)
             {

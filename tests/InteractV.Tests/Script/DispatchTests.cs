@@ -431,6 +431,25 @@ namespace InteractV.Tests.Script
         }
 
         [Fact]
+        public void GangKidnapping_ARearSeatTakenFromTheVictim_AbortsTheSceneAndReleasesTheVictim()
+        {
+            Vehicle car = World.CreateVehicle(new Model("baller"), Vector3.Zero);
+            car.CreatePedOnSeat(VehicleSeat.LeftRear, new Model("a_m_y_skater_01"));
+            Ped leader = NewPed(2f);
+            Ped victim = NewPed(3f, 1f);
+            var state = new Interactions2.GangKidnappingState(leader, 600000, new List<Ped> { leader, NewPed(2f, 1f), NewPed(2f, 2f) }, victim, car, new Vector3(500f, 0f, 0f), config);
+            var machine = new PedStateMachine(leader);
+            machine.SetState(state);
+            for (int i = 0; i < 700; i++)
+            {
+                Tick(machine, 100);
+            }
+
+            Assert.DoesNotContain(victim.Handle, state.OwnedCrewHandles);
+            Assert.True(victim.IsFleeing);
+        }
+
+        [Fact]
         public void ReactionStateFactory_Pursue_FollowsALeaderWhoLeftTheScene()
         {
             Ped leaderA = NewPed(0f);
