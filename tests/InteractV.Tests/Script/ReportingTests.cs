@@ -431,5 +431,27 @@ namespace InteractV.Tests.Script
             }
             return instance;
         }
+
+        [Fact]
+        public void StepRunner_PlayerSurrender_ALeadKilledBeforeTheEscapeHandsTheFollowStateToTheNextLead()
+        {
+            Ped first = NewPed(0f);
+            Ped second = NewPed(1f);
+            var interaction = new Interaction { LeaderA = first, LeaderB = NewPed(3f) };
+            interaction.AlliesA.Add(new Ally(second));
+            var runner = new StepRunner(new SceneContext { Interaction = interaction }, new InteractAI.Models.StepDefinition(), config);
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            typeof(StepRunner).GetField("hasReservedPed", Private).SetValue(runner, true);
+            MethodInfo update = typeof(StepRunner).GetMethod("UpdateState2", Private);
+
+            update.Invoke(runner, null);
+            first.Kill();
+            update.Invoke(runner, null);
+
+            var follow = (Interactions.AllyFollowState)typeof(StepRunner).GetField("secondaryAgent", Private).GetValue(runner);
+            Assert.Same(second, follow.Ped);
+            Assert.Same(follow, ((PedStateMachine)typeof(StepRunner).GetMethod("GetStateMachine", Private).Invoke(runner, new object[] { second })).CurrentState);
+            runner.Dispose();
+        }
     }
 }

@@ -626,11 +626,11 @@ namespace App.Reporting
                 return;
             }
 
-            // Stages run once each across ticks: follow state until hasEscaped, then notify and
-            // engage (isPaused), then the menu (isEscalated).
+            // Stages run once each across ticks: follow state (given again to a new lead) until
+            // hasEscaped, then notify and engage (isPaused), then the menu (isEscalated).
             if (!hasEscaped)
             {
-                if (secondaryAgent == null)
+                if (secondaryAgent == null || secondaryAgent.Ped != leadPed)
                 {
                     secondaryAgent = new AllyFollowState(leadPed, 120000, interaction, config, player, new Action<Ped, int>(OnPedEscaped), false);
                     PedStateMachine machine = GetStateMachine(leadPed);
