@@ -108,7 +108,7 @@ namespace InteractV.Helpers
             }
             else
             {
-                // The third weight is named for cover, but this branch sets up a follow state.
+                // The third weight is cover: FollowTargetState seeks cover from the attacker.
                 nextState = new FollowTargetState(ped, SupportCheckDurationMs, attacker);
             }
 
