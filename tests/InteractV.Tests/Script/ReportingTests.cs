@@ -462,17 +462,6 @@ namespace InteractV.Tests.Script
             runner.Dispose();
         }
 
-        private static object NewNested(string typeName, params (string Field, object Value)[] fields)
-        {
-            Type type = typeof(StepRunner).GetNestedType(typeName, BindingFlags.NonPublic);
-            object instance = Activator.CreateInstance(type, true);
-            foreach ((string field, object value) in fields)
-            {
-                type.GetField(field).SetValue(instance, value);
-            }
-            return instance;
-        }
-
         [Fact]
         public void StepRunner_PlayerSurrender_ALeadKilledBeforeTheEscapeHandsTheFollowStateToTheNextLead()
         {
@@ -493,6 +482,17 @@ namespace InteractV.Tests.Script
             Assert.Same(second, follow.Ped);
             Assert.Same(follow, ((PedStateMachine)typeof(StepRunner).GetMethod("GetStateMachine", Private).Invoke(runner, new object[] { second })).CurrentState);
             runner.Dispose();
+        }
+
+        private static object NewNested(string typeName, params (string Field, object Value)[] fields)
+        {
+            Type type = typeof(StepRunner).GetNestedType(typeName, BindingFlags.NonPublic);
+            object instance = Activator.CreateInstance(type, true);
+            foreach ((string field, object value) in fields)
+            {
+                type.GetField(field).SetValue(instance, value);
+            }
+            return instance;
         }
     }
 }
